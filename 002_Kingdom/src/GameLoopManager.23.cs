@@ -1,0 +1,567 @@
+using Godot;
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Net.WebSockets;
+using System.Threading;
+using System.Text.Json;
+
+public partial class GameLoopManager : Node
+{
+    /// <summary>
+    /// Builds up frame time between ticks of the game loop.
+    /// </summary>
+    private float _tickTimer;
+
+    [ExportGroup("Chat Tab Unread Badge")]
+    [Export]
+    private Label _chatToggleUnreadBadge;
+
+    [Export]
+    private Label _tabChatUnreadBadge;
+
+    [Export]
+    private Label _tabAllianceUnreadBadge;
+
+    [ExportGroup("Main Menu Panels")]
+    [Export]
+    private Panel _contentUpdateScreen;
+
+    [Export]
+    private Panel _aboutModalPanel;
+
+    /// <summary>Main menu version string — starts unchecked; opens About.</summary>
+    [Export]
+    private Button _loginVersionBtn;
+
+    [Export]
+    private Panel _offlineBanner;
+
+    [Export]
+    private Label _offlineBannerLabel;
+
+    /// <summary>True while viewing a friendly city from the Locate City banner.</summary>
+    public bool IsInCapitalView { get; private set; }
+
+    [Export]
+    private Node3D _capitalTerrain3D;
+
+    /// <summary>Enter Capital button — visible only in Capital banner mode.</summary>
+    [Export]
+    private Button _enterCapitalBtn;
+
+    /// <summary>Embedded Capital banner panel with mode-specific rows and button.</summary>
+    [Export]
+    private Panel _capitalTopBanner;
+
+    [Export]
+    private Label _capitalBannerTitleLabel;
+
+    [Export]
+    private Label _capitalBannerStoresLabel;
+
+    [Export]
+    private Label _capitalBannerStatusLabel;
+
+    [ExportGroup("Capital Building Modal")]
+    [Export]
+    private Panel _capitalBuildingModal;
+
+    [Export]
+    private Label _capitalBuildingModalTitle;
+
+    [Export]
+    private Label _capitalBuildingModalBody;
+
+    [Export]
+    private Button _capitalBuildingModalWallPostsBtn;
+
+    /// <summary>
+    /// Every resource starts at 90000 before any server state arrives, so the HUD shows these
+    /// values until the first update overwrites them.
+    /// </summary>
+    public float Food { get; private set; } = 90000;
+    public float Wood { get; private set; } = 90000;
+    public float Stone { get; private set; } = 90000;
+    public float Iron { get; private set; } = 90000;
+    public float Gold { get; private set; } = 90000;
+    public float Diamonds { get; private set; } = 90000;
+    public int AvailableTroops { get; private set; } = 10000;
+
+    // Military Roster
+    public int KnightsCount { get; private set; } = 222;
+    public int SpearmenCount { get; private set; } = 200;
+    public int CavalryCount { get; private set; } = 200;
+    public int BowmenCount { get; private set; } = 200;
+    public int MagesCount { get; private set; } = 100;
+    public int ScoutsCount { get; private set; } = 20;
+
+    // Scout System Properties
+    public int ScoutLevel { get; private set; } = 0;
+    public bool IsScoutUpgrading { get; private set; } = false;
+    /// <summary>
+    /// Stored as a float time value, while RemainingScoutUpgradeSeconds keeps the whole-second
+    /// countdown shown in the UI.
+    /// </summary>
+    public float ScoutUpgradeEndTime { get; private set; } = 0;
+    public int RemainingScoutUpgradeSeconds { get; private set; } = 0;
+    public Godot.Vector2 PlayerCityCoord { get; private set; } = new Godot.Vector2(0, 0);
+    
+    [ExportGroup("City Defenses Panel")]
+    [Export] private Node _cityDefensesPanel;
+    [Export] private Label _defensesGatesStatus;
+    [Export] private Label _castleStatusLabel;
+    [Export] private Button _repairCastleBtn;
+    [Export] private Button _requestAidBtn;
+    [Export] private Label _wallsHeaderLabel;
+    [Export] private Label _wall1Label, _wall2Label, _wall3Label;
+    [Export] private Button _repairWall1Btn, _repairWall2Btn, _repairWall3Btn;
+    [Export] private Label _magicShieldLabel, _wallArchersLabel, _boilingOilLabel, _moatLabel, _wallHealthLabel;
+
+    // Systems Bottom Buttons
+    [Export] private Button _defensesBtn;
+    [Export] private Button _logoffBtn;
+    [Export] private Button _guideBtn;
+    [Export] private Node _gameGuidePanel;
+    [Export] private Button _tabCastleBtn;
+    [Export] private Button _tabWallsBtn;
+    [Export] private Button _tabSiegeBtn;
+    [Export] private Button _tabRepairsBtn;
+    [Export] private Button _tabWorldBtn;
+    [Export] private RichTextLabel _guideContent;
+    [Export] private Button _closeGuideBtn;
+    
+    // Terrain 3D
+    [Export] private Node3D _terrain3D;
+    [Export] private Node3D _worldMapTerrain3D;
+    [Export] private Camera3D _camera3D;
+    /// <summary>Primary fixed camera for any 3D content. Serializes with legacy <c>_camera3D</c> so existing .tscn bindings survive.</summary>
+    [Export]
+    public Camera3D MainCamera3D { get => _camera3D; set => _camera3D = value; }
+    [Export] private Node3D _sunLight;
+    [Export] private Node3D _landmarks3D;
+    [Export] private Node3D _wallsManager;
+
+    /// <summary>City-view tile terrain node (formerly <c>_terrain3D</c>; renamed for clarity, serialized name unchanged).</summary>
+    [Export]
+    public Node3D CityTerrain3D { get => _terrain3D; set => _terrain3D = value; }
+
+    /// <summary>City-view input &amp; zoom state machine (MouseCameraController).</summary>
+    [Export] public MouseCameraController CityViewControl;
+
+    /// <summary>World map tile terrain node (formerly <c>_worldMapTerrain3D</c>; renamed for clarity, serialized name unchanged).</summary>
+    [Export]
+    public Node3D WorldTerrain3D { get => _worldMapTerrain3D; set => _worldMapTerrain3D = value; }
+
+    /// <summary>Wall yield/overhang manager (formerly <c>_wallsManager</c>; renamed for clarity, serialized name unchanged).</summary>
+    [Export]
+    public Node3D WallsManager { get => _wallsManager; set => _wallsManager = value; }
+
+    /// <summary>Primary 2D camera. Serializes with legacy <c>_debugOverlay</c>.</summary>
+    [Export]
+    public Camera2D Camera2D
+    {
+        // Camera2D reads and writes the _debugOverlay field, so assigning either one in the scene
+        // or in code replaces the same camera; there is only one backing Camera2D.
+        get => _debugOverlay;
+        set => _debugOverlay = value;
+    }
+
+    [Export] private Panel _wallModalPanel;
+    [Export] private Label _wallModalTitle;
+    [Export] private Label _wallModalMaterial;
+    [Export] private Label _wallModalHP;
+    [Export] private Label _wallModalBuildings;
+    [Export] private Label _wallModalPenalty;
+    [Export] private Label _wallModalSegment;
+    [Export] private Button _wallBuildUpgradeBtn;
+    [Export] private Button _wallRepairBtn;
+    [Export] private Button _wallModalCloseBtn;
+
+    [Export] private ColorRect _gateNorthBtn;
+    [Export] private ColorRect _gateSouthBtn;
+    [Export] private ColorRect _gateEastBtn;
+    [Export] private ColorRect _gateWestBtn;
+
+    [Export] private VBoxContainer _wallTowersVBox;
+
+    [Export] private Label _wallScoutDefenseSummaryLabel;
+
+    /// <summary>
+    /// Only 1 to 3 are meaningful; the layer buttons map to these values, and other values match no
+    /// wall.
+    /// </summary>
+    private int _selectedWallLayer = 1; // 1 = Outer, 2 = Middle, 3 = Inner
+
+    // Wall Building System
+    [Export] private Button _buildWallsBtn;
+    [Export] private Node _wallBuilderHud;
+    [Export] private Button _toolWallBtn;
+    [Export] private Button _toolGateBtn;
+    [Export] private Button _toolInspectBtn;
+    [Export] private Button _toolDemolishBtn;
+    [Export] private Button _tierWoodBtn;
+    [Export] private Button _tierStoneBtn;
+    [Export] private Button _tierIronBtn;
+    [Export] private Button _layerOuterBtn;
+    [Export] private Button _layerMiddleBtn;
+    [Export] private Button _layerInnerBtn;
+    [Export] private Button _closeWallBuilderBtn;
+
+    // Admin Tools
+    [Export] private Button _adminMenuBtn;
+    [Export] private Node _adminMenuPanel;
+    [Export] private CheckButton _instantLevelToggle;
+    [Export] private CheckButton _instantTrainToggle;
+    [Export] private CheckButton _infiniteResourcesToggle;
+    [Export] private Label _adminStatusLabel;
+    [Export] private Label _adminSelectedBuildingLabel;
+    [Export] private Button _adminMenuCloseBtn;
+
+    // System dropdown (Roster, Guide, Admin Tools, Logoff)
+    [Export] private Button _systemMenuBtn;
+    [Export] private Button _menuWallsBtn;
+    [Export] private Button _menuEnterCityBtn;
+    [Export] private PanelContainer _systemDropdownPanel;
+    [Export] private ScrollContainer _systemDropdownScroll;
+    [Export] private VBoxContainer _systemDropdownScrollVBox;
+    [Export] private Label _systemDropdownTitle;
+    [Export] private HSeparator _systemDropdownSeparator;
+    [Export] private Button _systemDropdownLogoffBtn;
+    /// <summary>
+    /// The system dropdown is never laid out narrower than this, in pixels.
+    /// </summary>
+    [Export] private float _systemDropdownMinWidth = 320f;
+    /// <summary>
+    /// Makes sure the viewport resize handler is connected only once.
+    /// </summary>
+    private bool _viewportSizeHooked;
+
+    /// <summary>Full-width spacers under logoff; grow when the viewport is wider than the layout.</summary>
+    [Export] private Control _hudLeftSpacer;
+    [Export] private Control _hudRightSpacer;
+
+    // Admin state
+    public bool IsInstantLevelingEnabled { get; private set; } = true;
+    public bool IsInstantTrainingEnabled { get; private set; } = true;
+    public bool IsInfiniteResourcesEnabled { get; private set; } = true;
+
+    // Resource Labels
+    [Export] private Label _foodLabel;
+    [Export] private Label _woodLabel;
+    [Export] private Label _stoneLabel;
+    [Export] private Label _ironLabel;
+    [Export] private Label _goldLabel;
+    [Export] private Label _diamondLabel;
+    [Export] private Label _troopsLabel;
+    [Export] private Label _playerInfoLabel;
+    [Export] private Button _starwardensBtn;
+
+    // Roster Elements
+    [Export] private Node _rosterPanel;             
+    [Export] private Node _heroDetailPanel;         
+    [Export] private Node _wallDefensePanel;
+    [Export] private Button _summonBtn;            
+    [Export] private Panel _summonPanel;
+    [Export] private Panel _campPreviewPanel;
+    [Export] private Label _nodeActionErrorLabel;
+    /// <summary>
+    /// Zero means no camp attack is pending.
+    /// </summary>
+    int _pendingCampAttackTargetId = 0;
+
+    // Global Stamina system HUD bindings
+    [Export] private Control _staminaHudBox;
+    [Export] private Label _staminaLabel;
+    [Export] private Button _staminaRefillBtn;
+    [Export] private Panel _staminaRefillPanel;
+    [Export] private Label _staminaRefillInfoLabel;
+    [Export] private Label _staminaRefillStatusLabel;
+    [Export] private Control _staminaGemConfirmBox;
+    [Export] private Button _useRationPackBtn;
+    [Export] private Button _askUseGemsBtn;
+    [Export] private Button _confirmUseGemsBtn;
+    [Export] private Button _cancelUseGemsBtn;
+    [Export] private Button _closeStaminaRefillBtn;
+    /// <summary>
+    /// Set while a stamina refill request is outstanding, so a second click does not send a
+    /// duplicate purchase.
+    /// </summary>
+    private bool _staminaRefillInFlight = false;
+
+    // Battle Reports UI
+    [Export] private Button _battleReportsBtn;
+    [Export] private Label _battleReportsUnreadBadge;
+    [Export] private Panel _battleReportListPanel;
+    [Export] private Panel _battleReportDetailPanel;
+    [Export] private Panel _allianceHubPanel;
+    [Export] private Panel _questBoardPanel;
+    [Export] private Panel _feedbackPanel;
+    [Export] private Button _allianceHudBtn;
+    [Export] private Button _dispatchesHudBtn;           // labeled "General Mailbox" (id kept for .tscn compat)
+    [Export] private Label _dispatchesUnreadBadge;       // numeric badge reused for unread general mailbox
+    /// <summary>
+    /// Drives the urgent dispatches popup. The first login state flag below lets the first server
+    /// snapshot be handled differently from later updates.
+    /// </summary>
+    private bool _hasUrgentDispatches = false;
+    private bool _firstLoginStateReceived = false;
+    [Export] private Panel _urgentDispatchesPopup;
+    [Export] private Button _threatHudBtn;
+    [Export] private Label _allianceUnreadBadge;         // "Alliance" red count badge.
+    [Export] private Button _tabAllianceChatBtn;
+    [Export] private ScrollContainer _allianceChatScroll;
+    [Export] private VBoxContainer _allianceChatMessagesVBox;
+    [Export] private Panel _allianceChatPinnedStrip;     // sticky Pinned strip in system tab.
+    [Export] private Label _allianceChatPinnedLabel;
+    /// <summary>
+    /// Holds "global", "alliance", or "private:" followed by the other account id. Code that tells
+    /// the channels apart depends on that exact prefix form.
+    /// </summary>
+    private string _activeChatChannel = "global"; // global, alliance, private:<other_account_id>
+    [Export] private Panel _campReturnToastPanel;
+    [Export] private Label _campReturnToastLabel;
+    [Export] private Button _campReturnToastViewBtn;
+    /// <summary>
+    /// Empty until a camp march is dispatched. The camp return toast uses it to name the camp.
+    /// </summary>
+    private string _lastDispatchedCampName = "";
+    [Export] private Panel _incursionToastPanel;
+    [Export] private Label _incursionToastLabel;
+    [Export] private Button _incursionToastReinforceBtn;
+    [Export] private Button _incursionToastInterceptBtn;
+    [Export] private Button _incursionToastShieldInfoBtn;
+    [Export] private Panel _upgradePanel;
+    [Export] private Label _panelTitle, _panelCostLabel;
+    [Export] private Button _upgradeBtn, _trainBtn, _trainScoutsBtn, _upgradeScoutLevelBtn;
+    [Export] private Button _askAllianceHelpBtn;
+    [Export] private Button _closeBtn, _moveBtn;
+    /// <summary>
+    /// Keeps the last reason an upgrade was refused, so the panel can show it again. Empty means
+    /// nothing is blocking.
+    /// </summary>
+    private string _lastUpgradeBlockReason = "";
+
+    // Move Confirmation
+    [Export] private Panel _moveConfirmPanel;
+    [Export] private Label _moveConfirmLabel;
+    [Export] private Button _moveYesBtn, _moveNoBtn;
+
+    // Building Menu
+    [Export] private Button _buildMenuBtn;
+    [Export] private Panel _buildMenuPanel;
+    [Export] private MarginContainer _buildMenuMargin;
+    [Export] private Label _buildMenuTitleLabel;
+    [Export] private VBoxContainer _buildMenuContentVBox;
+    private bool _isPlacingNew = false;
+    /// <summary>
+    /// Minus one means no building type is selected for placement. It only matters while
+    /// _isPlacingNew is true.
+    /// </summary>
+    private int _placingType = -1;
+
+    // Chat System
+    [Export] private Panel _chatPanel;
+    [Export] private Button _chatToggleBtn;
+    [Export] private PanelContainer _chatBox;
+    [Export] private ScrollContainer _chatScroll;
+    [Export] private VBoxContainer _chatMessagesVBox;
+    [Export] private LineEdit _chatInput;
+    [Export] private Button _sendChatBtn;
+    [Export] private HBoxContainer _chatInputHBox;
+    [Export] private ScrollContainer _systemLogBox;
+    [Export] private Button _tabChatBtn;
+    [Export] private Button _tabLogBtn;
+
+    // World Map & Node Action Panel System
+    [Export] private Button _locateCityBtn;
+    [Export] private Button _darkRealmBtn;
+    [Export] private Button _mapLegendBtn;
+    private Control _mapLegendPanel;
+    /// <summary>
+    /// This looks up the node by path every time it is read. It is null until _mapLegendPanel is
+    /// set, or if the child is missing, so callers must check for null.
+    /// </summary>
+    private VBoxContainer _mapLegendContentVBox => _mapLegendPanel?.GetNodeOrNull<VBoxContainer>("_mapLegendContentVBox");
+    /// <summary>
+    /// This walks a fixed node path under the dropdown panel on every access. If that hierarchy
+    /// changes, the lookup returns null instead of throwing, so any rename has to be made here as
+    /// well.
+    /// </summary>
+    private CheckButton _menuColorblindCheck => _systemDropdownPanel?.GetNodeOrNull<VBoxContainer>("Margin/ScrollVBox/_systemMenuScroll/_systemMenuItems/_systemMenuOptions")?.GetNodeOrNull<CheckButton>("ColorblindCheck");
+    private CheckButton _menuReduceEffectsCheck => _systemDropdownPanel?.GetNodeOrNull<VBoxContainer>("Margin/ScrollVBox/_systemMenuScroll/_systemMenuItems/_systemMenuOptions")?.GetNodeOrNull<CheckButton>("ReduceEffectsCheck");
+    /// <summary>
+    /// This path skips the _systemMenuItems level that the two checks above use. It only resolves
+    /// if ShieldReinforceOptOutCheck really sits at that shallower depth.
+    /// </summary>
+    private CheckButton _menuAutoReinforceOptOutCheck => _systemDropdownPanel?.GetNodeOrNull<VBoxContainer>("Margin/ScrollVBox/_systemMenuScroll/_systemMenuOptions")?.GetNodeOrNull<CheckButton>("ShieldReinforceOptOutCheck");
+    [Export] private Button _zoomInBtn;
+    [Export] private Button _zoomOutBtn;
+    [Export] private Button _rerollTerrainBtn;
+    /// <summary>
+    /// This field is the storage behind the public Camera2D property. Renaming it would drop the
+    /// camera binding already saved in existing scenes.
+    /// </summary>
+    [Export] private Camera2D _debugOverlay;
+    [Export] private Node3D _footprintMarker3D;
+    [Export] private StandardMaterial3D _footprintMarkerMat;
+    private bool _movingSlotOutsideBounds;
+    /// <summary>
+    /// Minus one is below any real zoom, so the first check always counts as a change and the flag
+    /// level of detail is applied once.
+    /// </summary>
+    private float _lastWorldFlagLodZoom = -1f;
+    [Export] private Panel _loginPanel;
+    [Export] private ColorRect _loginBackdrop;
+    [Export] private LineEdit _serverInput;
+    [Export] private LineEdit _usernameInput;
+    [Export] private LineEdit _passwordInput;
+    [Export] private LineEdit _displayNameInput;
+    [Export] private LineEdit _twoFactorInput;
+    [Export] private CheckButton _savePasswordCheck;
+    [Export] private Button _loginBtn;
+    [Export] private Button _registerBtn;
+    [Export] private Label _authStatusLabel;
+    [Export] private Panel _battleReportPanel;
+    [Export] private Label _reportTitle;
+    [Export] private Label _reportDetails;
+    [Export] private Button _closeReportBtn;
+    [Export] private Panel _nodeActionPanel;
+    [Export] private Label _nodeTitleLabel;
+    [Export] private Label _nodeDetailsLabel;
+    [Export] private Label _nodeTroopCountLabel;
+    [Export] private Button _nodeGatherBtn;
+    [Export] private Button _nodeAttackBtn;
+    [Export] private Button _nodeRallyBtn;
+    [Export] private Button _nodeScoutBtn;
+    [Export] private Button _nodeCloseBtn;
+    [Export] private HSlider _nodeTroopSlider;
+    [Export] private OptionButton _nodeTroopTypeOption;
+    [Export] private VBoxContainer _multiTroopContainer;
+    [Export] private VBoxContainer _singleTroopContainer;
+    [Export] private VBoxContainer _pvpScoutContainer;
+    [Export] private Label _pvpScoutCountLabel;
+    [Export] private HSlider _pvpScoutSlider;
+    [Export] private Button _fillAllTroopsBtn;
+    [Export] private Button _clearAllTroopsBtn;
+    [Export] private Label _multiTroopTotalLabel;
+    
+    // Core 2D/3D Views
+    [Export] private Node3D _cityView;
+    [Export] private Node2D _worldMapView;
+    [Export] private Button _switchViewBtn;
+    [Export] private Label _eventLogLabel;
+    [Export] private Label _coordLabel; 
+    [Export] private Node _worldMapRenderer;
+    
+    [Export] private Node _nodesContainer;
+    [Export] private Camera2D _camera;
+    [Export] private Node _marchController;
+    [Export] private Node _marchHeroPicker;
+
+    private Node2D _selectedSlot = null;
+    private Node2D _movingSlot = null;
+    /// <summary>
+    /// The slot's position before a move started, used to put it back when the move is cancelled or
+    /// refused.
+    /// </summary>
+    private Vector2 _originalSlotPosition = Vector2.Zero;
+    private bool _awaitingMoveConfirmation = false;
+
+    // Game Mode Accessors
+    public bool IsMovingOrPlacingBuilding => _isPlacingNew || _movingSlot != null;
+    /// <summary>
+    /// False when the view node is unbound as well as when it is hidden, so it never throws during
+    /// scene setup.
+    /// </summary>
+    public bool IsWorldMapView => _worldMapView != null && _worldMapView.Visible;
+
+    [Export] private Label _loginUpdateHintLabel;
+    [Export] private Button _loginCheckUpdatesBtn;
+    /// <summary>
+    /// Each update check raises this number; a result whose number no longer matches is out of date
+    /// and is ignored.
+    /// </summary>
+    private int _loginCheckGeneration;
+
+    [Export] private Panel _clientUpdateModal;
+    [Export] private Label _clientUpdateCountdownLabel;
+    [Export] private Button _clientUpdateNowBtn;
+    [Export] private Godot.Timer _clientUpdateTimer;
+    private int _clientUpdateRemainingSeconds;
+    /// <summary>
+    /// The client build that the forced update countdown is heading to.
+    /// </summary>
+    private int _clientUpdateTargetBuild;
+    /// <summary>
+    /// Set once the update handoff starts, so the timer or the Update Now button cannot start it a
+    /// second time.
+    /// </summary>
+    private bool _clientUpdateHandoffInProgress;
+    [Export] private Button _menuCheckUpdatesBtn;
+    [Export] private Panel _updateCheckModal;
+    [Export] private Label _updateCheckTitle;
+    [Export] private Label _updateCheckMessage;
+    [Export] private Button _updateCheckPrimaryBtn;
+    [Export] private Button _updateCheckSecondaryBtn;
+    [Export] private Godot.Timer _updateBackgroundTimer;
+    /// <summary>
+    /// Empty until the first version reply arrives, so the first background check has nothing to
+    /// compare against.
+    /// </summary>
+    private string _lastKnownServerVersion = "";
+
+    [ExportCategory("Action toast")]
+    [Export] private Panel _actionToastPanel;
+    [Export] private Label _actionToastLabel;
+    [Export] private StyleBox _actionToastErrorStyle;
+    [Export] private StyleBox _actionToastSuccessStyle;
+    /// <summary>
+    /// Each new toast raises this token, so a hide timer from an older toast that no longer matches
+    /// leaves the current toast visible.
+    /// </summary>
+    private int _actionToastToken;
+    // one-time resize hook so toast stays bottom-centered after viewport changes
+    private bool _actionToastResizeHooked;
+
+    // ===== Tutorial / onboarding =====
+    [ExportCategory("Tutorial")]
+    [Export] private ColorRect _tutorialOverlay;
+
+    [Export] private int _tutorialState;
+
+    // The step id currently rendered in the card.
+    private string _tutorialStepId = "";
+    /// <summary>
+    /// Kept apart from _tutorialStepId so the card is rebuilt only when the step changes, not on
+    /// every state update.
+    /// </summary>
+    private string _displayedTutorialStepId = "";
+
+    // Last observed Phase string.
+    private string _tutorialPhaseKey = "";
+
+    // Set true once the player has been auto-placed at their capital after the
+    // combat tutorial completed.
+    private bool _tutorialCampAutoFocused = false;
+
+    // Avoid sending overlapping tutorial advance requests.
+    private bool _tutorialAdvanceInFlight = false;
+
+    /// <summary>
+    /// Stops the tutorial offer from being queued more than once per session.
+    /// </summary>
+    private bool _tutorialOfferScheduled = false;
+
+    private bool _tutorialSessionActive = false;
+
+    /// <summary>
+    /// While true, normal gameplay input should be ignored so the player follows the tutorial step.
+    /// </summary>
+    public bool IsTutorialInputLocked { get; private set; }
+
+    /// <summary>
+    /// While true, camera pan and zoom are held so a highlighted target stays in view.
+    /// </summary>
+    public bool IsTutorialCameraLocked { get; private set; }
+}

@@ -1,0 +1,28 @@
+using Godot;
+using System;
+using System.Threading.Tasks;
+using Kingdom.Shared;
+using Kingdom.Shared.Alliances;
+using Kingdom.Shared.Protocol;
+using Kingdom.Shared.Heroes;
+using Kingdom.Shared.Capital;
+using System.Collections.Concurrent;
+
+public partial class GameLoopManager : Node
+{
+	/// <summary>
+	/// Silently does nothing when offline, unauthenticated or on any failure, so a failed refresh
+	/// leaves the existing markers untouched.
+	/// </summary>
+	private async Task RefreshWallPostMarkersAsync()
+	{
+		try
+		{
+			if (NetworkClient.Instance == null || !NetworkClient.Instance.IsAuthenticated) return;
+			var ws = await NetworkClient.Instance.GetWallDefenseAsync();
+			if (ws != null && ws.Success)
+				_wallsManager?.UpdateWallPostMarkers(ws.Posts);
+		}
+		catch { }
+	}
+}

@@ -1,0 +1,12 @@
+namespace Kingdom.Client.Content;
+
+/// <summary>
+/// Marks how a piece of art is used.
+/// </summary>
+public enum ArtUsage
+{
+    Sprite = 0,
+    Pbr = 1,
+    PbrNormal = 2,
+    Icon = 3,
+}

@@ -1,0 +1,3 @@
+namespace Kingdom.Shared.Alliances
+{
+}

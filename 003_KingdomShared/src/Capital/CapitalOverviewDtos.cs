@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+
+namespace Kingdom.Shared.Capital;
+
+/// <summary>
+/// One-stop dashboard payload for Alliance → Capital → Garrison / Training / Hospital tabs.
+/// Bundles levy buckets, caps, training timing, current settings, the recent dispatch
+/// log, and whether the requesting player opted out.
+/// </summary>
+public record CapitalGarrisonOverviewDto(
+    int AllianceId,
+    int BarracksLevel,
+    int HouseOfMendingLevel,
+    int WarRoomLevel,
+    int BlacksmithLevel,
+
+    int TotalAvailableLevies,
+    int TotalGarrisonCap,
+    int TotalWoundedLevies,
+    int TotalHospitalCap,
+
+    bool IsTraining,
+    TroopType? TrainingTroopType,
+    int TrainingCount,
+    DateTime? TrainingEndsUtc,
+
+    bool PlayerAutoReinforceOptOut,
+    bool CanManageGarrisonSettings,
+
+    CapitalGarrisonSettingsDto Settings,
+    List<CapitalLevyGroupDto> LevyGroups,
+    List<CapitalAutoReinforceLogEntryDto> RecentDispatches,
+
+    int MaxUnlockedLevyTier = 1,
+    int TrainingTier = 1,
+    bool CanTrainOrHealLevies = false,
+    int DispatchesLastHour = 0,
+    int MaxDispatchesPerHour = 6);
+
+/// <summary>
+/// Train one or more levy troops directly from the Capital Training tab.
+/// </summary>
+public record TrainCrownLeviesRequest(
+    Guid RequestId,
+    TroopType TroopType,
+    int Count,
+    int Tier = 0);
