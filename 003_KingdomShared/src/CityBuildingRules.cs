@@ -278,7 +278,7 @@ public static class CityBuildingRules
             {
                 if (!all.Add(t)) uniqueness = false;
                 if (GetUnlockCastleLevel(t, 0) == int.MaxValue) availability = false;
-                if (GameConstants.GetConstructionCost(t).FixedDurationSeconds < 3) durations = false;
+                if (GameConstants.GetConstructionCost(t).timeSec < 3) durations = false;
                 int max = GetMaxCopies(t);
                 int prev = 0;
                 for (int i = 0; i < max; i++)

@@ -619,4 +619,52 @@ namespace Kingdom.Shared
         public DateTime CreatedAt { get; set; }
         public bool AlreadyHelped { get; set; } = false;
     }
+
+    /// <summary>The signed-in player's identity, role and progress flags inside GameStateDto.</summary>
+    public class PlayerDto
+    {
+        public int Id { get; set; }
+        public string DisplayName { get; set; } = "";
+        public string Role { get; set; } = "Player";
+        public List<string> Permissions { get; set; } = new();
+        public int? AllianceId { get; set; }
+        public bool AutoReinforceOptOut { get; set; }
+        public string? TutorialStep { get; set; }
+        public Kingdom.Shared.Tutorial.TutorialState TutorialState { get; set; }
+    }
+
+    /// <summary>Resource balances as the server last calculated them.</summary>
+    public class ResourcesDto
+    {
+        public double Food { get; set; }
+        public double Wood { get; set; }
+        public double Stone { get; set; }
+        public double Iron { get; set; }
+        public double Gold { get; set; }
+        public double Diamonds { get; set; }
+        public DateTime LastCalculatedAt { get; set; }
+    }
+
+    /// <summary>One wall layer as a PvP scout saw it.</summary>
+    public class PvpScoutWallIntelDto
+    {
+        public int Layer { get; set; }
+        public string Name { get; set; } = "";
+        public string MaterialName { get; set; } = "";
+        public int Level { get; set; }
+        public double CurrentHealth { get; set; }
+        public double MaxHealth { get; set; }
+        public string GatePosition { get; set; } = "South";
+        public bool IsBuilt { get; set; }
+        public bool IsBreached { get; set; }
+    }
+
+    /// <summary>The player's Starwarden groups and march hero presets.</summary>
+    public class MarchPresetsDto
+    {
+        public int MaxGroups { get; set; }
+        public int CastleLevel { get; set; }
+        public List<StarwardenGroupDto> Groups { get; set; } = new();
+        public List<List<string>> Presets { get; set; } = new();
+    }
 }

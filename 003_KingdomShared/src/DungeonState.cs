@@ -79,6 +79,27 @@ namespace Kingdom.Shared
         Sheep,
         WildHorse,
         WildBoar,
-        Rabbit
+        Rabbit,
+        Sapling,
+        TreeFantasy,
+        TreePineGreen,
+        PalmTree,
+        DeadTree,
+        BeachGrassTuft,
+
+        // Aliases: the terrain generator and the 3D view name these props this way.
+        TreeOak = OakTree,
+        TreePine = PineTree,
+        TreeAutumn = AutumnTree,
+        TreeWillow = WillowTree,
+        TreeSnowPine = SnowPine,
+        TreeDark = DarkRealmTree,
+        Shrub = Bush,
+        Flower = FlowerCluster,
+        Cattail = ShoreReeds,
+        Fern = FernBush,
+        LogStump = FallenLog,
+        Horse = WildHorse,
+        Boar = WildBoar
     }
 }

@@ -8,6 +8,7 @@ namespace Kingdom.Shared
     {
         Knights = 0,
         Shieldmen = 0, // Alias for Knights
+        Infantry = 0, // Alias for Knights
         Spearmen = 1,
         Cavalry = 2,
         Bowmen = 3,

@@ -62,10 +62,11 @@ public static class WatchTowerConfig
         var timeSeconds = Math.Max(4, tier * 5);
 
         return new TowerUpgradeCost(
+            Food: 0,
             Wood: wood,
             Stone: stone,
             Iron: iron,
             Diamonds: diamonds,
-            TimeSeconds: timeSeconds);
+            DurationSeconds: timeSeconds);
     }
 }

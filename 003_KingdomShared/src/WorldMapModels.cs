@@ -68,3 +68,30 @@ public class WorldTerrainSnapshotDto
     public List<WorldDecorativePatch> DecorativePatches { get; set; } = new();
     public List<WorldLandmarkData> Landmarks { get; set; } = new();
 }
+
+public class WorldLakeData
+{
+}
+
+public class WorldLandmarkData
+{
+}
+
+public class WorldDecorativePatch
+{
+}
+
+public class WorldRiverCrossingData
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public float X { get; set; }
+    public float Y { get; set; }
+    public float DirX { get; set; }
+    public float DirY { get; set; }
+    public float RiverWidth { get; set; }
+    public bool IsBridge { get; set; }
+    public int RiverId { get; set; }
+    public int ZoneA { get; set; }
+    public int ZoneB { get; set; }
+}

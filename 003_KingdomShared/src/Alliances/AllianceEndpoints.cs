@@ -1,8 +1,6 @@
 using System;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Kingdom.Shared.Auth;
-using Kingdom.Shared.Pagination;
 
 namespace Kingdom.Shared.Alliances;
 

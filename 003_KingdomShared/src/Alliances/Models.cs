@@ -2,38 +2,6 @@ using System;
 
 namespace Kingdom.Shared.Alliances;
 
-/// <summary>
-/// Role bits can be combined, so one member may hold several roles. The six bits fill values up to
-/// 63, within byte range.
-/// </summary>
-[Flags]
-public enum AllianceRole : byte
-{
-    None = 0,
-    Banneret = 1 << 0,
-    Marshal = 1 << 1,
-    General = 1 << 2,
-    Banker = 1 << 3,
-    Thane = 1 << 4,
-    Initiate = 1 << 5,
-    All = Banneret | Marshal | General | Banker | Thane | Initiate
-}
-
-
-/// <summary>
-/// Rank order matters: a higher number is a higher rank. These numbers do not match the
-/// AllianceRole bit values with the same names.
-/// </summary>
-public enum AllianceRank : byte
-{
-    Vassal = 0,
-    Thane = 1,
-    Marshal = 2,
-    General = 3,   
-    Banneret = 4,
-    Doken = 5
-}
-
 public record AllianceSuccessionOpResponse
 (
     bool Success,
@@ -78,41 +46,3 @@ public record AlliancePermissionRule
     string ActionVerbDescription
 );
 
-/// <summary>
-/// Values come from declaration order, so inserting or reordering members changes their numbers.
-/// </summary>
-public enum AllianceAction : byte
-{
-    MuteVoice,
-    UnmuteVoice,
-    MoveMemberToNewVoiceSubchannel,
-    DisconnectAllianceMemberFromVoiceChannel,
-    ApplyFieldedPass,
-    BreakFieldedConfinement,
-    AddTag,
-    BlockPlayer,
-    GiveNotice,
-    MuteText,
-    ReadPrivateChannels,
-    Announce,
-    KickMember,
-    GiveGold,
-    BreakTreaty,
-    BreakNonAggressionPact,
-    DeclareWar,
-    DeclareTruce,
-    AcceptTruce,
-    InviteToTruce,
-    CreateExecutiveVoiceChannel,
-    EditAllianceBranding,
-    DonateResources,
-    DonateArmyUnits,
-    SwapVoiceMemberSubchannel,
-    DisconnectVoiceMember,
-    ApplyVoiceReleaseCompanion,
-    ApplyVoiceReleaseExecutive,
-    BreakVoiceReleaseCompanion,
-    BreakVoiceReleaseExecutive,
-    ClearCompanionTimeLimit,
-    ClearExecutiveTimeLimit,
-}

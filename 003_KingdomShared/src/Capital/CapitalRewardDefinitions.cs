@@ -73,3 +73,9 @@ public record PrestigeRankRewardDefinition(
     long Iron,
     int Aether,
     int MusterWrits);
+
+/// <summary>Cosmetic Bastion skin, keyed by the skin id a milestone unlocks.</summary>
+public record CapitalCitySkinDefinition(
+    string SkinId,
+    string DisplayName,
+    string Description);

@@ -48,6 +48,7 @@ public enum CapitalProjectStatus
     Building,
     Completed,
     Cancelled,
+    FundingRequired = Funding, // Alias for Funding
 }
 
 public enum CapitalVisualTier

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
 namespace Kingdom.Shared.Capital;
@@ -61,3 +62,14 @@ public record HallOfMustersConfig(
     [JsonIgnore]
     public double StarfallGemDiscountPercentPerLevel => StarfallGemDiscountPerLevelPercent;
 }
+
+/// <summary>
+/// The capital rewards file: Shrine of Valor and Hall of Musters settings and the tribute tiers;
+/// the "_note" key maps to Note.
+/// </summary>
+public record CapitalRewardsConfig(
+    [property: JsonPropertyName("_note")]
+    string Note,
+    ShrineOfValorConfig ShrineOfValor,
+    HallOfMustersConfig HallOfMusters,
+    List<TributeTierDefinition> TributeTiers);

@@ -191,7 +191,7 @@ public static class ContentTransportPolicy
 
                 if (pinSet.Contains(pinB64))
                 {
-                    return new TransportSecurityResult(true, SpkiPin: pinB64);
+                    return new TransportSecurityResult(true, MatchedPinBase64: pinB64);
                 }
             }
         }
@@ -205,7 +205,7 @@ public static class ContentTransportPolicy
 
             if (pinSet.Contains(leafPinB64))
             {
-                return new TransportSecurityResult(true, SpkiPin: leafPinB64);
+                return new TransportSecurityResult(true, MatchedPinBase64: leafPinB64);
             }
         }
 
@@ -266,7 +266,7 @@ public static class ContentTransportPolicy
                 presentedPins.Add(normalized);
                 if (pinSet.Contains(normalized))
                 {
-                    return new TransportSecurityResult(true, SpkiPin: normalized);
+                    return new TransportSecurityResult(true, MatchedPinBase64: normalized);
                 }
             }
         }

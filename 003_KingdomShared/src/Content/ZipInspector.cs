@@ -246,25 +246,25 @@ namespace Kingdom.Shared.Content
                     // Symlink / Reparse / Special entry checks
                     if (IsSymlinkOrSpecialEntry(entry, out string symlinkReason))
                     {
-                        return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, symlinkReason, inspectedFiles: inspectedFiles);
+                        return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, symlinkReason, Files: inspectedFiles);
                     }
 
                     // Directory entries are rejected in a closed packaging model. Manifests list files only.
                     if (name.EndsWith("/", StringComparison.Ordinal) || name.EndsWith("\\", StringComparison.Ordinal))
                     {
-                        return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Directory entry '{name}' is not permitted; packs must list only file entries.", inspectedFiles: inspectedFiles);
+                        return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Directory entry '{name}' is not permitted; packs must list only file entries.", Files: inspectedFiles);
                     }
 
                     // ZIP-Slip & path alias & depth validation
                     if (!ValidateRelativePath(name, out var normalizedName, out string pathFailure, limits.MaxDirectoryDepth, limits.MaxPathLength, containmentRootDir))
                     {
-                        return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, pathFailure, inspectedFiles: inspectedFiles);
+                        return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, pathFailure, Files: inspectedFiles);
                     }
 
                     // Duplicate entry detection
                     if (!seenEntryNames.Add(normalizedName))
                     {
-                        return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Duplicate ZIP entry detected (case-insensitive): '{normalizedName}'.", inspectedFiles: inspectedFiles);
+                        return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Duplicate ZIP entry detected (case-insensitive): '{normalizedName}'.", Files: inspectedFiles);
                     }
 
                     // Stream inflation, independent size tracking, and compression ratio watchdog
@@ -302,12 +302,12 @@ namespace Kingdom.Shared.Content
 
                                 if (entryUncompressedBytes > limits.MaxEntryUncompressedBytes)
                                 {
-                                    return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Entry '{normalizedName}' exceeded per-entry uncompressed size limit ({limits.MaxEntryUncompressedBytes} bytes) during streaming inflation.", inspectedFiles: inspectedFiles);
+                                    return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Entry '{normalizedName}' exceeded per-entry uncompressed size limit ({limits.MaxEntryUncompressedBytes} bytes) during streaming inflation.", Files: inspectedFiles);
                                 }
 
                                 if (totalUncompressedSum > limits.MaxTotalUncompressedBytes)
                                 {
-                                    return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Archive exceeded total uncompressed size limit ({limits.MaxTotalUncompressedBytes} bytes) during streaming inflation.", inspectedFiles: inspectedFiles);
+                                    return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Archive exceeded total uncompressed size limit ({limits.MaxTotalUncompressedBytes} bytes) during streaming inflation.", Files: inspectedFiles);
                                 }
 
                                 // Compression ratio watchdog
@@ -319,7 +319,7 @@ namespace Kingdom.Shared.Content
                                     double ratio = (double)entryUncompressedBytes / declaredCompressedSize;
                                     if (ratio > limits.MaxCompressionRatio)
                                     {
-                                        return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Entry '{normalizedName}' exceeded maximum compression ratio ({ratio:F1}:1 > {limits.MaxCompressionRatio:F0}:1).", inspectedFiles: inspectedFiles);
+                                        return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Entry '{normalizedName}' exceeded maximum compression ratio ({ratio:F1}:1 > {limits.MaxCompressionRatio:F0}:1).", Files: inspectedFiles);
                                     }
                                 }
 
@@ -345,7 +345,7 @@ namespace Kingdom.Shared.Content
                             // actually counted, which catches spoofed headers.
                             if (entry.Length >= 0 && entry.Length != entryUncompressedBytes)
                             {
-                                return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Entry '{normalizedName}' header uncompressed length ({entry.Length}) does not match actual inflated bytes ({entryUncompressedBytes}).", inspectedFiles: inspectedFiles);
+                                return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Entry '{normalizedName}' header uncompressed length ({entry.Length}) does not match actual inflated bytes ({entryUncompressedBytes}).", Files: inspectedFiles);
                             }
 
                             var hash = sha512.GetHashAndReset();
@@ -363,7 +363,7 @@ namespace Kingdom.Shared.Content
                         // This catch also covers failures thrown while reading, such as a corrupt
                         // deflate stream or a CRC error. These are reported as ZIP_UNSAFE rather
                         // than allowed to propagate.
-                        return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Failed while decompressing entry '{normalizedName}': {ex.Message}", inspectedFiles: inspectedFiles);
+                        return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Failed while decompressing entry '{normalizedName}': {ex.Message}", Files: inspectedFiles);
                     }
 
                     if (normalizedName.Equals("pack.json", StringComparison.Ordinal))
@@ -399,7 +399,7 @@ namespace Kingdom.Shared.Content
 
                         if (!allowResult.IsAllowed)
                         {
-                            return new ZipInspectionResult(false, allowResult.SecurityCode ?? ContentSecurityCode.DISALLOWED_TYPE, $"Entry '{normalizedName}' rejected: {allowResult.Reason}", inspectedFiles: inspectedFiles);
+                            return new ZipInspectionResult(false, allowResult.SecurityCode ?? ContentSecurityCode.DISALLOWED_TYPE, $"Entry '{normalizedName}' rejected: {allowResult.Reason}", Files: inspectedFiles);
                         }
 
                         // pack.json is never put in fileMap. The manifest therefore must not list
@@ -411,20 +411,20 @@ namespace Kingdom.Shared.Content
                 // 3. Verify pack.json is present at archive root
                 if (packJsonBytes == null || string.IsNullOrEmpty(packJsonRecomputedSha))
                 {
-                    return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, "Archive is missing required root 'pack.json' manifest.", inspectedFiles: inspectedFiles);
+                    return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, "Archive is missing required root 'pack.json' manifest.", Files: inspectedFiles);
                 }
 
                 // 4. Verify pack.json SHA-256 matches expected filesManifestSha256 (if explicitly supplied)
                 if (!string.IsNullOrWhiteSpace(expectedFilesManifestSha256) &&
                     !string.Equals(packJsonRecomputedSha, expectedFilesManifestSha256.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
-                    return new ZipInspectionResult(false, ContentSecurityCode.HASH_MISMATCH, $"Root 'pack.json' SHA-256 ({packJsonRecomputedSha}) does not match expected filesManifestSha256 ({expectedFilesManifestSha256}).", filesManifestSha256: packJsonRecomputedSha, inspectedFiles: inspectedFiles);
+                    return new ZipInspectionResult(false, ContentSecurityCode.HASH_MISMATCH, $"Root 'pack.json' SHA-256 ({packJsonRecomputedSha}) does not match expected filesManifestSha256 ({expectedFilesManifestSha256}).", PackJsonSha256: packJsonRecomputedSha, Files: inspectedFiles);
                 }
 
                 // 5. Validate pack.json content is deserializable as text JSON
                 if (!ContentAllowList.IsValidUtf8Text(packJsonBytes, expectJsonOrCsv: true, out string textFailure))
                 {
-                    return new ZipInspectionResult(false, ContentSecurityCode.MAGIC_MISMATCH, $"Invalid 'pack.json' text encoding: {textFailure}", filesManifestSha256: packJsonRecomputedSha, inspectedFiles: inspectedFiles);
+                    return new ZipInspectionResult(false, ContentSecurityCode.MAGIC_MISMATCH, $"Invalid 'pack.json' text encoding: {textFailure}", PackJsonSha256: packJsonRecomputedSha, Files: inspectedFiles);
                 }
 
                 PackFilesManifestDto declaredManifest;
@@ -435,12 +435,12 @@ namespace Kingdom.Shared.Content
                 }
                 catch (Exception ex)
                 {
-                    return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, $"Failed to parse 'pack.json': {ex.Message}", filesManifestSha256: packJsonRecomputedSha, inspectedFiles: inspectedFiles);
+                    return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, $"Failed to parse 'pack.json': {ex.Message}", PackJsonSha256: packJsonRecomputedSha, Files: inspectedFiles);
                 }
 
                 if (declaredManifest == null || declaredManifest.Files == null)
                 {
-                    return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, "'pack.json' is null or missing its 'files' array.", filesManifestSha256: packJsonRecomputedSha, inspectedFiles: inspectedFiles);
+                    return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, "'pack.json' is null or missing its 'files' array.", PackJsonSha256: packJsonRecomputedSha, Files: inspectedFiles);
                 }
 
                 // 6. File-set validation: declared paths must match actual files exactly (no extras, no missing)
@@ -451,30 +451,30 @@ namespace Kingdom.Shared.Content
                 {
                     if (declaredFile == null || string.IsNullOrWhiteSpace(declaredFile.Path))
                     {
-                        return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, "'pack.json' contains an entry with an empty path.", filesManifestSha256: packJsonRecomputedSha, parsedManifest: declaredManifest, inspectedFiles: inspectedFiles);
+                        return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, "'pack.json' contains an entry with an empty path.", PackJsonSha256: packJsonRecomputedSha, PackManifest: declaredManifest, Files: inspectedFiles);
                     }
 
                     if (!declaredPaths.Add(declaredFile.Path))
                     {
-                        return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, $"'pack.json' contains duplicate file entry '{declaredFile.Path}'.", filesManifestSha256: packJsonRecomputedSha, parsedManifest: declaredManifest, inspectedFiles: inspectedFiles);
+                        return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, $"'pack.json' contains duplicate file entry '{declaredFile.Path}'.", PackJsonSha256: packJsonRecomputedSha, PackManifest: declaredManifest, Files: inspectedFiles);
                     }
 
                     // Verify file exists in archive
                     if (!fileMap.TryGetValue(declaredFile.Path, out var actualFile))
                     {
-                        return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, $"File '{declaredFile.Path}' listed in 'pack.json' is missing from the ZIP archive.", filesManifestSha256: packJsonRecomputedSha, parsedManifest: declaredManifest, inspectedFiles: inspectedFiles);
+                        return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, $"File '{declaredFile.Path}' listed in 'pack.json' is missing from the ZIP archive.", PackJsonSha256: packJsonRecomputedSha, PackManifest: declaredManifest, Files: inspectedFiles);
                     }
 
                     // Verify file size matches
                     if (actualFile.Size != declaredFile.SizeBytes)
                     {
-                        return new ZipInspectionResult(false, ContentSecurityCode.HASH_MISMATCH, $"File '{declaredFile.Path}' size ({actualFile.Size} bytes) does not match 'pack.json' declared size ({declaredFile.SizeBytes} bytes).", filesManifestSha256: packJsonRecomputedSha, parsedManifest: declaredManifest, inspectedFiles: inspectedFiles);
+                        return new ZipInspectionResult(false, ContentSecurityCode.HASH_MISMATCH, $"File '{declaredFile.Path}' size ({actualFile.Size} bytes) does not match 'pack.json' declared size ({declaredFile.SizeBytes} bytes).", PackJsonSha256: packJsonRecomputedSha, PackManifest: declaredManifest, Files: inspectedFiles);
                     }
 
                     // Verify file SHA-256 matches
                     if (!string.Equals(actualFile.Sha256, declaredFile.Sha256?.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
-                        return new ZipInspectionResult(false, ContentSecurityCode.HASH_MISMATCH, $"File '{declaredFile.Path}' SHA-256 ({actualFile.Sha256}) does not match 'pack.json' declared hash ({declaredFile.Sha256}).", filesManifestSha256: packJsonRecomputedSha, parsedManifest: declaredManifest, inspectedFiles: inspectedFiles);
+                        return new ZipInspectionResult(false, ContentSecurityCode.HASH_MISMATCH, $"File '{declaredFile.Path}' SHA-256 ({actualFile.Sha256}) does not match 'pack.json' declared hash ({declaredFile.Sha256}).", PackJsonSha256: packJsonRecomputedSha, PackManifest: declaredManifest, Files: inspectedFiles);
                     }
                 }
 
@@ -483,7 +483,7 @@ namespace Kingdom.Shared.Content
                 {
                     if (!declaredPaths.Contains(actualPath))
                     {
-                        return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, $"ZIP archive contains undeclared extra file '{actualPath}' not listed in 'pack.json'.", filesManifestSha256: packJsonRecomputedSha, parsedManifest: declaredManifest, inspectedFiles: inspectedFiles);
+                        return new ZipInspectionResult(false, ContentSecurityCode.FILESET_MISMATCH, $"ZIP archive contains undeclared extra file '{actualPath}' not listed in 'pack.json'.", PackJsonSha256: packJsonRecomputedSha, PackManifest: declaredManifest, Files: inspectedFiles);
                     }
                 }
 

@@ -23,3 +23,9 @@ public record DawnExchangeItemDefinition(string Id, string DisplayName, string D
 /// leaves it to EvenIsoWeeksAuto.
 /// </summary>
 public record DefenseWeekConfig([property: JsonPropertyName("_note")] string Note = "Dark Realm Defense Week: automatically active on even ISO weeks (Monday 00:00 UTC for 7 days) when enabled is null. Set enabled=true to force ON or enabled=false to force OFF via admin PUT /api/admin/darkrealm/settings.", bool? Enabled = null, bool EvenIsoWeeksAuto = true, double IncursionMultiplier = 1.5d, bool AnnounceOnStart = true, string? ActiveIsoWeekKey = null);
+
+/// <summary>
+/// The Dark Realm tuning in effect: incursion settings and the Defense Week schedule; a null
+/// DefenseWeek means no Defense Week.
+/// </summary>
+public record DarkRealmDefaultsConfig(IncursionSettingsConfig Incursions, DefenseWeekConfig? DefenseWeek = null);

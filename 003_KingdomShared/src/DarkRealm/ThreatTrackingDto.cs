@@ -35,3 +35,20 @@ public record ThreatHistoryPointDto(
     DateTime RecordedUtc,
     double EmaScore,
     ThreatTier Tier);
+
+/// <summary>
+/// How an alliance's threat score is built: the raw and effective scores, each normalized
+/// component (0-100) and the carry-over and pushback amounts.
+/// </summary>
+public record ThreatComponentBreakdownDto(
+    double RawScore,
+    double EffectiveScore,
+    double NormalizedPowerP,
+    double NormalizedMilitaryM,
+    double NormalizedZonesZ,
+    double NormalizedCapitalC,
+    double NormalizedDominanceD,
+    double AllyCarryOverScore,
+    double NapCarryOverScore,
+    double MigrationCarryScore,
+    double PushbackReductionScore);

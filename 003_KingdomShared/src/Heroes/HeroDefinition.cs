@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using Kingdom.Shared.Troops;
 
 namespace Kingdom.Shared.Heroes;
 

@@ -83,73 +83,73 @@ public static class RelationColors
             {
                 ViewerRelation.Own => new RelationColorStyle(
                     ViewerRelation.Own,
-                    FillHex: StandardOwnGoldHex,
+                    PrimaryHex: StandardOwnGoldHex,
                     EdgeHex: StandardOwnTrimHex,
-                    IconName: "crown",
-                    IconEmoji: "👑",
-                    DisplayLabel: "Your Alliance",
-                    AccessibilityTooltip: "Territory, Capital, or City belonging to your own alliance.",
-                    HasPulsingStatus: false
+                    PipId: "crown",
+                    PipSymbol: "👑",
+                    DisplayName: "Your Alliance",
+                    LegendDescription: "Territory, Capital, or City belonging to your own alliance.",
+                    IsPulsing: false
                 ),
                 ViewerRelation.Ally => new RelationColorStyle(
                     ViewerRelation.Ally,
-                    FillHex: StandardAllyBlueHex,
+                    PrimaryHex: StandardAllyBlueHex,
                     EdgeHex: StandardAllyBlueHex,
-                    IconName: "shield",
-                    IconEmoji: "🛡\uFE0F",
-                    DisplayLabel: "Formal Ally",
-                    AccessibilityTooltip: "Mutual Ally alliance. Hostile attacks are blocked and Dawn Coalitions are available.",
-                    HasPulsingStatus: false
+                    PipId: "shield",
+                    PipSymbol: "🛡\uFE0F",
+                    DisplayName: "Formal Ally",
+                    LegendDescription: "Mutual Ally alliance. Hostile attacks are blocked and Dawn Coalitions are available.",
+                    IsPulsing: false
                 ),
                 ViewerRelation.Nap => new RelationColorStyle(
                     ViewerRelation.Nap,
-                    FillHex: StandardNapWhiteHex,
+                    PrimaryHex: StandardNapWhiteHex,
                     EdgeHex: StandardNapEdgeBlueHex,
-                    IconName: "handshake",
-                    IconEmoji: "🤝",
-                    DisplayLabel: "Non-Aggression Pact",
-                    AccessibilityTooltip: "Alliance with an active Non-Aggression Pact (or 12-hour break notice).",
-                    HasPulsingStatus: false
+                    PipId: "handshake",
+                    PipSymbol: "🤝",
+                    DisplayName: "Non-Aggression Pact",
+                    LegendDescription: "Alliance with an active Non-Aggression Pact (or 12-hour break notice).",
+                    IsPulsing: false
                 ),
                 ViewerRelation.Neutral => new RelationColorStyle(
                     ViewerRelation.Neutral,
-                    FillHex: StandardNeutralWhiteHex,
+                    PrimaryHex: StandardNeutralWhiteHex,
                     EdgeHex: "#B8C0CC",
-                    IconName: "none",
-                    IconEmoji: "",
-                    DisplayLabel: "Neutral Alliance",
-                    AccessibilityTooltip: "Alliance with no formal treaty or declared hostility.",
-                    HasPulsingStatus: false
+                    PipId: "none",
+                    PipSymbol: "",
+                    DisplayName: "Neutral Alliance",
+                    LegendDescription: "Alliance with no formal treaty or declared hostility.",
+                    IsPulsing: false
                 ),
                 ViewerRelation.Enemy => new RelationColorStyle(
                     ViewerRelation.Enemy,
-                    FillHex: StandardEnemyRedHex,
+                    PrimaryHex: StandardEnemyRedHex,
                     EdgeHex: StandardEnemyRedHex,
-                    IconName: "crossed_swords",
-                    IconEmoji: "⚔\uFE0F",
-                    DisplayLabel: "Declared Enemy",
-                    AccessibilityTooltip: "Alliance marked as an Enemy by your leadership.",
-                    HasPulsingStatus: false
+                    PipId: "crossed_swords",
+                    PipSymbol: "⚔\uFE0F",
+                    DisplayName: "Declared Enemy",
+                    LegendDescription: "Alliance marked as an Enemy by your leadership.",
+                    IsPulsing: false
                 ),
                 ViewerRelation.AtWar => new RelationColorStyle(
                     ViewerRelation.AtWar,
-                    FillHex: StandardEnemyRedHex,
+                    PrimaryHex: StandardEnemyRedHex,
                     EdgeHex: "#FFD0C8",
-                    IconName: "crossed_swords",
-                    IconEmoji: "⚔\uFE0F",
-                    DisplayLabel: "At War",
-                    AccessibilityTooltip: "Alliance currently engaged in an active or preparing Alliance War with your realm.",
-                    HasPulsingStatus: true
+                    PipId: "crossed_swords",
+                    PipSymbol: "⚔\uFE0F",
+                    DisplayName: "At War",
+                    LegendDescription: "Alliance currently engaged in an active or preparing Alliance War with your realm.",
+                    IsPulsing: true
                 ),
                 _ => new RelationColorStyle(
                     ViewerRelation.None,
-                    FillHex: "#8C96A6",
+                    PrimaryHex: "#8C96A6",
                     EdgeHex: "#5C6470",
-                    IconName: "none",
-                    IconEmoji: "",
-                    DisplayLabel: "Unaligned",
-                    AccessibilityTooltip: "Independent lord or unclaimed territory with no alliance banner.",
-                    HasPulsingStatus: false
+                    PipId: "none",
+                    PipSymbol: "",
+                    DisplayName: "Unaligned",
+                    LegendDescription: "Independent lord or unclaimed territory with no alliance banner.",
+                    IsPulsing: false
                 )
             };
         }
@@ -160,73 +160,73 @@ public static class RelationColors
             {
                 ViewerRelation.Own => new RelationColorStyle(
                     ViewerRelation.Own,
-                    FillHex: ColorblindOwnYellowHex,
+                    PrimaryHex: ColorblindOwnYellowHex,
                     EdgeHex: ColorblindOwnTrimHex,
-                    IconName: "crown",
-                    IconEmoji: "👑",
-                    DisplayLabel: "Your Alliance",
-                    AccessibilityTooltip: "Territory, Capital, or City belonging to your own alliance.",
-                    HasPulsingStatus: false
+                    PipId: "crown",
+                    PipSymbol: "👑",
+                    DisplayName: "Your Alliance",
+                    LegendDescription: "Territory, Capital, or City belonging to your own alliance.",
+                    IsPulsing: false
                 ),
                 ViewerRelation.Ally => new RelationColorStyle(
                     ViewerRelation.Ally,
-                    FillHex: ColorblindAllyCyanHex,
+                    PrimaryHex: ColorblindAllyCyanHex,
                     EdgeHex: ColorblindAllyCyanHex,
-                    IconName: "shield",
-                    IconEmoji: "🛡\uFE0F",
-                    DisplayLabel: "Formal Ally",
-                    AccessibilityTooltip: "Mutual Ally alliance. Hostile attacks are blocked and Dawn Coalitions are available.",
-                    HasPulsingStatus: false
+                    PipId: "shield",
+                    PipSymbol: "🛡\uFE0F",
+                    DisplayName: "Formal Ally",
+                    LegendDescription: "Mutual Ally alliance. Hostile attacks are blocked and Dawn Coalitions are available.",
+                    IsPulsing: false
                 ),
                 ViewerRelation.Nap => new RelationColorStyle(
                     ViewerRelation.Nap,
-                    FillHex: ColorblindNapWhiteHex,
+                    PrimaryHex: ColorblindNapWhiteHex,
                     EdgeHex: ColorblindNapEdgeCyanHex,
-                    IconName: "handshake",
-                    IconEmoji: "🤝",
-                    DisplayLabel: "Non-Aggression Pact",
-                    AccessibilityTooltip: "Alliance with an active Non-Aggression Pact (or 12-hour break notice).",
-                    HasPulsingStatus: false
+                    PipId: "handshake",
+                    PipSymbol: "🤝",
+                    DisplayName: "Non-Aggression Pact",
+                    LegendDescription: "Alliance with an active Non-Aggression Pact (or 12-hour break notice).",
+                    IsPulsing: false
                 ),
                 ViewerRelation.Neutral => new RelationColorStyle(
                     ViewerRelation.Neutral,
-                    FillHex: ColorblindNeutralWhiteHex,
+                    PrimaryHex: ColorblindNeutralWhiteHex,
                     EdgeHex: "#B8C0CC",
-                    IconName: "none",
-                    IconEmoji: "",
-                    DisplayLabel: "Neutral Alliance",
-                    AccessibilityTooltip: "Alliance with no formal treaty or declared hostility.",
-                    HasPulsingStatus: false
+                    PipId: "none",
+                    PipSymbol: "",
+                    DisplayName: "Neutral Alliance",
+                    LegendDescription: "Alliance with no formal treaty or declared hostility.",
+                    IsPulsing: false
                 ),
                 ViewerRelation.Enemy => new RelationColorStyle(
                     ViewerRelation.Enemy,
-                    FillHex: ColorblindEnemyMagentaHex,
+                    PrimaryHex: ColorblindEnemyMagentaHex,
                     EdgeHex: ColorblindEnemyMagentaHex,
-                    IconName: "crossed_swords",
-                    IconEmoji: "⚔\uFE0F",
-                    DisplayLabel: "Declared Enemy",
-                    AccessibilityTooltip: "Alliance marked as an Enemy by your leadership.",
-                    HasPulsingStatus: false
+                    PipId: "crossed_swords",
+                    PipSymbol: "⚔\uFE0F",
+                    DisplayName: "Declared Enemy",
+                    LegendDescription: "Alliance marked as an Enemy by your leadership.",
+                    IsPulsing: false
                 ),
                 ViewerRelation.AtWar => new RelationColorStyle(
                     ViewerRelation.AtWar,
-                    FillHex: ColorblindEnemyMagentaHex,
+                    PrimaryHex: ColorblindEnemyMagentaHex,
                     EdgeHex: "#FFFFFF",
-                    IconName: "crossed_swords",
-                    IconEmoji: "⚔\uFE0F",
-                    DisplayLabel: "At War",
-                    AccessibilityTooltip: "Alliance currently engaged in an active or preparing Alliance War with your realm.",
-                    HasPulsingStatus: true
+                    PipId: "crossed_swords",
+                    PipSymbol: "⚔\uFE0F",
+                    DisplayName: "At War",
+                    LegendDescription: "Alliance currently engaged in an active or preparing Alliance War with your realm.",
+                    IsPulsing: true
                 ),
                 _ => new RelationColorStyle(
                     ViewerRelation.None,
-                    FillHex: "#8C96A6",
+                    PrimaryHex: "#8C96A6",
                     EdgeHex: "#5C6470",
-                    IconName: "none",
-                    IconEmoji: "",
-                    DisplayLabel: "Unaligned",
-                    AccessibilityTooltip: "Independent lord or unclaimed territory with no alliance banner.",
-                    HasPulsingStatus: false
+                    PipId: "none",
+                    PipSymbol: "",
+                    DisplayName: "Unaligned",
+                    LegendDescription: "Independent lord or unclaimed territory with no alliance banner.",
+                    IsPulsing: false
                 )
             };
         }

@@ -37,7 +37,7 @@ public static class ClientReleaseTrust
     {
         // A fresh copy is returned on each call, so callers may add or remove keys without
         // changing the shared production pin set.
-        var keys = new Dictionary<string, string>(InitialTrustedPublicKeys, StringComparer.OrdinalIgnoreCase);
+        var keys = InitialTrustedPublicKeys.ToDictionary(p => p.Key, p => p.Value, StringComparer.OrdinalIgnoreCase);
         if (includeDevKeys)
         {
             // The dev key is added only on request and overwrites any existing entry with the same
