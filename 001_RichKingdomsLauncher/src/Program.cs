@@ -41,13 +41,13 @@ internal static class Program
         // engine's exit code directly; elevated apply wins if both are given.
         if (!string.IsNullOrWhiteSpace(options.ApplyElevatedPlanPath))
         {
-            var engine = new UpdateEngine(options, form: null, logger, appDir, updatesRoot, updatesDir);
+            var engine = new UpdateEngine(options, ui: null, logger, appDir, updatesRoot, updatesDir);
             return engine.RunElevatedApplyMode();
         }
 
         if (options.FinishSelfUpdate)
         {
-            var engine = new UpdateEngine(options, form: null, logger, appDir, updatesRoot, updatesDir);
+            var engine = new UpdateEngine(options, ui: null, logger, appDir, updatesRoot, updatesDir);
             return engine.RunFinishSelfUpdateMode();
         }
 

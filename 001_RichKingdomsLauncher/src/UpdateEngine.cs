@@ -329,7 +329,7 @@ public sealed class UpdateEngine
                 WaitForProcessExit(waitPid, TimeSpan.FromSeconds(20));
 
             string target = _opts.TargetPath ?? Path.Combine(_appDir, "RichKingdomsLauncher.exe");
-            string current = Process.GetCurrentProcess().MainModule?.FileName ?? Environment.ProcessPath ?? string.Empty;
+            string current = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? string.Empty;
             int fromBuild = _opts.FromBuild ?? 121;
 
             // If we're a staged copy (not the target), replace target with ourselves.
@@ -366,11 +366,15 @@ public sealed class UpdateEngine
 
     private static HttpClient CreateHttpClient()
     {
+#if NETFRAMEWORK
+        var handler = new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate };
+#else
         var handler = new SocketsHttpHandler
         {
             ConnectTimeout = TimeSpan.FromSeconds(30),
             AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate
         };
+#endif
 
         var http = new HttpClient(handler) { Timeout = TimeSpan.FromMinutes(10) };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("RichKingdomsLauncher/1.2.9");
@@ -911,7 +915,7 @@ public sealed class UpdateEngine
         Directory.CreateDirectory(Path.GetDirectoryName(planPath)!);
         File.WriteAllText(planPath, JsonSerializer.Serialize(plan, JsonOpts), Utf8NoBom);
 
-        string self = Process.GetCurrentProcess().MainModule?.FileName ?? Environment.ProcessPath ?? string.Empty;
+        string self = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? string.Empty;
         var psi = new ProcessStartInfo
         {
             FileName = self,
@@ -1152,7 +1156,10 @@ public sealed class UpdateEngine
         try
         {
             using Process proc = Process.GetProcessById(pid);
-            proc.WaitForExit((int)timeout.TotalMilliseconds);
+            // Polled: under Mono, WaitForExit returns at once for a process that is not a child.
+            DateTime deadline = DateTime.UtcNow + timeout;
+            while (!proc.HasExited && DateTime.UtcNow < deadline)
+                Thread.Sleep(200);
         }
         catch
         {

@@ -1,0 +1,28 @@
+// A plain stand-in of the game's server, written for this project.
+namespace Kingdom.GameServer;
+
+/// <summary>Builds the stand-in server; each route group lives in its own Map...Routes file.</summary>
+public static class GameServerApp
+{
+    /// <summary>Builds the app with every route mapped; the address comes from --urls.</summary>
+    public static WebApplication Create(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        var app = builder.Build();
+        app.MapLauncherRoutes();
+        return app;
+    }
+
+    /// <summary>
+    /// Starts the server in-process on <paramref name="url"/> (port 0 picks a free port; the bound
+    /// address is then in app.Urls) and returns it running. <paramref name="configure"/> may add
+    /// middleware before it starts, e.g. a test's request log.
+    /// </summary>
+    public static WebApplication Start(string url, Action<WebApplication>? configure = null)
+    {
+        var app = Create(new[] { "--urls", url, "--Logging:LogLevel:Default=Warning" });
+        configure?.Invoke(app);
+        app.StartAsync().GetAwaiter().GetResult();
+        return app;
+    }
+}
