@@ -51,7 +51,7 @@ public partial class AllianceHubPanel : PanelContainer
 			var expString = s.ExpiresUtc == null ? "Permanent Record" : $"Expires: {s.ExpiresUtc.Value.ToLocalTime():MMM dd HH:mm}";
 			var sanctionLabel = new Label
 			{
-				Text = $"• [{s.SanctionType}{(s.SanctionType == SanctionType.ContributionFine ? $" (-{s.PenaltyPercent}% Contribution)" : "")}] {s.ReasonCategory}: \"{s.Note}\" — Issued by {s.IssuerDisplayName} ({expString})",
+				Text = $"• [{s.SanctionType}{(s.SanctionType == SanctionType.ContributionPenalty ? $" (-{s.PenaltyPercent}% Contribution)" : "")}] {s.ReasonCategory}: \"{s.Note}\" — Issued by {s.IssuerDisplayName} ({expString})",
 				SizeFlagsHorizontal = SizeFlags.ExpandFill,
 				AutowrapMode = TextServer.AutowrapMode.WordSmart
 			};
@@ -79,8 +79,8 @@ public partial class AllianceHubPanel : PanelContainer
 		// Any single discipline permission, or the server's CanManageDiscipline flag, unlocks the
 		// officer panels. Each button below is still gated on its own.
 		var canManage = _disciplineData?.CanManageDiscipline == true
-			|| AlliancePermissions.Can(myRank, myRoles, AllianceAction.IssueSanction)
-			|| AlliancePermissions.Can(myRank, myRoles, AllianceAction.IssueMuteOrBan)
+			|| AlliancePermissions.Can(myRank, myRoles, AllianceAction.IssueWarning)
+			|| AlliancePermissions.Can(myRank, myRoles, AllianceAction.IssueMute)
 			|| AlliancePermissions.Can(myRank, myRoles, AllianceAction.ReviewAppeal)
 			|| AlliancePermissions.Can(myRank, myRoles, AllianceAction.ConfirmMarshalDiscipline);
 
@@ -131,7 +131,7 @@ public partial class AllianceHubPanel : PanelContainer
 
 		var typeOpt = new OptionButton();
 		typeOpt.CustomMinimumSize = new Vector2(165, 34);
-		var sanctionTypes = new[] { SanctionType.Warning, SanctionType.Mute, SanctionType.FeatureBan, SanctionType.ContributionFine, SanctionType.ChainOfCommandRecommendation, SanctionType.PatrolSuspension };
+		var sanctionTypes = new[] { SanctionType.Warning, SanctionType.Mute, SanctionType.FeatureBan, SanctionType.ContributionPenalty, SanctionType.Demotion, SanctionType.Kick };
 		foreach (var ts in sanctionTypes)
 		{
 			typeOpt.AddItem(ts.ToString());
@@ -158,7 +158,7 @@ public partial class AllianceHubPanel : PanelContainer
 		var featOpt = new OptionButton();
 		featOpt.CustomMinimumSize = new Vector2(150, 34);
 		featOpt.TooltipText = "Feature scope (used when SanctionType is FeatureBan).";
-		var featFlags = new[] { AllianceFeature.Chat, AllianceFeature.Events, AllianceFeature.Queue, AllianceFeature.Patrols };
+		var featFlags = new[] { AllianceFeature.Chat, AllianceFeature.Shop, AllianceFeature.Storehouse, AllianceFeature.Rallies };
 		foreach (var f in featFlags)
 		{
 			featOpt.AddItem(f.ToString());
@@ -204,7 +204,7 @@ public partial class AllianceHubPanel : PanelContainer
 				"RuleViolation",
 				reasonEdit.Text.Trim(),
 				durationMinutes: dur,
-				penaltyPercent: selectedSanction == SanctionType.ContributionFine ? fine : null,
+				penaltyPercent: selectedSanction == SanctionType.ContributionPenalty ? fine : null,
 				featureFlags: selectedSanction == SanctionType.FeatureBan ? selFeat : AllianceFeature.None);
 
 			SetStatus(r.Message, r.Success ? Godot.Colors.LightGreen : Godot.Colors.Salmon);
@@ -251,7 +251,7 @@ public partial class AllianceHubPanel : PanelContainer
 				{
 					Text = "🔇 24h Mute",
 					CustomMinimumSize = new Vector2(105, 32),
-					Disabled = !AlliancePermissions.Can(myRank, myRoles, AllianceAction.IssueMuteOrBan, candidate.Rank)
+					Disabled = !AlliancePermissions.Can(myRank, myRoles, AllianceAction.IssueMute, candidate.Rank)
 				};
 				muteEscBtn.Pressed += async () =>
 				{
@@ -307,7 +307,7 @@ public partial class AllianceHubPanel : PanelContainer
 				{
 					Text = "✅ Confirm",
 					CustomMinimumSize = new Vector2(96, 32),
-					Disabled = myRank != AllianceRank.Leader
+					Disabled = myRank != AllianceRank.King
 				};
 				confirmBtn.Pressed += async () =>
 				{
@@ -321,7 +321,7 @@ public partial class AllianceHubPanel : PanelContainer
 				{
 					Text = "✖ Reject",
 					CustomMinimumSize = new Vector2(88, 32),
-					Disabled = myRank != AllianceRank.Leader
+					Disabled = myRank != AllianceRank.King
 				};
 				rejectBtn.Pressed += async () =>
 				{

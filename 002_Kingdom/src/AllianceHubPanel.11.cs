@@ -13,10 +13,10 @@ public partial class AllianceHubPanel : PanelContainer
     {
         // A missing membership entry is treated as a plain Member with no roles, so the permission
         // checks still get valid inputs.
-        var rank = detail.Me?.Rank ?? AllianceRank.Member;
+        var rank = detail.Me?.Rank ?? AllianceRank.Squire;
         var roles = detail.Me?.Roles ?? AllianceRole.None;
-        var canResearch = AlliancePermissions.Can(rank, roles, AllianceAction.ResearchTech);
-        var canRecommend = AlliancePermissions.Can(rank, roles, AllianceAction.ManageTechRecommendations);
+        var canResearch = AlliancePermissions.Can(rank, roles, AllianceAction.StartResearch);
+        var canRecommend = AlliancePermissions.Can(rank, roles, AllianceAction.SetRecommendedResearch);
 
         var data = _techData;
         // Without tech data, funds fall back to alliance level × 1000, so level 7 shows 7,000. The
@@ -157,7 +157,7 @@ public partial class AllianceHubPanel : PanelContainer
                 CustomMinimumSize = new Vector2(120, 30),
                 Disabled = !canRecommend || node.IsRecommended,
                 TooltipText = !canRecommend
-                    ? AlliancePermissions.DenyReason(rank, roles, AllianceAction.ManageTechRecommendations)
+                    ? AlliancePermissions.DenyReason(rank, roles, AllianceAction.SetRecommendedResearch)
                     : node.IsRecommended ? "Already marked as Recommended Tech." : "Mark as Recommended Tech (+20% Honor on member donations)."
             };
             setRecBtn.Pressed += async () =>
@@ -279,7 +279,7 @@ public partial class AllianceHubPanel : PanelContainer
                 // action instead.
                 bool canResearchNode = canResearch && node.IsPrerequisiteMet && hasEnoughPoints && hasEnoughFunds && hasEmptySlot && !node.IsResearching;
                 string denyReason;
-                if (!canResearch) denyReason = AlliancePermissions.DenyReason(rank, roles, AllianceAction.ResearchTech);
+                if (!canResearch) denyReason = AlliancePermissions.DenyReason(rank, roles, AllianceAction.StartResearch);
                 else if (node.IsResearching) denyReason = "This tech node is already being researched.";
                 else if (!node.IsPrerequisiteMet) denyReason = $"Prerequisite not met ({node.PrerequisiteTechId} Lv.{node.PrerequisiteLevel}).";
                 else if (!hasEnoughPoints) denyReason = $"Requires {node.RequiredPointsForNextLevel:N0} donated Tech Points first (currently {node.CurrentPoints:N0}).";

@@ -13,11 +13,11 @@ public partial class AllianceHubPanel : PanelContainer
     /// </summary>
     private void BuildShopView(AllianceDetailDto detail)
     {
-        // Without a membership record, this falls back to Knight with no roles, so permission
+        // Without a membership record, this falls back to Banneret with no roles, so permission
         // checks run against that rank instead of failing on null.
-        var rank = detail.Me?.Rank ?? AllianceRank.Knight;
+        var rank = detail.Me?.Rank ?? AllianceRank.Banneret;
         var roles = detail.Me?.Roles ?? AllianceRole.None;
-        var canBuild = AlliancePermissions.Can(rank, roles, AllianceAction.ManageShop);
+        var canBuild = AlliancePermissions.Can(rank, roles, AllianceAction.BuyFromShop);
         var canRestock = AlliancePermissions.Can(rank, roles, AllianceAction.RestockShop);
 
         // Personal honor prefers the shop snapshot and falls back to the member record, then 0.
@@ -93,8 +93,8 @@ public partial class AllianceHubPanel : PanelContainer
             bool canAfford = myPersonalHonor >= item.HonorCost;
             bool hasStock = item.RemainingAllianceStock > 0;
             bool canClaim = item.MyPurchasedThisWeek < item.WeeklyPlayerLimit;
-            // Buying is gated by the ManageShop permission, not a separate buy permission, so a
-            // member without it sees every Buy button disabled.
+            // Buying is gated by the BuyFromShop permission, so a member without it sees every Buy
+            // button disabled.
             bool fullyAvailable = canBuild && item.IsUnlocked && hasStock && canClaim && canAfford;
 
             // The checks run in the same order as fullyAvailable's terms, and the first one that
@@ -103,7 +103,7 @@ public partial class AllianceHubPanel : PanelContainer
             string buyReason;
             if (!canBuild)
             {
-                buyReason = AlliancePermissions.DenyReason(rank, roles, AllianceAction.ManageShop);
+                buyReason = AlliancePermissions.DenyReason(rank, roles, AllianceAction.BuyFromShop);
             }
             else if (!item.IsUnlocked)
             {

@@ -9,8 +9,8 @@ public partial class AllianceHubPanel : PanelContainer
 {
     private void BuildRalliesView(AllianceDetailDto detail)
     {
-        var rank = detail.Me?.Rank ?? AllianceRank.NewKight;
-        var roles = detail.Me?.Roles ?? AllianceRole.RoleNone;
+        var rank = detail.Me?.Rank ?? AllianceRank.Squire;
+        var roles = detail.Me?.Roles ?? AllianceRole.None;
         var data = _ralliesData;
         int breachProgress = data?.BreachProgress ?? 0;
         // Fallbacks used only when no rallies data has loaded yet: three concurrent rallies and
@@ -19,7 +19,7 @@ public partial class AllianceHubPanel : PanelContainer
         int capPerRally = data?.MaxParticipantsPerRally ?? 5;
         // Either the server's own flag or the local permission check is enough to enable starting;
         // the server still decides when the request is sent.
-        bool canStart = data?.CanStartRally == true || AlliancePermissions.Can(rank, roles, AllianceAction.StartAllianceRally);
+        bool canStart = data?.CanStartRally == true || AlliancePermissions.Can(rank, roles, AllianceAction.StartRally);
 
         // Breach Progress header
         var rallyHeaderCard = CreateStyledRowCard();
@@ -88,7 +88,7 @@ public partial class AllianceHubPanel : PanelContainer
         // The tooltip reasons are checked in priority order: missing permission first, then the
         // concurrency cap, then no targets, so only the first failing reason is shown.
         string disabledTooltip = !canStart
-            ? Kingdom.Shared.Alliances.AlliancePermissions.DenyReason(rank, roles, AllianceAction.StartAllianceRally)
+            ? Kingdom.Shared.Alliances.AlliancePermissions.DenyReason(rank, roles, AllianceAction.StartRally)
             : currentRallies >= maxConcurrent
                 ? $"Maximum concurrent alliance rallies ({maxConcurrent}) reached."
                 : targets.Count == 0
@@ -298,9 +298,9 @@ public partial class AllianceHubPanel : PanelContainer
                     AutowrapMode = TextServer.AutowrapMode.WordSmart
                 };
                 lbl.AddThemeFontSizeOverride("font_size", 11);
-                // Only resolved rallies are tinted green; every other status uses the reddish
+                // Only won rallies are tinted green; every other status uses the reddish
                 // colour.
-                lbl.AddThemeColorOverride("font_color", r.Status == AllianceRallyStatus.Resolved ? new Color(0.75f, 0.96f, 0.78f) : new Color(0.9f, 0.76f, 0.76f));
+                lbl.AddThemeColorOverride("font_color", r.Status == AllianceRallyStatus.Won ? new Color(0.75f, 0.96f, 0.78f) : new Color(0.9f, 0.76f, 0.76f));
                 card.AddChild(lbl);
                 _bodyVBox.AddChild(card);
             }

@@ -24,8 +24,8 @@ public partial class AllianceHubPanel : PanelContainer
         var t = _territoryData;
         // Either source can grant the action: the server flag in the overview, or the local
         // rank/role check. The button is only enabled here; the server decides on the request.
-        bool canPlace = t?.CanPlaceBanner == true || AlliancePermissions.Can(rank, roles, AllianceAction.PlaceTerritoryBanner);
-        bool canRemove = t?.CanRemoveBanner == true || AlliancePermissions.Can(rank, roles, AllianceAction.RemoveTerritoryBanner);
+        bool canPlace = t?.CanPlaceBanner == true || AlliancePermissions.Can(rank, roles, AllianceAction.PlaceBanner);
+        bool canRemove = t?.CanRemoveBanner == true || AlliancePermissions.Can(rank, roles, AllianceAction.RemoveBanner);
         // Without an overview the cap comes from the alliance level table and the used count falls
         // back to 0, so the header reads "0 / cap" until data loads.
         int maxBanners = t?.MaxBanners ?? AllianceLevelTable.GetLevel(detail.Summary.Level).MaxTerritoryBanners;
@@ -204,7 +204,7 @@ public partial class AllianceHubPanel : PanelContainer
         // plain description when the claim is allowed.
         string placeDenyReason = !string.IsNullOrEmpty(t?.PlaceBannerDenyReason)
             ? t.PlaceBannerDenyReason
-            : (!canPlace ? AlliancePermissions.DenyReason(rank, roles, AllianceAction.PlaceTerritoryBanner) : "Establish an Alliance Zone Banner in the selected zone (30m establish timer).");
+            : (!canPlace ? AlliancePermissions.DenyReason(rank, roles, AllianceAction.PlaceBanner) : "Establish an Alliance Zone Banner in the selected zone (30m establish timer).");
 
         var placeBtn = new Button { Text = "🚩 Claim Zone", CustomMinimumSize = new Vector2(124, 34) };
         // A zero cap or a full banner count also disables claiming, whatever the permission
@@ -276,7 +276,7 @@ public partial class AllianceHubPanel : PanelContainer
                 rowBox.AddThemeConstantOverride("separation", 10);
                 rowCard.AddChild(rowBox);
                 // A countdown appears only while a banner is establishing and time remains.
-                string remaining = b.Status == AllianceBannerStatus.Establishing && b.SecondsUntilActive > 0
+                string remaining = b.Status == AllianceBannerStatus.Building && b.SecondsUntilActive > 0
                     ? $" ({FormatSecondsShort(b.SecondsUntilActive)} left)"
                     : "";
                 // Zone details are shown only when the banner has both a zone id and a name;
@@ -324,7 +324,7 @@ public partial class AllianceHubPanel : PanelContainer
                 removeBtn.Disabled = !canRemove;
                 removeBtn.TooltipText = canRemove
                     ? "Dismantle this Territory Banner and release the zone."
-                    : AlliancePermissions.DenyReason(rank, roles, AllianceAction.RemoveTerritoryBanner);
+                    : AlliancePermissions.DenyReason(rank, roles, AllianceAction.RemoveBanner);
                 removeBtn.Pressed += async () =>
                 {
                     var response = await NetworkClient.Instance.RemoveTerritoryBannerAsync(capturedBannerId);

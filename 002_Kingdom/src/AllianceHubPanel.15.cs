@@ -17,7 +17,7 @@ public partial class AllianceHubPanel : PanelContainer
         // table allows it; a null overview falls back to the local check alone.
         bool canProposeRelation = dip?.CanProposeDiplomacy == true || AlliancePermissions.Can(rank, roles, AllianceAction.ProposeDiplomacy);
         bool canConfirmRelation = dip?.CanConfirmDiplomacy == true || AlliancePermissions.Can(rank, roles, AllianceAction.ConfirmDiplomacy);
-        bool canDeclareWar = dip?.CanDeclareWar == true || AlliancePermissions.Can(rank, roles, AllianceAction.DeclareAllianceWar);
+        bool canDeclareWar = dip?.CanDeclareWar == true || AlliancePermissions.Can(rank, roles, AllianceAction.DeclareWar);
         bool canProposeCeasefire = dip?.CanProposeCeasefire == true || AlliancePermissions.Can(rank, roles, AllianceAction.ProposeCeasefire);
 
         // ─────────────────────────────────────────────────────────────────────────
@@ -176,7 +176,7 @@ public partial class AllianceHubPanel : PanelContainer
             Text = "🔥 Declare War (5,000 Funds)",
             CustomMinimumSize = new Vector2(195, 34),
             Disabled = !canDeclareWar || targetIds.Count == 0,
-            TooltipText = canDeclareWar ? "Declare an Alliance War (Costs 5,000 Alliance Funds; 24h Prep Phase -> 48h Active War -> 7d Cooldown)." : AlliancePermissions.DenyReason(rank, roles, AllianceAction.DeclareAllianceWar)
+            TooltipText = canDeclareWar ? "Declare an Alliance War (Costs 5,000 Alliance Funds; 24h Prep Phase -> 48h Active War -> 7d Cooldown)." : AlliancePermissions.DenyReason(rank, roles, AllianceAction.DeclareWar)
         };
         btnWar.Pressed += async () =>
         {

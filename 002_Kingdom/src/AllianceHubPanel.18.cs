@@ -20,7 +20,7 @@ public partial class AllianceHubPanel
     {
         // A missing Me entry falls back to Member with no roles, so the founding and relocation
         // buttons stay disabled rather than throwing.
-        var myRank     = detail.Me?.Rank ?? AllianceRank.Member;
+        var myRank     = detail.Me?.Rank ?? AllianceRank.Squire;
         var myRoles    = detail.Me?.Roles ?? AllianceRole.None;
         // canFound gates founding and relocation, and it also lets a leader remove any wall post,
         // not just their own.
@@ -581,10 +581,10 @@ public partial class AllianceHubPanel
         // Each layer option carries the enum value as its item id, so the handler should read the
         // id rather than the position.
         _capitalLayerOpt = new OptionButton { CustomMinimumSize = new Vector2(150, 32) };
-        _capitalLayerOpt.AddItem("Outer Wall", (int)CapitalWallLayer.OuterWall);
-        _capitalLayerOpt.AddItem("Middle Wall", (int)CapitalWallLayer.MiddleWall);
-        _capitalLayerOpt.AddItem("Inner Wall", (int)CapitalWallLayer.InnerWall);
-        _capitalLayerOpt.AddItem("Keep Citadel", (int)CapitalWallLayer.KeepCitadel);
+        _capitalLayerOpt.AddItem("Outer Wall", (int)WallLayer.Outer);
+        _capitalLayerOpt.AddItem("Middle Wall", (int)WallLayer.Middle);
+        _capitalLayerOpt.AddItem("Inner Wall", (int)WallLayer.Inner);
+        _capitalLayerOpt.AddItem("Keep Citadel", (int)WallLayer.Keep);
         postRow.AddChild(_capitalLayerOpt);
 
         _capitalSlotOpt = new OptionButton { CustomMinimumSize = new Vector2(120, 32) };

@@ -14,11 +14,11 @@ public partial class AllianceHubPanel : PanelContainer
     {
         // Falls back to the lowest rank and no roles when the caller's membership is null, so a
         // missing entry never widens permissions.
-        var myRank = detail.Me?.Rank ?? AllianceRank.Member;
+        var myRank = detail.Me?.Rank ?? AllianceRank.Squire;
         var myRole = detail.Me?.Roles ?? AllianceRole.None;
         // Either source is enough: the server flag on the loaded menu or the local permission
         // check. While the menu is still null only the local check counts.
-        bool canStart = (_capitalBuildMenuData?.CanStartProjects ?? false) || AlliancePermissions.Can(myRank, myRole, AllianceAction.StartCapitalWorksProject);
+        bool canStart = (_capitalBuildMenuData?.CanStartProjects ?? false) || AlliancePermissions.Can(myRank, myRole, AllianceAction.StartCapitalProject);
 
         var menu = _capitalBuildMenuData;
         // Nothing is drawn until the menu data has arrived. The "Loading" label stands in for the
@@ -275,10 +275,10 @@ public partial class AllianceHubPanel : PanelContainer
     // ══════════════════════════════════════════════════════════════════════
     private void BuildCapitalWorksSubView(AllianceDetailDto detail, CapitalDto cap)
     {
-        var myRank = detail.Me?.Rank ?? AllianceRank.Member;
+        var myRank = detail.Me?.Rank ?? AllianceRank.Squire;
         var myRole = detail.Me?.Roles ?? AllianceRole.None;
         // The same rule as the build menu, using the projects payload's server flag instead.
-        bool canStart = (_capitalProjectsData?.CanStartProjects ?? false) || AlliancePermissions.Can(myRank, myRole, AllianceAction.StartCapitalWorksProject);
+        bool canStart = (_capitalProjectsData?.CanStartProjects ?? false) || AlliancePermissions.Can(myRank, myRole, AllianceAction.StartCapitalProject);
 
         var projs = _capitalProjectsData;
         if (projs == null)

@@ -380,7 +380,7 @@ public partial class AllianceHubPanel : PanelContainer
             int capturedAllianceId = rec.Id;
             string capturedName = rec.Name;
 
-            if (rec.RecruitmentMode == RecruitmentMode.OpenJoin)
+            if (rec.RecruitmentMode == RecruitmentMode.Open)
             {
                 // Only castle level and free space are checked here. Minimum power is shown but
                 // not enforced, so the server's answer decides the rest.
@@ -412,7 +412,7 @@ public partial class AllianceHubPanel : PanelContainer
                 };
                 row.AddChild(joinBtn);
             }
-            else if (rec.RecruitmentMode == RecruitmentMode.RequestApproval)
+            else if (rec.RecruitmentMode == RecruitmentMode.ApplicationOnly)
             {
                 bool meetsCastle = myCastleLv >= rec.MinCastleLevel;
                 var applyBtn = new Button
@@ -508,10 +508,10 @@ public partial class AllianceHubPanel : PanelContainer
         // 4. Recruitment Mode
         grid.AddChild(new Label { Text = "Recruitment Mode:" });
         var recOpt = new OptionButton { CustomMinimumSize = new Vector2(220, 34) };
-        recOpt.AddItem(AllianceDisplayNames.GetRecruitmentModeName(RecruitmentMode.OpenJoin), 0);
-        recOpt.AddItem(AllianceDisplayNames.GetRecruitmentModeName(RecruitmentMode.RequestApproval), 1);
+        recOpt.AddItem(AllianceDisplayNames.GetRecruitmentModeName(RecruitmentMode.Open), 0);
+        recOpt.AddItem(AllianceDisplayNames.GetRecruitmentModeName(RecruitmentMode.ApplicationOnly), 1);
         recOpt.AddItem(AllianceDisplayNames.GetRecruitmentModeName(RecruitmentMode.InviteOnly), 2);
-        // This relies on the enum values OpenJoin=0, RequestApproval=1 and InviteOnly=2 lining up
+        // This relies on the enum values Open=0, ApplicationOnly=1 and InviteOnly=2 lining up
         // with the item ids added above.
         recOpt.Selected = (int)_createRecruitment;
         recOpt.ItemSelected += (idx) => _createRecruitment = (RecruitmentMode)recOpt.GetItemId((int)idx);

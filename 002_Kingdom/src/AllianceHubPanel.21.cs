@@ -69,7 +69,7 @@ public partial class AllianceHubPanel : PanelContainer
             if (result is not null)
             {
                 _capitalDistributionData = result;
-                NotificationManager.ShowResult("Daily allotment claimed successfully.");
+                GameLoopManager.Instance?.ShowActionToast("Daily allotment claimed successfully.", isError: false);
                 await InvokeCompositeAsync(_loadCapitalAsync);
             }
         };
@@ -198,7 +198,7 @@ public partial class AllianceHubPanel : PanelContainer
                     if (result is not null)
                     {
                         _capitalDistributionData = result;
-                        NotificationManager.ShowResult("Marshal change approved and activated.");
+                        GameLoopManager.Instance?.ShowActionToast("Marshal change approved and activated.", isError: false);
                         await InvokeCompositeAsync(_loadCapitalAsync);
                     }
                 };
@@ -216,7 +216,7 @@ public partial class AllianceHubPanel : PanelContainer
                     if (result is not null)
                     {
                         _capitalDistributionData = result;
-                        NotificationManager.ShowResult("Marshal change vetoed.");
+                        GameLoopManager.Instance?.ShowActionToast("Marshal change vetoed.", isError: false);
                         await InvokeCompositeAsync(_loadCapitalAsync);
                     }
                 };
@@ -258,7 +258,7 @@ public partial class AllianceHubPanel : PanelContainer
         {
             [AllianceRank.King] = 0,
             [AllianceRank.Marshal] = 0,
-            [AllianceRank.Knight] = 0,
+            [AllianceRank.Banneret] = 0,
             [AllianceRank.Sworn] = 0,
             [AllianceRank.Squire] = 0
         };
@@ -381,7 +381,7 @@ public partial class AllianceHubPanel : PanelContainer
             grid.AddChild(sb);
         }
 
-        var rowRanksOrdered = new[] { AllianceRank.King, AllianceRank.Marshal, AllianceRank.Knight, AllianceRank.Sworn, AllianceRank.Squire };
+        var rowRanksOrdered = new[] { AllianceRank.King, AllianceRank.Marshal, AllianceRank.Banneret, AllianceRank.Sworn, AllianceRank.Squire };
         foreach (var r in rowRanksOrdered)
         {
             // Editors see their draft row; everyone else sees the active row. A rank with no
@@ -489,7 +489,7 @@ public partial class AllianceHubPanel : PanelContainer
                     _capitalDistributionData = result;
                     // A non-null PendingChange in the reply means the save was taken as a Marshal
                     // proposal rather than applied.
-                    NotificationManager.ShowResult(result.PendingChange is not null ? "Marshal change submitted for 12h window / King approval." : "King sanctioned changes validated and activated instantly.");
+                    GameLoopManager.Instance?.ShowActionToast(result.PendingChange is not null ? "Marshal change submitted for 12h window / King approval." : "King sanctioned changes validated and activated instantly.", isError: false);
                     await InvokeCompositeAsync(_loadCapitalAsync);
                 }
             };

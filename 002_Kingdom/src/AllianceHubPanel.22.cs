@@ -379,9 +379,9 @@ public partial class AllianceHubPanel : PanelContainer
             skinBtnFlow.AddThemeConstantOverride("v_separation", 6);
             skinRow.AddChild(skinBtnFlow);
 
-            // Leader, Vice or the BuildCapital role may also set the alliance capital skin. A null
+            // King, Marshal or the Castellan role may also set the alliance capital skin. A null
             // Me leaves this false, so only the city-skin buttons are shown.
-            bool isLeader = detail.Me != null && (detail.Me.Rank == AllianceRank.Leader || detail.Me.Rank == AllianceRank.Vice || detail.Me.Roles.HasFlag(AllianceRole.BuildCapital));
+            bool isLeader = detail.Me != null && (detail.Me.Rank == AllianceRank.King || detail.Me.Rank == AllianceRank.Marshal || detail.Me.Roles.HasFlag(AllianceRole.Castellan));
 
             foreach (var skin in hubData.Skins)
             {

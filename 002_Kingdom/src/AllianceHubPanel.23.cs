@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using Kingdom.Shared.Alliances;
-using Kingdom.Shared.Civilizations;
 using Kingdom.Shared.DarkRealm;
-using Kingdom.Shared.Fortress;
-using Kingdom.Shared.Networking;
 
 public partial class AllianceHubPanel : PanelContainer
 {
@@ -85,10 +82,10 @@ public partial class AllianceHubPanel : PanelContainer
 		List<string> names = new();
 		var all = new AllianceRole[]
 		{
-			AllianceRole.Leader,
-			AllianceRole.Governor,
-			AllianceRole.Commander,
-			AllianceRole.Diplomat,
+			AllianceRole.Recruiter,
+			AllianceRole.Castellan,
+			AllianceRole.Loremaster,
+			AllianceRole.Herald,
 			AllianceRole.Quartermaster
 		};
 		// Names follow this fixed order, not the flag values. Flags outside this list are ignored,

@@ -8,85 +8,25 @@ using Kingdom.Shared.Capital;
 
 public partial class AllianceHubPanel : PanelContainer
 {
-    private Label _headerTitleLabel;
-    private Label _statusBannerLabel;
-    private HFlowContainer _navTabsBox;
-    private ScrollContainer _bodyScroll;
-    private VBoxContainer _bodyVBox;
-
-    private PanelContainer _subModalPanel;
-    private Label _subModalTitle;
-    private VBoxContainer _subModalBody;
-
-    private string _activeTab = "Overview";
-    private string _membersSubTab = "Roster";
-
-    private int _invitePage = 1;
-    private string _inviteQuery = "";
-    private string _inviteSort = "power";
-    private VBoxContainer _inviteListHost;
-    private Label _inviteSentLabel;
-    private string _rewardsSubTab = "Gifts";
     private string _techBranchFilter = "Stewardship";
     private string _noticeCategoryFilter = "All";
-    private bool _browseOpenOnly;
-    private string _browseSearchQuery = "";
-    private string _browseLanguageFilter = "All";
-    private bool _mailViewSent;
 
-    private List<AllianceSummaryDto> _searchResults = new List<AllianceSummaryDto>();
-    private List<MemberDto> _members = new List<MemberDto>();
-    private List<AllianceApplicationDto> _applications = new List<AllianceApplicationDto>();
-    private List<AllianceInviteDto> _myInvites = new List<AllianceInviteDto>();
-    private List<AllianceLogDto> _logs = new List<AllianceLogDto>();
-    private List<NoticeDto> _notices = new List<NoticeDto>();
-    private List<PlayerMailDto> _mailList = new List<PlayerMailDto>();
-    private List<Kingdom.Shared.DarkRealm.DarkIncursionDto> _activeIncursions = new List<Kingdom.Shared.DarkRealm.DarkIncursionDto>();
     private string _coalitionDraftName = "";
     private HashSet<int> _coalitionDraftAllyIds = new HashSet<int>();
 
-    private int _bannerPreviewX = 12000;
-    private int _bannerPreviewY = 12000;
-    private int _capitalPreviewX = 12000;
-    private int _capitalPreviewY = 12000;
-    private AllianceQuestsOverviewDto _questsData;
-    private int _capitalSelectedZoneId;
-    private CapitalPlacementDock _placementDock;
-    private string _capitalSubTab = "Overview";
     private string _capitalBuildMenuCatFilter = "All";
-    private bool _garrisonDraftInitialized;
-    private int _garrisonDraftAllianceId;
-    private bool _garrisonDraftEnabled = true;
-    private int _garrisonDraftMinValue = 2500;
-    private bool _garrisonDraftIsPercent;
-    private TroopType _garrisonTrainType;
-    private int _garrisonTrainTier = 1;
     private int _garrisonTrainCount = 500;
-    private int _distDraftAllianceId;
-    private Dictionary<AllianceRank, RankResourceAllotmentDto> _distDraftAllotments = new Dictionary<AllianceRank, RankResourceAllotmentDto>();
 
     // Emblem drafts
-    private int _editEmblemAllianceId;
-    private int _editShapeIdx;
-    private int _editPrimaryColorIdx;
     private int _editSecondaryColorIdx = 4;
     private int _editBorderColorIdx = 4;
-    private int _editSymbolIdx;
 
     // Create draft
     private string _createName = "";
     private string _createTag = "";
     private string _createDesc = "";
     private string _createLang = "English";
-    private RecruitmentMode _createRecruitment;
     private int _createMinCastle = 1;
-    private long _createMinPower;
-    private bool _createUseCharter;
-    private int _createEmblemBg;
-    private int _createEmblemSymbol;
-    private int _createEmblemBorder;
-
-    private bool _isRefreshing;
 
     // Preset emblem arrays
     private static readonly Color[] EmblemBgPalette = new[] {

@@ -4,7 +4,6 @@ using System.Linq;
 using Godot;
 using Kingdom.Shared;
 using Kingdom.Shared.Alliances;
-using Kingdom.Shared.Network;
 
 public partial class AllianceHubPanel : PanelContainer
 {

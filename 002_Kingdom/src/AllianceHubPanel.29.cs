@@ -2,7 +2,6 @@ using Godot;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Kingdom.Shared.World;
 using Kingdom.Shared.Alliances;
 using Kingdom.Shared.Capital;
 using Kingdom.Shared.DarkRealm;
@@ -12,8 +11,6 @@ using System;
 
 public partial class AllianceHubPanel : PanelContainer
 {
-    private CapitalDto? _capitalData;
-
     private void RenderCapitalTab(VBoxContainer c, AllianceDetailDto detail)
     {
         // Everything below reads the capital snapshot, so until it arrives the tab shows only a

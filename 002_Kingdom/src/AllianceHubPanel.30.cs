@@ -4,6 +4,7 @@ using Kingdom.Shared.Alliances;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Range = Godot.Range;
 
 public partial class AllianceHubPanel : PanelContainer
 {

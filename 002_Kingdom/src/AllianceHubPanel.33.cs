@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Godot;
 using Kingdom.Shared;
-using Kingdom.Shared.Model;
 using Kingdom.Shared.Capital;
 
 public partial class AllianceHubPanel : PanelContainer
@@ -432,7 +431,7 @@ public partial class AllianceHubPanel : PanelContainer
         // what counts.
         foreach (TroopType tt in combatTypes)
         {
-            typeOpt.AddItem(ResourceCatalog.GetDisplayName(tt), (int)tt);
+            typeOpt.AddItem(GameConstants.GetTroopDisplayName(tt), (int)tt);
         }
         typeRow.AddChild(typeOpt);
 

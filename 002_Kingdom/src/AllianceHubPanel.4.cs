@@ -33,15 +33,15 @@ public partial class AllianceHubPanel : PanelContainer
         };
         subTabs.AddChild(rosterBtn);
 
-        // The Applications tab is gated on ChangeBasicInfo, and the tooltip shows the deny reason
+        // The Applications tab is gated on EditSettings, and the tooltip shows the deny reason
         // for that same action.
-        bool canSeeApps = AlliancePermissions.Can(myRank, myRoles, AllianceAction.ChangeBasicInfo);
+        bool canSeeApps = AlliancePermissions.Can(myRank, myRoles, AllianceAction.EditSettings);
         var appsBtn = new Button { Text = "📝 Applications & Invites" };
         appsBtn.CustomMinimumSize = new Vector2(180, 36);
         appsBtn.Disabled = !canSeeApps;
         appsBtn.TooltipText = canSeeApps
             ? "Review pending player applications and send invitations."
-            : AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.ChangeBasicInfo);
+            : AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.EditSettings);
         appsBtn.Pressed += async () =>
         {
             _membersSubTab = "Applications";
@@ -98,8 +98,8 @@ public partial class AllianceHubPanel : PanelContainer
         {
             AllianceRank.King,
             AllianceRank.Marshal,
-            AllianceRank.Ambassador,
-            AllianceRank.Advisor,
+            AllianceRank.Banneret,
+            AllianceRank.Sworn,
             AllianceRank.Squire
         };
 
@@ -223,13 +223,13 @@ public partial class AllianceHubPanel : PanelContainer
         }
 
         // Grant Special Roles
-        bool canAssignRoles = AlliancePermissions.Can(myRank, myRoles, AllianceAction.AssignRoles, targetRank: target.Rank);
+        bool canAssignRoles = AlliancePermissions.Can(myRank, myRoles, AllianceAction.AssignRole, targetRank: target.Rank);
         var rolesBtn = new Button { Text = "🎭 Roles" };
         rolesBtn.CustomMinimumSize = new Vector2(76, 34);
         rolesBtn.Disabled = !canAssignRoles;
         rolesBtn.TooltipText = canAssignRoles
             ? $"Assign special roles (Herald, Quartermaster, Recruiter, Loremaster) to {target.DisplayName}."
-            : AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.AssignRoles, targetRank: target.Rank);
+            : AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.AssignRole, targetRank: target.Rank);
         // The whole target DTO is passed, unlike the other handlers, which capture only ids.
         rolesBtn.Pressed += () => OpenAssignRolesSubModal(target);
         hbox.AddChild(rolesBtn);
@@ -272,7 +272,7 @@ public partial class AllianceHubPanel : PanelContainer
     {
         // The invite browser is gated on ReviewApplications, while Accept and Reject below carry
         // no client-side check, so the server decides.
-        bool canReview = AlliancePermissions.Can(myRank, myRoles, AllianceAction.ReviewApplications);
+        bool canReview = AlliancePermissions.Can(myRank, myRoles, AllianceAction.AcceptApplication);
 
         var inviteBtn = new Button { Text = "➕ Invite Members" };
         inviteBtn.ThemeTypeVariation = "PrimaryButton";
@@ -282,7 +282,7 @@ public partial class AllianceHubPanel : PanelContainer
         inviteBtn.Disabled = !canReview;
         inviteBtn.TooltipText = canReview
             ? "Browse and invite lords who have no alliance."
-            : AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.ReviewApplications);
+            : AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.AcceptApplication);
         inviteBtn.Pressed += async () =>
         {
             _membersSubTab = "InviteMembers";

@@ -345,9 +345,9 @@ public partial class AllianceHubPanel
 				candidateInfo.AddThemeFontSizeOverride("font_size", 12);
 				voteRow.AddChild(candidateInfo);
 
-				// Voting needs all three: rank R4, an open poll, and the server's per-actor
+				// Voting needs all three: rank Marshal, an open poll, and the server's per-actor
 				// permission. A false value from any one of them disables the button.
-				var canDoVote = myRank == AllianceRank.R4
+				var canDoVote = myRank == AllianceRank.Marshal
 				               && overview.IsSuccessionVoteOpen
 				               && overview.CanActorVote;
 
@@ -401,7 +401,7 @@ public partial class AllianceHubPanel
 		autoKickRow.AddThemeConstantOverride("separation", 12);
 		autoKickCard.AddChild(autoKickRow);
 
-		var canManageAutoKick = AlliancePermissions.Can(myRank, myRoles, AllianceAction.ToggleAutoKickInactiveSquires);
+		var canManageAutoKick = AlliancePermissions.Can(myRank, myRoles, AllianceAction.EditSettings);
 
 		var autoKickCheck = new CheckBox
 		{
@@ -413,7 +413,7 @@ public partial class AllianceHubPanel
 			AutowrapMode = TextServer.AutowrapMode.WordSmart,
 			TooltipText = canManageAutoKick
 				? "Toggle automatic removal of Squires (R1) who have not logged in for 14 or more days."
-				: AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.ToggleAutoKickInactiveSquires)
+				: AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.EditSettings)
 		};
 		// Toggled runs only on user input here, because ButtonPressed is set in the initializer
 		// before this handler is attached.

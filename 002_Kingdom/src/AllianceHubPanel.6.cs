@@ -104,12 +104,11 @@ public partial class AllianceHubPanel : PanelContainer
         vbox.AddChild(new Label { Text = "Description:" }); vbox.AddChild(descInput);
 
         var recOpt = new OptionButton { CustomMinimumSize = new Vector2(220, 34), Disabled = !hasPerm };
-        recOpt.AddItem(AllianceDisplayNames.GetRecruitmentModeName(RecruitmentMode.Closed), (int)RecruitmentMode.Closed);
-        recOpt.AddItem(AllianceDisplayNames.GetRecruitmentModeName(RecruitmentMode.JoinRequest), (int)RecruitmentMode.JoinRequest);
         recOpt.AddItem(AllianceDisplayNames.GetRecruitmentModeName(RecruitmentMode.Open), (int)RecruitmentMode.Open);
-        // Item ids are the RecruitmentMode values, added in order 0, 1, 2, so the selected index
-        // equals the mode value. The clamp keeps an out-of-range value from selecting a missing
-        // item.
+        recOpt.AddItem(AllianceDisplayNames.GetRecruitmentModeName(RecruitmentMode.ApplicationOnly), (int)RecruitmentMode.ApplicationOnly);
+        recOpt.AddItem(AllianceDisplayNames.GetRecruitmentModeName(RecruitmentMode.Closed), (int)RecruitmentMode.Closed);
+        // Item ids are the RecruitmentMode values; Open (0) and ApplicationOnly (1) sit at their
+        // own index, and the clamp puts Closed (3) on the last item.
         recOpt.Selected = Math.Clamp((int)sum.RecruitmentMode, 0, 2);
         vbox.AddChild(new Label { Text = "Recruitment Mode:" }); vbox.AddChild(recOpt);
 
@@ -138,7 +137,7 @@ public partial class AllianceHubPanel : PanelContainer
         leaveCard.AddChild(leaveHBox);
 
         // A leader gets the disband controls instead of a Leave button.
-        if (myRank != AllianceRank.Leader)
+        if (myRank != AllianceRank.King)
         {
             var leaveBtn = new Button { Text = "🚪 Leave Alliance", CustomMinimumSize = new Vector2(160, 40), TooltipText = "Leave this alliance (24h rejoin cooldown applies)." };
             leaveBtn.AddThemeColorOverride("font_color", Godot.Colors.Salmon);
@@ -279,9 +278,9 @@ public partial class AllianceHubPanel : PanelContainer
         var toInput = new LineEdit { Text = targetPlayerName ?? "", PlaceholderText = "Recipient Player Name", CustomMinimumSize = new Vector2(440, 34) };
         _subModalBody.AddChild(new Label { Text = "To Player:" }); _subModalBody.AddChild(toInput);
 
-        // This flag covers Officer and every rank above it. When there is no detail or no Me, the
+        // This flag covers Banneret and every rank above it. When there is no detail or no Me, the
         // lifted comparison yields false and the broadcast option stays hidden.
-        bool isLeader = NetworkClient.Instance.MyAllianceDetail?.Me?.Rank >= AllianceRank.Officer;
+        bool isLeader = NetworkClient.Instance.MyAllianceDetail?.Me?.Rank >= AllianceRank.Banneret;
         var allianceMailCheck = new CheckBox { Text = "📢 Send as Alliance Mail (broadcast to all alliance members)", ButtonPressed = false, Visible = isLeader };
         if (isLeader)
         {

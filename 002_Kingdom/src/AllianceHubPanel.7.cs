@@ -16,7 +16,7 @@ public partial class AllianceHubPanel : PanelContainer
         var summary = detail.Summary;
         // Missing member info falls back to the lowest rank and no roles, so permission checks
         // deny rather than throw.
-        var myRank = detail.Me?.Rank ?? AllianceRank.Member;
+        var myRank = detail.Me?.Rank ?? AllianceRank.Squire;
         var myRoles = detail.Me?.Roles ?? AllianceRole.None;
         var treasury = _treasuryData;
 
@@ -270,7 +270,7 @@ public partial class AllianceHubPanel : PanelContainer
         storehouseVBox.AddChild(storedResourcesLbl);
 
         // Deposit Row
-        var canDeposit = detail.Me != null && detail.Me.ActiveSanctions?.Any(s => s.IsActive && ((s.RestrictedFeatures & AllianceActionRestrictions.AllianceStorehouse) != 0)) != true;
+        var canDeposit = detail.Me != null && detail.Me.ActiveSanctions?.Any(s => s.IsActive && ((s.RestrictedFeatures & AllianceFeature.Storehouse) != 0)) != true;
         var depositRow = new HBoxContainer();
         depositRow.AddThemeConstantOverride("separation", 8);
         storehouseVBox.AddChild(depositRow);
@@ -336,7 +336,7 @@ public partial class AllianceHubPanel : PanelContainer
         depositRow.AddChild(depBtn);
 
         // Distribute Row
-        bool canDist = AlliancePermissions.Can(myRank, myRoles, AllianceAction.StorehouseDistribute);
+        bool canDist = AlliancePermissions.Can(myRank, myRoles, AllianceAction.DistributeStorehouse);
         // Without treasury data, both distribution caps show as 0.
         long myRemainingCap = treasury?.MyRemainingDailyDistributeCap ?? 0;
         long myMaxCap = treasury?.MyMaxDailyDistributeCap ?? 0;
@@ -407,7 +407,7 @@ public partial class AllianceHubPanel : PanelContainer
             TooltipText = !isUnlocked
                 ? "The Alliance Storehouse unlocks at Alliance Level 3."
                 : (!canDist 
-                    ? AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.StorehouseDistribute)
+                    ? AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.DistributeStorehouse)
                     : $"Distribute Storehouse resources to the selected member (King 500k/day, Marshal 200k/day, Quartermaster 100k/day; {recCap:N0}/day per recipient).")
         };
         distBtn.Pressed += async () =>

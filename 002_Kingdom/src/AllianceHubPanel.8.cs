@@ -6,12 +6,6 @@ using Kingdom.Shared.Alliances;
 
 public partial class AllianceHubPanel : PanelContainer
 {
-    private VBoxContainer _bodyVBox;
-    private AllianceHelpOverviewDto? _helpOverview;
-    private AllianceGiftsOverviewDto? _giftsData;
-    private string _rewardsSubTab = "Gifts";
-    private List<MemberDto> _members = new();
-
     /// <summary>
     /// Builds the help tab from _helpOverview. With no overview loaded, it falls back to 0 honor
     /// earned, a cap of 300, a 30s flat bonus and empty lists, so the screen still renders.
@@ -320,7 +314,7 @@ public partial class AllianceHubPanel : PanelContainer
         claimAllBtn.Pressed += OnClaimAll;
         tHBox.AddChild(claimAllBtn);
 
-        bool canSendGift = AlliancePermissions.Can(rank, roles, AllianceAction.SendAllianceGift);
+        bool canSendGift = AlliancePermissions.Can(rank, roles, AllianceAction.SendKingsGift);
         // Both the server flag and a remaining count above zero are needed; a missing gifts
         // payload counts as none left.
         bool hasKingsGiftLeft = (giftsData?.CanSendKingsGift == true && (giftsData?.KingsGiftsRemainingToday ?? 0) > 0);
@@ -368,7 +362,7 @@ public partial class AllianceHubPanel : PanelContainer
         // A send also needs at least one member in the list, because the handler indexes
         // memberIds.
         bool canSendKings = canSendGift && hasKingsGiftLeft && memberIds.Count > 0;
-        string sendReason = !canSendGift ? AlliancePermissions.DenyReason(rank, roles, AllianceAction.SendAllianceGift) : 
+        string sendReason = !canSendGift ? AlliancePermissions.DenyReason(rank, roles, AllianceAction.SendKingsGift) : 
                             (!hasKingsGiftLeft ? "Daily King's Gift cap reached or insufficient Alliance Funds." : "Send a King's Gift (+500 Honor from Alliance Funds) to the selected member.");
 
         var sendGiftBtn = new Button

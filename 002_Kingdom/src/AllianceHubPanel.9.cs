@@ -99,13 +99,13 @@ public partial class AllianceHubPanel : PanelContainer
     /// </summary>
     private void BuildTitlesSubView(AllianceDetailDto detail)
     {
-        // Without member info the rank falls back to Recruit with no roles.
-        var myRank = detail.Me?.Rank ?? AllianceRank.Recruit;
+        // Without member info the rank falls back to Squire with no roles.
+        var myRank = detail.Me?.Rank ?? AllianceRank.Squire;
         var myRole = detail.Me?.Roles ?? AllianceRole.None;
         // Either the server's CanGrantCustomTitle flag or the local permission check is enough to
         // enable saving; a null _titlesData counts as false for the flag.
         bool canGrantTitle = (_titlesData?.CanGrantCustomTitle ?? false) ||
-                             AlliancePermissions.Can(myRank, myRole, AllianceAction.AssignCustomTitle);
+                             AlliancePermissions.Can(myRank, myRole, AllianceAction.GrantCustomTitle);
 
         // A missing titles payload gives an empty list, so the form still shows but no title rows
         // are added.
@@ -165,7 +165,7 @@ public partial class AllianceHubPanel : PanelContainer
             Disabled = !canGrantTitle || holderIds.Count == 0,
             TooltipText = canGrantTitle
                 ? "Assign or update the selected custom alliance title slot."
-                : AlliancePermissions.DenyReason(myRank, myRole, AllianceAction.AssignCustomTitle)
+                : AlliancePermissions.DenyReason(myRank, myRole, AllianceAction.GrantCustomTitle)
         };
         grantBtn.Pressed += async () =>
         {

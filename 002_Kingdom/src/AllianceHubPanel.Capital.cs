@@ -4,7 +4,6 @@ using Godot;
 using Kingdom.Shared;
 using Kingdom.Shared.Alliances;
 using Kingdom.Shared.Capital;
-using Kingdom.Shared.Messages;
 
 public partial class AllianceHubPanel
 {

@@ -7,9 +7,9 @@ public partial class AllianceHubPanel
 {
     private void BuildNoticeBoardView(AllianceDetailDto detail)
     {
-        // When the caller has no membership entry, it is treated as a Recruit with no roles and,
+        // When the caller has no membership entry, it is treated as a Squire with no roles and,
         // further down, no permission flags.
-        var myRank = detail.Me?.Rank ?? AllianceRank.Recruit;
+        var myRank = detail.Me?.Rank ?? AllianceRank.Squire;
         var myRoles = detail.Me?.Roles ?? AllianceRole.None;
 
         var toolbar = new HBoxContainer();
@@ -40,13 +40,13 @@ public partial class AllianceHubPanel
         toolbar.AddChild(new Control { SizeFlagsHorizontal = SizeFlags.ExpandFill });
 
         int myFlags = detail.Me?.PermissionFlags ?? 0;
-        bool canPost = AlliancePermissions.Can(myRank, myRoles, AllianceAction.PostNotice, permissionFlags: myFlags);
+        bool canPost = AlliancePermissions.Can(myRank, myRoles, AllianceAction.CreateNotice, permissionFlags: myFlags);
         var postBtn = new Button { Text = "➕ Post Dispatch" };
         postBtn.CustomMinimumSize = new Vector2(150, 36);
         postBtn.Disabled = !canPost;
         // A denied member still sees the button, disabled, with the permission system's reason as
         // its tooltip.
-        postBtn.TooltipText = canPost ? "Post a new alliance dispatch or battle order." : AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.PostNotice, permissionFlags: myFlags);
+        postBtn.TooltipText = canPost ? "Post a new alliance dispatch or battle order." : AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.CreateNotice, permissionFlags: myFlags);
         // Passing null opens the modal in create mode; the Edit button passes an existing notice
         // instead.
         postBtn.Pressed += () => OpenCreateOrEditNoticeSubModal(null);
@@ -97,7 +97,7 @@ public partial class AllianceHubPanel
 
     private Control BuildNoticeCard(NoticeDto n, AllianceDetailDto detail)
     {
-        var myRank = detail.Me?.Rank ?? AllianceRank.Recruit;
+        var myRank = detail.Me?.Rank ?? AllianceRank.Squire;
         var myRoles = detail.Me?.Roles ?? AllianceRole.None;
         int myFlags = detail.Me?.PermissionFlags ?? 0;
 
@@ -123,9 +123,9 @@ public partial class AllianceHubPanel
         var icon = n.Type switch
         {
             DispatchType.BattleOrder => "⚔️",
-            DispatchType.GatheringInvite => "📅",
-            DispatchType.Policy => "📜",
-            DispatchType.DiplomaticCall => "🤝",
+            DispatchType.Event => "📅",
+            DispatchType.Rules => "📜",
+            DispatchType.Recruitment => "🤝",
             _ => "📢"
         };
 
@@ -286,7 +286,7 @@ public partial class AllianceHubPanel
         actionsRow.AddChild(mailReplyBtn);
 
         // 6) Managing Receipt Matrix & Pin / Delete
-        bool canManage = AlliancePermissions.Can(myRank, myRoles, AllianceAction.ManageNotices, permissionFlags: myFlags);
+        bool canManage = AlliancePermissions.Can(myRank, myRoles, AllianceAction.EditNotice, permissionFlags: myFlags);
         bool canPin = AlliancePermissions.Can(myRank, myRoles, AllianceAction.PinNotice, permissionFlags: myFlags);
 
         if (canManage)

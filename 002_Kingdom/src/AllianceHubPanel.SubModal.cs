@@ -93,7 +93,7 @@ public partial class AllianceHubPanel
         var workingRoles = target.Roles;
         var workingFlags = target.PermissionFlags;
 
-        foreach (var role in new[] { AllianceRole.Deputy, AllianceRole.WarArchitect, AllianceRole.DiplomaticEnvoy, AllianceRole.Quartermaster, AllianceRole.Recruiter })
+        foreach (var role in new[] { AllianceRole.Loremaster, AllianceRole.Castellan, AllianceRole.Herald, AllianceRole.Quartermaster, AllianceRole.Recruiter })
         {
             var capturedRole = role;
             var check = new CheckBox

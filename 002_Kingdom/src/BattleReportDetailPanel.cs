@@ -2,6 +2,7 @@ using Godot;
 using Kingdom.Shared;
 using Kingdom.Shared.Camps;
 using Kingdom.Shared.Heroes;
+using Kingdom.Client.World;
 using System;
 using System.Collections.Generic;
 

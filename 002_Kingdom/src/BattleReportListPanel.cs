@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Godot;
 using Kingdom.Shared;
 using Kingdom.Shared.Camps;
+using Kingdom.Client.World;
 
 public partial class BattleReportListPanel : Godot.Panel
 {

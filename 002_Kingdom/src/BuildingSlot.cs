@@ -2,6 +2,8 @@ using Godot;
 using System;
 using Kingdom.Shared;
 using Kingdom.Shared.Capital;
+using Kingdom.Client.UI;
+using Kingdom.Client.Bootstrap.Content;
 
 /// <summary>
 /// A button representing a building slot in the village grid.

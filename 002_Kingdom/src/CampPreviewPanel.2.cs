@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Godot;
 using Kingdom.Shared;
 using Kingdom.Shared.Camps;
-using Kingdom.Shared.Results;
 
 /// <summary>
 /// Unified 2-Step Preview Modal Panel for both PvE Camps and PvP Cities (Rich Kingdoms).

@@ -85,25 +85,6 @@ public partial class CampPreviewPanel : Panel
     private List<string> _overrideHeroIds;
     private Dictionary<TroopType, int> _overrideTroops;
 
-    // Wizard internal step state (1 or 2)
-    private int _currentStep = 1;
-
-    /// <summary>
-    /// Active PvP scout correlation id for the current target.
-    /// </summary>
-    private System.Guid _scoutRequestId = System.Guid.Empty;
-    private int _scoutTargetId = -1;
-
-    /// <summary>
-    /// Correlation id for the confirmed attack dispatch request.
-    /// </summary>
-    private System.Guid _attackRequestId = System.Guid.Empty;
-    private int _attackTargetId = -1;
-
-    // Star Warden group selections
-    private System.Collections.Generic.List<StarwardenGroupDto> _groups = new();
-    private int _selectedGroupIndex = -1; // -1 means Auto-Fill
-
     /// <summary>
     /// Event fired when user initiates combat from Step 2, with the target node and its preview.
     /// </summary>

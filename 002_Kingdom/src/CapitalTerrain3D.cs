@@ -4,7 +4,6 @@ using System.Linq;
 using Godot;
 using Kingdom.Client.Content;
 using Kingdom.Client.UI;
-using Kingdom.Shared.GameState;
 using Kingdom.Shared.Capital;
 
 public partial class CapitalTerrain3D : Node3D

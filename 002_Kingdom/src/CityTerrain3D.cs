@@ -983,7 +983,7 @@ public partial class CityTerrain3D : Node3D
                     boarLegsTrans.Add(legT);
                 }
             }
-            else if (prop.Type == CityPropType.Rabit)
+            else if (prop.Type == CityPropType.Rabbit)
             {
                 rabitBodiesTrans.Add(trans.TranslatedLocal(new Vector3(0, 0, 2.5f)));
                 rabitHeadsTrans.Add(trans.TranslatedLocal(new Vector3(0, 1.4f, 3.8f)));

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Godot;
 using Kingdom.Client.Content;
 using Kingdom.Shared.Feedback;
+using Kingdom.Client.UI;
 
 public partial class FeedbackPanel : PanelContainer
 {

@@ -1,5 +1,6 @@
 using Godot;
 using Kingdom.Shared.Territory;
+using Kingdom.Client.UI;
 
 /// <summary>
 /// Flag badge that shows a player's emblem on a waving cloth, with a

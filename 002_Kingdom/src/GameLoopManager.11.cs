@@ -338,8 +338,6 @@ public partial class GameLoopManager : Node
 		_moveConfirmPanel.Visible = false;
 	}
 
-	public bool IsWorldMapView => _worldMapView != null && _worldMapView.Visible;
-
 	public void EnsureWorldMapView()
 	{
 		if (_worldMapView != null && !_worldMapView.Visible)

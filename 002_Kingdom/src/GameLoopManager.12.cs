@@ -3,8 +3,6 @@ using System;
 using System.Linq;
 using System.Text.Json;
 using Kingdom.Shared;
-using Kingdom.Shared.Models;
-using Kingdom.Shared.Server;
 
 public partial class GameLoopManager : Node
 {

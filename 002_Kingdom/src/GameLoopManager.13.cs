@@ -2,6 +2,7 @@ using Godot;
 using System.Collections.Generic;
 using System.Linq;
 using Kingdom.Shared.Alliances;
+using Kingdom.Client.UI;
 
 public partial class GameLoopManager
 {

@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading;
 using Kingdom;
 using Kingdom.Client.Content;
+using Kingdom.Client.UI;
 
 /// <summary>
 /// GameLoopManager handles the client-side web API call, login flow, and transitions to the city scene.

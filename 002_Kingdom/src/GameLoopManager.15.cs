@@ -502,7 +502,7 @@ public partial class GameLoopManager : Node
 
                 // Let the player decide whether to retry; never auto-exit the app.
                 if (await _contentUpdateScreen.PromptErrorActionAsync(
-                        result.ErrorCode ?? Kingdom.Shared.Content.ContentSecurityCode.TransportError,
+                        result.ErrorCode ?? Kingdom.Shared.Content.ContentSecurityCode.TRANSPORT_ERROR,
                         result.ErrorMessage ?? "Content update could not be completed."))
                 {
                     continue; // Re-try live.
@@ -523,7 +523,7 @@ public partial class GameLoopManager : Node
                 // Show the error panel for unexpected exceptions too, so the player
                 // has the same retry option as for a transport error.
                 if (await _contentUpdateScreen.PromptErrorActionAsync(
-                        Kingdom.Shared.Content.ContentSecurityCode.TransportError,
+                        Kingdom.Shared.Content.ContentSecurityCode.TRANSPORT_ERROR,
                         ex.Message))
                 {
                     continue;

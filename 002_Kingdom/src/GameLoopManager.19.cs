@@ -2,8 +2,6 @@ using Godot;
 using System;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Kingdom.Shared.Models;
-using KingdomClient;
 
 public partial class GameLoopManager : Node
 {

@@ -7,6 +7,7 @@ using Kingdom.Shared;
 using Kingdom.Shared.Alliances;
 using Kingdom.Shared.Territory;
 using Kingdom.Shared.Placement;
+using Environment = System.Environment;
 
 public partial class GameLoopManager : Node
 {

@@ -544,7 +544,7 @@ public partial class GameLoopManager : Node
     public bool IsTutorialInputLocked
         => _tutorialOverlay != null
            && (_tutorialOverlay.IsOfferVisible
-               || (_tutorialState == TutorialStates.InProgress && _tutorialOverlay.IsStepVisible));
+               || (_tutorialState == TutorialState.InProgress && _tutorialOverlay.IsStepVisible));
 
     public bool IsTutorialCameraLocked
     {
@@ -597,7 +597,7 @@ public partial class GameLoopManager : Node
 
         // The offer appears only once per session, and only after the first login state has
         // arrived, even though state updates keep coming.
-        if (_firstLoginStateReceived && _tutorialState == TutorialStates.NotStarted)
+        if (_firstLoginStateReceived && _tutorialState == TutorialState.NotOffered)
         {
             if (!_tutorialOfferScheduled)
             {
@@ -605,17 +605,17 @@ public partial class GameLoopManager : Node
                 _ = ShowTutorialOfferWhenReadyAsync();
             }
         }
-        else if (_tutorialState == TutorialStates.InProgress)
+        else if (_tutorialState == TutorialState.InProgress)
         {
             ShowCurrentTutorialStep();
         }
-        else if (_tutorialState == TutorialStates.Completed)
+        else if (_tutorialState == TutorialState.Completed)
         {
             _displayedTutorialStepId = null;
             _tutorialPhaseKey = null;
             _tutorialOverlay?.HideAll();
         }
-        else if (_tutorialState == TutorialStates.Skipped && _tutorialOverlay != null
+        else if (_tutorialState == TutorialState.Skipped && _tutorialOverlay != null
                  && _tutorialOverlay.IsStepVisible)
         {
             _displayedTutorialStepId = null;

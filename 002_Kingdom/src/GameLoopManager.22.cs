@@ -2,7 +2,6 @@ using Godot;
 using System;
 using Kingdom.Shared;
 using Kingdom.Shared.Tutorial;
-using Kingdom.Shared.Protocol;
 
 public partial class GameLoopManager : Node
 {
@@ -383,7 +382,7 @@ public partial class GameLoopManager : Node
 		_tutorialOverlay?.SetBusy(false);
 		if (resp.Success)
 		{
-			_tutorialState = resp.State;
+			_tutorialState = (TutorialState)resp.State;
 			_tutorialStepId = resp.StepId;
 			// Clearing the displayed step and phase keys makes a later restart redraw from
 			// scratch.
@@ -400,7 +399,7 @@ public partial class GameLoopManager : Node
 	private void NotifyTutorialCampBattleFinished(bool victory)
 	{
 		if (!victory) return;
-		if (_tutorialState == 1
+		if (_tutorialState == TutorialState.InProgress
 			&& string.Equals(_tutorialStepId, "attack_camp", StringComparison.Ordinal))
 		{
 			_ = AdvanceTutorialStepAsync(_tutorialStepId);
@@ -409,7 +408,7 @@ public partial class GameLoopManager : Node
 
 	private void OnTutorialNextPressed()
 	{
-		if (_tutorialState != 1
+		if (_tutorialState != TutorialState.InProgress
 			|| string.IsNullOrEmpty(_tutorialStepId))
 		{
 			return;
@@ -421,7 +420,7 @@ public partial class GameLoopManager : Node
 	{
 		// Skipped while an advance request is pending so the same step is not advanced twice.
 		if (_tutorialAdvanceInFlight) return;
-		if (_tutorialState != 1) return;
+		if (_tutorialState != TutorialState.InProgress) return;
 		if (string.IsNullOrEmpty(_tutorialStepId)) return;
 
 		BuildingType? expected = _tutorialStepId switch
@@ -505,17 +504,17 @@ public partial class GameLoopManager : Node
 			return;
 		}
 
-		_tutorialState = resp.State;
+		_tutorialState = (TutorialState)resp.State;
 		_tutorialStepId = resp.StepId;
 
-		// State 1 is the running tutorial, 3 is completed; any other state hides the overlay.
+		// InProgress shows the step, Completed the closing card; any other state hides the overlay.
 		// Auto-advance is deferred so it runs after the new step is shown.
-		if (_tutorialState == 1)
+		if (_tutorialState == TutorialState.InProgress)
 		{
 			ShowCurrentTutorialStep();
 			CallDeferred(nameof(TryAutoAdvanceTutorial));
 		}
-		else if (_tutorialState == 3)
+		else if (_tutorialState == TutorialState.Completed)
 		{
 			_displayedTutorialStepId = null;
 			_tutorialPhaseKey = null;

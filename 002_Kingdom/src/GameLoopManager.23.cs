@@ -1,4 +1,6 @@
 using Godot;
+using Kingdom.Client.Content;
+using Kingdom.Shared;
 using System;
 using System.Linq;
 using System.Net.Http;
@@ -11,7 +13,7 @@ public partial class GameLoopManager : Node
     /// <summary>
     /// Builds up frame time between ticks of the game loop.
     /// </summary>
-    private float _tickTimer;
+    private double _tickTimer;
 
     [ExportGroup("Chat Tab Unread Badge")]
     [Export]
@@ -25,17 +27,17 @@ public partial class GameLoopManager : Node
 
     [ExportGroup("Main Menu Panels")]
     [Export]
-    private Panel _contentUpdateScreen;
+    private ContentUpdateScreen _contentUpdateScreen;
 
     [Export]
-    private Panel _aboutModalPanel;
+    private AboutModalPanel _aboutModalPanel;
 
     /// <summary>Main menu version string — starts unchecked; opens About.</summary>
     [Export]
     private Button _loginVersionBtn;
 
     [Export]
-    private Panel _offlineBanner;
+    private PanelContainer _offlineBanner;
 
     [Export]
     private Label _offlineBannerLabel;
@@ -44,7 +46,7 @@ public partial class GameLoopManager : Node
     public bool IsInCapitalView { get; private set; }
 
     [Export]
-    private Node3D _capitalTerrain3D;
+    private CapitalTerrain3D _capitalTerrain3D;
 
     /// <summary>Enter Capital button — visible only in Capital banner mode.</summary>
     [Export]
@@ -52,7 +54,7 @@ public partial class GameLoopManager : Node
 
     /// <summary>Embedded Capital banner panel with mode-specific rows and button.</summary>
     [Export]
-    private Panel _capitalTopBanner;
+    private PanelContainer _capitalTopBanner;
 
     [Export]
     private Label _capitalBannerTitleLabel;
@@ -65,7 +67,7 @@ public partial class GameLoopManager : Node
 
     [ExportGroup("Capital Building Modal")]
     [Export]
-    private Panel _capitalBuildingModal;
+    private PanelContainer _capitalBuildingModal;
 
     [Export]
     private Label _capitalBuildingModalTitle;
@@ -76,39 +78,17 @@ public partial class GameLoopManager : Node
     [Export]
     private Button _capitalBuildingModalWallPostsBtn;
 
-    /// <summary>
-    /// Every resource starts at 90000 before any server state arrives, so the HUD shows these
-    /// values until the first update overwrites them.
-    /// </summary>
-    public float Food { get; private set; } = 90000;
-    public float Wood { get; private set; } = 90000;
-    public float Stone { get; private set; } = 90000;
-    public float Iron { get; private set; } = 90000;
-    public float Gold { get; private set; } = 90000;
-    public float Diamonds { get; private set; } = 90000;
-    public int AvailableTroops { get; private set; } = 10000;
-
-    // Military Roster
-    public int KnightsCount { get; private set; } = 222;
-    public int SpearmenCount { get; private set; } = 200;
-    public int CavalryCount { get; private set; } = 200;
-    public int BowmenCount { get; private set; } = 200;
-    public int MagesCount { get; private set; } = 100;
-    public int ScoutsCount { get; private set; } = 20;
-
     // Scout System Properties
-    public int ScoutLevel { get; private set; } = 0;
     public bool IsScoutUpgrading { get; private set; } = false;
     /// <summary>
-    /// Stored as a float time value, while RemainingScoutUpgradeSeconds keeps the whole-second
+    /// Stored as a time value in seconds, while RemainingScoutUpgradeSeconds keeps the whole-second
     /// countdown shown in the UI.
     /// </summary>
-    public float ScoutUpgradeEndTime { get; private set; } = 0;
+    public double ScoutUpgradeEndTime { get; private set; } = 0;
     public int RemainingScoutUpgradeSeconds { get; private set; } = 0;
-    public Godot.Vector2 PlayerCityCoord { get; private set; } = new Godot.Vector2(0, 0);
     
     [ExportGroup("City Defenses Panel")]
-    [Export] private Node _cityDefensesPanel;
+    [Export] private Panel _cityDefensesPanel;
     [Export] private Label _defensesGatesStatus;
     [Export] private Label _castleStatusLabel;
     [Export] private Button _repairCastleBtn;
@@ -122,7 +102,7 @@ public partial class GameLoopManager : Node
     [Export] private Button _defensesBtn;
     [Export] private Button _logoffBtn;
     [Export] private Button _guideBtn;
-    [Export] private Node _gameGuidePanel;
+    [Export] private Panel _gameGuidePanel;
     [Export] private Button _tabCastleBtn;
     [Export] private Button _tabWallsBtn;
     [Export] private Button _tabSiegeBtn;
@@ -132,39 +112,37 @@ public partial class GameLoopManager : Node
     [Export] private Button _closeGuideBtn;
     
     // Terrain 3D
-    [Export] private Node3D _terrain3D;
-    [Export] private Node3D _worldMapTerrain3D;
+    [Export] private CityTerrain3D _terrain3D;
+    [Export] private WorldMapTerrain3D _worldMapTerrain3D;
     [Export] private Camera3D _camera3D;
     /// <summary>Primary fixed camera for any 3D content. Serializes with legacy <c>_camera3D</c> so existing .tscn bindings survive.</summary>
     [Export]
     public Camera3D MainCamera3D { get => _camera3D; set => _camera3D = value; }
     [Export] private Node3D _sunLight;
-    [Export] private Node3D _landmarks3D;
-    [Export] private Node3D _wallsManager;
+    [Export] private City3DLandmarkLayer _landmarks3D;
+    [Export] private CityWallsManager _wallsManager;
 
     /// <summary>City-view tile terrain node (formerly <c>_terrain3D</c>; renamed for clarity, serialized name unchanged).</summary>
     [Export]
-    public Node3D CityTerrain3D { get => _terrain3D; set => _terrain3D = value; }
+    public CityTerrain3D CityTerrain3D { get => _terrain3D; set => _terrain3D = value; }
 
-    /// <summary>City-view input &amp; zoom state machine (MouseCameraController).</summary>
-    [Export] public MouseCameraController CityViewControl;
+    /// <summary>City-view control that CityMapCoords projects through in 2D; unset, it looks up the "CityView" node.</summary>
+    [Export] public Control CityViewControl;
 
     /// <summary>World map tile terrain node (formerly <c>_worldMapTerrain3D</c>; renamed for clarity, serialized name unchanged).</summary>
     [Export]
-    public Node3D WorldTerrain3D { get => _worldMapTerrain3D; set => _worldMapTerrain3D = value; }
+    public WorldMapTerrain3D WorldTerrain3D { get => _worldMapTerrain3D; set => _worldMapTerrain3D = value; }
 
     /// <summary>Wall yield/overhang manager (formerly <c>_wallsManager</c>; renamed for clarity, serialized name unchanged).</summary>
     [Export]
-    public Node3D WallsManager { get => _wallsManager; set => _wallsManager = value; }
+    public CityWallsManager WallsManager { get => _wallsManager; set => _wallsManager = value; }
 
-    /// <summary>Primary 2D camera. Serializes with legacy <c>_debugOverlay</c>.</summary>
+    /// <summary>Primary 2D camera: the "Camera2D" child, held in <c>_camera</c>.</summary>
     [Export]
-    public Camera2D Camera2D
+    public CityCamera Camera2D
     {
-        // Camera2D reads and writes the _debugOverlay field, so assigning either one in the scene
-        // or in code replaces the same camera; there is only one backing Camera2D.
-        get => _debugOverlay;
-        set => _debugOverlay = value;
+        get => _camera;
+        set => _camera = value;
     }
 
     [Export] private Panel _wallModalPanel;
@@ -178,24 +156,18 @@ public partial class GameLoopManager : Node
     [Export] private Button _wallRepairBtn;
     [Export] private Button _wallModalCloseBtn;
 
-    [Export] private ColorRect _gateNorthBtn;
-    [Export] private ColorRect _gateSouthBtn;
-    [Export] private ColorRect _gateEastBtn;
-    [Export] private ColorRect _gateWestBtn;
+    [Export] private Button _gateNorthBtn;
+    [Export] private Button _gateSouthBtn;
+    [Export] private Button _gateEastBtn;
+    [Export] private Button _gateWestBtn;
 
     [Export] private VBoxContainer _wallTowersVBox;
 
     [Export] private Label _wallScoutDefenseSummaryLabel;
 
-    /// <summary>
-    /// Only 1 to 3 are meaningful; the layer buttons map to these values, and other values match no
-    /// wall.
-    /// </summary>
-    private int _selectedWallLayer = 1; // 1 = Outer, 2 = Middle, 3 = Inner
-
     // Wall Building System
     [Export] private Button _buildWallsBtn;
-    [Export] private Node _wallBuilderHud;
+    [Export] private PanelContainer _wallBuilderHud;
     [Export] private Button _toolWallBtn;
     [Export] private Button _toolGateBtn;
     [Export] private Button _toolInspectBtn;
@@ -210,10 +182,10 @@ public partial class GameLoopManager : Node
 
     // Admin Tools
     [Export] private Button _adminMenuBtn;
-    [Export] private Node _adminMenuPanel;
-    [Export] private CheckButton _instantLevelToggle;
-    [Export] private CheckButton _instantTrainToggle;
-    [Export] private CheckButton _infiniteResourcesToggle;
+    [Export] private Panel _adminMenuPanel;
+    [Export] private CheckBox _instantLevelToggle;
+    [Export] private CheckBox _instantTrainToggle;
+    [Export] private CheckBox _infiniteResourcesToggle;
     [Export] private Label _adminStatusLabel;
     [Export] private Label _adminSelectedBuildingLabel;
     [Export] private Button _adminMenuCloseBtn;
@@ -228,10 +200,6 @@ public partial class GameLoopManager : Node
     [Export] private Label _systemDropdownTitle;
     [Export] private HSeparator _systemDropdownSeparator;
     [Export] private Button _systemDropdownLogoffBtn;
-    /// <summary>
-    /// The system dropdown is never laid out narrower than this, in pixels.
-    /// </summary>
-    [Export] private float _systemDropdownMinWidth = 320f;
     /// <summary>
     /// Makes sure the viewport resize handler is connected only once.
     /// </summary>
@@ -258,17 +226,13 @@ public partial class GameLoopManager : Node
     [Export] private Button _starwardensBtn;
 
     // Roster Elements
-    [Export] private Node _rosterPanel;             
-    [Export] private Node _heroDetailPanel;         
-    [Export] private Node _wallDefensePanel;
+    [Export] private RosterPanel _rosterPanel;             
+    [Export] private HeroDetailPanel _heroDetailPanel;         
+    [Export] private WallDefensePanel _wallDefensePanel;
     [Export] private Button _summonBtn;            
-    [Export] private Panel _summonPanel;
-    [Export] private Panel _campPreviewPanel;
+    [Export] private SummonPanel _summonPanel;
+    [Export] private CampPreviewPanel _campPreviewPanel;
     [Export] private Label _nodeActionErrorLabel;
-    /// <summary>
-    /// Zero means no camp attack is pending.
-    /// </summary>
-    int _pendingCampAttackTargetId = 0;
 
     // Global Stamina system HUD bindings
     [Export] private Control _staminaHudBox;
@@ -292,41 +256,30 @@ public partial class GameLoopManager : Node
     // Battle Reports UI
     [Export] private Button _battleReportsBtn;
     [Export] private Label _battleReportsUnreadBadge;
-    [Export] private Panel _battleReportListPanel;
-    [Export] private Panel _battleReportDetailPanel;
-    [Export] private Panel _allianceHubPanel;
-    [Export] private Panel _questBoardPanel;
-    [Export] private Panel _feedbackPanel;
+    [Export] private BattleReportListPanel _battleReportListPanel;
+    [Export] private BattleReportDetailPanel _battleReportDetailPanel;
+    [Export] private AllianceHubPanel _allianceHubPanel;
+    [Export] private QuestBoardPanel _questBoardPanel;
+    [Export] private FeedbackPanel _feedbackPanel;
     [Export] private Button _allianceHudBtn;
     [Export] private Button _dispatchesHudBtn;           // labeled "General Mailbox" (id kept for .tscn compat)
     [Export] private Label _dispatchesUnreadBadge;       // numeric badge reused for unread general mailbox
     /// <summary>
-    /// Drives the urgent dispatches popup. The first login state flag below lets the first server
-    /// snapshot be handled differently from later updates.
+    /// Drives the urgent dispatches popup.
     /// </summary>
     private bool _hasUrgentDispatches = false;
-    private bool _firstLoginStateReceived = false;
-    [Export] private Panel _urgentDispatchesPopup;
+    [Export] private PanelContainer _urgentDispatchesPopup;
     [Export] private Button _threatHudBtn;
     [Export] private Label _allianceUnreadBadge;         // "Alliance" red count badge.
     [Export] private Button _tabAllianceChatBtn;
     [Export] private ScrollContainer _allianceChatScroll;
     [Export] private VBoxContainer _allianceChatMessagesVBox;
-    [Export] private Panel _allianceChatPinnedStrip;     // sticky Pinned strip in system tab.
+    [Export] private PanelContainer _allianceChatPinnedStrip;     // sticky Pinned strip in system tab.
     [Export] private Label _allianceChatPinnedLabel;
-    /// <summary>
-    /// Holds "global", "alliance", or "private:" followed by the other account id. Code that tells
-    /// the channels apart depends on that exact prefix form.
-    /// </summary>
-    private string _activeChatChannel = "global"; // global, alliance, private:<other_account_id>
-    [Export] private Panel _campReturnToastPanel;
+    [Export] private PanelContainer _campReturnToastPanel;
     [Export] private Label _campReturnToastLabel;
     [Export] private Button _campReturnToastViewBtn;
-    /// <summary>
-    /// Empty until a camp march is dispatched. The camp return toast uses it to name the camp.
-    /// </summary>
-    private string _lastDispatchedCampName = "";
-    [Export] private Panel _incursionToastPanel;
+    [Export] private PanelContainer _incursionToastPanel;
     [Export] private Label _incursionToastLabel;
     [Export] private Button _incursionToastReinforceBtn;
     [Export] private Button _incursionToastInterceptBtn;
@@ -355,21 +308,20 @@ public partial class GameLoopManager : Node
     [Export] private VBoxContainer _buildMenuContentVBox;
     private bool _isPlacingNew = false;
     /// <summary>
-    /// Minus one means no building type is selected for placement. It only matters while
-    /// _isPlacingNew is true.
+    /// The building type being placed. It only matters while _isPlacingNew is true.
     /// </summary>
-    private int _placingType = -1;
+    private BuildingType _placingType;
 
     // Chat System
     [Export] private Panel _chatPanel;
     [Export] private Button _chatToggleBtn;
-    [Export] private PanelContainer _chatBox;
+    [Export] private RichTextLabel _chatBox;
     [Export] private ScrollContainer _chatScroll;
     [Export] private VBoxContainer _chatMessagesVBox;
     [Export] private LineEdit _chatInput;
     [Export] private Button _sendChatBtn;
     [Export] private HBoxContainer _chatInputHBox;
-    [Export] private ScrollContainer _systemLogBox;
+    [Export] private RichTextLabel _systemLogBox;
     [Export] private Button _tabChatBtn;
     [Export] private Button _tabLogBtn;
 
@@ -378,47 +330,28 @@ public partial class GameLoopManager : Node
     [Export] private Button _darkRealmBtn;
     [Export] private Button _mapLegendBtn;
     private Control _mapLegendPanel;
-    /// <summary>
-    /// This looks up the node by path every time it is read. It is null until _mapLegendPanel is
-    /// set, or if the child is missing, so callers must check for null.
-    /// </summary>
-    private VBoxContainer _mapLegendContentVBox => _mapLegendPanel?.GetNodeOrNull<VBoxContainer>("_mapLegendContentVBox");
-    /// <summary>
-    /// This walks a fixed node path under the dropdown panel on every access. If that hierarchy
-    /// changes, the lookup returns null instead of throwing, so any rename has to be made here as
-    /// well.
-    /// </summary>
-    private CheckButton _menuColorblindCheck => _systemDropdownPanel?.GetNodeOrNull<VBoxContainer>("Margin/ScrollVBox/_systemMenuScroll/_systemMenuItems/_systemMenuOptions")?.GetNodeOrNull<CheckButton>("ColorblindCheck");
-    private CheckButton _menuReduceEffectsCheck => _systemDropdownPanel?.GetNodeOrNull<VBoxContainer>("Margin/ScrollVBox/_systemMenuScroll/_systemMenuItems/_systemMenuOptions")?.GetNodeOrNull<CheckButton>("ReduceEffectsCheck");
-    /// <summary>
-    /// This path skips the _systemMenuItems level that the two checks above use. It only resolves
-    /// if ShieldReinforceOptOutCheck really sits at that shallower depth.
-    /// </summary>
-    private CheckButton _menuAutoReinforceOptOutCheck => _systemDropdownPanel?.GetNodeOrNull<VBoxContainer>("Margin/ScrollVBox/_systemMenuScroll/_systemMenuOptions")?.GetNodeOrNull<CheckButton>("ShieldReinforceOptOutCheck");
+    private VBoxContainer _mapLegendContentVBox;
+    private CheckBox _menuColorblindCheck;
+    private CheckBox _menuReduceEffectsCheck;
+    private CheckBox _menuAutoReinforceOptOutCheck;
     [Export] private Button _zoomInBtn;
     [Export] private Button _zoomOutBtn;
     [Export] private Button _rerollTerrainBtn;
     /// <summary>
-    /// This field is the storage behind the public Camera2D property. Renaming it would drop the
-    /// camera binding already saved in existing scenes.
+    /// The F3 debug overlay that _Ready creates on the CanvasLayer.
     /// </summary>
-    [Export] private Camera2D _debugOverlay;
-    [Export] private Node3D _footprintMarker3D;
+    [Export] private CityMapDebugOverlay _debugOverlay;
+    [Export] private MeshInstance3D _footprintMarker3D;
     [Export] private StandardMaterial3D _footprintMarkerMat;
     private bool _movingSlotOutsideBounds;
-    /// <summary>
-    /// Minus one is below any real zoom, so the first check always counts as a change and the flag
-    /// level of detail is applied once.
-    /// </summary>
-    private float _lastWorldFlagLodZoom = -1f;
     [Export] private Panel _loginPanel;
-    [Export] private ColorRect _loginBackdrop;
-    [Export] private LineEdit _serverInput;
+    [Export] private Control _loginBackdrop;
+    [Export] private OptionButton _serverInput;
     [Export] private LineEdit _usernameInput;
     [Export] private LineEdit _passwordInput;
     [Export] private LineEdit _displayNameInput;
     [Export] private LineEdit _twoFactorInput;
-    [Export] private CheckButton _savePasswordCheck;
+    [Export] private CheckBox _savePasswordCheck;
     [Export] private Button _loginBtn;
     [Export] private Button _registerBtn;
     [Export] private Label _authStatusLabel;
@@ -426,7 +359,7 @@ public partial class GameLoopManager : Node
     [Export] private Label _reportTitle;
     [Export] private Label _reportDetails;
     [Export] private Button _closeReportBtn;
-    [Export] private Panel _nodeActionPanel;
+    [Export] private PanelContainer _nodeActionPanel;
     [Export] private Label _nodeTitleLabel;
     [Export] private Label _nodeDetailsLabel;
     [Export] private Label _nodeTroopCountLabel;
@@ -447,20 +380,20 @@ public partial class GameLoopManager : Node
     [Export] private Label _multiTroopTotalLabel;
     
     // Core 2D/3D Views
-    [Export] private Node3D _cityView;
+    [Export] private Control _cityView;
     [Export] private Node2D _worldMapView;
     [Export] private Button _switchViewBtn;
     [Export] private Label _eventLogLabel;
     [Export] private Label _coordLabel; 
-    [Export] private Node _worldMapRenderer;
+    [Export] private WorldMapRenderer _worldMapRenderer;
     
     [Export] private Node _nodesContainer;
-    [Export] private Camera2D _camera;
-    [Export] private Node _marchController;
-    [Export] private Node _marchHeroPicker;
+    [Export] private CityCamera _camera;
+    [Export] private MarchController _marchController;
+    [Export] private MarchHeroPicker _marchHeroPicker;
 
-    private Node2D _selectedSlot = null;
-    private Node2D _movingSlot = null;
+    private BuildingSlot _selectedSlot = null;
+    private BuildingSlot _movingSlot = null;
     /// <summary>
     /// The slot's position before a move started, used to put it back when the move is cancelled or
     /// refused.
@@ -484,7 +417,7 @@ public partial class GameLoopManager : Node
     /// </summary>
     private int _loginCheckGeneration;
 
-    [Export] private Panel _clientUpdateModal;
+    [Export] private PanelContainer _clientUpdateModal;
     [Export] private Label _clientUpdateCountdownLabel;
     [Export] private Button _clientUpdateNowBtn;
     [Export] private Godot.Timer _clientUpdateTimer;
@@ -499,7 +432,7 @@ public partial class GameLoopManager : Node
     /// </summary>
     private bool _clientUpdateHandoffInProgress;
     [Export] private Button _menuCheckUpdatesBtn;
-    [Export] private Panel _updateCheckModal;
+    [Export] private PanelContainer _updateCheckModal;
     [Export] private Label _updateCheckTitle;
     [Export] private Label _updateCheckMessage;
     [Export] private Button _updateCheckPrimaryBtn;
@@ -512,7 +445,7 @@ public partial class GameLoopManager : Node
     private string _lastKnownServerVersion = "";
 
     [ExportCategory("Action toast")]
-    [Export] private Panel _actionToastPanel;
+    [Export] private PanelContainer _actionToastPanel;
     [Export] private Label _actionToastLabel;
     [Export] private StyleBox _actionToastErrorStyle;
     [Export] private StyleBox _actionToastSuccessStyle;
@@ -526,9 +459,9 @@ public partial class GameLoopManager : Node
 
     // ===== Tutorial / onboarding =====
     [ExportCategory("Tutorial")]
-    [Export] private ColorRect _tutorialOverlay;
+    [Export] private TutorialOverlay _tutorialOverlay;
 
-    [Export] private int _tutorialState;
+    [Export] private Kingdom.Shared.Tutorial.TutorialState _tutorialState;
 
     // The step id currently rendered in the card.
     private string _tutorialStepId = "";
@@ -554,14 +487,4 @@ public partial class GameLoopManager : Node
     private bool _tutorialOfferScheduled = false;
 
     private bool _tutorialSessionActive = false;
-
-    /// <summary>
-    /// While true, normal gameplay input should be ignored so the player follows the tutorial step.
-    /// </summary>
-    public bool IsTutorialInputLocked { get; private set; }
-
-    /// <summary>
-    /// While true, camera pan and zoom are held so a highlighted target stays in view.
-    /// </summary>
-    public bool IsTutorialCameraLocked { get; private set; }
 }

@@ -3,7 +3,6 @@ using System;
 using System.Threading.Tasks;
 using Kingdom.Shared;
 using Kingdom.Shared.Alliances;
-using Kingdom.Shared.Protocol;
 using Kingdom.Shared.Heroes;
 using Kingdom.Shared.Capital;
 using System.Collections.Concurrent;

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Kingdom.Client.World;
 
 public partial class GameLoopManager : Node
 {

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Kingdom.Shared;
 using Kingdom.Shared.Alliances;
 using Kingdom.Shared.DarkRealm;
+using Kingdom.Client.World;
 
 public partial class GameLoopManager : Node
 {
@@ -342,8 +343,8 @@ public partial class GameLoopManager : Node
 
         var detail = NetworkClient.Instance?.MyAllianceDetail;
         var threat = NetworkClient.Instance?.CurrentAllianceThreat;
-        var myRank = detail?.Me?.Rank ?? AllianceRank.Member;
-        bool isAdminRank = myRank == AllianceRank.LeaderStrategist || myRank == AllianceRank.Marshal;
+        var myRank = detail?.Me?.Rank ?? AllianceRank.Squire;
+        bool isAdminRank = myRank == AllianceRank.King || myRank == AllianceRank.Marshal;
 
         if (detail == null || detail.Summary.Id <= 0 || !isAdminRank || threat == null || threat.AllianceId <= 0)
         {

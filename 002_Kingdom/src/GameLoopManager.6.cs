@@ -5,9 +5,8 @@ using System.Threading.Tasks;
 using Kingdom.Shared;
 using System.Linq;
 using System;
-using Kingdom.Shared.Combat;
 using Kingdom.Shared.DarkRealm;
-using Kingdom.Shared.Updates;
+using Kingdom.Client.World;
 
 public partial class GameLoopManager : Node
 {

@@ -1,13 +1,16 @@
 using Godot;
-using Kingdom.Client.Autoplay;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Kingdom.Shared;
+using Kingdom.Client.UI;
 
 /// <summary>Main client UI/game loop; partial class splits networking, UI, autoplay, and HUD logic.</summary>
 public partial class GameLoopManager : Node
 {
+    // Saved login, kept beside GameSettings' user://settings.cfg.
+    private const string AuthConfigPath = "user://auth.cfg";
+
     /// <summary>
     /// Load saved server, username, and optional password from the auth config file into the login UI.
     /// </summary>

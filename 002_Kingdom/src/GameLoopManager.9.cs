@@ -9,20 +9,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Kingdom.Shared;
-using Kingdom.Shared.PlayerStatus;
-using Kingdom.Shared.Auth;
-using Kingdom.Shared.Boosts;
-using Kingdom.Shared.Constants;
 using Kingdom.Shared.Capital;
-using Kingdom.Shared.Enums;
-using Kingdom.Shared.Events;
-using Kingdom.Shared.Buildings;
 using Kingdom.Shared.Heroes;
-using Kingdom.Shared.Marches;
-using Kingdom.Shared.Monsters;
-using Kingdom.Shared.Pets;
 using Kingdom.Shared.Quests;
-using Kingdom.Shared.Troops;
 using System.Text.Json;
 
 public partial class GameLoopManager : Node

@@ -2,6 +2,7 @@ using Godot;
 using System;
 using System.Linq;
 using Kingdom.Shared;
+using Kingdom.Client.Simulation;
 
 /// <summary>
 /// Master game loop controller. Attached to the root GameRoot node.

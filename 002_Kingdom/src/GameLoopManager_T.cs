@@ -2,6 +2,7 @@ using Godot;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using Kingdom.Shared;
+using Kingdom.Shared.Tutorial;
 
 public partial class GameLoopManager : Node
 {
@@ -26,7 +27,7 @@ public partial class GameLoopManager : Node
 			// during the delays.
 			if (_tutorialSessionActive
 				&& !(_loginPanel != null && _loginPanel.Visible)
-				&& _tutorialState == TutorialState.None)
+				&& _tutorialState == TutorialState.NotOffered)
 			{
 				_tutorialOverlay?.ShowOffer();
 			}

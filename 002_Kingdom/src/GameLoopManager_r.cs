@@ -1,12 +1,6 @@
 using Godot;
 using System;
 using Kingdom.Shared;
-using Kingdom.Shared.Protocol;
-using Kingdom.Shared.World;
-using Kingdom.Shared.Pvp;
-using Kingdom.Shared.Ranks;
-using Kingdom.Shared.Guild;
-using Kingdom.Shared.Events;
 using Kingdom.Shared.Heroes;
 using Kingdom.Shared.Capital;
 

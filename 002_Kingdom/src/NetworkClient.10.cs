@@ -11,6 +11,8 @@ using System.Collections.Generic;
 using Kingdom.Shared;
 using Kingdom.Shared.Heroes;
 using Kingdom.Shared.Versioning;
+using Kingdom.Client.World;
+using HttpClient = System.Net.Http.HttpClient;
 
 public partial class NetworkClient : Node
 {
@@ -26,7 +28,6 @@ public partial class NetworkClient : Node
     public string DisplayName { get; private set; } = string.Empty;
     public string Role { get; private set; } = "Player";
     public List<string> Permissions { get; private set; } = new();
-    public string LastClientUpdateCheckFailure { get; private set; } = string.Empty;
 
     public record VerifiedClientUpdateInfo(
         ClientUpdateCheckResponse Response,
@@ -37,32 +38,6 @@ public partial class NetworkClient : Node
     private TimeSpan _serverTimeOffset = TimeSpan.Zero;
     private readonly Dictionary<int, ClientBattleReportDetail> _reportDetailCache = new();
     private readonly HashSet<int> _locallyReadReportIds = new();
-
-    /// <summary>
-    /// Setting the URL also starts the web socket, so the socket uses the new address.
-    /// </summary>
-    public void SetServerUrl(string url)
-    {
-        ServerUrl = url;
-        StartWebSocket();
-    }
-
-    /// <summary>
-    /// Features are checked in order, and the first match wins. A platform that matches none
-    /// reports "unknown".
-    /// </summary>
-    private static string GetCurrentOs()
-    {
-        if (OS.HasFeature("windows")) return "windows";
-        if (OS.HasFeature("linux")) return "linux";
-        if (OS.HasFeature("macos")) return "macos";
-        return "unknown";
-    }
-
-    public bool HasPermission(string permission)
-    {
-        return Permissions.Contains(permission);
-    }
 
     /// <summary>
     /// Never throws. Any failure comes back as a response with Success false, and its code and
@@ -178,19 +153,5 @@ public partial class NetworkClient : Node
             RecordHeroApiError("/api/summon", "NETWORK_ERROR", ex.Message);
             return new SummonResponse { Success = false, Message = ex.Message };
         }
-    }
-
-    private void ClearHeroApiError()
-    {
-        LastHeroErrorCode = string.Empty;
-        LastHeroErrorMessage = string.Empty;
-    }
-
-    private void RecordHeroApiError(string path, string code, string? message)
-    {
-        LastHeroErrorCode = code;
-        // A null message is stored as empty, so the public error properties never hold null.
-        LastHeroErrorMessage = message ?? string.Empty;
-        GD.PushWarning($"[NetworkClient] {path} → {code}: {message ?? ""}");
     }
 }

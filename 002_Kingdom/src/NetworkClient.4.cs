@@ -10,6 +10,7 @@ using Kingdom.Shared.Camps;
 using Kingdom.Shared;
 using System.Linq;
 using Kingdom.Shared.DarkRealm;
+using Kingdom.Client.World;
 
 public partial class NetworkClient : Node
 {

@@ -5,6 +5,7 @@ using Godot;
 using Kingdom.Shared;
 using Kingdom.Shared.Camps;
 using Kingdom.Shared.Heroes;
+using Kingdom.Client.World;
 
 public partial class NetworkClient : Node
 {

@@ -8,24 +8,8 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using Kingdom.Shared;
-using Kingdom.Shared.Sync;
 using Kingdom.Shared.Heroes;
-using Kingdom.Shared.Battle;
-using Kingdom.Shared.Building;
-using Kingdom.Shared.Training;
-using Kingdom.Shared.Research;
-using Kingdom.Shared.Chat;
-using Kingdom.Shared.Alliance;
-using Kingdom.Shared.Recruitment;
-using Kingdom.Shared.Tasks;
-using FriendDto = Kingdom.Shared.Friends.FriendDto;
-using CalendarStateDto = Kingdom.Shared.Tasks.CalendarStateDto;
-using CalendarEventDto = Kingdom.Shared.Tasks.CalendarEventDto;
-using Kingdom.Shared.Dragon;
-using Kingdom.Shared.Rankings;
-using Kingdom.Shared.Store;
-using Kingdom.Shared.Dungeon;
-using Kingdom.Shared.Battle.Boss;
+using Kingdom.Client.World;
 
 public partial class NetworkClient : Node
 {

@@ -249,14 +249,6 @@ public partial class NetworkClient : Node
     public string LastClientUpdateCheckFailure { get; private set; }
 
     /// <summary>
-    /// Result of <see cref="CheckClientUpdateAsync"/>: the server's check response and the
-    /// verified release manifest (null when no release is published).
-    /// </summary>
-    public sealed record VerifiedClientUpdateInfo(
-        ClientUpdateCheckResponse Check,
-        ClientReleaseManifestDto Manifest);
-
-    /// <summary>
     /// GET <c>/api/client/manifest?platform=windows&amp;build=&lt;our build&gt;</c> and verify the
     /// signed release against the trusted-key/revocation state. Returns null on any error,
     /// non-success status, or verification failure; never throws.

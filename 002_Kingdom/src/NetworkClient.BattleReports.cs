@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
 using Kingdom.Shared.Camps;
+using Kingdom.Client.World;
 
 public partial class NetworkClient
 {

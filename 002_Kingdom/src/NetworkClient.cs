@@ -11,34 +11,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Linq;
-using Kingdom.Shared.Accounts;
-using Kingdom.Shared.Battle;
-using Kingdom.Shared.Characters;
-using Kingdom.Shared.Expeditions;
 using Kingdom.Shared.Alliances;
-using Kingdom.Shared.Combat;
-using Kingdom.Shared.Intelligence;
-using Kingdom.Shared.World;
-using Kingdom.Shared.Buildings;
 using Kingdom.Shared.Quests;
-using Kingdom.Shared.Shops;
-using Kingdom.Shared.Summonings;
-using Kingdom.Shared.Items;
-using Kingdom.Shared.Leaderboard;
-using Kingdom.Shared.Equipment;
-using Kingdom.Shared.Building;
-using Kingdom.Shared.Reports;
-using Kingdom.Shared.Tiles;
-using Kingdom.Shared.Armies;
-using Kingdom.Shared.Museum;
-using Kingdom.Shared.Chests;
-using Kingdom.Shared.Exploration;
-using Kingdom.Shared.RichAdjustment;
-using Kingdom.Shared.Lobby;
-using Kingdom.Shared.Tavern;
 using Kingdom.Shared.Capital;
 using Kingdom.Shared.DarkRealm;
-using Kingdom.Shared.Festivals;
 
 public partial class NetworkClient : Node
 {

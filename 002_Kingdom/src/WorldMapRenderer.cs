@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Godot;
 using Kingdom.Shared;
 using Kingdom.Shared.Territory;
+using Kingdom.Client.UI;
 
 [Tool]
 public partial class WorldMapRenderer : Node2D

@@ -3,6 +3,7 @@ using Godot;
 using System.Collections.Generic;
 using Kingdom.Shared;
 using Kingdom.Shared.Territory;
+using Kingdom.Client.UI;
 
 public partial class WorldMapTerrain3D : Node3D
 {

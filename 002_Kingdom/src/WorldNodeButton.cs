@@ -4,6 +4,7 @@ using Kingdom.Shared;
 using Kingdom.Shared.Camps;
 using Kingdom.Shared.Capital;
 using Kingdom.Shared.Territory;
+using Kingdom.Client.UI;
 
 /// <summary>
 /// Map icon button for a world node: sprite, nameplate, markers and a clickable hit area.

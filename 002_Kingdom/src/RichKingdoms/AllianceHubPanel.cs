@@ -5,8 +5,6 @@ using Kingdom.Shared;
 using Kingdom.Shared.Alliances;
 using Kingdom.Shared.DarkRealm;
 
-namespace RichKingdoms;
-
 /// <summary>
 /// Sidebar Alliance Hub.
 /// </summary>
@@ -153,9 +151,9 @@ public partial class AllianceHubPanel : PanelContainer
         nameLbl.AddThemeColorOverride("font_color", new Color(1.0f, 0.90f, 0.45f, 1.0f));
         textVBox.AddChild(nameLbl);
 
-        // With no membership record the rank falls back to Lord and the roles to None, so the
+        // With no membership record the rank falls back to Squire and the roles to None, so the
         // stats line still renders.
-        var myRank = detail.Me?.Rank ?? AllianceRank.Lord;
+        var myRank = detail.Me?.Rank ?? AllianceRank.Squire;
         var myRoles = detail.Me?.Roles ?? AllianceRole.None;
         string myRoleBadge = AllianceDisplayNames.GetRankName(myRank);
         // The roles segment is left out entirely when no roles are set.

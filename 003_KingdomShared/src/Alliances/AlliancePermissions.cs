@@ -57,6 +57,9 @@ namespace Kingdom.Shared.Alliances
         BuyFromShop,
         JoinPveRally,
         StartCapitalProject,
+        ConfirmMarshalDiscipline,
+        FoundCapital,
+        ManageDawnCoalition,
     }
 
     /// <summary>
@@ -168,6 +171,11 @@ namespace Kingdom.Shared.Alliances
             dict[AllianceAction.BuyFromShop] = new AlliancePermissionRule(AllianceAction.BuyFromShop, AllianceRank.Squire, AllianceRole.None, false, null, null, 0, 0, 0, 0, "All alliance members", "buy items from the Alliance Shop");
             dict[AllianceAction.JoinPveRally] = new AlliancePermissionRule(AllianceAction.JoinPveRally, AllianceRank.Squire, AllianceRole.None, false, null, null, 0, 0, 0, 0, "All alliance members", "join PvE alliance rallies");
             dict[AllianceAction.StartCapitalProject] = new AlliancePermissionRule(AllianceAction.StartCapitalProject, AllianceRank.Marshal, AllianceRole.Castellan, false, null, null, 0, 0, 0, 0, "Only the King, Marshals, and the Castellan", "start Capital construction projects");
+            // A Marshal's penalty above MarshalMaxPenaltyWithoutConfirmPct waits for this.
+            dict[AllianceAction.ConfirmMarshalDiscipline] = new AlliancePermissionRule(AllianceAction.ConfirmMarshalDiscipline, AllianceRank.King, AllianceRole.None, true, null, null, 0, 0, 0, 0, "Only the King", "confirm or reject Marshal sanctions");
+            // Same rank test as CapitalRules.EvaluateFoundingRequirements.
+            dict[AllianceAction.FoundCapital] = new AlliancePermissionRule(AllianceAction.FoundCapital, AllianceRank.Marshal, AllianceRole.None, false, null, null, 0, 0, 0, 0, "Only the King and Marshals", "found or relocate the Alliance Capital");
+            dict[AllianceAction.ManageDawnCoalition] = new AlliancePermissionRule(AllianceAction.ManageDawnCoalition, AllianceRank.King, AllianceRole.None, false, null, null, 0, 0, 0, 0, "Only the King", "accept, invite to or leave a Dawn Coalition");
 
             _matrix = dict;
         }

@@ -36,7 +36,11 @@ public record CapitalGarrisonOverviewDto(
     int TrainingTier = 1,
     bool CanTrainOrHealLevies = false,
     int DispatchesLastHour = 0,
-    int MaxDispatchesPerHour = 6);
+    int MaxDispatchesPerHour = 6)
+{
+    /// <summary>Levy squads by type and tier with their condition, for the Training tab's squad cards and healing.</summary>
+    public List<LevyTroopHit> Levies { get; init; } = new();
+}
 
 /// <summary>
 /// Train one or more levy troops directly from the Capital Training tab.

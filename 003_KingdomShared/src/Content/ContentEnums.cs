@@ -30,6 +30,8 @@ public enum ContentStage
     Installing,
     Ready,
     Failed,
+    /// <summary>Runtime use of installed content by the client (decoding, reading).</summary>
+    Client,
 }
 
 public enum ContentStorageProviderKind
@@ -58,6 +60,10 @@ public enum ContentSecurityCode
     MAGIC_MISMATCH,
     DECODE_LIMIT,
     CACHE_TAMPER,
+    /// <summary>A signed catalog entry is malformed (pack id, url path, sizes, dependencies).</summary>
+    MANIFEST_INVALID,
+    /// <summary>Network or HTTP failure with no security cause.</summary>
+    TRANSPORT_ERROR,
 }
 
 public enum ContentOfflinePolicy

@@ -85,6 +85,7 @@ public class SummonRequest
 {
     public Guid RequestId { get; set; }
     public string BannerId { get; set; } = string.Empty;
+    public SummonType Type { get; set; } = SummonType.Gacha;
     /// <summary>
     /// Defaults to a single pull when the client leaves the count out.
     /// </summary>

@@ -326,10 +326,11 @@ public static class CacheIntegrity
                     sumSize += fInfo.Length;
 
                     // Full SHA-256 rehash on full rehash run, or for script/native files of required packs
+                    // (types off the allow-list, so their category is Disallowed)
                     var extCheck = ContentAllowList.CheckExtension(normRel);
-                    var isCritical = extCheck.Category == ContentAssetCategory.Lua || extCheck.Category == ContentAssetCategory.Native;
+                    var isCritical = extCheck.Category == ContentAssetCategory.Disallowed;
 
-                    // Outside full-rehash runs, only Lua and native files of Required packs are
+                    // Outside full-rehash runs, only script and native files of Required packs are
                     // hashed. Other files get only the existence and size checks, plus the
                     // total-size check after the loop.
                     if (runFullRehash || (entry.Priority == ContentPackPriority.Required && isCritical))

@@ -1,8 +1,13 @@
 namespace Kingdom.Client.Content;
 
+using System;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading;
+using System.Threading.Tasks;
 using Kingdom.Shared.Content;
 
 /// <summary>
@@ -44,12 +49,12 @@ public sealed class ContentDownloader
         // Invalid entries are rejected before any directory is created or a transfer slot is
         // taken.
         if (entry == null || string.IsNullOrWhiteSpace(entry.UrlPath))
-            return (false, ContentSecurityCode.RequestTampering, "Pack entry or UrlPath is empty.", 0, 0);
+            return (false, ContentSecurityCode.MANIFEST_INVALID, "Pack entry or UrlPath is empty.", 0, 0);
 
         if (!ManifestRules.IsValidPackUrlPath(entry.UrlPath))
             return (
                 false,
-                ContentSecurityCode.RequestTampering,
+                ContentSecurityCode.MANIFEST_INVALID,
                 $"Invalid pack UrlPath '{entry.UrlPath}'.",
                 0,
                 0);
@@ -64,7 +69,7 @@ public sealed class ContentDownloader
 
         var policy = ContentTransport.ValidateUrlPolicy(url);
         if (!policy.IsAllowed)
-            return (false, policy.SecurityCode ?? ContentSecurityCode.ForbiddenUrlPattern, policy.PlayerMessage ?? ContentDisplayNames.GetSecurityCodeMessage(policy.SecurityCode ?? ContentSecurityCode.ForbiddenUrlPattern), 0, 0);
+            return (false, policy.SecurityCode ?? ContentSecurityCode.TLS_PLAINTEXT_REFUSED, policy.PlayerMessage ?? ContentDisplayNames.GetSecurityCodeMessage(policy.SecurityCode ?? ContentSecurityCode.TLS_PLAINTEXT_REFUSED), 0, 0);
 
         var directory = Path.GetDirectoryName(destZipPath);
         if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
@@ -157,12 +162,12 @@ public sealed class ContentDownloader
                         if (simulatedEnd > entry.SizeBytes)
                         {
                             ContentTransport.QueueSecurityEvent(
-                                ContentSecurityCode.ResponseSizeExceeded,
+                                ContentSecurityCode.DECODE_LIMIT,
                                 $"Pack '{entry.PackId}' Content-Length ({simulatedEnd}) exceeds signed sizeBytes ({entry.SizeBytes}).",
                                 entry.PackId,
                                 entry.Version,
-                                ContentStage.DownloadingMissingPacks);
-                            return (false, ContentSecurityCode.ResponseSizeExceeded, ContentDisplayNames.GetSecurityCodeMessage(ContentSecurityCode.ResponseSizeExceeded), 0, totalStopwatch.ElapsedMilliseconds);
+                                ContentStage.Downloading);
+                            return (false, ContentSecurityCode.DECODE_LIMIT, ContentDisplayNames.GetSecurityCodeMessage(ContentSecurityCode.DECODE_LIMIT), 0, totalStopwatch.ElapsedMilliseconds);
                         }
                     }
 
@@ -194,12 +199,12 @@ public sealed class ContentDownloader
                                 target.Close();
                                 try { File.Delete(partPath); } catch { }
                                 ContentTransport.QueueSecurityEvent(
-                                    ContentSecurityCode.ResponseSizeExceeded,
+                                    ContentSecurityCode.DECODE_LIMIT,
                                     $"Pack '{entry.PackId}' stream exceeded signed sizeBytes ({entry.SizeBytes}). Aborted immediately.",
                                     entry.PackId,
                                     entry.Version,
-                                    ContentStage.DownloadingMissingPacks);
-                                return (false, ContentSecurityCode.ResponseSizeExceeded, ContentDisplayNames.GetSecurityCodeMessage(ContentSecurityCode.ResponseSizeExceeded), totalWritten, totalStopwatch.ElapsedMilliseconds);
+                                    ContentStage.Downloading);
+                                return (false, ContentSecurityCode.DECODE_LIMIT, ContentDisplayNames.GetSecurityCodeMessage(ContentSecurityCode.DECODE_LIMIT), totalWritten, totalStopwatch.ElapsedMilliseconds);
                             }
 
                             await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
@@ -234,7 +239,7 @@ public sealed class ContentDownloader
                     if (finalInfo.Length != entry.SizeBytes)
                     {
                         if (attempt >= MaxRetryAttempts)
-                            return (false, ContentSecurityCode.ResponseSizeExceeded, ContentDisplayNames.GetSecurityCodeMessage(ContentSecurityCode.ResponseSizeExceeded), finalInfo.Length, totalStopwatch.ElapsedMilliseconds);
+                            return (false, ContentSecurityCode.DECODE_LIMIT, ContentDisplayNames.GetSecurityCodeMessage(ContentSecurityCode.DECODE_LIMIT), finalInfo.Length, totalStopwatch.ElapsedMilliseconds);
                         await Task.Delay(ComputeBackoffWithJitterMs(attempt, null), cancellationToken).ConfigureAwait(false);
                         continue;
                     }

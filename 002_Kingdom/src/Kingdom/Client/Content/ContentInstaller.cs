@@ -10,6 +10,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Godot;
+using FileAccess = System.IO.FileAccess;
 
 namespace Kingdom.Client.Content;
 
@@ -118,7 +119,7 @@ public sealed class ContentInstaller
             if (isInstalled)
             {
                 alreadyInstalled.Add(pack);
-                EmitProgress(pack, ContentStage.Activated, pack.SizeBytes, pack.SizeBytes, 0, null);
+                EmitProgress(pack, ContentStage.Ready, pack.SizeBytes, pack.SizeBytes, 0, null);
             }
             else
             {
@@ -126,12 +127,12 @@ public sealed class ContentInstaller
                 if (pack.Priority == ContentPackPriority.Optional)
                 {
                     optionalDefer.Add(pack);
-                    EmitProgress(pack, ContentStage.Detected, 0, pack.SizeBytes, 0, null);
+                    EmitProgress(pack, ContentStage.Queued, 0, pack.SizeBytes, 0, null);
                 }
                 else
                 {
                     requiredDownload.Add(pack);
-                    EmitProgress(pack, ContentStage.Detected, 0, pack.SizeBytes, 0, null);
+                    EmitProgress(pack, ContentStage.Queued, 0, pack.SizeBytes, 0, null);
                 }
             }
         }
@@ -220,7 +221,7 @@ public sealed class ContentInstaller
                         DateTime.UtcNow,
                         pack.PackId,
                         pack.Version,
-                        ContentStage.Activated,
+                        ContentStage.Ready,
                         null,
                         Success: true,
                         BytesDownloaded: pack.SizeBytes,
@@ -264,7 +265,7 @@ public sealed class ContentInstaller
 
         // Reached only if every attempt neither returned nor failed on the final pass; in practice
         // the final attempt always returns inside the loop.
-        return new PackInstallResult(false, pack.PackId, pack.Version, false, false, ContentSecurityCode.W_Content_IntegrityMismatch, "Failed after retry.", null);
+        return new PackInstallResult(false, pack.PackId, pack.Version, false, false, ContentSecurityCode.HASH_MISMATCH, "Failed after retry.", null);
     }
 
     /// <summary>
@@ -283,12 +284,12 @@ public sealed class ContentInstaller
 
         try
         {
-            EmitProgress(pack, ContentStage.Validating, pack.SizeBytes, pack.SizeBytes, 0, null);
+            EmitProgress(pack, ContentStage.Verifying, pack.SizeBytes, pack.SizeBytes, 0, null);
 
             // 1. Verify physical ZIP exists
             if (!File.Exists(zipPath))
             {
-                return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.W_Content_IntegrityMismatch, "Downloaded ZIP file is missing.", rollbackOnFailure);
+                return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.HASH_MISMATCH, "Downloaded ZIP file is missing.", rollbackOnFailure);
             }
 
             var fileInfo = new FileInfo(zipPath);
@@ -296,7 +297,7 @@ public sealed class ContentInstaller
             // without loading it.
             if (fileInfo.Length != pack.SizeBytes)
             {
-                return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.W_Content_IntegrityMismatch, $"ZIP size ({fileInfo.Length}) does not match signed sizeBytes ({pack.SizeBytes}).", rollbackOnFailure);
+                return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.HASH_MISMATCH, $"ZIP size ({fileInfo.Length}) does not match signed sizeBytes ({pack.SizeBytes}).", rollbackOnFailure);
             }
 
             // The whole ZIP is held in memory once and reused for the hash, the inspection and the
@@ -306,7 +307,7 @@ public sealed class ContentInstaller
             string calculatedZipSha = ZipInspector.ComputeSha256Hex(zipBytes);
             if (!string.Equals(calculatedZipSha, pack.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
             {
-                return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.W_Content_IntegrityMismatch, $"ZIP SHA-256 ({calculatedZipSha}) does not match signed sha256 ({pack.Sha256}).", rollbackOnFailure);
+                return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.HASH_MISMATCH, $"ZIP SHA-256 ({calculatedZipSha}) does not match signed sha256 ({pack.Sha256}).", rollbackOnFailure);
             }
 
             // 2. Full ZIP Inspection (using expected pack.json SHA-256)
@@ -320,18 +321,18 @@ public sealed class ContentInstaller
 
             if (!inspection.IsValid || inspection.PackManifest == null)
             {
-                var code = inspection.SecurityCode ?? ContentSecurityCode.W_Content_MalformedPackDefinition;
+                var code = inspection.SecurityCode ?? ContentSecurityCode.ZIP_UNSAFE;
                 return HandleFailure(rootDir, zipPath, stagingDir, pack, code, inspection.Reason, rollbackOnFailure);
             }
 
             // Check limits
             if (inspection.FileCount != pack.FileCount || inspection.TotalUncompressedBytes != pack.UncompressedBytes)
             {
-                return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.W_Content_FileManifestMismatch, $"Inspected fileCount/uncompressedBytes ({inspection.FileCount}/{inspection.TotalUncompressedBytes}) do not match signed manifest ({pack.FileCount}/{pack.UncompressedBytes}).", rollbackOnFailure);
+                return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.FILESET_MISMATCH, $"Inspected fileCount/uncompressedBytes ({inspection.FileCount}/{inspection.TotalUncompressedBytes}) do not match signed manifest ({pack.FileCount}/{pack.UncompressedBytes}).", rollbackOnFailure);
             }
 
             // 3. Extract only after full validation passes
-            EmitProgress(pack, ContentStage.Extracting, pack.SizeBytes, pack.SizeBytes, 0, null);
+            EmitProgress(pack, ContentStage.Installing, pack.SizeBytes, pack.SizeBytes, 0, null);
 
             // Any leftover staging directory from an earlier attempt is removed so stale files
             // cannot mix with this extraction.
@@ -351,7 +352,7 @@ public sealed class ContentInstaller
                     // ValidateRelativePath unchanged.
                     if (!ZipInspector.ValidateRelativePath(entry.FullName, out var normPath, out var pathReason, 8, 200, stagingDir))
                     {
-                        return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.W_Content_MalformedPackDefinition, pathReason, rollbackOnFailure);
+                        return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.ZIP_UNSAFE, pathReason, rollbackOnFailure);
                     }
 
                     string destPath = Path.GetFullPath(Path.Combine(stagingDir, normPath.Replace('/', Path.DirectorySeparatorChar)));
@@ -377,7 +378,7 @@ public sealed class ContentInstaller
             string extractedPackPath = Path.Combine(stagingDir, "pack.json");
             if (!File.Exists(extractedPackPath))
             {
-                return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.W_Content_FileManifestMismatch, "Extracted staging directory is missing pack.json.", rollbackOnFailure);
+                return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.FILESET_MISMATCH, "Extracted staging directory is missing pack.json.", rollbackOnFailure);
             }
 
             byte[] extractedPackBytes = File.ReadAllBytes(extractedPackPath);
@@ -386,7 +387,7 @@ public sealed class ContentInstaller
             // inspected and what was written.
             if (!string.Equals(extractedPackSha, pack.FilesManifestSha256.Trim(), StringComparison.OrdinalIgnoreCase))
             {
-                return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.W_Content_IntegrityMismatch, "Extracted pack.json SHA-256 mismatch.", rollbackOnFailure);
+                return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.HASH_MISMATCH, "Extracted pack.json SHA-256 mismatch.", rollbackOnFailure);
             }
 
             // Verify each file's SHA-256 on disk
@@ -395,26 +396,26 @@ public sealed class ContentInstaller
                 string destPath = Path.GetFullPath(Path.Combine(stagingDir, fe.Path.Replace('/', Path.DirectorySeparatorChar)));
                 if (!File.Exists(destPath))
                 {
-                    return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.W_Content_FileManifestMismatch, $"Extracted file '{fe.Path}' missing on disk.", rollbackOnFailure);
+                    return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.FILESET_MISMATCH, $"Extracted file '{fe.Path}' missing on disk.", rollbackOnFailure);
                 }
 
                 byte[] fileBytes = File.ReadAllBytes(destPath);
                 if (fileBytes.Length != fe.SizeBytes)
                 {
-                    return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.W_Content_IntegrityMismatch, $"Extracted file '{fe.Path}' size mismatch.", rollbackOnFailure);
+                    return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.HASH_MISMATCH, $"Extracted file '{fe.Path}' size mismatch.", rollbackOnFailure);
                 }
 
                 string calcFileSha = ZipInspector.ComputeSha256Hex(fileBytes);
                 if (!string.Equals(calcFileSha, fe.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
-                    return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.W_Content_IntegrityMismatch, $"Extracted file '{fe.Path}' SHA-256 mismatch.", rollbackOnFailure);
+                    return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.HASH_MISMATCH, $"Extracted file '{fe.Path}' SHA-256 mismatch.", rollbackOnFailure);
                 }
 
                 // Allow-list guard
                 var alCheck = ContentAllowList.ValidateFile(fe.Path, fileBytes);
                 if (!alCheck.IsAllowed)
                 {
-                    return HandleFailure(rootDir, zipPath, stagingDir, pack, alCheck.SecurityCode ?? ContentSecurityCode.S_Content_MagicMismatch, $"Extracted file '{fe.Path}' failed magic-byte validation: {alCheck.Reason}", rollbackOnFailure);
+                    return HandleFailure(rootDir, zipPath, stagingDir, pack, alCheck.SecurityCode ?? ContentSecurityCode.MAGIC_MISMATCH, $"Extracted file '{fe.Path}' failed magic-byte validation: {alCheck.Reason}", rollbackOnFailure);
                 }
             }
 
@@ -440,7 +441,7 @@ public sealed class ContentInstaller
                 // Stage instead of activate
                 RecordStagedOptionalPackForNextLaunch(rootDir, newActiveEntry);
                 
-                EmitProgress(pack, ContentStage.Activated, pack.SizeBytes, pack.SizeBytes, 0, null);
+                EmitProgress(pack, ContentStage.Ready, pack.SizeBytes, pack.SizeBytes, 0, null);
                 
                 return new PackInstallResult(
                     Success: true,
@@ -481,7 +482,7 @@ public sealed class ContentInstaller
                 PruneOldPackVersions(rootDir, pack.PackId, pack.Version);
             }
 
-            EmitProgress(pack, ContentStage.Activated, pack.SizeBytes, pack.SizeBytes, 0, null);
+            EmitProgress(pack, ContentStage.Ready, pack.SizeBytes, pack.SizeBytes, 0, null);
 
             return new PackInstallResult(
                 Success: true,
@@ -492,7 +493,7 @@ public sealed class ContentInstaller
         }
         catch (Exception ex)
         {
-            return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.W_Content_MalformedPackDefinition, $"Installer exception: {ex.Message}", rollbackOnFailure);
+            return HandleFailure(rootDir, zipPath, stagingDir, pack, ContentSecurityCode.ZIP_UNSAFE, $"Installer exception: {ex.Message}", rollbackOnFailure);
         }
     }
 
@@ -759,7 +760,7 @@ public sealed class ContentInstaller
         {
             if (code.HasValue)
             {
-                ContentTransport.QueueSecurityEvent(code.Value, reason, packId, version, ContentStage.Validating, 0);
+                ContentTransport.QueueSecurityEvent(code.Value, reason, packId, version, ContentStage.Verifying, 0);
             }
 
             string quarantineDir = Path.Combine(rootDir, "quarantine");

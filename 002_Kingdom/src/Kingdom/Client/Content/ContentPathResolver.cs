@@ -26,7 +26,7 @@ namespace Kingdom.Client.Content
                     FallbackResPath: string.Empty,
                     HasVerifiedStreamedOverride: false,
                     StreamedPhysicalPath: null,
-                    SecurityCode: forbiddenCode ?? ContentSecurityCode.PathDecodeHasIllegalCharacters,
+                    SecurityCode: forbiddenCode ?? ContentSecurityCode.ZIP_UNSAFE,
                     ErrorReason: forbiddenError,
                     PackId: null,
                     PackVersion: null);

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Godot;
 using Kingdom.Shared.Content;
+using HttpClient = System.Net.Http.HttpClient;
 
 namespace Kingdom.Client.Content;
 
@@ -248,7 +249,7 @@ public static class ContentStreamingService
                 // must never block launch, since the bundled 320px art is the
                 // always-available fallback (ADR 0023 §2). Required-pack failure
                 // still aborts the launch.
-                if (pack.Priority == ContentPackPriority.Soft)
+                if (pack.Priority == ContentPackPriority.SoftRequired)
                 {
                     var reason = result.DiagnosticReason ?? result.PlayerMessage ?? "install failed";
                     GD.PushWarning($"[ContentStreaming] Soft pack {pack.PackId} failed: {reason}; using bundled art");

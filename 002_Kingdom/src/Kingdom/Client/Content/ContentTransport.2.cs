@@ -15,6 +15,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Godot;
 using Kingdom.Shared.Content;
+using Environment = System.Environment;
+using HttpClient = System.Net.Http.HttpClient;
+using X509Certificate = System.Security.Cryptography.X509Certificates.X509Certificate;
 
 namespace Kingdom.Client.Content;
 
@@ -143,7 +146,7 @@ public static class ContentTransport
         {
             // When the policy gives no code or message, these defaults fill in so the event and
             // exception are always populated.
-            var code = result.SecurityCode ?? ContentSecurityCode.InsecureUrlBlocked;
+            var code = result.SecurityCode ?? ContentSecurityCode.TLS_PLAINTEXT_REFUSED;
             var playerMsg = result.PlayerMessage ?? ContentDisplayNames.GetSecurityCodeMessage(code);
             var title = ContentDisplayNames.GetSecurityCodeTitle(code);
 
@@ -181,7 +184,7 @@ public static class ContentTransport
         if (!result.IsAllowed)
         {
             LastTlsPinFailure = result;
-            var code = result.SecurityCode ?? ContentSecurityCode.PinningFailure;
+            var code = result.SecurityCode ?? ContentSecurityCode.PIN_MISMATCH;
             var title = ContentDisplayNames.GetSecurityCodeTitle(code);
             var playerMsg = result.PlayerMessage ?? ContentDisplayNames.GetSecurityCodeMessage(code);
 

@@ -59,11 +59,11 @@ public sealed class ContentSecurityHttpHandler : DelegatingHandler
         catch (HttpRequestException ex) when (ContentTransport.LastTlsPinFailure is not null)
         {
             var info = ContentTransport.LastTlsPinFailure;
-            // Falls back to TlsChainInvalid and its display message when the recorded failure
+            // Falls back to PIN_MISMATCH and its display message when the recorded failure
             // lacks a code or player message.
             throw new ContentTransportSecurityException(
-                info.SecurityCode ?? ContentSecurityCode.TlsChainInvalid,
-                info.PlayerMessage ?? ContentDisplayNames.GetSecurityCodeMessage(ContentSecurityCode.TlsChainInvalid),
+                info.SecurityCode ?? ContentSecurityCode.PIN_MISMATCH,
+                info.PlayerMessage ?? ContentDisplayNames.GetSecurityCodeMessage(ContentSecurityCode.PIN_MISMATCH),
                 info.DiagnosticSummary,
                 ex);
         }

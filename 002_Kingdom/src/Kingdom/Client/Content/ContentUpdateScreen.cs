@@ -601,9 +601,9 @@ public sealed partial class ContentUpdateScreen : Panel
         row.Update(args);
 
         // Mobile cell updates
-        if (args.Stage == ContentStage.DownloadingHttp ||
+        if (args.Stage == ContentStage.Downloading ||
             args.Stage == ContentStage.Verifying ||
-            args.Stage == ContentStage.Extracting)
+            args.Stage == ContentStage.Installing)
         {
             string icon = ContentDisplayNames.GetStageIcon(args.Stage);
             string name = ContentDisplayNames.GetStageName(args.Stage);
@@ -617,11 +617,11 @@ public sealed partial class ContentUpdateScreen : Panel
 
         // Only non-soft failures open the retry dialog. Soft packs fail quietly and appear only in
         // the art summary line.
-        if (args.Stage == ContentStage.Failed && args.Priority != ContentPackPriority.Soft)
+        if (args.Stage == ContentStage.Failed && args.Priority != ContentPackPriority.SoftRequired)
         {
             _retryBtn.Visible = true;
-            var code = args.SecurityCode ?? ContentSecurityCode.StreamRejected;
-            string msg = args.PlayerErrorMessage ?? ContentDisplayNames.GetSecurityCodeMessage(args.SecurityCode ?? ContentSecurityCode.StreamRejected);
+            var code = args.SecurityCode ?? ContentSecurityCode.TRANSPORT_ERROR;
+            string msg = args.PlayerErrorMessage ?? ContentDisplayNames.GetSecurityCodeMessage(args.SecurityCode ?? ContentSecurityCode.TRANSPORT_ERROR);
             ShowErrorPanel(code, msg);
         }
     }
@@ -640,7 +640,7 @@ public sealed partial class ContentUpdateScreen : Panel
         {
             currentTransferred += kvp.Value.BytesTransferred;
             currentTotal += kvp.Value.TotalBytes;
-            if (kvp.Value.CurrentStage == ContentStage.StagedForLaunch)
+            if (kvp.Value.CurrentStage == ContentStage.Ready)
             {
                 readyCount++;
             }
@@ -739,7 +739,7 @@ public sealed partial class ContentUpdateScreen : Panel
                 continue;
             }
 
-            if (row.CurrentStage == ContentStage.Failed && row.Priority == ContentPackPriority.Soft)
+            if (row.CurrentStage == ContentStage.Failed && row.Priority == ContentPackPriority.SoftRequired)
             {
                 failed = true;
             }
@@ -751,7 +751,7 @@ public sealed partial class ContentUpdateScreen : Panel
 
             required++;
             bytes += row.TotalBytes;
-            if (row.CurrentStage == ContentStage.StagedForLaunch)
+            if (row.CurrentStage == ContentStage.Ready)
             {
                 installed++;
             }
@@ -1011,9 +1011,9 @@ public sealed partial class ContentUpdateScreen : Panel
 
             _stageLabel = new Label
             {
-                Text = $"{ContentDisplayNames.GetStageIcon(ContentStage.AwaitingCompatibleCatalog)} Queued",
+                Text = $"{ContentDisplayNames.GetStageIcon(ContentStage.Queued)} Queued",
                 CustomMinimumSize = new Vector2(110, 0),
-                TooltipText = ContentDisplayNames.GetStageTooltip(ContentStage.AwaitingCompatibleCatalog)
+                TooltipText = ContentDisplayNames.GetStageTooltip(ContentStage.Queued)
             };
             _stageLabel.AddThemeFontSizeOverride("font_size", 12);
             hbox.AddChild(_stageLabel);
@@ -1053,14 +1053,13 @@ public sealed partial class ContentUpdateScreen : Panel
         /// <summary>
         /// RequiredInstallThisSession only ever becomes true. A pack counts as being installed this
         /// session once it has reported any active or failed stage, even if it later reaches
-        /// StagedForLaunch.
+        /// Ready.
         /// </summary>
         public void Update(PackProgressEventArgs args)
         {
-            if (args.Stage == ContentStage.AwaitingCompatibleCatalog ||
-                args.Stage == ContentStage.DownloadingHttp ||
+            if (args.Stage == ContentStage.Downloading ||
                 args.Stage == ContentStage.Verifying ||
-                args.Stage == ContentStage.Extracting ||
+                args.Stage == ContentStage.Installing ||
                 args.Stage == ContentStage.Failed)
             {
                 RequiredInstallThisSession = true;
@@ -1087,13 +1086,13 @@ public sealed partial class ContentUpdateScreen : Panel
             }
 
             // Colour overrides are never removed, so a row stays red after failing until it
-            // reaches StagedForLaunch, which turns it green.
+            // reaches Ready, which turns it green.
             if (args.Stage == ContentStage.Failed)
             {
                 _stageLabel.AddThemeColorOverride("font_color", new Color(1.0f, 0.4f, 0.4f, 1f));
-                _stageLabel.TooltipText = args.PlayerErrorMessage ?? ContentDisplayNames.GetSecurityCodeMessage(args.SecurityCode ?? ContentSecurityCode.StreamRejected);
+                _stageLabel.TooltipText = args.PlayerErrorMessage ?? ContentDisplayNames.GetSecurityCodeMessage(args.SecurityCode ?? ContentSecurityCode.TRANSPORT_ERROR);
             }
-            else if (args.Stage == ContentStage.StagedForLaunch)
+            else if (args.Stage == ContentStage.Ready)
             {
                 _stageLabel.AddThemeColorOverride("font_color", new Color(0.4f, 0.9f, 0.5f, 1f));
             }

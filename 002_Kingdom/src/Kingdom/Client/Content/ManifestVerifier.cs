@@ -6,6 +6,8 @@ using System.Text;
 using System.Text.Json;
 using Godot;
 using Kingdom.Shared.Content;
+using Environment = System.Environment;
+using FileAccess = System.IO.FileAccess;
 
 namespace Kingdom.Client.Content;
 
@@ -162,7 +164,7 @@ public static class ManifestVerifier
     {
         if (string.IsNullOrWhiteSpace(rawKeyringJson))
         {
-            return new ManifestValidationResult(false, ContentSecurityCode.SignatureInvalid, "Keyring JSON is empty.");
+            return new ManifestValidationResult(false, ContentSecurityCode.SIG_INVALID, "Keyring JSON is empty.");
         }
 
         KeyringRecordDto? record;
@@ -172,14 +174,14 @@ public static class ManifestVerifier
         }
         catch (Exception ex)
         {
-            ContentTransport.QueueSecurityEvent(ContentSecurityCode.SignatureInvalid, $"Malformed keyring envelope: {ex.Message}");
-            return new ManifestValidationResult(false, ContentSecurityCode.SignatureInvalid, $"Malformed keyring envelope: {ex.Message}");
+            ContentTransport.QueueSecurityEvent(ContentSecurityCode.SIG_INVALID, $"Malformed keyring envelope: {ex.Message}");
+            return new ManifestValidationResult(false, ContentSecurityCode.SIG_INVALID, $"Malformed keyring envelope: {ex.Message}");
         }
 
         if (record == null || string.IsNullOrWhiteSpace(record.SignerKeyId) || string.IsNullOrEmpty(record.PayloadJson) || string.IsNullOrWhiteSpace(record.SignatureBase64))
         {
-            ContentTransport.QueueSecurityEvent(ContentSecurityCode.SignatureInvalid, "Keyring envelope missing required fields.");
-            return new ManifestValidationResult(false, ContentSecurityCode.SignatureInvalid, "Keyring envelope missing required fields.");
+            ContentTransport.QueueSecurityEvent(ContentSecurityCode.SIG_INVALID, "Keyring envelope missing required fields.");
+            return new ManifestValidationResult(false, ContentSecurityCode.SIG_INVALID, "Keyring envelope missing required fields.");
         }
 
         lock (StateLock)
@@ -189,8 +191,8 @@ public static class ManifestVerifier
             // Sequence check: keyring must not be older than what we have stored.
             if (record.KeyringVersion < trustState.HighestKeyringVersion)
             {
-                ContentTransport.QueueSecurityEvent(ContentSecurityCode.Rollback, $"Keyring rollback {record.KeyringVersion} < {trustState.HighestKeyringVersion}");
-                return new ManifestValidationResult(false, ContentSecurityCode.Rollback, $"Keyring version {record.KeyringVersion} is older than stored version {trustState.HighestKeyringVersion}.");
+                ContentTransport.QueueSecurityEvent(ContentSecurityCode.SEQ_ROLLBACK, $"Keyring rollback {record.KeyringVersion} < {trustState.HighestKeyringVersion}");
+                return new ManifestValidationResult(false, ContentSecurityCode.SEQ_ROLLBACK, $"Keyring version {record.KeyringVersion} is older than stored version {trustState.HighestKeyringVersion}.");
             }
 
             if (record.KeyringVersion == trustState.HighestKeyringVersion && trustState.HighestKeyringVersion > 0)
@@ -203,21 +205,21 @@ public static class ManifestVerifier
             var revoked = new HashSet<string>(trustState.RevokedKeyIds, StringComparer.OrdinalIgnoreCase);
             if (revoked.Contains(signerKeyId))
             {
-                ContentTransport.QueueSecurityEvent(ContentSecurityCode.RevokedKey, $"Keyring signed by revoked key '{signerKeyId}'.");
-                return new ManifestValidationResult(false, ContentSecurityCode.RevokedKey, $"Signer key '{signerKeyId}' is revoked.");
+                ContentTransport.QueueSecurityEvent(ContentSecurityCode.KEY_REVOKED, $"Keyring signed by revoked key '{signerKeyId}'.");
+                return new ManifestValidationResult(false, ContentSecurityCode.KEY_REVOKED, $"Signer key '{signerKeyId}' is revoked.");
             }
 
             var effectiveKeys = BuildEffectiveTrustedKeyMap(trustState);
             if (!effectiveKeys.TryGetValue(signerKeyId, out var signerPub) || string.IsNullOrWhiteSpace(signerPub))
             {
-                ContentTransport.QueueSecurityEvent(ContentSecurityCode.UnknownSigningKey, $"Keyring signed by unknown key '{signerKeyId}'.");
-                return new ManifestValidationResult(false, ContentSecurityCode.UnknownSigningKey, $"Signer key '{signerKeyId}' is not trusted.");
+                ContentTransport.QueueSecurityEvent(ContentSecurityCode.KEY_UNKNOWN, $"Keyring signed by unknown key '{signerKeyId}'.");
+                return new ManifestValidationResult(false, ContentSecurityCode.KEY_UNKNOWN, $"Signer key '{signerKeyId}' is not trusted.");
             }
 
             var sigResult = ContentSignature.VerifyKeyringRecord(record, signerPub);
             if (!sigResult.IsValid)
             {
-                var secureCode = sigResult.SecurityCode ?? ContentSecurityCode.SignatureInvalid;
+                var secureCode = sigResult.SecurityCode ?? ContentSecurityCode.SIG_INVALID;
                 ContentTransport.QueueSecurityEvent(secureCode, sigResult.Reason!);
                 return sigResult;
             }
@@ -229,14 +231,14 @@ public static class ManifestVerifier
             }
             catch (Exception ex)
             {
-                ContentTransport.QueueSecurityEvent(ContentSecurityCode.SignatureInvalid, $"Invalid keyring payload JSON: {ex.Message}");
-                return new ManifestValidationResult(false, ContentSecurityCode.SignatureInvalid, $"Invalid keyring payload JSON: {ex.Message}");
+                ContentTransport.QueueSecurityEvent(ContentSecurityCode.SIG_INVALID, $"Invalid keyring payload JSON: {ex.Message}");
+                return new ManifestValidationResult(false, ContentSecurityCode.SIG_INVALID, $"Invalid keyring payload JSON: {ex.Message}");
             }
 
             if (payload == null || payload.KeyringVersion != record.KeyringVersion || payload.KeyringVersion <= 0)
             {
-                ContentTransport.QueueSecurityEvent(ContentSecurityCode.Rollback, "Keyring payload version mismatch.");
-                return new ManifestValidationResult(false, ContentSecurityCode.Rollback, "Keyring payload version mismatch.");
+                ContentTransport.QueueSecurityEvent(ContentSecurityCode.SEQ_ROLLBACK, "Keyring payload version mismatch.");
+                return new ManifestValidationResult(false, ContentSecurityCode.SEQ_ROLLBACK, "Keyring payload version mismatch.");
             }
 
             // Merge payload into trust state
@@ -332,7 +334,7 @@ public static class ManifestVerifier
     {
         if (string.IsNullOrWhiteSpace(rawEnvelopeJson))
         {
-            return Fail(ContentSecurityCode.SignatureInvalid, "Manifest envelope JSON is empty.");
+            return Fail(ContentSecurityCode.SIG_INVALID, "Manifest envelope JSON is empty.");
         }
 
         ContentEnvelopeDto? envelope;
@@ -342,17 +344,17 @@ public static class ManifestVerifier
         }
         catch (Exception ex)
         {
-            return Fail(ContentSecurityCode.SignatureInvalid, $"Failed to parse content envelope JSON: {ex.Message}");
+            return Fail(ContentSecurityCode.SIG_INVALID, $"Failed to parse content envelope JSON: {ex.Message}");
         }
 
         if (envelope == null)
         {
-            return Fail(ContentSecurityCode.SignatureInvalid, "Content envelope deserialized to null.");
+            return Fail(ContentSecurityCode.SIG_INVALID, "Content envelope deserialized to null.");
         }
 
         if (string.IsNullOrWhiteSpace(envelope.KeyId))
         {
-            return Fail(ContentSecurityCode.UnknownSigningKey, "Content envelope is missing KeyId.");
+            return Fail(ContentSecurityCode.KEY_UNKNOWN, "Content envelope is missing KeyId.");
         }
 
         lock (StateLock)
@@ -361,19 +363,19 @@ public static class ManifestVerifier
             var keyId = envelope.KeyId.Trim();
             if (state.RevokedKeyIds.Any(r => string.Equals(r, keyId, StringComparison.OrdinalIgnoreCase)))
             {
-                return Fail(ContentSecurityCode.RevokedKey, $"Signing key '{keyId}' has been revoked.");
+                return Fail(ContentSecurityCode.KEY_REVOKED, $"Signing key '{keyId}' has been revoked.");
             }
 
             var effectiveKeys = BuildEffectiveTrustedKeyMap(state);
             if (!effectiveKeys.TryGetValue(keyId, out var publicKeyPem) || string.IsNullOrWhiteSpace(publicKeyPem))
             {
-                return Fail(ContentSecurityCode.UnknownSigningKey, $"Signing key '{keyId}' is not in the client's trusted keyring.");
+                return Fail(ContentSecurityCode.KEY_UNKNOWN, $"Signing key '{keyId}' is not in the client's trusted keyring.");
             }
 
             var signatureCheck = ContentSignature.VerifyEnvelope(envelope, publicKeyPem, "rk-manifest-v1\n");
             if (!signatureCheck.IsValid)
             {
-                return Fail(signatureCheck.SecurityCode ?? ContentSecurityCode.SignatureInvalid, signatureCheck.Reason ?? "Envelope Ed25519 signature verification failed.");
+                return Fail(signatureCheck.SecurityCode ?? ContentSecurityCode.SIG_INVALID, signatureCheck.Reason ?? "Envelope Ed25519 signature verification failed.");
             }
 
             // Capture the exact canonical payload bytes and their SHA-256 hash for rollback protection and audit.
@@ -386,12 +388,12 @@ public static class ManifestVerifier
             }
             catch (Exception ex)
             {
-                return Fail(ContentSecurityCode.SignatureInvalid, $"Failed to deserialize verified manifest payload: {ex.Message}");
+                return Fail(ContentSecurityCode.SIG_INVALID, $"Failed to deserialize verified manifest payload: {ex.Message}");
             }
 
             if (manifest == null)
             {
-                return Fail(ContentSecurityCode.SignatureInvalid, "Verified manifest payload deserialized to null.");
+                return Fail(ContentSecurityCode.SIG_INVALID, "Verified manifest payload deserialized to null.");
             }
 
             var expectedEnvironment = expectedEnvironmentOverride ?? ContentSecurityConfig.ExpectedEnvironment;
@@ -414,7 +416,7 @@ public static class ManifestVerifier
             if (!sequenceCheck.IsValid)
             {
                 return Fail(
-                    sequenceCheck.SecurityCode ?? ContentSecurityCode.Rollback,
+                    sequenceCheck.SecurityCode ?? ContentSecurityCode.SEQ_ROLLBACK,
                     sequenceCheck.Reason ?? "Manifest sequence or expiry check failed.",
                     manifestVersion: manifest.ManifestVersion);
             }
@@ -424,7 +426,7 @@ public static class ManifestVerifier
             if (!baseUrlCheck.IsValid)
             {
                 return Fail(
-                    baseUrlCheck.SecurityCode ?? ContentSecurityCode.HttpRefused,
+                    baseUrlCheck.SecurityCode ?? ContentSecurityCode.TLS_PLAINTEXT_REFUSED,
                     baseUrlCheck.Reason ?? "Manifest ContentBaseUrl refused.",
                     manifest.ManifestVersion);
             }
@@ -437,12 +439,12 @@ public static class ManifestVerifier
                 {
                     if (pack == null || !ManifestRules.IsValidPackId(pack.PackId))
                     {
-                        return Fail(ContentSecurityCode.ManifestInvalid, $"Invalid packId '{pack?.PackId}' in manifest.", manifest.ManifestVersion);
+                        return Fail(ContentSecurityCode.MANIFEST_INVALID, $"Invalid packId '{pack?.PackId}' in manifest.", manifest.ManifestVersion);
                     }
                     if (!ManifestRules.IsValidPackUrlPath(pack.UrlPath))
                     {
                         return Fail(
-                            ContentSecurityCode.ManifestInvalid,
+                            ContentSecurityCode.MANIFEST_INVALID,
                             $"Pack '{pack.PackId}' urlPath '{pack.UrlPath}' does not match required pattern ^packs/[a-z0-9_]+/\\d+/[a-z0-9_]+\\.zip$.",
                             manifest.ManifestVersion);
                     }
@@ -450,7 +452,7 @@ public static class ManifestVerifier
                         || string.IsNullOrWhiteSpace(pack.Sha256) || string.IsNullOrWhiteSpace(pack.FilesManifestSha256))
                     {
                         return Fail(
-                            ContentSecurityCode.ManifestInvalid,
+                            ContentSecurityCode.MANIFEST_INVALID,
                             $"Pack '{pack.PackId}' has missing or non-positive size/hash metadata.",
                             manifest.ManifestVersion);
                     }
@@ -463,7 +465,7 @@ public static class ManifestVerifier
                 }
                 catch (Exception ex)
                 {
-                    return Fail(ContentSecurityCode.ManifestInvalid, $"Manifest pack dependency graph invalid: {ex.Message}", manifest.ManifestVersion);
+                    return Fail(ContentSecurityCode.MANIFEST_INVALID, $"Manifest pack dependency graph invalid: {ex.Message}", manifest.ManifestVersion);
                 }
             }
 

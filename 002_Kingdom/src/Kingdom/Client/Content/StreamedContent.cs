@@ -26,7 +26,7 @@ public static class StreamedContent
         if (!resolved.IsValidPath)
         {
             ReportDecodeOrTypeFailure(
-                resolved.SecurityCode ?? ContentSecurityCode.DisallowedOrDoubleNestedPath,
+                resolved.SecurityCode ?? ContentSecurityCode.ZIP_UNSAFE,
                 virtualOrRelativePath,
                 resolved.ErrorReason ?? "Disallowed content path.");
             return null;
@@ -42,9 +42,9 @@ public static class StreamedContent
         byte[]? rawBytes = ReadBytesWithGodotFileAccess(physicalPath);
         if (rawBytes == null)
         {
-            // A missing or unreadable file behind a verified override is reported under the
-            // companion-hash code.
-            ReportDecodeOrTypeFailure(ContentSecurityCode.MissingOrInvalidSha256Companion, resolved.NormalizedRelativePath, $"Failed to read streamed file '{physicalPath}' via FileAccess.");
+            // A missing or unreadable file behind a verified override is reported as cache
+            // tampering.
+            ReportDecodeOrTypeFailure(ContentSecurityCode.CACHE_TAMPER, resolved.NormalizedRelativePath, $"Failed to read streamed file '{physicalPath}' via FileAccess.");
             return null;
         }
 
@@ -80,7 +80,7 @@ public static class StreamedContent
 
             // A bad override is reported and then falls through to the baked copy rather than
             // returning null.
-            ReportDecodeOrTypeFailure(decodeResult.SecurityCode ?? ContentSecurityCode.JsonStringExceeded, resolved.NormalizedRelativePath, decodeResult.ErrorReason ?? "JSON safe decode failed; falling back to binary asset.");
+            ReportDecodeOrTypeFailure(decodeResult.SecurityCode ?? ContentSecurityCode.DECODE_LIMIT, resolved.NormalizedRelativePath, decodeResult.ErrorReason ?? "JSON safe decode failed; falling back to binary asset.");
         }
 
         // Graceful fallback: Try loading baked Godot binary resource matching the original path in res://
@@ -117,7 +117,7 @@ public static class StreamedContent
                 return decodeResult.Value;
             }
 
-            ReportDecodeOrTypeFailure(decodeResult.SecurityCode ?? ContentSecurityCode.JsonStringExceeded, resolved.NormalizedRelativePath, decodeResult.ErrorReason ?? "CSV safe decode failed; falling back to binary asset.");
+            ReportDecodeOrTypeFailure(decodeResult.SecurityCode ?? ContentSecurityCode.DECODE_LIMIT, resolved.NormalizedRelativePath, decodeResult.ErrorReason ?? "CSV safe decode failed; falling back to binary asset.");
         }
 
         // Graceful fallback: Try loading baked Godot binary resource matching the original path in res://
@@ -196,7 +196,7 @@ public static class StreamedContent
 
         if (!decodeResult.IsSuccess || decodeResult.Value?.Strings == null)
         {
-            ReportDecodeOrTypeFailure(decodeResult.SecurityCode ?? ContentSecurityCode.JsonStringExceeded, resolved.NormalizedRelativePath, decodeResult.ErrorReason ?? "Failed to parse localization JSON.");
+            ReportDecodeOrTypeFailure(decodeResult.SecurityCode ?? ContentSecurityCode.DECODE_LIMIT, resolved.NormalizedRelativePath, decodeResult.ErrorReason ?? "Failed to parse localization JSON.");
             return;
         }
 
@@ -220,7 +220,7 @@ public static class StreamedContent
                 // (4098 bytes) are rejected.
                 if (byteCount > 4096)
                 {
-                    ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, resolved.NormalizedRelativePath, $"English localization key '{key}' exceeds 4 KB cap.");
+                    ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, resolved.NormalizedRelativePath, $"English localization key '{key}' exceeds 4 KB cap.");
                     continue;
                 }
 
@@ -237,7 +237,7 @@ public static class StreamedContent
                 // validated text.
                 if (fell)
                 {
-                    ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, resolved.NormalizedRelativePath, reason ?? $"Localization validation failed for key '{key}'; fell back to English.");
+                    ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, resolved.NormalizedRelativePath, reason ?? $"Localization validation failed for key '{key}'; fell back to English.");
                 }
 
                 ActiveLocalizationStrings[key] = resolvedValue;
@@ -271,7 +271,7 @@ public static class StreamedContent
             string validated = SafeContentDecoders.ValidateLocalizationStringOrFallback(key, resolved, defaultEnglishText, out var fell, out var reason);
             if (fell)
             {
-                ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, $"localization/{_activeLocale}.json", reason ?? $"Localization fallback.");
+                ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, $"localization/{_activeLocale}.json", reason ?? $"Localization fallback.");
             }
             return validated;
         }
@@ -312,7 +312,7 @@ public static class StreamedContent
     {
         if (imageBytes == null || imageBytes.Length == 0)
         {
-            ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, diagnosticPath, "Empty image buffer.");
+            ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, diagnosticPath, "Empty image buffer.");
             return null;
         }
 
@@ -323,7 +323,7 @@ public static class StreamedContent
         var headerResult = SafeContentDecoders.TryInspectImageHeader(imageBytes, isMobile);
         if (!headerResult.IsSuccess || headerResult.Value == null)
         {
-            ReportDecodeOrTypeFailure(headerResult.SecurityCode ?? ContentSecurityCode.JsonStringExceeded, diagnosticPath, headerResult.ErrorReason ?? "Image header dimension/size check failed.");
+            ReportDecodeOrTypeFailure(headerResult.SecurityCode ?? ContentSecurityCode.DECODE_LIMIT, diagnosticPath, headerResult.ErrorReason ?? "Image header dimension/size check failed.");
             return null;
         }
 
@@ -341,7 +341,7 @@ public static class StreamedContent
 
             if (loadError != Error.Ok || image.IsEmpty())
             {
-                ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, diagnosticPath, $"Godot Image.Load{headerResult.Value!.Format.ToUpperInvariant()}FromBuffer returned {loadError}.");
+                ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, diagnosticPath, $"Godot Image.Load{headerResult.Value!.Format.ToUpperInvariant()}FromBuffer returned {loadError}.");
                 return null;
             }
 
@@ -356,7 +356,7 @@ public static class StreamedContent
             // claimed.
             if (w <= 0 || h <= 0 || w > finalSideCap || h > finalSideCap || finalPixels > 33_554_432L)
             {
-                ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, diagnosticPath, $"Decoded image dimensions ({w}x{h}) exceeded safety caps.");
+                ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, diagnosticPath, $"Decoded image dimensions ({w}x{h}) exceeded safety caps.");
                 return null;
             }
 
@@ -375,7 +375,7 @@ public static class StreamedContent
         }
         catch (Exception ex)
         {
-            ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, diagnosticPath, $"Exception decoding image buffer: {ex.Message}");
+            ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, diagnosticPath, $"Exception decoding image buffer: {ex.Message}");
             return null;
         }
     }
@@ -423,7 +423,7 @@ public static class StreamedContent
     {
         if (audioBytes == null || audioBytes.Length == 0)
         {
-            ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, diagnosticPath, "Empty audio buffer.");
+            ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, diagnosticPath, "Empty audio buffer.");
             return null;
         }
 
@@ -435,7 +435,7 @@ public static class StreamedContent
             var headerResult = SafeContentDecoders.TryInspectOggVorbisHeader(audioBytes);
             if (!headerResult.IsSuccess || headerResult.Value == null)
             {
-                ReportDecodeOrTypeFailure(headerResult.SecurityCode ?? ContentSecurityCode.JsonStringExceeded, diagnosticPath, headerResult.ErrorReason ?? "Ogg Vorbis header check failed.");
+                ReportDecodeOrTypeFailure(headerResult.SecurityCode ?? ContentSecurityCode.DECODE_LIMIT, diagnosticPath, headerResult.ErrorReason ?? "Ogg Vorbis header check failed.");
                 return null;
             }
 
@@ -444,7 +444,7 @@ public static class StreamedContent
                 var stream = AudioStreamOggVorbis.LoadFromBuffer(audioBytes);
                 if (stream == null)
                 {
-                    ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, diagnosticPath, "AudioStreamOggVorbis.LoadFromBuffer returned null.");
+                    ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, diagnosticPath, "AudioStreamOggVorbis.LoadFromBuffer returned null.");
                     return null;
                 }
 
@@ -452,7 +452,7 @@ public static class StreamedContent
                 // Streams longer than 180 seconds are rejected after decoding.
                 if (length > 180d)
                 {
-                    ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, diagnosticPath, $"Decoded Ogg Vorbis stream length ({length:F1}s) exceeds cap ({180d:F1}s).");
+                    ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, diagnosticPath, $"Decoded Ogg Vorbis stream length ({length:F1}s) exceeds cap ({180d:F1}s).");
                     return null;
                 }
 
@@ -460,7 +460,7 @@ public static class StreamedContent
             }
             catch (Exception ex)
             {
-                ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, diagnosticPath, $"Exception in AudioStreamOggVorbis.LoadFromBuffer: {ex.Message}");
+                ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, diagnosticPath, $"Exception in AudioStreamOggVorbis.LoadFromBuffer: {ex.Message}");
                 return null;
             }
         }
@@ -469,7 +469,7 @@ public static class StreamedContent
             var headerResult = SafeContentDecoders.TryInspectWavPcm16Header(audioBytes);
             if (!headerResult.IsSuccess || headerResult.Value == null)
             {
-                ReportDecodeOrTypeFailure(headerResult.SecurityCode ?? ContentSecurityCode.JsonStringExceeded, diagnosticPath, headerResult.ErrorReason ?? "WAV PCM16 header check failed.");
+                ReportDecodeOrTypeFailure(headerResult.SecurityCode ?? ContentSecurityCode.DECODE_LIMIT, diagnosticPath, headerResult.ErrorReason ?? "WAV PCM16 header check failed.");
                 return null;
             }
 
@@ -493,12 +493,12 @@ public static class StreamedContent
             }
             catch (Exception ex)
             {
-                ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, diagnosticPath, $"Exception constructing AudioStreamWav: {ex.Message}");
+                ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, diagnosticPath, $"Exception constructing AudioStreamWav: {ex.Message}");
                 return null;
             }
         }
 
-        ReportDecodeOrTypeFailure(ContentSecurityCode.DisallowedOrDoubleNestedPath, diagnosticPath, $"Unsupported audio extension '{extension}'.");
+        ReportDecodeOrTypeFailure(ContentSecurityCode.DISALLOWED_TYPE, diagnosticPath, $"Unsupported audio extension '{extension}'.");
         return null;
     }
     public static string SanitizeBbCode(string text)
@@ -688,7 +688,7 @@ public static class StreamedContent
             // apply.
             if (!Kingdom.Shared.Heroes.HeroDefinitionLoader.TryApplyStreamedDisplayData(heroesBytes ?? Array.Empty<byte>(), skillsBytes ?? Array.Empty<byte>(), out string? reason))
             {
-                ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, "data/heroes.json", reason ?? "Streamed hero/skill display data failed validation; using embedded defaults.");
+                ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, "data/heroes.json", reason ?? "Streamed hero/skill display data failed validation; using embedded defaults.");
                 // On failure the loader is reset so partly applied data is not kept.
                 Kingdom.Shared.Heroes.HeroDefinitionLoader.ResetToEmbeddedDefaults();
             }
@@ -699,7 +699,7 @@ public static class StreamedContent
         {
             if (!Kingdom.Shared.Camps.CampDefinitionLoader.TryApplyStreamedDisplayData(campsBytes, out string? reason))
             {
-                ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, "data/camps.json", reason ?? "Streamed camp display data failed validation; using embedded defaults.");
+                ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, "data/camps.json", reason ?? "Streamed camp display data failed validation; using embedded defaults.");
                 Kingdom.Shared.Camps.CampDefinitionLoader.ResetToEmbeddedDefaults();
             }
         }
@@ -711,7 +711,7 @@ public static class StreamedContent
         {
             if (!Kingdom.Shared.Alliances.AllianceDefinitionLoader.TryApplyStreamedDisplayData(allianceTechBytes ?? Array.Empty<byte>(), allianceShopBytes ?? Array.Empty<byte>(), allianceQuestsBytes ?? Array.Empty<byte>(), out string? reason))
             {
-                ReportDecodeOrTypeFailure(ContentSecurityCode.JsonStringExceeded, "data/alliance_tech.json", reason ?? "Streamed alliance display data failed validation; using embedded defaults.");
+                ReportDecodeOrTypeFailure(ContentSecurityCode.DECODE_LIMIT, "data/alliance_tech.json", reason ?? "Streamed alliance display data failed validation; using embedded defaults.");
                 Kingdom.Shared.Alliances.AllianceDefinitionLoader.ResetToEmbeddedDefaults();
             }
         }

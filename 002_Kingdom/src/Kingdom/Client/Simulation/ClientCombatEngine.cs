@@ -1,5 +1,4 @@
 using Kingdom.Shared;
-using Kingdom.Shared.Models;
 namespace Kingdom.Client.Simulation;
 
 /// <summary>

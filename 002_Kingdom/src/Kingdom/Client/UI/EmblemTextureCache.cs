@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
 using Kingdom.Client.Content;
-using Kingdom.Shared.Models;
 using Kingdom.Shared.Territory;
 
 namespace Kingdom.Client.UI;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Godot;
 using Kingdom.Shared;
-using Kingdom.Shared.Map;
 
 namespace Kingdom.Client.Bootstrap.Content;
 

@@ -1,6 +1,5 @@
 using Godot;
 using Kingdom.Shared;
-using Kingdom.Shared.Map;
 
 namespace Kingdom.Client.Bootstrap.Content;
 
