@@ -541,7 +541,7 @@ namespace Kingdom.Shared
                 // 22 that is 11 enemy units, and at least one unit always falls.
                 float dealt = (aDmg + 12f) * (pUnits * 0.08f) * rv * (float)dodge;
                 if (rng.NextDouble() < 0.06) dealt *= 1.4f;
-                int eLoss = Math.Max(1, (int)(dealt / 22f));
+                int eLoss = Math.Min(eUnits, Math.Max(1, (int)(dealt / 22f)));
                 eUnits = Math.Max(0, eUnits - eLoss);
                 res.DefenderLost += eLoss;
                 // The heroes take turns as the round's primary in list order, and that hero is
@@ -558,7 +558,7 @@ namespace Kingdom.Shared
                 {
                     float rv2 = 0.9f + (float)rng.NextDouble() * 0.2f;
                     float take = (aReduc + 8f) * (eUnits * 0.07f) * rv2 * (float)dmgReduction * (float)(1.0 + (campDef?.MagicDamageTakenModifier ?? 0.0));
-                    int pLoss = Math.Max(1, (int)(take / 25f));
+                    int pLoss = Math.Min(pUnits, Math.Max(1, (int)(take / 25f)));
                     pUnits = Math.Max(0, pUnits - pLoss);
                     res.AttackerLost += pLoss;
                     statsDict[primary].DamageTaken += pLoss * 3;

@@ -84,6 +84,7 @@ public class CombatEngineTests
         Assert.Equal(a.AttackerLost, b.AttackerLost);
         Assert.Equal(a.EventLog, b.EventLog);
         Assert.Equal(a.AttackerLost, a.TroopCasualties.Values.Sum());
+        Assert.Equal(a.DefenderInitialCount, a.DefenderLost);
         // The hero stat is keyed by the hero id taken from its oath skill id.
         Assert.Equal("ember", Assert.Single(a.HeroStats).HeroDefId);
     }
@@ -95,6 +96,9 @@ public class CombatEngineTests
         var result = CombatEngine.ResolveCampBattle(Army(20, 1), camp, 30, 5, null);
 
         Assert.False(result.AttackerWon);
+        // Losses never exceed the troops on either side.
+        Assert.Equal(20, result.AttackerLost);
+        Assert.InRange(result.DefenderLost, 1, result.DefenderInitialCount);
         var lead = Assert.Single(result.HeroStats);
         Assert.Equal("Lead Commander", lead.HeroDefId);
         Assert.True(lead.Fell);
