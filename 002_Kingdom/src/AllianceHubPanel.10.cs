@@ -14,7 +14,7 @@ public partial class AllianceHubPanel : PanelContainer
 	/// </summary>
 	private void BuildDisciplineView(AllianceDetailDto detail)
 	{
-		var myRank = detail.Me?.Rank ?? AllianceRank.Member;
+		var myRank = detail.Me?.Rank ?? AllianceRank.Squire;
 		var myRoles = detail.Me?.Roles ?? Kingdom.Shared.Alliances.AllianceRole.None;
 
 		// Panel 1: My Standing
@@ -205,7 +205,7 @@ public partial class AllianceHubPanel : PanelContainer
 				reasonEdit.Text.Trim(),
 				durationMinutes: dur,
 				penaltyPercent: selectedSanction == SanctionType.ContributionPenalty ? fine : null,
-				featureFlags: selectedSanction == SanctionType.FeatureBan ? selFeat : AllianceFeature.None);
+				restrictedFeatures: selectedSanction == SanctionType.FeatureBan ? selFeat : AllianceFeature.None);
 
 			SetStatus(r.Message, r.Success ? Godot.Colors.LightGreen : Godot.Colors.Salmon);
 			// The returned overview is applied before the rebuild so the new sanction shows even
@@ -262,7 +262,7 @@ public partial class AllianceHubPanel : PanelContainer
 						"Escalation: 3 warnings in 30 days",
 						durationMinutes: 1440,
 						penaltyPercent: null,
-						featureFlags: AllianceFeature.None);
+						restrictedFeatures: AllianceFeature.None);
 					SetStatus(r.Message, r.Success ? Godot.Colors.LightGreen : Godot.Colors.Salmon);
 					await RefreshAllAndRebuildAsync();
 				};

@@ -19,7 +19,7 @@ public partial class AllianceHubPanel : PanelContainer
     /// </summary>
     private void BuildTerritoryView(AllianceDetailDto detail)
     {
-        var rank = detail.Me?.Rank ?? AllianceRank.Member;
+        var rank = detail.Me?.Rank ?? AllianceRank.Squire;
         var roles = detail.Me?.Roles ?? AllianceRole.None;
         var t = _territoryData;
         // Either source can grant the action: the server flag in the overview, or the local

@@ -10,7 +10,7 @@ public partial class AllianceHubPanel : PanelContainer
     {
         // With no member record, the viewer is treated as a plain Member with no roles, the least
         // privileged case.
-        var rank = detail.Me?.Rank ?? AllianceRank.Member;
+        var rank = detail.Me?.Rank ?? AllianceRank.Squire;
         var roles = detail.Me?.Roles ?? AllianceRole.None;
         var dip = _diplomacyData;
         // Each permission is granted if either the server overview says so or the local rank/role

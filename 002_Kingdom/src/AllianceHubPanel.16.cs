@@ -16,7 +16,7 @@ public partial class AllianceHubPanel : PanelContainer
     {
         // Falls back to the lowest rank and no roles, so a missing member record hides management
         // instead of granting it.
-        var myRank = detail.Me?.Rank ?? AllianceRank.Member;
+        var myRank = detail.Me?.Rank ?? AllianceRank.Squire;
         var myRoles = detail.Me?.Roles ?? AllianceRole.None;
         bool canManage = AlliancePermissions.Can(myRank, myRoles, AllianceAction.ManageDawnCoalition);
         var overview = _coalitionOverviewData;

@@ -40,7 +40,7 @@ public partial class AllianceHubPanel : PanelContainer
             .Select(g => g.First())
             .ToList() ?? new List<AllianceBannerDto>();
         int allianceId = detail.Summary?.Id ?? 0;
-        int rank = (int)(detail.Me?.Rank ?? AllianceRank.Member);
+        int rank = (int)(detail.Me?.Rank ?? AllianceRank.Squire);
         int level = detail.Summary?.Level ?? 1;
         long funds = detail.AllianceFunds;
         bool isWarLocked = detail.IsWarLocked;
@@ -77,6 +77,6 @@ public partial class AllianceHubPanel : PanelContainer
                 this.Visible = true;
                 Open("Capital");
             },
-            oldNodeId: oldNode);
+            ignoreNodeId: oldNode);
     }
 }

@@ -265,7 +265,7 @@ public partial class AllianceHubPanel
             // The castle level is capped at 20. At level 20, nextCastleLv stays 20 and the header
             // switches to the maximum-tier text.
             int nextCastleLv = Math.Min(20, castleLv + 1);
-            var castleBState = cap.Buildings.FirstOrDefault(b => b.BuildingId == CapitalBuildingId.Castle);
+            var castleBState = cap.Buildings.FirstOrDefault(b => b.BuildingId == CapitalBuildingId.CapitalCastle);
             // If the castle has no active project, funding shows 100% at level 20 or above and 0%
             // below it. For example, level 7 with no project gives 0%, and level 20 gives a full
             // bar.
@@ -782,5 +782,26 @@ public partial class AllianceHubPanel
         moveGrid.AddChild(moveBtn);
 
         _bodyVBox.AddChild(moveCard);
+    }
+
+    // The capital sub-tab row of the current build; AddCapitalSubTabButton fills it.
+    private HFlowContainer? _capitalSubTabRow;
+
+    /// <summary>
+    /// Adds one capital sub-tab button; the one whose key is the open sub-tab is tinted gold.
+    /// Pressing it opens that sub-tab and reloads its data.
+    /// </summary>
+    private void AddCapitalSubTabButton(string text, string subTabKey, string tooltip)
+    {
+        bool isActive = _capitalSubTab == subTabKey;
+        var btn = new Button
+        {
+            Text = text,
+            CustomMinimumSize = new Vector2(120, 34),
+            TooltipText = tooltip,
+            Modulate = isActive ? new Color(1.0f, 0.92f, 0.55f, 1.0f) : new Color(0.82f, 0.86f, 0.92f, 1.0f)
+        };
+        btn.Pressed += () => _ = SwitchCapitalSubTab(subTabKey);
+        _capitalSubTabRow!.AddChild(btn);
     }
 }

@@ -184,7 +184,7 @@ public partial class AllianceHubPanel : PanelContainer
                     var capturedProjId = item.ActiveProjectId.Value;
                     var btnContribute = new Button
                     {
-                        Text = item.ActiveProjectStatus == CapitalProjectStatus.Construction ? "🔨 Building..." : "🤝 Contribute",
+                        Text = item.ActiveProjectStatus == CapitalProjectStatus.Building ? "🔨 Building..." : "🤝 Contribute",
                         CustomMinimumSize = new Vector2(145, 36),
                         SizeFlagsVertical = SizeFlags.ShrinkCenter,
                         TooltipText = tooltip

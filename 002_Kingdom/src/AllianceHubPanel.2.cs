@@ -593,7 +593,7 @@ public partial class AllianceHubPanel : PanelContainer
         {
             var emblemJson = BuildEmblemJson(_createEmblemBg, _createEmblemSymbol, _createEmblemBorder);
             var req = new CreateAllianceRequest(
-                IdempotencyKey: Guid.NewGuid(),
+                RequestId: Guid.NewGuid(),
                 Name: _createName.Trim(),
                 Tag: _createTag.Trim().ToUpperInvariant(),
                 Description: _createDesc.Trim(),
@@ -602,7 +602,7 @@ public partial class AllianceHubPanel : PanelContainer
                 MinCastleLevel: _createMinCastle,
                 MinPower: _createMinPower,
                 EmblemJson: emblemJson,
-                UseRoyalCharter: _createUseCharter
+                UseRoyalCharterItem: _createUseCharter
             );
 
             var res = await NetworkClient.Instance.CreateAllianceAsync(req);

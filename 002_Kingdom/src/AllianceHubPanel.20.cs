@@ -277,6 +277,57 @@ public partial class AllianceHubPanel : PanelContainer
         footer.AddChild(_submitContributeBtn);
     }
 
+    // State of the open contribute dialog (OpenContributeCapitalProjectSubModal): the amounts
+    // picked, the merit estimator inputs, the preview labels and the sliders Fill Max sets.
+    private long _selFood;
+    private long _selWood;
+    private long _selStone;
+    private long _selIron;
+    private long _selGold;
+    private long _selFunds;
+    private int _selSpeedupMins;
+    private long _dailyEarnedForEstimator;
+    private long _dailyCapForEstimator;
+    private Label? _softCapBanner;
+    private Label? _previewMeritLbl;
+    private List<(HSlider slider, long fillAmount)> _slidersToFill = new();
+    private long _capturedContributeProjectId;
+    private Button? _submitContributeBtn;
+
+    private void RecalcContributionPreview()
+    {
+        ShowContributionMeritPreview(_previewMeritLbl, _softCapBanner,
+            _selFood, _selWood, _selStone, _selIron, _selGold, _selFunds, _selSpeedupMins,
+            _dailyEarnedForEstimator, _dailyCapForEstimator);
+    }
+
+    /// <summary>
+    /// Estimates the merit of a contribution with the shared merit rules, and shows where today's
+    /// merit stands against the daily soft cap.
+    /// </summary>
+    private static void ShowContributionMeritPreview(Label meritLbl, Label softCapBanner,
+        long food, long wood, long stone, long iron, long gold, long funds, int speedupMins,
+        long dailyEarned, long dailyCap)
+    {
+        var (meritEarned, rawMerit, isSoftCapHit) = CapitalRules.CalculateContributionMerit(
+            food, wood, stone, iron, gold, funds, speedupMins * 60, dailyEarned);
+
+        meritLbl.Text = isSoftCapHit
+            ? $"🎖️ You'll earn {meritEarned:N0} Merit (Raw: {rawMerit:N0} · 50% Daily Soft Cap applied)"
+            : $"🎖️ You'll earn {meritEarned:N0} Merit";
+
+        if (dailyEarned >= dailyCap || isSoftCapHit)
+        {
+            softCapBanner.Text = $"⚠️ Daily Merit Soft Cap ({dailyEarned:N0} / {dailyCap:N0} today): Merit above {dailyCap:N0}/day is earned at 50% rate.";
+            softCapBanner.AddThemeColorOverride("font_color", new Color(1.00f, 0.78f, 0.35f));
+        }
+        else
+        {
+            softCapBanner.Text = $"📊 Daily Merit: {dailyEarned:N0} / {dailyCap:N0} full-rate Merit earned today (50% soft cap after {dailyCap:N0}).";
+            softCapBanner.AddThemeColorOverride("font_color", new Color(0.72f, 0.95f, 0.78f));
+        }
+    }
+
     private void BuildCapitalLedgerSubView(AllianceDetailDto detail, CapitalDto cap)
     {
         var ledger = _capitalLedgerData;

@@ -2,6 +2,7 @@ using Godot;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Kingdom.Shared.Alliances;
 using Kingdom.Shared.Capital;
 
@@ -311,9 +312,9 @@ public partial class AllianceHubPanel : PanelContainer
 
         Button? saveRulesBtn = null;
 
-        // Recomputes the draft totals from every rank row in _distDraftAllotments and runs them
-        // through DistributionRules.ValidateDistributionRules with the same stores and eligible
-        // counts used for display. Every spin box change calls it, and it runs once after the grid
+        // Recomputes the draft totals from every rank row in _distDraftAllotments and checks the
+        // draft with DistributionRules.ValidateFairShare against the same stores, eligible counts
+        // and daily production used for display. Every spin box change calls it, and it runs once after the grid
         // is built, so the label and the save button always reflect the current draft.
         void UpdateDraftAndValidation()
         {
@@ -323,14 +324,11 @@ public partial class AllianceHubPanel : PanelContainer
                 sumF += a.Food; sumW += a.Wood; sumS += a.Stone; sumI += a.Iron; sumG += a.Gold;
             }
 
-            var (okV, errV) = DistributionRules.ValidateDistributionRules(
-                stores: stores,
-                plannedTotalDailyFood: sumF,
-                plannedTotalDailyWood: sumW,
-                plannedTotalDailyStone: sumS,
-                plannedTotalDailyIron: sumI,
-                plannedTotalDailyGold: sumG,
-                eligibleCountsByRank: eligibleCountsByRank);
+            var fairShare = DistributionRules.ValidateFairShare(
+                _distDraftAllotments, eligibleCountsByRank, stores,
+                dailyProdFood, dailyProdWood, dailyProdStone, dailyProdIron, dailyProdGold);
+            bool okV = fairShare.IsValid;
+            string errV = string.Join(" · ", fairShare.Errors);
 
             if (okV)
             {
@@ -483,7 +481,7 @@ public partial class AllianceHubPanel : PanelContainer
                 // The request always sends all five ranks in display order. A rank missing from
                 // the draft is sent as zeros, with its enum name as the display name.
                 var allotmentsList = rowRanksOrdered.Select(r => _distDraftAllotments.GetValueOrDefault(r, new RankResourceAllotmentDto(r, r.ToString(), 0, 0, 0, 0, 0))).ToList();
-                var result = await PostCapitalDistributionClaimAsync("CapitalDistributionSaveRules", claimedAllotment: false, updateRequest: new UpdateDistributionRulesRequest(allotmentsList));
+                var result = await PostCapitalDistributionClaimAsync("CapitalDistributionSaveRules", claimedAllotment: false, updateRequest: new UpdateDistributionRulesRequest(Guid.NewGuid(), allotmentsList));
                 if (result is not null)
                 {
                     _capitalDistributionData = result;
@@ -543,5 +541,84 @@ public partial class AllianceHubPanel : PanelContainer
                 _bodyVBox.AddChild(logRowCard);
             }
         }
+    }
+
+    // Reloads the capital composite (the capital, its works and the open sub-tab's data) and
+    // rebuilds: the Capital branch of RefreshAllAndRebuildAsync.
+    private Func<Task> _loadCapitalAsync => RefreshAllAndRebuildAsync;
+
+    /// <summary>
+    /// Runs a composite reload after a Fair Share action. A refresh already in flight may have read
+    /// the distribution before the action changed it, and RefreshAllAndRebuildAsync drops calls
+    /// made meanwhile, so this waits for it to end first.
+    /// </summary>
+    private async Task InvokeCompositeAsync(Func<Task> load)
+    {
+        while (_isRefreshing && IsInsideTree())
+            await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+        await load();
+    }
+
+    /// <summary>
+    /// The Fair Share dashboard: the distribution overview as the server has it now.
+    /// </summary>
+    private Task<CapitalDistributionOverviewDto?> FetchDashboardAsync()
+        => NetworkClient.Instance.GetCapitalDistributionAsync();
+
+    /// <summary>
+    /// Runs one Fair Share action by name (claim, approve or veto a change, save rules) and returns
+    /// the distribution overview after it, or null when the server refused it; its message then
+    /// goes to the status line. claimedAllotment marks an action that pays the member's allotment
+    /// out, after which the game state is refetched so the resource bar shows it.
+    /// </summary>
+    private async Task<CapitalDistributionOverviewDto?> PostCapitalDistributionClaimAsync(
+        string action, bool claimedAllotment = true, long targetChangeId = 0,
+        UpdateDistributionRulesRequest? updateRequest = null)
+    {
+        bool success;
+        string message;
+        CapitalDistributionOverviewDto? overview = null;
+        switch (action)
+        {
+            case "CapitalDistributionClaim":
+                var claim = await NetworkClient.Instance.ClaimDailyAllotmentAsync();
+                success = claim.Success;
+                message = claim.Message;
+                break;
+            case "CapitalDistributionApproveChange":
+            case "CapitalDistributionVetoChange":
+                var review = await NetworkClient.Instance.ReviewCapitalDistributionChangeAsync(
+                    targetChangeId, approve: action == "CapitalDistributionApproveChange");
+                success = review.Success;
+                message = review.Message;
+                overview = review.Overview;
+                break;
+            case "CapitalDistributionSaveRules":
+                var update = await NetworkClient.Instance.UpdateCapitalDistributionRulesAsync(
+                    updateRequest!.Allotments, updateRequest.RequestId);
+                success = update.Success;
+                message = update.Message ?? "";
+                overview = update.Overview;
+                break;
+            default:
+                GD.PrintErr($"[AllianceHub] Unknown capital distribution action '{action}'.");
+                return null;
+        }
+
+        if (!success)
+        {
+            SetStatus(message, Colors.Salmon);
+            return null;
+        }
+
+        if (claimedAllotment && GameLoopManager.Instance != null)
+        {
+            var state = await NetworkClient.Instance.FetchGameStateAsync();
+            if (state != null)
+                GameLoopManager.Instance.HandleStateReceived(state);
+        }
+
+        // The claim reply carries no overview, so the distribution is read again.
+        return overview ?? await FetchDashboardAsync();
     }
 }

@@ -1,10 +1,22 @@
 using System;
+using System.Collections.Generic;
 using Godot;
 using Kingdom.Shared;
 using Kingdom.Shared.Alliances;
 
 public partial class AllianceHubPanel : PanelContainer
 {
+    // The storehouse controls of the treasury view (BuildTreasuryAndStorehouseView), read by the
+    // deposit and distribute handlers below. _memberIds is index-aligned with _recOpt's items and
+    // _resOptions with both resource pickers' items.
+    private string[] _resOptions = System.Array.Empty<string>();
+    private OptionButton? _depResOpt;
+    private SpinBox? _depAmtSpin;
+    private OptionButton? _recOpt;
+    private List<int> _memberIds = new();
+    private OptionButton? _distResOpt;
+    private SpinBox? _distAmtSpin;
+    private LineEdit? _distNoteEdit;
 
     /// <summary>
     /// The list index is ignored; only the resource type string reaches the server.
@@ -64,14 +76,14 @@ public partial class AllianceHubPanel : PanelContainer
 
     private async void OnAdminGiveGemsPressed()
     {
-        var res = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(gems: 100000);
+        var res = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(funds: 100000);
         SetStatus(res.Message, res.Success ? Godot.Colors.LightGreen : Godot.Colors.Salmon);
         await RefreshAllAndRebuildAsync();
     }
 
     private async void OnAdminGiveResourcesPressed()
     {
-        var res = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(food: 1000000, lumber: 1000000, stone: 1000000, ore: 1000000);
+        var res = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(food: 1000000, wood: 1000000, stone: 1000000, iron: 1000000);
         SetStatus(res.Message, res.Success ? Godot.Colors.LightGreen : Godot.Colors.Salmon);
         await RefreshAllAndRebuildAsync();
     }
@@ -96,7 +108,7 @@ public partial class AllianceHubPanel : PanelContainer
 
     private async void OnAdminResetHelpsPressed()
     {
-        var res = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(resetHelps: true);
+        var res = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(refillDonations: true);
         SetStatus(res.Message, res.Success ? Godot.Colors.LightGreen : Godot.Colors.Salmon);
         await RefreshAllAndRebuildAsync();
     }

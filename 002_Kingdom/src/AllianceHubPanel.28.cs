@@ -31,6 +31,39 @@ public partial class AllianceHubPanel : PanelContainer
     }
 
     /// <summary>
+    /// A rewards sub-nav button of the given width, as AddRewardsSubNavButton builds them: the
+    /// open sub-tab is tinted gold, and pressing one opens that sub-tab and reloads its data.
+    /// </summary>
+    private void AddHubActionButton(HBoxContainer row, string label, string subTabKey, string tooltip, int width)
+    {
+        var btn = new Button
+        {
+            Text = label,
+            CustomMinimumSize = new Vector2(width, 34),
+            TooltipText = tooltip,
+            Modulate = (_rewardsSubTab == subTabKey) ? new Color(1f, 0.92f, 0.5f) : Colors.White,
+        };
+        btn.Pressed += async () =>
+        {
+            _rewardsSubTab = subTabKey;
+            await RefreshAllAndRebuildAsync();
+        };
+        row.AddChild(btn);
+    }
+
+    /// <summary>
+    /// "Claim All" of the gifts view: claims every gift the server counts as claimable for this
+    /// member. The rebuild afterwards replaces the button, with the new claimable count.
+    /// </summary>
+    private async void OnClaimAll()
+    {
+        var res = await NetworkClient.Instance.ClaimAllAllianceGiftsAsync();
+        SetStatus(res.Message, res.Success ? Colors.LightGreen : Colors.Salmon);
+        if (res.GiftsOverview != null) _giftsData = res.GiftsOverview;
+        await RefreshAllAndRebuildAsync();
+    }
+
+    /// <summary>
     /// 「领取一个」入口：直接用目标礼物 Id 调用服务端。
     /// </summary>
     private async void OnClaimOneAllianceGift(int capturedGiftId, Button claimBtn)
@@ -71,11 +104,9 @@ public partial class AllianceHubPanel : PanelContainer
         // the trimmed note vary.
         var res = await NetworkClient.Instance.SendKingsGiftAsync(
             toCharId,
-            rankRequirement: null,
-            rewardKind: "funds",
-            fundsAmount: 500,
-            badgeTypeId: "",
-            badgeExpiresInHours: 0,
+            targetRankGroup: null,
+            sourcePool: "funds",
+            honorFromFunds: 500,
             note: noteEdit.Text.Trim());
         SetStatus(res.Message, res.Success ? Colors.LightGreen : Colors.Salmon);
         if (res.GiftsOverview != null) _giftsData = res.GiftsOverview;
@@ -100,7 +131,7 @@ public partial class AllianceHubPanel : PanelContainer
     private async void OnDonateTech(string capturedTechId)
     {
         // Tech donations always pay in Food here.
-        var res = await NetworkClient.Instance.DonateToAllianceAsync("Food", donationMode: "tech", techId: capturedTechId);
+        var res = await NetworkClient.Instance.DonateToAllianceAsync("Food", target: "tech", techNodeId: capturedTechId);
         SetStatus(res.Message, res.Success ? Colors.LightGreen : Colors.Salmon);
         await RefreshAllAndRebuildAsync();
     }

@@ -11,6 +11,13 @@ using System;
 
 public partial class AllianceHubPanel : PanelContainer
 {
+    // Inputs of RenderCapitalTab: the owned heroes and the world zones with their banners as raw
+    // JSON arrays, and the player's user id as zone banners name it (AttachedUserId). Each stays
+    // unset (null) until loaded, and the tab then leaves out the parts that need it.
+    private System.Text.Json.JsonElement? _ownedHeroesData;
+    private System.Text.Json.JsonElement? _zonesData;
+    private string? _myUserId;
+
     private void RenderCapitalTab(VBoxContainer c, AllianceDetailDto detail)
     {
         // Everything below reads the capital snapshot, so until it arrives the tab shows only a
@@ -61,7 +68,7 @@ public partial class AllianceHubPanel : PanelContainer
             {
                 if (GameLoopManager.Instance.IsInCapitalView)
                 {
-                    GameLoopManager.Instance.ExitCapitalView(returnToStart: true);
+                    GameLoopManager.Instance.ExitCapitalView(returnToWorldMap: true);
                 }
                 else
                 {
@@ -187,7 +194,7 @@ public partial class AllianceHubPanel : PanelContainer
         assignRow.AddChild(slotOpt);
 
         layerOpt.AddItem("Outer Ring", (int)WallLayer.Outer);
-        layerOpt.AddItem("Mid Ring", (int)WallLayer.Mid);
+        layerOpt.AddItem("Mid Ring", (int)WallLayer.Middle);
         layerOpt.AddItem("Inner Ring", (int)WallLayer.Inner);
         slotOpt.AddItem("Segment 1", 1);
         slotOpt.AddItem("Segment 2", 2);
@@ -259,9 +266,9 @@ public partial class AllianceHubPanel : PanelContainer
                 if (dist < innerR || dist > outerR) return false;
                 if (!z.TryGetProperty("Banners", out var authBanners)) return false;
                 // A zone qualifies only if one of its banners has a string AllianceId that parses
-                // to this alliance's Guid and a Kind of Stronghold or Outpost. Landmark banners do
+                // to this alliance's id and a Kind of Stronghold or Outpost. Landmark banners do
                 // not make a zone eligible here, though the registry below lists them.
-                return authBanners.EnumerateArray().Any(b => b.TryGetProperty("AllianceId", out var ba) && ba.ValueKind == System.Text.Json.JsonValueKind.String && Guid.TryParse(ba.GetString(), out var gid) && gid == detail.Id && (b.GetProperty("Kind").GetString() is "Stronghold" or "Outpost"));
+                return authBanners.EnumerateArray().Any(b => b.TryGetProperty("AllianceId", out var ba) && ba.ValueKind == System.Text.Json.JsonValueKind.String && int.TryParse(ba.GetString(), out var gid) && gid == detail.Summary.Id && (b.GetProperty("Kind").GetString() is "Stronghold" or "Outpost"));
             }).ToList() : new List<System.Text.Json.JsonElement>();
 
         if (ownedZones.Count == 0)
@@ -389,7 +396,7 @@ public partial class AllianceHubPanel : PanelContainer
                 {
                     // Banners without a string AllianceId that parses to this alliance are
                     // skipped. This is the same ownership test the relocation filter uses.
-                    if (!b.TryGetProperty("AllianceId", out var ba) || ba.ValueKind != System.Text.Json.JsonValueKind.String || !Guid.TryParse(ba.GetString(), out var gid) || gid != detail.Id)
+                    if (!b.TryGetProperty("AllianceId", out var ba) || ba.ValueKind != System.Text.Json.JsonValueKind.String || !int.TryParse(ba.GetString(), out var gid) || gid != detail.Summary.Id)
                         continue;
                     string kind = b.GetProperty("Kind").GetString() ?? "";
                     if (kind != "Stronghold" && kind != "Outpost" && kind != "Landmark") continue;

@@ -17,11 +17,11 @@ public partial class AllianceHubPanel : PanelContainer
         if (threat == null || threat.AllianceId <= 0) return;
 
         var c = GetThreatTierColor(threat.ActiveTier);
-        // Only Diplomat, ViceLeader and Leader ranks see the score, trend and breakdown. Every
+        // Only Banneret, Marshal and King ranks see the score, trend and breakdown. Every
         // other member sees just the tier badge and the sections below it. A null Breakdown hides
         // these sections even for those ranks.
         bool isDiplomat = threat.Breakdown != null && detail.Me != null &&
-            (detail.Me.Rank == Kingdom.Shared.Alliances.AllianceRank.Diplomat || detail.Me.Rank == Kingdom.Shared.Alliances.AllianceRank.ViceLeader || detail.Me.Rank == Kingdom.Shared.Alliances.AllianceRank.Leader);
+            (detail.Me.Rank == Kingdom.Shared.Alliances.AllianceRank.Banneret || detail.Me.Rank == Kingdom.Shared.Alliances.AllianceRank.Marshal || detail.Me.Rank == Kingdom.Shared.Alliances.AllianceRank.King);
 
         // ClipContents keeps rounded corners and child overflow inside the card.
         var card = new PanelContainer { ClipContents = true, SizeFlagsHorizontal = SizeFlags.ExpandFill };

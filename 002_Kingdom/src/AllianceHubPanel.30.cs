@@ -2,6 +2,7 @@ using Godot;
 using Kingdom.Shared;
 using Kingdom.Shared.Alliances;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Range = Godot.Range;
@@ -14,10 +15,10 @@ public partial class AllianceHubPanel : PanelContainer
     /// </summary>
     private async void ExecInitialRelocationAsync(int newZoneId, int newX, int newY)
     {
-        ((Range)moveXSpin).Value = newX;
-        ((Range)moveYSpin).Value = newY;
-        int zoneIdx = moveZoneIds.IndexOf(newZoneId);
-        if (zoneIdx >= 0) moveZoneOpt.Selected = zoneIdx;
+        ((Range)_capitalMoveXSpin).Value = newX;
+        ((Range)_capitalMoveYSpin).Value = newY;
+        int zoneIdx = _capitalMoveZoneIds.IndexOf(newZoneId);
+        if (zoneIdx >= 0) _capitalMoveZoneOpt.Selected = zoneIdx;
         
         this.SetStatus($"Relocating Alliance Capital to ({newX}, {newY})...", Colors.LightSkyBlue);
         var resp = await NetworkClient.Instance.MoveCapitalAsync(newZoneId, newX, newY);
@@ -64,8 +65,8 @@ public partial class AllianceHubPanel : PanelContainer
     private async Task OnSearchClaimedSitesAsync()
     {
         // Clamp keeps the index in range when nothing is selected (Selected is -1) or the list has
-        // shrunk; an empty zoneIds list still throws, because the clamp upper bound becomes -1.
-        int targetZid = zoneIds[Mathf.Clamp(zoneOpt.Selected, 0, zoneIds.Count - 1)];
+        // shrunk. BuildCapitalView always lists at least one zone, so the upper bound is never -1.
+        int targetZid = _capitalZoneIds[Mathf.Clamp(_capitalZoneOpt.Selected, 0, _capitalZoneIds.Count - 1)];
         SetStatus($"Scanning Zone #{targetZid} for a valid 3x3 capital site...", Colors.LightSkyBlue);
 
         // Passing (0, 0) asks the server to choose a site itself rather than check a given tile.
@@ -81,30 +82,30 @@ public partial class AllianceHubPanel : PanelContainer
             _capitalSelectedZoneId = preview.ZoneId > 0 ? preview.ZoneId : targetZid;
             _capitalPreview = preview;
 
-            ((Range)xSpin).Value = _capitalPreviewX;
-            ((Range)ySpin).Value = _capitalPreviewY;
+            ((Range)_capitalXSpin).Value = _capitalPreviewX;
+            ((Range)_capitalYSpin).Value = _capitalPreviewY;
             // The dropdown only follows along if the returned zone is in the list; otherwise it
             // keeps its current selection.
-            int clearZoneIdx = zoneIds.IndexOf(_capitalSelectedZoneId);
-            if (clearZoneIdx >= 0) zoneOpt.Selected = clearZoneIdx;
+            int clearZoneIdx = _capitalZoneIds.IndexOf(_capitalSelectedZoneId);
+            if (clearZoneIdx >= 0) _capitalZoneOpt.Selected = clearZoneIdx;
 
             SetStatus(preview.CanFound ? $"✅ Found valid site in {preview.ZoneName} at ({_capitalPreviewX}, {_capitalPreviewY})!" : preview.DenyReason, preview.CanFound ? Colors.LightGreen : Colors.Salmon);
             RebuildUI();
         }
         else
         {
-            var ownedZone = this.ownedZones.FirstOrDefault(b => b.ZoneId == targetZid);
+            var ownedZone = OwnedCapitalZones().FirstOrDefault(b => b.ZoneId == targetZid);
             int zoneMinX = ownedZone != null ? ownedZone.WorldX : 5000;
             int zoneMinY = ownedZone != null ? ownedZone.WorldY : 5000;
             
             // The fallback probes 450 tiles in from the zone's corner. A zone with WorldX 1000 is
-            // probed at x 1450. When the zone is not in ownedZones, the corner defaults to 5000,
-            // giving 5450.
+            // probed at x 1450. When the zone is not among the owned zones, the corner defaults to
+            // 5000, giving 5450.
             _capitalPreviewX = zoneMinX + 450;
             _capitalPreviewY = zoneMinY + 450;
 
-            ((Range)xSpin).Value = _capitalPreviewX;
-            ((Range)ySpin).Value = _capitalPreviewY;
+            ((Range)_capitalXSpin).Value = _capitalPreviewX;
+            ((Range)_capitalYSpin).Value = _capitalPreviewY;
 
             preview = await NetworkClient.Instance.PreviewCapitalAsync(targetZid, _capitalPreviewX, _capitalPreviewY);
             _capitalPreview = preview;
@@ -116,15 +117,15 @@ public partial class AllianceHubPanel : PanelContainer
         }
     }
 
-    private void TriggerStartMapPinning(bool isFoundMode, AllianceHubPanel detail = null)
+    private void TriggerStartMapPinning(bool isRelocating, AllianceDetailDto detail)
     {
         // The spin boxes are read before placement, so the map opens at the coordinates the player
         // last entered.
-        _capitalPreviewX = (int)((Range)xSpin).Value;
-        _capitalPreviewY = (int)((Range)ySpin).Value;
-        _capitalSelectedZoneId = zoneIds[Mathf.Clamp(zoneOpt.Selected, 0, zoneIds.Count - 1)];
+        _capitalPreviewX = (int)((Range)_capitalXSpin).Value;
+        _capitalPreviewY = (int)((Range)_capitalYSpin).Value;
+        _capitalSelectedZoneId = _capitalZoneIds[Mathf.Clamp(_capitalZoneOpt.Selected, 0, _capitalZoneIds.Count - 1)];
 
-        StartMapPlacementMode(isFoundMode, detail, (newZoneId, newX, newY) => 
+        StartMapPlacementMode(isRelocating, detail, (newZoneId, newX, newY) => 
         {
             OnFoundingPinPlaced(newZoneId, newX, newY);
         });
@@ -137,9 +138,9 @@ public partial class AllianceHubPanel : PanelContainer
 
     private async Task OnPreviewCapitalClickedAsync()
     {
-        _capitalPreviewX = (int)((Range)xSpin).Value;
-        _capitalPreviewY = (int)((Range)ySpin).Value;
-        _capitalSelectedZoneId = zoneIds[Mathf.Clamp(zoneOpt.Selected, 0, zoneIds.Count - 1)];
+        _capitalPreviewX = (int)((Range)_capitalXSpin).Value;
+        _capitalPreviewY = (int)((Range)_capitalYSpin).Value;
+        _capitalSelectedZoneId = _capitalZoneIds[Mathf.Clamp(_capitalZoneOpt.Selected, 0, _capitalZoneIds.Count - 1)];
         _capitalPreview = await NetworkClient.Instance.PreviewCapitalAsync(_capitalSelectedZoneId, _capitalPreviewX, _capitalPreviewY);
         if (_capitalPreview is not null)
         {
@@ -150,27 +151,27 @@ public partial class AllianceHubPanel : PanelContainer
 
     private void OcpOnItemSelected(long idx)
     {
-        if (idx >= 0 && idx < zoneIds.Count)
+        if (idx >= 0 && idx < _capitalZoneIds.Count)
         {
-            _capitalSelectedZoneId = zoneIds[(int)idx];
-            var zone = this.ownedZones.FirstOrDefault(b => b.ZoneId == _capitalSelectedZoneId);
+            _capitalSelectedZoneId = _capitalZoneIds[(int)idx];
+            var zone = OwnedCapitalZones().FirstOrDefault(b => b.ZoneId == _capitalSelectedZoneId);
             if (zone != null)
             {
                 // Picking a zone moves the preview 200 tiles in from its corner. This offset
                 // differs from the 450 that the site search uses.
                 _capitalPreviewX = zone.WorldX + 200;
                 _capitalPreviewY = zone.WorldY + 200;
-                ((Range)xSpin).Value = _capitalPreviewX;
-                ((Range)ySpin).Value = _capitalPreviewY;
+                ((Range)_capitalXSpin).Value = _capitalPreviewX;
+                ((Range)_capitalYSpin).Value = _capitalPreviewY;
             }
         }
     }
 
     private async Task OcpOnCompleteFoundingClickedAsync()
     {
-        _capitalPreviewX = (int)((Range)xSpin).Value;
-        _capitalPreviewY = (int)((Range)ySpin).Value;
-        _capitalSelectedZoneId = zoneIds[Mathf.Clamp(zoneOpt.Selected, 0, zoneIds.Count - 1)];
+        _capitalPreviewX = (int)((Range)_capitalXSpin).Value;
+        _capitalPreviewY = (int)((Range)_capitalYSpin).Value;
+        _capitalSelectedZoneId = _capitalZoneIds[Mathf.Clamp(_capitalZoneOpt.Selected, 0, _capitalZoneIds.Count - 1)];
         
         // The spin values are read at click time, so a pin placed afterward is not the one
         // founded.
@@ -182,10 +183,124 @@ public partial class AllianceHubPanel : PanelContainer
 
     private async Task OnRelocatePinConfirmAsync()
     {
-        int targetZoneId = moveZoneIds[Mathf.Clamp(moveZoneOpt.Selected, 0, moveZoneIds.Count - 1)];
-        var response = await NetworkClient.Instance.MoveCapitalAsync(targetZoneId, (int)moveXSpin.Value, (int)moveYSpin.Value);
+        int targetZoneId = _capitalMoveZoneIds[Mathf.Clamp(_capitalMoveZoneOpt.Selected, 0, _capitalMoveZoneIds.Count - 1)];
+        var response = await NetworkClient.Instance.MoveCapitalAsync(targetZoneId, (int)_capitalMoveXSpin.Value, (int)_capitalMoveYSpin.Value);
         SetStatus(response.Message, response.Success ? Colors.LightGreen : Colors.Salmon);
         if (response.Capital is not null) _capitalData = response.Capital;
         await RefreshAllAndRebuildAsync();
     }
+
+    // Founding and relocation controls of the capital overview, recreated by BuildCapitalView on
+    // every rebuild. Each zone picker's items are index-aligned with its zone id list.
+    private OptionButton? _capitalZoneOpt;
+    private List<int> _capitalZoneIds = new();
+    private SpinBox? _capitalXSpin;
+    private SpinBox? _capitalYSpin;
+    private OptionButton? _capitalMoveZoneOpt;
+    private List<int> _capitalMoveZoneIds = new();
+    private SpinBox? _capitalMoveXSpin;
+    private SpinBox? _capitalMoveYSpin;
+
+    /// <summary>
+    /// The alliance's banners reduced to one per zone (zone ids above zero), ordered by zone id:
+    /// the zones BuildCapitalView lists in its founding and relocation pickers.
+    /// </summary>
+    private List<AllianceBannerDto> OwnedCapitalZones()
+    {
+        return (_territoryData?.MyBanners ?? new List<AllianceBannerDto>())
+            .Where(b => b.ZoneId > 0)
+            .GroupBy(b => b.ZoneId)
+            .Select(g => g.First())
+            .OrderBy(b => b.ZoneId)
+            .ToList();
+    }
+
+    // --- Capital overview buttons (BuildCapitalView) ---
+
+    /// <summary>
+    /// "Place on Map" for founding: the pin the player confirms on the world map founds the
+    /// capital there (OnFoundingPinPlaced). Needs the alliance detail for the dock's checks.
+    /// </summary>
+    private void LoomAllianceCapWorldMap()
+    {
+        var detail = NetworkClient.Instance?.MyAllianceDetail;
+        if (detail == null) return;
+        TriggerStartMapPinning(false, detail);
+    }
+
+    private void OnFoundingPinPlaced(int newZoneId, int newX, int newY)
+    {
+        _ = AssignCapitalWallGateSlotAsync(_capitalXSpin, _capitalYSpin, _capitalZoneOpt, _capitalZoneIds, newZoneId, newX, newY);
+    }
+
+    private void AutoSelectCapitalSite() => OnAutoResolveClicked();
+
+    private void OnCapitalZoneChanged(long index) => OcpOnItemSelected(index);
+
+    private void PreviewAllianceCapitalSite() => _ = OnPreviewCapitalClickedAsync();
+
+    private void FoundAllianceCapital() => _ = OcpOnCompleteFoundingClickedAsync();
+
+    /// <summary>
+    /// Hides the hub and hands over to the game loop, which enters the 3D capital scene.
+    /// </summary>
+    private void ThrustAllianceCapToScene()
+    {
+        Visible = false;
+        _ = GameLoopManager.Instance?.EnterCapitalViewAsync();
+    }
+
+    /// <summary>
+    /// Hides the hub and centres the world map on the capital's tile.
+    /// </summary>
+    private void CenterWallOnZone()
+    {
+        if (_capitalData == null) return;
+        Visible = false;
+        GameLoopManager.Instance?.CenterOnMapCoordinates(_capitalData.WorldX, _capitalData.WorldY);
+    }
+
+    private void SwitchToCapitalWorksTab() => _ = OnCapitalWorksTabClickedAsync();
+
+    /// <summary>
+    /// "Place on Map" for relocation: the map opens at the relocation target entered so far, and
+    /// the confirmed pin is moved to at once (ExecInitialRelocationAsync).
+    /// </summary>
+    private void LoomAllianceCapMoveWorldMap()
+    {
+        var detail = NetworkClient.Instance?.MyAllianceDetail;
+        if (detail == null) return;
+        _capitalPreviewX = (int)_capitalMoveXSpin.Value;
+        _capitalPreviewY = (int)_capitalMoveYSpin.Value;
+        _capitalSelectedZoneId = _capitalMoveZoneIds[Mathf.Clamp(_capitalMoveZoneOpt.Selected, 0, _capitalMoveZoneIds.Count - 1)];
+        StartMapPlacementMode(true, detail, ExecInitialRelocationAsync);
+    }
+
+    /// <summary>
+    /// Asks the server for a free 3x3 site in the selected relocation zone (coordinates 0,0 let
+    /// it choose) and puts it into the relocation controls; nothing moves until Move is pressed.
+    /// </summary>
+    private async void AutoSelectCapitalMoveSite()
+    {
+        int targetZone = _capitalMoveZoneIds[Mathf.Clamp(_capitalMoveZoneOpt.Selected, 0, _capitalMoveZoneIds.Count - 1)];
+        SetStatus($"Scanning Zone #{targetZone} for a valid 3x3 relocation site...", Colors.LightSkyBlue);
+
+        var preview = await NetworkClient.Instance.PreviewCapitalAsync(targetZone, 0, 0);
+        // A site with a coordinate of zero or less counts as none found; the controls keep their
+        // values.
+        if (preview != null && preview.WorldX > 0 && preview.WorldY > 0)
+        {
+            _capitalMoveXSpin.Value = preview.WorldX;
+            _capitalMoveYSpin.Value = preview.WorldY;
+            int zoneIdx = _capitalMoveZoneIds.IndexOf(preview.ZoneId > 0 ? preview.ZoneId : targetZone);
+            if (zoneIdx >= 0) _capitalMoveZoneOpt.Selected = zoneIdx;
+            SetStatus(preview.CanFound ? $"✅ Found valid site in {preview.ZoneName} at ({preview.WorldX}, {preview.WorldY})!" : preview.DenyReason, preview.CanFound ? Colors.LightGreen : Colors.Salmon);
+        }
+        else
+        {
+            SetStatus(preview?.DenyReason ?? "Could not find an empty 3x3 clearing in this zone.", Colors.Salmon);
+        }
+    }
+
+    private void RelocateAllianceCapital() => _ = OnRelocatePinConfirmAsync();
 }

@@ -3,6 +3,7 @@ using Kingdom.Shared.Alliances;
 using Kingdom.Shared.Capital;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 
 public partial class AllianceHubPanel : PanelContainer
@@ -126,6 +127,77 @@ public partial class AllianceHubPanel : PanelContainer
 		await RefreshAllAndRebuildAsync();
 	}
 
+	// Wall-post controls of the capital overview, recreated by BuildCapitalView. Each layer and
+	// slot item carries its WallLayer value or 0-based slot index as the item id; the hero items
+	// are index-aligned with _capitalHeroIds.
+	private OptionButton? _capitalLayerOpt;
+	private OptionButton? _capitalSlotOpt;
+	private OptionButton? _capitalHeroOpt;
+	private List<string> _capitalHeroIds = new();
+
+	private async void AssignAllianceCapitalHeroToWall()
+	{
+		// With no hero listed the post button is disabled, so a valid pick maps into the id list.
+		if (_capitalHeroOpt.Selected < 0 || _capitalHeroOpt.Selected >= _capitalHeroIds.Count) return;
+		var layer = (Kingdom.Shared.Heroes.WallLayer)_capitalLayerOpt.GetItemId(_capitalLayerOpt.Selected);
+		int slotIndex = _capitalSlotOpt.GetItemId(_capitalSlotOpt.Selected);
+		string heroId = _capitalHeroIds[_capitalHeroOpt.Selected];
+
+		var resp = await NetworkClient.Instance.SetCapitalWallPostAsync(layer, slotIndex, heroId);
+		SetStatus(resp.Message, resp.Success ? Colors.LightGreen : Colors.Salmon);
+		if (resp.Capital != null)
+			_capitalData = resp.Capital;
+		await RefreshAllAndRebuildAsync();
+	}
+
+	private void RemoveCapitalWallPost(Kingdom.Shared.Heroes.WallLayer layer, int slotIndex)
+		=> _ = RemoveCapitalWallGateSlotAsync(layer, slotIndex);
+
+	private void BuildCapitalWatchTower(int wallLayerId, int slot)
+		=> _ = UpgradeCapitalTowerSlotAsync(wallLayerId, slot);
+
+	/// <summary>
+	/// Alliance Help on a building project's timer, as RequestCapitalProjectHelpAsync does for a
+	/// known project: the project is looked up in the loaded works list by id.
+	/// </summary>
+	private async void ExecuteSendCapitalProjectHelp(long projectId)
+	{
+		var proj = _capitalProjectsData?.ActiveProjects?.FirstOrDefault(p => p.Id == projectId);
+		if (proj == null) return;
+		if (!proj.HelpRequestId.HasValue)
+		{
+			await NetworkClient.Instance.RequestAllianceTimerHelpAsync("CapitalProject", (int)proj.Id, 0);
+		}
+
+		var resp = await NetworkClient.Instance.HelpAllAllianceRequestsAsync();
+		SetStatus(resp.Message, resp.Success ? Colors.LightGreen : Colors.Salmon);
+		await RefreshAllAndRebuildAsync();
+	}
+
+	/// <summary>
+	/// Sends the contribute dialog's selection (the _sel fields) for the project. The dialog closes
+	/// whatever the outcome; a success refetches the game state so the resource bar shows what was
+	/// spent.
+	/// </summary>
+	private async void ExecuteContributeCapitalProject(long projectId)
+	{
+		_submitContributeBtn.Disabled = true;
+		var response = await NetworkClient.Instance.ContributeToCapitalProjectAsync(
+			projectId, _selFood, _selWood, _selStone, _selIron, _selGold, _selFunds, _selSpeedupMins * 60);
+
+		_subModalPanel!.Visible = false;
+		SetStatus(response.Message, response.Success ? Colors.LightGreen : Colors.Salmon);
+
+		if (response.Success && GameLoopManager.Instance != null)
+		{
+			var state = await NetworkClient.Instance.FetchGameStateAsync();
+			if (state != null)
+				GameLoopManager.Instance.HandleStateReceived(state);
+		}
+
+		await RefreshAllAndRebuildAsync();
+	}
+
 	private sealed class CapitalContributionForm
 	{
 		public long SelFood;
@@ -167,9 +239,9 @@ public partial class AllianceHubPanel : PanelContainer
 
 		internal void AddResourceSlider(string labelText, long playerHave, long remNeed, Action<long> onValChanged)
 		{
-			// Only active projects accept contributions; the cap is the smaller of what the player
+			// Only projects still in Funding accept contributions; the cap is the smaller of what the player
 			// holds and what the project still needs, e.g. have 5,000, need 1,200 gives 1,200.
-			long maxAllowed = Proj.Status == CapitalProjectStatus.Active
+			long maxAllowed = Proj.Status == CapitalProjectStatus.Funding
 				? Math.Max(0L, Math.Min(playerHave, remNeed))
 				: 0L;
 

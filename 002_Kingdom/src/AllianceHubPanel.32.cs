@@ -10,6 +10,27 @@ public partial class AllianceHubPanel : PanelContainer
 {
     private sealed partial class ContributionDialogScope
     {
+        public AllianceHubPanel panel;
+        public long capturedProjectId;
+        public long selFood;
+        public long selWood;
+        public long selStone;
+        public long selIron;
+        public long selGold;
+        public long selFunds;
+        public int selSpeedupMins;
+        public long dailyEarned;
+        public long dailyCap;
+        public Label previewMeritLbl;
+        public Label softCapBanner;
+        public Button submitBtn;
+
+        internal void UpdatePreview()
+        {
+            ShowContributionMeritPreview(previewMeritLbl, softCapBanner,
+                selFood, selWood, selStone, selIron, selGold, selFunds, selSpeedupMins, dailyEarned, dailyCap);
+        }
+
         /// <summary>
         /// The method is async void because it is wired to a button; the button is disabled first
         /// so repeat clicks cannot submit twice while the request is in flight.

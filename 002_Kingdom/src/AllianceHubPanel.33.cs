@@ -8,6 +8,12 @@ using Kingdom.Shared.Capital;
 
 public partial class AllianceHubPanel : PanelContainer
 {
+    // The member's loyalty standing shown by RenderMyLoyaltySection: reliability grade letter
+    // (S, A, B ...), participation points this month and alliance calls fulfilled.
+    private string _myReliabilityGrade = "";
+    private double _myParticipationScore;
+    private int _myAllianceCalls;
+
     /// <summary>
     /// Builds the member's loyalty summary, the auto-reinforce opt-out card, the capital garrison
     /// settings with live preview, and the training, squad and healing cards. Everything after the
@@ -175,6 +181,11 @@ public partial class AllianceHubPanel : PanelContainer
         _garrisonDraftMinValue = gar.Settings.MinGarrisonValue;
         _garrisonLivePreviewSettings = gar.Settings;
 
+        // Created here, before the handlers whose preview writes it; it is added below the slider
+        // row.
+        Label workedExampleLbl = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart };
+        workedExampleLbl.AddThemeFontSizeOverride("font_size", 10);
+
         CheckButton autoToggle = new CheckButton
         {
             Text = "Auto-Borrow Untouchable Reserve Levies During Alliance War Calls",
@@ -238,8 +249,6 @@ public partial class AllianceHubPanel : PanelContainer
         };
         sliderRow.AddChild(minSpin);
 
-        Label workedExampleLbl = new Label { AutowrapMode = TextServer.AutowrapMode.WordSmart };
-        workedExampleLbl.AddThemeFontSizeOverride("font_size", 10);
         gVBox.AddChild(workedExampleLbl);
 
         // Writes the worked example from settings that the server has already computed. Nothing is

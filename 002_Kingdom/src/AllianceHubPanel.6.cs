@@ -9,7 +9,7 @@ public partial class AllianceHubPanel : PanelContainer
     private void BuildSettingsView(AllianceDetailDto detail)
     {
         var sum = detail.Summary;
-        var myRank = detail.Me?.Rank ?? AllianceRank.Member;
+        var myRank = detail.Me?.Rank ?? AllianceRank.Squire;
         var myRoles = detail.Me?.Roles ?? AllianceRole.None;
         bool hasPerm = AlliancePermissions.Can(myRank, myRoles, AllianceAction.EditSettings);
 
@@ -30,7 +30,7 @@ public partial class AllianceHubPanel : PanelContainer
             _editSymbolIdx = 0;
             for (int i = 0; i < AllianceEmblemView.AvailableSymbols.Length; i++)
             {
-                if (string.Equals(AllianceEmblemView.AvailableSymbols[i].Id, initView.SymbolId, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(AllianceEmblemView.AvailableSymbols[i].id, initView.SymbolId, StringComparison.OrdinalIgnoreCase))
                 {
                     _editSymbolIdx = i;
                     break;
@@ -62,8 +62,8 @@ public partial class AllianceHubPanel : PanelContainer
         // The border has only two choices, picked by the index's parity: even is gold, odd is
         // silver.
         string bc = (_editBorderColorIdx % 2 == 0) ? "#fbbf24" : "#cbd5e1";
-        string sid = AllianceEmblemView.AvailableSymbols[_editSymbolIdx % AllianceEmblemView.AvailableSymbols.Length].Id;
-        string sg = AllianceEmblemView.AvailableSymbols[_editSymbolIdx % AllianceEmblemView.AvailableSymbols.Length].Glyph;
+        string sid = AllianceEmblemView.AvailableSymbols[_editSymbolIdx % AllianceEmblemView.AvailableSymbols.Length].id;
+        string sg = AllianceEmblemView.AvailableSymbols[_editSymbolIdx % AllianceEmblemView.AvailableSymbols.Length].glyph;
         // This preview is also the source of the saved emblem. The save handler calls
         // liveEmblem.ToEmblemJson(), so what is shown is exactly what is sent.
         liveEmblem.SetSpec(sh, pc, sc, bc, sid);

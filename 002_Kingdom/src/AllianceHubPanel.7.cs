@@ -54,7 +54,7 @@ public partial class AllianceHubPanel : PanelContainer
             // granted amounts appear.
             btnFunds.Pressed += async () =>
             {
-                var resp = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(fundsToAdd: 100000);
+                var resp = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(funds: 100000);
                 SetStatus(resp.Message, resp.Success ? Colors.LightGreen : Colors.Salmon);
                 await RefreshAllAndRebuildAsync();
             };
@@ -80,7 +80,7 @@ public partial class AllianceHubPanel : PanelContainer
             };
             btnCharges.Pressed += async () =>
             {
-                var resp = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(refillCharges: true);
+                var resp = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(refillDonations: true);
                 SetStatus(resp.Message, resp.Success ? Colors.LightGreen : Colors.Salmon);
                 await RefreshAllAndRebuildAsync();
             };
@@ -395,6 +395,16 @@ public partial class AllianceHubPanel : PanelContainer
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill
         };
         distRow.AddChild(distNoteEdit);
+
+        // Kept for the storehouse handlers (OnDepositStorehousePressed, OnDistributeResourcesPressed).
+        _resOptions = resOptions;
+        _depResOpt = depResOpt;
+        _depAmtSpin = depAmtSpin;
+        _recOpt = recOpt;
+        _memberIds = memberIds;
+        _distResOpt = distResOpt;
+        _distAmtSpin = distAmtSpin;
+        _distNoteEdit = distNoteEdit;
 
         // Distribution needs an unlocked storehouse, the StorehouseDistribute permission and at
         // least one listed member.

@@ -14,7 +14,7 @@ public partial class AllianceHubPanel : PanelContainer
     {
         // With no Me entry, the view is built as a plain Member with no roles, and permissions are
         // checked on that.
-        var rank = detail.Me?.Rank ?? AllianceRank.Member;
+        var rank = detail.Me?.Rank ?? AllianceRank.Squire;
         var roles = detail.Me?.Roles ?? AllianceRole.None;
         bool canHelp = AlliancePermissions.Can(rank, roles, AllianceAction.RequestHelp);
 
@@ -255,7 +255,7 @@ public partial class AllianceHubPanel : PanelContainer
     /// </summary>
     private void BuildRewardsView(AllianceDetailDto detail)
     {
-        var rank = detail.Me?.Rank ?? AllianceRank.Member;
+        var rank = detail.Me?.Rank ?? AllianceRank.Squire;
         var roles = detail.Me?.Roles ?? AllianceRole.None;
 
         var subNavRow = new HBoxContainer();

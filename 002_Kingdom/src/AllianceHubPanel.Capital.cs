@@ -114,14 +114,14 @@ public partial class AllianceHubPanel
             trainRow.AddThemeConstantOverride("v_separation", 6);
             levyMain.AddChild(trainRow);
 
-            var combatTypes = new[] { TroopType.Pikeman, TroopType.Swordsman, TroopType.Archer, TroopType.Crossbowman, TroopType.Cavalry };
+            var combatTypes = new[] { TroopType.CrownLevy, TroopType.CrownMedium, TroopType.CrownArbalist, TroopType.CrownCrossbow, TroopType.CrownMounted };
             var typeOpt = new OptionButton { CustomMinimumSize = new Vector2(165, 48), TooltipText = "Select which combat troop type of Crown Levies to train." };
             int typeIdx = 0;
             for (int i = 0; i < combatTypes.Length; i++)
             {
                 typeOpt.AddItem($"⚔️ {combatTypes[i]}");
                 // The stored type selects its index in combatTypes. If it is missing, the first
-                // entry (Pikeman) is selected. Item order must match combatTypes, because indices
+                // entry (CrownLevy) is selected. Item order must match combatTypes, because indices
                 // map straight back to it.
                 if (combatTypes[i] == _garrisonTrainType) typeIdx = i;
             }
@@ -175,7 +175,7 @@ public partial class AllianceHubPanel
                 // count. Fractional seconds are truncated for display.
                 double timeSecs = CapitalRules.GetCrownLevyTrainingTimeSeconds(c, t, gar.BarracksLevel);
                 var cost = CapitalRules.GetCrownLevyTrainingCost(selType, t, c);
-                costPreviewLbl.Text = $"Cost: {cost.gold:N0}F | {cost.wood:N0}W | {cost.iron:N0}I | {cost.food:N0}K\nTime: {FormatSecondsShort((int)timeSecs)}";
+                costPreviewLbl.Text = $"Cost: {cost:N0} Capital Food\nTime: {FormatSecondsShort((int)timeSecs)}";
             }
 
             typeOpt.ItemSelected += idx =>
@@ -346,6 +346,22 @@ public partial class AllianceHubPanel
         previewCard.AddChild(workedExampleLbl);
         reinMain.AddChild(previewCard);
 
+        // Shows the worked example of the given settings, or of the unsaved drafts when null.
+        void RefreshCapitalGarrisonPreview(CapitalGarrisonSettingsDto? settings)
+        {
+            var s = settings ?? GarrisonDraftSettings(gar);
+            var single = s.WorkedExample1Target;
+            var dual = s.WorkedExample2Targets;
+            string floorText = s.MinGarrisonIsPercent
+                ? $"{s.MinGarrisonValue}% ({s.ComputedMinGarrisonCount:N0} levies)"
+                : $"{s.ComputedMinGarrisonCount:N0} levies";
+            workedExampleLbl.Text =
+                (s.AutoReinforceEnabled ? "⚡ Auto-Reinforce ON" : "⏸️ Auto-Reinforce OFF (no Crown Levies are dispatched)") + $"  ·  Minimum Garrison Floor: {floorText}\n" +
+                $"📐 Worked Example (Garrison: {single.CurrentGarrison:N0} · Available above the floor: {single.AvailableLevies:N0}):\n" +
+                $"• 1 offline member attacked (n=1, {single.PoolFraction * 100d:0}% pool): sends {single.SentPerTarget:N0} Crown Levies\n" +
+                $"• 2 offline members attacked within 10m (n=2, {dual.PoolFraction * 100d:0}% pool / 2): sends {dual.SentPerTarget:N0} Crown Levies per target";
+        }
+
         // After a save, the locally saved draft is previewed until the server data reflects it.
         // Otherwise the server settings are used.
         RefreshCapitalGarrisonPreview(_garrisonLivePreviewSettings ?? gar.Settings);
@@ -434,12 +450,7 @@ public partial class AllianceHubPanel
             };
             saveSettingsBtn.Pressed += () =>
             {
-                var draft = new CapitalGarrisonSettingsDto
-                {
-                    AutoReinforceEnabled = _garrisonDraftEnabled,
-                    MinimumGarrisonFloor = _garrisonDraftMinValue,
-                    MinimumFloorIsPercent = _garrisonDraftIsPercent
-                };
+                var draft = GarrisonDraftSettings(gar);
                 // The saved draft is kept as the preview source, so a rebuild before the server
                 // answers still shows the new settings.
                 _garrisonLivePreviewSettings = draft;
@@ -497,5 +508,49 @@ public partial class AllianceHubPanel
         }
 
         _bodyVBox.AddChild(logCard);
+    }
+
+    /// <summary>
+    /// One card of the military structures grid: the building and level, its current bonus, and
+    /// the per-level rules as tooltip.
+    /// </summary>
+    private void AddMilitaryBuildingCard(HFlowContainer grid, string title, string bonusText, string tooltip)
+    {
+        var card = CreateStyledRowCard();
+        card.CustomMinimumSize = new Vector2(210, 60);
+        card.TooltipText = tooltip;
+
+        var vbox = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        vbox.AddThemeConstantOverride("separation", 2);
+        card.AddChild(vbox);
+
+        var titleLbl = new Label { Text = title, AutowrapMode = TextServer.AutowrapMode.WordSmart };
+        titleLbl.AddThemeFontSizeOverride("font_size", 12);
+        titleLbl.AddThemeColorOverride("font_color", new Color(0.96f, 0.86f, 0.50f));
+        vbox.AddChild(titleLbl);
+
+        var bonusLbl = new Label { Text = bonusText, AutowrapMode = TextServer.AutowrapMode.WordSmart };
+        bonusLbl.AddThemeFontSizeOverride("font_size", 11);
+        bonusLbl.AddThemeColorOverride("font_color", new Color(0.84f, 0.92f, 0.98f));
+        vbox.AddChild(bonusLbl);
+
+        grid.AddChild(card);
+    }
+
+    /// <summary>
+    /// The garrison drafts as settings, with the minimum floor and both worked examples computed
+    /// by the shared auto-reinforce rules against the garrison's available levies.
+    /// </summary>
+    private CapitalGarrisonSettingsDto GarrisonDraftSettings(CapitalGarrisonOverviewDto gar)
+    {
+        int current = gar.TotalAvailableLevies;
+        int cap = gar.TotalGarrisonCap;
+        return new CapitalGarrisonSettingsDto(
+            _garrisonDraftEnabled,
+            _garrisonDraftMinValue,
+            _garrisonDraftIsPercent,
+            AutoReinforceRules.ComputeMinGarrisonCount(cap, _garrisonDraftMinValue, _garrisonDraftIsPercent),
+            AutoReinforceRules.ComputeWorkedExample(current, cap, _garrisonDraftMinValue, _garrisonDraftIsPercent, 1),
+            AutoReinforceRules.ComputeWorkedExample(current, cap, _garrisonDraftMinValue, _garrisonDraftIsPercent, 2));
     }
 }

@@ -91,7 +91,7 @@ public partial class AllianceHubPanel : PanelContainer
     private int _garrisonDraftMinValue = 0;
     private bool _garrisonDraftIsPercent = false;
     private CapitalGarrisonSettingsDto? _garrisonLivePreviewSettings = null;
-    private TroopType _garrisonTrainType = TroopType.Soldier;
+    private TroopType _garrisonTrainType = TroopType.CrownLevy;
     private int _garrisonTrainTier = 1;
     private int _distDraftAllianceId = 0;
     private Dictionary<AllianceRank, RankResourceAllotmentDto> _distDraftAllotments = new();
@@ -275,9 +275,9 @@ public partial class AllianceHubPanel : PanelContainer
             var push = JsonSerializer.Deserialize<DarkRealmCorruptionPushDto>(string.IsNullOrWhiteSpace(payloadJson) ? "{}" : payloadJson, opts);
             if (push != null && !string.IsNullOrWhiteSpace(push.Message))
             {
-                // Only a transition to Cleansed is shown in green; every other corruption state
+                // Only a transition to Clean is shown in green; every other corruption state
                 // uses the violet warning colour.
-                bool isPositive = push.NewState == ZoneCorruptionState.Cleansed;
+                bool isPositive = push.NewState == ZoneCorruptionState.Clean;
                 SetStatus(push.Message, isPositive ? Colors.LightGreen : new Color(0.88f, 0.58f, 1f, 1f));
             }
         }
@@ -442,13 +442,13 @@ public partial class AllianceHubPanel : PanelContainer
                 // the conditions below and costs the most round trips of any tab.
                 if (_activeTab == "Overview" || _activeTab == "Notices")
                 {
-                    _notices = await NetworkClient.Instance.GetNoticesAsync(includeArchived: false, page: 1, pageSize: 50);
+                    _notices = await NetworkClient.Instance.GetNoticesAsync(page: 1, pageSize: 50);
                 }
 
                 if (_activeTab == "Overview")
                 {
-                    // Requests a 24-hour window of threat history for the Overview summary.
-                    _threatData = await NetworkClient.Instance.GetDarkRealmThreatAsync(hours: 24);
+                    // Requests the last 24 threat history entries for the Overview summary.
+                    _threatData = await NetworkClient.Instance.GetDarkRealmThreatAsync(historyLimit: 24);
                     _activeIncursions = await NetworkClient.Instance.GetDarkRealmIncursionsAsync();
                     _voidShieldStatus = await NetworkClient.Instance.GetVoidShieldStatusAsync();
                     _dawnExchangeData = await NetworkClient.Instance.GetDawnExchangeAsync();

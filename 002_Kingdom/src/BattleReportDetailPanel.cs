@@ -429,9 +429,9 @@ public partial class BattleReportDetailPanel : Panel
         DateTime nowUtc = NetworkClient.Instance != null ? NetworkClient.Instance.GetServerNowUtc() : DateTime.UtcNow;
         string timeLabel = NetworkClient.FormatMinutesAgo(d.CreatedUtc, nowUtc);
 
-        // Pending counts only when Victory is false. A true Victory flag always wins over the
+        // Pending (an Unknown outcome) counts only when Victory is false. A true Victory flag always wins over the
         // outcome field.
-        bool isPending = d.Outcome == BattleOutcome.Pending && !d.Victory;
+        bool isPending = d.Outcome == BattleOutcome.Unknown && !d.Victory;
         _outcomeIconLabel.Text = d.Victory ? "🏆" : (isPending ? "⚔️" : "💀");
         _outcomeIconLabel.MouseFilter = Control.MouseFilterEnum.Pass;
         _outcomeIconLabel.TooltipText = d.Victory ? "Victory" : (isPending ? "Battle Complete" : "Defeat");
@@ -666,7 +666,7 @@ public partial class BattleReportDetailPanel : Panel
             resolveId,
             StarwardenArtType.Icon,
             new Vector2(38, 38),
-            hDef?.Rarity ?? HeroRarity.Common,
+            hDef?.Rarity ?? HeroRarity.Iron,
             hDef?.Class ?? HeroClass.Vanguard,
             false,
             "🛡️" + initial,

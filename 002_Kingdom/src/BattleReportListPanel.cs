@@ -787,9 +787,9 @@ public partial class BattleReportListPanel : Godot.Panel
         }
         rowHbox.AddChild(rewardsHbox);
 
-        // A safe retreat that is not a victory gets a neutral label instead of DEFEAT. The outcome
+        // An Unknown outcome (a safe retreat) that is not a victory gets a neutral label instead of DEFEAT. The outcome
         // filter still counts it under Defeats, since that filter checks only Victory.
-        bool isRetreat = rep.Outcome == BattleOutcome.RetreatSafe && !rep.Victory;
+        bool isRetreat = rep.Outcome == BattleOutcome.Unknown && !rep.Victory;
         var statusLbl = new Label
         {
             Text = rep.Victory ? "🏆 VICTORY" : (isRetreat ? "⚔️ REPORT" : "💀 DEFEAT"),

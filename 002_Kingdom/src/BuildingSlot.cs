@@ -393,7 +393,7 @@ public partial class BuildingSlot : Button
             UpdateCastleFlagTransform(GameLoopManager.Instance?.MainCamera3D);
 
             string url = EmblemTextureCache.RegisterEmblem(summary.EmblemJson);
-            _castleFlagView.Configure(Kingdom.Shared.Territory.ViewerRelation.Self, url, summary.EmblemJson, summary.Tag);
+            _castleFlagView.Configure(Kingdom.Shared.Territory.ViewerRelation.Own, url, summary.EmblemJson, summary.Tag);
         }
         else
         {
@@ -421,7 +421,7 @@ public partial class BuildingSlot : Button
                 ? $"🏰 {CapitalBuildingData.DisplayName} Lv.{CapitalBuildingData.Level}"
                 : $"🔒 {CapitalBuildingData.DisplayName} (Unbuilt)";
 
-            if (CapitalBuildingData.BuildingId == CapitalBuildingId.Castle)
+            if (CapitalBuildingData.BuildingId == CapitalBuildingId.CapitalCastle)
             {
                 label = $"👑 {CapitalBuildingData.DisplayName} Lv.{CapitalBuildingData.Level} ({tierLabel})";
             }
@@ -690,11 +690,11 @@ public partial class BuildingSlot : Button
     {
         return tier switch
         {
-            CapitalVisualTier.Bronze => 1.00f,
-            CapitalVisualTier.Silver => 1.06f,
-            CapitalVisualTier.Gold => 1.12f,
-            CapitalVisualTier.Crystal => 1.18f,
-            CapitalVisualTier.Relic => 1.25f,
+            CapitalVisualTier.Timber => 1.00f,
+            CapitalVisualTier.Stone => 1.06f,
+            CapitalVisualTier.Fortress => 1.12f,
+            CapitalVisualTier.Starstone => 1.18f,
+            CapitalVisualTier.Dawnspire => 1.25f,
             _ => 1.00f
         };
     }
@@ -708,11 +708,11 @@ public partial class BuildingSlot : Button
 
         return tier switch
         {
-            CapitalVisualTier.Bronze => new Color(1.04f, 0.93f, 0.78f, 1.00f),
-            CapitalVisualTier.Silver => new Color(0.95f, 0.98f, 1.05f, 1.00f),
-            CapitalVisualTier.Gold => new Color(0.88f, 0.96f, 1.12f, 1.00f),
-            CapitalVisualTier.Crystal => new Color(0.82f, 0.92f, 1.25f, 1.00f),
-            CapitalVisualTier.Relic => new Color(1.18f, 1.05f, 0.78f, 1.00f),
+            CapitalVisualTier.Timber => new Color(1.04f, 0.93f, 0.78f, 1.00f),
+            CapitalVisualTier.Stone => new Color(0.95f, 0.98f, 1.05f, 1.00f),
+            CapitalVisualTier.Fortress => new Color(0.88f, 0.96f, 1.12f, 1.00f),
+            CapitalVisualTier.Starstone => new Color(0.82f, 0.92f, 1.25f, 1.00f),
+            CapitalVisualTier.Dawnspire => new Color(1.18f, 1.05f, 0.78f, 1.00f),
             _ => Colors.White
         };
     }

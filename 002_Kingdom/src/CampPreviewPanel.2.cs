@@ -113,8 +113,8 @@ public partial class CampPreviewPanel : Panel
         {
             // Without a scout, a server range of zero or less falls back to ±15% of EnemyPower,
             // for example 10,000 shown as about 8,500 – 11,500.
-            double lowRange = p.PowerEstimate.LowRange > 0 ? p.PowerEstimate.LowRange : p.EnemyPower * 0.85;
-            double highRange = p.PowerEstimate.HighRange > 0 ? p.PowerEstimate.HighRange : p.EnemyPower * 1.15;
+            double lowRange = p.PowerEstimate.min > 0 ? p.PowerEstimate.min : p.EnemyPower * 0.85;
+            double highRange = p.PowerEstimate.max > 0 ? p.PowerEstimate.max : p.EnemyPower * 1.15;
             powerText = $"⚔️ Enemy Power: {p.EnemyPower:N0} (Est. Range: ~{lowRange:N0} – {highRange:N0})";
         }
 
@@ -278,7 +278,7 @@ public partial class CampPreviewPanel : Panel
 
     public bool MatchesTargetCity(PvpScoutReportDto report)
     {
-        if (report == null || _currentNode == null || _currentNode.NodeType != WorldNodeType.City)
+        if (report == null || _currentNode == null || _currentNode.NodeType != WorldNodeType.PlayerCity)
         {
             return false;
         }

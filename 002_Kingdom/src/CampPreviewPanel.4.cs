@@ -449,7 +449,7 @@ public partial class CampPreviewPanel : Panel
 
         // Step 2: Bring up the Starwardens Groups overlay on top, in create/edit mode,
         // explicitly marked as opened from the attack modal.
-        GameLoopManager.Instance?.OpenStarwardensGroupsTab(fromAttackModal: true);
+        GameLoopManager.Instance?.OpenStarwardensGroupsTab(openedFromCampModal: true);
     }
 
     /// <summary>

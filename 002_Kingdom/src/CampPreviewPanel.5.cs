@@ -255,7 +255,7 @@ public partial class CampPreviewPanel : Godot.Panel
             // Hero bust portrait, or empty-slot icon
             var lblHeroPortrait = !isEmpty
                 ? StarwardenArtLoader.CreateFramedPortrait(heroId, StarwardenArtType.Bust, new Vector2(40f, 52f), def!.Rarity, def.Class, false, null, slotText)
-                : StarwardenArtLoader.CreateFramedPortrait(string.Empty, StarwardenArtType.Icon, new Vector2(40f, 52f), HeroRarity.Common, HeroClass.Infantry, true, "—", slotText);
+                : StarwardenArtLoader.CreateFramedPortrait(string.Empty, StarwardenArtType.Icon, new Vector2(40f, 52f), HeroRarity.Iron, HeroClass.Vanguard, true, "—", slotText);
             compactRow.AddChild(lblHeroPortrait);
 
             // Label stack: slot name + tiny details
@@ -470,7 +470,7 @@ public partial class CampPreviewPanel : Godot.Panel
             // Hero bust portrait, or empty-slot icon
             var popupPortrait = !isEmpty && def != null && hero != null
                 ? StarwardenArtLoader.CreateFramedPortrait(heroId, StarwardenArtType.Bust, new Vector2(46f, 60f), def.Rarity, def.Class)
-                : StarwardenArtLoader.CreateFramedPortrait(string.Empty, StarwardenArtType.Icon, new Vector2(46f, 60f), HeroRarity.Common, HeroClass.Infantry, true, "—");
+                : StarwardenArtLoader.CreateFramedPortrait(string.Empty, StarwardenArtType.Icon, new Vector2(46f, 60f), HeroRarity.Iron, HeroClass.Vanguard, true, "—");
             rowHBox.AddChild(popupPortrait);
 
             var textStack = new VBoxContainer

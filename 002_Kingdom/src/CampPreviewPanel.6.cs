@@ -384,7 +384,7 @@ public partial class CampPreviewPanel : Panel
 			}
 			bannerShown = true;
 		}
-		else if (_currentNode?.NodeType == WorldNodeType.City && IsValidRecentCityScoutReport(_currentCityScoutReport))
+		else if (_currentNode?.NodeType == WorldNodeType.PlayerCity && IsValidRecentCityScoutReport(_currentCityScoutReport))
 		{
 			// Recent Scout Report of the target city
 			Dictionary<TroopType, int> estimatedCounters = new();
@@ -393,7 +393,7 @@ public partial class CampPreviewPanel : Panel
 				foreach (var kv in _currentCityScoutReport.Troops)
 				{
 					// Spies are left out of the counter suggestion.
-					if (kv.TroopType == TroopType.Spy) continue;
+					if (kv.TroopType == TroopType.Scout) continue;
 					int estimatedCount = GetScoutedTroopEstimatedCount(kv);
 					if (estimatedCount > 0)
 					{

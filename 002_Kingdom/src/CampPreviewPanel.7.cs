@@ -27,7 +27,7 @@ public partial class CampPreviewPanel : Panel
         double myPower = groupPower + totalTroops * 12.0;
 
         bool isCampNode = IsCampWorldNode(_currentNode);
-        bool isCityNode = _currentNode != null && _currentNode.NodeType == WorldNodeType.HumanCity;
+        bool isCityNode = _currentNode != null && _currentNode.NodeType == WorldNodeType.PlayerCity;
 
         if (isCityNode)
         {
@@ -284,7 +284,7 @@ public partial class CampPreviewPanel : Panel
 
         // Cities go to the scout picker instead. No request is sent and the busy flag and button
         // are left untouched.
-        if (_currentNode.NodeType == WorldNodeType.HumanCity)
+        if (_currentNode.NodeType == WorldNodeType.PlayerCity)
         {
             OpenScoutPickerPopup();
             return;
@@ -393,19 +393,19 @@ public partial class CampPreviewPanel : Panel
         // Troop types not listed, such as Scout, default to Knight.
         return enemyTroopType switch
         {
-            TroopType.Bowmen   => TroopType.Knight,    // Knight   beats Bowmen
+            TroopType.Bowmen   => TroopType.Knights,    // Knight   beats Bowmen
             TroopType.Cavalry  => TroopType.Spearmen,  // Spearmen beats Cavalry
-            TroopType.Knight   => TroopType.Cavalry,   // Cavalry  beats Knight
+            TroopType.Knights   => TroopType.Cavalry,   // Cavalry  beats Knight
             TroopType.Spearmen => TroopType.Bowmen,    // Bowmen   beats Spearmen
             TroopType.Mages    => TroopType.Cavalry,   // Cavalry  beats Mages
-            _                  => TroopType.Knight,
+            _                  => TroopType.Knights,
         };
     }
 
     /// <summary>Short counter badge shown next to each slider row.</summary>
     private static string GetShortCounterText(TroopType attacker) => attacker switch
     {
-        TroopType.Knight   => "Counters: Bowmen",
+        TroopType.Knights   => "Counters: Bowmen",
         TroopType.Spearmen => "Counters: Cavalry",
         TroopType.Cavalry  => "Counters: Knights & Mages",
         TroopType.Bowmen   => "Counters: Spearmen & Mages",
@@ -444,7 +444,7 @@ public partial class CampPreviewPanel : Panel
     {
         return tt switch
         {
-            TroopType.Knight   => "🛡️",
+            TroopType.Knights   => "🛡️",
             TroopType.Spearmen => "🔱",
             TroopType.Cavalry  => "🐎",
             TroopType.Bowmen   => "🏹",

@@ -24,22 +24,22 @@ public partial class CampPreviewPanel : Panel
     /// </summary>
     private static Color GetRarityColor(HeroRarity r) => r switch
     {
-        HeroRarity.Common => new Color(0.65f, 0.68f, 0.74f),
-        HeroRarity.Uncommon => new Color(0.45f, 0.75f, 0.50f),
-        HeroRarity.Rare => new Color(0.55f, 0.80f, 1.0f),
-        HeroRarity.Epic => new Color(0.82f, 0.62f, 0.98f),
-        HeroRarity.Legendary => new Color(1.0f, 0.92f, 0.55f),
+        HeroRarity.Iron => new Color(0.65f, 0.68f, 0.74f),
+        HeroRarity.Bronze => new Color(0.45f, 0.75f, 0.50f),
+        HeroRarity.Silver => new Color(0.55f, 0.80f, 1.0f),
+        HeroRarity.Gold => new Color(0.82f, 0.62f, 0.98f),
+        HeroRarity.Starforged => new Color(1.0f, 0.92f, 0.55f),
         _ => Colors.White
     };
 
     private static string GetClassGlyph(HeroClass c) => c switch
     {
         HeroClass.Vanguard => "🛡\uFE0F",
-        HeroClass.Warrior => "⚔\uFE0F",
-        HeroClass.Skirmisher => "🏹",
-        HeroClass.Mystic => "🔮",
-        HeroClass.Support => "✨",
-        HeroClass.Engineer => "⚙\uFE0F",
+        HeroClass.Blade => "⚔\uFE0F",
+        HeroClass.Marksman => "🏹",
+        HeroClass.Arcanist => "🔮",
+        HeroClass.Mender => "✨",
+        HeroClass.Artificer => "⚙\uFE0F",
         _ => "★"
     };
 

@@ -22,11 +22,11 @@ public partial class CampPreviewPanel : Panel
     // Troop types rendered as input rows.
     private static readonly TroopType[] AllTroopTypes =
     {
-        TroopType.Pikeman,
+        TroopType.Spearmen,
         TroopType.Scout,
-        TroopType.Archer,
+        TroopType.Bowmen,
         TroopType.Cavalry,
-        TroopType.Mage,
+        TroopType.Mages,
     };
 
     /// <summary>

@@ -415,7 +415,7 @@ public partial class CampPreviewPanel : Panel
 
         // A node counts as a camp if it has a camp type id, whatever its node type.
         return !string.IsNullOrEmpty(node.CampTypeId)
-            || node.NodeType == WorldNodeType.Camp
+            || node.NodeType == WorldNodeType.GnomeCamp
             || node.NodeType == WorldNodeType.MonsterCamp;
     }
 

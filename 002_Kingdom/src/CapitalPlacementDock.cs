@@ -232,7 +232,7 @@ public partial class CapitalPlacementDock : PanelContainer
                     ? "🚚 RELOCATE CAPITAL (DRAG TO POSITION · ESC TO CANCEL)"
                     : "🏰 FOUND ALLIANCE CAPITAL (DRAG TO POSITION · ESC TO CANCEL)",
                 PlacementTargetType.AllianceBanner => "🚩 PLACE TERRITORY BANNER (DRAG TO POSITION · ESC TO CANCEL)",
-                PlacementTargetType.City => "🏛️ RELOCATE CITY (DRAG TO POSITION · ESC TO CANCEL)",
+                PlacementTargetType.CityRelocation => "🏛️ RELOCATE CITY (DRAG TO POSITION · ESC TO CANCEL)",
                 _ => "PLACEMENT MODE"
             };
         }

@@ -405,8 +405,8 @@ public partial class CapitalTerrain3D : Node3D
         };
 
         // Castle-ring plots are 150 units square; all others are 68.
-        float w = (plot.Ring == CapitalPlotRing.Ring1_Castle) ? 150f : 68f;
-        float h = (plot.Ring == CapitalPlotRing.Ring1_Castle) ? 150f : 68f;
+        float w = (plot.Ring == CapitalPlotRing.CentralPlaza) ? 150f : 68f;
+        float h = (plot.Ring == CapitalPlotRing.CentralPlaza) ? 150f : 68f;
         float hw = w * 0.5f;
         float hh = h * 0.5f;
 
@@ -521,25 +521,25 @@ public partial class CapitalTerrain3D : Node3D
             Position = new Vector3(plot.LocalX, -plot.LocalY, groundH + 0.5f)
         };
 
-        var vTier = _capitalData?.VisualTier ?? CapitalVisualTier.Hamlet;
+        var vTier = _capitalData?.VisualTier ?? CapitalVisualTier.Timber;
         bool isUnderConstruction = b.ActiveProject != null;
-        bool isCastle = b.BuildingId == CapitalBuildingId.Castle;
+        bool isCastle = b.BuildingId == CapitalBuildingId.CapitalCastle;
 
         // Footprint and height scale
-        float footprintW = isCastle ? 180f : (plot.Ring == CapitalPlotRing.Ring1_Castle ? 120f : 68f);
-        float footprintH = isCastle ? 180f : (plot.Ring == CapitalPlotRing.Ring1_Castle ? 120f : 68f);
+        float footprintW = isCastle ? 180f : (plot.Ring == CapitalPlotRing.CentralPlaza ? 120f : 68f);
+        float footprintH = isCastle ? 180f : (plot.Ring == CapitalPlotRing.CentralPlaza ? 120f : 68f);
 
         // Attempt to load 2D Godot sprite as a billboard to broaden 3D fidelity
         string t2dSpritePath = b.BuildingId switch
         {
-            CapitalBuildingId.Castle => $"res://assets/buildings/castle_tier_{CapitalTerrain3D.GetCastleTierForCapital(vTier, b.Level)}.png",
+            CapitalBuildingId.CapitalCastle => $"res://assets/buildings/castle_tier_{CapitalTerrain3D.GetCastleTierForCapital(vTier, b.Level)}.png",
             CapitalBuildingId.Barracks => "res://assets/buildings/building_barracks.png",
-            CapitalBuildingId.Farm => "res://assets/buildings/building_farm.png",
-            CapitalBuildingId.LumberMill => "res://assets/buildings/building_lumber_mill.png",
+            CapitalBuildingId.Farmstead => "res://assets/buildings/building_farm.png",
+            CapitalBuildingId.LumberYard => "res://assets/buildings/building_lumber_mill.png",
             CapitalBuildingId.Quarry => "res://assets/buildings/building_quarry.png",
             CapitalBuildingId.IronMine => "res://assets/buildings/building_iron_mine.png",
-            CapitalBuildingId.WizardTower => "res://assets/buildings/building_academy.png",
-            CapitalBuildingId.Wall => "res://assets/buildings/wall_post_1.png",
+            CapitalBuildingId.ArchiveOfStars => "res://assets/buildings/building_academy.png",
+            CapitalBuildingId.CapitalWalls => "res://assets/buildings/wall_post_1.png",
             _ => null
         };
 
@@ -595,7 +595,7 @@ public partial class CapitalTerrain3D : Node3D
             banner.Position = new Vector3(75f, -75f, 5f); // Left of gate/door
             root.AddChild(banner);
         }
-        else if (b.BuildingId == CapitalBuildingId.TownHall || b.BuildingId == CapitalBuildingId.Wall)
+        else if (b.BuildingId == CapitalBuildingId.CapitalWalls)
         {
             var banner = CreateAllianceEmblemBanner(isCastle: false);
             banner.Position = new Vector3(0, -(footprintH * 0.42f), 20f); // Front face of structure
@@ -652,17 +652,17 @@ public partial class CapitalTerrain3D : Node3D
     }
 
     /// <summary>
-    /// Named visual tiers fix the castle art tier. Any other tier, including Hamlet, uses the
+    /// Named visual tiers fix the castle art tier. Any other tier, including Timber, uses the
     /// castle level clamped to 1..5, matching the castle_tier_1..5 file names.
     /// </summary>
     private static int GetCastleTierForCapital(CapitalVisualTier vTier, int level)
     {
         return vTier switch
         {
-            CapitalVisualTier.Metropolis => 5,
-            CapitalVisualTier.Major => 4,
-            CapitalVisualTier.Town => 3,
-            CapitalVisualTier.Village => 2,
+            CapitalVisualTier.Dawnspire => 5,
+            CapitalVisualTier.Starstone => 4,
+            CapitalVisualTier.Fortress => 3,
+            CapitalVisualTier.Stone => 2,
             _ => Math.Clamp(level, 1, 5)
         };
     }
@@ -801,23 +801,23 @@ public partial class CapitalTerrain3D : Node3D
         // Base pillar colors by tier
         Color pillarCol = tier switch
         {
-            CapitalVisualTier.Village => new Color(0.68f, 0.70f, 0.72f, 1f),     // Dressed stone beam
-            CapitalVisualTier.Town => new Color(0.48f, 0.52f, 0.58f, 1f),        // Gray-steel fort
-            CapitalVisualTier.Major => new Color(0.40f, 0.48f, 0.68f, 1f),       // Army blue steel
-            CapitalVisualTier.Metropolis => new Color(0.92f, 0.85f, 0.65f, 1f), // Golden gilded
+            CapitalVisualTier.Stone => new Color(0.68f, 0.70f, 0.72f, 1f),     // Dressed stone beam
+            CapitalVisualTier.Fortress => new Color(0.48f, 0.52f, 0.58f, 1f),        // Gray-steel fort
+            CapitalVisualTier.Starstone => new Color(0.40f, 0.48f, 0.68f, 1f),       // Army blue steel
+            CapitalVisualTier.Dawnspire => new Color(0.92f, 0.85f, 0.65f, 1f), // Golden gilded
             _ => new Color(0.55f, 0.42f, 0.28f, 1f)                             // Wood/timber
         };
 
         Color roofCol = tier switch
         {
-            CapitalVisualTier.Village => new Color(0.45f, 0.28f, 0.24f, 1f),     // Terracotta tiles
-            CapitalVisualTier.Town => new Color(0.32f, 0.38f, 0.46f, 1f),        // Slate
-            CapitalVisualTier.Major => new Color(0.25f, 0.35f, 0.62f, 1f),       // Royal blue
-            CapitalVisualTier.Metropolis => new Color(0.95f, 0.78f, 0.32f, 1f), // Polished gold
+            CapitalVisualTier.Stone => new Color(0.45f, 0.28f, 0.24f, 1f),     // Terracotta tiles
+            CapitalVisualTier.Fortress => new Color(0.32f, 0.38f, 0.46f, 1f),        // Slate
+            CapitalVisualTier.Starstone => new Color(0.25f, 0.35f, 0.62f, 1f),       // Royal blue
+            CapitalVisualTier.Dawnspire => new Color(0.95f, 0.78f, 0.32f, 1f), // Polished gold
             _ => new Color(0.42f, 0.26f, 0.16f, 1f)
         };
 
-        if (id == CapitalBuildingId.Castle)
+        if (id == CapitalBuildingId.CapitalCastle)
         {
             // Central high castle keep + 4 corner towers
             AddBoxMesh(st, -hw * 0.7f, hw * 0.7f, -hh * 0.7f, hh * 0.7f, 0f, 40f, pillarCol);
@@ -832,13 +832,13 @@ public partial class CapitalTerrain3D : Node3D
                 AddPrismRoofMesh(st, corners[i].X - tHW * 1.1f, corners[i].X + tHW * 1.1f, corners[i].Y - tHH * 1.1f, corners[i].Y + tHH * 1.1f, 52f, 68f, roofCol);
             }
         }
-        else if (id == CapitalBuildingId.Wall)
+        else if (id == CapitalBuildingId.CapitalWalls)
         {
             // Crenellated defensive fort wall
             AddBoxMesh(st, -hw * 0.4f, hw * 0.4f, -hh * 0.4f, hh * 0.4f, 0f, 48f, pillarCol);
             AddPrismRoofMesh(st, -hw * 0.5f, hw * 0.5f, -hh * 0.5f, hh * 0.5f, 48f, 64f, roofCol);
         }
-        else if (id == CapitalBuildingId.Farm)
+        else if (id == CapitalBuildingId.Farmstead)
         {
             // Stacked silo columns / low storehouse barn
             AddBoxMesh(st, -hw * 0.8f, hw * 0.3f, -hh * 0.6f, hh * 0.6f, 0f, 22f, pillarCol);
@@ -954,15 +954,15 @@ public partial class CapitalTerrain3D : Node3D
         // values.
         mat.Roughness = tier switch
         {
-            CapitalVisualTier.Major => 0.45f,
-            CapitalVisualTier.Metropolis => 0.35f,
-            CapitalVisualTier.Town => 0.65f,
+            CapitalVisualTier.Starstone => 0.45f,
+            CapitalVisualTier.Dawnspire => 0.35f,
+            CapitalVisualTier.Fortress => 0.65f,
             _ => 0.85f
         };
         mat.Metallic = tier switch
         {
-            CapitalVisualTier.Major => 0.35f,
-            CapitalVisualTier.Metropolis => 0.5f,
+            CapitalVisualTier.Starstone => 0.35f,
+            CapitalVisualTier.Dawnspire => 0.5f,
             _ => 0.05f
         };
 

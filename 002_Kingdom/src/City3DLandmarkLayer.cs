@@ -207,15 +207,15 @@ public partial class City3DLandmarkLayer : CanvasLayer
             string chosenType = types[rng.Next(types.Length)];
 
             // Weighted biome preferences for higher probability of thematic matches:
-            if (terrain.Biome == CityBiomeType.HighTechMilitary && rng.Next(100) < 65)
+            if (terrain.Biome == CityBiomeType.SciFiCity && rng.Next(100) < 65)
             {
                 chosenType = rng.Next(2) == 0 ? "SciFiBeacon" : "CelestialGyro";
             }
-            else if (terrain.Biome == CityBiomeType.MysticalForest && rng.Next(100) < 65)
+            else if (terrain.Biome == CityBiomeType.FantasyForest && rng.Next(100) < 65)
             {
                 chosenType = rng.Next(2) == 0 ? "ArcaneCrystal" : "DragonObelisk";
             }
-            else if (terrain.Biome == CityBiomeType.Swamp && rng.Next(100) < 55)
+            else if (terrain.Biome == CityBiomeType.HighlandRidge && rng.Next(100) < 55)
             {
                 chosenType = rng.Next(2) == 0 ? "DragonObelisk" : "CelestialGyro";
             }

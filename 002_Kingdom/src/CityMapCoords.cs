@@ -217,7 +217,7 @@ public static class CityMapCoords
 
     /// <summary>Upper-left footprint corner that centers the building on the map pos under screen.</summary>
     public static Vector2 BuildingTopLeftFromCursor(Vector2 screen)
-        => BuildingTopLeftFromCursor(screen, BuildingType.House);
+        => BuildingTopLeftFromCursor(screen, BuildingType.Farm);
 
     public static Vector2 BuildingTopLeftFromCursor(Vector2 screen, BuildingType type)
     {

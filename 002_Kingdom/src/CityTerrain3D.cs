@@ -414,17 +414,17 @@ public partial class CityTerrain3D : Node3D
 
         Color baseColor = _terrainData?.Biome switch
         {
-            CityBiomeType.Forest => new Color(0.26f, 0.58f, 0.16f, 1.0f),
-            CityBiomeType.DenseForest => new Color(0.34f, 0.44f, 0.20f, 1.0f),
+            CityBiomeType.LushMeadow => new Color(0.26f, 0.58f, 0.16f, 1.0f),
+            CityBiomeType.FantasyForest => new Color(0.34f, 0.44f, 0.20f, 1.0f),
             CityBiomeType.Desert => new Color(0.66f, 0.42f, 0.15f, 1.0f),
-            CityBiomeType.Jungle => new Color(0.12f, 0.54f, 0.24f, 1.0f),
-            CityBiomeType.Savanna => new Color(0.68f, 0.62f, 0.32f, 1.0f),
-            CityBiomeType.Swamp => new Color(0.16f, 0.38f, 0.22f, 1.0f),
-            CityBiomeType.Tundra => new Color(0.85f, 0.90f, 0.95f, 1.0f),
-            CityBiomeType.Badlands => new Color(0.58f, 0.53f, 0.28f, 1.0f),
-            CityBiomeType.Volcanic => new Color(0.86f, 0.74f, 0.42f, 1.0f),
-            CityBiomeType.ObsidianPlateau => new Color(0.24f, 0.25f, 0.30f, 1.0f),
-            CityBiomeType.Fungal => new Color(0.16f, 0.11f, 0.22f, 1.0f),
+            CityBiomeType.EmeraldGlade => new Color(0.12f, 0.54f, 0.24f, 1.0f),
+            CityBiomeType.AridSteppe => new Color(0.68f, 0.62f, 0.32f, 1.0f),
+            CityBiomeType.HighlandRidge => new Color(0.16f, 0.38f, 0.22f, 1.0f),
+            CityBiomeType.SnowMountains => new Color(0.85f, 0.90f, 0.95f, 1.0f),
+            CityBiomeType.SunlitPlateau => new Color(0.58f, 0.53f, 0.28f, 1.0f),
+            CityBiomeType.AutumnValley => new Color(0.86f, 0.74f, 0.42f, 1.0f),
+            CityBiomeType.SciFiCity => new Color(0.24f, 0.25f, 0.30f, 1.0f),
+            CityBiomeType.DarkRealm => new Color(0.16f, 0.11f, 0.22f, 1.0f),
             _ => new Color(0.26f, 0.58f, 0.16f, 1.0f)
         };
 
@@ -475,11 +475,11 @@ public partial class CityTerrain3D : Node3D
         // High alpine snow caps and dark grey rock cliffs
         else if (h > 95f)
         {
-            if (_terrainData?.Biome == CityBiomeType.Volcanic)
+            if (_terrainData?.Biome == CityBiomeType.AutumnValley)
             {
                 baseColor = baseColor.Lerp(new Color(0.72f, 0.45f, 0.28f, 1.0f), 0.9f);
             }
-            else if (_terrainData?.Biome == CityBiomeType.Fungal)
+            else if (_terrainData?.Biome == CityBiomeType.DarkRealm)
             {
                 baseColor = baseColor.Lerp(new Color(0.24f, 0.12f, 0.32f, 1.0f), 0.95f);
             }
@@ -497,9 +497,9 @@ public partial class CityTerrain3D : Node3D
         {
             float rockFactor = Mathf.Clamp((h - 50f) / 45f, 0f, 1f);
             Color rockColor =
-                _terrainData?.Biome == CityBiomeType.Volcanic
+                _terrainData?.Biome == CityBiomeType.AutumnValley
                     ? new Color(0.65f, 0.48f, 0.32f, 1.0f)
-                    : _terrainData?.Biome == CityBiomeType.Fungal ? new Color(0.28f, 0.16f, 0.32f, 1.0f) : new Color(0.42f, 0.40f, 0.38f, 1.0f);
+                    : _terrainData?.Biome == CityBiomeType.DarkRealm ? new Color(0.28f, 0.16f, 0.32f, 1.0f) : new Color(0.42f, 0.40f, 0.38f, 1.0f);
             baseColor = baseColor.Lerp(rockColor, rockFactor * 0.85f);
         }
         else if (h > 18f)
@@ -626,7 +626,7 @@ public partial class CityTerrain3D : Node3D
                     // are skipped to avoid dividing by zero.
                     if (c.PlateauPolygon == null || c.PlateauPolygon.Length == 0) continue;
                     float sumX = 0, sumY = 0;
-                    foreach (var pt in c.PlateauPolygon) { sumX += pt.x; sumY += pt.y; }
+                    foreach (var pt in c.PlateauPolygon) { sumX += pt.X; sumY += pt.Y; }
                     float centerX = sumX / c.PlateauPolygon.Length;
                     float centerY = sumY / c.PlateauPolygon.Length;
 
@@ -690,7 +690,7 @@ public partial class CityTerrain3D : Node3D
                 {
                     var p1 = r.Points[i];
                     var p2 = r.Points[i + 1];
-                    float dpx = DistanceToLineSegment(x, y, p1.x, p1.y, p2.x, p2.y);
+                    float dpx = DistanceToLineSegment(x, y, p1.X, p1.Y, p2.X, p2.Y);
                     if (dpx < minRiverDist) minRiverDist = dpx;
                 }
 

@@ -265,7 +265,7 @@ public partial class CityWallsManager : Node2D
                 if (FileAccess.GetOpenError() == Error.Ok && wallPngBytes is { Length: > 0 })
                 {
                     var wallPixelTexture = StreamedContent.TryDecodeTextureFromBufferSafe(
-                        wallPngBytes, resPath, enableMipmaps: true);
+                        wallPngBytes, resPath, generateMipmaps: true);
                     if (wallPixelTexture != null
                         && wallPixelTexture.GetWidth() > 1
                         && wallPixelTexture.GetHeight() > 1)
@@ -276,8 +276,8 @@ public partial class CityWallsManager : Node2D
             }
 
             var usage = resPath.Contains("_normal", StringComparison.OrdinalIgnoreCase)
-                ? ArtUsage.Normal
-                : ArtUsage.Color;
+                ? ArtUsage.PbrNormal
+                : ArtUsage.Pbr;
             var tex = ArtTextureResolver.Load(resPath, usage);
             if (tex != null && tex.GetWidth() > 1 && tex.GetHeight() > 1)
             {
@@ -1416,9 +1416,9 @@ public partial class CityWallsManager : Node2D
             var ids = (kvp.Value ?? new List<string>()).Where(id => !string.IsNullOrWhiteSpace(id)).ToList();
             if (ids.Count == 0) continue;
 
-            if (wl == WallLayer.Gatehouse)
+            if (wl == WallLayer.Keep)
             {
-                // The gatehouse banner goes at a fixed map point instead of on a segment, and only
+                // The keep (gatehouse) banner goes at a fixed map point instead of on a segment, and only
                 // the first hero posted there is shown.
                 var center = new Vector2(520f, 240f);
                 float gh = Get3DHeight(center.X, center.Y) + 46f;
@@ -1452,7 +1452,7 @@ public partial class CityWallsManager : Node2D
     private void SpawnPostBannerNode(Node parent, Vector3 pos3D, string heroId, WallLayer wl, Material poleMat, List<PlayerHeroDto> roster)
     {
         var hero = roster?.FirstOrDefault(x => string.Equals(x.Id, heroId, StringComparison.OrdinalIgnoreCase));
-        bool returning = hero != null && hero.AssignmentState == HeroAssignmentState.Returning;
+        bool returning = hero != null && hero.AssignmentState == HeroAssignmentState.Marching;
         string displayName = HeroDefinitionLoader.GetHeroDisplayName(heroId);
 
         // Pole

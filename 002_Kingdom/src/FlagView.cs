@@ -191,9 +191,9 @@ public partial class FlagView : Control
 
     public void SetLodFromZoom(float zoomFactor)
     {
-        // Thresholds: below 0.72 is Far, 0.72 up to 1.15 is Medium, 1.15 and above is Close.
+        // Thresholds: below 0.72 is Far, 0.72 up to 1.15 is Mid, 1.15 and above is Close.
         FlagLod lod = zoomFactor < 0.72f ? FlagLod.Far
-                    : zoomFactor < 1.15f ? FlagLod.Medium
+                    : zoomFactor < 1.15f ? FlagLod.Mid
                     : FlagLod.Close;
         SetLod(lod);
     }

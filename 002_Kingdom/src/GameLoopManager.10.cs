@@ -12,13 +12,17 @@ using Kingdom.Shared.Alliances;
 /// </summary>
 public partial class GameLoopManager : Node
 {
+    /// <summary>True while the building panel is open on this slot.</summary>
+    public bool IsBuildingMenuOpenFor(BuildingSlot slot)
+        => slot != null && _selectedSlot == slot && _upgradePanel != null && _upgradePanel.Visible;
+
     private void RefreshPanel()
     {
         if (_selectedSlot == null) return;
 
         var b = _selectedSlot.BuildingData;
         if (_upgradePanel != null)
-            _upgradePanel.Size = new Vector2(480, b.Type == BuildingType.ScoutTower && b.Level > 0 ? 370 : 270);
+            _upgradePanel.Size = new Vector2(480, b.Type == BuildingType.Barracks && b.Level > 0 ? 370 : 270);
 
         string displayName = GameConstants.GetBuildingDisplayName(b.Type);
         // The number suffix appears only when the last state holds more than one building of this
@@ -48,7 +52,7 @@ public partial class GameLoopManager : Node
 
         if (_upgradeBtn != null) _upgradeBtn.Visible = true;
         // The city center can never be moved.
-        if (_moveBtn != null) _moveBtn.Visible = b.Type != BuildingType.CityCenter;
+        if (_moveBtn != null) _moveBtn.Visible = b.Type != BuildingType.Castle;
         _panelTitle!.Text = $"{displayName} (Level {b.Level})";
         int nextLevel = b.Level + 1;
         var (foodCost, woodCost, stoneCost, ironCost, goldCost, requiredSecs) = GameConstants.GetUpgradeCost(b.Type, nextLevel);
@@ -68,10 +72,10 @@ public partial class GameLoopManager : Node
         // The castle level never drops below 1: with no state, no buildings or no city center it
         // falls back to 1, and the higher of the state value and the player building level is
         // used.
-        int castleLevel = Math.Max(1, _lastGameState?.Buildings?.Where(x => x.Type == BuildingType.CityCenter).Select(x => x.Level).DefaultIfEmpty(1).Max() ?? 1);
-        castleLevel = Math.Max(castleLevel, GetHighestPlayerBuildingLevel(BuildingType.CityCenter));
+        int castleLevel = Math.Max(1, _lastGameState?.Buildings?.Where(x => x.Type == BuildingType.Castle).Select(x => x.Level).DefaultIfEmpty(1).Max() ?? 1);
+        castleLevel = Math.Max(castleLevel, GetHighestPlayerBuildingLevel(BuildingType.Castle));
 
-        if (b.Type == BuildingType.CityCenter && b.Level < 60)
+        if (b.Type == BuildingType.Castle && b.Level < 60)
         {
             // For Castle, check all buildings that must be upgraded first
             foreach (var (prereqType, prereqLevel) in CityBuildingRules.GetCastlePrerequisites(nextLevel))
@@ -88,7 +92,7 @@ public partial class GameLoopManager : Node
                 }
             }
         }
-        else if (b.Type != BuildingType.CityCenter && b.Level < 60 && b.Level >= castleLevel)
+        else if (b.Type != BuildingType.Castle && b.Level < 60 && b.Level >= castleLevel)
         {
             // For non-Castle buildings, check Castle level requirement
             canUpgradeTier = false;
@@ -101,7 +105,7 @@ public partial class GameLoopManager : Node
         {
             // The castle draws its builder limit from its own level, and every other building
             // draws it from the castle level.
-            int builderLimit = CityBuildingRules.GetBuilderQueueCount(b.Type == BuildingType.CityCenter ? b.Level : castleLevel);
+            int builderLimit = CityBuildingRules.GetBuilderQueueCount(b.Type == BuildingType.Castle ? b.Level : castleLevel);
             int activeUpgrades = CountActiveBuildingUpgrades();
             if (activeUpgrades >= builderLimit)
             {
@@ -193,7 +197,7 @@ public partial class GameLoopManager : Node
                 }
             }
 
-            if (b.Type == BuildingType.ScoutTower)
+            if (b.Type == BuildingType.Barracks)
             {
                 if (_trainScoutsBtn != null)
                 {
@@ -253,10 +257,11 @@ public partial class GameLoopManager : Node
                     else
                     {
                         var cost = GameConstants.GetScoutUpgradeCost(ScoutLevel);
-                        string ironText = cost.Iron > 0 ? $"/{cost.Iron}I" : "";
-                        _upgradeScoutLevelBtn.Text = $"🕵️ Upgrade Scouts Lv.{ScoutLevel}→{ScoutLevel + 1} ({cost.Food}F/{cost.Wood}W/{cost.Stone}S{ironText}, {cost.Seconds}s)";
+                        // Gold is charged only from level 4 (GameConstants.GetScoutUpgradeCost).
+                        string goldText = cost.gold > 0 ? $"/{cost.gold}G" : "";
+                        _upgradeScoutLevelBtn.Text = $"🕵️ Upgrade Scouts Lv.{ScoutLevel}→{ScoutLevel + 1} ({cost.food}F/{cost.wood}W/{cost.stone}S{goldText}, {cost.seconds}s)";
                         _upgradeScoutLevelBtn.Disabled = !IsInfiniteResourcesEnabled &&
-                            (Food < cost.Food || Wood < cost.Wood || Stone < cost.Stone || Iron < cost.Iron);
+                            (Food < cost.food || Wood < cost.wood || Stone < cost.stone || Gold < cost.gold);
                     }
                 }
             }
@@ -280,7 +285,7 @@ public partial class GameLoopManager : Node
             // The scout upgrade is a player-wide timer, but it is offered here only from the scout
             // tower panel.
             bool hasTimer = b.IsUpgrading || b.IsTraining ||
-                            (b.Type == BuildingType.ScoutTower && IsScoutUpgrading);
+                            (b.Type == BuildingType.Barracks && IsScoutUpgrading);
             
             _askAllianceHelpBtn.Visible = inAlliance && hasTimer;
             if (_askAllianceHelpBtn.Visible)
@@ -304,7 +309,7 @@ public partial class GameLoopManager : Node
             requestType = "BuildingUpgrade";
         else if (b.IsTraining)
             requestType = "TroopTraining";
-        else if (b.Type == BuildingType.ScoutTower && IsScoutUpgrading)
+        else if (b.Type == BuildingType.Barracks && IsScoutUpgrading)
             requestType = "ScoutUpgrade";
         else
             return; // No active timer to request help for
@@ -312,7 +317,7 @@ public partial class GameLoopManager : Node
         Log($"🤝 Requesting Alliance Help for {b.Type}...");
         var response = await NetworkClient.Instance.RequestAllianceTimerHelpAsync(
             requestType,
-            targetBuildingId: requestType == "ScoutUpgrade" ? 0 : b.Id
+            timerId: requestType == "ScoutUpgrade" ? 0 : b.Id
         );
 
         Log(response.Message);
@@ -484,7 +489,7 @@ public partial class GameLoopManager : Node
     {
         if (_selectedSlot == null) return;
         var b = _selectedSlot.BuildingData;
-        if (b.Type != BuildingType.ScoutTower || b.Level <= 0) return;
+        if (b.Type != BuildingType.Barracks || b.Level <= 0) return;
 
         int baseCap = GameConstants.GetTrainingCapacity(b.Level);
         int foodCost = GameConstants.GetTrainingFoodCost(b.Level, baseCap, TroopType.Scout);
@@ -541,7 +546,7 @@ public partial class GameLoopManager : Node
         var cost = GameConstants.GetScoutUpgradeCost(ScoutLevel);
         if (!IsInfiniteResourcesEnabled)
         {
-            if (Food < cost.Food || Wood < cost.Wood || Stone < cost.Stone || Iron < cost.Iron)
+            if (Food < cost.food || Wood < cost.wood || Stone < cost.stone || Gold < cost.gold)
             {
                 Log("Not enough resources to upgrade Scout level!");
                 return;
@@ -554,15 +559,15 @@ public partial class GameLoopManager : Node
         {
             if (!IsInfiniteResourcesEnabled)
             {
-                Food -= cost.Food;
-                Wood -= cost.Wood;
-                Stone -= cost.Stone;
-                Iron -= cost.Iron;
+                Food -= cost.food;
+                Wood -= cost.wood;
+                Stone -= cost.stone;
+                Gold -= cost.gold;
             }
             IsScoutUpgrading = true;
             // The end time is measured in seconds on the engine's monotonic tick clock.
             // Comparisons against it must use the same clock, not wall-clock time.
-            ScoutUpgradeEndTime = Time.GetTicksMsec() / 1000.0 + cost.Seconds;
+            ScoutUpgradeEndTime = Time.GetTicksMsec() / 1000.0 + cost.seconds;
             RefreshPanel();
             UpdateUI();
         }

@@ -326,7 +326,7 @@ public partial class GameLoopManager : Node
 			{
 				_movingSlot.IsBeingMoved = false;
 				_movingSlot.MouseFilter = Control.MouseFilterEnum.Stop;
-				_movingSlot.SetVisualTint();
+				_movingSlot.SetVisualTint(null);
 			}
 		}
 		if (_footprintMarker3D != null)
@@ -501,7 +501,7 @@ public partial class GameLoopManager : Node
 			capitalId, 22, tag, name, string.Empty,
 			37043, 49, "Ironveil Ridge", 4463, 20028, castleLevel, tier,
 			Kingdom.Shared.Capital.CapitalRules.GetVisualTierDisplayName(tier),
-			100, Kingdom.Shared.Capital.SeasonCrownType.Default, "default",
+			100, Kingdom.Shared.Capital.SeasonCrownType.None, "default",
 			false, null, false, null, 0, null, 0, 1,
 			new Kingdom.Shared.Capital.CapitalStoresDto(100000, 100000, 100000, 100000, 100000, 500000, 200000, 0, 0, 0, 0, 0, System.DateTime.UtcNow),
 			new System.Collections.Generic.List<Kingdom.Shared.Capital.CapitalBuildingStateDto>

@@ -111,9 +111,9 @@ public partial class GameLoopManager : Node
                 // so the camera always has a target. The coordinates are read before
                 // ExitCapitalView runs, because exiting may change or clear the current capital
                 // data.
-                int cx = _currentCapitalData?.WorldX ?? PlayerCityCoord.X;
-                int cy = _currentCapitalData?.WorldY ?? PlayerCityCoord.Y;
-                ExitCapitalView(toggleView: true);
+                float cx = _currentCapitalData?.WorldX ?? PlayerCityCoord.X;
+                float cy = _currentCapitalData?.WorldY ?? PlayerCityCoord.Y;
+                ExitCapitalView(returnToWorldMap: true);
                 // The camera focuses only after the view toggle. If it focused first, the switch
                 // back to the map would override the camera position.
                 _camera?.FocusOn(new Vector2(cx, cy), 0.22f);
@@ -127,7 +127,7 @@ public partial class GameLoopManager : Node
                 SizeFlagsVertical = Control.SizeFlags.ShrinkCenter,
                 TooltipText = "Return to your personal City view."
             };
-            btnMyCity.Pressed += () => ExitCapitalView(toggleView: false);
+            btnMyCity.Pressed += () => ExitCapitalView(returnToWorldMap: false);
             hbox.AddChild(btnMyCity);
 
             canvas.AddChild(_capitalTopBanner);

@@ -225,9 +225,12 @@ public partial class GameLoopManager
 			if (_worldMapView != null) _worldMapView.Visible = true;
 		}
 
-		_camera?.FocusOn(new Vector2(x, y), focusCityScale: 0.2f);
+		_camera?.FocusOn(new Vector2(x, y), targetZoom: 0.2f);
 		Log($"📍 Focused camera on coordinates ({x}, {y}).");
 	}
+
+	/// <summary>Brings up the world map centred on a world position (the hub's "View Map" buttons).</summary>
+	public void FlyToWorldCoordinates(int x, int y) => CenterOnMapCoordinates(x, y);
 
 	public void UpdateDispatchesHudBadge(int unreadCount, bool hasUrgent)
 	{
@@ -571,7 +574,7 @@ public partial class GameLoopManager
 				? Kingdom.Shared.Territory.ZoneRules.ComputeEmblemHash(myAlliance!.EmblemJson)
 				: string.Empty;
 			regionalNode.ViewerRelation = _myAllianceId.HasValue && _myAllianceId.Value > 0
-				? Kingdom.Shared.Territory.ViewerRelation.Owned
+				? Kingdom.Shared.Territory.ViewerRelation.Own
 				: Kingdom.Shared.Territory.ViewerRelation.Neutral;
 		}
 
@@ -625,5 +628,94 @@ public partial class GameLoopManager
 			// already changed before the failure stay changed.
 			GD.PrintErr("[GameLoopManager] HandleRelationUpdatePush error: " + ex.Message);
 		}
+	}
+
+	// ── Chat unread badges (counts kept in _chatUnreadState) ──
+
+	private void OnChatTogglePressed()
+	{
+		if (_chatPanel == null) return;
+		_chatPanel.Visible = !_chatPanel.Visible;
+		// Opening the panel shows its active tab, whose messages then count as read.
+		if (_chatPanel.Visible) MarkActiveChatTabReadIfVisible();
+	}
+
+	/// <summary>Puts count badges on the Chat / Log toggle and on the Realm and Alliance tabs.</summary>
+	private void SetupChatUnreadBadges()
+	{
+		if (_chatToggleBtn != null) _chatToggleUnreadBadge ??= AddUnreadBadge(_chatToggleBtn);
+		if (_tabChatBtn != null) _tabChatUnreadBadge ??= AddUnreadBadge(_tabChatBtn);
+		if (_tabAllianceChatBtn != null) _tabAllianceUnreadBadge ??= AddUnreadBadge(_tabAllianceChatBtn);
+		RefreshChatUnreadBadges();
+	}
+
+	/// <summary>Loads the player's read marks on the first state that names the player.</summary>
+	private void EnsureChatUnreadLoadedForPlayer(int playerId)
+	{
+		if (_chatUnreadState.LoadForPlayer(playerId)) RefreshChatUnreadBadges();
+	}
+
+	private void RecordLiveChatMessageForUnread(Kingdom.Shared.ChatMessageDto chat)
+	{
+		if (chat == null) return;
+		// The same channel test AppendChatMessage uses to pick the panel.
+		bool isAlliance = string.Equals(chat.ChannelType, "Alliance", System.StringComparison.OrdinalIgnoreCase) ||
+						  string.Equals(chat.Channel, "Alliance", System.StringComparison.OrdinalIgnoreCase);
+		var tab = isAlliance ? ChatUnreadTab.Alliance : ChatUnreadTab.World;
+		_chatUnreadState.RecordLiveMessage(tab, chat, IsChatTabVisible(tab));
+		RefreshChatUnreadBadges();
+	}
+
+	private void ReconcileWorldChatHistoryForUnread(IEnumerable<Kingdom.Shared.ChatMessageDto> history)
+		=> ReconcileChatHistoryForUnread(ChatUnreadTab.World, history);
+
+	private void ReconcileAllianceChatHistoryForUnread(IEnumerable<Kingdom.Shared.ChatMessageDto> history)
+		=> ReconcileChatHistoryForUnread(ChatUnreadTab.Alliance, history);
+
+	private void ReconcileChatHistoryForUnread(ChatUnreadTab tab, IEnumerable<Kingdom.Shared.ChatMessageDto> history)
+	{
+		_chatUnreadState.ReconcileHistory(tab, history);
+		// History on the tab the player is looking at is read already.
+		if (IsChatTabVisible(tab)) _chatUnreadState.MarkRead(tab);
+		RefreshChatUnreadBadges();
+	}
+
+	private void MarkActiveChatTabReadIfVisible()
+	{
+		foreach (var tab in new[] { ChatUnreadTab.World, ChatUnreadTab.Alliance })
+		{
+			if (IsChatTabVisible(tab)) _chatUnreadState.MarkRead(tab);
+		}
+		RefreshChatUnreadBadges();
+	}
+
+	/// <summary>Clears the counts and the loaded player; the saved read marks stay for the next login.</summary>
+	private void ResetChatUnreadOnDisconnect()
+	{
+		_chatUnreadState.Reset();
+		RefreshChatUnreadBadges();
+	}
+
+	private bool IsChatTabVisible(ChatUnreadTab tab)
+	{
+		if (_chatPanel == null || !_chatPanel.IsVisibleInTree()) return false;
+		return _activeChatChannel == (tab == ChatUnreadTab.Alliance ? "Alliance" : "World");
+	}
+
+	private void RefreshChatUnreadBadges()
+	{
+		int world = _chatUnreadState.GetUnread(ChatUnreadTab.World);
+		int alliance = _chatUnreadState.GetUnread(ChatUnreadTab.Alliance);
+		SetUnreadBadgeCount(_tabChatUnreadBadge, world);
+		SetUnreadBadgeCount(_tabAllianceUnreadBadge, alliance);
+		// The toggle sums both tabs, so unread messages show while the panel is closed.
+		SetUnreadBadgeCount(_chatToggleUnreadBadge, world + alliance);
+	}
+
+	private static void SetUnreadBadgeCount(Label badge, int count)
+	{
+		if (badge == null) return;
+		badge.Text = count > 99 ? "99+" : count.ToString();
+		badge.Visible = count > 0;
 	}
 }

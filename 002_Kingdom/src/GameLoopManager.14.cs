@@ -395,7 +395,7 @@ public partial class GameLoopManager : Node
                 _contentUpdateScreen.Visible = true;
                 // Prefers the minimum build here, the reverse of the order used for the handoff
                 // target above.
-                _contentUpdateScreen.ShowUpdateRequiredScreen(minBuild > 0 ? minBuild : updateTarget, 121);
+                _contentUpdateScreen.ShowUpdateRequiredScreen(minBuild > 0 ? minBuild : updateTarget, 121, null);
             }
         }
     }

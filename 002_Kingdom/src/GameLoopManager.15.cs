@@ -453,10 +453,6 @@ public partial class GameLoopManager : Node
 
                 var result = await ContentStreamingService.RunLaunchSyncAsync(
                     NetworkClient.Instance.ServerUrl,
-                    onProgress: null,
-                    requireToken: true,
-                    expectedRuntimeBytes: 0,
-                    promptRedownload: null,
                     confirmLargeDownloadAsync: _contentUpdateScreen.PromptLargeDownloadConfirmAsync,
                     cancellationToken: _launchSyncCts.Token);
 

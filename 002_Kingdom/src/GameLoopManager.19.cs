@@ -435,4 +435,250 @@ public partial class GameLoopManager : Node
         if (canvasLayer != null) canvasLayer.AddChild(_mapLegendPanel);
         else AddChild(_mapLegendPanel);
     }
+
+    /// <summary>
+    /// One row per relation, in the order RelationColors gives, drawn in the palette the settings
+    /// choose: a swatch in the relation's fill with its edge as border, the pip and the name, and
+    /// what the relation means.
+    /// </summary>
+    private void RebuildMapLegendContent()
+    {
+        if (_mapLegendContentVBox == null) return;
+        foreach (var child in _mapLegendContentVBox.GetChildren()) child.QueueFree();
+
+        foreach (var style in Kingdom.Shared.Territory.RelationColors.GetAllLegendEntries(GameSettings.ColorblindPalette))
+        {
+            var row = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+            row.AddThemeConstantOverride("separation", 10);
+
+            var swatch = new Panel { CustomMinimumSize = new Vector2(34f, 34f), SizeFlagsVertical = Control.SizeFlags.ShrinkCenter };
+            swatch.AddThemeStyleboxOverride("panel", new StyleBoxFlat
+            {
+                BgColor = Color.FromHtml(style.PrimaryHex),
+                BorderColor = Color.FromHtml(style.EdgeHex),
+                BorderWidthLeft = 3, BorderWidthRight = 3, BorderWidthTop = 3, BorderWidthBottom = 3,
+                CornerRadiusTopLeft = 6, CornerRadiusTopRight = 6, CornerRadiusBottomLeft = 6, CornerRadiusBottomRight = 6
+            });
+            row.AddChild(swatch);
+
+            var text = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+            // The pulse note follows the map: with Reduce Effects on, at-war borders stay still.
+            string pulse = style.PulsesRed && !GameSettings.ReduceEffects ? "  · pulsing border" : "";
+            var name = new Label { Text = $"{style.PipSymbol} {style.DisplayName}{pulse}".Trim(), AutowrapMode = TextServer.AutowrapMode.WordSmart };
+            name.AddThemeFontSizeOverride("font_size", 14);
+            name.AddThemeColorOverride("font_color", new Color(0.96f, 0.92f, 0.8f, 1f));
+            text.AddChild(name);
+            var desc = new Label { Text = style.LegendDescription, AutowrapMode = TextServer.AutowrapMode.WordSmart, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+            desc.AddThemeFontSizeOverride("font_size", 12);
+            desc.AddThemeColorOverride("font_color", new Color(0.78f, 0.84f, 0.92f, 1f));
+            text.AddChild(desc);
+            row.AddChild(text);
+
+            _mapLegendContentVBox.AddChild(row);
+        }
+    }
+
+    /// <summary>Opens or closes the relation legend; it is built on first use.</summary>
+    private void ToggleMapLegendModal()
+    {
+        if (_mapLegendPanel == null) SetupMapLegendModal();
+        _mapLegendPanel.Visible = !_mapLegendPanel.Visible;
+        if (_mapLegendPanel.Visible) _mapLegendPanel.MoveToFront();
+    }
+
+    /// <summary>Opens or closes the ☰ Kingdom Menu below its HUD button.</summary>
+    private void ToggleSystemDropdown()
+    {
+        if (_systemDropdownPanel == null) return;
+        bool open = !_systemDropdownPanel.Visible;
+        if (open)
+        {
+            // The admin menu and the dropdown never show together (ToggleAdminMenu closes this
+            // one the same way).
+            if (_adminMenuPanel != null) _adminMenuPanel.Visible = false;
+            UpdateSystemDropdownContext();
+        }
+        _systemDropdownPanel.Visible = open;
+        if (open)
+        {
+            PositionSystemDropdown();
+            _systemDropdownPanel.MoveToFront();
+        }
+    }
+
+    /// <summary>
+    /// Puts the dropdown under the menu button, right edges aligned, kept inside the viewport; it
+    /// is as tall as its items, or as the space below the button when that is less (the item list
+    /// then scrolls).
+    /// </summary>
+    private void PositionSystemDropdown()
+    {
+        if (_systemDropdownPanel == null) return;
+        const float Margin = 8f;
+        var viewportSize = GetViewport().GetVisibleRect().Size;
+        float width = Mathf.Min(_systemDropdownMinWidth, viewportSize.X - 2f * Margin);
+        float right = viewportSize.X - Margin;
+        // Without a laid-out menu button the dropdown sits just under the top HUD.
+        float top = 56f;
+        if (_systemMenuBtn != null && _systemMenuBtn.IsVisibleInTree())
+        {
+            var btnRect = _systemMenuBtn.GetGlobalRect();
+            right = Mathf.Min(btnRect.End.X, right);
+            top = btnRect.End.Y + 4f;
+        }
+        float left = Mathf.Max(Margin, right - width);
+
+        // The scroll area reports no height of its own, so the full height is the panel's fixed
+        // part plus the item list.
+        float wanted = _systemDropdownPanel.GetCombinedMinimumSize().Y
+            + (_systemDropdownScrollVBox?.GetCombinedMinimumSize().Y ?? 0f);
+        float height = Mathf.Min(wanted, Mathf.Max(120f, viewportSize.Y - top - Margin));
+
+        _systemDropdownPanel.Position = new Vector2(left, top);
+        _systemDropdownPanel.Size = new Vector2(width, height);
+    }
+
+    private void OnViewportSizeChanged()
+    {
+        if (_systemDropdownPanel != null && _systemDropdownPanel.Visible)
+            PositionSystemDropdown();
+    }
+
+    /// <summary>
+    /// Shows the menu items that fit the current view: Enter City only on the world map, Wall
+    /// Builder only in the player's own city. It also puts back the update notice that
+    /// SetUpdateBadge stored before the menu existed.
+    /// </summary>
+    private void UpdateSystemDropdownContext()
+    {
+        bool onWorldMap = IsWorldMapView;
+        if (_menuEnterCityBtn != null) _menuEnterCityBtn.Visible = onWorldMap;
+        if (_menuWallsBtn != null) _menuWallsBtn.Visible = !onWorldMap && !IsInCapitalView;
+        // Repositions the dropdown too when it is open.
+        SetUpdateBadge(_pendingOptionalUpdateBuild);
+    }
+
+    /// <summary>A Kingdom Menu entry: full width, left-aligned, never clipped; tooltip optional.</summary>
+    private Button MakeMenuButton(string text, Action onPressed, string tooltip = null)
+    {
+        var btn = new Button
+        {
+            Text = text,
+            CustomMinimumSize = new Vector2(0, 48),
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            Alignment = HorizontalAlignment.Left,
+            ClipText = false,
+            AutowrapMode = TextServer.AutowrapMode.Off
+        };
+        if (!string.IsNullOrEmpty(tooltip)) btn.TooltipText = tooltip;
+        btn.Pressed += onPressed;
+        return btn;
+    }
+
+    /// <summary>A small caption that heads a group of Kingdom Menu entries.</summary>
+    private Label MakeSectionHeader(string title)
+    {
+        var header = new Label { Text = title, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+        header.AddThemeFontSizeOverride("font_size", UiStyle.FontSmall);
+        header.AddThemeColorOverride("font_color", UiStyle.Accent);
+        return header;
+    }
+
+    /// <summary>
+    /// Width that shows the widest entry of the Kingdom Menu unclipped, with the panel's content
+    /// margins and room for the scroll bar; never less than the default width.
+    /// </summary>
+    private float ComputeSystemDropdownMinWidth(StyleBoxFlat panelStyle)
+    {
+        const float ScrollBarRoom = 12f;
+        float widest = 0f;
+        if (_systemDropdownScrollVBox != null)
+        {
+            foreach (var child in _systemDropdownScrollVBox.GetChildren())
+            {
+                if (child is Control c) widest = Mathf.Max(widest, c.GetCombinedMinimumSize().X);
+            }
+        }
+        if (_systemDropdownTitle != null) widest = Mathf.Max(widest, _systemDropdownTitle.GetCombinedMinimumSize().X);
+        if (_systemDropdownLogoffBtn != null) widest = Mathf.Max(widest, _systemDropdownLogoffBtn.GetCombinedMinimumSize().X);
+        float margins = panelStyle != null ? panelStyle.ContentMarginLeft + panelStyle.ContentMarginRight : 0f;
+        return Mathf.Max(_systemDropdownMinWidth, widest + margins + ScrollBarRoom);
+    }
+
+    /// <summary>
+    /// Completes the right action column (the scene's Defenses, Starwardens and Summon buttons)
+    /// with the Alliance Hub, General Mailbox and Battle Reports buttons and their unread badges.
+    /// Buttons the scene already binds are kept; only missing ones are made.
+    /// </summary>
+    private void SetupRightActionColumn()
+    {
+        var column = GetNodeOrNull<Control>("CanvasLayer/RightActionBar");
+        if (column == null) return;
+
+        _allianceHudBtn ??= AddRightActionButton(column, "AllianceHudButton", "🛡️ Alliance", "Alliance Hub");
+        _allianceHudBtn.Pressed += () => OpenAllianceHub();
+        _allianceUnreadBadge ??= AddUnreadBadge(_allianceHudBtn);
+
+        // Shown only while the player is in an alliance (UpdateDispatchesHudBadge).
+        _dispatchesHudBtn ??= AddRightActionButton(column, "DispatchesHudButton", "📯 General Mailbox", "Alliance dispatches and contracts");
+        _dispatchesHudBtn.Visible = _myAllianceId.HasValue && _myAllianceId.Value > 0;
+        _dispatchesHudBtn.Pressed += () => OpenAllianceHub("Dispatches");
+        _dispatchesUnreadBadge ??= AddUnreadBadge(_dispatchesHudBtn);
+
+        _battleReportsBtn ??= AddRightActionButton(column, "BattleReportsButton", "⚔️ Reports", "Battle reports");
+        _battleReportsBtn.Pressed += () => OpenBattleReportsList();
+        _battleReportsUnreadBadge ??= AddUnreadBadge(_battleReportsBtn);
+    }
+
+    private static Button AddRightActionButton(Control column, string name, string text, string tooltip)
+    {
+        var btn = new Button { Name = name, Text = text, TooltipText = tooltip, CustomMinimumSize = new Vector2(0, 40) };
+        column.AddChild(btn);
+        return btn;
+    }
+
+    /// <summary>
+    /// A hidden red count badge pinned to the top-right corner of a button, styled like the
+    /// battle report tab badges; callers set its text and show it.
+    /// </summary>
+    private static Label AddUnreadBadge(Control host)
+    {
+        var badge = new Label
+        {
+            Name = "UnreadBadge",
+            Text = "0",
+            Visible = false,
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+            MouseFilter = Control.MouseFilterEnum.Ignore,
+            CustomMinimumSize = new Vector2(22, 20)
+        };
+        badge.AddThemeFontSizeOverride("font_size", 10);
+        badge.AddThemeColorOverride("font_color", Colors.White);
+        var badgeStyle = new StyleBoxFlat
+        {
+            BgColor = new Color(0.88f, 0.22f, 0.22f, 0.98f),
+            CornerRadiusTopLeft = 9,
+            CornerRadiusTopRight = 9,
+            CornerRadiusBottomLeft = 9,
+            CornerRadiusBottomRight = 9
+        };
+        badgeStyle.ContentMarginLeft = 5f;
+        badgeStyle.ContentMarginRight = 5f;
+        badgeStyle.ContentMarginTop = 1f;
+        badgeStyle.ContentMarginBottom = 1f;
+        badge.AddThemeStyleboxOverride("normal", badgeStyle);
+
+        // Anchored to the host's top-right corner, overhanging it a little.
+        badge.AnchorLeft = 1f;
+        badge.AnchorRight = 1f;
+        badge.AnchorTop = 0f;
+        badge.AnchorBottom = 0f;
+        badge.OffsetLeft = -16f;
+        badge.OffsetRight = 6f;
+        badge.OffsetTop = -6f;
+        badge.OffsetBottom = 14f;
+        host.AddChild(badge);
+        return badge;
+    }
 }

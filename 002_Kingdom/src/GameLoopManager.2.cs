@@ -230,24 +230,24 @@ public partial class GameLoopManager : Node
             };
 
             dock.Open(
-                hasCity: false,
-                zoneTypeId: 7,                       // Wintercrown
-                cityX: 14500, cityY: 2400,            // Wintercrown
-                allianceBanners: mockBanners,
-                bannerDueSoon: 22,
-                bannersClaimed: 5,
-                bannerSlots: 8,
-                carryCapacity: 500000,
-                foundationAlive: false,
-                closeFortification: false,
-                onFounded: (zoneId, cx, cy) => { /* Mock confirmed */ },
-                onCloseFortification: () => { },
-                initialTargetType: PlacementTargetType.Capital
+                isRelocating: false,
+                initialZoneId: 7,                       // Wintercrown
+                initialX: 14500, initialY: 2400,            // Wintercrown
+                ownedZones: mockBanners,
+                allianceId: 22,
+                rankId: 5,
+                allianceLevel: 8,
+                allianceFunds: 500000,
+                hasActiveWar: false,
+                hasExistingCapital: false,
+                onConfirmed: (zoneId, cx, cy) => { /* Mock confirmed */ },
+                onCanceled: () => { },
+                targetType: PlacementTargetType.AllianceCapital
             );
 
             // Snap camera exactly on Wintercrown ghost (14500, 2400)
             _camera.Position = new Vector2(14500, 2400);
-            // The camera is placed on the same point passed to Open as cityX and cityY, so the
+            // The camera is placed on the same point passed to Open as initialX and initialY, so the
             // first ghost is in view.
             _camera.Zoom = new Vector2(0.85f, 0.85f);
 
@@ -264,11 +264,11 @@ public partial class GameLoopManager : Node
             var activeGhost = dock.ActiveGhost;
             if (activeGhost != null)
             {
-                // The ghost is moved with valid set to true. Whether it shows as blocked depends
-                // on how UpdatePosition treats the terrain; the flag alone does not decide it. The
+                // The ghost is moved with validation forced. Whether it shows as blocked depends
+                // on how UpdatePosition's validation treats the terrain; the flag does not decide it. The
                 // camera then follows the snapped position, which can differ from the requested
                 // one.
-                activeGhost.UpdatePosition(14800f, 3400f, valid: true);
+                activeGhost.UpdatePosition(14800f, 3400f, forceValidate: true);
                 // Focus the camera on the snapped ghost position
                 _camera.Position = new Vector2((float)activeGhost.SnappedX, (float)activeGhost.SnappedY);
             }
@@ -289,7 +289,7 @@ public partial class GameLoopManager : Node
             // Now simulate moving cursor over a different impassable mountain/ice area (x=24000, y=8900)
             if (activeGhost != null)
             {
-                activeGhost.UpdatePosition(24000f, 8900f, valid: true);
+                activeGhost.UpdatePosition(24000f, 8900f, forceValidate: true);
                 // Focus the camera on the snapped ghost position
                 _camera.Position = new Vector2((float)activeGhost.SnappedX, (float)activeGhost.SnappedY);
             }

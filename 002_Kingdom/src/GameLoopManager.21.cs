@@ -363,6 +363,12 @@ public partial class GameLoopManager : Node
         return false;
     }
 
+    // Action toast layout in pixels, and how long a toast stays up.
+    private const float ActionToastMaxWidth = 520f;
+    private const float ActionToastSideMargin = 12f;
+    private const float ActionToastFallbackTop = 60f;
+    private const double ActionToastDurationSeconds = 4.0;
+
     public void ShowActionToast(string message, bool isError = true)
     {
         // Blank messages show nothing and are not logged.

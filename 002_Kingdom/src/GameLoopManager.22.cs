@@ -406,6 +406,13 @@ public partial class GameLoopManager : Node
 		}
 	}
 
+	/// <summary>Advances the tutorial past the current step once its goal is met.</summary>
+	private void TutorialProceed()
+	{
+		if (_tutorialState != TutorialState.InProgress || string.IsNullOrEmpty(_tutorialStepId)) return;
+		_ = AdvanceTutorialStepAsync(_tutorialStepId);
+	}
+
 	private void OnTutorialNextPressed()
 	{
 		if (_tutorialState != TutorialState.InProgress

@@ -15,6 +15,15 @@ public partial class GameLoopManager : Node
     /// </summary>
     private double _tickTimer;
 
+    /// <summary>The last full game state applied; null until the first state arrives.</summary>
+    private GameStateDto _lastGameState;
+
+    /// <summary>The player's alliance id; null while the player is in no alliance.</summary>
+    private int? _myAllianceId;
+
+    /// <summary>The player's commander; its stats follow the server's commander on each state sync.</summary>
+    public Kingdom.Client.Simulation.Immortal PlayerImmortal { get; private set; }
+
     [ExportGroup("Chat Tab Unread Badge")]
     [Export]
     private Label _chatToggleUnreadBadge;
@@ -47,6 +56,9 @@ public partial class GameLoopManager : Node
 
     [Export]
     private CapitalTerrain3D _capitalTerrain3D;
+
+    /// <summary>The capital shown in capital view; null outside it.</summary>
+    private Kingdom.Shared.Capital.CapitalDto _currentCapitalData;
 
     /// <summary>Enter Capital button — visible only in Capital banner mode.</summary>
     [Export]
@@ -152,6 +164,8 @@ public partial class GameLoopManager : Node
     [Export] private Label _wallModalBuildings;
     [Export] private Label _wallModalPenalty;
     [Export] private Label _wallModalSegment;
+    /// <summary>The wall segment the wall modal was opened on; null when opened for a whole layer.</summary>
+    private WallSegmentDto _selectedWallSegment;
     [Export] private Button _wallBuildUpgradeBtn;
     [Export] private Button _wallRepairBtn;
     [Export] private Button _wallModalCloseBtn;
@@ -258,6 +272,8 @@ public partial class GameLoopManager : Node
     [Export] private Label _battleReportsUnreadBadge;
     [Export] private BattleReportListPanel _battleReportListPanel;
     [Export] private BattleReportDetailPanel _battleReportDetailPanel;
+    /// <summary>The latest camp battle report, which the camp-return toast's View button opens.</summary>
+    private Kingdom.Client.World.ClientBattleReportDetail _lastCampBattleReport;
     [Export] private AllianceHubPanel _allianceHubPanel;
     [Export] private QuestBoardPanel _questBoardPanel;
     [Export] private FeedbackPanel _feedbackPanel;
@@ -284,6 +300,8 @@ public partial class GameLoopManager : Node
     [Export] private Button _incursionToastReinforceBtn;
     [Export] private Button _incursionToastInterceptBtn;
     [Export] private Button _incursionToastShieldInfoBtn;
+    /// <summary>The incursion the warning toast shows; the intercept button acts on it.</summary>
+    private Kingdom.Shared.DarkRealm.DarkIncursionDto _activeToastIncursion;
     [Export] private Panel _upgradePanel;
     [Export] private Label _panelTitle, _panelCostLabel;
     [Export] private Button _upgradeBtn, _trainBtn, _trainScoutsBtn, _upgradeScoutLevelBtn;
@@ -378,6 +396,8 @@ public partial class GameLoopManager : Node
     [Export] private Button _fillAllTroopsBtn;
     [Export] private Button _clearAllTroopsBtn;
     [Export] private Label _multiTroopTotalLabel;
+    /// <summary>The world node the node action modal acts on.</summary>
+    private WorldNodeDto _activeSelectedNode;
     
     // Core 2D/3D Views
     [Export] private Control _cityView;
@@ -416,6 +436,8 @@ public partial class GameLoopManager : Node
     /// and is ignored.
     /// </summary>
     private int _loginCheckGeneration;
+    /// <summary>The build the login corner's "Update now" button installs; null while none is offered.</summary>
+    private int? _loginAvailableUpdateBuild;
 
     [Export] private PanelContainer _clientUpdateModal;
     [Export] private Label _clientUpdateCountdownLabel;
@@ -437,12 +459,21 @@ public partial class GameLoopManager : Node
     [Export] private Label _updateCheckMessage;
     [Export] private Button _updateCheckPrimaryBtn;
     [Export] private Button _updateCheckSecondaryBtn;
+    // What the update-check modal's two buttons do in its current state.
+    private Action _updateCheckPrimaryAction;
+    private Action _updateCheckSecondaryAction;
+    /// <summary>The optional update the ☰ button announces; null when none.</summary>
+    private int? _pendingOptionalUpdateBuild;
     [Export] private Godot.Timer _updateBackgroundTimer;
     /// <summary>
     /// Empty until the first version reply arrives, so the first background check has nothing to
     /// compare against.
     /// </summary>
     private string _lastKnownServerVersion = "";
+    /// <summary>Content manifest version last reported; null until known.</summary>
+    private int? _lastKnownContentVersion;
+    /// <summary>Cancels the running launch content sync (the update screen's Cancel).</summary>
+    private CancellationTokenSource _launchSyncCts;
 
     [ExportCategory("Action toast")]
     [Export] private PanelContainer _actionToastPanel;

@@ -80,11 +80,11 @@ public partial class GameLoopManager : Node
         // Id 99 marks the mixed-army choice, and other ids are cast to TroopType. That means no
         // TroopType may use 99.
         _nodeTroopTypeOption.AddItem("⚔\uFE0F All Troops (Mixed Army)", 99);
-        _nodeTroopTypeOption.AddItem("🛡\uFE0F Knights", (int)TroopType.Knight);
-        _nodeTroopTypeOption.AddItem("🔱 Spearmen", (int)TroopType.Spearman);
+        _nodeTroopTypeOption.AddItem("🛡\uFE0F Knights", (int)TroopType.Knights);
+        _nodeTroopTypeOption.AddItem("🔱 Spearmen", (int)TroopType.Spearmen);
         _nodeTroopTypeOption.AddItem("🐎 Cavalry", (int)TroopType.Cavalry);
-        _nodeTroopTypeOption.AddItem("🏹 Bowmen", (int)TroopType.Bowman);
-        _nodeTroopTypeOption.AddItem("✨ Mages", (int)TroopType.Mage);
+        _nodeTroopTypeOption.AddItem("🏹 Bowmen", (int)TroopType.Bowmen);
+        _nodeTroopTypeOption.AddItem("✨ Mages", (int)TroopType.Mages);
         _nodeTroopTypeOption.Selected = 0;
         // Switching the army setup refreshes the whole dialog so the right slider container and
         // labels are shown.
@@ -125,7 +125,7 @@ public partial class GameLoopManager : Node
                 // Castle level is the level of the first SiteHall slot, or 1 when there is none.
                 // The same lookup is repeated in every cap calculation below, so they must change
                 // together.
-                int castleLevel = _slots.Find(s => s.BuildingData != null && s.BuildingData.Type == BuildingType.SiteHall)?.BuildingData?.Level ?? 1;
+                int castleLevel = _slots.Find(s => s.BuildingData != null && s.BuildingData.Type == BuildingType.Castle)?.BuildingData?.Level ?? 1;
                 int heroBonus = _marchHeroPicker?.GetCapacityBonus() ?? 0;
                 int cap = GameConstants.GetMaxMarchCapacity(castleLevel) + heroBonus;
                 
@@ -164,7 +164,7 @@ public partial class GameLoopManager : Node
         _multiTroopContainer.AddChild(fillRow);
 
         // Troop Breakdown Sliders
-        TroopType[] breakdownTypes = { TroopType.Knight, TroopType.Spearman, TroopType.Cavalry, TroopType.Bowman, TroopType.Mage };
+        TroopType[] breakdownTypes = { TroopType.Knights, TroopType.Spearmen, TroopType.Cavalry, TroopType.Bowmen, TroopType.Mages };
         // Cleared before rebuilding so that a second setup call replaces the entries for each type
         // with the new nodes.
         _troopBreakdownSliders.Clear();
@@ -176,11 +176,11 @@ public partial class GameLoopManager : Node
             row.AddThemeConstantOverride("separation", 8);
 
             string emoji = tt switch {
-                TroopType.Knight => "🛡\uFE0F",
-                TroopType.Spearman => "🔱",
+                TroopType.Knights => "🛡\uFE0F",
+                TroopType.Spearmen => "🔱",
                 TroopType.Cavalry => "🐎",
-                TroopType.Bowman => "🏹",
-                TroopType.Mage => "✨",
+                TroopType.Bowmen => "🏹",
+                TroopType.Mages => "✨",
                 _ => "⚔\uFE0F"
             };
             string name = GameConstants.GetTroopDisplayName(tt);
@@ -321,7 +321,7 @@ public partial class GameLoopManager : Node
     /// </summary>
     private void OnTroopSliderChanged(TroopType changedType, int newVal)
     {
-        int castleLevel = _slots.Find(s => s.BuildingData != null && s.BuildingData.Type == BuildingType.SiteHall)?.BuildingData?.Level ?? 1;
+        int castleLevel = _slots.Find(s => s.BuildingData != null && s.BuildingData.Type == BuildingType.Castle)?.BuildingData?.Level ?? 1;
         int heroBonus = _marchHeroPicker?.GetCapacityBonus() ?? 0;
         int globalCap = GameConstants.GetMaxMarchCapacity(castleLevel) + heroBonus;
 
@@ -359,11 +359,11 @@ public partial class GameLoopManager : Node
     /// </summary>
     private void OnFillAllTroopsClicked()
     {
-        int castleLevel = _slots.Find(s => s.BuildingData != null && s.BuildingData.Type == BuildingType.SiteHall)?.BuildingData?.Level ?? 1;
+        int castleLevel = _slots.Find(s => s.BuildingData != null && s.BuildingData.Type == BuildingType.Castle)?.BuildingData?.Level ?? 1;
         int heroBonus = _marchHeroPicker?.GetCapacityBonus() ?? 0;
         int remainingCap = GameConstants.GetMaxMarchCapacity(castleLevel) + heroBonus;
 
-        TroopType[] allTypes = { TroopType.Knight, TroopType.Spearman, TroopType.Cavalry, TroopType.Bowman, TroopType.Mage };
+        TroopType[] allTypes = { TroopType.Knights, TroopType.Spearmen, TroopType.Cavalry, TroopType.Bowmen, TroopType.Mages };
 
         // Writing Value raises each slider's ValueChanged, which clamps against the other sliders'
         // current values, so sliders still holding old amounts can lower what a type is given
@@ -397,7 +397,7 @@ public partial class GameLoopManager : Node
     /// </summary>
     private void UpdateMultiTroopLabels()
     {
-        int castleLevel = _slots.Find(s => s.BuildingData != null && s.BuildingData.Type == BuildingType.SiteHall)?.BuildingData?.Level ?? 1;
+        int castleLevel = _slots.Find(s => s.BuildingData != null && s.BuildingData.Type == BuildingType.Castle)?.BuildingData?.Level ?? 1;
         int heroBonus = _marchHeroPicker?.GetCapacityBonus() ?? 0;
         int globalCap = GameConstants.GetMaxMarchCapacity(castleLevel) + heroBonus;
 
@@ -411,11 +411,11 @@ public partial class GameLoopManager : Node
             currentSum += val;
 
             string emoji = tt switch {
-                TroopType.Knight => "🛡\uFE0F",
-                TroopType.Spearman => "🔱",
+                TroopType.Knights => "🛡\uFE0F",
+                TroopType.Spearmen => "🔱",
                 TroopType.Cavalry => "🐎",
-                TroopType.Bowman => "🏹",
-                TroopType.Mage => "✨",
+                TroopType.Bowmen => "🏹",
+                TroopType.Mages => "✨",
                 _ => "⚔\uFE0F"
             };
             string typeName = GameConstants.GetTroopDisplayName(tt);

@@ -73,7 +73,7 @@ public partial class GameLoopManager : Node
                 // it and handed to the terrain before SetSeed regenerates it.
                 var plots = Kingdom.Shared.Capital.CapitalRules.GenerateCapitalPlots(n).Select(p => new Vector2(p.LocalX, p.LocalY)).ToList();
                 _terrain3D.SetExclusions(plots);
-                _terrain3D.SetSeed(n, biomeLocked: true, isCapital: true);
+                _terrain3D.SetSeed(n, force: true, isCapital: true);
                 // This runs after SetSeed because it reads CurrentTerrain, which only reflects the
                 // new seed once SetSeed has run.
                 _landmarks3D?.SpawnLandmarksForTerrain(_terrain3D.CurrentTerrain);
@@ -84,7 +84,7 @@ public partial class GameLoopManager : Node
             {
                 int? rolled = await NetworkClient.Instance.RerollTerrainAsync();
                 int n = rolled ?? new Random().Next(1, 2000000000);
-                _terrain3D.SetSeed(n, biomeLocked: true, isCapital: false);
+                _terrain3D.SetSeed(n, force: true, isCapital: false);
                 _landmarks3D?.SpawnLandmarksForTerrain(_terrain3D.CurrentTerrain);
                 Log($"[Admin] City terrain rerolled and saved! Seed: {n} ({_terrain3D.CurrentTerrain?.Biome})");
             }
@@ -267,6 +267,9 @@ public partial class GameLoopManager : Node
         OpenCampPreview(node, initialStep: 2);
     }
 
+    /// <summary>The world nodes last fetched for the map, for placement and overlay checks elsewhere.</summary>
+    public IReadOnlyList<Kingdom.Shared.WorldNodeDto> CachedWorldNodes => _cachedWorldNodes;
+
     public Kingdom.Shared.WorldNodeDto GetCachedWorldNode(int nodeId)
     {
         // This returns null when no cached node has the id.
@@ -398,7 +401,7 @@ public partial class GameLoopManager : Node
         // Ensure we are in world map view so camera focus and panel overlay work
         if (_worldMapView != null && !_worldMapView.Visible) ToggleView();
 
-        _camera?.FocusOn(new Vector2(node.WorldX, node.WorldY), focusZoom: 0.20f);
+        _camera?.FocusOn(new Vector2(node.WorldX, node.WorldY), targetZoom: 0.20f);
 
         // A report with a null or empty hero list falls back to the heroes of the last dispatch
         // from this client. Troops below follow the same rule.

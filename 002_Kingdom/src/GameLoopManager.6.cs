@@ -27,10 +27,10 @@ public partial class GameLoopManager : Node
         _ = RefreshGameStateSilentAsync();
         _ = RefreshWorldZonesAndNodesAsync();
 
-        // Only an incursion heading for the city or scouting shows the toast; any other state
+        // Only a planned or marching incursion shows the toast; any other state
         // hides it, but only if it matches the incursion that is currently shown.
         if (evt.Incursion != null && 
-            (evt.Incursion.State == IncursionState.OutboundToCity || evt.Incursion.State == IncursionState.Scouting))
+            (evt.Incursion.State == IncursionState.Marching || evt.Incursion.State == IncursionState.Planned))
         {
             // Show dynamic warning toast
             SetupDarkIncursionWarningToast();
@@ -69,11 +69,11 @@ public partial class GameLoopManager : Node
 
         // Prepare local troops
         var troops = new Dictionary<TroopType, int>();
-        if (KnightsCount > 0) troops[TroopType.Knight] = KnightsCount;
-        if (SpearmenCount > 0) troops[TroopType.Spearman] = SpearmenCount;
+        if (KnightsCount > 0) troops[TroopType.Knights] = KnightsCount;
+        if (SpearmenCount > 0) troops[TroopType.Spearmen] = SpearmenCount;
         if (CavalryCount > 0) troops[TroopType.Cavalry] = CavalryCount;
-        if (BowmenCount > 0) troops[TroopType.Archer] = BowmenCount;
-        if (MagesCount > 0) troops[TroopType.Mage] = MagesCount;
+        if (BowmenCount > 0) troops[TroopType.Bowmen] = BowmenCount;
+        if (MagesCount > 0) troops[TroopType.Mages] = MagesCount;
 
         var response = await NetworkClient.Instance.InterceptIncursionAsync(incursion.IncursionId, troops);
 
@@ -225,11 +225,10 @@ public partial class GameLoopManager : Node
     {
         Log("[GameLoopManager] Returning to login screen: " + reason);
 
-        // Leaves the capital view without restoring the city camera, because the login screen
-        // takes over.
+        // Leaves the capital view for the city view; the login screen takes over right after.
         if (IsInCapitalView)
         {
-            ExitCapitalView(restoreCityCameraRecord: false);
+            ExitCapitalView(returnToWorldMap: false);
         }
 
         // Clear any guided-tutorial overlay immediately on every disconnect path
@@ -315,6 +314,9 @@ public partial class GameLoopManager : Node
         DisconnectToLoginScreen("🛡️ Gates secured! Defenses are now doubled (2x) while you are away.");
         _playerInfoLabel.Text = "👑 Logged Off";
     }
+
+    /// <summary>The city's building slots (scene and server buildings), for the debug overlay.</summary>
+    public IReadOnlyList<BuildingSlot> BuildingSlots => _slots;
 
     private void SetupBuildingSlot(string nodePath, BuildingType type)
     {
@@ -668,7 +670,7 @@ public partial class GameLoopManager : Node
             {
                 if (_selectedSlot != null && _upgradePanel.Visible)
                 {
-                    if (_selectedSlot.BuildingData?.Type == BuildingType.Camp)
+                    if (_selectedSlot.BuildingData?.Type == BuildingType.Barracks)
                     {
                         RefreshPanel();
                     }
@@ -693,10 +695,10 @@ public partial class GameLoopManager : Node
             {
                 var b = slot.BuildingData;
                 if (b.Type == BuildingType.Farm) Food += b.GetResourceRate();
-                if (b.Type == BuildingType.Lumberyard) Wood += b.GetResourceRate();
+                if (b.Type == BuildingType.LumberMill) Wood += b.GetResourceRate();
                 if (b.Type == BuildingType.Quarry) Stone += b.GetResourceRate();
                 if (b.Type == BuildingType.IronMine) Iron += b.GetResourceRate();
-                if (b.Type == BuildingType.Marketplace) Gold += b.GetResourceRate();
+                if (b.Type == BuildingType.Mint) Gold += b.GetResourceRate();
             }
         }
         UpdateUI();
@@ -705,11 +707,15 @@ public partial class GameLoopManager : Node
 
     private string GetSelectedServerUrl()
     {
+        // A server given on the command line (--server <url>, as the launcher takes it) wins over
+        // the listed servers.
+        string cmdlineServer = ExtractCmdlineOption("--server");
+        if (!string.IsNullOrWhiteSpace(cmdlineServer)) return cmdlineServer;
         int idx = _serverInput != null ? _serverInput.Selected : 0;
         // An out-of-range or negative selection (-1 when nothing is selected) falls back to the
         // first server.
         if (idx < 0 || idx >= ServerOptions.Length) idx = 0;
-        return ServerOptions[idx].ApiUrl;
+        return ServerOptions[idx].ServerUrl;
     }
 
     private string GetSelectedPortalUrl()

@@ -18,11 +18,11 @@ public partial class GameLoopManager : Node
         var cfg = new ConfigFile();
         var err = cfg.Load(AuthConfigPath);
         if (err == Error.Ok) {
-            var serverKey = cfg.GetValue("auth", "server", ServerOptions[0].BaseUrl).AsString();
+            var serverKey = cfg.GetValue("auth", "server", ServerOptions[0].ServerUrl).AsString();
             int idx = 0;
             for (int i = 0; i < ServerOptions.Length; i++) {
-                if (string.Equals(serverKey, ServerOptions[i].BaseUrl, StringComparison.OrdinalIgnoreCase) ||
-                    string.Equals(serverKey, ServerOptions[i].Caption, StringComparison.OrdinalIgnoreCase)) {
+                if (string.Equals(serverKey, ServerOptions[i].ServerUrl, StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(serverKey, ServerOptions[i].Label, StringComparison.OrdinalIgnoreCase)) {
                     idx = i;
                     break;
                 }
@@ -345,7 +345,7 @@ public partial class GameLoopManager : Node
                     if (!isDefaultZero)
                     {
                         // PATCH v3.3.12: Detect and fix corrupted city center coordinates from server
-                        if ((int)bDto.Type == (int)BuildingType.CityCenter)
+                        if ((int)bDto.Type == (int)BuildingType.Castle)
                         {
                             if (Mathf.Abs(bDto.PosX - 540f) < 1f || Mathf.Abs(bDto.PosX - 520f) < 1f) // North Wall Center
                             {
@@ -488,8 +488,8 @@ public partial class GameLoopManager : Node
 
     private static bool IsCampWorldNode(WorldNodeDto? node) =>
         node != null && (!string.IsNullOrEmpty(node.CampTypeId) ||
-                         node.NodeType == WorldNodeType.BanditCamp ||
-                         node.NodeType == WorldNodeType.MonsterLair);
+                         node.NodeType == WorldNodeType.GnomeCamp ||
+                         node.NodeType == WorldNodeType.MonsterCamp);
 
     /// <summary>
     /// Server pushed a fresh march list: resync the march controller, relay to the renderer, and refresh the open node modal.
@@ -594,7 +594,7 @@ public partial class GameLoopManager : Node
 
             // Match by owner name
             bool isPlayerOwned = false;
-            bool isFort = !n.IsCapital && n.NodeType == WorldNodeType.Fort;
+            bool isFort = !n.IsCapital && n.NodeType == WorldNodeType.PlayerCity;
             if (isFort)
             {
                 if (playerId > 0 && n.OwnerPlayerId == playerId)
@@ -628,7 +628,7 @@ public partial class GameLoopManager : Node
         // 2. Inject player capital if not already present in list by ID
         if (!_cachedWorldNodes.Any(n => n.Id == 99999))
         {
-            var cityCenter = _slots.Find(s => s.BuildingData != null && s.BuildingData.Type == BuildingType.CityCenter);
+            var cityCenter = _slots.Find(s => s.BuildingData != null && s.BuildingData.Type == BuildingType.Castle);
             int capLevel = cityCenter?.BuildingData.Level ?? 1;
 
             string displayName = !string.IsNullOrEmpty(playerDisplayName)
@@ -655,7 +655,7 @@ public partial class GameLoopManager : Node
             var localCapital = new WorldNodeDto
             {
                 Id = 99999, // Stable fallback ID
-                NodeType = WorldNodeType.Fort,
+                NodeType = WorldNodeType.PlayerCity,
                 WorldX = (int)PlayerCityCoord.X,
                 WorldY = (int)PlayerCityCoord.Y,
                 Name = $"👑 {displayName}'s Realm",
@@ -669,8 +669,8 @@ public partial class GameLoopManager : Node
                 OccupyingAllianceEmblemJson = occupyingEmblem,
                 EmblemHash = emblemHash,
                 ViewerRelation = occupying.HasValue && occupying.Value > 0
-                    ? Kingdom.Shared.Territory.ViewerRelation.Friendly
-                    : Kingdom.Shared.Territory.ViewerRelation.Stranger
+                    ? Kingdom.Shared.Territory.ViewerRelation.Ally
+                    : Kingdom.Shared.Territory.ViewerRelation.Neutral
             };
             _cachedWorldNodes.Insert(0, localCapital);
         }

@@ -14,7 +14,7 @@ public partial class GameLoopManager : Node
     /// </summary>
     private async void OnNodeScoutCityClicked()
     {
-        if (_activeSelectedNode == null || _activeSelectedNode.NodeType != WorldNodeType.City) return;
+        if (_activeSelectedNode == null || _activeSelectedNode.NodeType != WorldNodeType.PlayerCity) return;
 
         var myId = NetworkClient.Instance.PlayerId;
         // A city within 14 world units of the player's own coordinate on both axes counts as the
@@ -81,7 +81,7 @@ public partial class GameLoopManager : Node
     {
         if (_activeSelectedNode == null) return;
 
-        if (_activeSelectedNode.NodeType == WorldNodeType.City)
+        if (_activeSelectedNode.NodeType == WorldNodeType.PlayerCity)
         {
             var myIdRally = NetworkClient.Instance.PlayerId;
             bool isSelfRally = Math.Abs(_activeSelectedNode.WorldX - (int)PlayerCityCoord.X) < 15 &&
@@ -146,8 +146,7 @@ public partial class GameLoopManager : Node
             // non-empty breakdown.
             var dominantTroopRally = troopBreakdown.OrderByDescending(kv => kv.Value).FirstOrDefault().Key;
 
-            // requiredCount is fixed at 30, while the local minimum to start is 20.
-            var rallyResponse = await NetworkClient.Instance.CreateRallyAsync(_activeSelectedNode.Id, totalDeploy, requiredCount: 30, dominantTroop: dominantTroopRally, troopBreakdown: troopBreakdown);
+            var rallyResponse = await NetworkClient.Instance.CreateRallyAsync(_activeSelectedNode.Id, totalDeploy, troopType: dominantTroopRally, troopBreakdown: troopBreakdown);
             Log(rallyResponse.Message);
 
             if (rallyResponse.Success)
@@ -189,7 +188,7 @@ public partial class GameLoopManager : Node
             }
 
             var breakdown = new Dictionary<TroopType, int> { { selectedTroop, deployCount } };
-            var rallyResponse = await NetworkClient.Instance.CreateRallyAsync(_activeSelectedNode.Id, deployCount, requiredCount: 30, dominantTroop: selectedTroop, troopBreakdown: breakdown);
+            var rallyResponse = await NetworkClient.Instance.CreateRallyAsync(_activeSelectedNode.Id, deployCount, troopType: selectedTroop, troopBreakdown: breakdown);
             Log(rallyResponse.Message);
 
             if (rallyResponse.Success)
@@ -418,6 +417,24 @@ public partial class GameLoopManager : Node
     }
 
     /// <summary>
+    /// Troops of one type in the city: the count from the last state sync, less what was sent out
+    /// since.
+    /// </summary>
+    public int GetAvailableTroopCount(TroopType type)
+    {
+        return type switch
+        {
+            TroopType.Knights => KnightsCount,
+            TroopType.Spearmen => SpearmenCount,
+            TroopType.Cavalry => CavalryCount,
+            TroopType.Bowmen => BowmenCount,
+            TroopType.Mages => MagesCount,
+            TroopType.Scout => ScoutsCount,
+            _ => 0,
+        };
+    }
+
+    /// <summary>
     /// Lowers the per-type count and the total, each clamped at zero. A type not listed changes
     /// only AvailableTroops.
     /// </summary>
@@ -445,7 +462,7 @@ public partial class GameLoopManager : Node
 
         bool isCampTarg = IsCampWorldNode(node);
         // For camp targets the own-city check is skipped.
-        if (!isCampTarg && node.NodeType == WorldNodeType.City && IsMyPlayerCityNode(node))
+        if (!isCampTarg && node.NodeType == WorldNodeType.PlayerCity && IsMyPlayerCityNode(node))
             return (false, "You cannot attack your own city!");
 
         // troopBreakdown must be non-null; a null dictionary throws here.
@@ -489,7 +506,7 @@ public partial class GameLoopManager : Node
                 _lastDispatchedTroops = new Dictionary<TroopType, int>(troopBreakdown);
             }
         }
-        else if (node.NodeType == WorldNodeType.City || node.NodeType == WorldNodeType.Resource || node.NodeType == WorldNodeType.Boss)
+        else if (node.NodeType == WorldNodeType.PlayerCity || node.NodeType == WorldNodeType.ResourceNode || node.NodeType == WorldNodeType.DarkCitadel)
         {
             // presetIndex is passed only on the non-camp path; camp attacks ignore it.
             var response = await NetworkClient.Instance.LaunchMarchAsync(node.Id, totalDeploy, MarchType.Attack, dominantTroop, troopBreakdown, selectedHeroes, presetIndex);
@@ -541,7 +558,7 @@ public partial class GameLoopManager : Node
         if (node == null || NetworkClient.Instance == null)
             return (false, "Invalid target.");
 
-        if (node.NodeType == WorldNodeType.City && IsMyPlayerCityNode(node))
+        if (node.NodeType == WorldNodeType.PlayerCity && IsMyPlayerCityNode(node))
             return (false, "You cannot launch a rally against your own city!");
 
         int troopsCount = troopBreakdown.Values.Sum();
@@ -558,7 +575,7 @@ public partial class GameLoopManager : Node
 
         var dominantRallyTroop = troopBreakdown.OrderByDescending(kv => kv.Value).FirstOrDefault().Key;
 
-        var rallyResponse = await NetworkClient.Instance.CreateRallyAsync(node.Id, troopsCount, requiredCount: 30, dominantTroop: dominantRallyTroop, troopBreakdown: troopBreakdown);
+        var rallyResponse = await NetworkClient.Instance.CreateRallyAsync(node.Id, troopsCount, troopType: dominantRallyTroop, troopBreakdown: troopBreakdown);
         Log(rallyResponse.Message);
 
         if (rallyResponse.Success)

@@ -594,10 +594,10 @@ public partial class GameLoopManager : Node
         if (!chat.IsDeleted && !chat.IsSystem && chat.Id > 0)
         {
             int capturedMsgId = chat.Id;
-            // A missing membership counts as Initiate with no roles, and the permission table
+            // A missing membership counts as Squire with no roles, and the permission table
             // decides whether that rank can delete.
             bool canDelete = Kingdom.Shared.Alliances.AlliancePermissions.Can(
-                NetworkClient.Instance?.MyMembership?.Rank ?? Kingdom.Shared.Alliances.AllianceRank.Initiate,
+                NetworkClient.Instance?.MyMembership?.Rank ?? Kingdom.Shared.Alliances.AllianceRank.Squire,
                 NetworkClient.Instance?.MyMembership?.Roles ?? Kingdom.Shared.Alliances.AllianceRole.None,
                 Kingdom.Shared.Alliances.AllianceAction.DeleteChatMessage);
 
@@ -733,6 +733,13 @@ public partial class GameLoopManager : Node
         {
             _playerInfoLabel.Text = "👑 " + name + " (Online)";
         }
+    }
+
+    /// <summary>Opens the building panel on the city building with this server id, as a click on it would.</summary>
+    private void SelectBuildingDetails(int buildingId)
+    {
+        var slot = _slots.Find(s => s.BuildingId == buildingId);
+        if (slot != null) OnBuildingClicked(slot);
     }
 
     private void OnBuildingClicked(BuildingSlot slot)

@@ -110,7 +110,7 @@ public partial class GameLoopManager : Node
 		}
 
 		// Customize labels and buttons based on action target type!
-		if (node.NodeType == WorldNodeType.Resource)
+		if (node.NodeType == WorldNodeType.ResourceNode)
 		{
 			int myPlayerId = NetworkClient.Instance.PlayerId;
 			string myName = NetworkClient.Instance.DisplayName ?? "";
@@ -120,7 +120,7 @@ public partial class GameLoopManager : Node
 			// the server sends only names or only ids.
 			bool iAmHarvesting = (myPlayerId > 0 && node.OccupyingPlayerIds != null && node.OccupyingPlayerIds.Contains(myPlayerId)) ||
 			                     (!string.IsNullOrEmpty(myName) && node.OccupyingPlayerNames != null && node.OccupyingPlayerNames.Any(name => string.Equals(name, myName, StringComparison.OrdinalIgnoreCase))) ||
-			                     _cachedMarches.Any(m => m.IsPlayerMarch && m.TargetId == node.Id && (m.State == MarchState.Gathering || m.State == MarchState.Arrived));
+			                     _cachedMarches.Any(m => m.IsPlayerMarch && m.TargetId == node.Id && (m.State == MarchState.Gathering || m.State == MarchState.Completed));
 
 			bool anyoneIsHarvesting = (node.OccupyingPlayerNames != null && node.OccupyingPlayerNames.Count > 0) ||
 			                          (node.OccupyingPlayerIds != null && node.OccupyingPlayerIds.Count > 0);
@@ -193,7 +193,7 @@ public partial class GameLoopManager : Node
 			_nodeRallyBtn.Visible = showAttackBtn;
 			_nodeRallyBtn.Text = "🚩 Rally (30s)";
 		}
-		else if (node.NodeType == WorldNodeType.City && node.IsCapital)
+		else if (node.NodeType == WorldNodeType.PlayerCity && node.IsCapital)
 		{
 			bool isMyAlliance = _myAllianceId.HasValue && node.OccupyingAllianceId.HasValue && _myAllianceId.Value == node.OccupyingAllianceId.Value;
 			// The tier is clamped to 1..5 before the cast so an out-of-range server value still
@@ -220,7 +220,7 @@ public partial class GameLoopManager : Node
 			_nodeRallyBtn.Text = "🚩 Rally (30s)";
 			_nodeRallyBtn.Disabled = node.IsShielded;
 		}
-		else if (node.NodeType == WorldNodeType.City)
+		else if (node.NodeType == WorldNodeType.PlayerCity)
 		{
 			// Check if this city belongs to me directly or alternative names (like Town Hall ID 99999)
 			int myPlayerId = NetworkClient.Instance?.PlayerId ?? 0;
@@ -388,12 +388,42 @@ public partial class GameLoopManager : Node
 		}
 	}
 
+	/// <summary>
+	/// Moves the world map to a zone spot and opens the reinforce modal on the alliance banner
+	/// there. Without a node id the banner is the player's alliance banner nearest the spot among
+	/// the cached nodes, fetched once more when none is cached; with no banner at all the map is
+	/// only centred on the spot.
+	/// </summary>
+	public async Task MoveToZoneAndOpenReinforceAsync(int worldX, int worldY, int? bannerNodeId)
+	{
+		int nodeId = bannerNodeId ?? FindOwnAllianceBannerNear(worldX, worldY)?.Id ?? 0;
+		if (nodeId <= 0 && NetworkClient.Instance != null)
+		{
+			await RefreshWorldZonesAndNodesAsync();
+			nodeId = FindOwnAllianceBannerNear(worldX, worldY)?.Id ?? 0;
+		}
+
+		if (nodeId > 0)
+			OpenBannerNodeForReinforce(nodeId, worldX, worldY);
+		else
+			FlyToWorldCoordinates(worldX, worldY);
+	}
+
+	private WorldNodeDto FindOwnAllianceBannerNear(int worldX, int worldY)
+	{
+		if (!_myAllianceId.HasValue) return null;
+		return _cachedWorldNodes
+			.Where(n => n.NodeType == WorldNodeType.AllianceBanner && n.OccupyingAllianceId == _myAllianceId)
+			.OrderBy(n => (long)(n.WorldX - worldX) * (n.WorldX - worldX) + (long)(n.WorldY - worldY) * (n.WorldY - worldY))
+			.FirstOrDefault();
+	}
+
 	private bool IsMyPlayerCityNode(WorldNodeDto node)
 	{
 		// Alliance capitals are never treated as the player's own city here. The matching rules
 		// are the same as the ownership check in UpdateActiveNodeModalDisplay, so the two must be
 		// kept in step.
-		if (node == null || node.NodeType != WorldNodeType.City || node.IsCapital) return false;
+		if (node == null || node.NodeType != WorldNodeType.PlayerCity || node.IsCapital) return false;
 		int myPlayerId = NetworkClient.Instance?.PlayerId ?? 0;
 		string myDisplayName = NetworkClient.Instance?.DisplayName ?? "";
 		string myUsername = NetworkClient.Instance?.Username ?? "";
@@ -430,7 +460,7 @@ public partial class GameLoopManager : Node
 		// result, the foreign-city branch of UpdateActiveNodeModalDisplay is reached only through
 		// OpenBannerNodeForReinforce.
 		if (IsCampWorldNode(node)
-			|| (node.NodeType == WorldNodeType.City && !node.IsCapital && !IsMyPlayerCityNode(node)))
+			|| (node.NodeType == WorldNodeType.PlayerCity && !node.IsCapital && !IsMyPlayerCityNode(node)))
 		{
 			OpenCampPreview(node);
 			return;
@@ -453,7 +483,7 @@ public partial class GameLoopManager : Node
 	/// </summary>
 	public async Task<(bool Success, string Message)> ExecuteScoutCityFromModalAsync(WorldNodeDto node, int scoutCount)
 	{
-		if (node == null || node.NodeType != WorldNodeType.City || NetworkClient.Instance == null)
+		if (node == null || node.NodeType != WorldNodeType.PlayerCity || NetworkClient.Instance == null)
 		{
 			return (false, "Invalid target city.");
 		}
@@ -533,7 +563,7 @@ public partial class GameLoopManager : Node
 	{
 		if (_activeSelectedNode == null) return;
 
-		if (_activeSelectedNode.NodeType == WorldNodeType.City)
+		if (_activeSelectedNode.NodeType == WorldNodeType.PlayerCity)
 		{
 			// This own-city guard is narrower than IsMyPlayerCityNode: it checks the fixed id, the
 			// player id and distance, but not names. It also reads NetworkClient.Instance without

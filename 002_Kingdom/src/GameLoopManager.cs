@@ -10,6 +10,9 @@ using Kingdom.Client.Simulation;
 /// </summary>
 public partial class GameLoopManager : Node
 {
+    /// <summary>The main scene's manager while it is in the tree; null before _Ready and after _ExitTree.</summary>
+    public static GameLoopManager Instance { get; private set; }
+
     /// <summary>
     /// Runs once when the node enters the tree. The order matters: the network, anti-cheat and hero
     /// singletons and the settings exist before any handler is wired or panel built, and city view
@@ -22,7 +25,7 @@ public partial class GameLoopManager : Node
         Instance = this;
 
         // Initialize default player Immortal
-        PlayerImmortal = new Immortal("Brynhild", ElementType.Storm, TroopType.Infantry, 28f, 15f, 22f);
+        PlayerImmortal = new Immortal("Brynhild", ElementType.Lightning, TroopType.Infantry, 28f, 15f, 22f);
 
         // Secure static singleton instances
         if (NetworkClient.Instance == null)
@@ -406,7 +409,7 @@ public partial class GameLoopManager : Node
         // entry. The first server is chosen by default.
         for (int i = 0; i < ServerOptions.Length; i++)
         {
-            _serverInput.AddItem(ServerOptions[i].Item1, i);
+            _serverInput.AddItem(ServerOptions[i].Label, i);
         }
         _serverInput.Selected = 0;
 
@@ -690,7 +693,13 @@ public partial class GameLoopManager : Node
         // When no verified manifest is stored, the version corner is not updated.
         if (lastManifest != null)
         {
-            UpdateVersionCorner(manifestVersion: lastManifest.ManifestVersion);
+            UpdateVersionCorner(null, contentManifestVersion: lastManifest.ManifestVersion);
         }
+    }
+
+    public override void _ExitTree()
+    {
+        // A newer manager that has already taken over keeps its place.
+        if (Instance == this) Instance = null;
     }
 }

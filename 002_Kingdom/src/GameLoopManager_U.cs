@@ -6,7 +6,7 @@ public partial class GameLoopManager : Node
 	/// <summary>Ensures a specific building exists and is selected before continuing (sent once).</summary>
 	private void TutorialEnsureBuild(BuildingType bType)
 	{
-		var existing = _buildingsManager?.Buildings?.Find(b => b.Type == bType);
+		var existing = _lastGameState?.Buildings?.Find(b => b.Type == bType);
 		if (existing != null)
 		{
 			SelectBuildingDetails(existing.Id);
@@ -15,7 +15,7 @@ public partial class GameLoopManager : Node
 		}
 		// Kept as a local copy for use inside the delayed timer callback.
 		var capturedType = bType;
-		var slot = _gridManager?.Buildings?.Find(b => b.BuildingData?.Type == bType);
+		var slot = _slots.Find(b => b.BuildingData?.Type == bType);
 		// A grid slot with a BuildingId of zero or less is treated as not yet placed.
 		if (slot != null && slot.BuildingId > 0)
 		{
@@ -28,12 +28,11 @@ public partial class GameLoopManager : Node
 			// succeeds.
 			TutorialProceed();
 			// Only start placement if not already placing something (e.g. bottom menu)
-			if (_isPlacingMode)
+			if (_isPlacingNew)
 			{
 				// Already placing — wait and retry, no error log needed
 				GetTree().CreateTimer(0.3).Timeout += () => {
-					// Forces placing mode off after 0.3 s so the new placement can start.
-					_isPlacingMode = false;
+					// StartPlacingNewBuilding first cancels the placement still in progress.
 					StartPlacingNewBuilding(capturedType);
 				};
 			}

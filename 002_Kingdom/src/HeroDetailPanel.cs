@@ -362,14 +362,12 @@ public partial class HeroDetailPanel : Panel
         // Portrait frame
         var portraitWrap = StarwardenArtLoader.CreateFramedPortrait(
             _def.Id,
-            Visible ? StarwardenArtType.FullBody : StarwardenArtType.Bust,
+            Visible ? StarwardenArtType.Full : StarwardenArtType.Bust,
             new Vector2(120f, 180f),
             _def.Rarity,
             _def.Class,
-            dimWhenEmpty: _current == null,
-            accentColor: null,
-            caption: $"{displayName} ({_def.Rarity} · {_def.Class})",
-            headerFont: 2,
+            dimmed: _current == null,
+            tooltipText: $"{displayName} ({_def.Rarity} · {_def.Class})",
             borderWidth: 6);
         headerHBox.AddChild(portraitWrap);
 
@@ -548,22 +546,22 @@ public partial class HeroDetailPanel : Panel
 
     private Color GetRarityColor(HeroRarity r) => r switch
     {
-        HeroRarity.Common => new Color(0.55f, 0.55f, 0.60f),
-        HeroRarity.Uncommon => new Color(0.40f, 0.65f, 0.45f),
-        HeroRarity.Rare => new Color(0.55f, 0.75f, 0.95f),
-        HeroRarity.Epic => new Color(0.75f, 0.55f, 0.90f),
-        HeroRarity.Legendary => new Color(1.00f, 0.95f, 0.70f),
+        HeroRarity.Iron => new Color(0.55f, 0.55f, 0.60f),
+        HeroRarity.Bronze => new Color(0.40f, 0.65f, 0.45f),
+        HeroRarity.Silver => new Color(0.55f, 0.75f, 0.95f),
+        HeroRarity.Gold => new Color(0.75f, 0.55f, 0.90f),
+        HeroRarity.Starforged => new Color(1.00f, 0.95f, 0.70f),
         _ => Colors.White
     };
 
     private string GetClassGlyph(HeroClass c) => c switch
     {
         HeroClass.Vanguard => "🛡️",
-        HeroClass.Warden => "⚔️",
-        HeroClass.Ranger => "🏹",
+        HeroClass.Blade => "⚔️",
+        HeroClass.Marksman => "🏹",
         HeroClass.Arcanist => "🔮",
-        HeroClass.Keeper => "✨",
-        HeroClass.Marshal => "⚙️",
+        HeroClass.Mender => "✨",
+        HeroClass.Artificer => "⚙️",
         _ => "★"
     };
 
@@ -976,7 +974,7 @@ public partial class HeroDetailPanel : Panel
         // text.
         string milestone = nextStar switch
         {
-            1 when (_def.Rarity == HeroRarity.Common || _def.Rarity == HeroRarity.Uncommon) => "Unlocks Battle Skill",
+            1 when (_def.Rarity == HeroRarity.Iron || _def.Rarity == HeroRarity.Bronze) => "Unlocks Battle Skill",
             3 => "Unlocks Aura Skill",
             5 => "Unlocks Oathbreak",
             6 => "Grants +1 Voidbane Rating",

@@ -82,10 +82,10 @@ public partial class MarchController : Node2D
                 // march walks target to start, so the endpoints are swapped to match what _Process
                 // follows.
                 var (wps, _, bridge) = WorldMapGenerator.FindMarchPath(
-                    m.State == MarchState.Returning ? targetPos.X : startPos.X,
-                    m.State == MarchState.Returning ? targetPos.Y : startPos.Y,
-                    m.State == MarchState.Returning ? startPos.X : targetPos.X,
-                    m.State == MarchState.Returning ? startPos.Y : targetPos.Y
+                    m.State == MarchState.ReturningHome ? targetPos.X : startPos.X,
+                    m.State == MarchState.ReturningHome ? targetPos.Y : startPos.Y,
+                    m.State == MarchState.ReturningHome ? startPos.X : targetPos.X,
+                    m.State == MarchState.ReturningHome ? startPos.Y : targetPos.Y
                 );
                 v.Waypoints = wps;
                 // Keeps a bridge name already given by the server and only fills it from the local
@@ -148,7 +148,7 @@ public partial class MarchController : Node2D
             CurrentX = start.X,
             CurrentY = start.Y,
             UnitCount = unitCount,
-            State = Kingdom.Shared.MarchState.Traveling,
+            State = Kingdom.Shared.MarchState.MarchingToTarget,
             MarchType = marchType,
             TargetName = targetName ?? string.Empty,
             TargetType = isCampMarch ? "MonsterCamp" : string.Empty,
@@ -182,8 +182,8 @@ public partial class MarchController : Node2D
         if (node != null)
         {
             bool nodeIsCamp = !string.IsNullOrEmpty(node.CampTypeId)
-                              || node.NodeType == WorldNodeType.Camp
-                              || node.NodeType == WorldNodeType.GoblinCamp;
+                              || node.NodeType == WorldNodeType.MonsterCamp
+                              || node.NodeType == WorldNodeType.GnomeCamp;
             // Prefers the camp display name, then the node name, then the name sent in the
             // snapshot.
             return ((!string.IsNullOrEmpty(node.CampDisplayName) ? node.CampDisplayName : node.Name) ?? dtoTargetName ?? string.Empty, isCamp || nodeIsCamp);
@@ -250,7 +250,7 @@ public partial class MarchController : Node2D
                 var fallback = !string.IsNullOrEmpty(name) ? name.Substring(0, 1).ToUpperInvariant() : "★";
                 var def = HeroDefinitionLoader.GetHero(h.HeroDefId);
                 var portrait = StarwardenArtLoader.CreateFramedPortrait(
-                    h.HeroDefId, StarwardenArtType.Icon, new Vector2(14, 14), def?.Rarity ?? HeroRarity.Common, def?.Class ?? HeroClass.Warrior, false, fallback, name, 1, 2);
+                    h.HeroDefId, StarwardenArtType.Icon, new Vector2(14, 14), def?.Rarity ?? HeroRarity.Iron, def?.Class ?? HeroClass.Blade, false, fallback, name, 1, 2);
                 heroRow.AddChild(portrait);
                 heroIcons.Add(portrait);
                 shown++;
@@ -316,17 +316,17 @@ public partial class MarchController : Node2D
             return;
         }
 
-        if (v.Type == MarchType.Gathering)
+        if (v.Type == MarchType.Gather)
         {
             themeColor = new Color(0.20f, 0.85f, 0.35f); // Emerald green
             typeLabel = v.State == MarchState.Gathering ? "🚜 Harvesting" : "🌾 Gathering";
         }
-        else if (v.Type == MarchType.RallyDefense)
+        else if (v.Type == MarchType.Rally)
         {
             themeColor = new Color(0.95f, 0.35f, 0.20f); // Crimson red
             typeLabel = "🚩 RALLY";
         }
-        else if (v.Type == MarchType.Reconnaissance)
+        else if (v.Type == MarchType.Scout)
         {
             themeColor = new Color(0.95f, 0.78f, 0.22f); // Gold
             typeLabel = "🕵️ Scouts";
@@ -344,7 +344,7 @@ public partial class MarchController : Node2D
         }
 
         // Returning state overrides style
-        if (v.State == MarchState.Returning)
+        if (v.State == MarchState.ReturningHome)
         {
             typeLabel = v.IsCampMarch ? "↩️ Returning (carrying rewards)" : "↩️ Returning";
             themeColor = new Color(0.85f, 0.75f, 0.20f); // Amber gold result color
@@ -367,9 +367,9 @@ public partial class MarchController : Node2D
             // A marchId of 0 or less applies to every march still traveling or gathering.
             if (marchId <= 0 || v.MarchId == marchId)
             {
-                if (v.State == MarchState.Traveling || v.State == MarchState.Gathering)
+                if (v.State == MarchState.MarchingToTarget || v.State == MarchState.Gathering)
                 {
-                    v.State = MarchState.Returning;
+                    v.State = MarchState.ReturningHome;
                     if (survivingUnits >= 0)
                     {
                         v.UnitCount = survivingUnits;
@@ -400,7 +400,7 @@ public partial class MarchController : Node2D
             // Unknown id: remove the first returning march instead
             if (_marches.Count > 0)
             {
-                var v2 = System.Linq.Enumerable.FirstOrDefault(_marches.Values, m => m.State == MarchState.Returning);
+                var v2 = System.Linq.Enumerable.FirstOrDefault(_marches.Values, m => m.State == MarchState.ReturningHome);
                 if (v2 != null)
                 {
                     v2.Container.QueueFree();
@@ -437,10 +437,10 @@ public partial class MarchController : Node2D
                 continue;
             }
 
-            if (v.State == MarchState.Traveling || v.State == MarchState.Returning)
+            if (v.State == MarchState.MarchingToTarget || v.State == MarchState.ReturningHome)
             {
                 // Traveling heads to Target, Returning heads back to Start.
-                Vector2 targetPos = v.State == MarchState.Traveling ? v.Target : v.Start;
+                Vector2 targetPos = v.State == MarchState.MarchingToTarget ? v.Target : v.Start;
                 // Example: at 120 px/s and 60 fps the marker moves 2 px per frame.
                 float moveDist = MarchSpeed * (float)delta;
 
@@ -508,7 +508,7 @@ public partial class MarchController : Node2D
                         v.Line.ClearPoints();
                         // Only a returning march is removed on arrival. A traveling march stays
                         // parked at its target until the server reports a new state.
-                        if (v.State == MarchState.Returning)
+                        if (v.State == MarchState.ReturningHome)
                         {
                             toRemove.Add(v.MarchId);
                         }
@@ -533,7 +533,7 @@ public partial class MarchController : Node2D
                         v.Container.Position = targetPos;
                         v.Line.ClearPoints();
                         
-                        if (v.State == MarchState.Returning)
+                        if (v.State == MarchState.ReturningHome)
                         {
                             toRemove.Add(v.MarchId);
                         }

@@ -80,7 +80,7 @@ public partial class MarchHeroPicker : VBoxContainer
 				CustomMinimumSize = new Vector2(88, 42),
 				SizeFlagsHorizontal = SizeFlags.ExpandFill,
 				ClipText = true,
-				TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsisChar
+				TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis
 			};
 			btn.AddThemeFontSizeOverride("font_size", 11);
 			btn.Pressed += () => OnSlotPressed(slotIdx);
@@ -276,7 +276,7 @@ public partial class MarchHeroPicker : VBoxContainer
 			if (!string.IsNullOrEmpty(hid))
 			{
 				var def = HeroDefinitionLoader.GetHero(hid);
-				_slotButtons[i].Icon = StarwardenArtLoader.GetTexture(hid, StarwardenArtType.Icon, def?.Rarity ?? HeroRarity.Common);
+				_slotButtons[i].Icon = StarwardenArtLoader.GetTexture(hid, StarwardenArtType.Icon, def?.Rarity ?? HeroRarity.Iron);
 				_slotButtons[i].ExpandIcon = true;
 			}
 			else

@@ -178,12 +178,12 @@ public partial class NetworkClient : Node
             new DeleteNoticeRequest(ResolveRequestId(requestId), noticeId));
 
     /// <summary>
-    /// RequireAck is always false here. Acknowledgement goes through its own endpoint in
+    /// Acknowledge is always false here. Acknowledgement goes through its own endpoint in
     /// AcknowledgeNoticeAsync.
     /// </summary>
     public Task<NoticeOpResponse> MarkNoticeReadAsync(int noticeId, Guid? requestId = null) =>
         PostNoticeOpAsync("/api/alliance/notices/read",
-            new MarkNoticeReadRequest(ResolveRequestId(requestId), noticeId, RequireAck: false));
+            new MarkNoticeReadRequest(ResolveRequestId(requestId), noticeId, Acknowledge: false));
 
     public Task<NoticeOpResponse> AcknowledgeNoticeAsync(int noticeId, Guid? requestId = null) =>
         PostNoticeOpAsync("/api/alliance/notices/ack",

@@ -260,7 +260,7 @@ public partial class NetworkClient : Node
         {
             var body = JsonSerializer.Serialize(new AttackCampRequest(
                 RequestId: requestId.HasValue && requestId.Value != Guid.Empty ? requestId.Value : Guid.NewGuid(),
-                CampId: campId,
+                TargetNodeId: campId,
                 TroopBreakdown: troopBreakdown,
                 HeroIds: heroIds));
             var content = new StringContent(body, Encoding.UTF8, "application/json");
@@ -694,7 +694,7 @@ public partial class NetworkClient : Node
             using var doc = JsonDocument.Parse(json);
             // A shared report is parsed with ID 0 and never enters the detail cache, so it stays
             // apart from the player's own reports.
-            var detail = ParseReportDetailElement(doc.RootElement, reportId: 0);
+            var detail = ParseReportDetailElement(doc.RootElement, fallbackId: 0);
             detail.IsReadOnlySharedView = true;
             detail.SharerName = GetJsonString(doc.RootElement, "sharer_name", "sharerName");
             return detail;

@@ -193,7 +193,7 @@ public partial class NetworkClient : Node
             var def = HeroDefinitionLoader.GetHero(sh.HeroDefId);
             string name = HeroDefinitionLoader.GetHeroDisplayName(sh.HeroDefId);
 
-            totalHeroPower += HeroStatCalculator.CalculatePower(sh.Stats, sh.Level, sh.Stars, def?.Rarity ?? HeroRarity.Common);
+            totalHeroPower += HeroStatCalculator.CalculatePower(sh.Stats, sh.Level, sh.Stars, def?.Rarity ?? HeroRarity.Iron);
 
             statByHeroId.TryGetValue(sh.HeroDefId, out PerHeroBattleStat? stat);
             bool fell = stat?.Fell ?? false;
@@ -353,14 +353,14 @@ public partial class NetworkClient : Node
         else if (res != null && res.AttackerInitialCount > 0)
         {
             // Only a total count is known here, so the whole army is reported as a single
-            // Swordsman row.
+            // Knights row.
             totalSent = res.AttackerInitialCount;
             var (wounded, dead) = CasualtyRules.Compute(res.AttackerLost, d.Victory ? BattleOutcome.Victory : BattleOutcome.Defeat);
             int surv = Math.Max(0, totalSent - wounded - dead);
             d.Troops.Add(new ClientTroopReportEntry
             {
-                TroopType = TroopType.Swordsman,
-                DisplayName = GameConstants.GetTroopDisplayName(TroopType.Swordsman),
+                TroopType = TroopType.Knights,
+                DisplayName = GameConstants.GetTroopDisplayName(TroopType.Knights),
                 Sent = totalSent,
                 Dead = dead,
                 Wounded = wounded,
@@ -374,9 +374,9 @@ public partial class NetworkClient : Node
             {
                 foreach (JsonElement ts in tsEl.EnumerateArray())
                 {
-                    // An unknown or missing troop type falls back to Swordsman; counts are taken
+                    // An unknown or missing troop type falls back to Knights; counts are taken
                     // as stored, without consistency checks.
-                    TroopType type = Enum.TryParse(GetJsonString(ts, "troopType"), true, out TroopType t) ? t : TroopType.Swordsman;
+                    TroopType type = Enum.TryParse(GetJsonString(ts, "troopType"), true, out TroopType t) ? t : TroopType.Knights;
                     int sent = GetJsonInt(ts, 0, "sent");
                     int dead = GetJsonInt(ts, 0, "dead");
                     int wounded = GetJsonInt(ts, 0, "wounded");

@@ -254,7 +254,7 @@ public partial class NetworkClient : Node
 
             if (latestDetail == null)
             {
-                var reports = await GetBattleReportsAsync(1, unreadOnly: false);
+                var reports = await GetBattleReportsAsync(1, favoritesOnly: false);
                 var reportIdFromWs = GetJsonString(root, "reportId", "report_id");
                 if (reports.Count > 0)
                 {

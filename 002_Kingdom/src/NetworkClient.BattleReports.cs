@@ -302,18 +302,18 @@ public partial class NetworkClient
         var outcome = ParseBattleOutcomeElement(el, out var explicitWinBool);
         report.Outcome = outcome;
 
-        if (outcome == BattleOutcome.PlayerWon)
+        if (outcome == BattleOutcome.Victory)
         {
             report.Victory = true;
         }
-        else if (outcome == BattleOutcome.PlayerLost)
+        else if (outcome == BattleOutcome.Defeat)
         {
             report.Victory = false;
         }
         else if (explicitWinBool.HasValue)
         {
             report.Victory = explicitWinBool.Value;
-            report.Outcome = explicitWinBool.Value ? BattleOutcome.PlayerWon : BattleOutcome.PlayerLost;
+            report.Outcome = explicitWinBool.Value ? BattleOutcome.Victory : BattleOutcome.Defeat;
         }
 
         report.FirstClear = GetJsonBool(el, false, "first_clear", "firstClear");
@@ -352,7 +352,7 @@ public partial class NetworkClient
             {
                 var winBool = victoryEl.GetBoolean();
                 explicitWinBool = winBool;
-                return winBool ? BattleOutcome.PlayerWon : BattleOutcome.PlayerLost;
+                return winBool ? BattleOutcome.Victory : BattleOutcome.Defeat;
             }
         }
 
@@ -362,7 +362,7 @@ public partial class NetworkClient
             {
                 var winBool = wonEl.GetBoolean();
                 explicitWinBool = winBool;
-                return winBool ? BattleOutcome.PlayerWon : BattleOutcome.PlayerLost;
+                return winBool ? BattleOutcome.Victory : BattleOutcome.Defeat;
             }
             // A numeric "won" is treated as a flag: any non-zero value is a win and 0 is a loss.
             // Non-integer numbers fall through to "outcome".
@@ -370,7 +370,7 @@ public partial class NetworkClient
             {
                 var winBool = winNum != 0;
                 explicitWinBool = winBool;
-                return winBool ? BattleOutcome.PlayerWon : BattleOutcome.PlayerLost;
+                return winBool ? BattleOutcome.Victory : BattleOutcome.Defeat;
             }
         }
 
@@ -385,27 +385,27 @@ public partial class NetworkClient
                 if (outcomeStr.IndexOf("vict", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     explicitWinBool = true;
-                    return BattleOutcome.PlayerWon;
+                    return BattleOutcome.Victory;
                 }
                 if (outcomeStr.IndexOf("def", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     explicitWinBool = false;
-                    return BattleOutcome.PlayerLost;
+                    return BattleOutcome.Defeat;
                 }
             }
             else if (outcomeEl.ValueKind == JsonValueKind.Number && outcomeEl.TryGetInt32(out var outcomeInt))
             {
                 // Numeric outcomes are compared against the enum's own integer values. Any other
                 // number, including Unknown's, falls through and returns Unknown.
-                if (outcomeInt == (int)BattleOutcome.PlayerWon)
+                if (outcomeInt == (int)BattleOutcome.Victory)
                 {
                     explicitWinBool = true;
-                    return BattleOutcome.PlayerWon;
+                    return BattleOutcome.Victory;
                 }
-                if (outcomeInt == (int)BattleOutcome.PlayerLost)
+                if (outcomeInt == (int)BattleOutcome.Defeat)
                 {
                     explicitWinBool = false;
-                    return BattleOutcome.PlayerLost;
+                    return BattleOutcome.Defeat;
                 }
             }
         }

@@ -207,10 +207,10 @@ public partial class OddsPopup : Panel
 	{
 		return r switch
 		{
-			HeroRarity.SSR => "ffe070",
-			HeroRarity.SR => "c08cff",
-			HeroRarity.R => "8cc0ff",
-			HeroRarity.N => "66a070",
+			HeroRarity.Starforged => "ffe070",
+			HeroRarity.Gold => "c08cff",
+			HeroRarity.Silver => "8cc0ff",
+			HeroRarity.Bronze => "66a070",
 			_ => "a0a0a8"
 		};
 	}

@@ -133,7 +133,7 @@ public partial class PlacementGhost3D : Node3D
     {
         // A capital covers 3x3 grid cells (3 × 70 = 210), and every other type covers one 70-unit
         // cell. This matches the "3x3" wording in the label text.
-        float size = TargetType == PlacementTargetType.TimberCapital ? 210f : 70f;
+        float size = TargetType == PlacementTargetType.AllianceCapital ? 210f : 70f;
         float half = size * 0.5f;
 
         var st = new SurfaceTool();
@@ -213,11 +213,11 @@ public partial class PlacementGhost3D : Node3D
         _modelRoot = new Node3D { Name = "GhostModelRoot" };
         AddChild(_modelRoot);
 
-        if (TargetType == PlacementTargetType.TimberCapital)
+        if (TargetType == PlacementTargetType.AllianceCapital)
         {
             BuildTimberCapitalMesh();
         }
-        else if (TargetType == PlacementTargetType.TerritoryBanner)
+        else if (TargetType == PlacementTargetType.AllianceBanner)
         {
             BuildTerritoryBannerMesh();
         }
@@ -410,7 +410,7 @@ public partial class PlacementGhost3D : Node3D
             OutlineModulate = Colors.Black,
             Modulate = new Color(0.25f, 1.0f, 0.45f, 1.0f),
             Text = "✅ Valid 3x3 Site",
-            Position = new Vector3(0, 0, TargetType == PlacementTargetType.TimberCapital ? 140 : 110)
+            Position = new Vector3(0, 0, TargetType == PlacementTargetType.AllianceCapital ? 140 : 110)
         };
         AddChild(_floatingLabel);
     }
@@ -487,7 +487,7 @@ public partial class PlacementGhost3D : Node3D
             _targetColor = new Color(0.22f, 1.0f, 0.42f, 1.0f);
             if (_floatingLabel != null)
             {
-                _floatingLabel.Text = TargetType == PlacementTargetType.TimberCapital
+                _floatingLabel.Text = TargetType == PlacementTargetType.AllianceCapital
                     ? $"✅ Valid 3x3 Capital Site · {_lastResult.ZoneName}"
                     : $"✅ Valid Site · {_lastResult.ZoneName}";
             }
@@ -520,8 +520,8 @@ public partial class PlacementGhost3D : Node3D
                     (int)n.NodeType,
                     n.WorldX,
                     n.WorldY,
-                    n.IsCapital || n.NodeType == WorldNodeType.TimberCapital,
-                    n.NodeType == WorldNodeType.Keep,
+                    n.IsCapital,
+                    n.NodeType == WorldNodeType.PlayerCity,
                     n.Name ?? string.Empty
                 ));
             }

@@ -605,7 +605,7 @@ public partial class RosterPanel : Panel
             new Vector2(64, 68),
             def.Rarity,
             def.Class,
-            dimLocked: !isOwned,
+            dimmed: !isOwned,
             tooltipText: $"{HeroDefinitionLoader.GetHeroDisplayName(def.Id)} ({def.Rarity} · {def.Class})");
         internalVBox.AddChild(portrait);
 
@@ -650,8 +650,8 @@ public partial class RosterPanel : Panel
             voidbane.AddThemeFontSizeOverride("font_size", 9);
             internalVBox.AddChild(voidbane);
 
-            // OnMarch takes priority over a wall post. A hero with neither shows "Idle".
-            string assignText = owned.AssignmentState != HeroAssignmentState.OnMarch
+            // Marching takes priority over a wall post. A hero with neither shows "Idle".
+            string assignText = owned.AssignmentState != HeroAssignmentState.Marching
                 ? (owned.WallPostLayer != null ? $"🛡️ Wall {owned.WallPostLayer}" : "Idle")
                 : "⚔️ Marching";
             Label assign = new Label
@@ -728,11 +728,11 @@ public partial class RosterPanel : Panel
     {
         return r switch
         {
-            HeroRarity.Common => new Color(0.55f, 0.55f, 0.6f, 1f),
-            HeroRarity.Rare => new Color(0.4f, 0.65f, 0.45f, 1f),
-            HeroRarity.Epic => new Color(0.55f, 0.75f, 0.95f, 1f),
-            HeroRarity.Legendary => new Color(0.75f, 0.55f, 0.9f, 1f),
-            HeroRarity.Mythic => new Color(1f, 0.95f, 0.7f, 1f),
+            HeroRarity.Iron => new Color(0.55f, 0.55f, 0.6f, 1f),
+            HeroRarity.Bronze => new Color(0.4f, 0.65f, 0.45f, 1f),
+            HeroRarity.Silver => new Color(0.55f, 0.75f, 0.95f, 1f),
+            HeroRarity.Gold => new Color(0.75f, 0.55f, 0.9f, 1f),
+            HeroRarity.Starforged => new Color(1f, 0.95f, 0.7f, 1f),
             _ => Colors.White
         };
     }
@@ -1087,7 +1087,7 @@ public partial class RosterPanel : Panel
 
         Control mini = filled
             ? StarwardenArtLoader.CreateFramedPortrait(heroId, StarwardenArtType.Bust, new Vector2(36, 44), def!.Rarity, def.Class)
-            : StarwardenArtLoader.CreateFramedPortrait("", StarwardenArtType.Icon, new Vector2(36, 44), HeroRarity.Common, HeroClass.Vanguard, dimLocked: true, fallbackGlyph: "—");
+            : StarwardenArtLoader.CreateFramedPortrait("", StarwardenArtType.Icon, new Vector2(36, 44), HeroRarity.Iron, HeroClass.Vanguard, dimmed: true, customFallbackGlyph: "—");
         hbox.AddChild(mini);
 
         VBoxContainer textCol = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
@@ -1329,7 +1329,7 @@ public partial class RosterPanel : Panel
 
         Control mini = filled
             ? StarwardenArtLoader.CreateFramedPortrait(heroId, StarwardenArtType.Bust, new Vector2(32, 40), def!.Rarity, def.Class)
-            : StarwardenArtLoader.CreateFramedPortrait("", StarwardenArtType.Icon, new Vector2(32, 40), HeroRarity.Common, HeroClass.Vanguard, dimLocked: true, fallbackGlyph: "+");
+            : StarwardenArtLoader.CreateFramedPortrait("", StarwardenArtType.Icon, new Vector2(32, 40), HeroRarity.Iron, HeroClass.Vanguard, dimmed: true, customFallbackGlyph: "+");
         itemRow.AddChild(mini);
 
         VBoxContainer col = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
@@ -1382,7 +1382,7 @@ public partial class RosterPanel : Panel
         bool inOtherSlot = (currentSlotIndex >= 0 && currentSlotIndex != _activeEditorSlotIndex);
         // Marching heroes are only flagged, not blocked. They can still be assigned, and the
         // server decides.
-        bool onMarch = owned.AssignmentState == HeroAssignmentState.OnMarch;
+        bool onMarch = owned.AssignmentState == HeroAssignmentState.Marching;
         long power = CalculateHeroPower(owned, def);
 
         PanelContainer card = new PanelContainer

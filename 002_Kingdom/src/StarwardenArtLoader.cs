@@ -72,7 +72,7 @@ public static class StarwardenArtLoader
     /// Attempts to get (and cache) the real uploaded PNG. Falls back to a procedural
     /// rarity-tinted placeholder so the slot never shows a missing texture / giant glyph.
     /// </summary>
-    public static Texture2D GetTexture(string heroId, StarwardenArtType type, HeroRarity fallbackRarity = HeroRarity.Common)
+    public static Texture2D GetTexture(string heroId, StarwardenArtType type, HeroRarity fallbackRarity = HeroRarity.Iron)
     {
         var real = TryGetRealTexture(heroId, type);
         if (real != null)
@@ -307,7 +307,7 @@ public static class StarwardenArtLoader
         var style = new StyleBoxFlat
         {
             BgColor = dimmed ? new Color(0.06f, 0.07f, 0.10f, 0.92f)
-                : rarity == HeroRarity.Legendary ? new Color(0.16f, 0.13f, 0.08f, 0.96f)
+                : rarity == HeroRarity.Starforged ? new Color(0.16f, 0.13f, 0.08f, 0.96f)
                 : new Color(0.08f, 0.10f, 0.15f, 0.96f),
             BorderWidthLeft = borderWidth,
             BorderWidthTop = borderWidth,
@@ -381,11 +381,11 @@ public static class StarwardenArtLoader
     /// </summary>
     public static Godot.Color GetRarityColor(HeroRarity r) => r switch
     {
-        HeroRarity.Common => new Godot.Color(0.55f, 0.55f, 0.60f, 1f),
-        HeroRarity.Uncommon => new Godot.Color(0.40f, 0.65f, 0.45f, 1f),
-        HeroRarity.Rare => new Godot.Color(0.55f, 0.75f, 0.95f, 1f),
-        HeroRarity.Epic => new Godot.Color(0.75f, 0.55f, 0.90f, 1f),
-        HeroRarity.Legendary => new Godot.Color(1f, 0.95f, 0.70f, 1f),
+        HeroRarity.Iron => new Godot.Color(0.55f, 0.55f, 0.60f, 1f),
+        HeroRarity.Bronze => new Godot.Color(0.40f, 0.65f, 0.45f, 1f),
+        HeroRarity.Silver => new Godot.Color(0.55f, 0.75f, 0.95f, 1f),
+        HeroRarity.Gold => new Godot.Color(0.75f, 0.55f, 0.90f, 1f),
+        HeroRarity.Starforged => new Godot.Color(1f, 0.95f, 0.70f, 1f),
         _ => Godot.Colors.White
     };
 
@@ -394,12 +394,12 @@ public static class StarwardenArtLoader
     /// </summary>
     public static string GetClassGlyph(HeroClass c) => c switch
     {
-        HeroClass.Tank => "🛡\uFE0F",
-        HeroClass.Warrior => "⚔\uFE0F",
-        HeroClass.Ranger => "🏹",
-        HeroClass.Mage => "🔮",
-        HeroClass.Support => "✨",
-        HeroClass.Engineer => "⚙\uFE0F",
+        HeroClass.Vanguard => "🛡\uFE0F",
+        HeroClass.Blade => "⚔\uFE0F",
+        HeroClass.Marksman => "🏹",
+        HeroClass.Arcanist => "🔮",
+        HeroClass.Mender => "✨",
+        HeroClass.Artificer => "⚙\uFE0F",
         _ => "★"
     };
 }

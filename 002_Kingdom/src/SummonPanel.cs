@@ -408,7 +408,7 @@ public partial class SummonPanel : Panel
         _costLabel.TooltipText = $"{itemLabelPlural}: {ownedItems:N0} | Gems: {gems:N0}\nFallback cost when out of {itemLabelPlural}: {gemFallback1:N0} Gems (x1) / {gemFallback10:N0} Gems (x10)";
 
         int hardPity = config?.Pity?.HardPity ?? (isMuster ? 0 : 80);
-        var topRarity = config?.Pity?.PityRarity ?? HeroRarity.Legendary;
+        var topRarity = config?.Pity?.PityRarity ?? HeroRarity.Starforged;
         int guarPity = config?.Guarantee?.EveryN ?? 10;
         string minNonLegendary = !string.IsNullOrWhiteSpace(config?.Guarantee?.MinRarity)
             ? config.Guarantee.MinRarity

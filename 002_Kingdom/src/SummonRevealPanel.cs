@@ -189,7 +189,7 @@ public partial class SummonRevealPanel : Panel
                 ?? HeroDefinitionLoader.GetHero(item.HeroId);
             string displayName = HeroDefinitionLoader.GetHeroDisplayName(item.HeroId);
             // A hero with no definition is shown as Common with an empty class.
-            HeroRarity rarity = def?.Rarity ?? HeroRarity.Common;
+            HeroRarity rarity = def?.Rarity ?? HeroRarity.Iron;
             string cls = def?.Class.ToString() ?? "";
 
             var card = CreateResultCard(i + 1, displayName, rarity, cls, item.IsNew, item.ShardsAwarded, item.Stars, item.HeroId);
@@ -211,11 +211,11 @@ public partial class SummonRevealPanel : Panel
             tween.Parallel().TweenProperty(card, "modulate", Colors.White, 0.22f);
 
             // Grand: gold/violet streak sweep.
-            if (rarity == HeroRarity.Epic || rarity == HeroRarity.Legendary)
+            if (rarity == HeroRarity.Gold || rarity == HeroRarity.Starforged)
             {
                 // The streak starts 0.12s after its card begins to appear, so it sweeps over a
                 // card that is already mostly visible.
-                AddStreakEffect(card, delay + 0.12f, rarity == HeroRarity.Legendary);
+                AddStreakEffect(card, delay + 0.12f, rarity == HeroRarity.Starforged);
             }
         }
     }
@@ -269,8 +269,8 @@ public partial class SummonRevealPanel : Panel
         };
         var cardStyle = new StyleBoxFlat
         {
-            BgColor = rarity == HeroRarity.Legendary ? new Color(0.18f, 0.15f, 0.08f, 0.96f)
-                       : rarity == HeroRarity.Epic ? new Color(0.14f, 0.10f, 0.20f, 0.96f)
+            BgColor = rarity == HeroRarity.Starforged ? new Color(0.18f, 0.15f, 0.08f, 0.96f)
+                       : rarity == HeroRarity.Gold ? new Color(0.14f, 0.10f, 0.20f, 0.96f)
                        : new Color(0.10f, 0.11f, 0.15f, 0.95f),
             BorderWidthLeft = 2, BorderWidthTop = 2, BorderWidthRight = 2, BorderWidthBottom = 2,
             BorderColor = GetRarityColor(rarity),
@@ -479,19 +479,19 @@ public partial class SummonRevealPanel : Panel
 
     private Color GetRarityColor(HeroRarity r) => r switch
     {
-        HeroRarity.Common    => new Color(0.55f, 0.55f, 0.60f, 1f),
-        HeroRarity.Uncommon  => new Color(0.40f, 0.65f, 0.45f, 1f),
-        HeroRarity.Rare      => new Color(0.55f, 0.75f, 0.95f, 1f),
-        HeroRarity.Epic      => new Color(0.75f, 0.55f, 0.90f, 1f),
-        HeroRarity.Legendary => new Color(1f, 0.95f, 0.70f, 1f),
+        HeroRarity.Iron    => new Color(0.55f, 0.55f, 0.60f, 1f),
+        HeroRarity.Bronze  => new Color(0.40f, 0.65f, 0.45f, 1f),
+        HeroRarity.Silver      => new Color(0.55f, 0.75f, 0.95f, 1f),
+        HeroRarity.Gold      => new Color(0.75f, 0.55f, 0.90f, 1f),
+        HeroRarity.Starforged => new Color(1f, 0.95f, 0.70f, 1f),
         _ => Colors.White,
     };
 
     private string GetRarityGlyph(HeroRarity r) => r switch
     {
-        HeroRarity.Legendary => "🌟",
-        HeroRarity.Epic      => "✨",
-        HeroRarity.Rare      => "☄️",
+        HeroRarity.Starforged => "🌟",
+        HeroRarity.Gold      => "✨",
+        HeroRarity.Silver      => "☄️",
         _ => "★",
     };
 }

@@ -548,7 +548,7 @@ public partial class TutorialOverlay : CanvasLayer
         _bodyLabel.Text = step.Body;
 
         _nextBtn.Text = "Next";
-        _nextBtn.Visible = step.Kind == TutorialStepKind.Message;
+        _nextBtn.Visible = step.Kind == TutorialStepKind.Info;
         _okBtn.Visible = false;
         _skipBtn.Visible = true;
         _skipConfirmBox.Visible = false;

@@ -240,7 +240,7 @@ public partial class WallDefensePanel : Panel
             1 => WallLayer.Outer,
             2 => WallLayer.Middle,
             3 => WallLayer.Inner,
-            0 => WallLayer.KeepCommander,
+            0 => WallLayer.Keep,
             _ => null
         };
 
@@ -289,7 +289,7 @@ public partial class WallDefensePanel : Panel
                 WallLayer.Outer => $"🛡️ Outer Wall ({filled}/{cap})",
                 WallLayer.Middle => $"🧱 Middle Wall ({filled}/{cap})",
                 WallLayer.Inner => $"⚔️ Inner Wall ({filled}/{cap})",
-                WallLayer.KeepCommander => $"👑 Keep Commander ({filled}/{cap})",
+                WallLayer.Keep => $"👑 Keep Commander ({filled}/{cap})",
                 _ => $"{wl} ({filled}/{cap})",
             };
 
@@ -349,8 +349,8 @@ public partial class WallDefensePanel : Panel
             var def = HeroDefinitionLoader.GetHero(currentHeroId);
             var miniPortrait = StarwardenArtLoader.CreateFramedPortrait(
                 currentHeroId, StarwardenArtType.Icon, new Vector2(28, 28),
-                def?.Rarity ?? HeroRarity.Common,
-                def?.Class ?? HeroClass.Warrior,
+                def?.Rarity ?? HeroRarity.Iron,
+                def?.Class ?? HeroClass.Blade,
                 false, null,
                 HeroDefinitionLoader.GetHeroDisplayName(currentHeroId),
                 1, 4);

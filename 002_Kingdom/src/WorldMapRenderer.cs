@@ -145,7 +145,7 @@ public partial class WorldMapRenderer : Node2D
                     _campOverlayNodes.Add(n);
 
                 // Index banner nodes by ZoneId for zone fills
-                if (n.NodeType == WorldNodeType.TerritoryBanner)
+                if (n.NodeType == WorldNodeType.AllianceBanner)
                 {
                     _territoryBannerNodes.Add(n);
                     // When a banner node has no ZoneId, its zone comes from whichever territory
@@ -155,9 +155,9 @@ public partial class WorldMapRenderer : Node2D
                     if (zoneId > 0)
                         _zoneBannerNodesByZoneId[zoneId] = n;
                 }
-                else if ((n.NodeType == WorldNodeType.AllianceCity || n.NodeType == WorldNodeType.Castle) &&
+                else if (n.NodeType == WorldNodeType.PlayerCity &&
                          n.AllianceId.HasValue && n.AllianceId.Value > 0 &&
-                         n.ViewerRelation != ViewerRelation.Faction)
+                         n.ViewerRelation != ViewerRelation.None)
                 {
                     _alliedCityNodes.Add(n);
                 }
@@ -303,7 +303,7 @@ public partial class WorldMapRenderer : Node2D
         var benefits = ZoneBenefitsLoader.GetTierBenefits(tier);
 
         string ownerInfo = "Unclaimed (Neutral)";
-        ZoneCorruptionState corruption = ZoneCorruptionState.Normal;
+        ZoneCorruptionState corruption = ZoneCorruptionState.Clean;
 
         // The zone record takes priority over the banner node. A zone record that has no owner
         // still blocks the banner-node fallback and shows as Unclaimed.
@@ -372,7 +372,7 @@ public partial class WorldMapRenderer : Node2D
         {
             foreach (var kv in _worldZones)
             {
-                if (kv.Value.CorruptionState != ZoneCorruptionState.Normal)
+                if (kv.Value.CorruptionState != ZoneCorruptionState.Clean)
                 {
                     hasAnimatedElements = true;
                     break;
@@ -391,7 +391,7 @@ public partial class WorldMapRenderer : Node2D
             for (int i = 0; i < _territoryBannerNodes.Count; i++)
             {
                 if (_territoryBannerNodes[i].BannerState == (int)BannerState.Establishing ||
-                    _territoryBannerNodes[i].ViewerRelation == ViewerRelation.Hostile)
+                    _territoryBannerNodes[i].ViewerRelation == ViewerRelation.AtWar)
                 {
                     hasAnimatedElements = true;
                     break;
@@ -461,7 +461,7 @@ public partial class WorldMapRenderer : Node2D
             var polyFill = new Vector2[t.Polygon.Length];
             for (int i = 0; i < t.Polygon.Length; i++)
             {
-                var v = new Vector2(t.Polygon[i].X, t.Polygon[i].Y);
+                var v = new Vector2(t.Polygon[i].x, t.Polygon[i].y);
                 polyVectors[i] = v;
                 polyFill[i] = v;
             }
@@ -491,7 +491,7 @@ public partial class WorldMapRenderer : Node2D
                     ownerAllianceId = committee.OccupyingAllianceId;
                 if (string.IsNullOrWhiteSpace(ownerEmblemJson))
                     ownerEmblemJson = committee.OccupyingAllianceEmblemJson;
-                if (relation == ViewerRelation.Neutral || relation == ViewerRelation.Faction)
+                if (relation == ViewerRelation.Neutral || relation == ViewerRelation.None)
                     relation = committee.ViewerRelation;
                 if (committee.BannerState == (int)BannerState.Establishing)
                     isEstablishing = true;
@@ -519,9 +519,9 @@ public partial class WorldMapRenderer : Node2D
 
             if (ownerAllianceId.HasValue && ownerAllianceId.Value > 0 && !t.IsDarkRealm)
             {
-                // A Faction relation resolves to Self when the owner is the viewer's alliance, otherwise to Neutral.
-                if (relation == ViewerRelation.Faction)
-                    relation = ViewerAllianceId.HasValue && ViewerAllianceId.Value == ownerAllianceId.Value ? ViewerRelation.Self : ViewerRelation.Neutral;
+                // A None relation resolves to Own when the owner is the viewer's alliance, otherwise to Neutral.
+                if (relation == ViewerRelation.None)
+                    relation = ViewerAllianceId.HasValue && ViewerAllianceId.Value == ownerAllianceId.Value ? ViewerRelation.Own : ViewerRelation.Neutral;
                 var style = RelationColors.GetStyle(relation, GameSettings.ColorblindPalette);
                 Color lineCol = Color.FromHtml(style.PrimaryHex);
                 if (style.PulsesRed && !GameSettings.ReduceEffects)
@@ -586,7 +586,7 @@ public partial class WorldMapRenderer : Node2D
         {
             var dr = WorldMapGenerator.DarkRealmTerritory;
             var p = new Vector2[dr.Polygon.Length + 1];
-            for (int i = 0; i < dr.Polygon.Length; i++) p[i] = new Vector2(dr.Polygon[i].X, dr.Polygon[i].Y);
+            for (int i = 0; i < dr.Polygon.Length; i++) p[i] = new Vector2(dr.Polygon[i].x, dr.Polygon[i].y);
             p[dr.Polygon.Length] = p[0];
             DrawPolyline(p, new Color(0.78f, 0.25f, 0.95f, 0.90f), 8f, true);
             DrawPolyline(p, new Color(0.95f, 0.30f, 0.35f, 0.60f), 4f, true);

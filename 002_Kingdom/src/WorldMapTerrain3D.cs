@@ -1408,17 +1408,17 @@ void fragment() {
                 switch (territory.Biome)
                 {
                     // A tree is placed where the combined noise is at least this value. Lower
-                    // thresholds mean denser forest, so DenseForest, at -0.04, passes most
+                    // thresholds mean denser forest, so AncientSylvan, at -0.04, passes most
                     // samples.
-                    case BiomeType.DenseForest: density = -0.04f; break;
-                    case BiomeType.Jungle: density = 0.02f; break;
+                    case BiomeType.AncientSylvan: density = -0.04f; break;
+                    case BiomeType.MysticGlades: density = 0.02f; break;
                     case BiomeType.Plains: density = 0.10f; break;
-                    case BiomeType.Forest: density = 0.12f; break;
-                    case BiomeType.Wetland: density = 0.10f; break;
-                    case BiomeType.Highlands: density = 0.16f; break;
-                    case BiomeType.Taiga: density = 0.18f; break;
-                    case BiomeType.Grassland: density = 0.20f; break;
-                    case BiomeType.Steppe: density = 0.30f; break;
+                    case BiomeType.SilverRiverlands: density = 0.12f; break;
+                    case BiomeType.VerdantWetlands: density = 0.10f; break;
+                    case BiomeType.DragonHighlands: density = 0.16f; break;
+                    case BiomeType.IronRidge: density = 0.18f; break;
+                    case BiomeType.EmeraldMeadows: density = 0.20f; break;
+                    case BiomeType.AmberSteppes: density = 0.30f; break;
                     default: density = 0.38f; break;
                 }
 
@@ -1429,7 +1429,7 @@ void fragment() {
                 float distToCapital = MathF.Sqrt((px - territory.CenterX) * (px - territory.CenterX) + (py - territory.CenterY) * (py - territory.CenterY));
                 if (distToCapital < 560f) continue;
 
-                if (WorldMapGenerator.IsPlacementBlocked(px, py, ref blockedBy, 135f)) continue;
+                if (WorldMapGenerator.IsPlacementBlocked(px, py, out blockedBy, 135f)) continue;
 
                 float h = GetWorldHeightAt(px, py);
                 if (h < 4.5f || h > 165f) continue; // only in valley floors and lowland foothills
@@ -1469,14 +1469,14 @@ void fragment() {
                 Color col;
                 switch (territory.Biome)
                 {
-                    case BiomeType.DenseForest:
+                    case BiomeType.AncientSylvan:
                         col = new Color(0.75f * colorVar, 0.96f * colorVar, 0.78f * colorVar, 1f);
                         break;
-                    case BiomeType.Jungle:
+                    case BiomeType.MysticGlades:
                         col = new Color(0.72f * colorVar, 1f * colorVar, 0.88f * colorVar, 1f);
                         break;
-                    case BiomeType.Hills:
-                    case BiomeType.Steppe:
+                    case BiomeType.GraniteBadlands:
+                    case BiomeType.AmberSteppes:
                         col = new Color(0.98f * colorVar, 0.9f * colorVar, 0.68f * colorVar, 1f);
                         break;
                     default:
@@ -1604,49 +1604,49 @@ void fragment() {
             {
                 switch (territory.Biome)
             {
-                case BiomeType.Tundra:
+                case BiomeType.FrostpeakSummit:
                     baseColor = new Color(0.78f, 0.86f, 0.92f, 1f);
                     break;
-                case BiomeType.Corrupted:
+                case BiomeType.NetherBorderlands:
                     baseColor = new Color(0.16f, 0.08f, 0.22f, 1f);
                     break;
-                case BiomeType.Blighted:
+                case BiomeType.ObsidianCrags:
                     baseColor = new Color(0.20f, 0.14f, 0.24f, 1f);
                     break;
-                case BiomeType.Taiga:
+                case BiomeType.IronRidge:
                     baseColor = new Color(0.26f, 0.38f, 0.22f, 1f);
                     break;
-                case BiomeType.Highlands:
+                case BiomeType.DragonHighlands:
                     baseColor = new Color(0.36f, 0.40f, 0.22f, 1f);
                     break;
-                case BiomeType.DenseForest:
+                case BiomeType.AncientSylvan:
                     baseColor = new Color(0.12f, 0.38f, 0.16f, 1f);
                     break;
-                case BiomeType.Savanna:
+                case BiomeType.GoldenSavanna:
                     baseColor = new Color(0.42f, 0.20f, 0.14f, 1f);
                     break;
-                case BiomeType.Desert:
+                case BiomeType.ScorchedCaldera:
                     baseColor = new Color(0.44f, 0.28f, 0.18f, 1f);
                     break;
-                case BiomeType.Hills:
+                case BiomeType.GraniteBadlands:
                     baseColor = new Color(0.46f, 0.44f, 0.20f, 1f);
                     break;
-                case BiomeType.Steppe:
+                case BiomeType.AmberSteppes:
                     baseColor = new Color(0.38f, 0.42f, 0.20f, 1f);
                     break;
                 case BiomeType.Plains:
                     baseColor = new Color(0.22f, 0.50f, 0.20f, 1f);
                     break;
-                case BiomeType.Forest:
+                case BiomeType.SilverRiverlands:
                     baseColor = new Color(0.18f, 0.48f, 0.24f, 1f);
                     break;
-                case BiomeType.Wetland:
+                case BiomeType.VerdantWetlands:
                     baseColor = new Color(0.16f, 0.40f, 0.26f, 1f);
                     break;
-                case BiomeType.Grassland:
+                case BiomeType.EmeraldMeadows:
                     baseColor = new Color(0.25f, 0.48f, 0.22f, 1f);
                     break;
-                case BiomeType.Jungle:
+                case BiomeType.MysticGlades:
                     baseColor = new Color(0.16f, 0.44f, 0.32f, 1f);
                     break;
                 default:
@@ -1680,7 +1680,7 @@ void fragment() {
         }
 
         // Snow or rocky peaks above 180m, rocky outcrops from 75m
-        bool isGlacerFactor = (py < 4000f || (territory != null && territory.Biome == BiomeType.Tundra));
+        bool isGlacerFactor = (py < 4000f || (territory != null && territory.Biome == BiomeType.FrostpeakSummit));
         if (h > 180.0f)
         {
             // Snow or rock fades in from 180 to 290, roughly matching the ground shader's 175 to
@@ -1694,12 +1694,12 @@ void fragment() {
             else
             {
                 Color peakRocky;
-                if (territory != null && (territory.Biome == BiomeType.Desert || territory.Biome == BiomeType.Savanna))
+                if (territory != null && (territory.Biome == BiomeType.ScorchedCaldera || territory.Biome == BiomeType.GoldenSavanna))
                 {
                     peakRocky = new Color(0.26f, 0.16f, 0.12f, 1f);
                     baseColor = baseColor.Lerp(peakRocky, distFactor * 0.85f);
                 }
-                else if (territory != null && (territory.IsDarkRealm || territory.Biome == BiomeType.Blighted || territory.Biome == BiomeType.Corrupted))
+                else if (territory != null && (territory.IsDarkRealm || territory.Biome == BiomeType.ObsidianCrags || territory.Biome == BiomeType.NetherBorderlands))
                 {
                     peakRocky = new Color(0.15f, 0.08f, 0.22f, 1f);
                     baseColor = baseColor.Lerp(peakRocky, distFactor * 0.85f);
@@ -1714,8 +1714,8 @@ void fragment() {
         else if (h > 75.0f)
         {
             var midRocky = Mathf.Clamp((h - 75.0f) / 105.0f, 0f, 1f);
-            Color pCol = (territory != null && (territory.Biome == BiomeType.Desert || territory.Biome == BiomeType.Savanna)) ? new Color(0.34f, 0.22f, 0.16f, 1f) :
-                         (territory != null && (territory.IsDarkRealm || territory.Biome == BiomeType.Blighted || territory.Biome == BiomeType.Corrupted) ? new Color(0.18f, 0.12f, 0.24f, 1f) :
+            Color pCol = (territory != null && (territory.Biome == BiomeType.ScorchedCaldera || territory.Biome == BiomeType.GoldenSavanna)) ? new Color(0.34f, 0.22f, 0.16f, 1f) :
+                         (territory != null && (territory.IsDarkRealm || territory.Biome == BiomeType.ObsidianCrags || territory.Biome == BiomeType.NetherBorderlands) ? new Color(0.18f, 0.12f, 0.24f, 1f) :
                          new Color(0.28f, 0.34f, 0.26f, 1f));
             baseColor = baseColor.Lerp(pCol, midRocky * 0.6f);
         }
@@ -1862,13 +1862,13 @@ void fragment() {
             _banners3DContainer.AddChild(_flagPennantsMultiMesh);
         }
 
-        // Extract strategic flag-bearing nodes (Castles, Outposts, and Diplomatic Estates)
+        // Extract strategic flag-bearing nodes (player cities and alliance banners)
         var flagNodes = new List<WorldNodeDto>();
         foreach (var n in _cachedNodesFor3DFlags)
         {
-            // Only castles, outposts and estates held by an alliance (id above 0) and not seen as
-            // Threatened get a pole and pennant.
-            if (n != null && (n.NodeType == WorldNodeType.Castle || n.NodeType == WorldNodeType.Outpost || n.NodeType == WorldNodeType.DiplomaticEstate) && (n.AllianceId ?? 0) > 0 && n.ViewerRelation != ViewerRelation.Threatened)
+            // Only cities and banners held by an alliance (id above 0) and not seen as
+            // AtWar get a pole and pennant.
+            if (n != null && (n.NodeType == WorldNodeType.PlayerCity || n.NodeType == WorldNodeType.AllianceBanner) && (n.AllianceId ?? 0) > 0 && n.ViewerRelation != ViewerRelation.AtWar)
             {
                 flagNodes.Add(n);
             }
@@ -1891,7 +1891,7 @@ void fragment() {
             Color ribbonColor = Color.FromHtml(style.PoleRibbonHex);
 
             // 1. Vertical Flag Pole (on east parapet corner)
-            float offsetX = node.NodeType == WorldNodeType.DiplomaticEstate ? -24.0f : 42.0f;
+            float offsetX = node.NodeType == WorldNodeType.AllianceBanner ? -24.0f : 42.0f;
             // CylinderMesh is built along Y. Rotating it 90° about X stands it along Z, which is
             // up in this scene. The centre at +34 puts the base of the 68-tall pole on the ground.
             var poleBasis = Basis.FromEuler(new Vector3(Mathf.DegToRad(90.0f), 0, 0));
@@ -1906,12 +1906,12 @@ void fragment() {
             _flagPennantsMultiMesh.Multimesh.SetInstanceColor(i, pLeddyColor);
         }
 
-        // Individual banner models for each estate
+        // Individual banner models for each alliance banner
         foreach (var node in _cachedNodesFor3DFlags)
         {
-            // Every estate gets a textured banner, even those without an alliance or with a
-            // Threatened relation. The pole and pennant filter above does not apply here.
-            if (node != null && node.NodeType == WorldNodeType.DiplomaticEstate)
+            // Every alliance banner gets a textured banner, even those without an alliance or with a
+            // AtWar relation. The pole and pennant filter above does not apply here.
+            if (node != null && node.NodeType == WorldNodeType.AllianceBanner)
             {
                 float px = node.WorldX;
                 float py = node.WorldY;

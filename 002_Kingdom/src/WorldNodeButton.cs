@@ -63,9 +63,9 @@ public partial class WorldNodeButton : Control
             child.QueueFree();
         }
 
-        bool isCity = data.NodeType == WorldNodeType.City;
+        bool isCity = data.NodeType == WorldNodeType.PlayerCity;
         bool isMyCity = data.Id == 99999;
-        _isCampNode = !string.IsNullOrEmpty(data.CampTypeId) || data.NodeType == WorldNodeType.PvECamp || data.NodeType == WorldNodeType.BarbarianCamp;
+        _isCampNode = !string.IsNullOrEmpty(data.CampTypeId) || data.NodeType == WorldNodeType.MonsterCamp || data.NodeType == WorldNodeType.GnomeCamp;
         _isStarfallCrater = data.CampIsEvent == true || (data.CampTypeId ?? "").Equals("starfall_crater", StringComparison.OrdinalIgnoreCase);
         string campType = data.CampTypeId ?? "";
         bool isHeart = campType.Equals("corruption_heart", StringComparison.OrdinalIgnoreCase);
@@ -90,11 +90,11 @@ public partial class WorldNodeButton : Control
             CapitalVisualTier capitalTier = CapitalRules.ResolveVisualTier(Math.Max(1, data.Level));
             _baseSpriteModulate = capitalTier switch
             {
-                CapitalVisualTier.Outpost    => new Color(1.05f, 0.92f, 0.76f, 1f),
-                CapitalVisualTier.Town       => new Color(0.95f, 0.98f, 1.05f, 1f),
+                CapitalVisualTier.Timber    => new Color(1.05f, 0.92f, 0.76f, 1f),
+                CapitalVisualTier.Stone       => new Color(0.95f, 0.98f, 1.05f, 1f),
                 CapitalVisualTier.Fortress   => new Color(0.88f, 0.96f, 1.12f, 1f),
-                CapitalVisualTier.Citadel    => new Color(0.82f, 0.92f, 1.25f, 1f),
-                CapitalVisualTier.Capital    => new Color(1.18f, 1.05f, 0.78f, 1f),
+                CapitalVisualTier.Starstone    => new Color(0.82f, 0.92f, 1.25f, 1f),
+                CapitalVisualTier.Dawnspire    => new Color(1.18f, 1.05f, 0.78f, 1f),
                 _                            => Colors.White,
             };
         }
@@ -121,10 +121,10 @@ public partial class WorldNodeButton : Control
             CapitalVisualTier footTier = CapitalRules.ResolveVisualTier(Math.Max(1, data.Level));
             Color ringColor = footTier switch
             {
-                CapitalVisualTier.Town     => new Color(0.7f, 0.78f, 0.9f, 0.85f),
+                CapitalVisualTier.Stone     => new Color(0.7f, 0.78f, 0.9f, 0.85f),
                 CapitalVisualTier.Fortress => new Color(0.4f, 0.65f, 1f, 0.9f),
-                CapitalVisualTier.Citadel  => new Color(0.7f, 0.45f, 1f, 0.95f),
-                CapitalVisualTier.Capital  => new Color(1f, 0.88f, 0.35f, 0.95f),
+                CapitalVisualTier.Starstone  => new Color(0.7f, 0.45f, 1f, 0.95f),
+                CapitalVisualTier.Dawnspire  => new Color(1f, 0.88f, 0.35f, 0.95f),
                 _                          => new Color(0.85f, 0.65f, 0.35f, 0.8f),
             };
             // The ring is added before the sprite, so it draws underneath it. It spans 56% to 92%
@@ -165,7 +165,7 @@ public partial class WorldNodeButton : Control
         _sprite.Modulate          = _baseSpriteModulate;
 
         Texture2D spriteTexture = null;
-        if (data.NodeType == WorldNodeType.AlliancePost)
+        if (data.NodeType == WorldNodeType.AllianceBanner)
         {
             spriteTexture = EmblemTextureCache.GetOrRender(
                 data.EmblemHash,
@@ -187,7 +187,7 @@ public partial class WorldNodeButton : Control
 
         // 2. Alliance flag pole. Only occupied alliance territory shows ownership,
         // so camps do not look like alliance holdings.
-        bool isAllianceTerritory = isCity || data.NodeType == WorldNodeType.DarkCitadel || data.NodeType == WorldNodeType.AlliancePost || isCapital;
+        bool isAllianceTerritory = isCity || data.NodeType == WorldNodeType.DarkCitadel || data.NodeType == WorldNodeType.AllianceBanner || isCapital;
         // Either id counts as identity. A null or 0 id means no alliance.
         bool hasAllianceIdentity = (data.AllianceId.HasValue && data.AllianceId.Value > 0)
             || (data.OccupyingAllianceId.HasValue && data.OccupyingAllianceId.Value > 0);
@@ -204,7 +204,7 @@ public partial class WorldNodeButton : Control
         }
 
         // Establishing alliance posts show a countdown until they become active.
-        if (data.NodeType == WorldNodeType.AlliancePost
+        if (data.NodeType == WorldNodeType.AllianceBanner
             && data.BannerState == 0
             && data.BannerEstablishEndUtc != null)
         {
@@ -371,9 +371,9 @@ public partial class WorldNodeButton : Control
         var borderColor   = showRelationState
             ? Color.FromHtml(relStyle.PrimaryHex)
             : isMyCity ? new Color(1f, 0.85f, 0.25f, 1f)
-            : data.NodeType == WorldNodeType.City ? new Color(0.4f, 0.65f, 0.88f, 0.9f)
+            : data.NodeType == WorldNodeType.PlayerCity ? new Color(0.4f, 0.65f, 0.88f, 0.9f)
             : data.NodeType == WorldNodeType.DarkCitadel ? new Color(0.85f, 0.25f, 0.95f, 0.95f)
-            : data.NodeType == WorldNodeType.ResourcePost ? new Color(0.25f, 0.82f, 0.4f, 0.9f)
+            : data.NodeType == WorldNodeType.ResourceNode ? new Color(0.25f, 0.82f, 0.4f, 0.9f)
             : _isVoidspawnRift ? new Color(0.72f, 0.42f, 0.98f, 0.95f)
             : _isStarfallCrater ? new Color(1f, 0.78f, 0.3f, 0.95f)
             : new Color(0.85f, 0.35f, 0.35f, 0.9f);
@@ -523,12 +523,12 @@ public partial class WorldNodeButton : Control
         if (NodeData == null || !IsInsideTree()) return;
 
         var data = NodeData;
-        bool isCity = data.NodeType == WorldNodeType.City;
-        bool isAllianceTerritory = isCity || data.NodeType == WorldNodeType.DarkCitadel || data.NodeType == WorldNodeType.AlliancePost;
+        bool isCity = data.NodeType == WorldNodeType.PlayerCity;
+        bool isAllianceTerritory = isCity || data.NodeType == WorldNodeType.DarkCitadel || data.NodeType == WorldNodeType.AllianceBanner;
         // Here identity needs AllianceId > 0 and a known viewer relation, and capitals do not
         // count as territory. This is a narrower test than the one Setup uses.
         bool hasAllianceIdentity = data.AllianceId.HasValue && data.AllianceId.Value > 0
-            && data.ViewerRelation != ViewerRelation.Unknown;
+            && data.ViewerRelation != ViewerRelation.None;
         bool showRelationState = isAllianceTerritory && hasAllianceIdentity;
         var relStyle = RelationColors.GetStyle(data.ViewerRelation, GameSettings.ColorblindPalette);
 
@@ -623,9 +623,9 @@ public partial class WorldNodeButton : Control
     {
         if (!IsVisibleInTree() || NodeData == null) return;
 
-        bool isEstablishingPost = NodeData.NodeType == WorldNodeType.AlliancePost
+        bool isEstablishingPost = NodeData.NodeType == WorldNodeType.AllianceBanner
             && NodeData.BannerState == 0;
-        bool pulseOwnBorder = NodeData.ViewerRelation == ViewerRelation.Ours
+        bool pulseOwnBorder = NodeData.ViewerRelation == ViewerRelation.Own
             && !GameSettings.ReduceEffects;
         // Nodes with nothing to pulse return here, so their timer and countdown text stay frozen.
         if (!_isStarfallCrater && !isEstablishingPost && !pulseOwnBorder) return;
@@ -726,7 +726,7 @@ public partial class WorldNodeButton : Control
     {
         // This check runs before the capital check, so an alliance post always gets the banner
         // summary.
-        if (data.NodeType == WorldNodeType.AlliancePost)
+        if (data.NodeType == WorldNodeType.AllianceBanner)
         {
             // Zone banner summary. WorldNodeDto carries the
             // banner's zone name, occupying alliance tag, garrison count and
@@ -761,7 +761,7 @@ public partial class WorldNodeButton : Control
             return $"🏰 {GetNodeDisplayName(data)} — Lv.{Math.Max(1, data.Level)} {tierText} Capital\n{shieldText}\nClick to open 3D Capital View (own alliance) or inspect / launch siege.";
         }
 
-        bool isCamp = !string.IsNullOrEmpty(data.CampTypeId) || data.NodeType == WorldNodeType.PvECamp || data.NodeType == WorldNodeType.BarbarianCamp;
+        bool isCamp = !string.IsNullOrEmpty(data.CampTypeId) || data.NodeType == WorldNodeType.MonsterCamp || data.NodeType == WorldNodeType.GnomeCamp;
         if (!isCamp)
         {
             return $"{GetNodeDisplayName(data)} (Lv. {Math.Max(1, data.Level)})";
@@ -819,7 +819,7 @@ public partial class WorldNodeButton : Control
     {
         // Cities take priority over camp names. Id 99999 is the own-city value this class checks
         // here, in GetNodeSubtitle and in Setup, so those places must change together.
-        if (data.NodeType == WorldNodeType.City)
+        if (data.NodeType == WorldNodeType.PlayerCity)
         {
             if (data.Id == 99999)
                 return "👑 Capital Realm";
@@ -857,7 +857,7 @@ public partial class WorldNodeButton : Control
             return $"🏰 {tierName} Capital{shieldMsg}";
         }
 
-        if (data.NodeType == WorldNodeType.AlliancePost)
+        if (data.NodeType == WorldNodeType.AllianceBanner)
         {
             int garrison = data.BannerGarrisonMarches ?? 0;
             int maxMarches = data.BannerMaxMarches ?? 5;
@@ -867,7 +867,7 @@ public partial class WorldNodeButton : Control
             return $"🛡️ {garrison}/{maxMarches} Marches · {data.UnitCount:N0}";
         }
 
-        if (data.NodeType == WorldNodeType.City)
+        if (data.NodeType == WorldNodeType.PlayerCity)
         {
             if (data.Id == 99999)
                 return "My City";
@@ -881,7 +881,7 @@ public partial class WorldNodeButton : Control
             return ownerText;
         }
 
-        if (data.NodeType == WorldNodeType.ResourcePost)
+        if (data.NodeType == WorldNodeType.ResourceNode)
         {
             // Amounts of 1000 and up are shown in thousands with one decimal, e.g. 12345 shows as
             // "12.3k" and 1999 as "2.0k". Below 1000 the amount is shown in full.
@@ -896,7 +896,7 @@ public partial class WorldNodeButton : Control
             return "💔 Corruption Heart (Cleanse Target)";
         }
 
-        if (!string.IsNullOrEmpty(data.CampTypeId) || data.NodeType == WorldNodeType.PvECamp || data.NodeType == WorldNodeType.BarbarianCamp)
+        if (!string.IsNullOrEmpty(data.CampTypeId) || data.NodeType == WorldNodeType.MonsterCamp || data.NodeType == WorldNodeType.GnomeCamp)
         {
             string bandText = GetCampLevelBandText(data);
             if (data.IsLocked == true)
@@ -916,11 +916,11 @@ public partial class WorldNodeButton : Control
         // resource art.
         return data.NodeType switch
         {
-            WorldNodeType.City => "res://assets/world/node_player_city.png",
+            WorldNodeType.PlayerCity => "res://assets/world/node_player_city.png",
             WorldNodeType.DarkCitadel => "res://assets/world/node_dark_citadel.png",
-            WorldNodeType.PvECamp => "res://assets/world/node_monster_camp.png",
-            WorldNodeType.BarbarianCamp => "res://assets/world/node_gnome_camp.png",
-            WorldNodeType.ResourcePost => data.ResourceType switch
+            WorldNodeType.MonsterCamp => "res://assets/world/node_monster_camp.png",
+            WorldNodeType.GnomeCamp => "res://assets/world/node_gnome_camp.png",
+            WorldNodeType.ResourceNode => data.ResourceType switch
             {
                 ResourceType.Food => "res://assets/resources/resource_food.png",
                 ResourceType.Wood => "res://assets/resources/resource_wood.png",

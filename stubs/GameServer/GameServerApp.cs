@@ -4,12 +4,25 @@ namespace Kingdom.GameServer;
 /// <summary>Builds the stand-in server; each route group lives in its own Map...Routes file.</summary>
 public static class GameServerApp
 {
-    /// <summary>Builds the app with every route mapped; the address comes from --urls.</summary>
+    /// <summary>
+    /// Builds the app with every route mapped; the address comes from --urls. The players' state
+    /// (<see cref="PlayerStore"/>) and their sockets (<see cref="WsHub"/>) are in app.Services.
+    /// </summary>
     public static WebApplication Create(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
+        builder.Services.AddSingleton<PlayerStore>();
+        builder.Services.AddSingleton<WsHub>();
         var app = builder.Build();
         app.MapLauncherRoutes();
+        app.MapContentRoutes();
+        app.MapAuthRoutes();
+        app.MapStateRoutes();
+        app.MapWorldRoutes();
+        app.MapHeroRoutes();
+        app.MapAllianceRoutes();
+        app.MapReportRoutes();
+        app.MapWebSocket();
         return app;
     }
 

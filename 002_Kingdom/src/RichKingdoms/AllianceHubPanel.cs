@@ -135,7 +135,7 @@ public partial class AllianceHubPanel : PanelContainer
         bannerCard.AddChild(hBox);
 
         // NATIVE EMBLEM BADGE SHIELD (Banner Left)
-        hBox.AddChild(CreateEmblemBadgeFromJson(a.EmblemJson, iconSize: 64));
+        hBox.AddChild(CreateEmblemBadgeFromJson(a.EmblemJson, size: 64));
 
         var textVBox = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
         textVBox.AddThemeConstantOverride("separation", 4);
@@ -368,11 +368,11 @@ public partial class AllianceHubPanel : PanelContainer
         // five named tiers gets a neutral grey.
         return tier switch
         {
-            ThreatTier.Calm => new Color(0.60f, 0.68f, 0.78f, 1.0f),
-            ThreatTier.Uneasy => new Color(0.35f, 0.78f, 0.96f, 1.0f),
-            ThreatTier.Dangerous => new Color(0.96f, 0.78f, 0.25f, 1.0f),
-            ThreatTier.Perilous => new Color(0.98f, 0.50f, 0.22f, 1.0f),
-            ThreatTier.Apocalyptic => new Color(0.96f, 0.28f, 0.32f, 1.0f),
+            ThreatTier.Unnoticed => new Color(0.60f, 0.68f, 0.78f, 1.0f),
+            ThreatTier.Watched => new Color(0.35f, 0.78f, 0.96f, 1.0f),
+            ThreatTier.Stirring => new Color(0.96f, 0.78f, 0.25f, 1.0f),
+            ThreatTier.Hunted => new Color(0.98f, 0.50f, 0.22f, 1.0f),
+            ThreatTier.GazeOfTheBlackStar => new Color(0.96f, 0.28f, 0.32f, 1.0f),
             _ => new Color(0.70f, 0.76f, 0.84f, 1.0f)
         };
     }

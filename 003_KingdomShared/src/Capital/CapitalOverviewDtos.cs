@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Serialization;
 
 namespace Kingdom.Shared.Capital;
 
@@ -40,6 +42,20 @@ public record CapitalGarrisonOverviewDto(
 {
     /// <summary>Levy squads by type and tier with their condition, for the Training tab's squad cards and healing.</summary>
     public List<LevyTroopHit> Levies { get; init; } = new();
+
+    /// <summary>Squads the House of Mending heals per batch.</summary>
+    public int HealBatchSize { get; init; }
+
+    /// <summary>Shields and weapons held in the capital's armoury.</summary>
+    public int TotalShields { get; init; }
+    public int TotalWeapons { get; init; }
+
+    /// <summary>One line of text per benefit the unlocked levy tiers give.</summary>
+    public List<string> UnlockedTierBenefits { get; init; } = new();
+
+    /// <summary>Squads with injured troops (MinHp above zero), the ones the House of Mending can heal.</summary>
+    [JsonIgnore]
+    public int MedicInjuredCount => Levies?.Count(h => h.MinHp > 0) ?? 0;
 }
 
 /// <summary>

@@ -352,6 +352,26 @@ namespace Kingdom.Shared.Capital
             };
         }
 
+        /// <summary>
+        /// Crown Levies are paid in food like city troops: the city training food cost of the batch
+        /// times the tier multiplier, rounded up (100 troops at tier 2 cost 200 x 1.20 = 240).
+        /// </summary>
+        public static long GetCrownLevyTrainingCost(TroopType troopType, int tier, int count)
+        {
+            if (count <= 0) return 0;
+            return (long)Math.Ceiling(GameConstants.GetTrainingFoodCost(1, count, troopType) * GetCrownLevyTierMultiplier(tier));
+        }
+
+        /// <summary>
+        /// The city training time of the batch at this Barracks level (level 0 counts as 1), times
+        /// the tier multiplier.
+        /// </summary>
+        public static double GetCrownLevyTrainingTimeSeconds(int count, int tier, int barracksLevel)
+        {
+            if (count <= 0) return 0;
+            return GameConstants.GetTrainingDurationSeconds(Math.Max(1, barracksLevel), count) * GetCrownLevyTierMultiplier(tier);
+        }
+
         public static double GetBlacksmithAttackDefenseBonusPercent(int blacksmithLevel)
         {
             if (blacksmithLevel <= 0) return 0.0;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 using Kingdom.Shared.Heroes;
 
 namespace Kingdom.Shared.Capital
@@ -17,5 +18,10 @@ namespace Kingdom.Shared.Capital
         int MaxPostSlots,
         List<CapitalWallPostDto> Posts,
         List<CityWallTowerDto> Towers = null,
-        int TotalTowerCapacity = 0);
+        int TotalTowerCapacity = 0)
+    {
+        /// <summary>Alias for <see cref="LayerDisplayName"/>.</summary>
+        [JsonIgnore]
+        public string Label => LayerDisplayName;
+    }
 }

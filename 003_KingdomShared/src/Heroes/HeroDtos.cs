@@ -105,8 +105,11 @@ public class SummonResponse
 {
     public bool Success { get; set; }
     public string Message { get; set; } = string.Empty;
+    public string ErrorCode { get; set; } = string.Empty;
     public List<SummonResultItem> Results { get; set; } = new();
     public ResourcesDto? ResourcesSpent { get; set; }
+    /// <summary>The player's roster after the pull, so the client need not fetch it again.</summary>
+    public HeroRosterDto? UpdatedRoster { get; set; }
 }
 
 public class SummonHistoryEntry

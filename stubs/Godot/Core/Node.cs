@@ -163,7 +163,8 @@ public partial class Node : GodotObject
     }
 
     // GetNode<T> stands in for the scene the engine would have loaded: a missing path is created (a T at the
-    // end, a placeholder Node for each missing step), and a placeholder asked for as a T is replaced by a T.
+    // end, a placeholder Node for each missing step), and a node made this way that is later asked for as a
+    // more derived T is replaced by a T.
     public T GetNode<T>(NodePath path) where T : class
     {
         var node = Lookup(path, typeof(T), true);
@@ -215,7 +216,9 @@ public partial class Node : GodotObject
             }
             current = next;
         }
-        if (type != null && current.IsPlaceholder && !type.IsInstanceOfType(current))
+        // A node the stand-in made is replaced when it is asked for as a more derived type: the
+        // scene would have held that type.
+        if (type != null && current.IsPlaceholder && !type.IsInstanceOfType(current) && current.GetType().IsAssignableFrom(type))
             current = ReplacePlaceholder(current, type) ?? current;
         return current;
     }
@@ -227,7 +230,7 @@ public partial class Node : GodotObject
             return null;
         var node = (Node)Activator.CreateInstance(type);
         node.Name = name;
-        node.IsPlaceholder = type == typeof(Node);
+        node.IsPlaceholder = true;
         return node;
     }
 

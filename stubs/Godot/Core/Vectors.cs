@@ -83,6 +83,7 @@ public struct Vector3 : IEquatable<Vector3>
 
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y + Z * Z);
     public readonly float LengthSquared() => X * X + Y * Y + Z * Z;
+    public readonly float DistanceTo(Vector3 to) => (this - to).Length();
     public readonly float Dot(Vector3 with) => X * with.X + Y * with.Y + Z * with.Z;
     public readonly Vector3 Cross(Vector3 with) => new(Y * with.Z - Z * with.Y, Z * with.X - X * with.Z, X * with.Y - Y * with.X);
     public readonly bool IsZeroApprox() => Mathf.IsZeroApprox(X) && Mathf.IsZeroApprox(Y) && Mathf.IsZeroApprox(Z);

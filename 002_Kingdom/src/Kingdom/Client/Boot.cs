@@ -117,9 +117,6 @@ public partial class Boot : Node
             }
 
             DisplayServer.SetIcon(icon);
-            // Window 0 is the main window; the call comes after the global icon so that the main
-            // window shows this image.
-            DisplayServer.WindowSetIcon(icon, 0);
 
             // On Windows, Alt+Tab and some window listings use native icon assets.
             // Materialize a real .ico in user:// and point Godot at it.

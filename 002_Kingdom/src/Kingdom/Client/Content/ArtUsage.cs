@@ -9,4 +9,7 @@ public enum ArtUsage
     Pbr = 1,
     PbrNormal = 2,
     Icon = 3,
+    HeroArt = 4,
+    EventArt = 5,
+    HeroPortrait = 6,
 }

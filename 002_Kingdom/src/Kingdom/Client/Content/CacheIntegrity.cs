@@ -392,10 +392,10 @@ public static class CacheIntegrity
 
             return new CacheIntegrityReport(
                 IsClean: (errors.Count == 0 && DirtyPacks.IsEmpty),
-                LaunchCounter: launchCounter,
-                PerformedFullRehash: runFullRehash,
-                DirtyPacks: DirtyPacks.Keys.ToList(),
-                Errors: errors
+                LaunchNumber: launchCounter,
+                FullRehashExecuted: runFullRehash,
+                DirtyPackIds: DirtyPacks.Keys.ToList(),
+                TamperReasons: errors
             );
         }
     }

@@ -224,7 +224,7 @@ public sealed class ContentInstaller
                         ContentStage.Ready,
                         null,
                         Success: true,
-                        BytesDownloaded: pack.SizeBytes,
+                        BytesTransferred: pack.SizeBytes,
                         DurationMs: sw.ElapsedMilliseconds);
                     ContentTransport.QueueTelemetryEvent(evt);
 
@@ -252,9 +252,9 @@ public sealed class ContentInstaller
                             ContentStage.Failed,
                             installRes.SecurityCode,
                             Success: false,
-                            BytesDownloaded: 0,
+                            BytesTransferred: 0,
                             DurationMs: sw.ElapsedMilliseconds,
-                            DiagnosticReason: installRes.DiagnosticReason);
+                            DiagnosticSummary: installRes.DiagnosticReason);
                         ContentTransport.QueueTelemetryEvent(evt);
                         return installRes;
                     }
@@ -447,8 +447,8 @@ public sealed class ContentInstaller
                     Success: true,
                     PackId: pack.PackId,
                     Version: pack.Version,
-                    Activated: false,
-                    Staged: true);
+                    ActivatedNow: false,
+                    StagedForNextLaunch: true);
             }
 
             // Lock for atomic move & active.json overwrite
@@ -488,8 +488,8 @@ public sealed class ContentInstaller
                 Success: true,
                 PackId: pack.PackId,
                 Version: pack.Version,
-                Activated: true,
-                Staged: false);
+                ActivatedNow: true,
+                StagedForNextLaunch: false);
         }
         catch (Exception ex)
         {
@@ -747,10 +747,10 @@ public sealed class ContentInstaller
             Success: false,
             PackId: pack.PackId,
             Version: pack.Version,
-            Activated: false,
-            Staged: false,
+            ActivatedNow: false,
+            StagedForNextLaunch: false,
             SecurityCode: code,
-            PlayerSafeMessage: playerMsg,
+            PlayerMessage: playerMsg,
             DiagnosticReason: diagnosticReason);
     }
 

@@ -138,14 +138,13 @@ public static class ContentStreamingService
             };
         }
 
-        // Only a manifest that passes envelope verification goes on to the build gate. nowUtc null
+        // Only a manifest that passes envelope verification goes on to the build gate. A null device clock
         // leaves the verifier to pick the current time, with the Date header captured above as a
         // cross-check.
         var envelopeVerification = ManifestVerifier.VerifyAndAcceptEnvelope(
             manifestJson,
-            nowUtc: null,
+            deviceClockUtcOverride: null,
             serverDateHeaderUtc,
-            canonPolicy: null,
             overrideRootDir: overrideRootDir);
         if (!envelopeVerification.IsValid || envelopeVerification.Manifest is null)
         {
@@ -241,7 +240,7 @@ public static class ContentStreamingService
                 effectiveContentBaseUrl,
                 manifest.ManifestVersion,
                 pack,
-                activateOnSuccess: true,
+                activateImmediately: true,
                 cancellationToken).ConfigureAwait(false);
             if (!result.Success)
             {
@@ -353,7 +352,7 @@ public static class ContentStreamingService
 
         // Uses its own downloader because the launch client is disposed when RunLaunchSyncAsync
         // returns, while this work can outlive it.
-        var downloader = new ContentDownloader(injectedClient: null)
+        var downloader = new ContentDownloader(httpClient: null)
         {
             BandwidthCapBytesPerSecond = bandwidthCapBytesPerSecond
         };
@@ -372,7 +371,7 @@ public static class ContentStreamingService
                 contentBaseUrl,
                 manifestVersion,
                 pack,
-                activateOnSuccess: false, // Staged only
+                activateImmediately: false, // Staged only
                 cancellationToken).ConfigureAwait(false);
 
             if (result.Success)

@@ -401,17 +401,17 @@ public static class ManifestVerifier
             var serverDateUtc = serverDateHeaderUtcOverride ?? ContentTransport.LatestPinnedServerDateUtc;
 
             var sequenceCheck = ManifestRules.EvaluateSequenceAndExpiry(
-                incomingManifestVersion: manifest.ManifestVersion,
-                incomingPayloadSha256: payloadSha256,
-                incomingEnvironment: manifest.Environment,
+                manifestVersion: manifest.ManifestVersion,
+                payloadSha256: payloadSha256,
+                manifestEnvironment: manifest.Environment,
                 expectedEnvironment: expectedEnvironment,
-                incomingIssuedUtc: manifest.IssuedUtc,
-                incomingExpiresUtc: manifest.ExpiresUtc,
-                storedHighestVersion: state.HighestManifestVersion,
-                storedHighestSha256: state.HighestPayloadSha256,
+                issuedUtc: manifest.IssuedUtc,
+                expiresUtc: manifest.ExpiresUtc,
+                highestAcceptedVersion: state.HighestManifestVersion,
+                highestAcceptedPayloadSha256: state.HighestPayloadSha256,
                 deviceClockUtc: deviceClockUtc,
-                serverDateUtc: serverDateUtc,
-                forceAllowFreshnessDowngrade: false,
+                serverDateHeaderUtc: serverDateUtc,
+                requireStrictlyGreaterSequence: false,
                 TimeSpan.FromMinutes(5));
             if (!sequenceCheck.IsValid)
             {
@@ -482,7 +482,7 @@ public static class ManifestVerifier
 
             SaveLastGoodManifest(manifest, overrideRootDir);
 
-            return new ClientManifestVerifyResult(true, manifest: manifest, payloadSha256: payloadSha256);
+            return new ClientManifestVerifyResult(true, Manifest: manifest, PayloadSha256: payloadSha256);
         }
     }
 
@@ -574,11 +574,11 @@ public static class ManifestVerifier
         GD.PrintErr($"[ManifestVerifier] {code}: {diagnosticReason}");
         return new ClientManifestVerifyResult(
             false,
-            securityCode: code,
-            reason: userMessage,
-            diagnosticReason: diagnosticReason,
-            manifest: null,
-            payloadSha256: null);
+            SecurityCode: code,
+            PlayerMessage: userMessage,
+            DiagnosticReason: diagnosticReason,
+            Manifest: null,
+            PayloadSha256: null);
     }
 
     internal static string ResolveContentRootPhysicalDir(string? overrideRootDir = null)

@@ -723,8 +723,8 @@ public static class StreamedContent
         GD.PrintErr($"[StreamedContent] {diagnostic}");
         // Every rejection is both printed and queued as a client-stage security event.
         ContentTransport.QueueSecurityEvent(
-            code: code,
-            diagnostic: diagnostic,
+            securityCode: code,
+            diagnosticSummary: diagnostic,
             stage: ContentStage.Client);
     }
 }

@@ -56,15 +56,14 @@ public static class BuildingVisualFactory
                 return "building_cavalry_barracks";
             case BuildingType.SpearmanBarracks:
                 return "building_spearman_barracks";
-            case BuildingType.SupportCenter:
-                // Borrows the Academy art.
+            case BuildingType.Academy:
                 return "building_academy";
-            case BuildingType.StarwardenCorps:
+            case BuildingType.MageTower:
                 // Borrows the Academy art.
                 return "building_academy";
             case BuildingType.Farm:
                 return ResourceArtName("building_farm", level);
-            case BuildingType.Sawmill:
+            case BuildingType.LumberMill:
                 return ResourceArtName("building_lumber_mill", level);
             case BuildingType.Quarry:
                 return ResourceArtName("building_quarry", level);

@@ -1,0 +1,3 @@
+using Kingdom.ClientHost;
+
+return ClientHostApp.Run(ClientHostApp.Start(args));
