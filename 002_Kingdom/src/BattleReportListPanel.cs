@@ -187,7 +187,7 @@ public partial class BattleReportListPanel : Godot.Panel
         UpdateTabVisuals();
     }
 
-    private static Label CreateTabUnreadBadge()
+    internal static Label CreateTabUnreadBadge()
     {
         var badge = new Label { Text = "0" };
         badge.Visible = false;

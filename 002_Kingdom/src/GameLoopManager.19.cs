@@ -643,31 +643,9 @@ public partial class GameLoopManager : Node
     /// </summary>
     private static Label AddUnreadBadge(Control host)
     {
-        var badge = new Label
-        {
-            Name = "UnreadBadge",
-            Text = "0",
-            Visible = false,
-            HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Center,
-            MouseFilter = Control.MouseFilterEnum.Ignore,
-            CustomMinimumSize = new Vector2(22, 20)
-        };
-        badge.AddThemeFontSizeOverride("font_size", 10);
-        badge.AddThemeColorOverride("font_color", Colors.White);
-        var badgeStyle = new StyleBoxFlat
-        {
-            BgColor = new Color(0.88f, 0.22f, 0.22f, 0.98f),
-            CornerRadiusTopLeft = 9,
-            CornerRadiusTopRight = 9,
-            CornerRadiusBottomLeft = 9,
-            CornerRadiusBottomRight = 9
-        };
-        badgeStyle.ContentMarginLeft = 5f;
-        badgeStyle.ContentMarginRight = 5f;
-        badgeStyle.ContentMarginTop = 1f;
-        badgeStyle.ContentMarginBottom = 1f;
-        badge.AddThemeStyleboxOverride("normal", badgeStyle);
+        var badge = BattleReportListPanel.CreateTabUnreadBadge();
+        badge.Name = "UnreadBadge";
+        badge.MouseFilter = Control.MouseFilterEnum.Ignore;
 
         // Anchored to the host's top-right corner, overhanging it a little.
         badge.AnchorLeft = 1f;
