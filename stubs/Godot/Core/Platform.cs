@@ -152,7 +152,6 @@ public static class DisplayServer
 
     private static VSyncMode _vsyncMode = VSyncMode.Enabled;
     public static void WindowSetVsyncMode(VSyncMode vsyncMode, int windowId = 0) => _vsyncMode = vsyncMode;
-    public static VSyncMode WindowGetVsyncMode(int windowId = 0) => _vsyncMode;
 }
 
 public static class RenderingServer

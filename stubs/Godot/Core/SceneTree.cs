@@ -246,8 +246,6 @@ public partial class Timer : Node
 
     public void Stop() => _timeLeft = -1;
 
-    public bool IsStopped() => _timeLeft <= 0;
-
     // Called by the main loop while the timer is in the tree.
     internal void Tick(double delta)
     {

@@ -33,7 +33,6 @@ public sealed class NodePath : IEquatable<NodePath>
     public NodePath(string path) { _path = path ?? string.Empty; }
 
     public bool IsEmpty => _path.Length == 0;
-    public bool IsAbsolute() => _path.StartsWith('/');
 
     public static implicit operator NodePath(string from) => from == null ? null : new NodePath(from);
     public static implicit operator string(NodePath from) => from?._path;

@@ -109,7 +109,6 @@ public readonly struct Variant
     public long AsInt64() => (long)ConvertTo(this, typeof(long));
     public float AsSingle() => (float)ConvertTo(this, typeof(float));
     public double AsDouble() => (double)ConvertTo(this, typeof(double));
-    public GodotObject AsGodotObject() => _obj as GodotObject;
 
     public string AsString() => _obj switch
     {

@@ -27,6 +27,10 @@ internal sealed class ClientSession : IDisposable
     public WsHub Hub => Server.Services.GetRequiredService<WsHub>();
     public string UserDir { get; } = Directory.CreateTempSubdirectory("kingdom-user-").FullName;
     public SceneTree? Tree { get; private set; }
+    private readonly int _callbackErrorsBefore = SceneTree.CaughtExceptions;
+
+    /// <summary>The client threw nothing that the loop had to catch and log.</summary>
+    public void AssertNoCallbackErrors() => Assert.Equal(_callbackErrorsBefore, SceneTree.CaughtExceptions);
 
     /// <summary>Starts the client and runs frames until its login panel is up.</summary>
     public SceneTree StartClient()

@@ -16,6 +16,7 @@ public sealed class ClientStartTests
         s.LogIn("alice", "pw1");
 
         s.RunUntil(() => !s.LoginPanel.Visible && s.FoodLabel.TooltipText == "Food: 640", "the city view with the server's food");
+        s.AssertNoCallbackErrors();
     }
 
     [Theory]
@@ -46,6 +47,7 @@ public sealed class ClientStartTests
 
         s.StartClient();
         Assert.Equal("carol", s.UsernameInput.Text);
+        s.AssertNoCallbackErrors();
     }
 
     [Fact]
@@ -61,5 +63,6 @@ public sealed class ClientStartTests
         s.RunUntil(() => ClientSession.OffLoop(() => s.Hub.PushStateAsync(player)) > 0, "the client's WebSocket");
 
         s.RunUntil(() => s.FoodLabel.TooltipText == "Food: 777", "the pushed food");
+        s.AssertNoCallbackErrors();
     }
 }
