@@ -10,10 +10,17 @@ namespace Kingdom.GameServer;
 
 /// <summary>
 /// One account and everything the server holds for it. State, heroes and stamina are read and
-/// changed under a lock on the player (see <see cref="Update"/> and <see cref="Read"/>).
+/// changed under a lock on the player (see <see cref="Update"/> and <see cref="Read"/>). Each
+/// area's routes file adds what it keeps for the player in a part of its own.
 /// </summary>
-public sealed class Player
+public sealed partial class Player
 {
+    /// <summary>
+    /// What the areas settle before the player's state is read (timers that ended on the server's
+    /// clock, resources accrued since the last read); each area adds its step once.
+    /// </summary>
+    public static readonly List<Action<Player, DateTime>> Settlers = new();
+
     public int Id { get; init; }
     public string Username { get; init; } = string.Empty;
     public string Password { get; init; } = string.Empty;
@@ -34,9 +41,20 @@ public sealed class Player
         lock (this) return read(this);
     }
 
-    /// <summary>The state as the client reads it, with the balances stamped as calculated now.</summary>
+    /// <summary>Runs every area's settle step at the server's present time.</summary>
+    public void Settle()
+    {
+        lock (this)
+        {
+            var now = DateTime.UtcNow;
+            foreach (var settle in Settlers) settle(this, now);
+        }
+    }
+
+    /// <summary>The state as the client reads it, settled and with the balances stamped as calculated now.</summary>
     public string StateJson() => Read(p =>
     {
+        p.Settle();
         p.State.Resources.LastCalculatedAt = DateTime.UtcNow;
         return JsonSerializer.Serialize(p.State, JsonSerializerOptions.Web);
     });
@@ -46,7 +64,7 @@ public sealed class Player
 /// Accounts, session tokens and the shared world, all in memory. A login with a new user name
 /// creates the account with its starting state.
 /// </summary>
-public sealed class PlayerStore
+public sealed partial class PlayerStore
 {
     private readonly ConcurrentDictionary<string, Player> _byName = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, Player> _byToken = new();

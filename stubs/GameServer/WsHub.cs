@@ -36,6 +36,15 @@ public sealed class WsHub
         return sent;
     }
 
+    /// <summary>Sends one message to every open socket of every player.</summary>
+    public async Task<int> SendToAllAsync(string action, string payloadJson)
+    {
+        int sent = 0;
+        foreach (var playerId in _sockets.Values.Select(v => v.PlayerId).Distinct().ToList())
+            sent += await SendAsync(playerId, action, payloadJson);
+        return sent;
+    }
+
     /// <summary>Pushes the player's current state as a StateUpdate.</summary>
     public Task<int> PushStateAsync(Player player) => SendAsync(player.Id, "StateUpdate", player.StateJson());
 

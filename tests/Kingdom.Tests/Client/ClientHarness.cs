@@ -54,6 +54,13 @@ internal sealed class ClientSession : IDisposable
         Press(Main.GetNode<Button>("CanvasLayer/LoginPanel/VBox/HBox/LoginBtn"));
     }
 
+    /// <summary>Logs in and runs frames until the login panel has given way to the game.</summary>
+    public void LogInToGame(string user, string password = "pw1")
+    {
+        LogIn(user, password);
+        RunUntil(() => !LoginPanel.Visible, $"the game view for {user}");
+    }
+
     public void LogOff() => Press(Main.GetNode<Button>("CanvasLayer/HUD/LogOffButton"));
 
     public static void Type(LineEdit field, string text)
@@ -63,6 +70,33 @@ internal sealed class ClientSession : IDisposable
     }
 
     public static void Press(BaseButton button) => button.EmitSignal(BaseButton.SignalName.Pressed);
+
+    /// <summary>Every node of type T below <paramref name="root"/> (the current scene by default), depth first.</summary>
+    public IEnumerable<T> All<T>(Node? root = null) where T : Node
+    {
+        foreach (var child in (root ?? Main).GetChildren())
+        {
+            if (child is T match) yield return match;
+            foreach (var below in All<T>(child)) yield return below;
+        }
+    }
+
+    /// <summary>The first button shown on screen whose text contains <paramref name="text"/>, or null.</summary>
+    public Button? FindButton(string text, Node? root = null) =>
+        All<Button>(root).FirstOrDefault(b => b.Text.Contains(text, StringComparison.Ordinal) && b.IsVisibleInTree());
+
+    /// <summary>Runs frames until a button with this text shows, then presses it.</summary>
+    public void PressButton(string text, Node? root = null)
+    {
+        Button? button = null;
+        RunUntil(() => (button = FindButton(text, root)) != null, $"a button '{text}'");
+        Press(button!);
+    }
+
+    /// <summary>True when a label shown on screen contains <paramref name="text"/>.</summary>
+    public bool ShowsText(string text, Node? root = null) =>
+        All<Label>(root).Any(l => l.Text.Contains(text, StringComparison.Ordinal) && l.IsVisibleInTree())
+        || All<RichTextLabel>(root).Any(l => l.Text.Contains(text, StringComparison.Ordinal) && l.IsVisibleInTree());
 
     /// <summary>Runs frames with real elapsed time until the condition holds.</summary>
     public void RunUntil(Func<bool> done, string what, double timeoutSeconds = 30)
