@@ -165,6 +165,7 @@ public partial class GameLoopManager : Node
     /// </summary>
     private async System.Threading.Tasks.Task RunCliGhostPlacementVerificationAsync(string[] cliArgs)
     {
+        int exitCode = 0;
         try
         {
             string outDir = "C:\\Users\\jalrano\\.gemini\\antigravity\\brain\\68c240fc-1229-49ea-bb8b-890e17a6daa9";
@@ -188,8 +189,9 @@ public partial class GameLoopManager : Node
                 string testPass = Environment.GetEnvironmentVariable("KINGDOM_TEST_PASS");
                 if (!string.IsNullOrWhiteSpace(testUser) && !string.IsNullOrEmpty(testPass))
                 {
+                    NetworkClient.Instance.SetServerUrl(GetSelectedServerUrl());
                     var auth = await NetworkClient.Instance.LoginAsync(testUser, testPass, null);
-                    if (auth.UpdateRequired) { GD.PrintErr("[CLI] Login refused: " + auth.Message); GetTree().Quit(2); return; }
+                    if (auth.UpdateRequired) { GD.PrintErr("[CLI] Login refused: " + auth.Message); exitCode = 2; return; }
                     await NetworkClient.Instance.DevPrepCapitalFoundingAsync();
                 }
             }
@@ -312,7 +314,7 @@ public partial class GameLoopManager : Node
         }
         finally
         {
-            GetTree().Quit(0);
+            GetTree().Quit(exitCode);
         }
     }
 

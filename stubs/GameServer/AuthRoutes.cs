@@ -17,6 +17,16 @@ public static class AuthRoutes
             if (username.Length == 0 || string.IsNullOrEmpty(req.Password))
                 return Results.Json(new AuthResponse { Success = false, Message = "Username and password are required." }, statusCode: 400);
 
+            if (req.ClientBuild < store.MinClientBuild)
+                return Results.Ok(new AuthResponse
+                {
+                    Success = false,
+                    Message = $"Client build {req.ClientBuild} is no longer supported; build {store.MinClientBuild} is required.",
+                    UpdateRequired = true,
+                    MinClientBuild = store.MinClientBuild,
+                    ServerVersion = StateRoutes.ServerVersion,
+                });
+
             var player = store.GetOrCreate(username, req.Password);
             if (player.Password != req.Password)
                 return Results.Json(new AuthResponse { Success = false, Message = "Invalid username or password." }, statusCode: 401);

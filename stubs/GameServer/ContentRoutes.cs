@@ -17,9 +17,10 @@ public static class ContentRoutes
     {
         app.MapGet("/api/content/manifest", () => Results.NotFound());
 
-        app.MapPost("/api/content/telemetry", (ContentTelemetryBatchRequestDto batch) =>
+        app.MapPost("/api/content/telemetry", (ContentTelemetryBatchRequestDto batch, PlayerStore store) =>
         {
             app.Logger.LogInformation("Content telemetry {RequestId}: {Count} event(s)", batch.RequestId, batch.Events?.Count ?? 0);
+            foreach (var evt in batch.Events ?? []) store.ContentTelemetry.Enqueue(evt);
             return Results.NoContent();
         });
 

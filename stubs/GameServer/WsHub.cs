@@ -11,7 +11,7 @@ namespace Kingdom.GameServer;
 /// The players' open sockets on /ws (token in the query string) and the pushes to them. Each
 /// message is a <see cref="WsMessage"/>: the action, its payload as a JSON string, and the time.
 /// </summary>
-public sealed class WsHub
+public sealed partial class WsHub
 {
     private readonly ConcurrentDictionary<WebSocket, (int PlayerId, SemaphoreSlim SendLock)> _sockets = new();
 

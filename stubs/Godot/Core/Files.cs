@@ -24,8 +24,17 @@ public static class ProjectSettings
         return path;
     }
 
-    // Headless: no pack loading; the stand-in only serves loose files.
-    public static bool LoadResourcePack(string pack, bool replaceFiles = true, int offset = 0) => false;
+    private static readonly System.Collections.Concurrent.ConcurrentQueue<string> _resourcePacksAsked = new();
+
+    // Headless: no pack loading; the stand-in only serves loose files. Each pack asked for is kept.
+    public static bool LoadResourcePack(string pack, bool replaceFiles = true, int offset = 0)
+    {
+        _resourcePacksAsked.Enqueue(pack);
+        return false;
+    }
+
+    // Host side: every pack the client asked to load, in order.
+    public static IReadOnlyList<string> ResourcePacksAsked => _resourcePacksAsked.ToArray();
 }
 
 public partial class FileAccess : RefCounted

@@ -90,12 +90,24 @@ public static class OS
         return ProjectSettings.UserDataRoot.Replace('\\', '/');
     }
 
-    // Headless: nothing to open a browser in, so the request is logged.
+    private static readonly System.Collections.Concurrent.ConcurrentQueue<string> _shellOpened = new();
+    private static string _executablePath;
+
+    // Headless: nothing to open a browser in, so the request is logged and kept in ShellOpened.
     public static Error ShellOpen(string uri)
     {
         GD.Print($"[OS] shell_open (headless, not opened): {uri}");
+        _shellOpened.Enqueue(uri);
         return Error.Ok;
     }
+
+    // Host side: every URI the client asked the shell to open, in order.
+    public static System.Collections.Generic.IReadOnlyList<string> ShellOpened => _shellOpened.ToArray();
+
+    // Host hook: where the game's executable stands (its install folder); the host process by default.
+    public static void SetExecutablePath(string path) => _executablePath = path;
+
+    public static string GetExecutablePath() => _executablePath ?? System.Environment.ProcessPath ?? string.Empty;
 }
 
 public static class Time

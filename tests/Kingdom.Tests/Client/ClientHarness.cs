@@ -21,7 +21,7 @@ public sealed class ClientCollection
 /// </summary>
 internal sealed class ClientSession : IDisposable
 {
-    public WebApplication Server { get; } = GameServerApp.Start("http://127.0.0.1:0");
+    public WebApplication Server { get; }
     public string ServerUrl => Server.Urls.Single();
     public PlayerStore Store => Server.Services.GetRequiredService<PlayerStore>();
     public WsHub Hub => Server.Services.GetRequiredService<WsHub>();
@@ -29,16 +29,25 @@ internal sealed class ClientSession : IDisposable
     public SceneTree? Tree { get; private set; }
     private readonly int _callbackErrorsBefore = SceneTree.CaughtExceptions;
 
+    /// <param name="configureServer">Adds middleware to the server before it starts (see <see cref="GameServerApp.Start"/>).</param>
+    public ClientSession(Action<WebApplication>? configureServer = null)
+    {
+        Server = GameServerApp.Start("http://127.0.0.1:0", configureServer);
+    }
+
     /// <summary>The client threw nothing that the loop had to catch and log.</summary>
     public void AssertNoCallbackErrors() => Assert.Equal(_callbackErrorsBefore, SceneTree.CaughtExceptions);
 
     /// <summary>Starts the client and runs frames until its login panel is up.</summary>
     public SceneTree StartClient()
     {
-        Tree = ClientHostApp.Start(new[] { "--server", ServerUrl }, UserDir);
+        StartHost("--server", ServerUrl);
         RunUntil(() => Tree.CurrentScene is GameLoopManager && LoginPanel.IsVisibleInTree(), "the login panel");
         return Tree;
     }
+
+    /// <summary>Starts the client with these user arguments, as the host example's command line would, and returns at once.</summary>
+    public SceneTree StartHost(params string[] userArgs) => Tree = ClientHostApp.Start(userArgs, UserDir);
 
     public GameLoopManager Main => (GameLoopManager)Tree!.CurrentScene;
     public Control LoginPanel => Main.GetNode<Control>("CanvasLayer/LoginPanel");

@@ -24,7 +24,7 @@ namespace Kingdom.Client.Content
         /// <summary>Folder of the running game executable (where the launcher and release files live).</summary>
         public static string GetExecutableDirectory()
         {
-            string exePath = System.Environment.ProcessPath;
+            string exePath = OS.GetExecutablePath();
             string dir = string.IsNullOrWhiteSpace(exePath) ? null : System.IO.Path.GetDirectoryName(exePath);
             return string.IsNullOrWhiteSpace(dir)
                 ? AppContext.BaseDirectory.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar)

@@ -850,8 +850,7 @@ public sealed partial class ContentUpdateScreen : Panel
             onPrimary: null,
             onSecondary: () => GetTree().Quit()
         );
-        // Disabled after ShowDialog, because ShowDialog gives the primary button focus but never
-        // changes its enabled state.
+        // Disabled after ShowDialog, which enables the primary button for every new dialog.
         _dialogPrimaryBtn.Disabled = true;
     }
 
@@ -901,6 +900,7 @@ public sealed partial class ContentUpdateScreen : Panel
         _dialogTitle.Text = title;
         _dialogMessage.Text = message;
         _dialogPrimaryBtn.Text = primaryText;
+        _dialogPrimaryBtn.Disabled = false;
         _dialogSecondaryBtn.Text = secondaryText;
         _onDialogPrimary = onPrimary;
         _onDialogSecondary = onSecondary;
