@@ -41,6 +41,7 @@ public static class AuthRoutes
                 DisplayName = profile.DisplayName,
                 Role = profile.Role,
                 Permissions = profile.Permissions,
+                MinClientBuild = store.MinClientBuild,
                 ServerVersion = StateRoutes.ServerVersion,
             });
         });

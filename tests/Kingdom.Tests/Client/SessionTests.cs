@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Text.Json;
 using Godot;
 using Kingdom.Client.Content;
@@ -22,13 +23,22 @@ namespace Kingdom.Tests.Client;
 [Collection(ClientCollection.Name)]
 public sealed class SessionTests
 {
+    /// <summary>The patch pack the unsigned release lists, with its true size and hash.</summary>
+    private static readonly byte[] PatchPack = new byte[64];
+
     /// <summary>
     /// A release envelope the stand-in could publish without a signing key: its key is not one
     /// the client trusts, so no signature check passes it.
     /// </summary>
     private static readonly string UnsignedReleaseEnvelope = JsonSerializer.Serialize(
-        new ContentEnvelopeDto("unsigned-stand-in", "Ed25519", "{\"build\":130,\"minBuild\":130}", null, ""),
+        new ContentEnvelopeDto("unsigned-stand-in", "Ed25519", JsonSerializer.Serialize(new
+        {
+            build = 130,
+            minBuild = 130,
+            patchPacks = new[] { new { path = "patches/rk_patch.pck", sizeBytes = PatchPack.Length, sha256 = Convert.ToHexString(SHA256.HashData(PatchPack)) } },
+        }), null, ""),
         JsonSerializerOptions.Web);
+
 
     /// <summary>The server answers the client manifest with a required release it cannot sign.</summary>
     private static void PublishUnsignedRequiredRelease(WebApplication app) => app.Use(async (ctx, next) =>
@@ -79,7 +89,7 @@ public sealed class SessionTests
         using var install = new InstallFolder();
         Directory.CreateDirectory(Path.Combine(install.Path, "patches"));
         File.WriteAllText(Path.Combine(install.Path, "patches", "patches.json"), "{\"activePatch\":\"patches/rk_patch.pck\"}");
-        File.WriteAllBytes(Path.Combine(install.Path, "patches", "rk_patch.pck"), new byte[64]);
+        File.WriteAllBytes(Path.Combine(install.Path, "patches", "rk_patch.pck"), PatchPack);
         if (unverifiableReleasePresent)
             File.WriteAllText(Path.Combine(install.Path, "installed-release.json"), JsonSerializer.Serialize(new { envelopeJson = UnsignedReleaseEnvelope }));
         using var s = new ClientSession();
@@ -108,17 +118,24 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
-    [Fact]
-    public void A_login_below_the_servers_minimum_build_shows_the_update_required_screen_when_no_launcher_is_beside_the_client()
+    [Theory]
+    [InlineData(121)]
+    [InlineData(122)]
+    public void A_login_below_the_servers_minimum_build_shows_the_update_required_screen_when_no_launcher_is_beside_the_client(int minBuild)
     {
         using var install = new InstallFolder();
         using var s = new ClientSession();
-        s.Store.MinClientBuild = 125;
+        s.Store.MinClientBuild = minBuild;
         s.StartClient();
 
         s.LogIn("gate2", "pw1");
 
-        s.RunUntil(() => s.ShowsText("Required Client Build: 125", ContentScreen(s)), "the update-required screen");
+        if (minBuild <= 121)
+        {
+            s.RunUntil(() => !s.LoginPanel.Visible && !ContentScreen(s).Visible, "the game at the client's own build");
+            return;
+        }
+        s.RunUntil(() => s.ShowsText($"Required Client Build: {minBuild}", ContentScreen(s)), "the update-required screen");
         Assert.Null(s.Store.Find("gate2"));
         s.PressButton("Download Client Update", ContentScreen(s));
         Assert.Equal("https://game-downloads.example/download", OS.ShellOpened.Last());
@@ -239,6 +256,33 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void A_content_sync_that_cannot_reach_the_manifest_offers_retry_and_cancel_back_to_the_login_panel()
+    {
+        int manifestReads = 0;
+        using var s = new ClientSession(app => app.Use(async (ctx, next) =>
+        {
+            if (ctx.Request.Path == "/api/content/manifest")
+            {
+                Interlocked.Increment(ref manifestReads);
+                ctx.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
+                return;
+            }
+            await next();
+        }));
+        s.StartClient();
+        s.LogIn("content2", "pw1");
+        bool ShowsTheError() => s.ShowsText("An active server connection is required to play.", ContentScreen(s));
+
+        s.RunUntil(() => manifestReads == 1 && ShowsTheError(), "the first attempt's error");
+        s.PressButton("🔄 Retry", ContentScreen(s));
+        s.RunUntil(() => manifestReads == 2 && ShowsTheError(), "the second attempt's error");
+        s.PressButton("Cancel", ContentScreen(s));
+
+        s.RunUntil(() => s.LoginPanel.Visible && s.AuthStatus.Text == "Connection to server required. Offline play is not permitted.", "the login panel");
+        s.AssertNoCallbackErrors();
+    }
+
     // ---- C8 Content telemetry ----
 
     [Fact]
@@ -338,6 +382,23 @@ public sealed class SessionTests
 
         s.RunUntil(() => s.LoginPanel.Visible, "the login panel");
         Assert.Equal("Connection to server lost. An active server connection is required to play.", s.AuthStatus.Text);
+        s.AssertNoCallbackErrors();
+    }
+
+    [Theory]
+    [InlineData("UPDATE_REQUIRED", 122)]
+    [InlineData("update_required: 131", 131)]
+    [InlineData("UPDATE_REQUIRED:next", 122)]
+    public void A_close_reason_of_UPDATE_REQUIRED_names_the_build_to_update_to(string reason, int build)
+    {
+        using var install = new InstallFolder();
+        using var s = new ClientSession();
+        s.StartClient();
+        s.LogInToGame("forced3");
+
+        s.RunUntil(() => ClientSession.OffLoop(() => s.Hub.CloseAsync(s.Store.Find("forced3")!.Id, reason)) > 0, "the client's WebSocket");
+
+        s.RunUntil(() => s.ShowsText($"Required Client Build: {build}", ContentScreen(s)), "the update-required screen");
         s.AssertNoCallbackErrors();
     }
 
