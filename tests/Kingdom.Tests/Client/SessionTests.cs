@@ -137,6 +137,7 @@ public sealed class SessionTests
         }
         s.RunUntil(() => s.ShowsText($"Required Client Build: {minBuild}", ContentScreen(s)), "the update-required screen");
         Assert.Null(s.Store.Find("gate2"));
+        Assert.False(s.FindButton("Download Client Update", ContentScreen(s))!.Disabled);
         s.PressButton("Download Client Update", ContentScreen(s));
         Assert.Equal("https://game-downloads.example/download", OS.ShellOpened.Last());
         s.AssertNoCallbackErrors();
