@@ -39,7 +39,6 @@ public sealed class SessionTests
         }), null, ""),
         JsonSerializerOptions.Web);
 
-
     /// <summary>The server answers the client manifest with a required release it cannot sign.</summary>
     private static void PublishUnsignedRequiredRelease(WebApplication app) => app.Use(async (ctx, next) =>
     {
