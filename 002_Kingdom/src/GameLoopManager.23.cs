@@ -223,10 +223,10 @@ public partial class GameLoopManager : Node
     [Export] private Control _hudLeftSpacer;
     [Export] private Control _hudRightSpacer;
 
-    // Admin state
-    public bool IsInstantLevelingEnabled { get; private set; } = true;
-    public bool IsInstantTrainingEnabled { get; private set; } = true;
-    public bool IsInfiniteResourcesEnabled { get; private set; } = true;
+    // Admin state: off until the admin console's toggles turn it on.
+    public bool IsInstantLevelingEnabled { get; private set; }
+    public bool IsInstantTrainingEnabled { get; private set; }
+    public bool IsInfiniteResourcesEnabled { get; private set; }
 
     // Resource Labels
     [Export] private Label _foodLabel;

@@ -694,11 +694,13 @@ public partial class GameLoopManager : Node
             if (slot.BuildingId != 0 && slot.BuildingData != null)
             {
                 var b = slot.BuildingData;
-                if (b.Type == BuildingType.Farm) Food += b.GetResourceRate();
-                if (b.Type == BuildingType.LumberMill) Wood += b.GetResourceRate();
-                if (b.Type == BuildingType.Quarry) Stone += b.GetResourceRate();
-                if (b.Type == BuildingType.IronMine) Iron += b.GetResourceRate();
-                if (b.Type == BuildingType.Mint) Gold += b.GetResourceRate();
+                // One second's share of the hourly rate.
+                double perSecond = b.GetResourceRate() / 3600.0;
+                if (b.Type == BuildingType.Farm) Food += perSecond;
+                if (b.Type == BuildingType.LumberMill) Wood += perSecond;
+                if (b.Type == BuildingType.Quarry) Stone += perSecond;
+                if (b.Type == BuildingType.IronMine) Iron += perSecond;
+                if (b.Type == BuildingType.Mint) Gold += perSecond;
             }
         }
         UpdateUI();

@@ -139,6 +139,8 @@ public sealed partial class PlayerStore
             City = new CityDto { Id = id, PlayerId = id, Name = cityName, WorldX = x, WorldY = y },
             Commander = new CommanderDto { Id = id, Name = username, Level = 1 },
             Defenses = new CityDefensesDto { PlayerId = id },
+            // The client's starting balances (GameLoopManager's resource properties).
+            Resources = new ResourcesDto { Food = 1200, Wood = 1000, Stone = 800, Iron = 400, Gold = 500000, Diamonds = 150 },
             KnightsCount = GameConstants.StarterKnightCount,
             ScoutsCount = GameConstants.StarterScoutCount,
             AvailableTroops = GameConstants.StarterKnightCount,

@@ -56,7 +56,7 @@ public sealed class ClientStartTests
         using var s = new ClientSession();
         s.StartClient();
         s.LogIn("dave", "pw1");
-        s.RunUntil(() => !s.LoginPanel.Visible && s.FoodLabel.TooltipText == "Food: 0", "the city view");
+        s.RunUntil(() => !s.LoginPanel.Visible && s.FoodLabel.TooltipText == "Food: 1,200", "the city view");
 
         var player = s.Store.Find("dave")!;
         player.Update(p => p.State.Resources.Food = 777);
