@@ -1,5 +1,7 @@
 using Godot;
+using Kingdom.GameServer;
 using Kingdom.Shared;
+using Kingdom.Shared.Tutorial;
 using Xunit;
 
 namespace Kingdom.Tests.Client;
@@ -8,6 +10,8 @@ namespace Kingdom.Tests.Client;
 [Collection(ClientCollection.Name)]
 public sealed class CityTests
 {
+    private const int PlaceableTerrainSeed = 2050010192;
+
     [Fact]
     public void The_state_shows_what_the_city_produced_since_the_last_read_and_the_client_goes_on_at_the_same_rate()
     {
@@ -38,9 +42,7 @@ public sealed class CityTests
     public void Upgrading_the_castle_pays_the_cost_and_the_level_rises_when_the_servers_timer_ends()
     {
         using var s = new ClientSession();
-        var player = s.Store.GetOrCreate("frank", "pw1");
-        s.StartClient();
-        s.LogInToGame("frank");
+        var player = StartCity(s, "frank");
 
         ClickBuilding(s, 1);
         Assert.True(s.ShowsText("Castle (Level 1)"));
@@ -67,9 +69,7 @@ public sealed class CityTests
     public void An_upgrade_the_server_cannot_pay_for_is_refused_with_its_message()
     {
         using var s = new ClientSession();
-        var player = s.Store.GetOrCreate("gina", "pw1");
-        s.StartClient();
-        s.LogInToGame("gina");
+        var player = StartCity(s, "gina");
         // The client still holds its last balances; the server's food is gone.
         player.Update(p => p.State.Resources.Food = 0);
 
@@ -81,6 +81,80 @@ public sealed class CityTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void A_farm_chosen_in_the_build_menu_and_placed_on_free_ground_is_built_when_the_servers_timer_ends()
+    {
+        using var s = new ClientSession();
+        var player = StartCity(s, "hank", state =>
+            state.Buildings.Add(new BuildingDto { Id = 2, Type = BuildingType.Farm, Level = 1, PosX = 1000f, PosY = 700f }));
+
+        s.PressButton("🔨 Build");
+        PressCardButton(s, "Farm", "Build");
+        // Ten units right of the first farm: too close, the client keeps the building in hand.
+        ClickMap(s, new Vector2(1000f + 160f + 10f + 80f, 765f));
+        s.RunUntil(() => LogShows(s, "Too close to another building."), "the overlap refusal");
+        var topLeft = new Vector2(-300f, 700f);
+        ClickMap(s, topLeft + CityMapCoords.GetFootprintCenterOffset(BuildingType.Farm));
+        s.RunUntil(() => s.ShowsText("Build Farm here?"), "the build confirmation");
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/MoveConfirmPanel/VBox/HBox/YesButton"));
+
+        BuildingSlot? slot = null;
+        s.RunUntil(() => (slot = s.All<BuildingSlot>().FirstOrDefault(x => x.BuildingId == 3 && x.Visible)) != null, "the farm under construction");
+        var farm = player.Read(p => p.State.Buildings.Single(b => b.Id == 3));
+        Assert.Equal((BuildingType.Farm, 0, true), (farm.Type, farm.Level, farm.IsUpgrading));
+        Assert.InRange(farm.PosX, topLeft.X - 5f, topLeft.X + 5f);
+        // The first farm goes on producing a little food meanwhile.
+        double food = 1200.0 - GameConstants.GetConstructionCost(BuildingType.Farm).food;
+        Assert.InRange(player.Read(p => p.State.Resources.Food), food, food + 1);
+        player.Update(p => p.CitySettledAt = p.CitySettledAt!.Value.AddSeconds(-farm.UpgradeSecondsLeft));
+        PushState(s, player);
+
+        s.RunUntil(() => slot!.BuildingData.Level == 1 && !slot.BuildingData.IsUpgrading, "the farm at level 1");
+        s.AssertNoCallbackErrors();
+    }
+
+    /// <summary>Presses the button with this text on the card (a panel of the build menu) that names <paramref name="card"/>.</summary>
+    private static void PressCardButton(ClientSession s, string card, string button)
+    {
+        Button? found = null;
+        s.RunUntil(() => (found = s.All<PanelContainer>()
+            .Where(c => c.IsVisibleInTree() && s.All<Label>(c).Any(l => l.Text == card))
+            .SelectMany(c => s.All<Button>(c))
+            .FirstOrDefault(b => b.Text == button && b.IsVisibleInTree() && !b.Disabled)) != null, $"'{button}' on the {card} card");
+        ClientSession.Press(found!);
+    }
+
+    /// <summary>Moves the mouse over this point of the city map and clicks it there.</summary>
+    private static void ClickMap(ClientSession s, Vector2 mapPoint)
+    {
+        Assert.True(CityMapCoords.TryMapToScreen(mapPoint, CityMapCoords.GroundHeight(mapPoint), out var screen));
+        var viewport = s.Main.GetViewport();
+        viewport.PushInput(new InputEventMouseMotion { Position = screen, GlobalPosition = screen });
+        var later = DateTime.UtcNow.AddSeconds(0.2);
+        s.RunUntil(() => DateTime.UtcNow >= later, "the building to follow the mouse");
+        viewport.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = screen, GlobalPosition = screen });
+    }
+
+    /// <summary>
+    /// A new player who has skipped the tutorial (whose offer would cancel a placement), set up
+    /// further by <paramref name="setup"/>, logged in until the city shows the server's castle.
+    /// </summary>
+    private static Player StartCity(ClientSession s, string user, Action<GameStateDto>? setup = null)
+    {
+        var player = s.Store.GetOrCreate(user, "pw1");
+        player.Update(p =>
+        {
+            p.State.Player.TutorialState = TutorialState.Skipped;
+            // A terrain whose ground is buildable (neither water nor mountain) where the tests place buildings.
+            p.State.City.TerrainSeed = PlaceableTerrainSeed;
+            setup?.Invoke(p.State);
+        });
+        s.StartClient();
+        s.LogInToGame(user);
+        s.RunUntil(() => s.All<BuildingSlot>().Any(x => x.BuildingId == 1 && x.Visible), "the city's castle");
+        return player;
+    }
+
     /// <summary>Clicks the city building with this server id, as a user clicks it on the map.</summary>
     private static void ClickBuilding(ClientSession s, int buildingId)
     {
@@ -90,7 +164,7 @@ public sealed class CityTests
         s.RunUntil(() => s.Main.GetNode<Control>("CanvasLayer/UpgradePanel").Visible, "the building panel");
     }
 
-    private static void PushState(ClientSession s, GameServer.Player player) =>
+    private static void PushState(ClientSession s, Player player) =>
         s.RunUntil(() => ClientSession.OffLoop(() => s.Hub.PushStateAsync(player)) > 0, "the client's WebSocket");
 
     private static bool LogShows(ClientSession s, string text) =>
