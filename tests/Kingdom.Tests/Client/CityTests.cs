@@ -113,6 +113,98 @@ public sealed class CityTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void Knights_trained_in_the_barracks_join_the_troops_when_training_ends_and_the_servers_refusal_is_shown()
+    {
+        using var s = new ClientSession();
+        var player = StartCity(s, "ivan", state =>
+            state.Buildings.Add(new BuildingDto { Id = 2, Type = BuildingType.Barracks, Level = 1, PosX = 1000f, PosY = 700f }));
+        int capacity = GameConstants.GetTrainingCapacity(1);
+        ClickBuilding(s, 2);
+
+        // The client still shows its food; the server has none left.
+        player.Update(p => p.State.Resources.Food = 0);
+        s.PressButton($"Train {capacity} Knights");
+        s.RunUntil(() => LogShows(s, "Not enough food to train Knights!"), "the server's refusal");
+        player.Update(p => p.State.Resources.Food = 1200);
+        s.PressButton($"Train {capacity} Knights");
+
+        s.RunUntil(() => player.Read(p => p.State.Buildings[1].IsTraining), "the training on the server");
+        Assert.Equal(1200.0 - GameConstants.GetTrainingFoodCost(1, capacity), player.Read(p => p.State.Resources.Food));
+        player.Update(p => p.CitySettledAt = p.CitySettledAt!.Value.AddSeconds(-GameConstants.GetTrainingDurationSeconds(1, capacity)));
+        PushState(s, player);
+
+        var troops = s.Main.GetNode<Label>("CanvasLayer/HUD/TroopsLabel");
+        s.RunUntil(() => troops.TooltipText.Contains($"Knights: {GameConstants.StarterKnightCount + capacity}"), "the trained knights");
+        Assert.Equal(GameConstants.StarterKnightCount + capacity, player.Read(p => p.State.AvailableTroops));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void Scouts_trained_and_their_level_raised_in_the_barracks_arrive_on_the_servers_clock()
+    {
+        using var s = new ClientSession();
+        var player = StartCity(s, "jane", state =>
+            state.Buildings.Add(new BuildingDto { Id = 2, Type = BuildingType.Barracks, Level = 1, PosX = 1000f, PosY = 700f }));
+        int capacity = GameConstants.GetTrainingCapacity(1);
+        ClickBuilding(s, 2);
+
+        s.PressButton($"🕵️ Train {capacity} Scouts");
+        s.RunUntil(() => player.Read(p => p.State.Buildings[1].TrainingTroopType) == TroopType.Scout, "the scouts in training");
+        s.PressButton("🕵️ Upgrade Scouts Lv.1→2");
+        s.RunUntil(() => player.Read(p => p.State.IsScoutUpgrading), "the scout level upgrade");
+        player.Update(p => p.CitySettledAt = p.CitySettledAt!.Value.AddSeconds(-GameConstants.GetScoutUpgradeCost(1).seconds));
+        PushState(s, player);
+
+        s.RunUntil(() => s.Main.GetNode<Label>("CanvasLayer/HUD/TroopsLabel").TooltipText
+            .Contains($"Scouts: {GameConstants.StarterScoutCount + capacity} (Lv.2)"), "the scouts at level 2");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_moved_farm_goes_back_on_No_and_moves_on_Yes_for_the_servers_price()
+    {
+        using var s = new ClientSession();
+        var player = StartCity(s, "kate", state =>
+            state.Buildings.Add(new BuildingDto { Id = 2, Type = BuildingType.Farm, Level = 1, PosX = 1000f, PosY = 700f }));
+        var farm = s.All<BuildingSlot>().Single(x => x.BuildingId == 2);
+        var target = new Vector2(-300f, 700f);
+
+        ClickBuilding(s, 2);
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/UpgradePanel/VBox/MoveButton"));
+        ClickMap(s, target + CityMapCoords.GetFootprintCenterOffset(BuildingType.Farm));
+        s.RunUntil(() => s.ShowsText("Move Farm here?"), "the move confirmation");
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/MoveConfirmPanel/VBox/HBox/NoButton"));
+        Assert.Equal(new Vector2(1000f, 700f), farm.MapWorldPos);
+
+        ClickBuilding(s, 2);
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/UpgradePanel/VBox/MoveButton"));
+        ClickMap(s, target + CityMapCoords.GetFootprintCenterOffset(BuildingType.Farm));
+        s.RunUntil(() => s.ShowsText("Move Farm here?"), "the move confirmation");
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/MoveConfirmPanel/VBox/HBox/YesButton"));
+
+        s.RunUntil(() => player.Read(p => p.State.Buildings[1].PosX) < 0f, "the farm moved on the server");
+        var moved = player.Read(p => p.State.Buildings[1]);
+        var (wood, _) = GameConstants.GetMoveCost(1000f, 700f, moved.PosX, moved.PosY);
+        Assert.Equal(1000.0 - wood, player.Read(p => p.State.Resources.Wood));
+        Assert.Equal(moved.PosX, farm.MapWorldPos.X, 1);
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void New_Terrain_rerolls_the_city_terrain_to_a_seed_the_server_keeps()
+    {
+        using var s = new ClientSession();
+        var player = StartCity(s, "liam", state => state.Player.Permissions.Add("CanRerollTerrain"));
+
+        s.PressButton("🎲 New Terrain");
+
+        s.RunUntil(() => player.Read(p => p.State.City.TerrainSeed) != PlaceableTerrainSeed, "the new seed on the server");
+        int seed = player.Read(p => p.State.City.TerrainSeed);
+        s.RunUntil(() => LogShows(s, $"City terrain rerolled and saved! Seed: {seed}"), "the new terrain");
+        s.AssertNoCallbackErrors();
+    }
+
     /// <summary>Presses the button with this text on the card (a panel of the build menu) that names <paramref name="card"/>.</summary>
     private static void PressCardButton(ClientSession s, string card, string button)
     {
