@@ -29,6 +29,7 @@ public static class CityRoutes
     /// </summary>
     public static void SettleCity(Player player, DateTime now)
     {
+        RefreshWalls(player.State);
         if (player.CitySettledAt is not DateTime since)
         {
             player.CitySettledAt = now;
@@ -294,7 +295,244 @@ public static class CityRoutes
         return (true, $"Scouts are training for Level {state.ScoutLevel + 1}.");
     }
 
+    private static readonly string[] WallLayerNames = { "Outer Wall", "Middle Wall", "Inner Wall" };
+    private static readonly string[] GatePositions = { "North", "South", "East", "West" };
+    private static int _nextWallSegmentId;
+
+    /// <summary>
+    /// Walls: three layers (1 outer .. 3 inner) drawn as segments with the wall builder. A layer is
+    /// built once it holds a segment; its health is its segments' health, its level sets the
+    /// material (WallRules) and the watch-tower slots (WatchTowerConfig).
+    /// </summary>
     private static void MapWallRoutes(RouteGroupBuilder routes)
     {
+        routes.MapPost("/api/game/walls/build-line", (BuildWallLineRequest req, HttpContext ctx, WsHub hub) =>
+            ActAsync(ctx, hub, state => BuildWallLine(state, req)));
+
+        routes.MapPost("/api/game/walls/place-gate", (PlaceGateOnSegmentRequest req, HttpContext ctx, WsHub hub) =>
+            ActAsync(ctx, hub, state => PlaceGate(state, req)));
+
+        routes.MapPost("/api/game/walls/demolish", (DemolishWallSegmentRequest req, HttpContext ctx, WsHub hub) =>
+            ActAsync(ctx, hub, state =>
+            {
+                var defenses = state.Defenses;
+                if (defenses.WallSegments.RemoveAll(x => x.Id == req.SegmentId) == 0) return (false, "Wall segment not found.");
+                RefreshWalls(state);
+                return (true, $"Wall segment #{req.SegmentId} demolished.");
+            }));
+
+        routes.MapPost("/api/game/upgrade-wall", (UpgradeWallRequest req, HttpContext ctx, WsHub hub) =>
+            ActAsync(ctx, hub, state => UpgradeWall(state, req.Layer)));
+
+        routes.MapPost("/api/game/repair-wall", (RepairWallRequest req, HttpContext ctx, WsHub hub) =>
+            ActAsync(ctx, hub, state => RepairWall(state, req.Layer)));
+
+        routes.MapPost("/api/game/set-gate-position", (SetGatePositionRequest req, HttpContext ctx, WsHub hub) =>
+            ActAsync(ctx, hub, state =>
+            {
+                var layer = BuiltLayer(state, req.Layer);
+                if (layer == null) return (false, "Build this wall layer first.");
+                if (!GatePositions.Contains(req.Position)) return (false, $"Unknown gate position '{req.Position}'.");
+                layer.GatePosition = req.Position;
+                return (true, $"{layer.Name} gate moved to the {req.Position}.");
+            }));
+
+        routes.MapPost("/api/game/walls/upgrade-tower", (BuildOrUpgradeTowerRequest req, HttpContext ctx, WsHub hub) =>
+            ActAsync(ctx, hub, state => UpgradeTower(state, req)));
+    }
+
+    private static WallLayerDto? BuiltLayer(GameStateDto state, int layer) =>
+        state.Defenses.WallLayers.FirstOrDefault(l => l.Layer == layer && l.IsBuilt);
+
+    /// <summary>
+    /// Brings the layers in line with their segments: the three layers exist, a layer with segments
+    /// is at least level 1, its health sums its segments', its next level's cost and the buildings
+    /// it encloses are filled in, and the towers' finished upgrades are counted.
+    /// </summary>
+    public static void RefreshWalls(GameStateDto state)
+    {
+        var defenses = state.Defenses;
+        for (int layer = 1; layer <= WallLayerNames.Length; layer++)
+        {
+            if (defenses.WallLayers.All(l => l.Layer != layer))
+                defenses.WallLayers.Insert(layer - 1, new WallLayerDto { Layer = layer, Name = WallLayerNames[layer - 1] });
+        }
+        foreach (var layer in defenses.WallLayers)
+        {
+            var segments = defenses.WallSegments.Where(x => x.Layer == layer.Layer).ToList();
+            if (segments.Count == 0) layer.Level = 0;
+            else if (layer.Level == 0) layer.Level = 1;
+            layer.MaxHealth = segments.Sum(x => x.MaxHealth);
+            layer.CurrentHealth = segments.Sum(x => x.CurrentHealth);
+            layer.IsBreached = segments.Any(x => x.IsBreached);
+            var (wood, stone, iron, _) = WallRules.GetWallUpgradeStats(layer.Layer, layer.Level + 1);
+            (layer.CostWood, layer.CostStone, layer.CostIron) = (wood, stone, iron);
+            layer.NextMaxHealth = layer.MaxHealth;
+            layer.Buildings = state.Buildings.Where(b => b.WallLayer == layer.Layer).Select(b => b.Type).ToList();
+        }
+        foreach (var tower in defenses.WallTowers.Where(t => t.UpgradeEndUtc <= DateTime.UtcNow))
+        {
+            tower.Level++;
+            tower.UpgradeEndUtc = null;
+        }
+        defenses.TotalTowerCapacity = defenses.WallTowers.Sum(t => t.Capacity);
+    }
+
+    private static (bool, string) PayWalls(GameStateDto state, int wood, int stone, int iron, int diamonds, string what)
+    {
+        var r = state.Resources;
+        if (!CanPay(r, 0, wood, stone, iron, 0) || r.Diamonds < diamonds)
+            return (false, $"Insufficient resources! Need {wood} Wood, {stone} Stone, {iron} Iron{(diamonds > 0 ? $", {diamonds} Diamonds" : "")} for {what}.");
+        Pay(r, 0, wood, stone, iron, 0);
+        r.Diamonds -= diamonds;
+        return (true, string.Empty);
+    }
+
+    /// <summary>
+    /// A straight line of whole wall tiles (WallRules.WallTileStep), priced per tile and tier as the
+    /// wall builder's preview prices it (CityWallsManager.CalculateCost); a segment of tier t holds
+    /// 500 × t health.
+    /// </summary>
+    private static (bool, string) BuildWallLine(GameStateDto state, BuildWallLineRequest req)
+    {
+        if (req.Layer < 1 || req.Layer > WallLayerNames.Length) return (false, "Choose a wall layer from 1 to 3.");
+        int tier = Math.Clamp(req.Tier, 1, 3);
+        double length = Math.Sqrt(Math.Pow(req.EndX - req.StartX, 2) + Math.Pow(req.EndY - req.StartY, 2));
+        int tiles = (int)Math.Round(length / WallRules.WallTileStep);
+        if (tiles < 1) return (false, "A wall needs at least one tile.");
+        if (state.Defenses.WallSegments.Count >= WallRules.MaxCityWallSegments) return (false, $"A city holds at most {WallRules.MaxCityWallSegments} wall segments.");
+
+        var (wood, stone, iron) = tier switch
+        {
+            2 => (tiles * 15, tiles * 40, tiles * 5),
+            3 => (tiles * 10, tiles * 40, tiles * 60),
+            _ => (tiles * 20, tiles * 5, 0),
+        };
+        var paid = PayWalls(state, wood, stone, iron, 0, "this wall");
+        if (!paid.Item1) return paid;
+        state.Defenses.WallSegments.Add(new WallSegmentDto
+        {
+            Id = Interlocked.Increment(ref _nextWallSegmentId),
+            PlayerId = state.Player.Id,
+            Layer = req.Layer,
+            Tier = tier,
+            StartX = req.StartX,
+            StartY = req.StartY,
+            EndX = req.EndX,
+            EndY = req.EndY,
+            MaxHealth = 500 * tier,
+            CurrentHealth = 500 * tier,
+            CreatedAt = DateTime.UtcNow,
+        });
+        RefreshWalls(state);
+        return (true, $"{WallRules.GetWallMaterialName(tier * 10)} built: {tiles} tiles on the {WallLayerNames[req.Layer - 1]}.");
+    }
+
+    /// <summary>The gate goes where WallRules.TryPlanGatePlacement puts it, replacing the segments it splits.</summary>
+    private static (bool, string) PlaceGate(GameStateDto state, PlaceGateOnSegmentRequest req)
+    {
+        var segments = state.Defenses.WallSegments;
+        var clicked = segments.FirstOrDefault(x => x.Id == req.SegmentId);
+        if (clicked == null) return (false, "Wall segment not found.");
+        var layerSegments = segments.Where(x => x.Layer == clicked.Layer)
+            .Select(x => new GateWallSegmentInput(x.Id, x.Tier, x.StartX, x.StartY, x.EndX, x.EndY, x.HasGate, x.CurrentHealth, x.MaxHealth, x.IsBreached))
+            .ToList();
+        var plan = WallRules.TryPlanGatePlacement(layerSegments, clicked.Id, req.ClickX, req.ClickY, segments.Count);
+        if (!plan.IsValid) return (false, plan.ErrorMessage);
+        var (wood, stone, iron) = WallRules.GetGatePlacementCost(clicked.Tier);
+        var paid = PayWalls(state, wood, stone, iron, 0, "this gate");
+        if (!paid.Item1) return paid;
+
+        segments.RemoveAll(x => plan.ReplacedSegmentIds.Contains(x.Id));
+        foreach (var part in plan.ResultingSegments)
+        {
+            segments.Add(new WallSegmentDto
+            {
+                Id = Interlocked.Increment(ref _nextWallSegmentId),
+                PlayerId = state.Player.Id,
+                Layer = clicked.Layer,
+                Tier = plan.Tier,
+                StartX = part.StartX,
+                StartY = part.StartY,
+                EndX = part.EndX,
+                EndY = part.EndY,
+                HasGate = part.HasGate,
+                GateType = part.GateType,
+                CurrentHealth = part.CurrentHealth,
+                MaxHealth = part.MaxHealth,
+                IsBreached = part.IsBreached,
+                CreatedAt = DateTime.UtcNow,
+            });
+        }
+        RefreshWalls(state);
+        return (true, $"{WallRules.GetGateTypeName(plan.Tier)} gate placed.");
+    }
+
+    /// <summary>A built layer rises one level at a time up to WallRules.MaxWallLevel, at WallRules' price.</summary>
+    private static (bool, string) UpgradeWall(GameStateDto state, int layerNumber)
+    {
+        var layer = BuiltLayer(state, layerNumber);
+        if (layer == null) return (false, "Build this wall layer first.");
+        if (layer.Level >= WallRules.MaxWallLevel) return (false, $"{layer.Name} is already at maximum level ({WallRules.MaxWallLevel}).");
+        var (wood, stone, iron, _) = WallRules.GetWallUpgradeStats(layer.Layer, layer.Level + 1);
+        var paid = PayWalls(state, wood, stone, iron, 0, $"{layer.Name} Lv. {layer.Level + 1}");
+        if (!paid.Item1) return paid;
+        layer.Level++;
+        RefreshWalls(state);
+        return (true, $"{layer.Name} upgraded to Lv. {layer.Level} ({layer.MaterialName}).");
+    }
+
+    /// <summary>A repair restores up to 2,000 health, to the castle wall (layer 0) or, for 80 wood and 80 stone, to a layer's damaged segments.</summary>
+    private static (bool, string) RepairWall(GameStateDto state, int layerNumber)
+    {
+        const int RepairHealth = 2000;
+        var defenses = state.Defenses;
+        if (layerNumber == 0)
+        {
+            if (defenses.CastleWallHealth >= defenses.CastleMaxWallHealth) return (false, "The Castle Wall is already at full health.");
+            defenses.CastleWallHealth = Math.Min(defenses.CastleMaxWallHealth, defenses.CastleWallHealth + RepairHealth);
+            defenses.IsRuined = false;
+            return (true, $"Castle Wall repaired to {defenses.CastleWallHealth:N0} HP.");
+        }
+        var layer = BuiltLayer(state, layerNumber);
+        if (layer == null) return (false, "Build this wall layer first.");
+        if (layer.CurrentHealth >= layer.MaxHealth) return (false, $"{layer.Name} is already at full health.");
+        // The price the wall dialog's repair button names.
+        var paid = PayWalls(state, 80, 80, 0, 0, "the repair");
+        if (!paid.Item1) return paid;
+        int left = RepairHealth;
+        foreach (var segment in defenses.WallSegments.Where(x => x.Layer == layerNumber && x.CurrentHealth < x.MaxHealth))
+        {
+            int add = Math.Min(left, segment.MaxHealth - segment.CurrentHealth);
+            segment.CurrentHealth += add;
+            segment.IsBreached = false;
+            left -= add;
+        }
+        RefreshWalls(state);
+        return (true, $"{layer.Name} repaired to {layer.CurrentHealth:N0} HP.");
+    }
+
+    /// <summary>A watch tower on one of the layer's unlocked slots (WatchTowerConfig), built or raised a level on its timer.</summary>
+    private static (bool, string) UpgradeTower(GameStateDto state, BuildOrUpgradeTowerRequest req)
+    {
+        var layer = BuiltLayer(state, req.Layer);
+        if (layer == null) return (false, "Build this wall layer first.");
+        int slots = WatchTowerConfig.GetSlotsForWallLevel(layer.Level);
+        if (req.Slot < 0 || req.Slot >= slots) return (false, $"{layer.Name} Lv. {layer.Level} has {slots} tower slot(s).");
+        var towers = state.Defenses.WallTowers;
+        var tower = towers.FirstOrDefault(t => t.WallLayer == req.Layer && t.Slot == req.Slot);
+        if (tower?.IsUpgrading == true) return (false, "This tower is already being built.");
+        int level = tower?.Level ?? 0;
+        if (level >= WatchTowerConfig.MaxTowerLevel) return (false, $"This tower is already at maximum level ({WatchTowerConfig.MaxTowerLevel}).");
+        var cost = WatchTowerConfig.GetUpgradeCost(level);
+        var paid = PayWalls(state, cost.Wood, cost.Stone, cost.Iron, cost.Diamonds, $"tower Lv. {level + 1}");
+        if (!paid.Item1) return paid;
+        if (tower == null)
+        {
+            tower = new CityWallTowerDto { CityId = state.City.Id, WallLayer = req.Layer, Slot = req.Slot };
+            towers.Add(tower);
+        }
+        tower.UpgradeEndUtc = DateTime.UtcNow.AddSeconds(cost.DurationSeconds);
+        return (true, $"Watch tower Lv. {level + 1} under construction ({cost.DurationSeconds}s).");
     }
 }

@@ -205,6 +205,31 @@ public sealed class CityTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void A_damaged_wall_is_repaired_from_the_defenses_panel_then_upgraded_and_its_gate_moved_in_the_wall_dialog()
+    {
+        using var s = new ClientSession();
+        var player = StartCity(s, "mia", state => state.Defenses.WallSegments.Add(new WallSegmentDto
+        {
+            Id = 900, Layer = 1, Tier = 1, StartX = -400, StartY = -300, EndX = 100, EndY = -300, CurrentHealth = 100, MaxHealth = 500,
+        }));
+
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/RightActionBar/DefensesButton"));
+        s.RunUntil(() => s.ShowsText("Layer 1 (Outer Wall - Wood Palisade Lv. 1): 100 / 500 HP"), "the damaged outer wall");
+        s.PressButton("🔨 Repair Outer Wall (+2,000 HP)");
+        s.RunUntil(() => s.ShowsText("Layer 1 (Outer Wall - Wood Palisade Lv. 1): 500 / 500 HP"), "the repaired outer wall");
+        Assert.Equal(920.0, player.Read(p => p.State.Resources.Wood));
+
+        s.PressButton("⚙️ Manage Wall & Gate (Lv. 1)");
+        var (wood, _, _, _) = WallRules.GetWallUpgradeStats(1, 2);
+        s.PressButton("⬆️ Upgrade to Lv. 2");
+        s.RunUntil(() => s.ShowsText("Lv. 2/30 · Wood Palisade"), "the outer wall at level 2");
+        Assert.Equal(920.0 - wood, player.Read(p => p.State.Resources.Wood));
+        s.PressButton("⬆️ North");
+        s.RunUntil(() => player.Read(p => p.State.Defenses.WallLayers[0].GatePosition) == "North", "the gate on the north side");
+        s.AssertNoCallbackErrors();
+    }
+
     /// <summary>Presses the button with this text on the card (a panel of the build menu) that names <paramref name="card"/>.</summary>
     private static void PressCardButton(ClientSession s, string card, string button)
     {
