@@ -230,6 +230,39 @@ public sealed class CityTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void The_city_view_shows_the_servers_terrain_zooms_and_switches_to_the_world_map_and_back()
+    {
+        using var s = new ClientSession();
+        StartCity(s, "nora");
+        Assert.Equal(PlaceableTerrainSeed, s.Main.CityTerrain3D.CurrentTerrain.Seed);
+        var camera = s.All<CityCamera>().Single();
+        float zoom = camera.Zoom.X;
+
+        s.PressButton("🔍 +");
+        s.RunUntil(() => camera.Zoom.X > zoom, "the camera zoomed in");
+        s.PressButton("🗺️ World Map");
+        s.RunUntil(() => !s.Main.GetNode<Control>("CityView").Visible, "the world map");
+        s.PressButton("🏰 Return to City");
+
+        s.RunUntil(() => s.Main.GetNode<Control>("CityView").Visible, "the city view again");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void The_game_guide_opens_on_its_castle_tab_and_shows_each_tab_pressed()
+    {
+        using var s = new ClientSession();
+        StartCity(s, "otto");
+
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/HUD/GuideButton"));
+        s.RunUntil(() => s.ShowsText("CASTLE EVOLUTION"), "the castle tab");
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/GameGuidePanel/VBox/TabsHBox/TabWallsBtn"));
+
+        s.RunUntil(() => s.ShowsText("3-LAYER CONCENTRIC WALLS"), "the walls tab");
+        s.AssertNoCallbackErrors();
+    }
+
     /// <summary>Presses the button with this text on the card (a panel of the build menu) that names <paramref name="card"/>.</summary>
     private static void PressCardButton(ClientSession s, string card, string button)
     {
