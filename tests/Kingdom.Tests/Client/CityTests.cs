@@ -263,6 +263,36 @@ public sealed class CityTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void A_wall_drawn_in_the_wall_builder_is_kept_by_the_server_and_demolished_again()
+    {
+        using var s = new ClientSession();
+        var player = StartCity(s, "quin");
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/RightActionBar/DefensesButton"));
+        s.PressButton("✏️ Design Outer Wall");
+        var start = new Vector2(-600f, 1000f);
+        var end = start + new Vector2(6 * WallRules.WallTileStep, 0f);
+
+        var viewport = s.Main.GetViewport();
+        MoveMouse(s, start);
+        viewport.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = viewport.GetMousePosition() });
+        MoveMouse(s, end);
+        viewport.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = viewport.GetMousePosition() });
+
+        s.RunUntil(() => s.All<CityWallsManager>().Single().Segments.Count == 1, "the wall the server keeps");
+        var segment = player.Read(p => p.State.Defenses.WallSegments.Single());
+        Assert.Equal((1, 1), (segment.Layer, segment.Tier));
+        Assert.Equal(1000.0 - 6 * 20, player.Read(p => p.State.Resources.Wood));
+
+        s.PressButton("❌ Demolish");
+        MoveMouse(s, new Vector2((segment.StartX + segment.EndX) / 2f, (segment.StartY + segment.EndY) / 2f));
+        viewport.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = viewport.GetMousePosition() });
+
+        s.RunUntil(() => s.All<CityWallsManager>().Single().Segments.Count == 0, "the wall demolished");
+        Assert.Empty(player.Read(p => p.State.Defenses.WallSegments));
+        s.AssertNoCallbackErrors();
+    }
+
     /// <summary>Presses the button with this text on the card (a panel of the build menu) that names <paramref name="card"/>.</summary>
     private static void PressCardButton(ClientSession s, string card, string button)
     {
@@ -277,12 +307,18 @@ public sealed class CityTests
     /// <summary>Moves the mouse over this point of the city map and clicks it there.</summary>
     private static void ClickMap(ClientSession s, Vector2 mapPoint)
     {
+        var screen = MoveMouse(s, mapPoint);
+        s.Main.GetViewport().PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = screen, GlobalPosition = screen });
+    }
+
+    /// <summary>Moves the mouse over this point of the city map and runs frames for the client to follow it.</summary>
+    private static Vector2 MoveMouse(ClientSession s, Vector2 mapPoint)
+    {
         Assert.True(CityMapCoords.TryMapToScreen(mapPoint, CityMapCoords.GroundHeight(mapPoint), out var screen));
-        var viewport = s.Main.GetViewport();
-        viewport.PushInput(new InputEventMouseMotion { Position = screen, GlobalPosition = screen });
+        s.Main.GetViewport().PushInput(new InputEventMouseMotion { Position = screen, GlobalPosition = screen });
         var later = DateTime.UtcNow.AddSeconds(0.2);
-        s.RunUntil(() => DateTime.UtcNow >= later, "the building to follow the mouse");
-        viewport.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = screen, GlobalPosition = screen });
+        s.RunUntil(() => DateTime.UtcNow >= later, "the client to follow the mouse");
+        return screen;
     }
 
     /// <summary>
