@@ -161,13 +161,13 @@ public partial class GameLoopManager : Node
         _defensesBtn = GetNode<Button>("CanvasLayer/RightActionBar/DefensesButton");
         _logoffBtn = GetNode<Button>("CanvasLayer/HUD/LogOffButton");
 
-        _starwardensBtn = GetNodeOrNull<Button>("CanvasLayer/RightActionBar/StarwardensButton");
+        _starwardensBtn = GetNode<Button>("CanvasLayer/RightActionBar/StarwardensButton");
         if (_starwardensBtn != null)
         {
             _starwardensBtn.Pressed += () => OpenStarwardensRoster();
         }
 
-        _summonBtn = GetNodeOrNull<Button>("CanvasLayer/RightActionBar/SummonButton");
+        _summonBtn = GetNode<Button>("CanvasLayer/RightActionBar/SummonButton");
         if (_summonBtn != null)
         {
             _summonBtn.Pressed += () => OpenSummon();

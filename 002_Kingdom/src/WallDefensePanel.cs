@@ -532,9 +532,12 @@ public partial class WallDefensePanel : Panel
         }
 
         // _busy is released before the refresh is awaited. RefreshAndRebuild checks _busy itself
-        // and would return early if it were still set.
+        // and would return early if it were still set. The result is shown again after the
+        // refresh, whose own status text would otherwise replace it.
         _busy = false;
+        string message = _status.Text;
         await RefreshAndRebuild();
+        _status.Text = message;
     }
 
     private bool IsSuited(PlayerHeroDto h, WallLayer l)

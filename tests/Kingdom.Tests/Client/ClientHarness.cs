@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using Godot;
 using Kingdom.ClientHost;
 using Kingdom.GameServer;
@@ -125,8 +126,18 @@ internal sealed class ClientSession : IDisposable
     /// </summary>
     public static T OffLoop<T>(Func<Task<T>> work) => Task.Run(work).GetAwaiter().GetResult();
 
+    /// <summary>
+    /// Stops the server, lets the client see it gone (its socket closed, the login panel back),
+    /// then clears the singletons that the main scene creates only when none exists, as a new
+    /// process would start without them: the next session's client makes its own instead of
+    /// reusing this one's, and this client handles nothing the next one receives.
+    /// </summary>
     public void Dispose()
     {
         OffLoop(async () => { await Server.StopAsync(); await Server.DisposeAsync(); return 0; });
+        if (Tree == null) return;
+        RunUntil(() => NetworkClient.Instance?.IsServerConnected != true && LoginPanel.Visible, "the client to see the server gone");
+        foreach (var singleton in new[] { typeof(NetworkClient), typeof(HeroState), typeof(AntiCheatManager) })
+            singleton.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static)!.SetValue(null, null);
     }
 }
