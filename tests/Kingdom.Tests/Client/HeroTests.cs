@@ -14,15 +14,19 @@ namespace Kingdom.Tests.Client;
 public sealed class HeroTests
 {
     [Fact]
-    public void Login_loads_definitions_roster_and_banners_into_the_hero_state()
+    public void Login_loads_definitions_roster_and_banners_into_the_hero_state_and_marks_the_wall_posts()
     {
         using var s = new ClientSession();
-        s.Store.GetOrCreate("hera", "pw1").Update(p => Own(p, "ember"));
+        s.Store.GetOrCreate("hera", "pw1").Update(p =>
+        {
+            Own(p, "ember").WallPostLayer = WallLayer.Keep;
+            p.WallPosts[WallLayer.Keep] = ["ember"];
+        });
         s.StartClient();
 
         LogInWithHeroData(s, "hera");
 
-        s.RunUntil(() => HeroState.Instance.Banners.Count == 2, "the summon banners");
+        s.RunUntil(() => s.All<Label3D>().Any(l => l.Text == "⭐ Ember"), "the Keep's post marker");
         Assert.Equal(HeroDefinitionLoader.GetAllHeroes().Count, HeroState.Instance.Definitions.Count);
         Assert.Equal(["ember"], HeroState.Instance.CurrentRoster.OwnedHeroes.Select(h => h.Id));
         Assert.Equal(["muster", "starfall"], HeroState.Instance.Banners.Select(b => b.Id));
