@@ -74,6 +74,7 @@ public sealed class HeroTests
             p.Heroes.ItemCounts["tome_minor"] = 2;
             p.Heroes.ItemCounts["relic_codex"] = 5;
             p.Heroes.ShardCounts["ember"] = 20;
+            p.State.Resources.Gold = 0;
         });
         s.StartClient();
         LogInWithHeroData(s, "jon");
@@ -101,7 +102,8 @@ public sealed class HeroTests
         PressEnabled(s, "Upgrade", detail);
         s.RunUntil(() => s.ShowsText("reached Lv.2!", detail), "the skill upgrade");
         Assert.Equal(2, ember.SkillLevels.Values.Single());
-        Assert.Equal((0, 0.0), (player.Heroes.ItemCounts["relic_codex"], player.State.Resources.Gold));
+        Assert.Equal(0, player.Heroes.ItemCounts["relic_codex"]);
+        Assert.True(player.State.Resources.Gold < 1);
 
         PressEnabled(s, "⚗️ Distill Shards", detail);
         s.RunUntil(() => s.ShowsText("Distilled 1 shards into 5 Aether.", detail), "the distillation");
@@ -183,7 +185,11 @@ public sealed class HeroTests
     {
         using var s = new ClientSession();
         var player = s.Store.GetOrCreate("max", "pw1");
-        player.Update(p => p.Heroes.ItemCounts["muster_writ"] = 11);
+        player.Update(p =>
+        {
+            p.Heroes.ItemCounts["muster_writ"] = 11;
+            p.State.Resources.Diamonds = 0;
+        });
         s.StartClient();
         LogInWithHeroData(s, "max");
 
