@@ -127,16 +127,16 @@ internal sealed class ClientSession : IDisposable
     public static T OffLoop<T>(Func<Task<T>> work) => Task.Run(work).GetAwaiter().GetResult();
 
     /// <summary>
-    /// Stops the server, lets the client see it gone (its socket closed, the login panel back),
+    /// Stops the server, lets a connected client see it gone (its socket closed, the login panel back),
     /// then clears the singletons that the main scene creates only when none exists, as a new
     /// process would start without them: the next session's client makes its own instead of
     /// reusing this one's, and this client handles nothing the next one receives.
     /// </summary>
     public void Dispose()
     {
+        bool connected = NetworkClient.Instance?.IsServerConnected == true;
         OffLoop(async () => { await Server.StopAsync(); await Server.DisposeAsync(); return 0; });
-        if (Tree == null) return;
-        RunUntil(() => NetworkClient.Instance?.IsServerConnected != true && LoginPanel.Visible, "the client to see the server gone");
+        if (connected) RunUntil(() => !NetworkClient.Instance.IsServerConnected && LoginPanel.Visible, "the client to see the server gone");
         foreach (var singleton in new[] { typeof(NetworkClient), typeof(HeroState), typeof(AntiCheatManager) })
             singleton.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static)!.SetValue(null, null);
     }
