@@ -127,16 +127,20 @@ internal sealed class ClientSession : IDisposable
     public static T OffLoop<T>(Func<Task<T>> work) => Task.Run(work).GetAwaiter().GetResult();
 
     /// <summary>
-    /// Stops the server, lets a connected client see it gone (its socket closed, the login panel back),
-    /// then clears the singletons that the main scene creates only when none exists, as a new
-    /// process would start without them: the next session's client makes its own instead of
-    /// reusing this one's, and this client handles nothing the next one receives.
+    /// Stops the server and runs the client on until it has seen the server gone (half a second
+    /// for what its socket's end queues; a connected client's login panel back), then clears the
+    /// singletons that the main scene creates only when none exists, as a new process would start
+    /// without them: the next session's client makes its own instead of reusing this one's, and
+    /// this client handles nothing the next one receives.
     /// </summary>
     public void Dispose()
     {
         bool connected = NetworkClient.Instance?.IsServerConnected == true;
         OffLoop(async () => { await Server.StopAsync(); await Server.DisposeAsync(); return 0; });
-        if (connected) RunUntil(() => !NetworkClient.Instance.IsServerConnected && LoginPanel.Visible, "the client to see the server gone");
+        if (Tree == null) return;
+        var clock = Stopwatch.StartNew();
+        RunUntil(() => clock.Elapsed.TotalSeconds > 0.5 && (!connected || Tree.CurrentScene is not GameLoopManager
+            || (!NetworkClient.Instance.IsServerConnected && LoginPanel.Visible)), "the client to see the server gone");
         foreach (var singleton in new[] { typeof(NetworkClient), typeof(HeroState), typeof(AntiCheatManager) })
             singleton.GetProperty("Instance", BindingFlags.Public | BindingFlags.Static)!.SetValue(null, null);
     }
