@@ -19,6 +19,7 @@ public static class GameServerApp
         app.MapAuthRoutes();
         app.MapStateRoutes();
         app.MapWorldRoutes();
+        app.MapCampRoutes();
         app.MapHeroRoutes();
         app.MapAllianceRoutes();
         app.MapReportRoutes();

@@ -1,19 +1,73 @@
 // A plain stand-in of the game's server, written for this project.
+using System.Text.Json;
 using Kingdom.Shared;
+using Kingdom.Shared.Camps;
+using Kingdom.Shared.Heroes;
 using Kingdom.Shared.Territory;
+using BattleReportDto = Kingdom.Shared.Camps.BattleReportDto;
 
 namespace Kingdom.GameServer;
 
-/// <summary>The world map (nodes and zones) and the player's stamina.</summary>
+/// <summary>What a march carries besides its <see cref="MarchDto"/>: the battle seed and the loot it brings home.</summary>
+public sealed class MarchCargo
+{
+    /// <summary>The camp battle's seed, taken from the attack's request id so that a retried request fights the same battle.</summary>
+    public long BattleSeed { get; init; }
+    public ResourcesDto Loot { get; } = new();
+}
+
+public sealed partial class Player
+{
+    /// <summary>Pushes the world's timers made while settling, sent by the world clock after the settle.</summary>
+    public List<(string Action, string PayloadJson)> WorldPushes { get; } = new();
+    /// <summary>Camp battle reports written while settling, recorded by the world clock after the settle.</summary>
+    public List<BattleReportDto> PendingCampReports { get; } = new();
+    /// <summary>Cargo of the player's marches by march id; the marches themselves are State.ActiveMarches.</summary>
+    public Dictionary<int, MarchCargo> MarchCargo { get; } = new();
+    public int RationPacks { get; set; }
+    public int StaminaRefillsToday { get; set; }
+    public DateTime StaminaRefillDay { get; set; }
+    /// <summary>The player's PvP scout reports, newest first.</summary>
+    public List<PvpScoutReportDto> PvpScoutReports { get; } = new();
+}
+
+/// <summary>
+/// The world map (nodes and zones), the player's stamina, and marches: they move at the client's
+/// march speed (GameConstants.BaseMarchSpeed along WorldMapGenerator.FindMarchPath), end on the
+/// server's clock and act on arrival (gather, camp battle, scouting), then come home.
+/// </summary>
 public static class WorldRoutes
 {
+    /// <summary>One stamina point comes back every 6 minutes, as the refill dialog tells.</summary>
+    public static readonly TimeSpan StaminaRegenInterval = TimeSpan.FromMinutes(6);
+    public const int StaminaRefillAmount = 50;
+    public const int StaminaRefillGemCost = 50;
+    public const int StaminaRefillsPerDay = 3;
+    /// <summary>What one troop carries home from a resource node, and how much it gathers a second.</summary>
+    public const int GatherLoadPerTroop = 10;
+    public const double GatherPerTroopPerSecond = 1.0;
+
+    private static int _nextMarchId;
+    private static int _nextScoutReportId;
+
+    static WorldRoutes()
+    {
+        Player.Settlers.Add(SettleStamina);
+        Player.Settlers.Add((player, now) => SettleMarches(player, now, null));
+    }
+
     public static WebApplication MapWorldRoutes(this WebApplication app)
     {
         var routes = app.MapAuthorized();
+        var store = app.Services.GetRequiredService<PlayerStore>();
+        var hub = app.Services.GetRequiredService<WsHub>();
+        (PlayerStore.Current, store.Hub) = (store, hub);
+        var clock = new Timer(_ => _ = TickAsync(store, hub), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
+        app.Lifetime.ApplicationStopping.Register(() => clock.Dispose());
 
-        // The world's camps and fields, then every player's city.
-        routes.MapGet("/api/world/nodes", (PlayerStore store) =>
-            Results.Ok(store.WildNodes.Concat(store.Players.Select(p => p.Read(x => x.CityNode))).ToList()));
+        // The world's camps and fields still standing, then every player's city.
+        routes.MapGet("/api/world/nodes", () =>
+            Results.Ok(store.StandingWildNodes().Concat(store.Players.Select(p => p.Read(x => x.CityNode))).ToList()));
 
         // The map's territories; no alliance holds one in the stand-in.
         routes.MapGet("/api/world/zones", () =>
@@ -23,8 +77,517 @@ public static class WorldRoutes
                     ZoneCorruptionState.Clean, null, default))
                 .ToList()));
 
-        routes.MapGet("/api/stamina", (HttpContext ctx) => Results.Ok(ctx.SessionPlayer().Read(p => p.Stamina)));
+        routes.MapGet("/api/stamina", (HttpContext ctx) => Results.Ok(ctx.SessionPlayer().Read(p =>
+        {
+            p.Settle();
+            return p.Stamina;
+        })));
+
+        // +50 stamina for a Ration Pack or 50 gems, three times a day.
+        routes.MapPost("/api/stamina/refill", (HttpContext ctx, bool useGems) =>
+        {
+            var (code, message) = ctx.SessionPlayer().Read(p =>
+            {
+                p.Settle();
+                var today = DateTime.UtcNow.Date;
+                if (p.StaminaRefillDay != today) (p.StaminaRefillDay, p.StaminaRefillsToday) = (today, 0);
+                if (p.StaminaRefillsToday >= StaminaRefillsPerDay) return ("DAILY_CAP", "You have reached the daily limit of 3 Stamina refills today.");
+                if (useGems && p.State.Resources.Diamonds < StaminaRefillGemCost) return ("NO_GEMS", "You do not have enough Gems (50 required) to refill Stamina.");
+                if (!useGems && p.RationPacks <= 0) return ("NO_ITEM", "You have no Ration Packs in your inventory. You can refill using 50 Gems instead.");
+                if (useGems) p.State.Resources.Diamonds -= StaminaRefillGemCost;
+                else p.RationPacks--;
+                p.StaminaRefillsToday++;
+                ChangeStamina(p, StaminaRefillAmount, DateTime.UtcNow);
+                return ("", "Stamina refilled (+50)!");
+            });
+            int current = ctx.SessionPlayer().Read(p => p.Stamina.Current);
+            return code.Length == 0
+                ? Results.Ok(new { success = true, errorCode = code, message, current })
+                : Results.Json(new { success = false, errorCode = code, message, current }, statusCode: 400);
+        });
+
+        routes.MapPost("/api/world/march", (HttpContext ctx, LaunchMarchRequest req) =>
+        {
+            var player = ctx.SessionPlayer();
+            var node = store.FindNode(req.TargetNodeId);
+            var troops = req.TroopBreakdown is { Count: > 0 } ? req.TroopBreakdown : new() { [req.TroopType] = req.UnitCount };
+            var error = node == null ? "That target is no longer on the map."
+                : node.OwnerPlayerId == player.Id ? "You cannot march against your own city!"
+                : req.MarchType != MarchType.Gather && node.NodeType == WorldNodeType.ResourceNode && req.MarchType != MarchType.Attack ? "Only gathering and attack marches can go to a resource field."
+                : req.MarchType == MarchType.Gather && node.NodeType != WorldNodeType.ResourceNode ? "Only resource fields can be gathered."
+                : null;
+            var march = error == null ? Launch(player, node!, req.MarchType, troops, req.HeroIds, 0, out error) : null;
+            if (march == null) return Refuse(error!);
+            _ = PushMarchesAsync(hub, player);
+            return Results.Ok(new GenericResponse { Success = true, Message = $"March dispatched to {node!.Name} ({march.UnitCount:N0} troops, {march.TotalDurationSeconds:N0}s)." });
+        });
+
+        // Scouts march to the city; the report is written when they arrive (PvpScoutReport push).
+        routes.MapPost("/api/world/scout-city", (HttpContext ctx, ScoutCityRequest req) =>
+        {
+            var player = ctx.SessionPlayer();
+            var node = store.FindNode(req.TargetNodeId);
+            if (node == null || node.NodeType != WorldNodeType.PlayerCity) return Refuse("Invalid target city.");
+            if (node.OwnerPlayerId == player.Id) return Refuse("You cannot scout your own city!");
+            var march = Launch(player, node, MarchType.Scout, new() { [TroopType.Scout] = req.ScoutCount }, null, 0, out var error);
+            if (march == null) return Refuse(error!);
+            _ = PushMarchesAsync(hub, player);
+            return Results.Ok(new GenericResponse { Success = true, Message = $"{req.ScoutCount:N0} Scouts dispatched to {node.Name}." });
+        });
+
+        routes.MapGet("/api/world/scout-reports", (HttpContext ctx) =>
+            Results.Ok(ctx.SessionPlayer().Read(p => p.PvpScoutReports.ToList())));
+
+        // A rally gathers for its preparation time, then marches as one army.
+        routes.MapPost("/api/world/rally/create", (HttpContext ctx, CreateRallyRequest req) =>
+        {
+            var player = ctx.SessionPlayer();
+            var node = store.FindNode(req.TargetNodeId);
+            if (node == null) return Refuse("That target is no longer on the map.");
+            if (node.OwnerPlayerId == player.Id) return Refuse("You cannot launch a rally against your own city!");
+            var troops = req.TroopBreakdown is { Count: > 0 } ? req.TroopBreakdown : new() { [req.TroopType] = req.UnitCount };
+            var march = Launch(player, node, MarchType.Rally, troops, null, Math.Max(0, req.PreparationSeconds), out var error);
+            if (march == null) return Refuse(error!);
+            _ = PushMarchesAsync(hub, player);
+            return Results.Ok(new GenericResponse { Success = true, Message = $"Rally on {node.Name} gathering: it marches in {req.PreparationSeconds}s." });
+        });
+
+        routes.MapGet("/api/world/rallies", (HttpContext ctx) => Results.Ok(ctx.SessionPlayer().Read(p =>
+        {
+            p.Settle();
+            return p.State.ActiveRallies.ToList();
+        })));
+
+        // The admin console's "complete marches": every march of the player ends now, home included.
+        routes.MapPost("/api/game/admin/complete-marches", async (HttpContext ctx) =>
+        {
+            var player = ctx.SessionPlayer();
+            int ended = player.Read(p => p.State.ActiveMarches.Count);
+            player.Update(p =>
+            {
+                for (int step = 0; step < 4 && p.State.ActiveMarches.Count > 0; step++)
+                    SettleMarches(p, DateTime.UtcNow, DateTime.UtcNow);
+            });
+            await DeliverAsync(hub, player);
+            await hub.PushStateAsync(player);
+            return Results.Ok(new GenericResponse { Success = true, Message = $"{ended} march(es) completed." });
+        });
 
         return app;
+    }
+
+    private static IResult Refuse(string message) =>
+        Results.Json(new GenericResponse { Success = false, Message = message }, statusCode: 400);
+
+    /// <summary>
+    /// Checks and sends a march from the player's city to the node: troops held, the castle's
+    /// march capacity (plus the chosen heroes' bonus), a reachable destination. A rally waits
+    /// <paramref name="prepSeconds"/> before it sets out. Returns null with the reason otherwise.
+    /// </summary>
+    public static MarchDto? Launch(Player player, WorldNodeDto node, MarchType type, Dictionary<TroopType, int> troops,
+        List<string>? heroIds, int prepSeconds, out string? error, long battleSeed = 0)
+    {
+        var sent = troops.Where(kv => kv.Value > 0).ToDictionary(kv => kv.Key, kv => kv.Value);
+        int total = sent.Values.Sum();
+        MarchDto? launched = null;
+        string? refusal = null;
+        player.Update(p =>
+        {
+            p.Settle();
+            var state = p.State;
+            int castleLevel = state.Buildings.Where(b => b.Type == BuildingType.Castle).Select(b => b.Level).DefaultIfEmpty(1).Max();
+            int capacity = GameConstants.GetMaxMarchCapacity(castleLevel) + HeroStatCalculator.CalculateMarchCapacityBonus(HeroStatsOf(p, heroIds));
+            var short_ = sent.FirstOrDefault(kv => TroopsOf(state, kv.Key) < kv.Value);
+            if (total <= 0) refusal = "A march needs at least one troop.";
+            else if (short_.Value > 0) refusal = $"Not enough {GameConstants.GetTroopDisplayName(short_.Key)} available in city!";
+            else if (type != MarchType.Scout && total > capacity) refusal = $"Your Castle (Level {castleLevel}) can only deploy up to {capacity:N0} troops per march.";
+            else if (WorldMapGenerator.IsMarchDestinationBlocked(node.WorldX, node.WorldY, out var blocked)) refusal = blocked;
+            if (refusal != null) return;
+
+            foreach (var (troop, count) in sent) AddTroops(state, troop, -count);
+            var (path, length, bridge) = WorldMapGenerator.FindMarchPath(state.City.WorldX, state.City.WorldY, node.WorldX, node.WorldY);
+            var now = DateTime.UtcNow;
+            float seconds = length / GameConstants.BaseMarchSpeed;
+            var march = new MarchDto
+            {
+                Id = Interlocked.Increment(ref _nextMarchId),
+                PlayerId = p.Id,
+                PlayerName = p.Username,
+                TargetId = node.Id,
+                TargetType = node.NodeType.ToString(),
+                TargetName = node.CampDisplayName ?? node.Name,
+                StartX = state.City.WorldX,
+                StartY = state.City.WorldY,
+                TargetX = node.WorldX,
+                TargetY = node.WorldY,
+                CurrentX = state.City.WorldX,
+                CurrentY = state.City.WorldY,
+                CommanderName = state.Commander.Name,
+                TroopType = sent.OrderByDescending(kv => kv.Value).First().Key,
+                UnitCount = total,
+                TroopBreakdown = sent,
+                MarchType = type,
+                State = prepSeconds > 0 ? MarchState.RallyPrep : MarchState.MarchingToTarget,
+                TotalDurationSeconds = seconds,
+                ArrivesUtc = now.AddSeconds(prepSeconds + seconds),
+                IsPlayerMarch = true,
+                Heroes = (heroIds ?? new()).Select(id => new MarchHeroSnapshot { HeroDefId = id }).ToList(),
+                Waypoints = path,
+                CrossingBridgeName = bridge,
+            };
+            if (prepSeconds > 0)
+            {
+                march.RallyId = march.Id;
+                state.ActiveRallies.Add(new RallyDto
+                {
+                    Id = march.Id,
+                    CreatorId = p.Id,
+                    CreatorName = p.Username,
+                    TargetNodeId = node.Id,
+                    TargetName = march.TargetName,
+                    TargetX = node.WorldX,
+                    TargetY = node.WorldY,
+                    DepartureTime = now.AddSeconds(prepSeconds),
+                    TotalTroops = total,
+                    State = RallyState.Preparing,
+                    Members = { new RallyMemberDto { PlayerId = p.Id, PlayerName = p.Username, CommanderName = march.CommanderName, TroopType = march.TroopType, UnitCount = total } },
+                });
+            }
+            state.ActiveMarches.Add(march);
+            p.MarchCargo[march.Id] = new MarchCargo { BattleSeed = battleSeed };
+            launched = march;
+        });
+        error = refusal;
+        return launched;
+    }
+
+    /// <summary>
+    /// Moves every march of the player to <paramref name="now"/>: a rally sets out, a march that
+    /// reached its target acts there and turns home, a march home unloads. With
+    /// <paramref name="endNow"/> each march's present leg ends at that time (the admin console).
+    /// </summary>
+    public static void SettleMarches(Player player, DateTime now, DateTime? endNow)
+    {
+        var state = player.State;
+        bool changed = false;
+        foreach (var march in state.ActiveMarches.ToList())
+        {
+            if (endNow.HasValue) march.ArrivesUtc = endNow;
+            while (state.ActiveMarches.Contains(march) && march.ArrivesUtc <= now)
+            {
+                var at = march.ArrivesUtc!.Value;
+                changed = true;
+                switch (march.State)
+                {
+                    case MarchState.RallyPrep:
+                        march.State = MarchState.MarchingToTarget;
+                        march.ArrivesUtc = at.AddSeconds(march.TotalDurationSeconds);
+                        var rally = state.ActiveRallies.FirstOrDefault(r => r.Id == march.RallyId);
+                        if (rally != null) rally.State = RallyState.Marching;
+                        break;
+                    case MarchState.MarchingToTarget:
+                        Arrive(player, march, at);
+                        break;
+                    case MarchState.Gathering:
+                        EndGathering(player, march, at);
+                        break;
+                    default:
+                        ComeHome(player, march);
+                        break;
+                }
+                if (endNow.HasValue && state.ActiveMarches.Contains(march)) march.ArrivesUtc = endNow;
+            }
+            if (!state.ActiveMarches.Contains(march)) continue;
+            float left = (float)Math.Max(0, (march.ArrivesUtc!.Value - now).TotalSeconds);
+            march.SecondsRemaining = left;
+            float done = march.TotalDurationSeconds > 0 ? Math.Clamp(1f - left / march.TotalDurationSeconds, 0f, 1f) : 1f;
+            (float fromX, float fromY, float toX, float toY) = march.State == MarchState.ReturningHome
+                ? (march.TargetX, march.TargetY, march.StartX, march.StartY)
+                : (march.StartX, march.StartY, march.TargetX, march.TargetY);
+            if (march.State == MarchState.MarchingToTarget || march.State == MarchState.ReturningHome)
+                (march.CurrentX, march.CurrentY) = (fromX + (toX - fromX) * done, fromY + (toY - fromY) * done);
+        }
+        if (changed) player.WorldPushes.Add(("WorldMarchesUpdate", JsonSerializer.Serialize(state.ActiveMarches, JsonSerializerOptions.Web)));
+    }
+
+    /// <summary>The march acts at its target: gathers a field, fights a camp, scouts a city; anything else turns home.</summary>
+    private static void Arrive(Player player, MarchDto march, DateTime at)
+    {
+        var store = PlayerStore.Current;
+        var node = store?.FindNode(march.TargetId);
+        if (node != null && march.MarchType == MarchType.Gather && node.NodeType == WorldNodeType.ResourceNode)
+        {
+            double load = Math.Min(node.CurrentResources, march.UnitCount * GatherLoadPerTroop);
+            march.State = MarchState.Gathering;
+            march.GatheredResources = load;
+            march.ArrivesUtc = at.AddSeconds(load / (march.UnitCount * GatherPerTroopPerSecond));
+            lock (node)
+            {
+                node.OccupyingPlayerIds.Add(player.Id);
+                node.OccupyingPlayerNames.Add(player.Username);
+                node.DefendingArmyCount += march.UnitCount;
+            }
+            return;
+        }
+        if (node != null && (march.MarchType == MarchType.Attack || march.MarchType == MarchType.Rally) && CampRoutes.IsCamp(node))
+            CampRoutes.FightCamp(store!, player, march, node, at);
+        else if (march.MarchType == MarchType.Scout && node?.OwnerPlayerId is int defenderId && store!.FindById(defenderId) is Player defender)
+            ScoutCity(player, defender, march, at);
+        TurnHome(player, march, at);
+    }
+
+    private static void EndGathering(Player player, MarchDto march, DateTime at)
+    {
+        var node = PlayerStore.Current?.FindNode(march.TargetId);
+        if (node != null)
+        {
+            lock (node)
+            {
+                march.GatheredResources = Math.Min(march.GatheredResources, node.CurrentResources);
+                node.CurrentResources -= march.GatheredResources;
+                node.OccupyingPlayerIds.Remove(player.Id);
+                node.OccupyingPlayerNames.Remove(player.Username);
+                node.DefendingArmyCount = Math.Max(0, node.DefendingArmyCount - march.UnitCount);
+            }
+            AddResource(player.MarchCargo[march.Id].Loot, node.ResourceType, march.GatheredResources);
+            _ = PlayerStore.Current!.Hub.SendToAllAsync("ResourceNodeTick",
+                JsonSerializer.Serialize(new { nodeId = node.Id, currentResources = node.CurrentResources }, JsonSerializerOptions.Web));
+        }
+        TurnHome(player, march, at);
+    }
+
+    /// <summary>The march sets out home with what survived; with nobody left it ends where it stands.</summary>
+    public static void TurnHome(Player player, MarchDto march, DateTime at)
+    {
+        player.State.ActiveRallies.RemoveAll(r => r.Id == march.RallyId);
+        if (march.UnitCount <= 0)
+        {
+            player.State.ActiveMarches.Remove(march);
+            player.MarchCargo.Remove(march.Id);
+            return;
+        }
+        march.State = MarchState.ReturningHome;
+        march.ArrivesUtc = at.AddSeconds(march.TotalDurationSeconds);
+        march.Waypoints = WorldMapGenerator.FindMarchPath(march.TargetX, march.TargetY, march.StartX, march.StartY).Waypoints;
+    }
+
+    /// <summary>Home: the troops rejoin the city, the loot goes into its stores, and the client hears MarchReturned.</summary>
+    private static void ComeHome(Player player, MarchDto march)
+    {
+        var state = player.State;
+        state.ActiveMarches.Remove(march);
+        foreach (var (troop, count) in march.TroopBreakdown ?? new()) AddTroops(state, troop, count);
+        if (player.MarchCargo.Remove(march.Id, out var cargo))
+        {
+            state.Resources.Food += cargo.Loot.Food;
+            state.Resources.Wood += cargo.Loot.Wood;
+            state.Resources.Stone += cargo.Loot.Stone;
+            state.Resources.Iron += cargo.Loot.Iron;
+            state.Resources.Diamonds += cargo.Loot.Diamonds;
+        }
+        player.WorldPushes.Add(("MarchReturned", JsonSerializer.Serialize(new MarchReturnedMessage(
+            march.Id, march.UnitCount, state.AvailableTroops, march.GatheredResources), JsonSerializerOptions.Web)));
+    }
+
+    private sealed record MarchReturnedMessage(int MarchId, int SurvivingTroops, int TotalTroops, double GatheredResources);
+
+    /// <summary>
+    /// Scouts against the defender's scouts at home: strength is scouts times the scout level's
+    /// multiplier (at least 5 for the defender); the chance is 50% at even strength, +20 points
+    /// per ratio unit above 1, linear below it, held within 5%..95% (the client's picker shows the
+    /// same). Exact troop counts above twice the defender's strength; a failed try loses every scout.
+    /// </summary>
+    public static void ScoutCity(Player player, Player defender, MarchDto march, DateTime at)
+    {
+        int sent = march.UnitCount;
+        var (home, defenderLevel, defenderName, cityName, troops, resources) = defender.Read(d => (
+            d.State.ScoutsCount, d.State.ScoutLevel, d.Username, d.State.City.Name,
+            d.State.TroopCounts.Where(kv => kv.Value > 0 && kv.Key != (int)TroopType.Scout).ToList(),
+            (d.State.Resources.Food, d.State.Resources.Wood, d.State.Resources.Stone, d.State.Resources.Iron, d.State.Resources.Diamonds)));
+        double attackerStrength = sent * GameConstants.GetScoutLevelMultiplier(player.State.ScoutLevel);
+        double defenderStrength = Math.Max(5.0, home * GameConstants.GetScoutLevelMultiplier(defenderLevel));
+        double ratio = attackerStrength / defenderStrength;
+        double chance = Math.Clamp(ratio >= 1.0 ? 0.5 + 0.2 * (ratio - 1.0) : 0.5 * ratio, 0.05, 0.95);
+        long seed = march.Id * 7919L + at.Ticks;
+        double roll = CombatEngine.CreateDeterministicRng(seed).NextDouble();
+        bool success = roll < chance;
+        bool exact = success && ratio > 2.0;
+        var report = new PvpScoutReportDto
+        {
+            Id = Interlocked.Increment(ref _nextScoutReportId),
+            AttackerPlayerId = player.Id,
+            AttackerName = player.Username,
+            DefenderPlayerId = defender.Id,
+            DefenderName = defenderName,
+            TargetNodeId = march.TargetId,
+            TargetCityName = cityName,
+            Success = success,
+            IsExactTroopIntel = exact,
+            ScoutsSent = sent,
+            ScoutsLost = success ? 0 : sent,
+            ScoutsSurvived = success ? sent : 0,
+            AttackerScoutLevel = player.State.ScoutLevel,
+            DefenderHomeScouts = home,
+            DefenderScoutLevel = defenderLevel,
+            AttackerStrength = attackerStrength,
+            DefenderStrength = defenderStrength,
+            StrengthRatio = ratio,
+            SuccessChance = chance,
+            RollValue = roll,
+            RollSeed = seed,
+            CreatedAt = at,
+            SummaryMessage = success
+                ? $"Your scouts returned from {cityName} with {(exact ? "exact" : "estimated")} intel."
+                : $"Your scouts were caught at {cityName}; all {sent} were lost.",
+        };
+        if (success)
+        {
+            (report.Food, report.Wood, report.Stone, report.Iron, report.Diamonds) = resources;
+            double spread = exact ? 1.0 : 0.75;
+            report.Troops = troops.Select(kv => new PvpScoutTroopIntelDto
+            {
+                TroopType = (TroopType)kv.Key,
+                TroopName = GameConstants.GetTroopDisplayName((TroopType)kv.Key),
+                IsExact = exact,
+                MinCount = (int)(kv.Value * spread),
+                MaxCount = (int)Math.Ceiling(kv.Value / spread),
+                ExactCount = exact ? kv.Value : null,
+            }).ToList();
+        }
+        march.UnitCount = report.ScoutsSurvived;
+        if (march.TroopBreakdown != null) march.TroopBreakdown[TroopType.Scout] = report.ScoutsSurvived;
+        player.PvpScoutReports.Insert(0, report);
+        player.WorldPushes.Add(("PvpScoutReport", JsonSerializer.Serialize(report, JsonSerializerOptions.Web)));
+        var notice = new PvpScoutNoticeDto
+        {
+            ReportId = report.Id,
+            AttackerName = player.Username,
+            ScoutsSent = sent,
+            DefenderWonRoll = !success,
+            Message = success ? $"{player.Username} scouted your city." : $"Your city caught {sent} scouts sent by {player.Username}.",
+        };
+        _ = PlayerStore.Current!.Hub.SendAsync(defender.Id, "PvpScoutNotice", JsonSerializer.Serialize(notice, JsonSerializerOptions.Web));
+    }
+
+    /// <summary>Stamina points regained since the last settle: one every <see cref="StaminaRegenInterval"/> up to the maximum.</summary>
+    private static void SettleStamina(Player player, DateTime now)
+    {
+        var stamina = player.Stamina;
+        var next = stamina.NextRegenAt;
+        int current = stamina.Current;
+        while (current < stamina.Max && next.HasValue && next.Value <= now)
+        {
+            current++;
+            next = next.Value + StaminaRegenInterval;
+        }
+        SetStamina(player, current, current < stamina.Max ? next ?? now + StaminaRegenInterval : null);
+    }
+
+    /// <summary>Adds (or with a negative amount spends) stamina; spending from full starts the regen clock.</summary>
+    public static void ChangeStamina(Player player, int amount, DateTime now)
+    {
+        var stamina = player.Stamina;
+        int current = Math.Max(0, stamina.Current + amount);
+        SetStamina(player, current, current >= stamina.Max ? null : stamina.NextRegenAt ?? now + StaminaRegenInterval);
+    }
+
+    private static void SetStamina(Player player, int current, DateTime? next)
+    {
+        player.Stamina = player.Stamina with
+        {
+            Current = current,
+            NextRegenAt = next,
+            NextPointUtc = next,
+            FullUtc = next?.Add(StaminaRegenInterval * Math.Max(0, player.Stamina.Max - current - 1)),
+        };
+    }
+
+    /// <summary>The stats of the player's own heroes among <paramref name="heroIds"/>, at their level and stars.</summary>
+    public static List<HeroStats> HeroStatsOf(Player player, IEnumerable<string>? heroIds) =>
+        (heroIds ?? Enumerable.Empty<string>())
+            .Select(id => player.Heroes.OwnedHeroes.FirstOrDefault(h => string.Equals(h.Id, id, StringComparison.OrdinalIgnoreCase)))
+            .Where(h => h != null && HeroDefinitionLoader.GetHero(h.Id) != null)
+            .Select(h => HeroStatCalculator.CalculateStats(HeroDefinitionLoader.GetHero(h!.Id).BaseStats, HeroDefinitionLoader.GetHero(h.Id).Rarity, h.Level, h.Stars))
+            .ToList();
+
+    /// <summary>Troops of one type in the city, as the client reads them (KnightsCount ... ScoutsCount).</summary>
+    public static int TroopsOf(GameStateDto state, TroopType troop) => troop switch
+    {
+        TroopType.Knights => state.KnightsCount,
+        TroopType.Spearmen => state.SpearmenCount,
+        TroopType.Cavalry => state.CavalryCount,
+        TroopType.Bowmen => state.BowmenCount,
+        TroopType.Mages => state.MagesCount,
+        TroopType.Scout => state.ScoutsCount,
+        _ => 0,
+    };
+
+    /// <summary>Changes a troop count in the city: the per-type field, TroopCounts and (for fighting troops) AvailableTroops.</summary>
+    public static void AddTroops(GameStateDto state, TroopType troop, int delta)
+    {
+        int count = Math.Max(0, TroopsOf(state, troop) + delta);
+        switch (troop)
+        {
+            case TroopType.Knights: state.KnightsCount = count; break;
+            case TroopType.Spearmen: state.SpearmenCount = count; break;
+            case TroopType.Cavalry: state.CavalryCount = count; break;
+            case TroopType.Bowmen: state.BowmenCount = count; break;
+            case TroopType.Mages: state.MagesCount = count; break;
+            case TroopType.Scout: state.ScoutsCount = count; break;
+            default: return;
+        }
+        state.TroopCounts[(int)troop] = count;
+        if (troop != TroopType.Scout) state.AvailableTroops = Math.Max(0, state.AvailableTroops + delta);
+    }
+
+    public static void AddResource(ResourcesDto resources, ResourceType type, double amount)
+    {
+        switch (type)
+        {
+            case ResourceType.Food: resources.Food += amount; break;
+            case ResourceType.Wood: resources.Wood += amount; break;
+            case ResourceType.Stone: resources.Stone += amount; break;
+            case ResourceType.Iron: resources.Iron += amount; break;
+            case ResourceType.Diamonds: resources.Diamonds += amount; break;
+        }
+    }
+
+    private static Task PushMarchesAsync(WsHub hub, Player player) =>
+        hub.SendAsync(player.Id, "WorldMarchesUpdate", player.Read(p => JsonSerializer.Serialize(p.State.ActiveMarches, JsonSerializerOptions.Web)));
+
+    /// <summary>The world clock: settles every player with marches or stamina under way and sends what the settle wrote.</summary>
+    private static async Task TickAsync(PlayerStore store, WsHub hub)
+    {
+        foreach (var player in store.Players)
+        {
+            try
+            {
+                if (player.Read(p => p.State.ActiveMarches.Count) > 0) player.Settle();
+                await DeliverAsync(hub, player);
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine($"[WorldRoutes] clock: {ex}");
+            }
+        }
+        await CampRoutes.RespawnAsync(store, hub);
+    }
+
+    /// <summary>Sends the player's waiting world pushes and records the camp battles it fought.</summary>
+    private static async Task DeliverAsync(WsHub hub, Player player)
+    {
+        var (pushes, reports) = player.Read(p =>
+        {
+            var taken = (p.WorldPushes.ToList(), p.PendingCampReports.ToList());
+            p.WorldPushes.Clear();
+            p.PendingCampReports.Clear();
+            return taken;
+        });
+        foreach (var report in reports) await ReportRoutes.RecordAsync(player, hub, report);
+        foreach (var (action, payload) in pushes)
+        {
+            await hub.SendAsync(player.Id, action, payload);
+            if (action == "MarchReturned") await hub.PushStateAsync(player);
+        }
     }
 }

@@ -1,0 +1,109 @@
+using Godot;
+using Kingdom.GameServer;
+using Kingdom.Shared;
+using Xunit;
+
+namespace Kingdom.Tests.Client;
+
+/// <summary>The world map: nodes and zones, stamina, marches and their pushes, camps, scouting and rallies, through the real client.</summary>
+[Collection(ClientCollection.Name)]
+public sealed class WorldTests
+{
+    [Fact]
+    public void The_world_map_shows_the_servers_nodes()
+    {
+        using var s = new ClientSession();
+        s.StartClient();
+        s.LogInToGame("erin");
+
+        OpenWorldMap(s);
+
+        var shown = NodeButtons(s).Select(b => b.NodeData.Id).ToHashSet();
+        Assert.All(s.Store.StandingWildNodes(), n => Assert.Contains(n.Id, shown));
+        Assert.True(s.FindButton("Return to City") != null);
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void Stamina_shows_on_the_hud_and_a_ration_pack_refills_it_while_gems_are_refused_without_gems()
+    {
+        using var s = new ClientSession();
+        s.Store.GetOrCreate("fay", "pw1").Update(p =>
+        {
+            p.Stamina = p.Stamina with { Current = 30 };
+            p.RationPacks = 1;
+        });
+        s.StartClient();
+        s.LogInToGame("fay");
+        s.RunUntil(() => s.ShowsText("⚡ 31/100") || s.ShowsText("⚡ 30/100"), "the server's stamina on the HUD");
+
+        ClientSession.Press(s.All<Button>().First(b => b.Name == "StaminaRefillBtn"));
+        s.PressButton("Ration Pack");
+        s.RunUntil(() => s.ShowsText("Stamina refilled (+50)!"), "the refill's message");
+        Assert.InRange(s.Store.Find("fay")!.Stamina.Current, 80, 81);
+        Assert.Equal(0, s.Store.Find("fay")!.RationPacks);
+
+        s.PressButton("Ration Pack");
+        s.RunUntil(() => s.ShowsText("You have no Ration Packs"), "the refusal without a pack");
+        s.PressButton("50 Gems (+50)");
+        s.PressButton("Confirm 50 Gems");
+        s.RunUntil(() => s.ShowsText("You do not have enough Gems"), "the refusal without gems");
+        Assert.InRange(s.Store.Find("fay")!.Stamina.Current, 80, 81);
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_harvest_march_goes_out_gathers_the_field_and_comes_home_with_its_resources()
+    {
+        using var s = new ClientSession();
+        var field = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.ResourceNode);
+        field.ResourceType = ResourceType.Food;
+        field.CurrentResources = 200;
+        var player = s.Store.GetOrCreate("gus", "pw1");
+        SetUpNear(player, field, knights: 100);
+        s.StartClient();
+        s.LogInToGame("gus");
+        OpenWorldMap(s);
+
+        ClickNode(s, field.Id);
+        s.PressButton("Send All / Fill Max");
+        s.PressButton("Harvest");
+
+        s.RunUntil(() => player.Read(p => p.State.ActiveMarches.Count) == 1, "the march on the server");
+        s.RunUntil(() => s.ShowsText("Harvesting (100)"), "the march gathering on the map");
+        s.RunUntil(() => player.Read(p => p.State.ActiveMarches.Count) == 0, "the march home");
+        s.RunUntil(() => FoodShown(s) >= 200, "the gathered food in the city");
+        Assert.Equal(0, field.CurrentResources);
+        Assert.Equal(100, player.Read(p => p.State.KnightsCount));
+        s.AssertNoCallbackErrors();
+    }
+
+    private static void SetUpNear(Player player, WorldNodeDto node, int knights)
+    {
+        player.Update(p =>
+        {
+            WorldRoutes.AddTroops(p.State, TroopType.Knights, knights - p.State.KnightsCount);
+            (p.State.City.WorldX, p.State.City.WorldY) = (node.WorldX + 120, node.WorldY);
+            (p.CityNode.WorldX, p.CityNode.WorldY) = (node.WorldX + 120, node.WorldY);
+        });
+    }
+
+    private static double FoodShown(ClientSession s) =>
+        double.TryParse(s.FoodLabel.TooltipText.Replace("Food: ", "").Replace(",", ""), out var food) ? food : -1;
+
+    private static void OpenWorldMap(ClientSession s)
+    {
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/SwitchViewButton"));
+        s.RunUntil(() => NodeButtons(s).Any(b => s.Store.StandingWildNodes().Any(n => n.Id == b.NodeData.Id)), "the server's nodes on the map");
+    }
+
+    private static List<WorldNodeButton> NodeButtons(ClientSession s) =>
+        s.All<WorldNodeButton>().Where(b => b.NodeData != null && !b.IsQueuedForDeletion()).ToList();
+
+    private static void ClickNode(ClientSession s, int nodeId)
+    {
+        WorldNodeButton? button = null;
+        s.RunUntil(() => (button = NodeButtons(s).FirstOrDefault(b => b.NodeData.Id == nodeId)) != null, $"node {nodeId} on the map");
+        ClientSession.Press(button!.GetNode<Button>("HitArea"));
+    }
+}
