@@ -31,7 +31,7 @@ public static class ClientHostApp
         Directory.CreateDirectory(ProjectSettings.UserDataRoot);
         OS.SetCmdlineArgs(new[] { "--" }.Concat(userArgs).ToArray());
 
-        ResourceLoader.RegisterScene("res://main.tscn", () => new GameLoopManager { Name = "Main" });
+        ResourceLoader.RegisterScene("res://main.tscn", MainScene);
         Register<RosterPanel>("res://RosterPanel.tscn");
         Register<HeroDetailPanel>("res://HeroDetailPanel.tscn");
         Register<WallDefensePanel>("res://WallDefensePanel.tscn");
@@ -63,6 +63,20 @@ public static class ClientHostApp
             double spare = TargetFrameSeconds - (clock.Elapsed.TotalSeconds - now);
             if (spare > 0) Thread.Sleep(TimeSpan.FromSeconds(spare));
         }
+    }
+
+    /// <summary>
+    /// The main scene's root with the panels the scene holds hidden at start; the code toggles or
+    /// only closes them, and every other node of the scene is made when the code first asks for it.
+    /// </summary>
+    private static Node MainScene()
+    {
+        var main = new GameLoopManager { Name = "Main" };
+        var canvas = new CanvasLayer { Name = "CanvasLayer" };
+        main.AddChild(canvas);
+        foreach (var panel in new[] { "CityDefensesPanel", "GameGuidePanel", "UpgradePanel", "MoveConfirmPanel", "BattleReportPanel" })
+            canvas.AddChild(new Panel { Name = panel, Visible = false });
+        return main;
     }
 
     private static void Register<T>(string path) where T : Node, new()

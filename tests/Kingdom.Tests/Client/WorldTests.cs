@@ -63,6 +63,7 @@ public sealed class WorldTests
         SetUpNear(player, field, knights: 100);
         s.StartClient();
         s.LogInToGame("gus");
+        s.RunUntil(() => s.Main.GetAvailableTroopCount(TroopType.Knights) == 100, "the server's troops in the client");
         OpenWorldMap(s);
 
         ClickNode(s, field.Id);
