@@ -79,11 +79,40 @@ public sealed class WorldTests
         s.AssertNoCallbackErrors();
     }
 
-    private static void SetUpNear(Player player, WorldNodeDto node, int knights)
+    [Fact]
+    public void A_camp_attack_from_the_planner_spends_stamina_beats_the_camp_clears_it_and_brings_its_rewards_home()
+    {
+        using var s = new ClientSession();
+        var camp = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.MonsterCamp && n.Level == 1);
+        var player = s.Store.GetOrCreate("hal", "pw1");
+        SetUpNear(player, camp, spearmen: 250);
+        s.StartClient();
+        s.LogInToGame("hal");
+        s.RunUntil(() => s.Main.GetAvailableTroopCount(TroopType.Spearmen) == 250, "the server's troops in the client");
+        OpenWorldMap(s);
+
+        ClickNode(s, camp.Id);
+        s.PressButton("Prepare Attack");
+        s.PressButton("Send All / Fill Max");
+        s.PressButton("Dispatch March");
+
+        s.RunUntil(() => player.Read(p => p.State.ActiveMarches.Count) == 1, "the march on the server");
+        Assert.Equal(90, player.Stamina.Current);
+        s.RunUntil(() => player.Read(p => p.BattleReports.Count) == 1, "the camp battle's report");
+        Assert.Equal(Kingdom.Shared.Camps.BattleOutcome.Victory, player.Read(p => p.BattleReports[0].Report.Outcome));
+        s.RunUntil(() => NodeButtons(s).All(b => b.NodeData.Id != camp.Id), "the cleared camp gone from the map");
+        s.RunUntil(() => player.Read(p => p.State.ActiveMarches.Count) == 0, "the march home");
+        s.RunUntil(() => FoodShown(s) >= camp.RewardFood, "the camp's food in the city");
+        s.RunUntil(() => s.FindButton("View") != null, "the camp-return toast offering the report");
+        s.AssertNoCallbackErrors();
+    }
+
+    private static void SetUpNear(Player player, WorldNodeDto node, int knights = 0, int spearmen = 0)
     {
         player.Update(p =>
         {
             WorldRoutes.AddTroops(p.State, TroopType.Knights, knights - p.State.KnightsCount);
+            WorldRoutes.AddTroops(p.State, TroopType.Spearmen, spearmen);
             (p.State.City.WorldX, p.State.City.WorldY) = (node.WorldX + 120, node.WorldY);
             (p.CityNode.WorldX, p.CityNode.WorldY) = (node.WorldX + 120, node.WorldY);
         });
