@@ -92,7 +92,7 @@ public static class CampRoutes
                 else return null;
                 return p.Stamina;
             });
-            if (stamina == null) return NotEnoughStamina(player);
+            if (stamina == null) return NotEnoughStamina(player, cost);
             return Results.Ok(new { success = true, errorCode = "", message = $"Scouts report on {camp.CampDisplayName} Lv.{camp.CampLevel}.", current = stamina.Current, preview = Preview(camp, stamina) });
         });
 
@@ -108,7 +108,7 @@ public static class CampRoutes
                     p.Settle();
                     return p.Stamina.Current;
                 }) < cost)
-                return NotEnoughStamina(player);
+                return NotEnoughStamina(player, cost);
             var march = WorldRoutes.Launch(player, camp, MarchType.Attack, req.TroopBreakdown ?? new(), req.HeroIds, 0, out var error,
                 BitConverter.ToInt64(req.RequestId.ToByteArray(), 0));
             if (march == null)
@@ -133,8 +133,11 @@ public static class CampRoutes
     private static IResult CampGone() =>
         Results.Json(new { success = false, errorCode = "camp_gone", message = "This camp has been cleared." }, statusCode: 410);
 
-    private static IResult NotEnoughStamina(Player player) =>
-        Results.Json(new { success = false, errorCode = "NOT_ENOUGH_STAMINA", message = "Not enough stamina.", current = player.Read(p => p.Stamina.Current) }, statusCode: 400);
+    private static IResult NotEnoughStamina(Player player, int cost)
+    {
+        int current = player.Read(p => p.Stamina.Current);
+        return Results.Json(new { success = false, errorCode = "NOT_ENOUGH_STAMINA", message = $"Not enough Stamina: this costs {cost}, you have {current}.", current }, statusCode: 400);
+    }
 
     /// <summary>The camp as the planner shows it: its enemies, power, rewards and stamina cost.</summary>
     private static CampPreviewDto Preview(WorldNodeDto camp, StaminaDto stamina)
@@ -147,7 +150,7 @@ public static class CampRoutes
         return new CampPreviewDto(
             camp.CampTypeId ?? string.Empty, camp.CampDisplayName ?? camp.Name, camp.Name, level, enemies,
             power, CampRules.RecommendedPower(definition, level), (power * 0.9, power * 1.1),
-            definition?.VoidAuraLevel ?? 0, string.Empty,
+            definition?.VoidAuraLevel ?? 0, definition?.RallyOnly == true ? "Rally Only: this camp can only be attacked by a rally." : string.Empty,
             new List<RewardOptionDto> { new("Resources", "100%") },
             FirstClearAvailable: true,
             StaminaCost: definition?.Stamina.AttackCost ?? stamina.AttackCost,

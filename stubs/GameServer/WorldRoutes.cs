@@ -333,6 +333,8 @@ public static class WorldRoutes
             CampRoutes.FightCamp(store!, player, march, node, at);
         else if (march.MarchType == MarchType.Scout && node?.OwnerPlayerId is int defenderId && store!.FindById(defenderId) is Player defender)
             ScoutCity(player, defender, march, at);
+        else if (march.MarchType is MarchType.Attack or MarchType.Rally && node?.OwnerPlayerId is int ownerId && store!.FindById(ownerId) is Player owner)
+            AttackCity(player, owner, march, at);
         TurnHome(player, march, at);
     }
 
@@ -390,6 +392,77 @@ public static class WorldRoutes
     }
 
     private sealed record MarchReturnedMessage(int MarchId, int SurvivingTroops, int TotalTroops, double GatheredResources);
+
+    /// <summary>
+    /// The march fights the troops at home behind the city's defenses
+    /// (CombatEngine.ResolveCityDefenseBattle). Both sides lose what the battle took; a win
+    /// carries off <see cref="LootShare"/> of each of the city's resources. The attacker hears
+    /// BattleFinished, the defender gets its new state.
+    /// </summary>
+    public static void AttackCity(Player player, Player defender, MarchDto march, DateTime at)
+    {
+        var attacker = new CombatArmy
+        {
+            CommanderName = march.CommanderName,
+            TroopType = march.TroopType,
+            UnitCount = march.UnitCount,
+            PhysicalAttack = player.State.Commander.PhysicalAttack,
+            MagicAttack = player.State.Commander.MagicAttack,
+            Defense = player.State.Commander.Defense,
+            TroopBreakdown = new Dictionary<TroopType, int>(march.TroopBreakdown ?? new()),
+            AssignedHeroStats = HeroStatsOf(player, march.Heroes.Select(h => h.HeroDefId)),
+        };
+        var loot = new ResourcesDto();
+        CombatResult result = null!;
+        string cityName = string.Empty;
+        defender.Update(d =>
+        {
+            var home = new[] { TroopType.Knights, TroopType.Spearmen, TroopType.Cavalry, TroopType.Bowmen, TroopType.Mages }
+                .Where(t => TroopsOf(d.State, t) > 0).ToDictionary(t => t, t => TroopsOf(d.State, t));
+            var garrison = new CombatArmy
+            {
+                CommanderName = d.State.Commander.Name,
+                TroopType = home.OrderByDescending(kv => kv.Value).Select(kv => kv.Key).FirstOrDefault(),
+                UnitCount = home.Values.Sum(),
+                PhysicalAttack = d.State.Commander.PhysicalAttack,
+                MagicAttack = d.State.Commander.MagicAttack,
+                Defense = d.State.Commander.Defense,
+                TroopBreakdown = home,
+            };
+            result = CombatEngine.ResolveCityDefenseBattle(attacker, garrison, d.State.Defenses, CombatEngine.CreateDeterministicRng(march.Id * 7919L + at.Ticks));
+            var survivors = CombatEngine.CalculateSurvivingBreakdown(home, Math.Max(0, garrison.UnitCount - result.DefenderLost));
+            foreach (var (troop, count) in home) AddTroops(d.State, troop, survivors.GetValueOrDefault(troop) - count);
+            if (result.AttackerWon)
+            {
+                var stores = d.State.Resources;
+                (loot.Food, loot.Wood, loot.Stone, loot.Iron) = (stores.Food * LootShare, stores.Wood * LootShare, stores.Stone * LootShare, stores.Iron * LootShare);
+                (stores.Food, stores.Wood, stores.Stone, stores.Iron) = (stores.Food - loot.Food, stores.Wood - loot.Wood, stores.Stone - loot.Stone, stores.Iron - loot.Iron);
+            }
+            cityName = d.State.City.Name;
+        });
+        march.TroopBreakdown = result.SurvivingBreakdown.Count > 0 ? result.SurvivingBreakdown : march.TroopBreakdown;
+        march.UnitCount = Math.Max(0, march.UnitCount - result.AttackerLost);
+        if (player.MarchCargo.TryGetValue(march.Id, out var cargo))
+            (cargo.Loot.Food, cargo.Loot.Wood, cargo.Loot.Stone, cargo.Loot.Iron) = (cargo.Loot.Food + loot.Food, cargo.Loot.Wood + loot.Wood, cargo.Loot.Stone + loot.Stone, cargo.Loot.Iron + loot.Iron);
+        var report = new Kingdom.Shared.BattleReportDto
+        {
+            Id = march.Id,
+            TargetName = cityName,
+            Won = result.AttackerWon,
+            PlayerLost = result.AttackerLost,
+            EnemyLost = result.DefenderLost,
+            RewardFood = (int)loot.Food,
+            RewardWood = (int)loot.Wood,
+            RewardStone = (int)loot.Stone,
+            RewardIron = (int)loot.Iron,
+            CreatedAt = at,
+        };
+        player.WorldPushes.Add(("BattleFinished", JsonSerializer.Serialize(report, JsonSerializerOptions.Web)));
+        _ = PlayerStore.Current!.Hub.PushStateAsync(defender);
+    }
+
+    /// <summary>What a won city attack carries off of each of the city's resources.</summary>
+    public const double LootShare = 0.2;
 
     /// <summary>
     /// Scouts against the defender's scouts at home: strength is scouts times the scout level's

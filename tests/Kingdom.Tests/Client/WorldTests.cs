@@ -107,6 +107,93 @@ public sealed class WorldTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void Scouts_sent_from_the_planner_bring_a_report_by_push_and_the_survivors_home()
+    {
+        using var s = new ClientSession();
+        var rival = s.Store.GetOrCreate("ivy", "pw1");
+        var player = s.Store.GetOrCreate("jon", "pw1");
+        SetUpNear(player, rival.CityNode);
+        s.StartClient();
+        s.LogInToGame("jon");
+        s.RunUntil(() => s.Main.ScoutsCount == 10, "the server's scouts in the client");
+        OpenWorldMap(s);
+
+        ClickNode(s, rival.CityNode.Id);
+        s.PressButton("Scout (send Scouts)");
+        s.PressButton("Dispatch Scouts");
+
+        s.RunUntil(() => s.ShowsText("Scout report arrived!") || s.ShowsText("Scout attempt failed"), "the scout report pushed to the planner");
+        var report = Assert.Single(player.Read(p => p.PvpScoutReports));
+        Assert.Equal(rival.Id, report.DefenderPlayerId);
+        s.RunUntil(() => player.Read(p => p.State.ActiveMarches.Count) == 0, "the scouts home");
+        Assert.Equal(report.Success ? 10 : 10 - report.ScoutsSent, player.Read(p => p.State.ScoutsCount));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_rally_on_an_enemy_city_gathers_for_its_preparation_time_then_marches_fights_and_reports_the_battle()
+    {
+        using var s = new ClientSession();
+        var rival = s.Store.GetOrCreate("mia", "pw1");
+        var player = s.Store.GetOrCreate("kim", "pw1");
+        SetUpNear(player, rival.CityNode, spearmen: 250);
+        s.StartClient();
+        s.LogInToGame("kim");
+        s.RunUntil(() => s.Main.GetAvailableTroopCount(TroopType.Spearmen) == 250, "the server's troops in the client");
+        OpenWorldMap(s);
+
+        ClickNode(s, rival.CityNode.Id);
+        s.PressButton("Prepare Attack");
+        s.PressButton("Send All / Fill Max");
+        s.PressButton("Rally (30s)");
+
+        s.RunUntil(() => s.ShowsText("RALLY (250)"), "the rally on the map");
+        var rally = Assert.Single(player.Read(p => p.State.ActiveRallies));
+        Assert.Equal(rival.CityNode.Id, rally.TargetNodeId);
+        Assert.Equal(0, player.Read(p => p.State.SpearmenCount));
+        Assert.Equal(MarchState.RallyPrep, player.Read(p => p.State.ActiveMarches[0].State));
+
+        player.Update(p => p.State.ActiveMarches[0].ArrivesUtc = DateTime.UtcNow);
+        s.RunUntil(() => s.ShowsText("VICTORY!"), "the battle report");
+        Assert.Equal(0, rival.Read(p => p.State.KnightsCount));
+        Assert.Empty(player.Read(p => p.State.ActiveRallies));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void The_server_refuses_a_march_to_a_blocked_target_and_a_camp_attack_without_stamina_and_the_client_shows_why()
+    {
+        using var s = new ClientSession();
+        var field = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.ResourceNode);
+        (field.WorldX, field.WorldY) = (150, 150);
+        var camp = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.MonsterCamp);
+        var player = s.Store.GetOrCreate("lou", "pw1");
+        SetUpNear(player, camp, knights: 100, spearmen: 100);
+        player.Update(p => p.Stamina = p.Stamina with { Current = 5 });
+        s.StartClient();
+        s.LogInToGame("lou");
+        s.RunUntil(() => s.Main.GetAvailableTroopCount(TroopType.Spearmen) == 100, "the server's troops in the client");
+        OpenWorldMap(s);
+
+        ClickNode(s, field.Id);
+        s.PressButton("Send All / Fill Max");
+        s.PressButton("Harvest");
+        s.RunUntil(() => LogText(s).Contains("March destination is in the outer sea."), "the blocked target's refusal");
+
+        ClickNode(s, camp.Id);
+        s.PressButton("Prepare Attack");
+        s.PressButton("Send All / Fill Max");
+        s.PressButton("Dispatch March");
+        s.RunUntil(() => s.ShowsText("You don't have enough Stamina for this action."), "the stamina refusal");
+
+        Assert.Empty(player.Read(p => p.State.ActiveMarches));
+        Assert.Equal(100, player.Read(p => p.State.SpearmenCount));
+        s.AssertNoCallbackErrors();
+    }
+
+    private static string LogText(ClientSession s) => string.Join("\n", s.All<RichTextLabel>().Select(l => l.GetParsedText()));
+
     private static void SetUpNear(Player player, WorldNodeDto node, int knights = 0, int spearmen = 0)
     {
         player.Update(p =>
