@@ -327,6 +327,7 @@ public static class WorldRoutes
                 node.OccupyingPlayerNames.Add(player.Username);
                 node.DefendingArmyCount += march.UnitCount;
             }
+            _ = store!.Hub.SendToAllAsync("WorldMapUpdated", "{}");
             return;
         }
         if (node != null && (march.MarchType == MarchType.Attack || march.MarchType == MarchType.Rally) && CampRoutes.IsCamp(node))

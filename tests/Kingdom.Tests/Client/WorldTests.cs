@@ -25,22 +25,22 @@ public sealed class WorldTests
     }
 
     [Fact]
-    public void Stamina_shows_on_the_hud_and_a_ration_pack_refills_it_while_gems_are_refused_without_gems()
+    public void Stamina_regained_over_time_shows_on_the_hud_and_a_ration_pack_refills_it_while_gems_are_refused_without_gems()
     {
         using var s = new ClientSession();
         s.Store.GetOrCreate("fay", "pw1").Update(p =>
         {
-            p.Stamina = p.Stamina with { Current = 30 };
+            p.Stamina = p.Stamina with { Current = 30, NextRegenAt = DateTime.UtcNow.AddMinutes(-13) };
             p.RationPacks = 1;
         });
         s.StartClient();
         s.LogInToGame("fay");
-        s.RunUntil(() => s.ShowsText("⚡ 31/100") || s.ShowsText("⚡ 30/100"), "the server's stamina on the HUD");
+        s.RunUntil(() => s.ShowsText("⚡ 33/100"), "the server's stamina, 3 points regained in 13 minutes, on the HUD");
 
         ClientSession.Press(s.All<Button>().First(b => b.Name == "StaminaRefillBtn"));
         s.PressButton("Ration Pack");
         s.RunUntil(() => s.ShowsText("Stamina refilled (+50)!"), "the refill's message");
-        Assert.InRange(s.Store.Find("fay")!.Stamina.Current, 80, 81);
+        Assert.Equal(83, s.Store.Find("fay")!.Stamina.Current);
         Assert.Equal(0, s.Store.Find("fay")!.RationPacks);
 
         s.PressButton("Ration Pack");
@@ -48,7 +48,7 @@ public sealed class WorldTests
         s.PressButton("50 Gems (+50)");
         s.PressButton("Confirm 50 Gems");
         s.RunUntil(() => s.ShowsText("You do not have enough Gems"), "the refusal without gems");
-        Assert.InRange(s.Store.Find("fay")!.Stamina.Current, 80, 81);
+        Assert.Equal(83, s.Store.Find("fay")!.Stamina.Current);
         s.AssertNoCallbackErrors();
     }
 
@@ -190,6 +190,34 @@ public sealed class WorldTests
         Assert.Empty(player.Read(p => p.State.ActiveMarches));
         Assert.Equal(100, player.Read(p => p.State.SpearmenCount));
         s.AssertNoCallbackErrors();
+    }
+
+    /// <summary>No client control reaches these: the client refuses fewer than 20 troops itself, and the admin console is another area's.</summary>
+    [Fact]
+    public void A_march_with_no_troops_is_refused_and_complete_marches_brings_a_march_home_at_once()
+    {
+        using var s = new ClientSession();
+        var field = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.ResourceNode);
+        field.CurrentResources = 1000;
+        var player = s.Store.GetOrCreate("ned", "pw1");
+        player.Update(p => WorldRoutes.AddTroops(p.State, TroopType.Knights, 40));
+        using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri(s.ServerUrl) };
+        http.DefaultRequestHeaders.Authorization = new("Bearer", s.Store.IssueToken(player));
+        System.Net.Http.HttpResponseMessage Post(string path, object body) =>
+            ClientSession.OffLoop(() => System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(http, path, body));
+
+        var empty = Post("/api/world/march", new LaunchMarchRequest { TargetNodeId = field.Id, MarchType = MarchType.Gather, UnitCount = 0 });
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, empty.StatusCode);
+        Assert.Contains("at least one troop", ClientSession.OffLoop(() => empty.Content.ReadAsStringAsync()));
+
+        Assert.True(Post("/api/world/march", new LaunchMarchRequest { TargetNodeId = field.Id, MarchType = MarchType.Gather, UnitCount = 50 }).IsSuccessStatusCode);
+        Assert.Equal(0, player.Read(p => p.State.KnightsCount));
+        Assert.True(Post("/api/game/admin/complete-marches", new { }).IsSuccessStatusCode);
+
+        Assert.Empty(player.Read(p => p.State.ActiveMarches));
+        Assert.Equal(50, player.Read(p => p.State.KnightsCount));
+        Assert.True(player.Read(p => p.State.Resources.Food + p.State.Resources.Wood + p.State.Resources.Stone + p.State.Resources.Iron + p.State.Resources.Diamonds) >= 500);
+        Assert.Equal(500, field.CurrentResources);
     }
 
     private static string LogText(ClientSession s) => string.Join("\n", s.All<RichTextLabel>().Select(l => l.GetParsedText()));
