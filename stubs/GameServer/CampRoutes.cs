@@ -103,22 +103,21 @@ public static class CampRoutes
             if (camp == null || !IsCamp(camp)) return CampGone();
             int cost = Definition(camp)?.Stamina.AttackCost ?? 10;
             var player = ctx.SessionPlayer();
-            if (player.Read(p =>
-                {
-                    p.Settle();
-                    return p.Stamina.Current;
-                }) < cost)
-                return NotEnoughStamina(player, cost);
-            var march = WorldRoutes.Launch(player, camp, MarchType.Attack, req.TroopBreakdown ?? new(), req.HeroIds, 0, out var error,
-                BitConverter.ToInt64(req.RequestId.ToByteArray(), 0));
-            if (march == null)
-                return Results.Json(new { success = false, errorCode = "LAUNCH_FAILED", message = error }, statusCode: 400);
+            MarchDto? march = null;
+            string? error = null;
             var stamina = player.Read(p =>
             {
-                WorldRoutes.ChangeStamina(p, -cost, DateTime.UtcNow);
+                p.Settle();
+                if (p.Stamina.Current < cost) return null;
+                march = WorldRoutes.Launch(p, camp, MarchType.Attack, req.TroopBreakdown ?? new(), req.HeroIds, 0, out error,
+                    BitConverter.ToInt64(req.RequestId.ToByteArray(), 0));
+                if (march != null) WorldRoutes.ChangeStamina(p, -cost, DateTime.UtcNow);
                 return p.Stamina;
             });
-            _ = hub.SendAsync(player.Id, "WorldMarchesUpdate", player.Read(p => JsonSerializer.Serialize(p.State.ActiveMarches, JsonSerializerOptions.Web)));
+            if (stamina == null) return NotEnoughStamina(player, cost);
+            if (march == null)
+                return Results.Json(new { success = false, errorCode = "LAUNCH_FAILED", message = error }, statusCode: 400);
+            _ = WorldRoutes.PushMarchesAsync(hub, player);
             return Results.Ok(new { success = true, errorCode = "", message = $"March dispatched to {camp.CampDisplayName} ({march.UnitCount:N0} troops, {march.TotalDurationSeconds:N0}s).", current = stamina.Current, preview = Preview(camp, stamina) });
         });
 
@@ -183,18 +182,7 @@ public static class CampRoutes
     {
         var definition = Definition(camp);
         int level = camp.CampLevel ?? camp.Level;
-        var heroStats = WorldRoutes.HeroStatsOf(player, march.Heroes.Select(h => h.HeroDefId));
-        var army = new CombatArmy
-        {
-            CommanderName = march.CommanderName,
-            TroopType = march.TroopType,
-            UnitCount = march.UnitCount,
-            PhysicalAttack = player.State.Commander.PhysicalAttack,
-            MagicAttack = player.State.Commander.MagicAttack,
-            Defense = player.State.Commander.Defense,
-            TroopBreakdown = new Dictionary<TroopType, int>(march.TroopBreakdown ?? new()),
-            AssignedHeroStats = heroStats,
-        };
+        var army = WorldRoutes.ArmyOf(player, march);
         long seed = player.MarchCargo.TryGetValue(march.Id, out var cargo) ? cargo.BattleSeed : march.Id;
         var result = CombatEngine.ResolveCampBattle(army, definition!, level, seed, march.Heroes.Select(_ => 0).ToList());
 
@@ -208,14 +196,7 @@ public static class CampRoutes
         {
             rewards = Rewards(camp, definition);
             exp = (int)Math.Round((definition?.Rewards.ExpBase ?? 80) * Math.Pow(level, definition?.Rewards.ExpExponent ?? 1.1));
-            if (cargo != null)
-            {
-                cargo.Loot.Food += rewards.Food;
-                cargo.Loot.Wood += rewards.Wood;
-                cargo.Loot.Stone += rewards.Stone;
-                cargo.Loot.Iron += rewards.Iron;
-                cargo.Loot.Diamonds += rewards.Diamonds;
-            }
+            if (cargo != null) WorldRoutes.AddResources(cargo.Loot, rewards);
             _ = store.Hub.SendToAllAsync("CampCleared", JsonSerializer.Serialize(new { nodeId = camp.Id }, JsonSerializerOptions.Web));
         }
 

@@ -380,14 +380,7 @@ public static class WorldRoutes
         var state = player.State;
         state.ActiveMarches.Remove(march);
         foreach (var (troop, count) in march.TroopBreakdown ?? new()) AddTroops(state, troop, count);
-        if (player.MarchCargo.Remove(march.Id, out var cargo))
-        {
-            state.Resources.Food += cargo.Loot.Food;
-            state.Resources.Wood += cargo.Loot.Wood;
-            state.Resources.Stone += cargo.Loot.Stone;
-            state.Resources.Iron += cargo.Loot.Iron;
-            state.Resources.Diamonds += cargo.Loot.Diamonds;
-        }
+        if (player.MarchCargo.Remove(march.Id, out var cargo)) AddResources(state.Resources, cargo.Loot);
         player.WorldPushes.Add(("MarchReturned", JsonSerializer.Serialize(new MarchReturnedMessage(
             march.Id, march.UnitCount, state.AvailableTroops, march.GatheredResources), JsonSerializerOptions.Web)));
     }
@@ -402,17 +395,7 @@ public static class WorldRoutes
     /// </summary>
     public static void AttackCity(Player player, Player defender, MarchDto march, DateTime at)
     {
-        var attacker = new CombatArmy
-        {
-            CommanderName = march.CommanderName,
-            TroopType = march.TroopType,
-            UnitCount = march.UnitCount,
-            PhysicalAttack = player.State.Commander.PhysicalAttack,
-            MagicAttack = player.State.Commander.MagicAttack,
-            Defense = player.State.Commander.Defense,
-            TroopBreakdown = new Dictionary<TroopType, int>(march.TroopBreakdown ?? new()),
-            AssignedHeroStats = HeroStatsOf(player, march.Heroes.Select(h => h.HeroDefId)),
-        };
+        var attacker = ArmyOf(player, march);
         var loot = new ResourcesDto();
         CombatResult result = null!;
         string cityName = string.Empty;
@@ -443,8 +426,7 @@ public static class WorldRoutes
         });
         march.TroopBreakdown = result.SurvivingBreakdown.Count > 0 ? result.SurvivingBreakdown : march.TroopBreakdown;
         march.UnitCount = Math.Max(0, march.UnitCount - result.AttackerLost);
-        if (player.MarchCargo.TryGetValue(march.Id, out var cargo))
-            (cargo.Loot.Food, cargo.Loot.Wood, cargo.Loot.Stone, cargo.Loot.Iron) = (cargo.Loot.Food + loot.Food, cargo.Loot.Wood + loot.Wood, cargo.Loot.Stone + loot.Stone, cargo.Loot.Iron + loot.Iron);
+        if (player.MarchCargo.TryGetValue(march.Id, out var cargo)) AddResources(cargo.Loot, loot);
         var report = new Kingdom.Shared.BattleReportDto
         {
             Id = march.Id,
@@ -461,6 +443,19 @@ public static class WorldRoutes
         player.WorldPushes.Add(("BattleFinished", JsonSerializer.Serialize(report, JsonSerializerOptions.Web)));
         _ = PlayerStore.Current!.Hub.PushStateAsync(defender);
     }
+
+    /// <summary>The march as an army: its troops, the commander's stats and its heroes' stats.</summary>
+    public static CombatArmy ArmyOf(Player player, MarchDto march) => new()
+    {
+        CommanderName = march.CommanderName,
+        TroopType = march.TroopType,
+        UnitCount = march.UnitCount,
+        PhysicalAttack = player.State.Commander.PhysicalAttack,
+        MagicAttack = player.State.Commander.MagicAttack,
+        Defense = player.State.Commander.Defense,
+        TroopBreakdown = new Dictionary<TroopType, int>(march.TroopBreakdown ?? new()),
+        AssignedHeroStats = HeroStatsOf(player, march.Heroes.Select(h => h.HeroDefId)),
+    };
 
     /// <summary>What a won city attack carries off of each of the city's resources.</summary>
     public const double LootShare = 0.2;
@@ -614,6 +609,15 @@ public static class WorldRoutes
         if (troop != TroopType.Scout) state.AvailableTroops = Math.Max(0, state.AvailableTroops + delta);
     }
 
+    public static void AddResources(ResourcesDto resources, ResourcesDto amounts)
+    {
+        resources.Food += amounts.Food;
+        resources.Wood += amounts.Wood;
+        resources.Stone += amounts.Stone;
+        resources.Iron += amounts.Iron;
+        resources.Diamonds += amounts.Diamonds;
+    }
+
     public static void AddResource(ResourcesDto resources, ResourceType type, double amount)
     {
         switch (type)
@@ -626,7 +630,7 @@ public static class WorldRoutes
         }
     }
 
-    private static Task PushMarchesAsync(WsHub hub, Player player) =>
+    public static Task PushMarchesAsync(WsHub hub, Player player) =>
         hub.SendAsync(player.Id, "WorldMarchesUpdate", player.Read(p => JsonSerializer.Serialize(p.State.ActiveMarches, JsonSerializerOptions.Web)));
 
     /// <summary>The world clock: settles every player with marches or stamina under way and sends what the settle wrote.</summary>

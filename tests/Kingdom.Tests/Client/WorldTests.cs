@@ -60,11 +60,7 @@ public sealed class WorldTests
         field.ResourceType = ResourceType.Food;
         field.CurrentResources = 200;
         var player = s.Store.GetOrCreate("gus", "pw1");
-        SetUpNear(player, field, knights: 100);
-        s.StartClient();
-        s.LogInToGame("gus");
-        s.RunUntil(() => s.Main.GetAvailableTroopCount(TroopType.Knights) == 100, "the server's troops in the client");
-        OpenWorldMap(s);
+        PlayNear(s, player, field, knights: 100);
 
         ClickNode(s, field.Id);
         s.PressButton("Send All / Fill Max");
@@ -85,11 +81,7 @@ public sealed class WorldTests
         using var s = new ClientSession();
         var camp = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.MonsterCamp && n.Level == 1);
         var player = s.Store.GetOrCreate("hal", "pw1");
-        SetUpNear(player, camp, spearmen: 250);
-        s.StartClient();
-        s.LogInToGame("hal");
-        s.RunUntil(() => s.Main.GetAvailableTroopCount(TroopType.Spearmen) == 250, "the server's troops in the client");
-        OpenWorldMap(s);
+        PlayNear(s, player, camp, spearmen: 250);
 
         ClickNode(s, camp.Id);
         s.PressButton("Prepare Attack");
@@ -113,11 +105,7 @@ public sealed class WorldTests
         using var s = new ClientSession();
         var rival = s.Store.GetOrCreate("ivy", "pw1");
         var player = s.Store.GetOrCreate("jon", "pw1");
-        SetUpNear(player, rival.CityNode);
-        s.StartClient();
-        s.LogInToGame("jon");
-        s.RunUntil(() => s.Main.ScoutsCount == 10, "the server's scouts in the client");
-        OpenWorldMap(s);
+        PlayNear(s, player, rival.CityNode);
 
         ClickNode(s, rival.CityNode.Id);
         s.PressButton("Scout (send Scouts)");
@@ -137,11 +125,7 @@ public sealed class WorldTests
         using var s = new ClientSession();
         var rival = s.Store.GetOrCreate("mia", "pw1");
         var player = s.Store.GetOrCreate("kim", "pw1");
-        SetUpNear(player, rival.CityNode, spearmen: 250);
-        s.StartClient();
-        s.LogInToGame("kim");
-        s.RunUntil(() => s.Main.GetAvailableTroopCount(TroopType.Spearmen) == 250, "the server's troops in the client");
-        OpenWorldMap(s);
+        PlayNear(s, player, rival.CityNode, spearmen: 250);
 
         ClickNode(s, rival.CityNode.Id);
         s.PressButton("Prepare Attack");
@@ -169,12 +153,8 @@ public sealed class WorldTests
         (field.WorldX, field.WorldY) = (150, 150);
         var camp = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.MonsterCamp);
         var player = s.Store.GetOrCreate("lou", "pw1");
-        SetUpNear(player, camp, knights: 100, spearmen: 100);
         player.Update(p => p.Stamina = p.Stamina with { Current = 5 });
-        s.StartClient();
-        s.LogInToGame("lou");
-        s.RunUntil(() => s.Main.GetAvailableTroopCount(TroopType.Spearmen) == 100, "the server's troops in the client");
-        OpenWorldMap(s);
+        PlayNear(s, player, camp, knights: 100, spearmen: 100);
 
         ClickNode(s, field.Id);
         s.PressButton("Send All / Fill Max");
@@ -222,7 +202,11 @@ public sealed class WorldTests
 
     private static string LogText(ClientSession s) => string.Join("\n", s.All<RichTextLabel>().Select(l => l.GetParsedText()));
 
-    private static void SetUpNear(Player player, WorldNodeDto node, int knights = 0, int spearmen = 0)
+    /// <summary>
+    /// Puts the player's city beside <paramref name="node"/> (a second's march away) with these
+    /// troops, logs in, waits for the server's troops in the client and opens the world map.
+    /// </summary>
+    private static void PlayNear(ClientSession s, Player player, WorldNodeDto node, int knights = 0, int spearmen = 0)
     {
         player.Update(p =>
         {
@@ -231,6 +215,11 @@ public sealed class WorldTests
             (p.State.City.WorldX, p.State.City.WorldY) = (node.WorldX + 120, node.WorldY);
             (p.CityNode.WorldX, p.CityNode.WorldY) = (node.WorldX + 120, node.WorldY);
         });
+        s.StartClient();
+        s.LogInToGame(player.Username);
+        s.RunUntil(() => s.Main.GetAvailableTroopCount(TroopType.Knights) == knights && s.Main.GetAvailableTroopCount(TroopType.Spearmen) == spearmen,
+            "the server's troops in the client");
+        OpenWorldMap(s);
     }
 
     private static double FoodShown(ClientSession s) =>
