@@ -11,9 +11,27 @@ public sealed partial class PlayerStore
 {
     private readonly ConcurrentDictionary<int, DateTime> _clearedCamps = new();
 
-    /// <summary>The store and hub of the running server, for the world's timers that act across players.</summary>
-    public static PlayerStore? Current { get; set; }
-    public WsHub Hub { get; set; } = null!;
+    private static readonly List<PlayerStore> Running = new();
+
+    /// <summary>The server's hub, for the world's timers that push to other players than the one settled.</summary>
+    public WsHub Hub { get; private set; } = null!;
+
+    /// <summary>The running server's store that holds <paramref name="player"/> (settle steps get only the player).</summary>
+    public static PlayerStore? Of(Player player)
+    {
+        lock (Running) return Running.FirstOrDefault(store => store.Find(player.Username) == player);
+    }
+
+    public void Open(WsHub hub)
+    {
+        Hub = hub;
+        lock (Running) Running.Add(this);
+    }
+
+    public void Close()
+    {
+        lock (Running) Running.Remove(this);
+    }
 
     public Player? FindById(int playerId) => Players.FirstOrDefault(p => p.Id == playerId);
 

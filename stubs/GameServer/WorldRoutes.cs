@@ -61,9 +61,13 @@ public static class WorldRoutes
         var routes = app.MapAuthorized();
         var store = app.Services.GetRequiredService<PlayerStore>();
         var hub = app.Services.GetRequiredService<WsHub>();
-        (PlayerStore.Current, store.Hub) = (store, hub);
+        store.Open(hub);
         var clock = new Timer(_ => _ = TickAsync(store, hub), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
-        app.Lifetime.ApplicationStopping.Register(() => clock.Dispose());
+        app.Lifetime.ApplicationStopping.Register(() =>
+        {
+            clock.Dispose();
+            store.Close();
+        });
 
         // The world's camps and fields still standing, then every player's city.
         routes.MapGet("/api/world/nodes", () =>
@@ -313,7 +317,7 @@ public static class WorldRoutes
     /// <summary>The march acts at its target: gathers a field, fights a camp, scouts a city; anything else turns home.</summary>
     private static void Arrive(Player player, MarchDto march, DateTime at)
     {
-        var store = PlayerStore.Current;
+        var store = PlayerStore.Of(player);
         var node = store?.FindNode(march.TargetId);
         if (node != null && march.MarchType == MarchType.Gather && node.NodeType == WorldNodeType.ResourceNode)
         {
@@ -341,7 +345,8 @@ public static class WorldRoutes
 
     private static void EndGathering(Player player, MarchDto march, DateTime at)
     {
-        var node = PlayerStore.Current?.FindNode(march.TargetId);
+        var store = PlayerStore.Of(player);
+        var node = store?.FindNode(march.TargetId);
         if (node != null)
         {
             lock (node)
@@ -353,7 +358,7 @@ public static class WorldRoutes
                 node.DefendingArmyCount = Math.Max(0, node.DefendingArmyCount - march.UnitCount);
             }
             AddResource(player.MarchCargo[march.Id].Loot, node.ResourceType, march.GatheredResources);
-            _ = PlayerStore.Current!.Hub.SendToAllAsync("ResourceNodeTick",
+            _ = store!.Hub.SendToAllAsync("ResourceNodeTick",
                 JsonSerializer.Serialize(new { nodeId = node.Id, currentResources = node.CurrentResources }, JsonSerializerOptions.Web));
         }
         TurnHome(player, march, at);
@@ -441,7 +446,7 @@ public static class WorldRoutes
             CreatedAt = at,
         };
         player.WorldPushes.Add(("BattleFinished", JsonSerializer.Serialize(report, JsonSerializerOptions.Web)));
-        _ = PlayerStore.Current!.Hub.PushStateAsync(defender);
+        _ = PlayerStore.Of(player)!.Hub.PushStateAsync(defender);
     }
 
     /// <summary>The march as an army: its troops, the commander's stats and its heroes' stats.</summary>
@@ -535,7 +540,7 @@ public static class WorldRoutes
             DefenderWonRoll = !success,
             Message = success ? $"{player.Username} scouted your city." : $"Your city caught {sent} scouts sent by {player.Username}.",
         };
-        _ = PlayerStore.Current!.Hub.SendAsync(defender.Id, "PvpScoutNotice", JsonSerializer.Serialize(notice, JsonSerializerOptions.Web));
+        _ = PlayerStore.Of(player)!.Hub.SendAsync(defender.Id, "PvpScoutNotice", JsonSerializer.Serialize(notice, JsonSerializerOptions.Web));
     }
 
     /// <summary>Stamina points regained since the last settle: one every <see cref="StaminaRegenInterval"/> up to the maximum.</summary>
