@@ -76,7 +76,7 @@ public sealed class WorldTests
     }
 
     [Fact]
-    public void A_camp_attack_from_the_planner_spends_stamina_beats_the_camp_clears_it_and_brings_its_rewards_home()
+    public void A_camp_scouted_and_attacked_from_the_planner_spends_stamina_is_beaten_cleared_and_its_rewards_come_home()
     {
         using var s = new ClientSession();
         var camp = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.MonsterCamp && n.Level == 1);
@@ -84,12 +84,14 @@ public sealed class WorldTests
         PlayNear(s, player, camp, spearmen: 250);
 
         ClickNode(s, camp.Id);
+        s.PressButton("Scout (2 Stamina)");
+        s.RunUntil(() => s.ShowsText("Scout report received!"), "the camp's scout report");
         s.PressButton("Prepare Attack");
         s.PressButton("Send All / Fill Max");
         s.PressButton("Dispatch March");
 
         s.RunUntil(() => player.Read(p => p.State.ActiveMarches.Count) == 1, "the march on the server");
-        Assert.Equal(90, player.Stamina.Current);
+        Assert.Equal(88, player.Stamina.Current);
         s.RunUntil(() => player.Read(p => p.BattleReports.Count) == 1, "the camp battle's report");
         Assert.Equal(Kingdom.Shared.Camps.BattleOutcome.Victory, player.Read(p => p.BattleReports[0].Report.Outcome));
         s.RunUntil(() => NodeButtons(s).All(b => b.NodeData.Id != camp.Id), "the cleared camp gone from the map");
