@@ -202,6 +202,31 @@ public sealed class WorldTests
         Assert.Equal(500, field.CurrentResources);
     }
 
+    /// <summary>The client reuses an attack's request id on a retry; the battle it seeds is the same one.</summary>
+    [Fact]
+    public void A_camp_attack_fights_the_same_battle_for_the_same_request_id()
+    {
+        var requestId = Guid.NewGuid();
+        (int Lost, int Defeated) Fight()
+        {
+            using var s = new ClientSession();
+            var camp = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.MonsterCamp && n.Level == 3);
+            var player = s.Store.GetOrCreate("oz", "pw1");
+            player.Update(p => WorldRoutes.AddTroops(p.State, TroopType.Spearmen, 60));
+            using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri(s.ServerUrl) };
+            http.DefaultRequestHeaders.Authorization = new("Bearer", s.Store.IssueToken(player));
+            var attack = new Kingdom.Shared.Camps.AttackCampRequest(requestId, camp.Id, new() { [TroopType.Spearmen] = 60 }, new());
+            Assert.True(ClientSession.OffLoop(() => System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(http, $"/api/camps/{camp.Id}/attack", attack)).IsSuccessStatusCode);
+            Assert.True(ClientSession.OffLoop(() => System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(http, "/api/game/admin/complete-marches", new { })).IsSuccessStatusCode);
+            var report = player.Read(p => Assert.Single(p.BattleReports).Report);
+            return (report.PlayerTroopsLost, report.EnemyTroopsDefeated);
+        }
+
+        var first = Fight();
+        Assert.True(first.Lost > 0);
+        Assert.Equal(first, Fight());
+    }
+
     private static string LogText(ClientSession s) => string.Join("\n", s.All<RichTextLabel>().Select(l => l.GetParsedText()));
 
     /// <summary>
