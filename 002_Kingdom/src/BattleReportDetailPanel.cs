@@ -310,11 +310,13 @@ public partial class BattleReportDetailPanel : Panel
             _statusLabel.Text = "";
             if (detail.Id > 0 && NetworkClient.Instance != null)
             {
-                // The report is marked read locally and the event is raised at once. The server
-                // call is not awaited, so listeners update even if that request later fails.
+                // The report is marked read locally and the event is raised at once, before the
+                // server call: a fast answer sets the server's counts, which listeners must not
+                // count down again. The call is not awaited, so listeners update even if that
+                // request later fails.
                 detail.IsRead = true;
-                _ = NetworkClient.Instance.MarkBattleReportReadAsync(detail.Id);
                 OnReportMarkedRead?.Invoke(detail.Id);
+                _ = NetworkClient.Instance.MarkBattleReportReadAsync(detail.Id);
             }
         }
 

@@ -133,7 +133,7 @@ public partial class GameLoopManager : Node
         _closeReportBtn?.GrabFocus();
     }
 
-    private void HandleCampBattleFinished(ClientBattleReportDetail detail)
+    private async void HandleCampBattleFinished(ClientBattleReportDetail detail)
     {
         _lastCampBattleReport = detail;
         if (_battleReportPanel != null)
@@ -145,7 +145,9 @@ public partial class GameLoopManager : Node
         // Starts the march return right away for the camp battle.
         _marchController?.SetMarchReturning(0, -1);
         HandleWorldMapUpdated();
-        _battleReportListPanel?.RefreshUnreadBadgeSilentAsync();
+        // The badge counts the new report before the detail opens and marks it read, so that
+        // mark is taken off the fresh counts rather than raced by them.
+        if (_battleReportListPanel != null) await _battleReportListPanel.RefreshUnreadBadgeSilentAsync();
         OpenBattleReportDetail(detail);
         NotifyTutorialCampBattleFinished(detail.Victory);
         Log(detail.Victory
