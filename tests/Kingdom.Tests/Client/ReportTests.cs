@@ -100,10 +100,7 @@ public sealed class ReportTests
         s.LogInToGame("mira");
         s.RunUntil(() => s.Main.CachedWorldNodes.Any(n => n.Id == camp.Id), "the world map's camps");
 
-        s.PressButton("⚔️ Reports");
-        s.PressButton("View", s.All<BattleReportListPanel>().Single());
-        var detail = s.All<BattleReportDetailPanel>().Single();
-        s.RunUntil(() => s.ShowsText("Victory over Level 3 Wildland Lair", detail), "the report's detail");
+        var detail = ViewNewestReport(s, "Victory over Level 3 Wildland Lair");
         s.RunUntil(() => player.Read(p => report.IsRead), "the report marked read");
 
         s.PressButton("☆ Favorite", detail);
@@ -114,9 +111,7 @@ public sealed class ReportTests
         s.RunUntil(() => s.ShowsText("Join an alliance to share reports in Alliance chat.", detail), "the refusal without an alliance");
         Assert.Null(player.Read(p => report.ShareToken));
 
-        s.PressButton("💬 Share to Chat", detail);
-        s.PressButton("🌍 World", detail);
-        s.RunUntil(() => s.ShowsText("Shared to World chat!", detail), "the share confirmation");
+        ShareToWorld(s, detail);
         var card = s.Store.WorldChat.Single();
         Assert.Equal(player.Read(p => report.ShareToken), card.ShareToken);
         Assert.Equal("Wildland Lair", card.SharedReportTargetName);
@@ -135,13 +130,8 @@ public sealed class ReportTests
         Record(s, player, BattleOutcome.Defeat);
         s.StartClient();
         s.LogInToGame("nora");
-        s.PressButton("⚔️ Reports");
-        s.PressButton("View", s.All<BattleReportListPanel>().Single());
-        var detail = s.All<BattleReportDetailPanel>().Single();
-        s.RunUntil(() => s.ShowsText("Defeat at Level 3 Wildland Lair", detail), "the report's detail");
-        s.PressButton("💬 Share to Chat", detail);
-        s.PressButton("🌍 World", detail);
-        s.RunUntil(() => s.ShowsText("Shared to World chat!", detail), "the share confirmation");
+        var detail = ViewNewestReport(s, "Defeat at Level 3 Wildland Lair");
+        ShareToWorld(s, detail);
 
         var chat = s.Main.GetNode<Control>("CanvasLayer/ChatPanel");
         if (!chat.Visible) s.PressButton("💬 Chat / Log");
@@ -151,10 +141,8 @@ public sealed class ReportTests
             && s.ShowsText("Defeat at Lv.3 Wildland Lair (nora)", detail), "the read-only shared report");
         Assert.Null(s.FindButton("🗑️ Delete", detail));
 
-        s.PressButton("⚔️ Reports");
+        ViewNewestReport(s, "Defeat at Level 3 Wildland Lair");
         var list = s.All<BattleReportListPanel>().Single();
-        s.PressButton("View", list);
-        s.RunUntil(() => s.ShowsText("Defeat at Level 3 Wildland Lair", detail), "the player's own report");
         s.PressButton("🗑️ Delete", detail);
         s.PressButton("🗑️ Confirm Delete", detail);
         s.RunUntil(() => player.Read(p => p.BattleReports.Count) == 0 && list.Visible, "the report deleted and the list back");
@@ -172,10 +160,7 @@ public sealed class ReportTests
         Record(s, player, BattleOutcome.Victory);
         s.StartClient();
         s.LogInToGame("omar");
-        s.PressButton("⚔️ Reports");
-        s.PressButton("View", s.All<BattleReportListPanel>().Single());
-        var detail = s.All<BattleReportDetailPanel>().Single();
-        s.RunUntil(() => s.ShowsText("Victory over Level 3 Wildland Lair", detail), "the report's detail");
+        var detail = ViewNewestReport(s, "Victory over Level 3 Wildland Lair");
 
         // Cleared meanwhile from another device.
         player.Update(p => p.BattleReports.Clear());
@@ -191,6 +176,23 @@ public sealed class ReportTests
         ClientSession.OffLoop(() => ReportRoutes.RecordAsync(player, s.Hub, new CampBattleReportDto(
             Guid.NewGuid(), "Wildland Lair", outcome, new(), new(), new(), string.Empty, DateTime.UtcNow,
             Level: 3, CampTypeId: "wildland_lair", PlayerTroopsLost: 12, EnemyTroopsDefeated: 40, ExpGained: 120)));
+
+    /// <summary>Opens the list from the HUD, presses the newest row's View and waits for the detail's header.</summary>
+    private static BattleReportDetailPanel ViewNewestReport(ClientSession s, string header)
+    {
+        s.PressButton("⚔️ Reports");
+        s.PressButton("View", s.All<BattleReportListPanel>().Single());
+        var detail = s.All<BattleReportDetailPanel>().Single();
+        s.RunUntil(() => s.ShowsText(header, detail), $"the report '{header}'");
+        return detail;
+    }
+
+    private static void ShareToWorld(ClientSession s, BattleReportDetailPanel detail)
+    {
+        s.PressButton("💬 Share to Chat", detail);
+        s.PressButton("🌍 World", detail);
+        s.RunUntil(() => s.ShowsText("Shared to World chat!", detail), "the share confirmation");
+    }
 
     private static void WaitForSocket(ClientSession s, Player player) =>
         s.RunUntil(() => ClientSession.OffLoop(() => s.Hub.PushStateAsync(player)) > 0, "the client's WebSocket");
