@@ -31,7 +31,7 @@ public static class ClientHostApp
         Directory.CreateDirectory(ProjectSettings.UserDataRoot);
         OS.SetCmdlineArgs(new[] { "--" }.Concat(userArgs).ToArray());
 
-        ResourceLoader.RegisterScene("res://main.tscn", () => new GameLoopManager { Name = "Main" });
+        ResourceLoader.RegisterScene("res://main.tscn", MainScene);
         Register<RosterPanel>("res://RosterPanel.tscn");
         Register<HeroDetailPanel>("res://HeroDetailPanel.tscn");
         Register<WallDefensePanel>("res://WallDefensePanel.tscn");
@@ -63,6 +63,15 @@ public static class ClientHostApp
             double spare = TargetFrameSeconds - (clock.Elapsed.TotalSeconds - now);
             if (spare > 0) Thread.Sleep(TimeSpan.FromSeconds(spare));
         }
+    }
+
+    /// <summary>main.tscn's root, with the panels the scene holds hidden until the code opens them.</summary>
+    private static GameLoopManager MainScene()
+    {
+        var main = new GameLoopManager { Name = "Main" };
+        foreach (var panel in new[] { "UpgradePanel", "MoveConfirmPanel", "CityDefensesPanel", "GameGuidePanel", "BattleReportPanel" })
+            main.GetNode<Panel>("CanvasLayer/" + panel).Visible = false;
+        return main;
     }
 
     private static void Register<T>(string path) where T : Node, new()

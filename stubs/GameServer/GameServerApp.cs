@@ -22,6 +22,7 @@ public static class GameServerApp
         app.MapHeroRoutes();
         app.MapAllianceRoutes();
         app.MapReportRoutes();
+        app.MapAdminRoutes();
         app.MapWebSocket();
         return app;
     }

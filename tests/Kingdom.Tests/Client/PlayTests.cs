@@ -1,5 +1,7 @@
 using Godot;
 using Kingdom.Client.Content;
+using Kingdom.GameServer;
+using Kingdom.Shared;
 using Xunit;
 
 namespace Kingdom.Tests.Client;
@@ -44,6 +46,48 @@ public sealed class PlayTests
         s.RunUntil(() => s.LoginPanel.Visible, "the login panel");
         s.AssertNoCallbackErrors();
     }
+
+    [Fact]
+    public void The_admin_console_changes_the_city_through_the_servers_admin_routes()
+    {
+        using var s = new ClientSession();
+        var player = s.Store.GetOrCreate("admin1", "pw1");
+        player.Update(p => p.State.Player.Role = "Admin");
+        s.StartClient();
+        s.LogInToGame("admin1");
+        OpenFromMenu(s, "⚡ Admin");
+
+        s.PressButton("⚡ Instant Upgrade (+1 Lv)");
+        s.RunUntil(() => s.ShowsText("Please select a building first!"), "the console's ask for a building");
+
+        // A building is picked on the map with the console closed, as its label asks.
+        s.PressButton("✖ Close");
+        BuildingSlot? castle = null;
+        s.RunUntil(() => (castle = s.All<BuildingSlot>().FirstOrDefault(slot => slot.BuildingData?.Type == BuildingType.Castle)) != null, "the castle");
+        ClientSession.Press(castle!);
+        OpenFromMenu(s, "⚡ Admin");
+        s.RunUntil(() => s.ShowsText("Selected: Castle (Level 1)"), "the castle selected in the console");
+        s.PressButton("⚡ Instant Upgrade (+1 Lv)");
+        s.RunUntil(() => s.ShowsText("Castle upgraded to Level 2.") && castle.BuildingData.Level == 2, "the castle at level 2");
+        s.PressButton("Set Lv 10");
+        s.RunUntil(() => s.ShowsText("Castle set to Level 10.") && CastleLevel(player) == 10, "the castle at level 10");
+        s.PressButton("🏰 Max All");
+        s.RunUntil(() => CastleLevel(player) == GameConstants.MaxLevel, "every building at the top level");
+        s.PressButton("⚠️ Reset City");
+        s.RunUntil(() => CastleLevel(player) == 1 && castle.BuildingData.Level == 1, "the city reset to level 1");
+
+        s.PressButton("💰 +1M All Resources");
+        s.RunUntil(() => s.FoodLabel.TooltipText == "Food: 1,000,000", "a million food on screen");
+        s.PressButton("⚔️ +10K Troops");
+        s.RunUntil(() => s.ShowsText("+10,000 added to all 5 troop types!") && player.Read(p => p.State.MagesCount) == 10000, "the troops");
+        Assert.Equal(GameConstants.StarterKnightCount + 50000, player.Read(p => p.State.AvailableTroops));
+        s.PressButton("🛡️ Max Defenses");
+        s.RunUntil(() => s.ShowsText("Defenses maxed"), "the defenses maxed");
+        s.AssertNoCallbackErrors();
+    }
+
+    private static int CastleLevel(Player player) =>
+        player.Read(p => p.State.Buildings.Single(b => b.Type == BuildingType.Castle).Level);
 
     private static void OpenFromMenu(ClientSession s, string entry)
     {
