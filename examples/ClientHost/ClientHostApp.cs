@@ -69,7 +69,7 @@ public static class ClientHostApp
     private static GameLoopManager MainScene()
     {
         var main = new GameLoopManager { Name = "Main" };
-        foreach (var panel in new[] { "UpgradePanel", "MoveConfirmPanel", "CityDefensesPanel", "GameGuidePanel", "BattleReportPanel" })
+        foreach (var panel in new[] { "UpgradePanel", "MoveConfirmPanel", "CityDefensesPanel", "GameGuidePanel", "BattleReportPanel", "ChatPanel" })
             main.GetNode<Panel>("CanvasLayer/" + panel).Visible = false;
         return main;
     }

@@ -23,6 +23,7 @@ public static class GameServerApp
         app.MapAllianceRoutes();
         app.MapReportRoutes();
         app.MapAdminRoutes();
+        app.MapChatRoutes();
         app.MapWebSocket();
         return app;
     }

@@ -96,7 +96,7 @@ internal sealed class ClientSession : IDisposable
     /// <summary>True when a label shown on screen contains <paramref name="text"/>.</summary>
     public bool ShowsText(string text, Node? root = null) =>
         All<Label>(root).Any(l => l.Text.Contains(text, StringComparison.Ordinal) && l.IsVisibleInTree())
-        || All<RichTextLabel>(root).Any(l => l.Text.Contains(text, StringComparison.Ordinal) && l.IsVisibleInTree());
+        || All<RichTextLabel>(root).Any(l => l.GetParsedText().Contains(text, StringComparison.Ordinal) && l.IsVisibleInTree());
 
     /// <summary>Runs frames with real elapsed time until the condition holds.</summary>
     public void RunUntil(Func<bool> done, string what, double timeoutSeconds = 30)

@@ -86,6 +86,34 @@ public sealed class PlayTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void Realm_chat_shows_the_history_sends_to_the_realm_and_pans_to_a_shared_coordinate()
+    {
+        using var s = new ClientSession();
+        var other = s.Store.GetOrCreate("chat2", "pw1");
+        ClientSession.OffLoop(() => s.Store.PostChatAsync(other, new ChatMessageDto { Message = "hail from chat2" }, s.Hub));
+        s.StartClient();
+        s.LogInToGame("chat1");
+
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/ChatToggleButton"));
+        s.PressButton("💬 Realm Chat");
+        s.RunUntil(() => s.ShowsText("chat2: hail from chat2"), "the realm's history");
+
+        // An empty line is not sent.
+        var input = s.Main.GetNode<LineEdit>("CanvasLayer/ChatPanel/VBox/HBox/ChatInput");
+        ClientSession.Type(input, "   ");
+        input.EmitSignal(LineEdit.SignalName.TextSubmitted, "   ");
+        ClientSession.Type(input, "rally at [coord:120,340]");
+        input.EmitSignal(LineEdit.SignalName.TextSubmitted, input.Text);
+        s.RunUntil(() => s.ShowsText("chat1: rally at 📍(120,340)"), "the pushed message");
+        Assert.Equal(new[] { "hail from chat2", "rally at [coord:120,340]" }, s.Store.WorldChat.Select(m => m.Message));
+
+        var line = s.All<RichTextLabel>().Single(l => l.GetParsedText().Contains("rally at") && l.Name != "ChatBox");
+        line.EmitSignal(RichTextLabel.SignalName.MetaClicked, "coord:120,340");
+        s.RunUntil(() => s.Main.IsWorldMapView, "the world map on the shared coordinate");
+        s.AssertNoCallbackErrors();
+    }
+
     private static int CastleLevel(Player player) =>
         player.Read(p => p.State.Buildings.Single(b => b.Type == BuildingType.Castle).Level);
 
