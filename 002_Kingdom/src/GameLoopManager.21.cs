@@ -608,7 +608,7 @@ public partial class GameLoopManager : Node
             if (!_tutorialOfferScheduled)
             {
                 _tutorialOfferScheduled = true;
-                _ = ShowTutorialOfferWhenReadyAsync();
+                _ = ScheduleTutorialOfferAsync();
             }
         }
         else if (_tutorialState == TutorialState.InProgress)

@@ -24,6 +24,7 @@ public static class GameServerApp
         app.MapReportRoutes();
         app.MapAdminRoutes();
         app.MapChatRoutes();
+        app.MapPlayRoutes();
         app.MapWebSocket();
         return app;
     }

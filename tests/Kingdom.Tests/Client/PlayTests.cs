@@ -2,6 +2,10 @@ using Godot;
 using Kingdom.Client.Content;
 using Kingdom.GameServer;
 using Kingdom.Shared;
+using Kingdom.Shared.Camps;
+using Kingdom.Shared.Territory;
+using Kingdom.Shared.Tutorial;
+using BattleReportDto = Kingdom.Shared.Camps.BattleReportDto;
 using Xunit;
 
 namespace Kingdom.Tests.Client;
@@ -112,6 +116,230 @@ public sealed class PlayTests
         line.EmitSignal(RichTextLabel.SignalName.MetaClicked, "coord:120,340");
         s.RunUntil(() => s.Main.IsWorldMapView, "the world map on the shared coordinate");
         s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void Feedback_sends_a_bug_report_and_thanks_the_player()
+    {
+        using var s = new ClientSession();
+        s.StartClient();
+        s.LogInToGame("feedback1");
+        OpenFromMenu(s, "💬 Feedback");
+        var panel = s.All<FeedbackPanel>().Single();
+        var text = s.All<TextEdit>(panel).Single();
+        var send = s.All<Button>(panel).Single(b => b.Text == "Send");
+
+        // Too short: the client keeps Send off and sends nothing.
+        TypeInto(text, " bug ");
+        Assert.True(send.Disabled);
+
+        s.FindButton("🐞 Bug", panel)!.ButtonPressed = true;
+        TypeInto(text, "The map flickers at night");
+        Assert.False(send.Disabled);
+        ClientSession.Press(send);
+        s.RunUntil(() => s.ShowsText("Thanks! We got it 💌"), "the thanks toast");
+        Assert.False(panel.Visible);
+        var sent = Assert.Single(s.Store.Feedback);
+        Assert.Equal(("bug", "The map flickers at night", "city"), (sent.Report.Category, sent.Report.Message, sent.Report.View));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void The_quest_board_reads_progress_from_camp_victories_pays_a_claim_once_and_locates_the_target()
+    {
+        using var s = new ClientSession();
+        var player = s.Store.GetOrCreate("quest1", "pw1");
+        s.Store.WildNodes.First(n => n.NodeType == WorldNodeType.MonsterCamp).CampTypeId = "wildland_lair";
+        player.Update(p => p.BattleReports.Add(new StoredBattleReport
+        {
+            Report = new BattleReportDto(Guid.NewGuid(), "Wildland Lair", BattleOutcome.Victory, new(), new(), new(), "", DateTime.UtcNow, CampTypeId: "wildland_lair"),
+        }));
+        s.StartClient();
+        s.LogInToGame("quest1");
+
+        OpenFromMenu(s, "📜 Quests");
+        s.RunUntil(() => s.ShowsText("Chapter 1: First Hunt") && s.FindButton("⏳ 1/5") != null, "the board with the day's progress");
+        Assert.NotNull(s.FindButton("🔒 Locked"));
+        s.PressButton("🎁 Claim");
+        s.RunUntil(() => s.ShowsText("Claimed Chapter 1: First Hunt!") && s.FindButton("✅ Claimed") != null, "the claimed chapter");
+        Assert.Null(s.FindButton("🔒 Locked"));
+        Assert.Null(s.FindButton("🎁 Claim"));
+        Assert.Equal((5000d, 5000d), player.Read(p => (p.State.Resources.Food, p.State.Resources.Wood)));
+
+        s.PressButton("📍 Locate");
+        s.RunUntil(() => s.Main.IsWorldMapView && !s.All<QuestBoardPanel>().Single().Visible, "the world map on the quest's camp");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_new_player_is_offered_the_tutorial_whose_steps_advance_skip_and_restart()
+    {
+        using var s = new ClientSession();
+        s.StartClient();
+        s.LogInToGame("tutor1");
+        var profile = () => s.Store.Find("tutor1")!.Read(p => (p.State.Player.TutorialState, p.State.Player.TutorialStep));
+
+        s.PressButton("Start tutorial");
+        s.RunUntil(() => s.ShowsText("Welcome, my Lord!"), "the first step");
+        s.PressButton("Next");
+        s.RunUntil(() => s.ShowsText("Your resources"), "the resources step");
+        s.PressButton("Next");
+        s.RunUntil(() => s.ShowsText("Upgrade your Castle"), "the castle step");
+
+        // The step's own action moves it on: the castle's upgrade.
+        BuildingSlot? castle = null;
+        s.RunUntil(() => (castle = s.All<BuildingSlot>().FirstOrDefault(slot => slot.BuildingData?.Type == BuildingType.Castle)) != null, "the castle");
+        ClientSession.Press(castle!);
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/UpgradePanel/VBox/ConfirmUpgradeButton"));
+        s.RunUntil(() => s.ShowsText("Upgrade your Farm"), "the farm step");
+        Assert.Equal((TutorialState.InProgress, TutorialSteps.StepUpgradeFarmId), profile());
+
+        s.PressButton("Skip tutorial");
+        s.PressButton("Yes");
+        s.RunUntil(() => profile().TutorialState == TutorialState.Skipped && !s.ShowsText("Upgrade your Farm"), "the tutorial skipped");
+
+        OpenFromMenu(s, "🎓 Restart Tutorial");
+        s.RunUntil(() => s.ShowsText("Welcome, my Lord!"), "the tutorial from its start");
+        Assert.Equal((TutorialState.InProgress, TutorialSteps.StepWelcomeId), profile());
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void Settings_are_saved_applied_at_once_and_read_back_on_the_next_start()
+    {
+        using var s = new ClientSession();
+        try
+        {
+            s.StartClient();
+            s.LogInToGame("settings1");
+            s.PressButton("☰");
+            MenuCheck(s, "🎨 Colorblind Palette").ButtonPressed = true;
+            MenuCheck(s, "✨ Reduce Effects").ButtonPressed = true;
+
+            var saved = new ConfigFile();
+            Assert.Equal(Error.Ok, saved.Load("user://settings.cfg"));
+            Assert.True((bool)saved.GetValue("Graphics", "ColorblindPalette", false));
+            Assert.False((bool)saved.GetValue("Graphics", "AnimationFlare", true));
+            // Applied at once: the legend's own toggles follow.
+            Assert.True(s.All<CheckBox>().Single(c => c.Text == "✨ Reduce Effects (Static Flags)").ButtonPressed);
+
+            ResetSettings();
+            s.StartClient();
+            Assert.True(MenuCheck(s, "🎨 Colorblind Palette").ButtonPressed);
+            Assert.True(MenuCheck(s, "✨ Reduce Effects").ButtonPressed);
+            s.AssertNoCallbackErrors();
+        }
+        finally
+        {
+            ResetSettings();
+        }
+    }
+
+    [Fact]
+    public void The_map_legend_shows_the_relation_colours_and_its_toggle_switches_the_palette()
+    {
+        using var s = new ClientSession();
+        try
+        {
+            s.StartClient();
+            s.LogInToGame("legend1");
+            ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/SwitchViewButton"));
+            s.PressButton("🗺️ Legend");
+            s.RunUntil(() => s.ShowsText("ALLIANCE RELATION LEGEND"), "the legend");
+            var legend = s.Main.GetNode<Control>("CanvasLayer/MapLegendPanel");
+            Assert.Equal(RelationColors.GetAllLegendEntries(false).Select(e => Color.FromHtml(e.PrimaryHex)), Swatches(s, legend));
+
+            s.All<CheckBox>(legend).Single(c => c.Text == "🎨 Colorblind Palette").ButtonPressed = true;
+            s.RunUntil(() => Swatches(s, legend).SequenceEqual(RelationColors.GetAllLegendEntries(true).Select(e => Color.FromHtml(e.PrimaryHex))), "the colorblind palette");
+            Assert.True(GameSettings.ColorblindPalette);
+            Assert.True(s.ShowsText("At War  · pulsing border", legend));
+            s.All<CheckBox>(legend).Single(c => c.Text == "✨ Reduce Effects (Static Flags)").ButtonPressed = true;
+            s.RunUntil(() => !s.ShowsText("pulsing border", legend) && s.ShowsText("At War", legend), "the still borders");
+
+            s.PressButton("✕ Close", legend);
+            Assert.False(legend.Visible);
+            s.AssertNoCallbackErrors();
+        }
+        finally
+        {
+            ResetSettings();
+        }
+    }
+
+    [Fact]
+    public void The_event_log_tab_shows_the_clients_log_lines_and_action_results()
+    {
+        using var s = new ClientSession();
+        s.StartClient();
+        s.LogInToGame("log1");
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/ChatToggleButton"));
+        s.PressButton("📜 Event Log");
+        s.RunUntil(() => s.ShowsText("Logged in as log1. Realm connected."), "the login line");
+
+        BuildingSlot? castle = null;
+        s.RunUntil(() => (castle = s.All<BuildingSlot>().FirstOrDefault(slot => slot.BuildingData?.Type == BuildingType.Castle)) != null, "the castle");
+        ClientSession.Press(castle!);
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/UpgradePanel/VBox/ConfirmUpgradeButton"));
+        s.RunUntil(() => s.ShowsText("Castle upgraded to Level 2."), "the upgrade's line");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void Escape_closes_one_overlay_at_a_time_in_order_and_cancels_move_mode()
+    {
+        using var s = new ClientSession();
+        s.StartClient();
+        s.LogInToGame("esc1");
+        BuildingSlot? castle = null;
+        s.RunUntil(() => (castle = s.All<BuildingSlot>().FirstOrDefault(slot => slot.BuildingData?.Type == BuildingType.Castle)) != null, "the castle");
+        ClientSession.Press(castle!);
+        var upgradePanel = s.Main.GetNode<Control>("CanvasLayer/UpgradePanel");
+        Assert.True(upgradePanel.Visible);
+        OpenFromMenu(s, "💬 Feedback");
+        OpenFromMenu(s, "📜 Quests");
+        var feedback = s.All<FeedbackPanel>().Single();
+        var quests = s.All<QuestBoardPanel>().Single();
+
+        PressEscape(s);
+        Assert.Equal((false, true, true), (quests.Visible, feedback.Visible, upgradePanel.Visible));
+        PressEscape(s);
+        Assert.Equal((false, true), (feedback.Visible, upgradePanel.Visible));
+        PressEscape(s);
+        Assert.False(upgradePanel.Visible);
+
+        ClientSession.Press(castle!);
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/UpgradePanel/VBox/MoveButton"));
+        Assert.True(castle!.IsBeingMoved);
+        PressEscape(s);
+        Assert.False(castle.IsBeingMoved);
+        s.AssertNoCallbackErrors();
+    }
+
+    private static void PressEscape(ClientSession s) =>
+        s.Main.GetViewport().PushInput(new InputEventKey { Pressed = true, Keycode = Key.Escape });
+
+    private static CheckBox MenuCheck(ClientSession s, string text) =>
+        s.All<CheckBox>(s.Main.GetNode<Control>("CanvasLayer/SystemDropdownPanel")).Single(c => c.Text == text);
+
+    /// <summary>The legend rows' swatch colours, as their panel style overrides hold them.</summary>
+    private static List<Color> Swatches(ClientSession s, Control legend)
+    {
+        var overrides = typeof(Control).GetField("_themeOverrides", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        return s.All<Panel>(legend)
+            .Select(p => ((System.Collections.IDictionary)overrides.GetValue(p)!)["stylebox/panel"])
+            .OfType<StyleBoxFlat>().Where(box => box.BorderWidthLeft == 3).Select(box => box.BgColor).ToList();
+    }
+
+    private static void ResetSettings()
+    {
+        GameSettings.ColorblindPalette = false;
+        GameSettings.ReduceEffects = false;
+    }
+
+    private static void TypeInto(TextEdit field, string text)
+    {
+        field.Text = text;
+        field.EmitSignal(TextEdit.SignalName.TextChanged);
     }
 
     private static int CastleLevel(Player player) =>
