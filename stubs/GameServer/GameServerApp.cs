@@ -24,6 +24,9 @@ public static class GameServerApp
         app.MapAllianceRoutes();
         app.MapReportRoutes();
         app.MapCityRoutes();
+        app.MapAdminRoutes();
+        app.MapChatRoutes();
+        app.MapPlayRoutes();
         app.MapWebSocket();
         return app;
     }
