@@ -5,7 +5,7 @@ using Kingdom.Shared.Alliances;
 namespace Kingdom.GameServer;
 
 /// <summary>A player's place in an alliance.</summary>
-public sealed class AllianceMembership
+public sealed partial class AllianceMembership
 {
     public int PlayerId { get; init; }
     public AllianceRank Rank { get; set; } = AllianceRank.Squire;
