@@ -61,7 +61,7 @@ public partial class AllianceHubPanel : PanelContainer
     private List<AllianceApplicationDto>? _applications;
     private List<AllianceInviteDto>? _myInvites;
     private List<AllianceLogDto>? _logs;
-    private List<NoticeDto>? _notices;
+    private List<NoticeDto>? _notices = new();
     private List<PlayerMailDto>? _mailList;
     private List<DarkIncursionDto>? _activeIncursions;
 

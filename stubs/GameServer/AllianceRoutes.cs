@@ -75,6 +75,12 @@ public static class AllianceRoutes
     public static WebApplication MapAllianceRoutes(this WebApplication app)
     {
         var routes = app.MapAuthorized();
+        routes.AddEndpointFilter((ctx, next) =>
+        {
+            ctx.HttpContext.SessionPlayer().LastActiveUtc = DateTime.UtcNow;
+            return next(ctx);
+        });
+        routes.MapAllianceMemberRoutes();
 
         routes.MapGet("/api/alliance", (HttpContext ctx, PlayerStore store) =>
         {
@@ -219,8 +225,8 @@ public static class AllianceRoutes
         var me = alliance.Read(a => a.Member(player.Id))!;
         if (action is { } needed)
         {
-            var reason = AlliancePermissions.DenyReason(me.Rank, me.Roles, needed, targetRank, me.PermissionFlags);
-            if (reason != null) return (alliance, me, Refuse("NO_PERMISSION", reason));
+            if (!AlliancePermissions.Can(me.Rank, me.Roles, needed, targetRank, me.PermissionFlags))
+                return (alliance, me, Refuse("NO_PERMISSION", AlliancePermissions.DenyReason(me.Rank, me.Roles, needed, targetRank, me.PermissionFlags)!));
         }
         return (alliance, me, null);
     }

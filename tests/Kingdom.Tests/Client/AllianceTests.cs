@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Godot;
 using Kingdom.GameServer;
 using Kingdom.Shared;
@@ -128,6 +129,210 @@ public sealed class AllianceTests
         Assert.Equal(open.Id, ann.Read(p => p.State.Player.AllianceId));
         s.AssertNoCallbackErrors();
     }
+
+    [Fact]
+    public void An_invitation_is_declined_and_another_accepted_from_the_Invites_tab()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var first = s.Store.CreateAlliance(s.Store.GetOrCreate("bob", "pw1"), "Bob's Band", "BOB");
+        var second = s.Store.CreateAlliance(s.Store.GetOrCreate("carl", "pw1"), "Carl's Crew", "CARL");
+        Invite(s, first, ann);
+        Invite(s, second, ann);
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.RunUntil(() => s.FindButton("🛡️ Alliance")!.GetNode<Label>("UnreadBadge") is { Visible: true, Text: "2" } , "the badge of two invitations");
+
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("My Invites");
+        s.RunUntil(() => s.ShowsText("[BOB] Bob's Band — Invited by bob") && s.ShowsText("[CARL] Carl's Crew"), "both invitations");
+        s.PressButton("✖ Decline");
+        s.RunUntil(() => !s.ShowsText("[BOB] Bob's Band — Invited by bob"), "the declined invitation gone");
+        s.PressButton("✅ Accept");
+
+        s.RunUntil(() => s.ShowsText("[CARL] Carl's Crew (Lv.1)"), "the joined alliance's hub");
+        Assert.NotNull(second.Member(ann.Id));
+        Assert.Null(first.Member(ann.Id));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void The_overview_shows_the_level_perks_and_a_Marshal_accepts_the_offered_crown()
+    {
+        using var s = new ClientSession();
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
+        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Marshal }));
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.RunUntil(() => s.ShowsText("🌟 Alliance Level Perks") && s.ShowsText("Sworn Charter"), "the overview with its perks");
+
+        // The King offers the crown from his own client; ann's hub hears of it by the alliance.member push.
+        OffLoopPost(s, bob, "/api/alliance/transfer-crown", new TransferCrownRequest(Guid.NewGuid(), ann.Id));
+        s.PressButton("🔄 Refresh");
+        s.PressButton("👑 Accept Crown");
+
+        s.RunUntil(() => alliance.Member(ann.Id)!.Rank == AllianceRank.King, "ann crowned");
+        Assert.Equal(AllianceRank.Marshal, alliance.Member(bob.Id)!.Rank);
+        s.RunUntil(() => !s.ShowsText("offered to transfer the Alliance Crown"), "the offer gone from the overview");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void The_King_promotes_assigns_roles_offers_the_crown_and_kicks_from_the_roster()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var carl = s.Store.GetOrCreate("carl", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var alliance = s.Store.CreateAlliance(ann, "Order of the Star", "STAR");
+        alliance.Update(a =>
+        {
+            a.Members.Add(new AllianceMembership { PlayerId = carl.Id, Rank = AllianceRank.Marshal });
+            a.Members.Add(new AllianceMembership { PlayerId = bob.Id });
+        });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("👥 Members");
+
+        s.PressButton("⬆️ Sworn");
+        s.RunUntil(() => alliance.Member(bob.Id)!.Rank == AllianceRank.Sworn, "bob promoted");
+
+        s.PressButton("🎭 Roles");
+        s.RunUntil(() => s.All<CheckBox>().Any(c => c.Text.StartsWith("📯 Post Alliance Dispatches") && c.IsVisibleInTree()), "the roles dialog");
+        var herald = s.All<CheckBox>().First(c => c.Text.StartsWith(AllianceDisplayNames.GetRoleName(AllianceRole.Herald)) && c.IsVisibleInTree());
+        herald.ButtonPressed = true;
+        s.All<CheckBox>().First(c => c.Text.StartsWith("📯 Post Alliance Dispatches")).ButtonPressed = true;
+        s.PressButton("💾 Save Roles & Permissions");
+        s.RunUntil(() => alliance.Member(carl.Id)!.PermissionFlags == AlliancePermissions.FlagPostDispatch, "carl's roles and flags");
+        Assert.Equal(AllianceRole.Herald, alliance.Member(carl.Id)!.Roles);
+
+        s.PressButton("👑 Crown");
+        s.RunUntil(() => alliance.PendingCrownTargetPlayerId == carl.Id, "the crown offered to carl");
+
+        s.PressButton("🥾 Kick");
+        ClientSession.Type(Field(s, "Reason for removal (recorded in alliance log)..."), "idle");
+        s.PressButton("🥾 Confirm Kick");
+        s.RunUntil(() => alliance.Member(carl.Id) == null, "carl kicked");
+        Assert.Null(carl.Read(p => p.State.Player.AllianceId));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_Marshal_sees_why_a_fellow_Marshal_cannot_be_kicked_and_is_refused_past_the_daily_kick_limit()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var king = s.Store.GetOrCreate("king", "pw1");
+        var alliance = s.Store.CreateAlliance(king, "Order of the Star", "STAR");
+        var marshal = s.Store.GetOrCreate("mara", "pw1");
+        var squire = s.Store.GetOrCreate("sam", "pw1");
+        alliance.Update(a =>
+        {
+            a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Marshal });
+            a.Members.Add(new AllianceMembership { PlayerId = marshal.Id, Rank = AllianceRank.Marshal });
+            a.Members.Add(new AllianceMembership { PlayerId = squire.Id });
+            a.Kicks[(ann.Id, DateOnly.FromDateTime(DateTime.UtcNow))] = AlliancePermissions.GetDailyKickLimit(AllianceRank.Marshal);
+        });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("👥 Members");
+        List<Button> kicks = new();
+        s.RunUntil(() => (kicks = s.All<Button>().Where(b => b.Text == "🥾 Kick" && b.IsVisibleInTree()).ToList()).Count == 3, "the roster's three other members");
+        Assert.True(kicks[0].Disabled);
+        Assert.Equal("You cannot kick members on a member of equal or higher rank (King).", kicks[0].TooltipText);
+        Assert.True(kicks[1].Disabled);
+        ClientSession.Press(kicks[2]);
+        s.PressButton("🥾 Confirm Kick");
+        s.RunUntil(() => s.ShowsText("You have used all 5 kicks for today."), "the daily limit's refusal");
+        Assert.NotNull(alliance.Member(squire.Id));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void An_application_is_accepted_a_lord_is_invited_and_both_show_in_the_activity_log()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var alliance = s.Store.CreateAlliance(ann, "Order of the Star", "STAR");
+        alliance.Update(a => a.RecruitmentMode = RecruitmentMode.ApplicationOnly);
+        var dave = s.Store.GetOrCreate("dave", "pw1");
+        var eve = s.Store.GetOrCreate("eve", "pw1");
+        OffLoopPost(s, dave, "/api/alliance/apply", new ApplyToAllianceRequest(Guid.NewGuid(), alliance.Id, "let me in"));
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("👥 Members");
+        s.PressButton("📝 Applications & Invites");
+        s.RunUntil(() => s.ShowsText("Note: \"let me in\""), "dave's application");
+        s.PressButton("✅ Accept");
+        s.RunUntil(() => alliance.Member(dave.Id) != null, "dave accepted");
+
+        s.PressButton("➕ Invite Members");
+        s.RunUntil(() => s.All<Label>().Any(l => l.Text == "eve" && l.IsVisibleInTree()), "eve among the candidates");
+        ClientSession.Press(s.All<Button>().Single(b => b.Text == "Invite" && b.IsVisibleInTree()));
+        s.RunUntil(() => s.FindButton("✓ Invited") != null, "eve shown as invited");
+        Assert.Contains(s.Store.AllianceInvites, i => i.TargetPlayerId == eve.Id && i.AllianceId == alliance.Id && i.Status == 0);
+
+        s.PressButton("📜 Activity Logs");
+        s.RunUntil(() => s.ShowsText("[Membership] ann invited eve.") && s.ShowsText("[Membership] ann accepted dave's application."), "the log entries");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void Marshals_vote_for_a_successor_of_a_long_absent_King_and_inactive_Squires_are_removed()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var king = s.Store.GetOrCreate("king", "pw1");
+        var carl = s.Store.GetOrCreate("carl", "pw1");
+        var idle = s.Store.GetOrCreate("idle", "pw1");
+        king.LastActiveUtc = DateTime.UtcNow.AddDays(-8);
+        idle.LastActiveUtc = DateTime.UtcNow.AddDays(-15);
+        var alliance = s.Store.CreateAlliance(king, "Order of the Star", "STAR");
+        alliance.Update(a =>
+        {
+            a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Marshal });
+            a.Members.Add(new AllianceMembership { PlayerId = carl.Id, Rank = AllianceRank.Marshal });
+            a.Members.Add(new AllianceMembership { PlayerId = idle.Id });
+            a.SuccessionVotes[carl.Id] = (carl.Id, DateTime.UtcNow);
+        });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("👥 Members");
+        s.PressButton("👑 Succession");
+        s.RunUntil(() => s.ShowsText("Marshal Succession Poll is OPEN (requires 2/2 Marshal votes)"), "the open poll");
+
+        var carlsVote = s.All<Button>().Where(b => b.Text == "🗳️ Vote" && b.IsVisibleInTree()).ToList()[1];
+        ClientSession.Press(carlsVote);
+        s.RunUntil(() => alliance.Member(carl.Id)!.Rank == AllianceRank.King, "carl crowned by the majority");
+        Assert.Equal(AllianceRank.Marshal, alliance.Member(king.Id)!.Rank);
+
+        s.RunUntil(() => s.All<CheckBox>().Any(c => c.Text.StartsWith("🧹") && c.IsVisibleInTree()), "the auto-kick toggle");
+        s.All<CheckBox>().First(c => c.Text.StartsWith("🧹") && c.IsVisibleInTree()).ButtonPressed = true;
+        s.RunUntil(() => alliance.Member(idle.Id) == null, "the inactive Squire removed");
+        Assert.True(alliance.AutoKickInactiveSquires);
+        s.AssertNoCallbackErrors();
+    }
+
+    private static void Invite(ClientSession s, Alliance alliance, Player target) =>
+        s.Store.AllianceInvites.Add(new AllianceInviteDto(s.Store.NextAllianceInviteId(), alliance.Id, alliance.Name, alliance.Tag,
+            alliance.King.PlayerId, s.Store.FindPlayer(alliance.King.PlayerId)!.Username, target.Id, target.Username, null, 0,
+            DateTime.UtcNow, DateTime.UtcNow.AddDays(3)));
+
+    /// <summary>Another player's client call: a POST with that player's session.</summary>
+    private static string OffLoopPost(ClientSession s, Player player, string path, object body) => ClientSession.OffLoop(async () =>
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(s.ServerUrl) };
+        http.DefaultRequestHeaders.Authorization = new("Bearer", s.Store.IssueToken(player));
+        var res = await http.PostAsJsonAsync(path, body);
+        return await res.Content.ReadAsStringAsync();
+    });
 
     private static LineEdit Field(ClientSession s, string placeholder)
     {
