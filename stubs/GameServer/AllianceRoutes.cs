@@ -81,6 +81,7 @@ public static class AllianceRoutes
             return next(ctx);
         });
         routes.MapAllianceMemberRoutes();
+        routes.MapAllianceHelpRoutes();
 
         routes.MapGet("/api/alliance", (HttpContext ctx, PlayerStore store) =>
         {

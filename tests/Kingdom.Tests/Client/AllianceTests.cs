@@ -320,6 +320,64 @@ public sealed class AllianceTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void Asking_the_alliance_for_help_on_an_upgrade_lets_an_ally_shorten_it()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        ann.Update(p => { p.State.Buildings[0].IsUpgrading = true; p.State.Buildings[0].UpgradeSecondsLeft = 600; });
+        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
+        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id }));
+        s.StartClient();
+        s.LogInToGame("ann");
+
+        s.RunUntil(() => s.FindButton("📯 General Mailbox") != null, "the alliance known after login");
+        // As main.tscn holds them: hidden until the code opens them.
+        foreach (var panel in new[] { "UpgradePanel", "MoveConfirmPanel", "CityDefensesPanel", "GameGuidePanel", "BattleReportPanel" })
+            s.Main.GetNode<Control>("CanvasLayer/" + panel).Visible = false;
+        ClientSession.Press(s.All<BuildingSlot>().First(b => b.BuildingId == 1));
+        s.PressButton("🤝 Ask Alliance Help (Upgrade Castle)");
+        s.RunUntil(() => alliance.HelpRequests.Any(h => h.RequesterPlayerId == ann.Id && h.RequestType == "BuildingUpgrade"), "ann's help request");
+
+        // bob helps from his client; ann hears of it by the alliance.help push.
+        OffLoopPost(s, bob, "/api/alliance/help/all", new SendAllianceHelpAllRequest(Guid.NewGuid()));
+        int cut = (int)Math.Round(600 * GameConstants.GetHelpReductionFraction(600));
+        Assert.True(ann.Read(p => p.State.Buildings[0].UpgradeSecondsLeft) <= 600 - cut);
+        s.RunUntil(() => s.All<RichTextLabel>().Any(l => l.Name == "SystemLogBox" && l.GetParsedText().Contains("🤝 bob helped you")), "the help toast in the log");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void Helping_an_allys_request_shortens_the_allys_timer_and_earns_honor()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        bob.Update(p => { p.State.IsScoutUpgrading = true; p.State.ScoutUpgradeSecondsLeft = 10000; });
+        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
+        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id }));
+        OffLoopPost(s, bob, "/api/alliance/help/request", new CreateAllianceHelpRequest(Guid.NewGuid(), "ScoutUpgrade"));
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🤝 Help (1)");
+        s.RunUntil(() => s.ShowsText("👤 bob") && s.ShowsText("Upgrade Scouts to Lv.2"), "bob's request");
+
+        PressExact(s, "🤝 Help");
+        s.RunUntil(() => s.ShowsText("Honor Earned Today: 10 / 300"), "the honor earned");
+        Assert.Equal(10000 - 100, bob.Read(p => p.State.ScoutUpgradeSecondsLeft));
+        Assert.Equal(1, alliance.HelpRequests.Single().Helpers.Count);
+        s.AssertNoCallbackErrors();
+    }
+
+    private static void PressExact(ClientSession s, string text)
+    {
+        Button? button = null;
+        s.RunUntil(() => (button = s.All<Button>().FirstOrDefault(b => b.Text == text && b.IsVisibleInTree() && !b.Disabled)) != null, $"a button '{text}'");
+        ClientSession.Press(button!);
+    }
+
     private static void Invite(ClientSession s, Alliance alliance, Player target) =>
         s.Store.AllianceInvites.Add(new AllianceInviteDto(s.Store.NextAllianceInviteId(), alliance.Id, alliance.Name, alliance.Tag,
             alliance.King.PlayerId, s.Store.FindPlayer(alliance.King.PlayerId)!.Username, target.Id, target.Username, null, 0,
