@@ -371,6 +371,38 @@ public sealed class AllianceTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void The_badge_and_castle_flag_follow_the_alliance_pushes_after_login()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var carl = s.Store.GetOrCreate("carl", "pw1");
+        var dave = s.Store.GetOrCreate("dave", "pw1");
+        carl.Update(p => { p.State.Buildings[0].IsUpgrading = true; p.State.Buildings[0].UpgradeSecondsLeft = 900; });
+        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
+        alliance.Update(a =>
+        {
+            a.RecruitmentMode = RecruitmentMode.ApplicationOnly;
+            a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Marshal });
+            a.Members.Add(new AllianceMembership { PlayerId = carl.Id });
+        });
+        s.StartClient();
+        s.LogInToGame("ann");
+        Func<Node?> flag = () => s.All<BuildingSlot>().FirstOrDefault(b => b.BuildingId == 1)?.GetNodeOrNull<Control>("CastleAllianceFlag");
+        Func<string> badge = () => s.FindButton("🛡️ Alliance")!.GetNode<Label>("UnreadBadge") is { Visible: true } l ? l.Text : "";
+        s.RunUntil(() => flag() is Control { Visible: true } && s.FindButton("📯 General Mailbox") != null, "the castle flag after login");
+
+        OffLoopPost(s, dave, "/api/alliance/apply", new ApplyToAllianceRequest(Guid.NewGuid(), alliance.Id));
+        s.RunUntil(() => badge() == "1", "the application counted on alliance.member");
+        OffLoopPost(s, carl, "/api/alliance/help/request", new CreateAllianceHelpRequest(Guid.NewGuid(), "BuildingUpgrade", 1));
+        s.RunUntil(() => badge() == "2", "the help request counted on alliance.help");
+
+        OffLoopPost(s, bob, "/api/alliance/members/kick", new KickMemberRequest(Guid.NewGuid(), ann.Id));
+        s.RunUntil(() => flag() is not Control { Visible: true } && s.FindButton("📯 General Mailbox") == null && badge() == "", "the flag and badge gone after the kick");
+        s.AssertNoCallbackErrors();
+    }
+
     private static void PressExact(ClientSession s, string text)
     {
         Button? button = null;
