@@ -82,6 +82,7 @@ public static class AllianceRoutes
         });
         routes.MapAllianceMemberRoutes();
         routes.MapAllianceHelpRoutes();
+        routes.MapAllianceMailRoutes();
 
         routes.MapGet("/api/alliance", (HttpContext ctx, PlayerStore store) =>
         {

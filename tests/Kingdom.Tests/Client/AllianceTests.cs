@@ -403,6 +403,101 @@ public sealed class AllianceTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void Mail_is_read_replied_to_sent_to_the_whole_alliance_and_deleted()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var carl = s.Store.GetOrCreate("carl", "pw1");
+        var alliance = s.Store.CreateAlliance(ann, "Order of the Star", "STAR");
+        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = carl.Id }));
+        OffLoopPost(s, bob, "/api/mail/send", new SendMailRequest(Guid.NewGuid(), null, "ann", "Hello", "Trade wood for stone?"));
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("📬 Mail");
+        s.RunUntil(() => s.ShowsText("🔴 Hello (From: bob"), "bob's unread mail");
+
+        s.PressButton("Mark Read");
+        s.RunUntil(() => s.ShowsText("✉️ Hello (From: bob"), "the mail read");
+        Compose(s, "✉️ Reply");
+        TextEdit(s, "Write your message (up to 2,000 characters)...").Text = "Gladly.";
+        s.PressButton("✉️ Send Mail");
+        s.RunUntil(() => s.ShowsText("Mail sent to bob."), "the reply sent");
+        Assert.Contains(s.Store.Mail, m => m.ToPlayerId == bob.Id && m.Subject == "Re: Hello" && m.Body == "Gladly.");
+
+        Compose(s, "✉️ Compose Mail");
+        s.RunUntil(() => s.All<CheckBox>().Any(c => c.Text.StartsWith("📢 Send as Alliance Mail") && c.IsVisibleInTree()), "the alliance mail option");
+        ClientSession.Type(Field(s, "Mail Subject (max 120 chars)"), "Muster");
+        s.PressButton("✉️ Send Mail");
+        s.RunUntil(() => s.ShowsText("Subject and body cannot be empty."), "the client's refusal of an empty body");
+        Compose(s, "✉️ Compose Mail");
+        s.All<CheckBox>().First(c => c.Text.StartsWith("📢 Send as Alliance Mail") && c.IsVisibleInTree()).ButtonPressed = true;
+        ClientSession.Type(Field(s, "Mail Subject (max 120 chars)"), "Muster");
+        TextEdit(s, "Write your message (up to 2,000 characters)...").Text = "At dawn.";
+        s.PressButton("✉️ Send Mail");
+        s.RunUntil(() => s.ShowsText("Alliance mail sent to 1 members."), "the alliance mail sent");
+        Assert.Contains(s.Store.Mail, m => m.ToPlayerId == carl.Id && m.MailType == "Alliance" && m.Subject == "Muster");
+
+        s.PressButton("📤 Sent");
+        s.RunUntil(() => s.ShowsText("Re: Hello (To: bob"), "the sent reply");
+        s.PressButton("📥 Inbox");
+        s.RunUntil(() => s.ShowsText("Hello (From: bob"), "the inbox again");
+        s.PressButton("🗑️ Delete");
+        s.RunUntil(() => s.ShowsText("Your mailbox is empty."), "the inbox emptied");
+        Assert.True(s.Store.Mail.Single(m => m.FromPlayerId == bob.Id).DeletedByRecipient);
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void Alliance_chat_shows_history_and_live_messages_and_a_Marshal_deletes_and_reports()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var carl = s.Store.GetOrCreate("carl", "pw1");
+        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
+        alliance.Update(a =>
+        {
+            a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Marshal });
+            a.Members.Add(new AllianceMembership { PlayerId = carl.Id });
+        });
+        ClientSession.OffLoop(() => s.Store.PostChatAsync(carl, new ChatMessageDto { Channel = "Alliance", Message = "spam spam" }, s.Hub));
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        PressExact(s, "💬 Chat");
+        Func<string> chat = () => string.Join("\n", s.All<RichTextLabel>(s.All<VBoxContainer>().First(v => v.Name == "AllianceChatMessagesVBox")).Select(l => l.GetParsedText()));
+        s.RunUntil(() => chat().Contains("[Squire] carl: spam spam"), "the alliance chat history");
+        Assert.False(s.All<AllianceHubPanel>().Single().Visible);
+
+        ClientSession.OffLoop(() => s.Store.PostChatAsync(bob, new ChatMessageDto { Channel = "Alliance", Message = "rally at dawn" }, s.Hub));
+        s.RunUntil(() => chat().Contains("bob: rally at dawn"), "bob's live message");
+
+        s.PressButton("🗑️");
+        s.RunUntil(() => chat().Contains("Message removed by ann"), "carl's message removed on alliance.chat.deleted");
+        Assert.True(alliance.ChatMessages[0].IsDeleted);
+
+        ClientSession.Press(s.All<Button>().Where(b => b.Text == "🚩" && b.IsVisibleInTree()).Last());
+        s.RunUntil(() => alliance.ChatReports.Any(r => r.ReportedPlayerId == bob.Id && r.ReporterPlayerId == ann.Id), "bob's message reported");
+        s.AssertNoCallbackErrors();
+    }
+
+    /// <summary>Opens the compose dialog and waits for the last dialog's controls to be freed.</summary>
+    private static void Compose(ClientSession s, string button)
+    {
+        s.PressButton(button);
+        s.RunUntil(() => s.All<Button>().Count(b => b.Text == "✉️ Send Mail" && b.IsVisibleInTree()) == 1, "the compose dialog");
+    }
+
+    private static TextEdit TextEdit(ClientSession s, string placeholder)
+    {
+        TextEdit? field = null;
+        s.RunUntil(() => (field = s.All<TextEdit>().FirstOrDefault(f => f.PlaceholderText == placeholder && f.IsVisibleInTree())) != null, $"the text box '{placeholder}'");
+        return field!;
+    }
+
     private static void PressExact(ClientSession s, string text)
     {
         Button? button = null;
