@@ -83,6 +83,7 @@ public static class AllianceRoutes
         routes.MapAllianceMemberRoutes();
         routes.MapAllianceHelpRoutes();
         routes.MapAllianceMailRoutes();
+        routes.MapAllianceQuestRoutes();
 
         routes.MapGet("/api/alliance", (HttpContext ctx, PlayerStore store) =>
         {

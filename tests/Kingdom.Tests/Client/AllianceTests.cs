@@ -498,6 +498,34 @@ public sealed class AllianceTests
         return field!;
     }
 
+    [Fact]
+    public void A_completed_alliance_quest_is_claimed_once_and_its_XP_raises_the_alliance_level()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
+        var helps = AllianceDefinitionLoader.GetQuest("DailyHelps")!;
+        alliance.Update(a =>
+        {
+            a.Members.Add(new AllianceMembership { PlayerId = ann.Id });
+            a.AddXp(AllianceLevelTable.GetLevel(2).CumulativeXpRequired - helps.RewardAllianceXp);
+            for (int i = 0; i < helps.TargetCount; i++) a.Log("Help", "help.given", bob, ann, "bob helped ann.");
+        });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("📜 Quests");
+        s.RunUntil(() => s.ShowsText($"🎯 {helps.Title}  ({helps.TargetCount} / {helps.TargetCount})"), "the completed quest");
+        Assert.True(s.FindButton("⏳ 0/5")!.Disabled);
+
+        s.PressButton("🎁 Claim Reward");
+        s.RunUntil(() => s.FindButton("✅ Claimed") != null && s.ShowsText("[STAR] Order of the Star (Lv.2)"), "the claimed quest and the alliance at level 2");
+        Assert.Equal(helps.RewardHonor, alliance.Member(ann.Id)!.Honor);
+        Assert.Equal(helps.RewardAllianceFunds, alliance.Funds);
+        s.AssertNoCallbackErrors();
+    }
+
     private static void PressExact(ClientSession s, string text)
     {
         Button? button = null;
