@@ -84,6 +84,7 @@ public static class AllianceRoutes
         routes.MapAllianceHelpRoutes();
         routes.MapAllianceMailRoutes();
         routes.MapAllianceQuestRoutes();
+        routes.MapAllianceDiplomacyRoutes();
 
         routes.MapGet("/api/alliance", (HttpContext ctx, PlayerStore store) =>
         {

@@ -526,6 +526,44 @@ public sealed class AllianceTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void Diplomacy_proposes_an_alliance_ends_it_declares_war_and_agrees_a_ceasefire()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var ours = s.Store.CreateAlliance(ann, "Order of the Star", "STAR");
+        var theirs = s.Store.CreateAlliance(bob, "Bob's Band", "BOB");
+        ours.Update(a => { a.AddXp(AllianceLevelTable.GetLevel(6).CumulativeXpRequired); a.Funds = 6000; });
+        theirs.Update(a => a.AddXp(AllianceLevelTable.GetLevel(6).CumulativeXpRequired));
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🕊️ Diplomacy");
+
+        s.PressButton("📜 Propose / Set");
+        s.RunUntil(() => s.ShowsText("Pending Proposal: " + AllianceDisplayNames.GetDiplomacyStatusName(DiplomacyStatus.Ally)), "the pending Ally proposal");
+        var relationId = s.Store.AllianceRelations.Single().Id;
+        OffLoopPost(s, bob, "/api/alliance/diplomacy/confirm", new ConfirmDiplomacyRequest(Guid.NewGuid(), relationId));
+        s.PressButton("🔄 Refresh");
+        s.RunUntil(() => s.ShowsText("[BOB] Bob's Band (Lv.6)  —  Status: " + AllianceDisplayNames.GetDiplomacyStatusName(DiplomacyStatus.Ally)), "the alliance with BOB");
+
+        s.PressButton("✖ End Treaty");
+        s.RunUntil(() => s.Store.AllianceRelations.Single().Status == DiplomacyStatus.Neutral, "the treaty ended");
+        s.PressButton("🔥 Declare War");
+        s.RunUntil(() => s.ShowsText("⚔️ War #1: [STAR] Order of the Star"), "the declared war");
+        Assert.Equal(1000, ours.Funds);
+        Assert.Equal(DiplomacyStatus.AtWar, s.Store.AllianceRelations.Single().Status);
+
+        s.PressButton("🕊️ Propose Ceasefire");
+        s.RunUntil(() => s.Store.AllianceWars.Single().CeasefireProposedByAllianceId == ours.Id, "the ceasefire proposed");
+        OffLoopPost(s, bob, "/api/alliance/war/ceasefire", new ProposeOrAcceptCeasefireRequest(Guid.NewGuid(), 1));
+        Assert.Equal(DiplomacyStatus.Neutral, s.Store.AllianceRelations.Single().Status);
+        s.PressButton("🔄 Refresh");
+        s.RunUntil(() => s.ShowsText("Your alliance is currently at peace"), "peace again");
+        s.AssertNoCallbackErrors();
+    }
+
     private static void PressExact(ClientSession s, string text)
     {
         Button? button = null;
