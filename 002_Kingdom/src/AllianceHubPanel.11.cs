@@ -95,7 +95,7 @@ public partial class AllianceHubPanel : PanelContainer
         branchRow.AddThemeConstantOverride("v_separation", 6);
         _bodyVBox.AddChild(branchRow);
 
-        var branches = new[] { ("Stewardship", "🏛️ Stewardship"), ("Warcraft", "⚔️ Warcraft"), ("Wayfaring", "🐎 Wayfaring"), ("VoidLore", "🌌 Void Lore") };
+        var branches = new[] { ("Stewardship", "🏛️ Stewardship"), ("Defensive", "⚔️ Defensive"), ("Economy", "🌾 Economy"), ("Social", "🤝 Social") };
         foreach (var (branchName, branchLabel) in branches)
         {
             // Each button gets its own copy of the branch key, so the Pressed lambda later sets

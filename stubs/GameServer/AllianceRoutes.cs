@@ -219,8 +219,8 @@ public static class AllianceRoutes
         var me = alliance.Read(a => a.Member(player.Id))!;
         if (action is { } needed)
         {
-            var reason = AlliancePermissions.DenyReason(me.Rank, me.Roles, needed, targetRank, me.PermissionFlags);
-            if (reason != null) return (alliance, me, Refuse("NO_PERMISSION", reason));
+            if (!AlliancePermissions.Can(me.Rank, me.Roles, needed, targetRank, me.PermissionFlags))
+                return (alliance, me, Refuse("NO_PERMISSION", AlliancePermissions.DenyReason(me.Rank, me.Roles, needed, targetRank, me.PermissionFlags)!));
         }
         return (alliance, me, null);
     }

@@ -21,6 +21,8 @@ public static class GameServerApp
         app.MapWorldRoutes();
         app.MapHeroRoutes();
         app.MapAllianceRoutes();
+        app.MapAllianceTreasuryRoutes();
+        app.MapAllianceTechRoutes();
         app.MapReportRoutes();
         app.MapWebSocket();
         return app;

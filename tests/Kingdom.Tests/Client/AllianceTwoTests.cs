@@ -1,0 +1,71 @@
+using Godot;
+using Kingdom.GameServer;
+using Kingdom.Shared.Alliances;
+using Xunit;
+
+namespace Kingdom.Tests.Client;
+
+/// <summary>
+/// The Alliance Hub's second half through the real client: tech, shop, treasury and storehouse,
+/// rewards, discipline, notices, settings and leaving. The alliance is set up through the store.
+/// </summary>
+[Collection(ClientCollection.Name)]
+public sealed class AllianceTwoTests
+{
+    [Fact]
+    public void Tech_is_recommended_donated_to_and_researched_until_its_time_ends_on_the_server()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        ann.Update(p => p.State.Resources.Food = 15_000);
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🔬 Tech");
+        s.PressButton("🌾 Economy");
+        s.RunUntil(() => s.ShowsText("[Tier 1] Bountiful Fields  (Lv.0/10)"), "the Economy branch of the tree");
+
+        PressEnabled(s, "⭐ Recommend");
+        s.RunUntil(() => s.ShowsText("Bountiful Fields is now the Recommended Tech."), "the recommendation");
+        PressEnabled(s, "🌾 Donate 10K Food (+120🎖️)");
+        s.RunUntil(() => s.ShowsText("Points: 120/1,000"), "the donated points");
+        Assert.InRange(ann.Read(p => p.State.Resources.Food), 5_000, 5_500);
+        Assert.Equal(120, alliance.Member(ann.Id)!.Honor);
+
+        // Too little Food left for a second batch: the server refuses in the client's words.
+        PressEnabled(s, "🌾 Donate 10K Food (+120🎖️)");
+        s.RunUntil(() => s.ShowsText("Not enough Food (needs 10,000)."), "the refusal");
+
+        alliance.Update(a => { a.TechPoints["bountiful_fields"] = 1_000; a.Funds = 500; });
+        s.PressButton("🔬 Tech");
+        PressEnabled(s, "🔬 Research Lv.1 (500 Funds)");
+        s.RunUntil(() => s.ShowsText("⏳ Researching: Bountiful Fields → Lv.1"), "the research under way");
+        Assert.Equal(0, alliance.Funds);
+
+        // The research's end time comes; the next read settles it.
+        alliance.Update(a => a.ResearchQueue[0] = a.ResearchQueue[0] with { CompletesUtc = DateTime.UtcNow });
+        s.PressButton("🔬 Tech");
+        s.RunUntil(() => s.ShowsText("Bountiful Fields  (Lv.1/10)"), "the researched level");
+        s.AssertNoCallbackErrors();
+    }
+
+    /// <summary>Runs frames until a button with this text shows enabled (after the refresh it waits for), then presses it.</summary>
+    private static void PressEnabled(ClientSession s, string text)
+    {
+        Button? button = null;
+        s.RunUntil(() => (button = s.All<Button>().FirstOrDefault(b => b.Text.Contains(text, StringComparison.Ordinal) && b.IsVisibleInTree() && !b.Disabled && Live(b))) != null, $"an enabled button '{text}'");
+        ClientSession.Press(button!);
+    }
+
+    /// <summary>Neither the node nor a parent is queued for deletion (a rebuilt view's old copy is).</summary>
+    private static bool Live(Node node) => node == null || (!node.IsQueuedForDeletion() && Live(node.GetParent()));
+
+    /// <summary>The player founds (through the store) an alliance and is its King.</summary>
+    private static (Player Player, Alliance Alliance) KingOf(ClientSession s, string user)
+    {
+        var player = s.Store.GetOrCreate(user, "pw1");
+        var alliance = s.Store.CreateAlliance(player, "Order of the Star", "STAR");
+        player.Update(p => p.State.Player.AllianceId = alliance.Id);
+        return (player, alliance);
+    }
+}
