@@ -49,6 +49,45 @@ public sealed class AllianceTwoTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void Treasury_takes_donations_and_deposits_and_an_admin_grants_funds_storehouse_xp_honor_and_charges()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        ann.Update(p => { p.State.Resources.Food = 20_000; p.State.Player.Role = "Admin"; });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🏦 Treasury");
+
+        PressEnabled(s, "🌾 10K Food");
+        s.RunUntil(() => s.ShowsText("⚡ Remaining Donations: 9/10") && s.ShowsText("Alliance Funds: 1,000"), "the donation booked");
+        Assert.Equal(100, alliance.Xp);
+
+        // The storehouse is locked below Alliance Level 3: the admin's +10K XP twice lifts it there.
+        PressEnabled(s, "⭐ +10K XP");
+        s.RunUntil(() => alliance.Xp == 10_100, "the first XP grant");
+        PressEnabled(s, "⭐ +10K XP");
+        s.RunUntil(() => s.ShowsText("🏦 Alliance Storehouse (Unlocked)"), "the unlocked storehouse");
+        PressEnabled(s, "💰 +100K Funds");
+        s.RunUntil(() => s.ShowsText("Alliance Funds: 101,000"), "the granted funds");
+        PressEnabled(s, "🏦 +1M Storehouse");
+        s.RunUntil(() => s.ShowsText("🪵 Wood: 1,000,000"), "the granted reserves");
+        PressEnabled(s, "🎖️ +10K Honor");
+        s.RunUntil(() => s.ShowsText("🎖️ Your Honor: 10,100"), "the granted honor");
+        PressEnabled(s, "⚡ Refill Charges");
+        s.RunUntil(() => s.ShowsText("⚡ Remaining Donations: 10/10"), "the refilled charges");
+
+        PressEnabled(s, "📥 Deposit to Storehouse");
+        s.RunUntil(() => s.ShowsText("🌾 Food: 1,009,000") && s.ShowsText("ann: deposited 9,000 Food (1,000 upkeep)"), "the deposit and its ledger line");
+        Assert.InRange(ann.Read(p => p.State.Resources.Food), 0, 500);
+
+        // Nothing left to deposit: the server refuses in the client's words.
+        PressEnabled(s, "📥 Deposit to Storehouse");
+        s.RunUntil(() => s.ShowsText("Not enough Food (needs 10,000)."), "the refusal");
+        s.AssertNoCallbackErrors();
+    }
+
     /// <summary>Runs frames until a button with this text shows enabled (after the refresh it waits for), then presses it.</summary>
     private static void PressEnabled(ClientSession s, string text)
     {
