@@ -57,8 +57,8 @@ public partial class AllianceHubPanel : PanelContainer
     private string _browseSearchQuery = "";
     private string _browseLanguageFilter = "All";
     private bool _mailViewSent = false;
-    private List<AllianceSummaryDto>? _searchResults;
-    private List<AllianceApplicationDto>? _applications;
+    private List<AllianceSummaryDto>? _searchResults = new();
+    private List<AllianceApplicationDto>? _applications = new();
     private List<AllianceInviteDto>? _myInvites;
     private List<AllianceLogDto>? _logs;
     private List<NoticeDto>? _notices;

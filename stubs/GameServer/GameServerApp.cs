@@ -23,6 +23,7 @@ public static class GameServerApp
         app.MapAllianceRoutes();
         app.MapAllianceTreasuryRoutes();
         app.MapAllianceTechRoutes();
+        app.MapAllianceSettingsRoutes();
         app.MapReportRoutes();
         app.MapWebSocket();
         return app;

@@ -88,6 +88,54 @@ public sealed class AllianceTwoTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void A_member_leaves_and_a_King_saves_the_settings_and_disbands_after_typing_the_tag()
+    {
+        using var s = new ClientSession();
+        var (bob, bands) = KingOf(s, "bob");
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        bands.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id }));
+        ann.Update(p => p.State.Player.AllianceId = bands.Id);
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("⚙️ Settings");
+        PressEnabled(s, "🚪 Leave Alliance");
+        s.RunUntil(() => s.ShowsText("FIND OR FOUND A REALM"), "the hub of a player without an alliance");
+        Assert.Null(s.Store.AllianceOf(ann.Id));
+        Assert.Null(ann.Read(p => p.State.Player.AllianceId));
+
+        var keep = s.Store.CreateAlliance(ann, "Closed Keep", "KEEP");
+        s.PressButton("🔄 Refresh");
+        s.PressButton("⚙️ Settings");
+        PressEnabled(s, "🛡️ Shape:");
+        var description = Current(s.All<LineEdit>().Where(f => f.MaxLength == 300 && f.IsVisibleInTree()));
+        ClientSession.Type(description, "We hold the pass.");
+        var recruitment = Current(s.All<OptionButton>().Where(o => o.ItemCount == 3 && o.IsVisibleInTree()));
+        recruitment.Selected = 1;
+        recruitment.EmitSignal(OptionButton.SignalName.ItemSelected, 1);
+        Current(s.All<SpinBox>().Where(b => b.MaxValue == 50 && b.IsVisibleInTree())).Value = 9;
+        PressEnabled(s, "💾 Save Emblem & Settings");
+        s.RunUntil(() => s.ShowsText("Alliance settings saved.") && Current(s.All<LineEdit>().Where(f => f.MaxLength == 300 && f.IsVisibleInTree())) != description,
+            "the saved settings, the view drawn again");
+        Assert.Equal("We hold the pass.", keep.Description);
+        Assert.Equal(RecruitmentMode.ApplicationOnly, keep.RecruitmentMode);
+        Assert.Equal(9, keep.MinCastleLevel);
+        Assert.Contains("\"shape\"", keep.EmblemJson, StringComparison.OrdinalIgnoreCase);
+
+        // The tag typed wrong: the client asks again and sends nothing.
+        LineEdit Confirm() => Current(s.All<LineEdit>().Where(f => f.PlaceholderText == "Type 'KEEP' to confirm disband" && f.IsVisibleInTree()));
+        ClientSession.Type(Confirm(), "KEPT");
+        PressEnabled(s, "💥 Disband Alliance");
+        s.RunUntil(() => s.ShowsText("Please type 'KEEP' to confirm disbanding the alliance."), "the confirmation prompt");
+        Assert.NotNull(s.Store.AllianceOf(ann.Id));
+        ClientSession.Type(Confirm(), "keep");
+        PressEnabled(s, "💥 Disband Alliance");
+        s.RunUntil(() => s.ShowsText("FIND OR FOUND A REALM"), "the hub after disbanding");
+        Assert.False(s.Store.Alliances.ContainsKey(keep.Id));
+        s.AssertNoCallbackErrors();
+    }
+
     /// <summary>Runs frames until a button with this text shows enabled (after the refresh it waits for), then presses it.</summary>
     private static void PressEnabled(ClientSession s, string text)
     {
@@ -95,6 +143,9 @@ public sealed class AllianceTwoTests
         s.RunUntil(() => (button = s.All<Button>().FirstOrDefault(b => b.Text.Contains(text, StringComparison.Ordinal) && b.IsVisibleInTree() && !b.Disabled && Live(b))) != null, $"an enabled button '{text}'");
         ClientSession.Press(button!);
     }
+
+    /// <summary>The one control of the current view among <paramref name="candidates"/> (a rebuilt view's old copy is left out).</summary>
+    private static T Current<T>(IEnumerable<T> candidates) where T : Node => candidates.Single(c => Live(c));
 
     /// <summary>Neither the node nor a parent is queued for deletion (a rebuilt view's old copy is).</summary>
     private static bool Live(Node node) => node == null || (!node.IsQueuedForDeletion() && Live(node.GetParent()));
