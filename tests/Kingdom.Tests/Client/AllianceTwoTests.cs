@@ -151,7 +151,7 @@ public sealed class AllianceTwoTests
     private static bool Live(Node node) => node == null || (!node.IsQueuedForDeletion() && Live(node.GetParent()));
 
     /// <summary>The player founds (through the store) an alliance and is its King.</summary>
-    private static (Player Player, Alliance Alliance) KingOf(ClientSession s, string user)
+    internal static (Player Player, Alliance Alliance) KingOf(ClientSession s, string user)
     {
         var player = s.Store.GetOrCreate(user, "pw1");
         var alliance = s.Store.CreateAlliance(player, "Order of the Star", "STAR");
