@@ -304,7 +304,7 @@ public partial class NetworkClient : Node
     /// The hub's King's Gift: 500 Honor from Alliance Funds to one member, with a note.
     /// </summary>
     public Task<AllianceGiftOpResponse> SendAllianceGiftAsync(int recipientPlayerId, string note, Guid? requestId = null)
-        => SendKingsGiftAsync(recipientPlayerId, null, "required",
+        => SendKingsGiftAsync(recipientPlayerId, null, "funds",
             honorFromFunds: 500, note: note ?? "", requestId: requestId);
 
     public Task<AllianceGiftOpResponse> ClaimOneAllianceGiftAsync(int giftId, Guid? requestId = null)

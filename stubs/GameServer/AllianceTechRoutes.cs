@@ -49,7 +49,7 @@ public sealed partial class Alliance
         if (string.Equals(RecommendedTechId, def.Id, StringComparison.OrdinalIgnoreCase)) honor = honor * (100 + AllianceTechRoutes.RecommendedBonusPercent) / 100;
         int funds = gems ? AllianceTechRoutes.TechGemFunds : AllianceTechRoutes.TechFoodFunds;
         TechPoints[def.Id] = TechPoints.GetValueOrDefault(def.Id) + honor;
-        member.Honor += honor;
+        member.Contribute(honor);
         Funds += funds;
         string what = gems ? $"{AllianceTechRoutes.TechGemBatch} Gems" : $"{AllianceTreasuryRoutes.ResourceBatch:N0} Food";
         AddLedger("TechDonation", gems ? "Gems" : "Food", gems ? AllianceTechRoutes.TechGemBatch : AllianceTreasuryRoutes.ResourceBatch, 0, donor, null, $"donated {what} to {def.Name}");

@@ -113,7 +113,7 @@ public static class AllianceTreasuryRoutes
                 member.TakeDonation(now);
                 if (toTech) return a.DonateToTech(tech!, member, gems, player);
                 int honor = gems ? GemHonor : ResourceHonor, xp = gems ? GemXp : ResourceXp, funds = gems ? GemFunds : ResourceFunds;
-                member.Honor += honor;
+                member.Contribute(honor);
                 a.AddXp(xp);
                 a.Funds += funds;
                 a.AddLedger("Donation", resourceName, amount, 0, player, null, $"donated {amount:N0} {resourceName} (+{funds:N0} Funds)");

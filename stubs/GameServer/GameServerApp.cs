@@ -24,6 +24,7 @@ public static class GameServerApp
         app.MapAllianceTreasuryRoutes();
         app.MapAllianceTechRoutes();
         app.MapAllianceSettingsRoutes();
+        app.MapAllianceRewardsRoutes();
         app.MapDarkRealmRoutes();
         app.MapReportRoutes();
         app.MapWebSocket();

@@ -136,6 +136,40 @@ public sealed class AllianceTwoTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void Gifts_are_claimed_one_and_then_all_and_the_rankings_sum_the_contributions()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        alliance.Update(a =>
+        {
+            a.AddGift("Quest", ann, "Weekly Chest", 300, food: 5_000);
+            a.AddGift("Bastion", ann, "Bastion Spoils", 200);
+            a.Member(ann.Id)!.Contribute(120);
+        });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🎁 Rewards");
+        s.RunUntil(() => s.ShowsText("🎁 Claimable Alliance Gifts: 2"), "the gifts");
+
+        PressExactly(s, "🎁 Claim");
+        s.RunUntil(() => s.ShowsText("🎁 Claimable Alliance Gifts: 1"), "one gift claimed");
+        Assert.Equal(420, alliance.Member(ann.Id)!.Honor);
+        Assert.InRange(ann.Read(p => p.State.Resources.Food), 5_000, 5_500);
+
+        PressEnabled(s, "🎁 Claim All (1)");
+        s.RunUntil(() => s.ShowsText("Claimed 1 gift: +200 Honor."), "the rest claimed");
+        Assert.Equal(620, alliance.Member(ann.Id)!.Honor);
+
+        // Nothing left to claim: the client offers no Claim All.
+        s.RunUntil(() => s.FindButton("🎁 Claim All (0)") is { Disabled: true }, "Claim All disabled");
+
+        s.PressButton("🏆 Rankings & Hall");
+        s.RunUntil(() => s.ShowsText("#1  ann (King)  —  Monthly Points: 120"), "the monthly ranking");
+        s.AssertNoCallbackErrors();
+    }
+
     /// <summary>Runs frames until a button with this text shows enabled (after the refresh it waits for), then presses it.</summary>
     private static void PressEnabled(ClientSession s, string text)
     {
@@ -146,6 +180,14 @@ public sealed class AllianceTwoTests
 
     /// <summary>The one control of the current view among <paramref name="candidates"/> (a rebuilt view's old copy is left out).</summary>
     private static T Current<T>(IEnumerable<T> candidates) where T : Node => candidates.Single(c => Live(c));
+
+    /// <summary>Runs frames until a shown button reads exactly <paramref name="text"/>, then presses it.</summary>
+    internal static void PressExactly(ClientSession s, string text)
+    {
+        Button? button = null;
+        s.RunUntil(() => (button = s.All<Button>().FirstOrDefault(b => b.Text == text && b.IsVisibleInTree() && Live(b))) != null, $"a button '{text}'");
+        ClientSession.Press(button!);
+    }
 
     /// <summary>Neither the node nor a parent is queued for deletion (a rebuilt view's old copy is).</summary>
     private static bool Live(Node node) => node == null || (!node.IsQueuedForDeletion() && Live(node.GetParent()));

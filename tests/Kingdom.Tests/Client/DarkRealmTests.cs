@@ -52,14 +52,14 @@ public sealed class DarkRealmTests
 
         // No troops at home: the hub's Intercept is refused in the server's words.
         ann.Update(p => p.State.TroopCounts.Clear());
-        PressExactly(s, "⚔️ Intercept (+150 🌅)");
+        AllianceTwoTests.PressExactly(s, "⚔️ Intercept (+150 🌅)");
         s.RunUntil(() => s.ShowsText("You have no troops to send against the host."), "the refusal");
 
-        PressExactly(s, "🛡️ Shield info");
+        AllianceTwoTests.PressExactly(s, "🛡️ Shield info");
         s.RunUntil(() => s.ShowsText("Incursions Today: 1 / "), "the shield info");
 
         ann.Update(p => p.State.TroopCounts[(int)Kingdom.Shared.TroopType.Knights] = 10);
-        PressExactly(s, "⚔️ Intercept");
+        AllianceTwoTests.PressExactly(s, "⚔️ Intercept");
         s.RunUntil(() => alliance.Incursions[0].State == IncursionState.Intercepted, "the interception");
         Assert.Equal(ProtectionFloorRules.InterceptionBonusDawnmarks, ann.Dawnmarks);
         s.AssertNoCallbackErrors();
@@ -77,13 +77,5 @@ public sealed class DarkRealmTests
         s.PressButton("📜 Event Log");
         s.RunUntil(() => s.All<RichTextLabel>().Any(l => l.IsVisibleInTree() && l.GetParsedText().Contains("🩸 The Ashen Vale has fallen to corruption.")), "the logged notice");
         s.AssertNoCallbackErrors();
-    }
-
-    /// <summary>Runs frames until a shown button reads exactly <paramref name="text"/>, then presses it.</summary>
-    private static void PressExactly(ClientSession s, string text)
-    {
-        Button? button = null;
-        s.RunUntil(() => (button = s.All<Button>().FirstOrDefault(b => b.Text == text && b.IsVisibleInTree() && !b.IsQueuedForDeletion())) != null, $"a button '{text}'");
-        ClientSession.Press(button!);
     }
 }
