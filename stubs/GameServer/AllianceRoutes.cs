@@ -255,7 +255,7 @@ public static class AllianceRoutes
                 AlliancePermissions.GetAllowedActions(me.Rank, me.Roles, me.PermissionFlags), new List<ActiveSanctionDto>(),
                 PendingHelpsCount: pendingHelps, PermissionFlags: me.PermissionFlags);
             return new AllianceDetailDto(Summary(store, a), a.Xp, AllianceLevelTable.GetNextLevelXpThreshold(a.Level), a.Funds, 0,
-                spec.MaxMarshals, spec.MaxBannerets, membership, new List<NoticeDto>(), AllianceLevelTable.GetPerksForLevel(a.Level),
+                spec.MaxMarshals, spec.MaxBannerets, membership, a.PinnedNoticesFor(player.Id), AllianceLevelTable.GetPerksForLevel(a.Level), UnreadNoticesCount: a.UnreadNoticesFor(player.Id),
                 PendingApplicationsCount: AlliancePermissions.Can(me.Rank, me.Roles, AllianceAction.AcceptApplication, null, me.PermissionFlags) ? pendingApplications : 0,
                 PendingCrownTargetPlayerId: a.PendingCrownTargetPlayerId, PendingCrownExpiresUtc: a.PendingCrownExpiresUtc);
         });

@@ -25,6 +25,7 @@ public static class GameServerApp
         app.MapAllianceTechRoutes();
         app.MapAllianceSettingsRoutes();
         app.MapAllianceRewardsRoutes();
+        app.MapAllianceNoticeRoutes();
         app.MapDarkRealmRoutes();
         app.MapReportRoutes();
         app.MapWebSocket();

@@ -170,6 +170,70 @@ public sealed class AllianceTwoTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void A_King_posts_a_pinned_dispatch_that_shows_in_alliance_chat_and_deletes_it()
+    {
+        using var s = new ClientSession();
+        var (_, alliance) = KingOf(s, "ann");
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("📯 Dispatches");
+
+        // No title: the server refuses in the client's words.
+        PressEnabled(s, "➕ Post Dispatch");
+        PressEnabled(s, "📯 Publish Dispatch");
+        s.RunUntil(() => s.ShowsText("A dispatch needs a title."), "the refusal");
+
+        PressEnabled(s, "➕ Post Dispatch");
+        ClientSession.Type(Current(s.All<LineEdit>().Where(f => f.PlaceholderText == "Dispatch Title (max 120 chars)" && f.IsVisibleInTree())), "Muster at dawn");
+        var body = Current(s.All<TextEdit>().Where(f => f.IsVisibleInTree()));
+        body.Text = "All marches to the pass.";
+        body.EmitSignal(TextEdit.SignalName.TextChanged);
+        Current(s.All<CheckBox>().Where(c => c.Text.StartsWith("Pin to top") && c.IsVisibleInTree())).ButtonPressed = true;
+        PressEnabled(s, "📯 Publish Dispatch");
+        s.RunUntil(() => s.ShowsText("Dispatch \"Muster at dawn\" published.") && s.ShowsText("📌 [PINNED] "), "the pinned dispatch on the board");
+        Assert.True(alliance.Notices.Single().IsPinned);
+
+        s.PressButton("💬 Chat", s.All<AllianceHubPanel>().Single());
+        s.RunUntil(() => s.ShowsText("Muster at dawn: All marches to the pass."), "the pinned strip in alliance chat");
+
+        s.PressButton("🛡️ Alliance");
+        PressEnabled(s, "🗑️ Delete");
+        s.RunUntil(() => s.ShowsText("Dispatch \"Muster at dawn\" deleted."), "the deleted dispatch");
+        Assert.Empty(alliance.Notices);
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void An_urgent_dispatch_pops_up_at_login_counts_on_the_mailbox_and_is_acknowledged()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        alliance.Update(a =>
+        {
+            a.Members.Add(new AllianceMembership { PlayerId = bob.Id });
+            a.PostNotice(ann, new CreateNoticeRequest(Guid.NewGuid(), "Hold the gate", "Every banner to the east gate.", MustAcknowledge: true,
+                Type: DispatchType.BattleOrder, Priority: DispatchPriority.Urgent));
+        });
+        bob.Update(p => p.State.Player.AllianceId = alliance.Id);
+        AllianceNoticeRoutes.SyncDispatchState(s.Store, alliance);
+        s.StartClient();
+        s.LogInToGame("bob");
+
+        s.RunUntil(() => s.ShowsText("⚠️ URGENT ALLIANCE DISPATCHES") && s.ShowsText("Hold the gate"), "the urgent popup");
+        var mailbox = s.FindButton("📯 General Mailbox")!;
+        s.RunUntil(() => s.ShowsText("1", mailbox), "the unread badge on the mailbox");
+
+        s.PressButton("📯 Open Dispatches");
+        PressEnabled(s, "✅ Acknowledge");
+        s.RunUntil(() => s.ShowsText("Acknowledged \"Hold the gate\"."), "the acknowledgement");
+        Assert.True(alliance.Notices.Single().AcknowledgedBy.ContainsKey(bob.Id));
+        s.RunUntil(() => !s.ShowsText("1", mailbox), "the badge cleared");
+        s.AssertNoCallbackErrors();
+    }
+
     /// <summary>Runs frames until a button with this text shows enabled (after the refresh it waits for), then presses it.</summary>
     private static void PressEnabled(ClientSession s, string text)
     {
