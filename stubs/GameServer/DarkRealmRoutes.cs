@@ -99,6 +99,16 @@ public static class DarkRealmRoutes
                 0, done, ProtectionFloorRules.InterceptionBonusDawnmarks));
         });
 
+        // The project holds no Dawn Exchange catalog (no DawnExchangeItemDefinition is defined
+        // anywhere), so the exchange shows the player's Dawnmarks and offers nothing to buy.
+        routes.MapGet("/api/darkrealm/exchange", (HttpContext ctx) =>
+            Results.Ok(new GetDawnExchangeResponse((int)ctx.SessionPlayer().Read(p => p.Dawnmarks), new List<DawnExchangeItemStateDto>(),
+                DefenseWeekRules.GetIsoWeekKey(DateTime.UtcNow))));
+
+        routes.MapPost("/api/darkrealm/exchange/buy", (BuyDawnExchangeItemRequest req, HttpContext ctx) =>
+            Results.Json(new BuyDawnExchangeItemResponse(false, "NOT_FOUND", $"'{req.ExchangeItemId}' is not offered in the Dawn Exchange.",
+                (int)ctx.SessionPlayer().Read(p => p.Dawnmarks), "", 0), statusCode: StatusCodes.Status400BadRequest));
+
         return app;
     }
 

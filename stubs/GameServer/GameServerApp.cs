@@ -26,6 +26,7 @@ public static class GameServerApp
         app.MapAllianceSettingsRoutes();
         app.MapAllianceRewardsRoutes();
         app.MapAllianceNoticeRoutes();
+        app.MapAllianceShopRoutes();
         app.MapDarkRealmRoutes();
         app.MapReportRoutes();
         app.MapWebSocket();

@@ -234,6 +234,32 @@ public sealed class AllianceTwoTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void The_Dawn_Exchange_button_leads_to_the_shop_where_Honor_buys_and_Funds_restock()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        ann.Update(p => p.Dawnmarks = 150);
+        alliance.Update(a => { a.Member(ann.Id)!.Honor = 600; a.Funds = 250; });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🌅 Dawn Exchange (150)");
+        s.RunUntil(() => s.ShowsText("🌅 My Dawnmarks: 150") && s.ShowsText("📦 Muster Writ (Starwardens)"), "the shop and the exchange");
+
+        PressEnabled(s, "🛒 Buy (500 🎖️)");
+        s.RunUntil(() => s.ShowsText("Bought 1x Muster Writ.") && s.ShowsText("Stock: 19/20"), "the purchase");
+        Assert.Equal(100, alliance.Member(ann.Id)!.Honor);
+        Assert.Equal(1, ann.Heroes.ItemCounts["muster_writ"]);
+        // 100 Honor left: the client offers no second Muster Writ.
+        s.RunUntil(() => s.FindButton("🛒 Buy (500 🎖️)") is { Disabled: true }, "Buy disabled for too little Honor");
+
+        PressEnabled(s, "📥 +1 Stock (250💰)");
+        s.RunUntil(() => s.ShowsText("Restocked 1x Muster Writ.") && s.ShowsText("Stock: 20/20"), "the restock");
+        Assert.Equal(0, alliance.Funds);
+        s.AssertNoCallbackErrors();
+    }
+
     /// <summary>Runs frames until a button with this text shows enabled (after the refresh it waits for), then presses it.</summary>
     private static void PressEnabled(ClientSession s, string text)
     {
