@@ -27,6 +27,7 @@ public static class GameServerApp
         app.MapAllianceRewardsRoutes();
         app.MapAllianceNoticeRoutes();
         app.MapAllianceShopRoutes();
+        app.MapAllianceDisciplineRoutes();
         app.MapDarkRealmRoutes();
         app.MapReportRoutes();
         app.MapWebSocket();

@@ -260,6 +260,79 @@ public sealed class AllianceTwoTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void A_member_appeals_a_warning_after_an_empty_try()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        alliance.Update(a =>
+        {
+            a.Members.Add(new AllianceMembership { PlayerId = bob.Id });
+            a.Sanctions.Add(Sanction(a, ann, bob, SanctionType.Warning, "Spamming the chat"));
+        });
+        bob.Update(p => p.State.Player.AllianceId = alliance.Id);
+        s.StartClient();
+        s.LogInToGame("bob");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("⚖️ Discipline");
+        s.RunUntil(() => s.ShowsText("• [Warning] RuleViolation: \"Spamming the chat\" — Issued by ann"), "the member's warning");
+
+        PressEnabled(s, "📜 Appeal");
+        PressEnabled(s, "📜 Submit Formal Appeal");
+        s.RunUntil(() => s.ShowsText("Explain why the sanction should be overturned."), "the empty appeal refused");
+
+        PressEnabled(s, "📜 Appeal");
+        var text = Current(s.All<TextEdit>().Where(f => f.IsVisibleInTree()));
+        text.Text = "It was a rally call, not spam.";
+        text.EmitSignal(TextEdit.SignalName.TextChanged);
+        PressEnabled(s, "📜 Submit Formal Appeal");
+        s.RunUntil(() => s.ShowsText("Appeal submitted for review."), "the appeal");
+        Assert.Equal("It was a rally call, not spam.", alliance.Appeals.Single().Text);
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void The_King_overturns_an_appealed_warning_and_confirms_a_Marshals_heavy_fine()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var carl = s.Store.GetOrCreate("carl", "pw1");
+        alliance.Update(a =>
+        {
+            a.Members.Add(new AllianceMembership { PlayerId = bob.Id });
+            a.Members.Add(new AllianceMembership { PlayerId = carl.Id, Rank = AllianceRank.Marshal });
+            a.Member(bob.Id)!.Contribute(1_000);
+            var warning = Sanction(a, carl, bob, SanctionType.Warning, "Spamming the chat");
+            a.Sanctions.Add(warning);
+            a.Appeals.Add(new AllianceAppeal { Id = a.NextAppealId(), SanctionId = warning.Id, AppellantPlayerId = bob.Id, Text = "It was a rally call." });
+            var fine = Sanction(a, carl, bob, SanctionType.ContributionPenalty, "Skipped the rally");
+            fine.PenaltyPercent = 30;
+            fine.AwaitingKing = true;
+            a.Sanctions.Add(fine);
+        });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("⚖️ Discipline");
+
+        PressEnabled(s, "✅ Overturn");
+        s.RunUntil(() => s.ShowsText("Appeal overturned: Warning on bob."), "the overturned warning");
+        Assert.Equal(AppealOutcome.Overturned, alliance.Appeals.Single().Outcome);
+
+        PressEnabled(s, "✅ Confirm");
+        s.RunUntil(() => s.ShowsText("Confirmed the 30% fine on bob."), "the confirmed fine");
+        Assert.Equal(700, alliance.Member(bob.Id)!.Honor);
+        s.AssertNoCallbackErrors();
+    }
+
+    private static AllianceSanction Sanction(Alliance a, Player issuer, Player target, SanctionType type, string note) => new()
+    {
+        Id = a.NextSanctionId(), IssuerPlayerId = issuer.Id, IssuerName = issuer.Username, TargetPlayerId = target.Id,
+        TargetName = target.Username, Type = type, Note = note,
+    };
+
     /// <summary>Runs frames until a button with this text shows enabled (after the refresh it waits for), then presses it.</summary>
     private static void PressEnabled(ClientSession s, string text)
     {
