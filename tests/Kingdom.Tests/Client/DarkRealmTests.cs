@@ -66,6 +66,29 @@ public sealed class DarkRealmTests
     }
 
     [Fact]
+    public void An_incursion_that_reaches_a_weak_city_breaks_through_and_raises_the_Void_Ward_shield()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = AllianceTwoTests.KingOf(s, "ann");
+        ann.Update(p => { p.State.Buildings[0].Level = 10; p.CreatedUtc = DateTime.UtcNow.AddDays(-8); });
+        alliance.Update(a => a.ActiveTier = ThreatTier.Stirring);
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("👁️ Stirring");
+        s.RunUntil(() => s.ShowsText("💜 A Voidspawn host approaches ann"), "the incursion toast");
+
+        // The host's arrival time comes; the next threat read settles it against ann's 10 knights.
+        alliance.Update(a => a.Incursions[0] = a.Incursions[0] with { ArrivesUtc = DateTime.UtcNow });
+        ClientSession.OffLoop(() => s.Hub.SendToAllAsync("darkrealm.threat", "{}"));
+        s.RunUntil(() => !s.ShowsText("💜 A Voidspawn host approaches ann"), "the toast gone");
+        Assert.Equal(IncursionState.DefendedLoss, alliance.Incursions[0].State);
+
+        AllianceTwoTests.PressExactly(s, "🛡️ Shield info");
+        s.RunUntil(() => s.ShowsText("Current Void Ward Shield: ACTIVE until"), "the shield in the info");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
     public void A_corruption_push_is_logged()
     {
         using var s = new ClientSession();
