@@ -22,6 +22,14 @@ public static class GameServerApp
         app.MapCampRoutes();
         app.MapHeroRoutes();
         app.MapAllianceRoutes();
+        app.MapAllianceTreasuryRoutes();
+        app.MapAllianceTechRoutes();
+        app.MapAllianceSettingsRoutes();
+        app.MapAllianceRewardsRoutes();
+        app.MapAllianceNoticeRoutes();
+        app.MapAllianceShopRoutes();
+        app.MapAllianceDisciplineRoutes();
+        app.MapDarkRealmRoutes();
         app.MapReportRoutes();
         app.MapCityRoutes();
         app.MapAdminRoutes();

@@ -1,0 +1,366 @@
+using Godot;
+using Kingdom.GameServer;
+using Kingdom.Shared.Alliances;
+using Xunit;
+
+namespace Kingdom.Tests.Client;
+
+/// <summary>
+/// The Alliance Hub's second half through the real client: tech, shop, treasury and storehouse,
+/// rewards, discipline, notices, settings and leaving. The alliance is set up through the store.
+/// </summary>
+[Collection(ClientCollection.Name)]
+public sealed class AllianceTwoTests
+{
+    [Fact]
+    public void Tech_is_recommended_donated_to_and_researched_until_its_time_ends_on_the_server()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        ann.Update(p => p.State.Resources.Food = 15_000);
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🔬 Tech");
+        s.PressButton("🌾 Economy");
+        s.RunUntil(() => s.ShowsText("[Tier 1] Bountiful Fields  (Lv.0/10)"), "the Economy branch of the tree");
+
+        PressEnabled(s, "⭐ Recommend");
+        s.RunUntil(() => s.ShowsText("Bountiful Fields is now the Recommended Tech."), "the recommendation");
+        PressEnabled(s, "🌾 Donate 10K Food (+120🎖️)");
+        s.RunUntil(() => s.ShowsText("Points: 120/1,000"), "the donated points");
+        Assert.InRange(ann.Read(p => p.State.Resources.Food), 5_000, 5_500);
+        Assert.Equal(120, alliance.Member(ann.Id)!.Honor);
+
+        // Too little Food left for a second batch: the server refuses in the client's words.
+        PressEnabled(s, "🌾 Donate 10K Food (+120🎖️)");
+        s.RunUntil(() => s.ShowsText("Not enough Food (needs 10,000)."), "the refusal");
+
+        alliance.Update(a => { a.TechPoints["bountiful_fields"] = 1_000; a.Funds = 500; });
+        s.PressButton("🔬 Tech");
+        PressEnabled(s, "🔬 Research Lv.1 (500 Funds)");
+        s.RunUntil(() => s.ShowsText("⏳ Researching: Bountiful Fields → Lv.1"), "the research under way");
+        Assert.Equal(0, alliance.Funds);
+
+        // The research's end time comes; the next read settles it.
+        alliance.Update(a => a.ResearchQueue[0] = a.ResearchQueue[0] with { CompletesUtc = DateTime.UtcNow });
+        s.PressButton("🔬 Tech");
+        s.RunUntil(() => s.ShowsText("Bountiful Fields  (Lv.1/10)"), "the researched level");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void Treasury_takes_donations_and_deposits_and_an_admin_grants_funds_storehouse_xp_honor_and_charges()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        ann.Update(p => { p.State.Resources.Food = 20_000; p.State.Player.Role = "Admin"; });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🏦 Treasury");
+
+        PressEnabled(s, "🌾 10K Food");
+        s.RunUntil(() => s.ShowsText("⚡ Remaining Donations: 9/10") && s.ShowsText("Alliance Funds: 1,000"), "the donation booked");
+        Assert.Equal(100, alliance.Xp);
+
+        // The storehouse is locked below Alliance Level 3: the admin's +10K XP twice lifts it there.
+        PressEnabled(s, "⭐ +10K XP");
+        s.RunUntil(() => alliance.Xp == 10_100, "the first XP grant");
+        PressEnabled(s, "⭐ +10K XP");
+        s.RunUntil(() => s.ShowsText("🏦 Alliance Storehouse (Unlocked)"), "the unlocked storehouse");
+        PressEnabled(s, "💰 +100K Funds");
+        s.RunUntil(() => s.ShowsText("Alliance Funds: 101,000"), "the granted funds");
+        PressEnabled(s, "🏦 +1M Storehouse");
+        s.RunUntil(() => s.ShowsText("🪵 Wood: 1,000,000"), "the granted reserves");
+        PressEnabled(s, "🎖️ +10K Honor");
+        s.RunUntil(() => s.ShowsText("🎖️ Your Honor: 10,100"), "the granted honor");
+        PressEnabled(s, "⚡ Refill Charges");
+        s.RunUntil(() => s.ShowsText("⚡ Remaining Donations: 10/10"), "the refilled charges");
+
+        PressEnabled(s, "📥 Deposit to Storehouse");
+        s.RunUntil(() => s.ShowsText("🌾 Food: 1,009,000") && s.ShowsText("ann: deposited 9,000 Food (1,000 upkeep)"), "the deposit and its ledger line");
+        Assert.InRange(ann.Read(p => p.State.Resources.Food), 0, 500);
+
+        // Nothing left to deposit: the server refuses in the client's words.
+        PressEnabled(s, "📥 Deposit to Storehouse");
+        s.RunUntil(() => s.ShowsText("Not enough Food (needs 10,000)."), "the refusal");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_member_leaves_and_a_King_saves_the_settings_and_disbands_after_typing_the_tag()
+    {
+        using var s = new ClientSession();
+        var (bob, bands) = KingOf(s, "bob");
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        bands.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id }));
+        ann.Update(p => p.State.Player.AllianceId = bands.Id);
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("⚙️ Settings");
+        PressEnabled(s, "🚪 Leave Alliance");
+        s.RunUntil(() => s.ShowsText("FIND OR FOUND A REALM"), "the hub of a player without an alliance");
+        Assert.Null(s.Store.AllianceOf(ann.Id));
+        Assert.Null(ann.Read(p => p.State.Player.AllianceId));
+
+        var keep = s.Store.CreateAlliance(ann, "Closed Keep", "KEEP");
+        s.PressButton("🔄 Refresh");
+        s.PressButton("⚙️ Settings");
+        PressEnabled(s, "🛡️ Shape:");
+        var description = Current(s.All<LineEdit>().Where(f => f.MaxLength == 300 && f.IsVisibleInTree()));
+        ClientSession.Type(description, "We hold the pass.");
+        var recruitment = Current(s.All<OptionButton>().Where(o => o.ItemCount == 3 && o.IsVisibleInTree()));
+        recruitment.Selected = 1;
+        recruitment.EmitSignal(OptionButton.SignalName.ItemSelected, 1);
+        Current(s.All<SpinBox>().Where(b => b.MaxValue == 50 && b.IsVisibleInTree())).Value = 9;
+        PressEnabled(s, "💾 Save Emblem & Settings");
+        s.RunUntil(() => s.ShowsText("Alliance settings saved.") && Current(s.All<LineEdit>().Where(f => f.MaxLength == 300 && f.IsVisibleInTree())) != description,
+            "the saved settings, the view drawn again");
+        Assert.Equal("We hold the pass.", keep.Description);
+        Assert.Equal(RecruitmentMode.ApplicationOnly, keep.RecruitmentMode);
+        Assert.Equal(9, keep.MinCastleLevel);
+        Assert.Contains("\"shape\"", keep.EmblemJson, StringComparison.OrdinalIgnoreCase);
+
+        // The tag typed wrong: the client asks again and sends nothing.
+        LineEdit Confirm() => Current(s.All<LineEdit>().Where(f => f.PlaceholderText == "Type 'KEEP' to confirm disband" && f.IsVisibleInTree()));
+        ClientSession.Type(Confirm(), "KEPT");
+        PressEnabled(s, "💥 Disband Alliance");
+        s.RunUntil(() => s.ShowsText("Please type 'KEEP' to confirm disbanding the alliance."), "the confirmation prompt");
+        Assert.NotNull(s.Store.AllianceOf(ann.Id));
+        ClientSession.Type(Confirm(), "keep");
+        PressEnabled(s, "💥 Disband Alliance");
+        s.RunUntil(() => s.ShowsText("FIND OR FOUND A REALM"), "the hub after disbanding");
+        Assert.False(s.Store.Alliances.ContainsKey(keep.Id));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void Gifts_are_claimed_one_and_then_all_and_the_rankings_sum_the_contributions()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        alliance.Update(a =>
+        {
+            a.AddGift("Quest", ann, "Weekly Chest", 300, food: 5_000);
+            a.AddGift("Bastion", ann, "Bastion Spoils", 200);
+            a.Member(ann.Id)!.Contribute(120);
+        });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🎁 Rewards");
+        s.RunUntil(() => s.ShowsText("🎁 Claimable Alliance Gifts: 2"), "the gifts");
+
+        PressExactly(s, "🎁 Claim");
+        s.RunUntil(() => s.ShowsText("🎁 Claimable Alliance Gifts: 1"), "one gift claimed");
+        Assert.Equal(420, alliance.Member(ann.Id)!.Honor);
+        Assert.InRange(ann.Read(p => p.State.Resources.Food), 5_000, 5_500);
+
+        PressEnabled(s, "🎁 Claim All (1)");
+        s.RunUntil(() => s.ShowsText("Claimed 1 gift: +200 Honor."), "the rest claimed");
+        Assert.Equal(620, alliance.Member(ann.Id)!.Honor);
+
+        // Nothing left to claim: the client offers no Claim All.
+        s.RunUntil(() => s.FindButton("🎁 Claim All (0)") is { Disabled: true }, "Claim All disabled");
+
+        s.PressButton("🏆 Rankings & Hall");
+        s.RunUntil(() => s.ShowsText("#1  ann (King)  —  Monthly Points: 120"), "the monthly ranking");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_King_posts_a_pinned_dispatch_that_shows_in_alliance_chat_and_deletes_it()
+    {
+        using var s = new ClientSession();
+        var (_, alliance) = KingOf(s, "ann");
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("📯 Dispatches");
+
+        // No title: the server refuses in the client's words.
+        PressEnabled(s, "➕ Post Dispatch");
+        PressEnabled(s, "📯 Publish Dispatch");
+        s.RunUntil(() => s.ShowsText("A dispatch needs a title."), "the refusal");
+
+        PressEnabled(s, "➕ Post Dispatch");
+        ClientSession.Type(Current(s.All<LineEdit>().Where(f => f.PlaceholderText == "Dispatch Title (max 120 chars)" && f.IsVisibleInTree())), "Muster at dawn");
+        var body = Current(s.All<TextEdit>().Where(f => f.IsVisibleInTree()));
+        body.Text = "All marches to the pass.";
+        body.EmitSignal(TextEdit.SignalName.TextChanged);
+        Current(s.All<CheckBox>().Where(c => c.Text.StartsWith("Pin to top") && c.IsVisibleInTree())).ButtonPressed = true;
+        PressEnabled(s, "📯 Publish Dispatch");
+        s.RunUntil(() => s.ShowsText("Dispatch \"Muster at dawn\" published.") && s.ShowsText("📌 [PINNED] "), "the pinned dispatch on the board");
+        Assert.True(alliance.Notices.Single().IsPinned);
+
+        s.PressButton("💬 Chat", s.All<AllianceHubPanel>().Single());
+        s.RunUntil(() => s.ShowsText("Muster at dawn: All marches to the pass."), "the pinned strip in alliance chat");
+
+        s.PressButton("🛡️ Alliance");
+        PressEnabled(s, "🗑️ Delete");
+        s.RunUntil(() => s.ShowsText("Dispatch \"Muster at dawn\" deleted."), "the deleted dispatch");
+        Assert.Empty(alliance.Notices);
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void An_urgent_dispatch_pops_up_at_login_counts_on_the_mailbox_and_is_acknowledged()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        alliance.Update(a =>
+        {
+            a.Members.Add(new AllianceMembership { PlayerId = bob.Id });
+            a.PostNotice(ann, new CreateNoticeRequest(Guid.NewGuid(), "Hold the gate", "Every banner to the east gate.", MustAcknowledge: true,
+                Type: DispatchType.BattleOrder, Priority: DispatchPriority.Urgent));
+        });
+        bob.Update(p => p.State.Player.AllianceId = alliance.Id);
+        AllianceNoticeRoutes.SyncDispatchState(s.Store, alliance);
+        s.StartClient();
+        s.LogInToGame("bob");
+
+        s.RunUntil(() => s.ShowsText("⚠️ URGENT ALLIANCE DISPATCHES") && s.ShowsText("Hold the gate"), "the urgent popup");
+        var mailbox = s.FindButton("📯 General Mailbox")!;
+        s.RunUntil(() => s.ShowsText("1", mailbox), "the unread badge on the mailbox");
+
+        s.PressButton("📯 Open Dispatches");
+        PressEnabled(s, "✅ Acknowledge");
+        s.RunUntil(() => s.ShowsText("Acknowledged \"Hold the gate\"."), "the acknowledgement");
+        Assert.True(alliance.Notices.Single().AcknowledgedBy.ContainsKey(bob.Id));
+        s.RunUntil(() => !s.ShowsText("1", mailbox), "the badge cleared");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void The_Dawn_Exchange_button_leads_to_the_shop_where_Honor_buys_and_Funds_restock()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        ann.Update(p => p.Dawnmarks = 150);
+        alliance.Update(a => { a.Member(ann.Id)!.Honor = 600; a.Funds = 250; });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🌅 Dawn Exchange (150)");
+        s.RunUntil(() => s.ShowsText("🌅 My Dawnmarks: 150") && s.ShowsText("📦 Muster Writ (Starwardens)"), "the shop and the exchange");
+
+        PressEnabled(s, "🛒 Buy (500 🎖️)");
+        s.RunUntil(() => s.ShowsText("Bought 1x Muster Writ.") && s.ShowsText("Stock: 19/20"), "the purchase");
+        Assert.Equal(100, alliance.Member(ann.Id)!.Honor);
+        Assert.Equal(1, ann.Heroes.ItemCounts["muster_writ"]);
+        // 100 Honor left: the client offers no second Muster Writ.
+        s.RunUntil(() => s.FindButton("🛒 Buy (500 🎖️)") is { Disabled: true }, "Buy disabled for too little Honor");
+
+        PressEnabled(s, "📥 +1 Stock (250💰)");
+        s.RunUntil(() => s.ShowsText("Restocked 1x Muster Writ.") && s.ShowsText("Stock: 20/20"), "the restock");
+        Assert.Equal(0, alliance.Funds);
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_member_appeals_a_warning_after_an_empty_try()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        alliance.Update(a =>
+        {
+            a.Members.Add(new AllianceMembership { PlayerId = bob.Id });
+            a.Sanctions.Add(Sanction(a, ann, bob, SanctionType.Warning, "Spamming the chat"));
+        });
+        bob.Update(p => p.State.Player.AllianceId = alliance.Id);
+        s.StartClient();
+        s.LogInToGame("bob");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("⚖️ Discipline");
+        s.RunUntil(() => s.ShowsText("• [Warning] RuleViolation: \"Spamming the chat\" — Issued by ann"), "the member's warning");
+
+        PressEnabled(s, "📜 Appeal");
+        PressEnabled(s, "📜 Submit Formal Appeal");
+        s.RunUntil(() => s.ShowsText("Explain why the sanction should be overturned."), "the empty appeal refused");
+
+        PressEnabled(s, "📜 Appeal");
+        var text = Current(s.All<TextEdit>().Where(f => f.IsVisibleInTree()));
+        text.Text = "It was a rally call, not spam.";
+        text.EmitSignal(TextEdit.SignalName.TextChanged);
+        PressEnabled(s, "📜 Submit Formal Appeal");
+        s.RunUntil(() => s.ShowsText("Appeal submitted for review."), "the appeal");
+        Assert.Equal("It was a rally call, not spam.", alliance.Appeals.Single().Text);
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void The_King_overturns_an_appealed_warning_and_confirms_a_Marshals_heavy_fine()
+    {
+        using var s = new ClientSession();
+        var (ann, alliance) = KingOf(s, "ann");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var carl = s.Store.GetOrCreate("carl", "pw1");
+        alliance.Update(a =>
+        {
+            a.Members.Add(new AllianceMembership { PlayerId = bob.Id });
+            a.Members.Add(new AllianceMembership { PlayerId = carl.Id, Rank = AllianceRank.Marshal });
+            a.Member(bob.Id)!.Contribute(1_000);
+            var warning = Sanction(a, carl, bob, SanctionType.Warning, "Spamming the chat");
+            a.Sanctions.Add(warning);
+            a.Appeals.Add(new AllianceAppeal { Id = a.NextAppealId(), SanctionId = warning.Id, AppellantPlayerId = bob.Id, Text = "It was a rally call." });
+            var fine = Sanction(a, carl, bob, SanctionType.ContributionPenalty, "Skipped the rally");
+            fine.PenaltyPercent = 30;
+            fine.AwaitingKing = true;
+            a.Sanctions.Add(fine);
+        });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("⚖️ Discipline");
+
+        PressEnabled(s, "✅ Overturn");
+        s.RunUntil(() => s.ShowsText("Appeal overturned: Warning on bob."), "the overturned warning");
+        Assert.Equal(AppealOutcome.Overturned, alliance.Appeals.Single().Outcome);
+
+        PressEnabled(s, "✅ Confirm");
+        s.RunUntil(() => s.ShowsText("Confirmed the 30% fine on bob."), "the confirmed fine");
+        Assert.Equal(700, alliance.Member(bob.Id)!.Honor);
+        s.AssertNoCallbackErrors();
+    }
+
+    private static AllianceSanction Sanction(Alliance a, Player issuer, Player target, SanctionType type, string note) => new()
+    {
+        Id = a.NextSanctionId(), IssuerPlayerId = issuer.Id, IssuerName = issuer.Username, TargetPlayerId = target.Id,
+        TargetName = target.Username, Type = type, Note = note,
+    };
+
+    /// <summary>Runs frames until a button with this text shows enabled (after the refresh it waits for), then presses it.</summary>
+    private static void PressEnabled(ClientSession s, string text)
+    {
+        Button? button = null;
+        s.RunUntil(() => (button = s.All<Button>().FirstOrDefault(b => b.Text.Contains(text, StringComparison.Ordinal) && b.IsVisibleInTree() && !b.Disabled && Live(b))) != null, $"an enabled button '{text}'");
+        ClientSession.Press(button!);
+    }
+
+    /// <summary>The one control of the current view among <paramref name="candidates"/> (a rebuilt view's old copy is left out).</summary>
+    private static T Current<T>(IEnumerable<T> candidates) where T : Node => candidates.Single(c => Live(c));
+
+    /// <summary>Runs frames until a shown button reads exactly <paramref name="text"/>, then presses it.</summary>
+    internal static void PressExactly(ClientSession s, string text)
+    {
+        Button? button = null;
+        s.RunUntil(() => (button = s.All<Button>().FirstOrDefault(b => b.Text == text && b.IsVisibleInTree() && Live(b))) != null, $"a button '{text}'");
+        ClientSession.Press(button!);
+    }
+
+    /// <summary>Neither the node nor a parent is queued for deletion (a rebuilt view's old copy is).</summary>
+    private static bool Live(Node node) => node == null || (!node.IsQueuedForDeletion() && Live(node.GetParent()));
+
+    /// <summary>The player founds (through the store) an alliance and is its King.</summary>
+    internal static (Player Player, Alliance Alliance) KingOf(ClientSession s, string user)
+    {
+        var player = s.Store.GetOrCreate(user, "pw1");
+        var alliance = s.Store.CreateAlliance(player, "Order of the Star", "STAR");
+        player.Update(p => p.State.Player.AllianceId = alliance.Id);
+        return (player, alliance);
+    }
+}
