@@ -22,6 +22,7 @@ public static class GameServerApp
         app.MapHeroRoutes();
         app.MapAllianceRoutes();
         app.MapReportRoutes();
+        app.MapCapitalRoutes();
         app.MapWebSocket();
         return app;
     }
