@@ -83,6 +83,7 @@ public partial class GameLoopManager : Node
         NetworkClient.Instance.OnResourceNodeTick += HandleResourceNodeTick;
         NetworkClient.Instance.OnConnectionStatusChanged += HandleConnectionStatusChanged;
         NetworkClient.Instance.OnAllianceStateUpdated += HandleAllianceStateUpdated;
+        NetworkClient.Instance.OnCapitalChanged += UpdateEnterCapitalHudButton;
         // The threat HUD refresh is hooked directly to the push event, with no wrapper handler in
         // between.
         NetworkClient.Instance.OnDarkRealmThreatUpdated += UpdateThreatHudDisplay;

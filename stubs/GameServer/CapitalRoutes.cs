@@ -93,17 +93,7 @@ public static class CapitalRoutes
             CapitalDto capital = alliance.Read(a =>
             {
                 a.Funds -= CapitalRules.FoundingCostAllianceFunds;
-                int id = Interlocked.Increment(ref _nextCapitalId);
-                a.Capital = new AllianceCapital
-                {
-                    Id = id,
-                    NodeId = 1_000_000 + id,
-                    ZoneId = preview.ZoneId,
-                    ZoneName = preview.ZoneName,
-                    WorldX = req.WorldX,
-                    WorldY = req.WorldY,
-                    TerrainSeed = CapitalRules.NormalizeTerrainSeed(Random.Shared.Next(1, int.MaxValue), id, a.Id),
-                };
+                Establish(a, preview.ZoneId, req.WorldX, req.WorldY);
                 a.Log("Capital", "capital.founded", player, null, $"{player.Username} founded the Alliance Capital at ({req.WorldX}, {req.WorldY}).");
                 return Dto(store, a);
             });
@@ -293,7 +283,7 @@ public static class CapitalRoutes
         routes.MapPost("/api/capital/reroll-terrain", async (RerollCapitalTerrainRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {
             var player = ctx.SessionPlayer();
-            if (!player.Read(p => p.State.Player.Role == "Admin" || p.State.Player.Permissions.Contains("*") || p.State.Player.Permissions.Contains("CanRerollTerrain")))
+            if (!HasPermission(player, "CanRerollTerrain"))
                 return Results.Json(new GenericResponse { Success = false, Message = "You may not reroll terrain." }, statusCode: 403);
             var alliance = store.AllianceOf(player.Id);
             int seed = Random.Shared.Next(1, int.MaxValue);
@@ -313,6 +303,8 @@ public static class CapitalRoutes
             routes.MapPost(path, async (int castleLevel, HttpContext ctx, PlayerStore store, WsHub hub) =>
             {
                 var player = ctx.SessionPlayer();
+                if (!HasPermission(player, "Admin"))
+                    return Results.Json(new GenericResponse { Success = false, Message = "Only an admin may set the Capital Castle level." }, statusCode: 403);
                 var alliance = store.AllianceOf(player.Id);
                 var castle = CapitalRules.GetBuildingDefinition(CapitalBuildingId.CapitalCastle);
                 int level = Math.Clamp(castleLevel, 1, castle.MaxLevel);
@@ -329,6 +321,26 @@ public static class CapitalRoutes
 
         return app;
     }
+
+    /// <summary>Gives <paramref name="alliance"/> its capital at a site (called under the alliance's lock).</summary>
+    public static AllianceCapital Establish(Alliance alliance, int zoneId, int worldX, int worldY)
+    {
+        int id = Interlocked.Increment(ref _nextCapitalId);
+        return alliance.Capital = new AllianceCapital
+        {
+            Id = id,
+            NodeId = 1_000_000 + id,
+            ZoneId = zoneId,
+            ZoneName = WorldMapGenerator.Territories.FirstOrDefault(t => t.Id == zoneId)?.Name ?? string.Empty,
+            WorldX = worldX,
+            WorldY = worldY,
+            TerrainSeed = CapitalRules.NormalizeTerrainSeed(Random.Shared.Next(1, int.MaxValue), id, alliance.Id),
+        };
+    }
+
+    /// <summary>The client's own permission test (NetworkClient.HasPermission) on the player's profile.</summary>
+    private static bool HasPermission(Player player, string permission) => player.Read(p =>
+        p.State.Player.Role == "Admin" || p.State.Player.Permissions.Contains("*") || p.State.Player.Permissions.Contains(permission));
 
     private static IResult NoCapital() =>
         Results.Json(new GenericResponse { Success = false, Message = "Your alliance has no capital." }, statusCode: 404);
