@@ -35,6 +35,7 @@ public static class GameServerApp
         app.MapAdminRoutes();
         app.MapChatRoutes();
         app.MapPlayRoutes();
+        app.MapCapitalRoutes();
         app.MapWebSocket();
         return app;
     }
