@@ -33,7 +33,7 @@ public sealed class ReportTests
         var detail = s.All<BattleReportDetailPanel>().Single();
         s.RunUntil(() => detail.Visible && s.ShowsText("Victory over Level 3 Wildland Lair", detail), "the camp battle's report");
         s.RunUntil(() => player.Read(p => live.IsRead), "the opened report marked read");
-        Assert.Equal("1", badge.Text);
+        s.RunUntil(() => badge.Text == "1", "the badge counting the earlier report only");
 
         var pvp = new Kingdom.Shared.BattleReportDto { Id = 99, TargetName = "sam's City", Won = false, PlayerLost = 30, EnemyLost = 5 };
         ClientSession.OffLoop(() => s.Hub.SendAsync(player.Id, "BattleFinished", JsonSerializer.Serialize(pvp, JsonSerializerOptions.Web)));
@@ -81,9 +81,8 @@ public sealed class ReportTests
 
         s.PressButton("🗑️ Clear all", list);
         s.PressButton("🗑️ Delete", list);
-        s.RunUntil(() => s.ShowsText("Cleared 19 non-favorite report(s). Favorites were kept.", list), "the clear-all result");
+        s.RunUntil(() => s.ShowsText("Cleared 19 non-favorite report(s). Favorites were kept.", list) && Rows(rows).Count == 1, "the clear-all result");
         Assert.Equal(new[] { newest }, player.Read(p => p.BattleReports.ToArray()));
-        Assert.Single(Rows(rows));
         s.AssertNoCallbackErrors();
     }
 
@@ -142,10 +141,9 @@ public sealed class ReportTests
         Assert.Null(s.FindButton("🗑️ Delete", detail));
 
         ViewNewestReport(s, "Defeat at Level 3 Wildland Lair");
-        var list = s.All<BattleReportListPanel>().Single();
         s.PressButton("🗑️ Delete", detail);
         s.PressButton("🗑️ Confirm Delete", detail);
-        s.RunUntil(() => player.Read(p => p.BattleReports.Count) == 0 && list.Visible, "the report deleted and the list back");
+        s.RunUntil(() => player.Read(p => p.BattleReports.Count) == 0 && !detail.Visible, "the report deleted and its view closed");
 
         s.PressButton("View", chat);
         s.RunUntil(() => s.ShowsText("Shared battle report could not be found.", detail), "the card of a deleted report");
