@@ -117,7 +117,8 @@ public static class WorldRoutes
             var troops = req.TroopBreakdown is { Count: > 0 } ? req.TroopBreakdown : new() { [req.TroopType] = req.UnitCount };
             var error = node == null ? "That target is no longer on the map."
                 : node.OwnerPlayerId == player.Id ? "You cannot march against your own city!"
-                : req.MarchType != MarchType.Gather && node.NodeType == WorldNodeType.ResourceNode && req.MarchType != MarchType.Attack ? "Only gathering and attack marches can go to a resource field."
+                : CampRoutes.IsCamp(node) ? "Camp targets must be attacked using the Camp Attack screen."
+                : node.NodeType == WorldNodeType.ResourceNode && req.MarchType is not (MarchType.Gather or MarchType.Attack) ? "Only gathering and attack marches can go to a resource field."
                 : req.MarchType == MarchType.Gather && node.NodeType != WorldNodeType.ResourceNode ? "Only resource fields can be gathered."
                 : null;
             var march = error == null ? Launch(player, node!, req.MarchType, troops, req.HeroIds, 0, out error) : null;

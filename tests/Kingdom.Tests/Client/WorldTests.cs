@@ -218,7 +218,8 @@ public sealed class WorldTests
             var attack = new Kingdom.Shared.Camps.AttackCampRequest(requestId, camp.Id, new() { [TroopType.Spearmen] = 60 }, new());
             Assert.True(ClientSession.OffLoop(() => System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(http, $"/api/camps/{camp.Id}/attack", attack)).IsSuccessStatusCode);
             Assert.True(ClientSession.OffLoop(() => System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(http, "/api/game/admin/complete-marches", new { })).IsSuccessStatusCode);
-            var report = player.Read(p => Assert.Single(p.BattleReports).Report);
+            Assert.True(SpinWait.SpinUntil(() => player.Read(p => p.BattleReports.Count) == 1, TimeSpan.FromSeconds(5)));
+            var report = player.Read(p => p.BattleReports[0].Report);
             return (report.PlayerTroopsLost, report.EnemyTroopsDefeated);
         }
 
