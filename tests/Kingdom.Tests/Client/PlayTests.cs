@@ -22,6 +22,7 @@ public sealed class PlayTests
     {
         using var s = new ClientSession();
         s.StartClient();
+        ReturningPlayer(s, "menu1");
         s.LogInToGame("menu1");
 
         s.PressButton("☰");
@@ -58,6 +59,7 @@ public sealed class PlayTests
         var player = s.Store.GetOrCreate("admin1", "pw1");
         player.Update(p => p.State.Player.Role = "Admin");
         s.StartClient();
+        ReturningPlayer(s, "admin1");
         s.LogInToGame("admin1");
         OpenFromMenu(s, "⚡ Admin");
 
@@ -97,6 +99,7 @@ public sealed class PlayTests
         var other = s.Store.GetOrCreate("chat2", "pw1");
         ClientSession.OffLoop(() => s.Store.PostChatAsync(other, new ChatMessageDto { Message = "hail from chat2" }, s.Hub));
         s.StartClient();
+        ReturningPlayer(s, "chat1");
         s.LogInToGame("chat1");
 
         ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/ChatToggleButton"));
@@ -123,6 +126,7 @@ public sealed class PlayTests
     {
         using var s = new ClientSession();
         s.StartClient();
+        ReturningPlayer(s, "feedback1");
         s.LogInToGame("feedback1");
         OpenFromMenu(s, "💬 Feedback");
         var panel = s.All<FeedbackPanel>().Single();
@@ -137,8 +141,8 @@ public sealed class PlayTests
         TypeInto(text, "The map flickers at night");
         Assert.False(send.Disabled);
         ClientSession.Press(send);
-        s.RunUntil(() => s.ShowsText("Thanks! We got it 💌"), "the thanks toast");
-        Assert.False(panel.Visible);
+        // The toast hides itself after a moment; its text stays in the label and the event log.
+        s.RunUntil(() => !panel.Visible && s.All<Label>().Any(l => l.Text == "Thanks! We got it 💌"), "the thanks toast");
         var sent = Assert.Single(s.Store.Feedback);
         Assert.Equal(("bug", "The map flickers at night", "city"), (sent.Report.Category, sent.Report.Message, sent.Report.View));
         s.AssertNoCallbackErrors();
@@ -155,6 +159,7 @@ public sealed class PlayTests
             Report = new BattleReportDto(Guid.NewGuid(), "Wildland Lair", BattleOutcome.Victory, new(), new(), new(), "", DateTime.UtcNow, CampTypeId: "wildland_lair"),
         }));
         s.StartClient();
+        ReturningPlayer(s, "quest1");
         s.LogInToGame("quest1");
 
         OpenFromMenu(s, "📜 Quests");
@@ -211,6 +216,7 @@ public sealed class PlayTests
         try
         {
             s.StartClient();
+            ReturningPlayer(s, "settings1");
             s.LogInToGame("settings1");
             s.PressButton("☰");
             MenuCheck(s, "🎨 Colorblind Palette").ButtonPressed = true;
@@ -242,6 +248,7 @@ public sealed class PlayTests
         try
         {
             s.StartClient();
+            ReturningPlayer(s, "legend1");
             s.LogInToGame("legend1");
             ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/SwitchViewButton"));
             s.PressButton("🗺️ Legend");
@@ -271,6 +278,7 @@ public sealed class PlayTests
     {
         using var s = new ClientSession();
         s.StartClient();
+        ReturningPlayer(s, "log1");
         s.LogInToGame("log1");
         ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/ChatToggleButton"));
         s.PressButton("📜 Event Log");
@@ -289,6 +297,7 @@ public sealed class PlayTests
     {
         using var s = new ClientSession();
         s.StartClient();
+        ReturningPlayer(s, "esc1");
         s.LogInToGame("esc1");
         BuildingSlot? castle = null;
         s.RunUntil(() => (castle = s.All<BuildingSlot>().FirstOrDefault(slot => slot.BuildingData?.Type == BuildingType.Castle)) != null, "the castle");
@@ -341,6 +350,10 @@ public sealed class PlayTests
         field.Text = text;
         field.EmitSignal(TextEdit.SignalName.TextChanged);
     }
+
+    /// <summary>A player who has already answered the tutorial's offer, as a returning player has.</summary>
+    private static void ReturningPlayer(ClientSession s, string user) =>
+        s.Store.GetOrCreate(user, "pw1").Update(p => p.State.Player.TutorialState = TutorialState.Skipped);
 
     private static int CastleLevel(Player player) =>
         player.Read(p => p.State.Buildings.Single(b => b.Type == BuildingType.Castle).Level);
