@@ -87,11 +87,7 @@ public static class AllianceDisciplineRoutes
     {
         var routes = app.MapAuthorized();
 
-        routes.MapGet("/api/alliance/discipline", (HttpContext ctx, PlayerStore store) =>
-        {
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
-            return refusal ?? Results.Ok(Overview(store, alliance!, ctx.SessionPlayer()));
-        });
+        routes.MapMemberRead("/api/alliance/discipline", (store, alliance, player) => Overview(store, alliance, player));
 
         routes.MapPost("/api/alliance/sanctions", async (IssueSanctionRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {

@@ -81,11 +81,7 @@ public static class AllianceRewardsRoutes
     {
         var routes = app.MapAuthorized();
 
-        routes.MapGet("/api/alliance/gifts", (HttpContext ctx, PlayerStore store) =>
-        {
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
-            return refusal ?? Results.Ok(Gifts(alliance!, ctx.SessionPlayer()));
-        });
+        routes.MapMemberRead("/api/alliance/gifts", (store, alliance, player) => Gifts(alliance, player));
 
         routes.MapPost("/api/alliance/gifts/{giftId:int}/claim", async (int giftId, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {
@@ -142,17 +138,9 @@ public static class AllianceRewardsRoutes
             return Results.Ok(new AllianceGiftOpResponse(true, "", $"King's Gift sent to {recipient!.Username}.", GiftsOverview: Gifts(alliance, player)));
         });
 
-        routes.MapGet("/api/alliance/rankings", (HttpContext ctx, PlayerStore store) =>
-        {
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
-            return refusal ?? Results.Ok(Rankings(store, alliance!));
-        });
+        routes.MapMemberRead("/api/alliance/rankings", (store, alliance, player) => Rankings(store, alliance));
 
-        routes.MapGet("/api/alliance/titles", (HttpContext ctx, PlayerStore store) =>
-        {
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
-            return refusal ?? Results.Ok(Titles(store, alliance!, ctx.SessionPlayer()));
-        });
+        routes.MapMemberRead("/api/alliance/titles", (store, alliance, player) => Titles(store, alliance, player));
 
         routes.MapPost("/api/alliance/titles", async (GrantCustomTitleRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {

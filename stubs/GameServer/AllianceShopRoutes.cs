@@ -42,11 +42,7 @@ public static class AllianceShopRoutes
     {
         var routes = app.MapAuthorized();
 
-        routes.MapGet("/api/alliance/shop", (HttpContext ctx, PlayerStore store) =>
-        {
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
-            return refusal ?? Results.Ok(Overview(store, alliance!, ctx.SessionPlayer()));
-        });
+        routes.MapMemberRead("/api/alliance/shop", (store, alliance, player) => Overview(store, alliance, player));
 
         routes.MapPost("/api/alliance/shop/buy", async (BuyAllianceShopItemRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {

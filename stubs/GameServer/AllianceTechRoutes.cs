@@ -72,11 +72,7 @@ public static class AllianceTechRoutes
     {
         var routes = app.MapAuthorized();
 
-        routes.MapGet("/api/alliance/tech", (HttpContext ctx, PlayerStore store) =>
-        {
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
-            return refusal ?? Results.Ok(Overview(alliance!, ctx.SessionPlayer()));
-        });
+        routes.MapMemberRead("/api/alliance/tech", (store, alliance, player) => Overview(alliance, player));
 
         routes.MapPost("/api/alliance/tech/recommend", (SetRecommendedTechRequest req, HttpContext ctx, PlayerStore store) =>
         {

@@ -77,11 +77,7 @@ public static class AllianceTreasuryRoutes
     {
         var routes = app.MapAuthorized();
 
-        routes.MapGet("/api/alliance/treasury", (HttpContext ctx, PlayerStore store) =>
-        {
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
-            return refusal ?? Results.Ok(Treasury(alliance!, ctx.SessionPlayer()));
-        });
+        routes.MapMemberRead("/api/alliance/treasury", (store, alliance, player) => Treasury(alliance, player));
 
         routes.MapPost("/api/alliance/donate", async (AllianceDonateRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {
@@ -211,6 +207,17 @@ public static class AllianceTreasuryRoutes
 
     private static IResult Refuse(string code, string message) =>
         Results.Json(new AllianceTreasuryOpResponse(false, code, message), statusCode: StatusCodes.Status400BadRequest);
+
+    /// <summary>
+    /// Maps a read of the session player's alliance: what <paramref name="read"/> returns, or the
+    /// refusal the client shows when the player is in no alliance.
+    /// </summary>
+    public static RouteHandlerBuilder MapMemberRead<T>(this RouteGroupBuilder routes, string pattern, Func<PlayerStore, Alliance, Player, T> read) =>
+        routes.MapGet(pattern, (HttpContext ctx, PlayerStore store) =>
+        {
+            var (alliance, _, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
+            return refusal ?? Results.Ok(read(store, alliance!, ctx.SessionPlayer()));
+        });
 
     /// <summary>What the member may still hand out today (AlliancePermissions' cap for rank and roles).</summary>
     public static long RemainingCap(AllianceMembership member, DateTime today) =>
