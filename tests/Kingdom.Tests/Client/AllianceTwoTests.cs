@@ -28,7 +28,8 @@ public sealed class AllianceTwoTests
         PressEnabled(s, "⭐ Recommend");
         s.RunUntil(() => s.ShowsText("Bountiful Fields is now the Recommended Tech."), "the recommendation");
         PressEnabled(s, "🌾 Donate 10K Food (+120🎖️)");
-        s.RunUntil(() => s.ShowsText("Points: 120/1,000"), "the donated points");
+        s.RunUntil(() => s.ShowsText("Donated 10,000 Food to Bountiful Fields: +120 Honor & Tech Points, +100 Alliance Funds."), "the donation");
+        PressUntil(s, "🔬 Tech", () => s.ShowsText("Points: 120/1,000"), "the donated points");
         Assert.InRange(ann.Read(p => p.State.Resources.Food), 5_000, 5_500);
         Assert.Equal(120, alliance.Member(ann.Id)!.Honor);
 
@@ -106,7 +107,7 @@ public sealed class AllianceTwoTests
         Assert.Null(ann.Read(p => p.State.Player.AllianceId));
 
         var keep = s.Store.CreateAlliance(ann, "Closed Keep", "KEEP");
-        s.PressButton("🔄 Refresh");
+        PressUntil(s, "🔄 Refresh", () => s.FindButton("⚙️ Settings") != null, "the member's tabs");
         s.PressButton("⚙️ Settings");
         PressEnabled(s, "🛡️ Shape:");
         var description = Current(s.All<LineEdit>().Where(f => f.MaxLength == 300 && f.IsVisibleInTree()));
@@ -332,6 +333,20 @@ public sealed class AllianceTwoTests
         Id = a.NextSanctionId(), IssuerPlayerId = issuer.Id, IssuerName = issuer.Username, TargetPlayerId = target.Id,
         TargetName = target.Username, Type = type, Note = note,
     };
+
+    /// <summary>
+    /// Presses <paramref name="text"/> (a tab or Refresh) until <paramref name="done"/> holds: the
+    /// hub drops a refresh asked for while another is still loading, as a user would press again.
+    /// </summary>
+    private static void PressUntil(ClientSession s, string text, Func<bool> done, string what)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            s.PressButton(text);
+            try { s.RunUntil(done, what, 5); return; }
+            catch (TimeoutException) when (attempt < 6) { }
+        }
+    }
 
     /// <summary>Runs frames until a button with this text shows enabled (after the refresh it waits for), then presses it.</summary>
     private static void PressEnabled(ClientSession s, string text)
