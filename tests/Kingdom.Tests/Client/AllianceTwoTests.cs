@@ -62,7 +62,8 @@ public sealed class AllianceTwoTests
         s.PressButton("🏦 Treasury");
 
         PressEnabled(s, "🌾 10K Food");
-        s.RunUntil(() => s.ShowsText("⚡ Remaining Donations: 9/10") && s.ShowsText("Alliance Funds: 1,000"), "the donation booked");
+        s.RunUntil(() => s.ShowsText("Donated 10,000 Food: +100 Honor, +100 Alliance XP, +1,000 Alliance Funds."), "the donation");
+        PressUntil(s, "🏦 Treasury", () => s.ShowsText("⚡ Remaining Donations: 9/10") && s.ShowsText("Alliance Funds: 1,000"), "the donation booked");
         Assert.Equal(100, alliance.Xp);
 
         // The storehouse is locked below Alliance Level 3: the admin's +10K XP twice lifts it there.
@@ -193,7 +194,8 @@ public sealed class AllianceTwoTests
         body.EmitSignal(TextEdit.SignalName.TextChanged);
         Current(s.All<CheckBox>().Where(c => c.Text.StartsWith("Pin to top") && c.IsVisibleInTree())).ButtonPressed = true;
         PressEnabled(s, "📯 Publish Dispatch");
-        s.RunUntil(() => s.ShowsText("Dispatch \"Muster at dawn\" published.") && s.ShowsText("📌 [PINNED] "), "the pinned dispatch on the board");
+        s.RunUntil(() => s.ShowsText("Dispatch \"Muster at dawn\" published."), "the published dispatch");
+        PressUntil(s, "📯 Dispatches", () => s.ShowsText("📌 [PINNED] "), "the pinned dispatch on the board");
         Assert.True(alliance.Notices.Single().IsPinned);
 
         s.PressButton("💬 Chat", s.All<AllianceHubPanel>().Single());
