@@ -28,7 +28,8 @@ public sealed class AllianceTwoTests
         PressEnabled(s, "⭐ Recommend");
         s.RunUntil(() => s.ShowsText("Bountiful Fields is now the Recommended Tech."), "the recommendation");
         PressEnabled(s, "🌾 Donate 10K Food (+120🎖️)");
-        s.RunUntil(() => s.ShowsText("Points: 120/1,000"), "the donated points");
+        s.RunUntil(() => s.ShowsText("Donated 10,000 Food to Bountiful Fields: +120 Honor & Tech Points, +100 Alliance Funds."), "the donation");
+        PressUntil(s, "🔬 Tech", () => s.ShowsText("Points: 120/1,000"), "the donated points");
         Assert.InRange(ann.Read(p => p.State.Resources.Food), 5_000, 5_500);
         Assert.Equal(120, alliance.Member(ann.Id)!.Honor);
 
@@ -61,7 +62,8 @@ public sealed class AllianceTwoTests
         s.PressButton("🏦 Treasury");
 
         PressEnabled(s, "🌾 10K Food");
-        s.RunUntil(() => s.ShowsText("⚡ Remaining Donations: 9/10") && s.ShowsText("Alliance Funds: 1,000"), "the donation booked");
+        s.RunUntil(() => s.ShowsText("Donated 10,000 Food: +100 Honor, +100 Alliance XP, +1,000 Alliance Funds."), "the donation");
+        PressUntil(s, "🏦 Treasury", () => s.ShowsText("⚡ Remaining Donations: 9/10") && s.ShowsText("Alliance Funds: 1,000"), "the donation booked");
         Assert.Equal(100, alliance.Xp);
 
         // The storehouse is locked below Alliance Level 3: the admin's +10K XP twice lifts it there.
@@ -106,7 +108,7 @@ public sealed class AllianceTwoTests
         Assert.Null(ann.Read(p => p.State.Player.AllianceId));
 
         var keep = s.Store.CreateAlliance(ann, "Closed Keep", "KEEP");
-        s.PressButton("🔄 Refresh");
+        PressUntil(s, "🔄 Refresh", () => s.FindButton("⚙️ Settings") != null, "the member's tabs");
         s.PressButton("⚙️ Settings");
         PressEnabled(s, "🛡️ Shape:");
         var description = Current(s.All<LineEdit>().Where(f => f.MaxLength == 300 && f.IsVisibleInTree()));
@@ -192,7 +194,8 @@ public sealed class AllianceTwoTests
         body.EmitSignal(TextEdit.SignalName.TextChanged);
         Current(s.All<CheckBox>().Where(c => c.Text.StartsWith("Pin to top") && c.IsVisibleInTree())).ButtonPressed = true;
         PressEnabled(s, "📯 Publish Dispatch");
-        s.RunUntil(() => s.ShowsText("Dispatch \"Muster at dawn\" published.") && s.ShowsText("📌 [PINNED] "), "the pinned dispatch on the board");
+        s.RunUntil(() => s.ShowsText("Dispatch \"Muster at dawn\" published."), "the published dispatch");
+        PressUntil(s, "📯 Dispatches", () => s.ShowsText("📌 [PINNED] "), "the pinned dispatch on the board");
         Assert.True(alliance.Notices.Single().IsPinned);
 
         s.PressButton("💬 Chat", s.All<AllianceHubPanel>().Single());
@@ -332,6 +335,20 @@ public sealed class AllianceTwoTests
         Id = a.NextSanctionId(), IssuerPlayerId = issuer.Id, IssuerName = issuer.Username, TargetPlayerId = target.Id,
         TargetName = target.Username, Type = type, Note = note,
     };
+
+    /// <summary>
+    /// Presses <paramref name="text"/> (a tab or Refresh) until <paramref name="done"/> holds: the
+    /// hub drops a refresh asked for while another is still loading, as a user would press again.
+    /// </summary>
+    private static void PressUntil(ClientSession s, string text, Func<bool> done, string what)
+    {
+        for (int attempt = 1; ; attempt++)
+        {
+            s.PressButton(text);
+            try { s.RunUntil(done, what, 5); return; }
+            catch (TimeoutException) when (attempt < 6) { }
+        }
+    }
 
     /// <summary>Runs frames until a button with this text shows enabled (after the refresh it waits for), then presses it.</summary>
     private static void PressEnabled(ClientSession s, string text)
