@@ -248,7 +248,7 @@ public static class CapitalRoutes
                 });
                 c.Projects[index] = p;
                 c.Ledger.Add(new CapitalContributionLedgerEntryDto(Interlocked.Increment(ref _nextLedgerId), p.ProjectId, p.BuildingId, p.BuildingDisplayName,
-                    p.TargetLevel, player.Id, player.Username, food, wood, stone, iron, gold, funds, 0, merit, DateTime.UtcNow));
+                    p.TargetLevel, player.Id, player.Username, food, wood, stone, iron, gold, funds, 0, merit, DateTime.UtcNow, capped));
                 done = new ContributeToProjectResponse(true, "", $"Contributed to {p.BuildingDisplayName} Lv.{p.TargetLevel}: +{merit:N0} Merit.",
                     merit, capped, c.DailyMerit[player.Id], c.SpendableMerit[player.Id], p, Dto(store, a));
             });
