@@ -36,6 +36,10 @@ public sealed class AllianceCapital
     public Dictionary<int, long> SpendableMerit { get; } = new();
     public Dictionary<int, long> DailyMerit { get; } = new();
     public DateTime MeritDay { get; set; } = DateTime.UtcNow.Date;
+    /// <summary>Merit earned on the day before <see cref="MeritDay"/>, which the daily tribute tiers rank.</summary>
+    public Dictionary<int, long> YesterdayMerit { get; set; } = new();
+    /// <summary>The day each player last claimed the daily tribute.</summary>
+    public Dictionary<int, DateTime> TributeClaimedDay { get; } = new();
 
     public int CastleLevel => Levels[CapitalBuildingId.CapitalCastle];
     public int LevelOf(CapitalBuildingId id) => Levels.TryGetValue(id, out int level) ? level : 0;
@@ -280,6 +284,43 @@ public static class CapitalRoutes
             });
         });
 
+        routes.MapGet("/api/capital/tribute", (HttpContext ctx, PlayerStore store) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            return alliance!.Read(a => a.Capital is { } c ? Results.Ok(Tribute(a, c, me!)) : NoCapital());
+        });
+
+        routes.MapPost("/api/capital/claim-daily-tribute", async (HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            var claim = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) return new ClaimDailyTributeResponse(false, "NO_CAPITAL", "Your alliance has no capital.", 0, 0, 0, 0, 0, 0, 0, "", 0, false);
+                var tribute = Tribute(a, c, me!);
+                if (!tribute.CanClaimToday)
+                    return new ClaimDailyTributeResponse(false, "CANNOT_CLAIM", tribute.ClaimDenyReason ?? "", 0, 0, 0, 0, 0, 0, 0, "", 0, false);
+                var r = tribute.RewardPreview;
+                int level = c.CastleLevel;
+                c.TributeClaimedDay[player.Id] = DateTime.UtcNow.Date;
+                return new ClaimDailyTributeResponse(true, "", $"🏆 {r.DisplayName} Tribute Chest claimed.", r.Tier,
+                    r.BaseFoodPerCastleLevel * level, r.BaseWoodPerCastleLevel * level, r.BaseStonePerCastleLevel * level,
+                    r.BaseIronPerCastleLevel * level, r.BaseGoldPerCastleLevel * level, r.AetherPerCastleLevel * level, r.SpeedupItemId, r.SpeedupQuantity, false);
+            });
+            if (!claim.Success) return Results.Json(claim, statusCode: 400);
+            player.Update(p =>
+            {
+                p.Settle();
+                var r = p.State.Resources;
+                r.Food += claim.GrantedFood; r.Wood += claim.GrantedWood; r.Stone += claim.GrantedStone; r.Iron += claim.GrantedIron; r.Gold += claim.GrantedGold;
+            });
+            await hub.PushStateAsync(player);
+            return Results.Ok(claim);
+        });
+
         routes.MapPost("/api/capital/reroll-terrain", async (RerollCapitalTerrainRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {
             var player = ctx.SessionPlayer();
@@ -351,6 +392,7 @@ public static class CapitalRoutes
         var now = DateTime.UtcNow;
         if (c.MeritDay != now.Date)
         {
+            c.YesterdayMerit = c.MeritDay == now.Date.AddDays(-1) ? new Dictionary<int, long>(c.DailyMerit) : new Dictionary<int, long>();
             c.MeritDay = now.Date;
             c.DailyMerit.Clear();
         }
@@ -361,6 +403,31 @@ public static class CapitalRoutes
             c.Projects[i] = p with { Status = CapitalProjectStatus.Completed, CompletedUtc = p.BuildEndsUtc };
             c.Levels[p.BuildingId] = Math.Max(c.LevelOf(p.BuildingId), p.TargetLevel);
         }
+    }
+
+    /// <summary>
+    /// The member's daily tribute: yesterday's merit ranks the contributors, and the member's place
+    /// among them (top 10%, 30%, 60% by the rewards catalogue) is the tier. Members of less than
+    /// CapitalRules.NewMemberTributeLockDays, those without merit and those who claimed today get none.
+    /// </summary>
+    private static CapitalTributeOverviewDto Tribute(Alliance a, AllianceCapital c, AllianceMembership me)
+    {
+        Settle(c);
+        var tiers = CapitalDefinitionLoader.GetRewardsConfig().TributeTiers.OrderBy(t => t.Tier).ToList();
+        var ranked = c.YesterdayMerit.Where(m => m.Value > 0).OrderByDescending(m => m.Value).Select(m => m.Key).ToList();
+        long mine = c.YesterdayMerit.GetValueOrDefault(me.PlayerId);
+        int place = ranked.IndexOf(me.PlayerId);
+        var tier = place < 0 ? null : tiers.FirstOrDefault(t => place * 100.0 / ranked.Count < t.TopPercentile);
+        var better = tier == null ? tiers.LastOrDefault() : tiers.LastOrDefault(t => t.Tier < tier.Tier);
+        long needed = better == null ? 0
+            : Math.Max(1, (ranked.Count == 0 ? 1 : c.YesterdayMerit[ranked[Math.Clamp((int)Math.Ceiling(better.TopPercentile * ranked.Count / 100.0) - 1, 0, ranked.Count - 1)]] + 1) - mine);
+        bool claimed = c.TributeClaimedDay.GetValueOrDefault(me.PlayerId) == DateTime.UtcNow.Date;
+        string? deny = claimed ? "You have already claimed today's Tribute."
+            : DateTime.UtcNow < me.JoinedAt.AddDays(CapitalRules.NewMemberTributeLockDays) ? $"New members can claim Tribute after {CapitalRules.NewMemberTributeLockDays} days in the alliance."
+            : tier == null ? "Earn Merit in Capital Works to qualify for a Tribute tier tomorrow."
+            : null;
+        return new CapitalTributeOverviewDto(a.Id, c.CastleLevel, DateTime.UtcNow.ToString("yyyy-MM-dd"), mine, tier?.Tier ?? 0,
+            tier?.DisplayName ?? "Unranked", needed, deny == null, claimed, deny, tier ?? tiers.Last(), c.DailyMerit.GetValueOrDefault(me.PlayerId));
     }
 
     /// <summary>A fully funded project starts building: it ends its build time from now.</summary>
