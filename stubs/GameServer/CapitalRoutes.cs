@@ -71,8 +71,8 @@ public static class CapitalRoutes
 
         routes.MapGet("/api/capital", (HttpContext ctx, PlayerStore store) =>
         {
-            var alliance = store.AllianceOf(ctx.SessionPlayer().Id);
-            return alliance == null ? Results.NotFound() : Results.Ok(alliance.Read(a => Dto(store, a)));
+            var capital = store.AllianceOf(ctx.SessionPlayer().Id)?.Read(a => a.Capital == null ? null : Dto(store, a));
+            return capital == null ? NoCapital() : Results.Ok(capital);
         });
 
         routes.MapPost("/api/capital/preview", (CapitalPreviewRequest req, HttpContext ctx, PlayerStore store) =>
