@@ -165,11 +165,12 @@ public sealed class PlayTests
         OpenFromMenu(s, "📜 Quests");
         s.RunUntil(() => s.ShowsText("Chapter 1: First Hunt") && s.FindButton("⏳ 1/5") != null, "the board with the day's progress");
         Assert.NotNull(s.FindButton("🔒 Locked"));
+        var before = player.Read(p => (p.State.Resources.Food, p.State.Resources.Wood));
         s.PressButton("🎁 Claim");
         s.RunUntil(() => s.ShowsText("Claimed Chapter 1: First Hunt!") && s.FindButton("✅ Claimed") != null, "the claimed chapter");
         Assert.Null(s.FindButton("🔒 Locked"));
         Assert.Null(s.FindButton("🎁 Claim"));
-        Assert.Equal((5000d, 5000d), player.Read(p => (p.State.Resources.Food, p.State.Resources.Wood)));
+        Assert.Equal((before.Food + 5000, before.Wood + 5000), player.Read(p => (p.State.Resources.Food, p.State.Resources.Wood)));
 
         s.PressButton("📍 Locate");
         s.RunUntil(() => s.Main.IsWorldMapView && !s.All<QuestBoardPanel>().Single().Visible, "the world map on the quest's camp");
