@@ -264,7 +264,7 @@ public sealed class CityTests
     }
 
     [Fact]
-    public void A_wall_drawn_in_the_wall_builder_is_kept_by_the_server_and_demolished_again()
+    public void A_wall_drawn_in_the_wall_builder_is_kept_by_the_server_which_plans_its_gate_and_demolishes_it()
     {
         using var s = new ClientSession();
         var player = StartCity(s, "quin");
@@ -284,12 +284,18 @@ public sealed class CityTests
         Assert.Equal((1, 1), (segment.Layer, segment.Tier));
         Assert.Equal(1000.0 - 6 * 20, player.Read(p => p.State.Resources.Wood));
 
-        s.PressButton("❌ Demolish");
-        MoveMouse(s, new Vector2((segment.StartX + segment.EndX) / 2f, (segment.StartY + segment.EndY) / 2f));
-        viewport.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = viewport.GetMousePosition() });
+        var middle = new Vector2((segment.StartX + segment.EndX) / 2f, (segment.StartY + segment.EndY) / 2f);
+        s.PressButton("🚪 Gate");
+        ClickMap(s, middle);
+        s.RunUntil(() => s.All<CityWallsManager>().Single().Segments.Any(x => x.HasGate), "the gate the server planned");
+        int parts = player.Read(p => p.State.Defenses.WallSegments.Count);
+        Assert.True(parts > 1);
 
-        s.RunUntil(() => s.All<CityWallsManager>().Single().Segments.Count == 0, "the wall demolished");
-        Assert.Empty(player.Read(p => p.State.Defenses.WallSegments));
+        s.PressButton("❌ Demolish");
+        ClickMap(s, middle);
+
+        s.RunUntil(() => s.All<CityWallsManager>().Single().Segments.Count == parts - 1, "the gate demolished");
+        Assert.DoesNotContain(player.Read(p => p.State.Defenses.WallSegments.ToList()), x => x.HasGate);
         s.AssertNoCallbackErrors();
     }
 
