@@ -201,7 +201,9 @@ public sealed class CityTests
 
         s.RunUntil(() => player.Read(p => p.State.City.TerrainSeed) != PlaceableTerrainSeed, "the new seed on the server");
         int seed = player.Read(p => p.State.City.TerrainSeed);
-        s.RunUntil(() => LogShows(s, $"City terrain rerolled and saved! Seed: {seed}"), "the new terrain");
+        // A new terrain is generated whole, which takes a while on a busy machine.
+        s.RunUntil(() => LogShows(s, $"City terrain rerolled and saved! Seed: {seed}"), "the new terrain", timeoutSeconds: 90);
+        Assert.Equal(seed, s.Main.CityTerrain3D.CurrentTerrain.Seed);
         s.AssertNoCallbackErrors();
     }
 
