@@ -372,7 +372,8 @@ public partial class GameLoopManager : Node
                 if (currentTowerLevel < 20 && !isUpgrading)
                 {
                     int nextLevel = currentTowerLevel + 1;
-                    var upgradeCost = WatchTowerConfig.GetUpgradeCost(nextLevel);
+                    // GetUpgradeCost takes the current level and prices the next one.
+                    var upgradeCost = WatchTowerConfig.GetUpgradeCost(currentTowerLevel);
                     var btn = new Button
                     {
                         Text = currentTowerLevel == 0 

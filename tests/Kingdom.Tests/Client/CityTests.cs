@@ -208,7 +208,7 @@ public sealed class CityTests
     }
 
     [Fact]
-    public void A_damaged_wall_is_repaired_from_the_defenses_panel_then_upgraded_and_its_gate_moved_in_the_wall_dialog()
+    public void A_damaged_wall_is_repaired_from_the_defenses_panel_then_upgraded_its_gate_moved_and_a_watch_tower_built_in_the_wall_dialog()
     {
         using var s = new ClientSession();
         var player = StartCity(s, "mia", state => state.Defenses.WallSegments.Add(new WallSegmentDto
@@ -229,6 +229,13 @@ public sealed class CityTests
         Assert.Equal(920.0 - wood, player.Read(p => p.State.Resources.Wood));
         s.PressButton("⬆️ North");
         s.RunUntil(() => player.Read(p => p.State.Defenses.WallLayers[0].GatePosition) == "North", "the gate on the north side");
+
+        var tower = WatchTowerConfig.GetUpgradeCost(0);
+        s.PressButton($"Build Lv. 1 ({tower.Stone}S, {tower.Wood}W)");
+        s.RunUntil(() => player.Read(p => p.State.Defenses.WallTowers.Count) == 1, "the watch tower under construction");
+        player.Update(p => p.State.Defenses.WallTowers[0].UpgradeEndUtc = DateTime.UtcNow);
+        PushState(s, player);
+        s.RunUntil(() => s.ShowsText($"Slot 1: Lv. 1 (Cap: {WatchTowerConfig.GetTowerCapacity(1)} scouts)"), "the watch tower at level 1");
         s.AssertNoCallbackErrors();
     }
 
