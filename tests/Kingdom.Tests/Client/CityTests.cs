@@ -201,12 +201,14 @@ public sealed class CityTests
 
         s.RunUntil(() => player.Read(p => p.State.City.TerrainSeed) != PlaceableTerrainSeed, "the new seed on the server");
         int seed = player.Read(p => p.State.City.TerrainSeed);
-        s.RunUntil(() => LogShows(s, $"City terrain rerolled and saved! Seed: {seed}"), "the new terrain");
+        // A new terrain is generated whole, which takes a while on a busy machine.
+        s.RunUntil(() => LogShows(s, $"City terrain rerolled and saved! Seed: {seed}"), "the new terrain", timeoutSeconds: 90);
+        Assert.Equal(seed, s.Main.CityTerrain3D.CurrentTerrain.Seed);
         s.AssertNoCallbackErrors();
     }
 
     [Fact]
-    public void A_damaged_wall_is_repaired_from_the_defenses_panel_then_upgraded_and_its_gate_moved_in_the_wall_dialog()
+    public void A_damaged_wall_is_repaired_from_the_defenses_panel_then_upgraded_its_gate_moved_and_a_watch_tower_built_in_the_wall_dialog()
     {
         using var s = new ClientSession();
         var player = StartCity(s, "mia", state => state.Defenses.WallSegments.Add(new WallSegmentDto
@@ -227,6 +229,13 @@ public sealed class CityTests
         Assert.Equal(920.0 - wood, player.Read(p => p.State.Resources.Wood));
         s.PressButton("⬆️ North");
         s.RunUntil(() => player.Read(p => p.State.Defenses.WallLayers[0].GatePosition) == "North", "the gate on the north side");
+
+        var tower = WatchTowerConfig.GetUpgradeCost(0);
+        s.PressButton($"Build Lv. 1 ({tower.Stone}S, {tower.Wood}W)");
+        s.RunUntil(() => player.Read(p => p.State.Defenses.WallTowers.Count) == 1, "the watch tower under construction");
+        player.Update(p => p.State.Defenses.WallTowers[0].UpgradeEndUtc = DateTime.UtcNow);
+        PushState(s, player);
+        s.RunUntil(() => s.ShowsText($"Slot 1: Lv. 1 (Cap: {WatchTowerConfig.GetTowerCapacity(1)} scouts)"), "the watch tower at level 1");
         s.AssertNoCallbackErrors();
     }
 
@@ -264,7 +273,7 @@ public sealed class CityTests
     }
 
     [Fact]
-    public void A_wall_drawn_in_the_wall_builder_is_kept_by_the_server_and_demolished_again()
+    public void A_wall_drawn_in_the_wall_builder_is_kept_by_the_server_which_plans_its_gate_and_demolishes_it()
     {
         using var s = new ClientSession();
         var player = StartCity(s, "quin");
@@ -284,12 +293,18 @@ public sealed class CityTests
         Assert.Equal((1, 1), (segment.Layer, segment.Tier));
         Assert.Equal(1000.0 - 6 * 20, player.Read(p => p.State.Resources.Wood));
 
-        s.PressButton("❌ Demolish");
-        MoveMouse(s, new Vector2((segment.StartX + segment.EndX) / 2f, (segment.StartY + segment.EndY) / 2f));
-        viewport.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = viewport.GetMousePosition() });
+        var middle = new Vector2((segment.StartX + segment.EndX) / 2f, (segment.StartY + segment.EndY) / 2f);
+        s.PressButton("🚪 Gate");
+        ClickMap(s, middle);
+        s.RunUntil(() => s.All<CityWallsManager>().Single().Segments.Any(x => x.HasGate), "the gate the server planned");
+        int parts = player.Read(p => p.State.Defenses.WallSegments.Count);
+        Assert.True(parts > 1);
 
-        s.RunUntil(() => s.All<CityWallsManager>().Single().Segments.Count == 0, "the wall demolished");
-        Assert.Empty(player.Read(p => p.State.Defenses.WallSegments));
+        s.PressButton("❌ Demolish");
+        ClickMap(s, middle);
+
+        s.RunUntil(() => s.All<CityWallsManager>().Single().Segments.Count == parts - 1, "the gate demolished");
+        Assert.DoesNotContain(player.Read(p => p.State.Defenses.WallSegments.ToList()), x => x.HasGate);
         s.AssertNoCallbackErrors();
     }
 
