@@ -96,7 +96,8 @@ public sealed class DarkRealmTests
         s.StartClient();
         s.LogInToGame("ann");
         var push = new DarkRealmCorruptionPushDto(3, "Ashen Vale", null, ZoneCorruptionState.Corrupted, 2, "🩸 The Ashen Vale has fallen to corruption.");
-        ClientSession.OffLoop(() => s.Hub.SendToAllAsync("darkrealm.corruption", JsonSerializer.Serialize(push)));
+        s.RunUntil(() => ClientSession.OffLoop(() => s.Hub.SendToAllAsync("darkrealm.corruption", JsonSerializer.Serialize(push))) > 0, "the client's WebSocket");
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/ChatToggleButton"));
         s.PressButton("📜 Event Log");
         s.RunUntil(() => s.All<RichTextLabel>().Any(l => l.IsVisibleInTree() && l.GetParsedText().Contains("🩸 The Ashen Vale has fallen to corruption.")), "the logged notice");
         s.AssertNoCallbackErrors();

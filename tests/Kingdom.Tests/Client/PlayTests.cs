@@ -57,7 +57,7 @@ public sealed class PlayTests
     {
         using var s = new ClientSession();
         var player = s.Store.GetOrCreate("admin1", "pw1");
-        player.Update(p => p.State.Player.Role = "Admin");
+        player.Update(p => { p.State.Player.Role = "Admin"; p.State.Resources.Food = 0; });
         s.StartClient();
         ReturningPlayer(s, "admin1");
         s.LogInToGame("admin1");
@@ -289,7 +289,7 @@ public sealed class PlayTests
         s.RunUntil(() => (castle = s.All<BuildingSlot>().FirstOrDefault(slot => slot.BuildingData?.Type == BuildingType.Castle)) != null, "the castle");
         ClientSession.Press(castle!);
         ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/UpgradePanel/VBox/ConfirmUpgradeButton"));
-        s.RunUntil(() => s.ShowsText("Castle upgraded to Level 2."), "the upgrade's line");
+        s.RunUntil(() => s.ShowsText("Castle is upgrading to Level 2."), "the upgrade's line");
         s.AssertNoCallbackErrors();
     }
 

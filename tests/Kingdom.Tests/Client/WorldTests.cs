@@ -32,6 +32,7 @@ public sealed class WorldTests
         {
             p.Stamina = p.Stamina with { Current = 30, NextRegenAt = DateTime.UtcNow.AddMinutes(-13) };
             p.RationPacks = 1;
+            p.State.Resources.Diamonds = 0;
         });
         s.StartClient();
         s.LogInToGame("fay");
