@@ -241,6 +241,9 @@ public static class AllianceDiplomacyRoutes
         }
     }
 
+    /// <summary>How two alliances stand now.</summary>
+    public static DiplomacyStatus StatusBetween(PlayerStore store, int a, int b) => Relation(store, a, b).Status;
+
     private static int Allies(PlayerStore store, int allianceId)
     {
         lock (store.AllianceRelations)

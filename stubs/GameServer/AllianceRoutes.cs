@@ -85,6 +85,7 @@ public static class AllianceRoutes
         routes.MapAllianceMailRoutes();
         routes.MapAllianceQuestRoutes();
         routes.MapAllianceDiplomacyRoutes();
+        routes.MapAllianceTerritoryRoutes();
 
         routes.MapGet("/api/alliance", (HttpContext ctx, PlayerStore store) =>
         {

@@ -3,6 +3,7 @@ using Godot;
 using Kingdom.GameServer;
 using Kingdom.Shared;
 using Kingdom.Shared.Alliances;
+using Kingdom.Shared.Territory;
 using Xunit;
 
 namespace Kingdom.Tests.Client;
@@ -561,6 +562,38 @@ public sealed class AllianceTests
         Assert.Equal(DiplomacyStatus.Neutral, s.Store.AllianceRelations.Single().Status);
         s.PressButton("🔄 Refresh");
         s.RunUntil(() => s.ShowsText("Your alliance is currently at peace"), "peace again");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_zone_is_previewed_claimed_within_the_banner_limit_dismantled_and_an_enemy_banner_razed()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var ours = s.Store.CreateAlliance(ann, "Order of the Star", "STAR");
+        var theirs = s.Store.CreateAlliance(bob, "Bob's Band", "BOB");
+        ours.Update(a => { a.AddXp(AllianceLevelTable.GetLevel(4).CumulativeXpRequired); a.Funds = 300_000; });
+        var far = WorldMapGenerator.Territories.First(t => !t.IsDarkRealm && t.Id != WorldMapGenerator.GetTerritoryAt(ann.State.City.WorldX, ann.State.City.WorldY)?.Id);
+        s.Store.Banners.Add(new AllianceBanner { Id = s.Store.NextBannerId(), AllianceId = theirs.Id, ZoneId = far.Id, WorldX = (int)far.CenterX, WorldY = (int)far.CenterY, PlacedByPlayerId = bob.Id });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🚩 Territory");
+
+        s.PressButton("🔍 Preview Zone");
+        s.RunUntil(() => s.ShowsText("can be claimed!"), "the claimable zone");
+        s.PressButton("🚩 Claim Zone");
+        s.RunUntil(() => s.ShowsText("🏰 Our Zone Banners (1/1)"), "the claimed zone");
+        var banner = s.Store.Banners.Single(b => b.AllianceId == ours.Id);
+        Assert.Equal(300_000 - ZoneRules.GetBannerClaimCostFunds(ZoneRules.GetZoneTierFromLevel(WorldMapGenerator.Territories.First(t => t.Id == banner.ZoneId).ZoneLevel)), ours.Funds);
+        Assert.True(s.FindButton("🚩 Claim Zone")!.Disabled);
+
+        s.PressButton("🔥 Raze Banner");
+        s.RunUntil(() => s.Store.Banners.All(b => b.AllianceId == ours.Id), "bob's banner razed");
+        s.PressButton("🗑️ Dismantle");
+        s.RunUntil(() => s.ShowsText("Your alliance has not claimed any Territory Zones yet."), "the banner dismantled");
+        Assert.Empty(s.Store.Banners);
         s.AssertNoCallbackErrors();
     }
 
