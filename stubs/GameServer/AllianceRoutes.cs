@@ -86,6 +86,7 @@ public static class AllianceRoutes
         routes.MapAllianceQuestRoutes();
         routes.MapAllianceDiplomacyRoutes();
         routes.MapAllianceTerritoryRoutes();
+        routes.MapAllianceRallyRoutes();
 
         routes.MapGet("/api/alliance", (HttpContext ctx, PlayerStore store) =>
         {

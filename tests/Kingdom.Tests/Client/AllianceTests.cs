@@ -597,6 +597,38 @@ public sealed class AllianceTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void Rallies_are_joined_left_started_launched_and_cancelled()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
+        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Banneret }));
+        var camp = s.Store.WildNodes.First(n => n.NodeType != WorldNodeType.ResourceNode);
+        OffLoopPost(s, bob, "/api/alliance/rallies/start", new StartAllianceRallyRequest(Guid.NewGuid(), camp.Id));
+        var bobsRally = alliance.Rallies.Single();
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("Rallies");
+
+        s.PressButton("🛡️ Join Rally");
+        s.RunUntil(() => bobsRally.Members.Any(m => m.PlayerId == ann.Id), "ann in bob's rally");
+        s.PressButton("↩️ Leave");
+        s.RunUntil(() => bobsRally.Members.All(m => m.PlayerId != ann.Id) && s.FindButton("🛡️ Join Rally") != null, "ann out again");
+
+        s.PressButton("⚔️ Start Rally");
+        s.RunUntil(() => s.FindButton("🚀 Launch Now") != null, "ann's own rally");
+        s.PressButton("🚀 Launch Now");
+        var annsRally = alliance.Rallies.Single(r => r.LeaderPlayerId == ann.Id);
+        s.RunUntil(() => annsRally.Status != AllianceRallyStatus.Preparing && s.ShowsText($"[#{annsRally.Id}]"), "the launched rally's report");
+
+        s.PressButton("✖ Cancel");
+        s.RunUntil(() => bobsRally.Status == AllianceRallyStatus.Cancelled, "bob's rally cancelled by a Banneret");
+        s.AssertNoCallbackErrors();
+    }
+
     private static void PressExact(ClientSession s, string text)
     {
         Button? button = null;
