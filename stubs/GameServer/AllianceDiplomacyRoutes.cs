@@ -341,6 +341,5 @@ public static class AllianceDiplomacyRoutes
     private static IResult Refuse(string message) =>
         Results.Json(new AllianceDiplomacyWarOpResponse(false, "REFUSED", message), statusCode: StatusCodes.Status400BadRequest);
 
-    private static IResult Refuse(IResult refusal) =>
-        refusal is IValueHttpResult { Value: AllianceOpResponse op } ? Refuse(op.Message) : refusal;
+    private static IResult Refuse(IResult refusal) => Refuse(AllianceRoutes.Reason(refusal).Message);
 }

@@ -211,6 +211,9 @@ public static class AllianceHelpRoutes
     private static IResult Refuse(string errorCode, string message) =>
         Results.Json(new AllianceHelpOpResponse(false, errorCode, message), statusCode: StatusCodes.Status400BadRequest);
 
-    private static IResult HelpRefusal(IResult refusal) =>
-        refusal is IValueHttpResult { Value: AllianceOpResponse op } ? Refuse(op.ErrorCode, op.Message) : refusal;
+    private static IResult HelpRefusal(IResult refusal)
+    {
+        var (errorCode, message) = AllianceRoutes.Reason(refusal);
+        return Refuse(errorCode, message);
+    }
 }

@@ -396,10 +396,11 @@ public static class AllianceMemberRoutes
         alliance.Read(a => a.Members.Where(m => m.Rank == AllianceRank.Squire
             && (DateTime.UtcNow - (store.FindPlayer(m.PlayerId)?.Read(p => p.LastActiveUtc) ?? DateTime.UtcNow)).TotalDays >= InactiveSquireDays).ToList());
 
-    private static IResult SuccessionRefusal(IResult refusal) =>
-        refusal is IValueHttpResult { Value: AllianceOpResponse op }
-            ? Results.Json(new AllianceSuccessionOpResponse(false, op.ErrorCode, op.Message), statusCode: StatusCodes.Status400BadRequest)
-            : refusal;
+    private static IResult SuccessionRefusal(IResult refusal)
+    {
+        var (errorCode, message) = AllianceRoutes.Reason(refusal);
+        return Results.Json(new AllianceSuccessionOpResponse(false, errorCode, message), statusCode: StatusCodes.Status400BadRequest);
+    }
 
     private static AllianceSuccessionAndActivityOverviewDto Succession(PlayerStore store, Alliance alliance, Player player)
     {

@@ -39,7 +39,7 @@ public static class AllianceQuestRoutes
         {
             var player = ctx.SessionPlayer();
             var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
-            if (refusal != null) return Refuse(refusal is IValueHttpResult { Value: AllianceOpResponse op } ? op.Message : "You are not in an alliance.");
+            if (refusal != null) return Refuse(AllianceRoutes.Reason(refusal).Message);
             var quest = AllianceDefinitionLoader.GetQuest(req.QuestId);
             if (quest == null) return Refuse("No such alliance quest.");
             int levelBefore = alliance!.Level;

@@ -124,8 +124,7 @@ public static class AllianceRallyRoutes
     private static async Task<IResult> Act(Player player, PlayerStore store, WsHub hub, AllianceAction? action, Func<Alliance, Player, string?> write, string done)
     {
         var (alliance, _, refusal) = AllianceRoutes.Member(store, player, action);
-        if (refusal != null)
-            return Refuse(refusal is IValueHttpResult { Value: AllianceOpResponse op } ? op.Message : "You are not in an alliance.");
+        if (refusal != null) return Refuse(AllianceRoutes.Reason(refusal).Message);
         string? refused = null;
         alliance!.Update(a => { Settle(store, a); refused = write(a, player); });
         if (refused != null) return Refuse(refused);

@@ -237,6 +237,10 @@ public static class AllianceRoutes
         return (alliance, me, null);
     }
 
+    /// <summary>The code and message of a refusal from <see cref="Member"/>, for routes that answer in another response shape.</summary>
+    public static (string ErrorCode, string Message) Reason(IResult refusal) =>
+        refusal is IValueHttpResult { Value: AllianceOpResponse op } ? (op.ErrorCode, op.Message) : ("NOT_IN_ALLIANCE", "You are not in an alliance.");
+
     public static int CastleLevel(Player p) =>
         p.State.Buildings.Where(b => b.Type == BuildingType.Castle).Select(b => b.Level).DefaultIfEmpty(1).Max();
 

@@ -181,6 +181,9 @@ public static class AllianceTerritoryRoutes
     private static IResult Refuse(string message, string errorCode = "REFUSED") =>
         Results.Json(new AllianceTerritoryOpResponse(false, errorCode, message), statusCode: StatusCodes.Status400BadRequest);
 
-    private static IResult Refuse(IResult refusal) =>
-        refusal is IValueHttpResult { Value: AllianceOpResponse op } ? Refuse(op.Message, op.ErrorCode) : refusal;
+    private static IResult Refuse(IResult refusal)
+    {
+        var (errorCode, message) = AllianceRoutes.Reason(refusal);
+        return Refuse(message, errorCode);
+    }
 }
