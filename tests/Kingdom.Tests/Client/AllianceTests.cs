@@ -150,9 +150,10 @@ public sealed class AllianceTests
         s.PressButton("✖ Decline");
         s.RunUntil(() => !s.ShowsText("[BOB] Bob's Band — Invited by bob"), "the declined invitation gone");
         s.PressButton("✅ Accept");
+        s.RunUntil(() => second.Member(ann.Id) != null, "ann in carl's alliance");
 
+        s.PressButton("🔄 Refresh");
         s.RunUntil(() => s.ShowsText("[CARL] Carl's Crew (Lv.1)"), "the joined alliance's hub");
-        Assert.NotNull(second.Member(ann.Id));
         Assert.Null(first.Member(ann.Id));
         s.AssertNoCallbackErrors();
     }
