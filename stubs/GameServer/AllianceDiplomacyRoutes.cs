@@ -241,6 +241,9 @@ public static class AllianceDiplomacyRoutes
         }
     }
 
+    /// <summary>How two alliances stand now.</summary>
+    public static DiplomacyStatus StatusBetween(PlayerStore store, int a, int b) => Relation(store, a, b).Status;
+
     private static int Allies(PlayerStore store, int allianceId)
     {
         lock (store.AllianceRelations)
@@ -338,6 +341,5 @@ public static class AllianceDiplomacyRoutes
     private static IResult Refuse(string message) =>
         Results.Json(new AllianceDiplomacyWarOpResponse(false, "REFUSED", message), statusCode: StatusCodes.Status400BadRequest);
 
-    private static IResult Refuse(IResult refusal) =>
-        refusal is IValueHttpResult { Value: AllianceOpResponse op } ? Refuse(op.Message) : refusal;
+    private static IResult Refuse(IResult refusal) => Refuse(AllianceRoutes.Reason(refusal).Message);
 }

@@ -3,6 +3,7 @@ using Godot;
 using Kingdom.GameServer;
 using Kingdom.Shared;
 using Kingdom.Shared.Alliances;
+using Kingdom.Shared.Territory;
 using Xunit;
 
 namespace Kingdom.Tests.Client;
@@ -149,9 +150,10 @@ public sealed class AllianceTests
         s.PressButton("✖ Decline");
         s.RunUntil(() => !s.ShowsText("[BOB] Bob's Band — Invited by bob"), "the declined invitation gone");
         s.PressButton("✅ Accept");
+        s.RunUntil(() => second.Member(ann.Id) != null, "ann in carl's alliance");
 
+        s.PressButton("🔄 Refresh");
         s.RunUntil(() => s.ShowsText("[CARL] Carl's Crew (Lv.1)"), "the joined alliance's hub");
-        Assert.NotNull(second.Member(ann.Id));
         Assert.Null(first.Member(ann.Id));
         s.AssertNoCallbackErrors();
     }
@@ -561,6 +563,70 @@ public sealed class AllianceTests
         Assert.Equal(DiplomacyStatus.Neutral, s.Store.AllianceRelations.Single().Status);
         s.PressButton("🔄 Refresh");
         s.RunUntil(() => s.ShowsText("Your alliance is currently at peace"), "peace again");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_zone_is_previewed_claimed_within_the_banner_limit_dismantled_and_an_enemy_banner_razed()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var ours = s.Store.CreateAlliance(ann, "Order of the Star", "STAR");
+        var theirs = s.Store.CreateAlliance(bob, "Bob's Band", "BOB");
+        ours.Update(a => { a.AddXp(AllianceLevelTable.GetLevel(4).CumulativeXpRequired); a.Funds = 300_000; });
+        var far = WorldMapGenerator.Territories.First(t => !t.IsDarkRealm && t.Id != WorldMapGenerator.GetTerritoryAt(ann.State.City.WorldX, ann.State.City.WorldY)?.Id);
+        s.Store.Banners.Add(new AllianceBanner { Id = s.Store.NextBannerId(), AllianceId = theirs.Id, ZoneId = far.Id, WorldX = (int)far.CenterX, WorldY = (int)far.CenterY, PlacedByPlayerId = bob.Id });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🚩 Territory");
+
+        s.PressButton("🔍 Preview Zone");
+        s.RunUntil(() => s.ShowsText("can be claimed!"), "the claimable zone");
+        s.PressButton("🚩 Claim Zone");
+        s.RunUntil(() => s.ShowsText("🏰 Our Zone Banners (1/1)"), "the claimed zone");
+        var banner = s.Store.Banners.Single(b => b.AllianceId == ours.Id);
+        Assert.Equal(300_000 - ZoneRules.GetBannerClaimCostFunds(ZoneRules.GetZoneTierFromLevel(WorldMapGenerator.Territories.First(t => t.Id == banner.ZoneId).ZoneLevel)), ours.Funds);
+        Assert.True(s.FindButton("🚩 Claim Zone")!.Disabled);
+
+        s.PressButton("🔥 Raze Banner");
+        s.RunUntil(() => s.Store.Banners.All(b => b.AllianceId == ours.Id), "bob's banner razed");
+        s.PressButton("🗑️ Dismantle");
+        s.RunUntil(() => s.ShowsText("Your alliance has not claimed any Territory Zones yet."), "the banner dismantled");
+        Assert.Empty(s.Store.Banners);
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void Rallies_are_joined_left_started_launched_and_cancelled()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
+        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Banneret }));
+        var camp = s.Store.WildNodes.First(n => n.NodeType != WorldNodeType.ResourceNode);
+        OffLoopPost(s, bob, "/api/alliance/rallies/start", new StartAllianceRallyRequest(Guid.NewGuid(), camp.Id));
+        var bobsRally = alliance.Rallies.Single();
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("Rallies");
+
+        s.PressButton("🛡️ Join Rally");
+        s.RunUntil(() => bobsRally.Members.Any(m => m.PlayerId == ann.Id), "ann in bob's rally");
+        s.PressButton("↩️ Leave");
+        s.RunUntil(() => bobsRally.Members.All(m => m.PlayerId != ann.Id) && s.FindButton("🛡️ Join Rally") != null, "ann out again");
+
+        s.PressButton("⚔️ Start Rally");
+        s.RunUntil(() => s.FindButton("🚀 Launch Now") != null, "ann's own rally");
+        s.PressButton("🚀 Launch Now");
+        var annsRally = alliance.Rallies.Single(r => r.LeaderPlayerId == ann.Id);
+        s.RunUntil(() => annsRally.Status != AllianceRallyStatus.Preparing && s.ShowsText($"[#{annsRally.Id}]"), "the launched rally's report");
+
+        s.PressButton("✖ Cancel");
+        s.RunUntil(() => bobsRally.Status == AllianceRallyStatus.Cancelled, "bob's rally cancelled by a Banneret");
         s.AssertNoCallbackErrors();
     }
 
