@@ -368,7 +368,8 @@ public sealed class AllianceTests
 
         PressExact(s, "🤝 Help");
         s.RunUntil(() => s.ShowsText("Honor Earned Today: 10 / 300"), "the honor earned");
-        Assert.Equal(10000 - 100, bob.Read(p => p.State.ScoutUpgradeSecondsLeft));
+        // The help takes 100 s off; the server's clock has also run down the seconds the test took.
+        Assert.InRange(bob.Read(p => p.State.ScoutUpgradeSecondsLeft), 10000 - 100 - 60, 10000 - 100);
         Assert.Equal(1, alliance.HelpRequests.Single().Helpers.Count);
         s.AssertNoCallbackErrors();
     }

@@ -145,6 +145,7 @@ public sealed class AllianceTwoTests
         var (ann, alliance) = KingOf(s, "ann");
         alliance.Update(a =>
         {
+            ann.Update(p => p.State.Resources.Food = 0);
             a.AddGift("Quest", ann, "Weekly Chest", 300, food: 5_000);
             a.AddGift("Bastion", ann, "Bastion Spoils", 200);
             a.Member(ann.Id)!.Contribute(120);
@@ -201,7 +202,8 @@ public sealed class AllianceTwoTests
         s.PressButton("💬 Chat", s.All<AllianceHubPanel>().Single());
         s.RunUntil(() => s.ShowsText("Muster at dawn: All marches to the pass."), "the pinned strip in alliance chat");
 
-        s.PressButton("🛡️ Alliance");
+        // The HUD's button, not the open chat's tab of the same name.
+        ClientSession.Press(s.All<Button>().First(b => b.Name == "AllianceHudButton"));
         PressEnabled(s, "🗑️ Delete");
         s.RunUntil(() => s.ShowsText("Dispatch \"Muster at dawn\" deleted."), "the deleted dispatch");
         Assert.Empty(alliance.Notices);
