@@ -342,7 +342,7 @@ public sealed class AllianceTwoTests
     /// Presses <paramref name="text"/> (a tab or Refresh) until <paramref name="done"/> holds: the
     /// hub drops a refresh asked for while another is still loading, as a user would press again.
     /// </summary>
-    private static void PressUntil(ClientSession s, string text, Func<bool> done, string what)
+    internal static void PressUntil(ClientSession s, string text, Func<bool> done, string what)
     {
         for (int attempt = 1; ; attempt++)
         {

@@ -48,7 +48,7 @@ public sealed class DarkRealmTests
         alliance.Update(a => a.ActiveTier = ThreatTier.Stirring);
         s.PressButton("👁️ Unnoticed");
         s.RunUntil(() => s.ShowsText("💜 A Voidspawn host approaches ann, arrives in 1"), "the incursion toast");
-        s.RunUntil(() => s.ShowsText("☄️ INCOMING DARK REALM INCURSIONS (1)"), "the incursion in the hub");
+        AllianceTwoTests.PressUntil(s, "🔄 Refresh", () => s.ShowsText("☄️ INCOMING DARK REALM INCURSIONS (1)"), "the incursion in the hub");
 
         // No troops at home: the hub's Intercept is refused in the server's words.
         ann.Update(p => p.State.TroopCounts.Clear());

@@ -448,7 +448,9 @@ public sealed class SessionTests
         s.RunUntil(() => Math.Abs(OffsetMinutes() - 60) < 0.1, "the clock an hour ahead");
         s.RunUntil(() => ClientSession.OffLoop(() => s.Hub.SendAsync(s.Store.Find("clock1")!.Id, "alliance.rally", "{}")) > 0, "the client's WebSocket");
 
-        s.RunUntil(() => Math.Abs(OffsetMinutes()) < 0.1, "the clock back on the push's time");
+        // Every HTTP answer moves the clock ahead again, so the pushes keep coming until one is seen.
+        s.RunUntil(() => Math.Abs(OffsetMinutes()) < 0.1
+            || ClientSession.OffLoop(() => s.Hub.SendAsync(s.Store.Find("clock1")!.Id, "alliance.rally", "{}")) < 0, "the clock back on the push's time");
         s.AssertNoCallbackErrors();
     }
 
