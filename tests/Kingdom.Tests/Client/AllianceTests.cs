@@ -32,8 +32,7 @@ public sealed class AllianceTests
         var bob = s.Store.GetOrCreate("bob", "pw1");
         var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
         alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = s.Store.Find("ann")!.Id }));
-        s.PressButton("🔄 Refresh");
-        s.RunUntil(() => s.ShowsText("[STAR] Order of the Star (Lv.1)"), "the member's hub");
+        AllianceTwoTests.PressUntil(s, "🔄 Refresh", () => s.ShowsText("[STAR] Order of the Star (Lv.1)"), "the member's hub");
         foreach (var tab in new[] { "Overview", "👥 Members (2/30)", "🤝 Help", "🚩 Territory", "Diplomacy", "⚙️ Settings", "📬 Mail" })
             Assert.NotNull(s.FindButton(tab));
 
@@ -152,8 +151,7 @@ public sealed class AllianceTests
         s.PressButton("✅ Accept");
         s.RunUntil(() => second.Member(ann.Id) != null, "ann in carl's alliance");
 
-        s.PressButton("🔄 Refresh");
-        s.RunUntil(() => s.ShowsText("[CARL] Carl's Crew (Lv.1)"), "the joined alliance's hub");
+        AllianceTwoTests.PressUntil(s, "🔄 Refresh", () => s.ShowsText("[CARL] Carl's Crew (Lv.1)"), "the joined alliance's hub");
         Assert.Null(first.Member(ann.Id));
         s.AssertNoCallbackErrors();
     }
@@ -548,8 +546,7 @@ public sealed class AllianceTests
         s.RunUntil(() => s.ShowsText("Pending Proposal: " + AllianceDisplayNames.GetDiplomacyStatusName(DiplomacyStatus.Ally)), "the pending Ally proposal");
         var relationId = s.Store.AllianceRelations.Single().Id;
         OffLoopPost(s, bob, "/api/alliance/diplomacy/confirm", new ConfirmDiplomacyRequest(Guid.NewGuid(), relationId));
-        s.PressButton("🔄 Refresh");
-        s.RunUntil(() => s.ShowsText("[BOB] Bob's Band (Lv.6)  —  Status: " + AllianceDisplayNames.GetDiplomacyStatusName(DiplomacyStatus.Ally)), "the alliance with BOB");
+        AllianceTwoTests.PressUntil(s, "🔄 Refresh", () => s.ShowsText("[BOB] Bob's Band (Lv.6)  —  Status: " + AllianceDisplayNames.GetDiplomacyStatusName(DiplomacyStatus.Ally)), "the alliance with BOB");
 
         s.PressButton("✖ End Treaty");
         s.RunUntil(() => s.Store.AllianceRelations.Single().Status == DiplomacyStatus.Neutral, "the treaty ended");
@@ -562,8 +559,7 @@ public sealed class AllianceTests
         s.RunUntil(() => s.Store.AllianceWars.Single().CeasefireProposedByAllianceId == ours.Id, "the ceasefire proposed");
         OffLoopPost(s, bob, "/api/alliance/war/ceasefire", new ProposeOrAcceptCeasefireRequest(Guid.NewGuid(), 1));
         Assert.Equal(DiplomacyStatus.Neutral, s.Store.AllianceRelations.Single().Status);
-        s.PressButton("🔄 Refresh");
-        s.RunUntil(() => s.ShowsText("Your alliance is currently at peace"), "peace again");
+        AllianceTwoTests.PressUntil(s, "🔄 Refresh", () => s.ShowsText("Your alliance is currently at peace"), "peace again");
         s.AssertNoCallbackErrors();
     }
 
