@@ -12,6 +12,8 @@ public sealed partial class Player
 {
     /// <summary>The quests whose reward the player took, by quest id and the period it was earned in.</summary>
     public HashSet<(string QuestId, string PeriodKey)> ClaimedQuests { get; } = new();
+    /// <summary>When each of the player's gathering marches came home, for the "gather" quests.</summary>
+    public List<DateTime> GatheringMarchesHome { get; } = new();
 }
 
 public sealed partial class PlayerStore
@@ -21,8 +23,8 @@ public sealed partial class PlayerStore
 }
 
 /// <summary>
-/// Personal quests and the weekly Hunter board (progress read from the player's battle reports as
-/// each quest definition's goal names it), the guided tutorial (TutorialSteps) and feedback.
+/// Personal quests and the weekly Hunter board (progress read from the player's battle reports and
+/// gathering marches as each quest definition's goal names it), the guided tutorial (TutorialSteps) and feedback.
 /// </summary>
 public static class PlayRoutes
 {
@@ -127,6 +129,12 @@ public static class PlayRoutes
         return app;
     }
 
+    /// <summary>A march home from a field counts for the "gather" quests (called as the world settles it home).</summary>
+    public static void MarchCameHome(Player player, MarchDto march)
+    {
+        if (march.MarchType == MarchType.Gather) player.GatheringMarchesHome.Add(march.ArrivesUtc ?? DateTime.UtcNow);
+    }
+
     /// <summary>The client reads State as the TutorialState and StepId as the current step.</summary>
     private static TutorialStatusResponse TutorialStatus(PlayerDto profile, string code, string message, bool success = true) =>
         new(success, code, message, (int)profile.TutorialState, profile.TutorialStep ?? string.Empty);
@@ -147,11 +155,15 @@ public static class PlayRoutes
     /// Every quest of PlayerQuestDefinitionLoader with its progress this period, read from the
     /// player's state as the quest's goal names it: camp_clear counts the camp victories of the
     /// player's battle reports (of the quest's camp type, when it names one) since the period
-    /// began. A quest chained to another stays locked until that one's reward is claimed.
+    /// began, gather the gathering marches that came home since then. A quest chained to another stays locked until that one's reward is claimed.
     /// </summary>
     public static PlayerQuestsOverviewDto Overview(Player player, PlayerStore store, DateTime now)
     {
-        var (reports, claimed) = player.Read(p => (p.BattleReports.Select(r => r.Report).ToList(), p.ClaimedQuests.ToHashSet()));
+        var (reports, gathered, claimed) = player.Read(p =>
+        {
+            p.Settle();
+            return (p.BattleReports.Select(r => r.Report).ToList(), p.GatheringMarchesHome.ToList(), p.ClaimedQuests.ToHashSet());
+        });
         var items = new List<PlayerQuestItemDto>();
         foreach (var def in PlayerQuestDefinitionLoader.GetAllQuests())
         {
@@ -160,6 +172,7 @@ public static class PlayRoutes
             {
                 "camp_clear" => reports.Count(r => r.Outcome == BattleOutcome.Victory && r.CreatedAt >= since
                     && (def.CampTypeId == null || string.Equals(r.CampTypeId, def.CampTypeId, StringComparison.OrdinalIgnoreCase))),
+                "gather" => gathered.Count(home => home >= since),
                 _ => 0,
             };
             var required = def.RequiresQuestId == null ? null : PlayerQuestDefinitionLoader.GetQuest(def.RequiresQuestId);

@@ -385,6 +385,7 @@ public static class WorldRoutes
     {
         var state = player.State;
         state.ActiveMarches.Remove(march);
+        PlayRoutes.MarchCameHome(player, march);
         foreach (var (troop, count) in march.TroopBreakdown ?? new()) AddTroops(state, troop, count);
         if (player.MarchCargo.Remove(march.Id, out var cargo)) AddResources(state.Resources, cargo.Loot);
         player.WorldPushes.Add(("MarchReturned", JsonSerializer.Serialize(new MarchReturnedMessage(

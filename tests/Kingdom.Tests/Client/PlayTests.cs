@@ -178,6 +178,45 @@ public sealed class PlayTests
     }
 
     [Fact]
+    public void A_gathering_quest_counts_the_gathering_marches_that_came_home_and_pays_its_claim()
+    {
+        using var s = new ClientSession();
+        var player = s.Store.GetOrCreate("gatherq1", "pw1");
+        player.Update(p =>
+        {
+            p.State.ActiveMarches.Add(MarchHome(MarchType.Gather));
+            p.State.ActiveMarches.Add(MarchHome(MarchType.Gather));
+            p.State.ActiveMarches.Add(MarchHome(MarchType.Attack));
+        });
+        s.StartClient();
+        ReturningPlayer(s, "gatherq1");
+        s.LogInToGame("gatherq1");
+
+        OpenFromMenu(s, "📜 Quests");
+        s.RunUntil(() => s.ShowsText("Gatherer's Round") && s.FindButton("⏳ 2/3") != null, "two gathering marches of three");
+        Assert.Null(s.FindButton("🎁 Claim"));
+
+        player.Update(p => p.State.ActiveMarches.Add(MarchHome(MarchType.Gather)));
+        s.PressButton("🔄");
+        var before = player.Read(p => p.State.Resources.Wood);
+        s.PressButton("🎁 Claim");
+        s.RunUntil(() => s.ShowsText("Claimed Gatherer's Round!") && s.FindButton("✅ Claimed") != null, "the claimed gathering quest");
+        Assert.InRange(player.Read(p => p.State.Resources.Wood) - before, 3000, 3100);
+        s.AssertNoCallbackErrors();
+    }
+
+    /// <summary>A march on its way home that reached the city a moment ago, as the world settles it next.</summary>
+    private static MarchDto MarchHome(MarchType type) => new()
+    {
+        Id = Random.Shared.Next(1_000_000, int.MaxValue),
+        MarchType = type,
+        State = MarchState.ReturningHome,
+        UnitCount = 10,
+        TotalDurationSeconds = 10,
+        ArrivesUtc = DateTime.UtcNow.AddSeconds(-1),
+    };
+
+    [Fact]
     public void A_new_player_is_offered_the_tutorial_whose_steps_advance_skip_and_restart()
     {
         using var s = new ClientSession();
