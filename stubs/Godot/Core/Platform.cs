@@ -80,9 +80,10 @@ public static class OS
             || (tagName == "linuxbsd" && os is "linux" or "freebsd");
     }
 
-    // A debug build is one whose entry assembly was compiled without optimisation (the Debug configuration).
+    // A debug build is one whose game assembly (the first scene's script's, else the entry
+    // assembly) was compiled without optimisation (the Debug configuration).
     public static bool IsDebugBuild()
-        => Assembly.GetEntryAssembly()?.GetCustomAttribute<DebuggableAttribute>()?.IsJITOptimizerDisabled ?? false;
+        => (SceneTree.Current?.GameAssembly ?? Assembly.GetEntryAssembly())?.GetCustomAttribute<DebuggableAttribute>()?.IsJITOptimizerDisabled ?? false;
 
     public static string GetUserDataDir()
     {

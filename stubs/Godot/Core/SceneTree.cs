@@ -39,6 +39,7 @@ public partial class SceneTree : MainLoop
     private readonly List<Node> _processList = new();
     private Node _pendingScene;
     private Node _previousScene;
+    private Node _currentScene;
 
     public SceneTree()
     {
@@ -52,7 +53,19 @@ public partial class SceneTree : MainLoop
     internal static SceneTree Current { get; private set; }
 
     public Window Root { get; }
-    public Node CurrentScene { get; set; }
+    public Node CurrentScene
+    {
+        get => _currentScene;
+        set
+        {
+            _currentScene = value;
+            GameAssembly ??= value?.GetType().Assembly;
+        }
+    }
+
+    // The game's own C# assembly, the one the engine loads the project's scripts from: that of the
+    // first scene's script (see OS.IsDebugBuild).
+    internal System.Reflection.Assembly GameAssembly { get; private set; }
 
     // Host side: set by Quit(); the loop ends when QuitRequested is true and the process exits with ExitCode.
     public bool QuitRequested { get; private set; }

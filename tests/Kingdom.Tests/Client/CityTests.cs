@@ -308,6 +308,24 @@ public sealed class CityTests
         s.AssertNoCallbackErrors();
     }
 
+    [Fact]
+    public void F3_in_the_debug_build_shows_the_city_map_debug_overlay_and_hides_it_again()
+    {
+        using var s = new ClientSession();
+        StartCity(s, "rita");
+        var overlay = s.All<CityMapDebugOverlay>().Single();
+        Assert.False(overlay.IsVisibleInTree());
+        var viewport = s.Main.GetViewport();
+
+        viewport.PushInput(new InputEventKey { Pressed = true, Keycode = Key.F3 });
+        Assert.True(overlay.IsVisibleInTree());
+        // A few frames for the overlay to draw its readouts over the city.
+        MoveMouse(s, new Vector2(460f, 191.25f));
+        viewport.PushInput(new InputEventKey { Pressed = true, Keycode = Key.F3 });
+        Assert.False(overlay.IsVisibleInTree());
+        s.AssertNoCallbackErrors();
+    }
+
     /// <summary>Presses the button with this text on the card (a panel of the build menu) that names <paramref name="card"/>.</summary>
     private static void PressCardButton(ClientSession s, string card, string button)
     {
