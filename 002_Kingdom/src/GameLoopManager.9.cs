@@ -744,8 +744,9 @@ public partial class GameLoopManager : Node
 
     private void OnBuildingClicked(BuildingSlot slot)
     {
-        // Clicks are ignored while a building is being moved or a modal menu is open.
-        if (_movingSlot != null || IsModalMenuOpen())
+        // Clicks are ignored while a building is being moved or a modal menu is open; the building
+        // panel and the admin console stay open to pick another building.
+        if (_movingSlot != null || IsModalMenuOpen(ignoreBuildingSelectionUi: true))
         {
             return;
         }

@@ -6,9 +6,8 @@ namespace Kingdom.GameServer;
 /// <summary>
 /// The admin console's player routes (routes.md §F11): they act at once on the state fields the
 /// client reads (building levels and upgrade timers, troop counts and training timers, stores,
-/// defenses). The console's own routes need the Admin role or an "Admin" / "*" permission;
-/// instant upgrade and instant train also serve the client's instant toggles, which it keeps on
-/// for every player, so they are open to any session.
+/// defenses). They need the Admin role or an "Admin" / "*" permission, as the console does;
+/// instant upgrade and instant train also serve the console's instant toggles.
 /// </summary>
 public static class AdminRoutes
 {
@@ -17,7 +16,7 @@ public static class AdminRoutes
         var routes = app.MapAuthorized();
 
         routes.MapPost("/api/game/admin/instant-upgrade", (UpgradeBuildingRequest req, HttpContext ctx, WsHub hub) =>
-            Act(ctx, hub, requireAdmin: false, state =>
+            Act(ctx, hub, requireAdmin: true, state =>
             {
                 var building = FindBuilding(state, req.BuildingId, req.BuildingType);
                 if (building == null) return Refused("Building not found.");
@@ -108,7 +107,7 @@ public static class AdminRoutes
         // A training building that is training finishes its batch now; an idle one trains the
         // requested batch at once, without its food cost or time.
         routes.MapPost("/api/game/admin/instant-train", (TrainTroopsRequest req, HttpContext ctx, WsHub hub) =>
-            Act(ctx, hub, requireAdmin: false, state =>
+            Act(ctx, hub, requireAdmin: true, state =>
             {
                 var building = FindBuilding(state, req.BuildingId, req.BuildingType);
                 if (building == null || !GameConstants.IsTrainingBuilding(building.Type) || building.Level <= 0)

@@ -66,12 +66,10 @@ public sealed class PlayTests
         s.PressButton("⚡ Instant Upgrade (+1 Lv)");
         s.RunUntil(() => s.ShowsText("Please select a building first!"), "the console's ask for a building");
 
-        // A building is picked on the map with the console closed, as its label asks.
-        s.PressButton("✖ Close");
+        // A building is picked on the map with the console open, as its label asks.
         BuildingSlot? castle = null;
         s.RunUntil(() => (castle = s.All<BuildingSlot>().FirstOrDefault(slot => slot.BuildingData?.Type == BuildingType.Castle)) != null, "the castle");
         ClientSession.Press(castle!);
-        OpenFromMenu(s, "⚡ Admin");
         s.RunUntil(() => s.ShowsText("Selected: Castle (Level 1)"), "the castle selected in the console");
         s.PressButton("⚡ Instant Upgrade (+1 Lv)");
         s.RunUntil(() => s.ShowsText("Castle upgraded to Level 2.") && castle.BuildingData.Level == 2, "the castle at level 2");
@@ -89,6 +87,44 @@ public sealed class PlayTests
         Assert.Equal(GameConstants.StarterKnightCount + 50000, player.Read(p => p.State.AvailableTroops));
         s.PressButton("🛡️ Max Defenses");
         s.RunUntil(() => s.ShowsText("Defenses maxed"), "the defenses maxed");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void The_admin_consoles_instant_toggles_finish_an_upgrade_and_a_training_at_once_and_it_completes_the_marches()
+    {
+        using var s = new ClientSession();
+        var player = s.Store.GetOrCreate("admin2", "pw1");
+        var march = MarchHome(MarchType.Attack);
+        march.ArrivesUtc = DateTime.UtcNow.AddHours(1);
+        march.TroopBreakdown = new() { [TroopType.Knights] = march.UnitCount };
+        player.Update(p =>
+        {
+            p.State.Player.Role = "Admin";
+            p.State.Buildings.Add(new BuildingDto { Id = 2, Type = BuildingType.Barracks, Level = 1, PosX = 1000f, PosY = 700f });
+            p.State.ActiveMarches.Add(march);
+        });
+        s.StartClient();
+        ReturningPlayer(s, "admin2");
+        s.LogInToGame("admin2");
+        OpenFromMenu(s, "⚡ Admin");
+        s.All<CheckBox>().Single(c => c.Text.StartsWith("⚡ Instant Leveling")).ButtonPressed = true;
+        s.All<CheckBox>().Single(c => c.Text.StartsWith("⚔️ Instant Troop Training")).ButtonPressed = true;
+        s.PressButton("⏩ Complete Marches");
+        s.RunUntil(() => s.ShowsText("1 march(es) completed.") && player.Read(p => p.State.ActiveMarches.Count) == 0, "the march home");
+        s.PressButton("✖ Close");
+
+        ClickBuilding(s, 1);
+        s.PressButton("⚡ Instant Level-Up (Lv. 2)");
+        s.RunUntil(() => CastleLevel(player) == 2 && s.All<BuildingSlot>().Single(b => b.BuildingId == 1).BuildingData.Level == 2, "the castle at level 2 at once");
+        Assert.False(player.Read(p => p.State.Buildings[0].IsUpgrading));
+
+        int capacity = GameConstants.GetTrainingCapacity(1);
+        ClickBuilding(s, 2);
+        s.PressButton($"⚡ Instant Train ({capacity} Knights)");
+        int knights = GameConstants.StarterKnightCount + march.UnitCount + capacity;
+        s.RunUntil(() => s.Main.GetNode<Label>("CanvasLayer/HUD/TroopsLabel").TooltipText.Contains($"Knights: {knights}"), "the trained knights at once");
+        Assert.Equal(knights, player.Read(p => p.State.AvailableTroops));
         s.AssertNoCallbackErrors();
     }
 
@@ -394,6 +430,15 @@ public sealed class PlayTests
     /// <summary>A player who has already answered the tutorial's offer, as a returning player has.</summary>
     private static void ReturningPlayer(ClientSession s, string user) =>
         s.Store.GetOrCreate(user, "pw1").Update(p => p.State.Player.TutorialState = TutorialState.Skipped);
+
+    /// <summary>Clicks the city building with this server id, as a user clicks it on the map.</summary>
+    private static void ClickBuilding(ClientSession s, int buildingId)
+    {
+        BuildingSlot? slot = null;
+        s.RunUntil(() => (slot = s.All<BuildingSlot>().FirstOrDefault(x => x.BuildingId == buildingId && x.Visible)) != null, $"building {buildingId}");
+        ClientSession.Press(slot!);
+        s.RunUntil(() => s.Main.GetNode<Control>("CanvasLayer/UpgradePanel").Visible, "the building panel");
+    }
 
     private static int CastleLevel(Player player) =>
         player.Read(p => p.State.Buildings.Single(b => b.Type == BuildingType.Castle).Level);
