@@ -47,6 +47,19 @@ public sealed class PlayTests
         OpenFromMenu(s, "📖 Game Guide");
         s.RunUntil(() => s.Main.GetNode<Panel>("CanvasLayer/GameGuidePanel").IsVisibleInTree(), "the game guide");
 
+        OpenFromMenu(s, "🧱 Wall Builder");
+        s.RunUntil(() => s.ShowsText("🏰 WALL BUILDER"), "the wall builder");
+        PressEscape(s);
+        Assert.False(s.ShowsText("🏰 WALL BUILDER"));
+
+        // On the world map the menu offers Enter City instead of the Wall Builder.
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/SwitchViewButton"));
+        s.RunUntil(() => s.Main.IsWorldMapView, "the world map");
+        s.PressButton("☰");
+        Assert.Null(s.FindButton("🧱 Wall Builder"));
+        s.PressButton("🏰 Enter City");
+        s.RunUntil(() => !s.Main.IsWorldMapView, "the city again");
+
         OpenFromMenu(s, "🚪 Log Off");
         s.RunUntil(() => s.LoginPanel.Visible, "the login panel");
         s.AssertNoCallbackErrors();
