@@ -198,15 +198,23 @@ public sealed class PlayTests
     }
 
     [Fact]
-    public void The_quest_board_reads_progress_from_camp_victories_pays_a_claim_once_and_locates_the_target()
+    public void The_quest_board_reads_progress_from_camp_victories_pays_a_claim_once_ranks_the_hunters_and_locates_the_target()
     {
         using var s = new ClientSession();
         var player = s.Store.GetOrCreate("quest1", "pw1");
         s.Store.WildNodes.First(n => n.NodeType == WorldNodeType.MonsterCamp).CampTypeId = "wildland_lair";
-        player.Update(p => p.BattleReports.Add(new StoredBattleReport
+        player.Update(p =>
         {
-            Report = new BattleReportDto(Guid.NewGuid(), "Wildland Lair", BattleOutcome.Victory, new(), new(), new(), "", DateTime.UtcNow, CampTypeId: "wildland_lair"),
-        }));
+            p.BattleReports.Add(new StoredBattleReport
+            {
+                Report = new BattleReportDto(Guid.NewGuid(), "Wildland Lair", BattleOutcome.Victory, new(), new(), new(), "", DateTime.UtcNow, CampTypeId: "wildland_lair"),
+            });
+            // A camp cleared a week ago: last week's only hunter.
+            p.BattleReports.Add(new StoredBattleReport
+            {
+                Report = new BattleReportDto(Guid.NewGuid(), "Camp", BattleOutcome.Victory, new(), new(), new(), "", DateTime.UtcNow.AddDays(-7)),
+            });
+        });
         s.StartClient();
         ReturningPlayer(s, "quest1");
         s.LogInToGame("quest1");
@@ -221,6 +229,12 @@ public sealed class PlayTests
         Assert.Null(s.FindButton("🎁 Claim"));
         Assert.Equal((before.Food + 5000, before.Wood + 5000), player.Read(p => (p.State.Resources.Food, p.State.Resources.Wood)));
 
+        s.PressButton("🏆 Hunters");
+        s.RunUntil(() => s.ShowsText("quest1 (You)") && s.ShowsText("Finished Rank #1 (1 clears)"), "the Hunter board");
+        s.PressButton("🎁 Claim");
+        s.RunUntil(() => s.ShowsText("Hunter reward claimed!") && s.FindButton("✅ Claimed") != null, "last week's Hunter reward claimed");
+
+        s.PressButton("📜 Quests");
         s.PressButton("📍 Locate");
         s.RunUntil(() => s.Main.IsWorldMapView && !s.All<QuestBoardPanel>().Single().Visible, "the world map on the quest's camp");
         s.AssertNoCallbackErrors();
