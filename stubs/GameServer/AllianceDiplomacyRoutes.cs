@@ -104,9 +104,7 @@ public static class AllianceDiplomacyRoutes
                 }
                 relation.UpdatedUtc = DateTime.UtcNow;
             }
-            alliance.Update(a => a.Log("Diplomacy", "diplomacy.proposed", player, null, $"{player.Username}: {message}"));
-            await PushRelationAsync(store, hub, alliance, other);
-            return Done(store, alliance, player, message);
+            return await ChangedAsync(store, hub, player, alliance, other, "diplomacy.proposed", message);
         });
 
         routes.MapPost("/api/alliance/diplomacy/confirm", async (ConfirmDiplomacyRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
@@ -132,9 +130,7 @@ public static class AllianceDiplomacyRoutes
                 relation.UpdatedUtc = DateTime.UtcNow;
             }
             string message = req.Accept ? $"You are now {name} with [{other.Tag}]." : $"The {name} proposal of [{other.Tag}] was declined.";
-            alliance.Update(a => a.Log("Diplomacy", req.Accept ? "diplomacy.confirmed" : "diplomacy.declined", player, null, $"{player.Username}: {message}"));
-            await PushRelationAsync(store, hub, alliance, other);
-            return Done(store, alliance, player, message);
+            return await ChangedAsync(store, hub, player, alliance, other, req.Accept ? "diplomacy.confirmed" : "diplomacy.declined", message);
         });
 
         routes.MapPost("/api/alliance/diplomacy/break", async (BreakDiplomacyRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
@@ -159,9 +155,7 @@ public static class AllianceDiplomacyRoutes
                 }
                 relation.UpdatedUtc = DateTime.UtcNow;
             }
-            alliance.Update(a => a.Log("Diplomacy", "diplomacy.broken", player, null, $"{player.Username}: {message}"));
-            await PushRelationAsync(store, hub, alliance, other);
-            return Done(store, alliance, player, message);
+            return await ChangedAsync(store, hub, player, alliance, other, "diplomacy.broken", message);
         });
 
         routes.MapPost("/api/alliance/war/declare", async (DeclareAllianceWarRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
@@ -216,9 +210,7 @@ public static class AllianceDiplomacyRoutes
                     message = $"Ceasefire proposed to [{other.Tag}].";
                 }
             }
-            alliance.Update(a => a.Log("Diplomacy", "war.ceasefire", player, null, $"{player.Username}: {message}"));
-            await PushRelationAsync(store, hub, alliance, other);
-            return Done(store, alliance, player, message);
+            return await ChangedAsync(store, hub, player, alliance, other, "war.ceasefire", message);
         });
 
         return routes;
@@ -241,8 +233,18 @@ public static class AllianceDiplomacyRoutes
         }
     }
 
-    /// <summary>How two alliances stand now.</summary>
-    public static DiplomacyStatus StatusBetween(PlayerStore store, int a, int b) => Relation(store, a, b).Status;
+    /// <summary>How two alliances stand now; Neutral while nothing has passed between them.</summary>
+    public static DiplomacyStatus StatusBetween(PlayerStore store, int a, int b)
+    {
+        lock (store.AllianceRelations)
+            return store.AllianceRelations.Any(r => r.LowId == Math.Min(a, b) && r.HighId == Math.Max(a, b)) ? Relation(store, a, b).Status : DiplomacyStatus.Neutral;
+    }
+
+    /// <summary>How the viewer's alliance sees what another alliance holds: its own, by their standing, None for no alliance.</summary>
+    public static ViewerRelation RelationSeenBy(PlayerStore store, int? viewerAllianceId, int? ownerAllianceId) =>
+        ownerAllianceId is not int owner ? ViewerRelation.None
+        : owner == viewerAllianceId ? ViewerRelation.Own
+        : viewerAllianceId is int viewer ? ViewerRelationOf(StatusBetween(store, viewer, owner)) : ViewerRelation.Neutral;
 
     private static int Allies(PlayerStore store, int allianceId)
     {
@@ -333,6 +335,14 @@ public static class AllianceDiplomacyRoutes
             AlliancePermissions.Can(me.Rank, me.Roles, AllianceAction.ProposeDiplomacy) && spec.UnlockedFeatures.HasFlag(AllianceFeature.Diplomacy), canConfirm,
             AlliancePermissions.Can(me.Rank, me.Roles, AllianceAction.DeclareWar) && spec.UnlockedFeatures.HasFlag(AllianceFeature.War), canCeasefire,
             relationDtos, active == null ? null! : War(active), wars.Where(w => w != active).Select(War).ToList());
+    }
+
+    /// <summary>Logs the player's diplomatic step in the alliance's log, tells both sides' members (relation.update) and answers with the overview.</summary>
+    private static async Task<IResult> ChangedAsync(PlayerStore store, WsHub hub, Player player, Alliance alliance, Alliance other, string action, string message)
+    {
+        alliance.Update(a => a.Log("Diplomacy", action, player, null, $"{player.Username}: {message}"));
+        await PushRelationAsync(store, hub, alliance, other);
+        return Done(store, alliance, player, message);
     }
 
     private static IResult Done(PlayerStore store, Alliance alliance, Player player, string message) =>

@@ -16,14 +16,39 @@ public sealed class AllianceBanner
     public int PlacedByPlayerId { get; init; }
     public DateTime CreatedUtc { get; init; } = DateTime.UtcNow;
     public DateTime ActivatesUtc => CreatedUtc.AddMinutes(AllianceTerritoryRoutes.EstablishMinutes);
+    /// <summary>The banner's node on the world map, numbered apart from the camps, fields and cities.</summary>
+    public int NodeId => AllianceTerritoryRoutes.BannerNodeIdBase + Id;
+}
+
+public sealed partial class Alliance
+{
+    /// <summary>The alliance's territory banners: each holds one zone for it.</summary>
+    public List<AllianceBanner> Banners { get; } = new();
+}
+
+/// <summary>Every alliance's banners, each kept by its alliance (<see cref="Alliance.Banners"/>).</summary>
+public sealed class AllianceBannerBook(PlayerStore store) : IEnumerable<AllianceBanner>
+{
+    public void Add(AllianceBanner banner) => store.Alliances[banner.AllianceId].Update(a => a.Banners.Add(banner));
+
+    public void Remove(AllianceBanner banner)
+    {
+        if (store.Alliances.TryGetValue(banner.AllianceId, out var alliance)) alliance.Update(a => a.Banners.Remove(banner));
+    }
+
+    public IEnumerator<AllianceBanner> GetEnumerator() =>
+        store.Alliances.Values.SelectMany(a => a.Read(x => x.Banners.ToList())).GetEnumerator();
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 public sealed partial class PlayerStore
 {
     private int _nextBannerId;
+    private AllianceBannerBook? _banners;
 
     /// <summary>Every alliance's territory banners.</summary>
-    public List<AllianceBanner> Banners { get; } = new();
+    public AllianceBannerBook Banners => LazyInitializer.EnsureInitialized(ref _banners, () => new AllianceBannerBook(this));
 
     public int NextBannerId() => Interlocked.Increment(ref _nextBannerId);
 }
@@ -31,11 +56,13 @@ public sealed partial class PlayerStore
 /// <summary>
 /// Territory banners: a zone is previewed and claimed by the shared ZoneRules (limit by alliance
 /// level, adjacency, funds), dismantled, or razed by an alliance not allied to its owner; each
-/// change pushes zone.update to everyone.
+/// change pushes zone.update to everyone. A banner stands on the world map as a node that its
+/// alliance's members reinforce by march; the marches stationed there are its garrison.
 /// </summary>
 public static class AllianceTerritoryRoutes
 {
     public const int EstablishMinutes = 30;
+    public const int BannerNodeIdBase = 1_000_000;
 
     public static RouteGroupBuilder MapAllianceTerritoryRoutes(this RouteGroupBuilder routes)
     {
@@ -90,6 +117,7 @@ public static class AllianceTerritoryRoutes
                 if (banner != null) store.Banners.Remove(banner);
             }
             if (banner == null) return Refuse("That banner is not your alliance's.");
+            await SendGarrisonHomeAsync(store, hub, banner);
             alliance!.Update(a => a.Log("Territory", "banner.removed", player, null, $"{player.Username} dismantled the banner in {Zone(banner.ZoneId)?.Name}."));
             await ZoneChangedAsync(hub, alliance);
             return Results.Ok(new AllianceTerritoryOpResponse(true, "", "Banner dismantled.", Overview(store, alliance, player)));
@@ -107,6 +135,7 @@ public static class AllianceTerritoryRoutes
             if (relation is DiplomacyStatus.Ally or DiplomacyStatus.NonAggressionPact)
                 return Refuse($"You cannot raze the banner of [{owner.Tag}] while {AllianceDisplayNames.GetDiplomacyStatusName(relation)}.");
             lock (store.Banners) store.Banners.Remove(banner);
+            await SendGarrisonHomeAsync(store, hub, banner);
             string zone = Zone(banner.ZoneId)?.Name ?? "";
             alliance.Update(a => a.Log("Territory", "banner.razed", player, null, $"{player.Username} razed the banner of [{owner.Tag}] in {zone}."));
             owner.Update(a => a.Log("Territory", "banner.lost", player, null, $"[{alliance.Tag}] razed our banner in {zone}."));
@@ -149,17 +178,107 @@ public static class AllianceTerritoryRoutes
         int tier = ZoneTier(zone), hp = ZoneRules.GetBannerBaseHp(tier);
         var now = DateTime.UtcNow;
         var status = now < b.ActivatesUtc ? AllianceBannerStatus.Building : AllianceBannerStatus.Active;
-        return new AllianceBannerDto(b.Id, b.AllianceId, owner?.Tag ?? "", owner?.Name ?? "", owner?.EmblemJson ?? "", 0, b.WorldX, b.WorldY, 0,
+        var garrison = Garrison(store, b);
+        return new AllianceBannerDto(b.Id, b.AllianceId, owner?.Tag ?? "", owner?.Name ?? "", owner?.EmblemJson ?? "", b.NodeId, b.WorldX, b.WorldY, 0,
             status, status.ToString(), hp, hp, b.PlacedByPlayerId, store.FindPlayer(b.PlacedByPlayerId)?.Username ?? "", b.CreatedUtc, b.ActivatesUtc,
             b.CreatedUtc.AddDays(1), Math.Max(0, (int)(b.ActivatesUtc - now).TotalSeconds), ZoneRules.GetBannerDailyUpkeepFunds(tier), b.ZoneId, zone?.Name ?? "",
-            tier, ZoneRules.GetMaxBannerReinforceMarches(), EmblemHash: string.IsNullOrWhiteSpace(owner?.EmblemJson) ? "" : ZoneRules.ComputeEmblemHash(owner!.EmblemJson));
+            tier, ZoneRules.GetMaxBannerReinforceMarches(), garrison.Count, garrison.Sum(g => g.March.UnitCount), EmblemHash: EmblemHash(owner) ?? "");
+    }
+
+    /// <summary>The hash the client keys an alliance's emblem by, or null for an alliance without one.</summary>
+    public static string? EmblemHash(Alliance? alliance) =>
+        string.IsNullOrWhiteSpace(alliance?.EmblemJson) ? null : ZoneRules.ComputeEmblemHash(alliance.EmblemJson);
+
+    /// <summary>The banner whose world-map node this is, or null.</summary>
+    public static AllianceBanner? BannerAtNode(PlayerStore store, int nodeId)
+    {
+        lock (store.Banners) return store.Banners.FirstOrDefault(b => b.NodeId == nodeId);
+    }
+
+    /// <summary>The reinforce marches stationed at the banner (arrived and staying), every member's.</summary>
+    public static List<(Player Player, MarchDto March)> Garrison(PlayerStore store, AllianceBanner banner) =>
+        store.Players.SelectMany(p => p.Read(x => x.State.ActiveMarches.Where(m => IsStationedAt(m, banner)).Select(m => (p, m)).ToList())).ToList();
+
+    private static bool IsStationedAt(MarchDto march, AllianceBanner banner) =>
+        march.MarchType == MarchType.Reinforce && march.State == MarchState.Completed && march.TargetId == banner.NodeId;
+
+    /// <summary>A banner gone from the map sends its garrison home.</summary>
+    private static async Task SendGarrisonHomeAsync(PlayerStore store, WsHub hub, AllianceBanner banner)
+    {
+        foreach (var player in Garrison(store, banner).Select(g => g.Player).Distinct())
+        {
+            player.Update(p =>
+            {
+                foreach (var march in p.State.ActiveMarches.Where(m => IsStationedAt(m, banner)).ToList()) WorldRoutes.TurnHome(p, march, DateTime.UtcNow);
+            });
+            await WorldRoutes.PushMarchesAsync(hub, player);
+        }
+    }
+
+    /// <summary>Every banner as a node of the world map, as the viewer's alliance sees its owner.</summary>
+    public static List<WorldNodeDto> BannerNodes(PlayerStore store, int? viewerAllianceId)
+    {
+        List<AllianceBanner> banners;
+        lock (store.Banners) banners = store.Banners.ToList();
+        return banners.Select(b =>
+        {
+            var dto = Dto(store, b);
+            var garrison = Garrison(store, b);
+            return new WorldNodeDto
+            {
+                Id = b.NodeId,
+                Name = $"[{dto.AllianceTag}] {dto.ZoneName}",
+                NodeType = WorldNodeType.AllianceBanner,
+                WorldX = b.WorldX,
+                WorldY = b.WorldY,
+                Level = dto.ZoneTier,
+                ZoneLevel = Zone(b.ZoneId)?.ZoneLevel ?? 1,
+                CurrentResources = dto.Hp,
+                MaxResources = dto.MaxHp,
+                OccupyingAllianceId = b.AllianceId,
+                OccupyingAllianceTag = dto.AllianceTag,
+                OccupyingAllianceName = dto.AllianceName,
+                EmblemHash = dto.EmblemHash,
+                OccupyingPlayerIds = garrison.Select(g => g.Player.Id).ToList(),
+                OccupyingPlayerNames = garrison.Select(g => g.Player.Username).ToList(),
+                DefendingArmyCount = dto.GarrisonTroopCount,
+                ViewerRelation = AllianceDiplomacyRoutes.RelationSeenBy(store, viewerAllianceId, b.AllianceId),
+                BannerId = b.Id,
+                ZoneId = b.ZoneId,
+                ZoneName = dto.ZoneName,
+                ZoneTier = dto.ZoneTier,
+                BannerState = (int)(dto.Status == AllianceBannerStatus.Building ? BannerState.Establishing : BannerState.Active),
+                BannerCreatedUtc = b.CreatedUtc,
+                BannerEstablishEndUtc = b.ActivatesUtc,
+                BannerHp = dto.Hp,
+                BannerMaxHp = dto.MaxHp,
+                BannerGarrisonMarches = dto.GarrisonMarchCount,
+                BannerMaxMarches = dto.MaxMarches,
+            };
+        }).ToList();
+    }
+
+    /// <summary>The map's zones outside the Dark Realm, each with the alliance whose banner holds it, as the viewer's alliance sees it.</summary>
+    public static List<WorldZoneDto> Zones(PlayerStore store, int? viewerAllianceId)
+    {
+        List<AllianceBanner> banners;
+        lock (store.Banners) banners = store.Banners.ToList();
+        return WorldMapGenerator.Territories.Where(t => !t.IsDarkRealm).Select(t =>
+        {
+            var banner = banners.FirstOrDefault(b => b.ZoneId == t.Id);
+            var owner = banner == null ? null : store.Alliances.GetValueOrDefault(banner.AllianceId);
+            return new WorldZoneDto(t.Id, owner?.Id, owner?.Tag, owner?.Name ?? string.Empty, owner?.EmblemJson,
+                AllianceDiplomacyRoutes.RelationSeenBy(store, viewerAllianceId, owner?.Id), ZoneCorruptionState.Clean, banner?.Id,
+                banner == null || DateTime.UtcNow >= banner.ActivatesUtc ? BannerState.Active : BannerState.Establishing);
+        }).ToList();
     }
 
     private static AllianceTerritoryOverviewDto Overview(PlayerStore store, Alliance alliance, Player player)
     {
         var me = alliance.Read(a => a.Member(player.Id))!;
-        List<AllianceBannerDto> all;
-        lock (store.Banners) all = store.Banners.Select(b => Dto(store, b)).ToList();
+        List<AllianceBanner> banners;
+        lock (store.Banners) banners = store.Banners.ToList();
+        var all = banners.Select(b => Dto(store, b)).ToList();
         var mine = all.Where(b => b.AllianceId == alliance.Id).ToList();
         int max = ZoneRules.GetBannerLimit(alliance.Level, 0);
         bool canPlace = AlliancePermissions.Can(me.Rank, me.Roles, AllianceAction.PlaceBanner);

@@ -69,17 +69,29 @@ public static class WorldRoutes
             store.Close();
         });
 
-        // The world's camps and fields still standing, then every player's city.
-        routes.MapGet("/api/world/nodes", () =>
-            Results.Ok(store.StandingWildNodes().Concat(store.Players.Select(p => p.Read(x => x.CityNode))).ToList()));
+        // The world's camps and fields still standing, every player's city and the alliances' banners,
+        // cities and banners as the viewer's alliance sees their alliance.
+        routes.MapGet("/api/world/nodes", (HttpContext ctx) =>
+        {
+            int? viewer = store.AllianceOf(ctx.SessionPlayer().Id)?.Id;
+            return Results.Ok(store.StandingWildNodes().Concat(store.Players.Select(p => CityNodeSeenBy(store, p, viewer)))
+                .Concat(AllianceTerritoryRoutes.BannerNodes(store, viewer)).ToList());
+        });
 
-        // The map's territories; no alliance holds one in the stand-in.
-        routes.MapGet("/api/world/zones", () =>
-            Results.Ok(WorldMapGenerator.Territories
-                .Where(t => !t.IsDarkRealm)
-                .Select(t => new WorldZoneDto(t.Id, null, null, string.Empty, null, ViewerRelation.None,
-                    ZoneCorruptionState.Clean, null, default))
-                .ToList()));
+        // The map's territories with the alliances holding them.
+        routes.MapGet("/api/world/zones", (HttpContext ctx) =>
+            Results.Ok(AllianceTerritoryRoutes.Zones(store, store.AllianceOf(ctx.SessionPlayer().Id)?.Id)));
+
+        // The emblems of the map's alliances for the hashes its nodes carry.
+        routes.MapGet("/api/alliance/emblems", (string? hashes) =>
+        {
+            var wanted = (hashes ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var emblems = store.Alliances.Values.Select(a => a.Read(x => (x.Id, x.Tag, Hash: AllianceTerritoryRoutes.EmblemHash(x), x.EmblemJson)))
+                .Where(a => a.Hash != null && wanted.Contains(a.Hash))
+                .Select(a => new AllianceEmblemLookupItemDto(a.Id, a.Tag, a.Hash!, a.EmblemJson)).ToList();
+            return Results.Ok(new GetAllianceEmblemsResponse(emblems));
+        });
 
         routes.MapGet("/api/stamina", (HttpContext ctx) => Results.Ok(ctx.SessionPlayer().Read(p =>
         {
@@ -113,9 +125,10 @@ public static class WorldRoutes
         routes.MapPost("/api/world/march", (HttpContext ctx, LaunchMarchRequest req) =>
         {
             var player = ctx.SessionPlayer();
-            var node = store.FindNode(req.TargetNodeId);
+            var node = FindNode(store, req.TargetNodeId);
             var troops = req.TroopBreakdown is { Count: > 0 } ? req.TroopBreakdown : new() { [req.TroopType] = req.UnitCount };
             var error = node == null ? "That target is no longer on the map."
+                : req.MarchType == MarchType.Reinforce && node.NodeType == WorldNodeType.AllianceBanner ? ReinforceRefusal(store, player, node)
                 : node.OwnerPlayerId == player.Id ? "You cannot march against your own city!"
                 : CampRoutes.IsCamp(node) ? "Camp targets must be attacked using the Camp Attack screen."
                 : node.NodeType == WorldNodeType.ResourceNode && req.MarchType is not (MarchType.Gather or MarchType.Attack) ? "Only gathering and attack marches can go to a resource field."
@@ -183,6 +196,30 @@ public static class WorldRoutes
 
     private static IResult Refuse(string message) =>
         Results.Json(new GenericResponse { Success = false, Message = message }, statusCode: 400);
+
+    /// <summary>A standing camp or field, a player's city or an alliance banner, by node id.</summary>
+    private static WorldNodeDto? FindNode(PlayerStore store, int nodeId) =>
+        store.FindNode(nodeId) ?? AllianceTerritoryRoutes.BannerNodes(store, null).FirstOrDefault(n => n.Id == nodeId);
+
+    /// <summary>Why the player may not reinforce this banner (another alliance's, or its garrison full), or null.</summary>
+    private static string? ReinforceRefusal(PlayerStore store, Player player, WorldNodeDto banner) =>
+        banner.OccupyingAllianceId != store.AllianceOf(player.Id)?.Id ? "Only your own alliance's banners can be reinforced."
+        : banner.BannerGarrisonMarches >= banner.BannerMaxMarches ? $"This banner's garrison is full ({banner.BannerGarrisonMarches}/{banner.BannerMaxMarches} marches)."
+        : null;
+
+    /// <summary>The player's city as the viewer's alliance sees it: with its alliance's tag and emblem hash and their standing.</summary>
+    private static WorldNodeDto CityNodeSeenBy(PlayerStore store, Player owner, int? viewerAllianceId)
+    {
+        var node = JsonSerializer.Deserialize<WorldNodeDto>(owner.Read(p => JsonSerializer.Serialize(p.CityNode)))!;
+        var alliance = store.AllianceOf(owner.Id);
+        if (alliance == null) return node;
+        node.OccupyingAllianceId = alliance.Id;
+        node.OccupyingAllianceTag = alliance.Tag;
+        node.OccupyingAllianceName = alliance.Name;
+        node.EmblemHash = AllianceTerritoryRoutes.EmblemHash(alliance);
+        node.ViewerRelation = AllianceDiplomacyRoutes.RelationSeenBy(store, viewerAllianceId, alliance.Id);
+        return node;
+    }
 
     /// <summary>
     /// Checks and sends a march from the player's city to the node: troops held, the castle's
@@ -302,7 +339,7 @@ public static class WorldRoutes
                 }
                 if (endNow.HasValue && state.ActiveMarches.Contains(march)) march.ArrivesUtc = endNow;
             }
-            if (!state.ActiveMarches.Contains(march)) continue;
+            if (!state.ActiveMarches.Contains(march) || march.ArrivesUtc == null) continue;
             float left = (float)Math.Max(0, (march.ArrivesUtc!.Value - now).TotalSeconds);
             march.SecondsRemaining = left;
             float done = march.TotalDurationSeconds > 0 ? Math.Clamp(1f - left / march.TotalDurationSeconds, 0f, 1f) : 1f;
@@ -315,11 +352,19 @@ public static class WorldRoutes
         if (changed) player.WorldPushes.Add(("WorldMarchesUpdate", JsonSerializer.Serialize(state.ActiveMarches, JsonSerializerOptions.Web)));
     }
 
-    /// <summary>The march acts at its target: gathers a field, fights a camp, scouts a city; anything else turns home.</summary>
+    /// <summary>The march acts at its target: gathers a field, fights a camp, scouts a city, joins its alliance banner's garrison; anything else turns home.</summary>
     private static void Arrive(Player player, MarchDto march, DateTime at)
     {
         var store = PlayerStore.Of(player);
-        var node = store?.FindNode(march.TargetId);
+        var node = store == null ? null : FindNode(store, march.TargetId);
+        if (node != null && march.MarchType == MarchType.Reinforce && node.NodeType == WorldNodeType.AllianceBanner && ReinforceRefusal(store!, player, node) == null)
+        {
+            march.State = MarchState.Completed;
+            march.ArrivesUtc = null;
+            (march.CurrentX, march.CurrentY) = (march.TargetX, march.TargetY);
+            _ = store!.Hub.SendToAllAsync("WorldMapUpdated", "{}");
+            return;
+        }
         if (node != null && march.MarchType == MarchType.Gather && node.NodeType == WorldNodeType.ResourceNode)
         {
             double load = Math.Min(node.CurrentResources, march.UnitCount * GatherLoadPerTroop);

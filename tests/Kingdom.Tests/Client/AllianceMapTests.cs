@@ -1,0 +1,122 @@
+using System.Net.Http.Json;
+using Godot;
+using Kingdom.GameServer;
+using Kingdom.Shared;
+using Kingdom.Shared.Alliances;
+using Kingdom.Shared.Territory;
+using Xunit;
+
+namespace Kingdom.Tests.Client;
+
+/// <summary>
+/// The alliances on the world map through the real client: a banner reinforced by march from the
+/// hub, the zones an alliance holds, and the map recoloured as two alliances' standing changes.
+/// </summary>
+[Collection(ClientCollection.Name)]
+public sealed class AllianceMapTests
+{
+    [Fact]
+    public void A_banners_Reinforce_sends_the_world_maps_march_whose_troops_stay_in_its_garrison_and_the_map_shows_the_zone_held()
+    {
+        using var s = new ClientSession();
+        var uma = s.Store.GetOrCreate("uma", "pw1");
+        var ours = s.Store.CreateAlliance(uma, "Order of the Star", "STAR");
+        var zone = OpenZone();
+        var banner = new AllianceBanner { Id = s.Store.NextBannerId(), AllianceId = ours.Id, ZoneId = zone.Id, WorldX = (int)zone.CenterX, WorldY = (int)zone.CenterY, PlacedByPlayerId = uma.Id };
+        s.Store.Banners.Add(banner);
+        uma.Update(p =>
+        {
+            WorldRoutes.AddTroops(p.State, TroopType.Knights, 100 - p.State.KnightsCount);
+            (p.State.City.WorldX, p.State.City.WorldY) = (banner.WorldX + 120, banner.WorldY);
+            (p.CityNode.WorldX, p.CityNode.WorldY) = (banner.WorldX + 120, banner.WorldY);
+        });
+        s.StartClient();
+        s.LogInToGame("uma");
+        s.RunUntil(() => s.Main.GetAvailableTroopCount(TroopType.Knights) == 100, "the server's troops in the client");
+
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🚩 Territory");
+        s.PressButton("🛡️ Reinforce");
+        s.PressButton("Send All / Fill Max");
+        s.PressButton("🛡️ Reinforce Banner");
+
+        s.RunUntil(() => AllianceTerritoryRoutes.Garrison(s.Store, banner).Count == 1, "the march stationed at the banner");
+        Assert.Equal(100, AllianceTerritoryRoutes.Garrison(s.Store, banner).Single().March.UnitCount);
+        Assert.Equal(0, uma.Read(p => p.State.KnightsCount));
+        s.RunUntil(() => NodeButtons(s).Any(b => b.NodeData.Id == banner.NodeId && b.NodeData.OccupyingPlayerNames.Contains("uma")), "the garrison on the map's banner");
+        ClickNode(s, banner.NodeId);
+        s.RunUntil(() => s.ShowsText("🛡️ Garrison: 100 troops across 1/5 marches (uma)"), "the garrison on the banner's node");
+        Assert.Contains("[STAR] Order of the Star (Your Alliance)", Renderer(s).GetZoneTooltipText(zone.Id));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void The_map_recolours_the_other_alliances_zone_and_city_as_they_become_allies_go_to_war_and_agree_a_ceasefire()
+    {
+        using var s = new ClientSession();
+        var uma = s.Store.GetOrCreate("uma", "pw1");
+        var vic = s.Store.GetOrCreate("vic", "pw1");
+        var ours = s.Store.CreateAlliance(uma, "Order of the Star", "STAR");
+        var theirs = s.Store.CreateAlliance(vic, "Vic's Band", "VIC");
+        ours.Update(a => { a.AddXp(AllianceLevelTable.GetLevel(6).CumulativeXpRequired); a.Funds = 6000; });
+        theirs.Update(a => a.AddXp(AllianceLevelTable.GetLevel(6).CumulativeXpRequired));
+        var zone = OpenZone();
+        s.Store.Banners.Add(new AllianceBanner { Id = s.Store.NextBannerId(), AllianceId = theirs.Id, ZoneId = zone.Id, WorldX = (int)zone.CenterX, WorldY = (int)zone.CenterY, PlacedByPlayerId = vic.Id });
+        s.StartClient();
+        s.LogInToGame("uma");
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/SwitchViewButton"));
+        SeenAs(s, zone.Id, ViewerRelation.Neutral);
+
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🕊️ Diplomacy");
+        s.PressButton("📜 Propose / Set");
+        s.RunUntil(() => s.Store.AllianceRelations.Any(r => r.ProposedStatus == DiplomacyStatus.Ally), "the Ally proposal");
+        Post(s, vic, "/api/alliance/diplomacy/confirm", new ConfirmDiplomacyRequest(Guid.NewGuid(), s.Store.AllianceRelations.Single().Id));
+        SeenAs(s, zone.Id, ViewerRelation.Ally);
+
+        AllianceTwoTests.PressUntil(s, "🔄 Refresh", () => s.FindButton("✖ End Treaty") != null, "the treaty's End button");
+        s.PressButton("✖ End Treaty");
+        s.PressButton("🔥 Declare War");
+        SeenAs(s, zone.Id, ViewerRelation.AtWar);
+
+        s.PressButton("🕊️ Propose Ceasefire");
+        s.RunUntil(() => s.Store.AllianceWars.Single().CeasefireProposedByAllianceId == ours.Id, "the ceasefire proposed");
+        Post(s, vic, "/api/alliance/war/ceasefire", new ProposeOrAcceptCeasefireRequest(Guid.NewGuid(), s.Store.AllianceWars.Single().Id));
+        SeenAs(s, zone.Id, ViewerRelation.Neutral);
+        s.AssertNoCallbackErrors();
+    }
+
+    /// <summary>A zone outside the Dark Realm whose centre a march may reach.</summary>
+    private static TerritoryData OpenZone() =>
+        WorldMapGenerator.Territories.First(t => !t.IsDarkRealm && !WorldMapGenerator.IsMarchDestinationBlocked((int)t.CenterX, (int)t.CenterY, out _));
+
+    /// <summary>Runs frames until the map shows vic's zone and vic's city in the relation's colours and name.</summary>
+    private static void SeenAs(ClientSession s, int zoneId, ViewerRelation relation)
+    {
+        var style = RelationColors.GetStyle(relation, GameSettings.ColorblindPalette);
+        s.RunUntil(() => Renderer(s).GetZoneTooltipText(zoneId).Contains($"[VIC] Vic's Band ({style.DisplayName})"), $"vic's zone shown as {style.DisplayName}");
+        s.RunUntil(() => NodeButtons(s).Any(b => b.NodeData.OwnerName == "vic" && b.NodeData.ViewerRelation == relation
+            && b.GetNodeOrNull<FlagView>("AllianceFlag")?.Relation == relation), $"vic's city flying the {style.DisplayName} flag");
+    }
+
+    private static WorldMapRenderer Renderer(ClientSession s) => s.All<WorldMapRenderer>().Single();
+
+    private static List<WorldNodeButton> NodeButtons(ClientSession s) =>
+        s.All<WorldNodeButton>().Where(b => b.NodeData != null && !b.IsQueuedForDeletion()).ToList();
+
+    private static void ClickNode(ClientSession s, int nodeId)
+    {
+        WorldNodeButton? button = null;
+        s.RunUntil(() => (button = NodeButtons(s).FirstOrDefault(b => b.NodeData.Id == nodeId)) != null, $"node {nodeId} on the map");
+        ClientSession.Press(button!.GetNode<Button>("HitArea"));
+    }
+
+    private static void Post(ClientSession s, Player player, string path, object body) => ClientSession.OffLoop(async () =>
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(s.ServerUrl) };
+        http.DefaultRequestHeaders.Authorization = new("Bearer", s.Store.IssueToken(player));
+        var response = await http.PostAsJsonAsync(path, body);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return 0;
+    });
+}
