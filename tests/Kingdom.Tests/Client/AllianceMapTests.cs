@@ -16,7 +16,7 @@ namespace Kingdom.Tests.Client;
 public sealed class AllianceMapTests
 {
     [Fact]
-    public void A_banners_Reinforce_sends_the_world_maps_march_whose_troops_stay_in_its_garrison_and_the_map_shows_the_zone_held()
+    public void A_banners_Reinforce_sends_the_world_maps_march_whose_troops_stay_in_its_garrison_until_it_is_dismantled_and_the_map_shows_the_zone_held()
     {
         using var s = new ClientSession();
         var uma = s.Store.GetOrCreate("uma", "pw1");
@@ -47,6 +47,12 @@ public sealed class AllianceMapTests
         ClickNode(s, banner.NodeId);
         s.RunUntil(() => s.ShowsText("🛡️ Garrison: 100 troops across 1/5 marches (uma)"), "the garrison on the banner's node");
         Assert.Contains("[STAR] Order of the Star (Your Alliance)", Renderer(s).GetZoneTooltipText(zone.Id));
+
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🚩 Territory");
+        s.PressButton("🗑️ Dismantle");
+        s.RunUntil(() => Renderer(s).GetZoneTooltipText(zone.Id).Contains("Unclaimed"), "the zone free again on the map");
+        Assert.Equal(MarchState.ReturningHome, uma.Read(p => p.State.ActiveMarches.Single().State));
         s.AssertNoCallbackErrors();
     }
 

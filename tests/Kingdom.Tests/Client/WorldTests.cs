@@ -1,6 +1,7 @@
 using Godot;
 using Kingdom.GameServer;
 using Kingdom.Shared;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Kingdom.Tests.Client;
@@ -227,6 +228,39 @@ public sealed class WorldTests
         var first = Fight();
         Assert.True(first.Lost > 0);
         Assert.Equal(first, Fight());
+    }
+
+    [Fact]
+    public void An_alliances_emblem_is_asked_for_by_its_hash_and_shown_on_its_banner_and_its_members_city_flag()
+    {
+        var asked = new System.Collections.Concurrent.ConcurrentBag<string>();
+        using var s = new ClientSession(app => app.Use(async (ctx, next) =>
+        {
+            if (ctx.Request.Path == "/api/alliance/emblems") asked.Add(ctx.Request.Query["hashes"].ToString());
+            await next();
+        }));
+        var xia = s.Store.GetOrCreate("xia", "pw1");
+        var alliance = s.Store.CreateAlliance(xia, "Jade Court", "JADE");
+        string emblem = $"{{\"Shape\":\"round\",\"PrimaryColor\":\"#{Random.Shared.Next(0x1000000):x6}\",\"SymbolId\":\"crown\"}}";
+        alliance.Update(a => a.EmblemJson = emblem);
+        string hash = Kingdom.Shared.Territory.ZoneRules.ComputeEmblemHash(emblem);
+        var zone = WorldMapGenerator.Territories.First(t => !t.IsDarkRealm);
+        var banner = new AllianceBanner { Id = s.Store.NextBannerId(), AllianceId = alliance.Id, ZoneId = zone.Id, WorldX = (int)zone.CenterX, WorldY = (int)zone.CenterY, PlacedByPlayerId = xia.Id };
+        s.Store.Banners.Add(banner);
+        s.StartClient();
+        s.LogInToGame("yan");
+
+        OpenWorldMap(s);
+
+        s.RunUntil(() => asked.Any(h => h.Split(',').Contains(hash)), "the emblem asked for by its hash");
+        var texture = Kingdom.Client.UI.EmblemTextureCache.GetOrRender(hash, null, 128);
+        s.RunUntil(() => (texture ??= Kingdom.Client.UI.EmblemTextureCache.GetOrRender(hash, null, 128)) != null, "the emblem's JSON in the cache");
+        s.RunUntil(() => NodeButtons(s).Any(b => b.NodeData.Id == banner.NodeId && b.GetNode<TextureRect>("NodeSprite").Texture == texture), "the emblem on the banner");
+        var flag = NodeButtons(s).Single(b => b.NodeData.OwnerPlayerId == xia.Id).GetNode<FlagView>("AllianceFlag");
+        Assert.True(flag.Visible);
+        Assert.Equal(hash, flag.EmblemHash);
+        Assert.Equal("JADE", flag.AllianceTag);
+        s.AssertNoCallbackErrors();
     }
 
     private static string LogText(ClientSession s) => string.Join("\n", s.All<RichTextLabel>().Select(l => l.GetParsedText()));
