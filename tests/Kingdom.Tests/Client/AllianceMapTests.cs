@@ -92,6 +92,30 @@ public sealed class AllianceMapTests
         s.AssertNoCallbackErrors();
     }
 
+    /// <summary>No client control reaches these: the node modal offers Reinforce only on the player's own alliance's banners, and not on a full garrison.</summary>
+    [Fact]
+    public void Reinforcing_another_alliances_banner_or_a_full_garrison_is_refused()
+    {
+        using var s = new ClientSession();
+        var uma = s.Store.GetOrCreate("uma", "pw1");
+        var vic = s.Store.GetOrCreate("vic", "pw1");
+        var ours = s.Store.CreateAlliance(uma, "Order of the Star", "STAR");
+        s.Store.CreateAlliance(vic, "Vic's Band", "VIC");
+        var zone = OpenZone();
+        var banner = new AllianceBanner { Id = s.Store.NextBannerId(), AllianceId = ours.Id, ZoneId = zone.Id, WorldX = (int)zone.CenterX, WorldY = (int)zone.CenterY, PlacedByPlayerId = uma.Id };
+        s.Store.Banners.Add(banner);
+        foreach (var player in new[] { uma, vic }) player.Update(p => WorldRoutes.AddTroops(p.State, TroopType.Knights, 50 - p.State.KnightsCount));
+        var reinforce = new LaunchMarchRequest { TargetNodeId = banner.NodeId, MarchType = MarchType.Reinforce, TroopType = TroopType.Knights, UnitCount = 50 };
+
+        Assert.Contains("Only your own alliance's banners can be reinforced.", Post(s, vic, "/api/world/march", reinforce, expectSuccess: false));
+        uma.Update(p => p.State.ActiveMarches.AddRange(Enumerable.Range(1, ZoneRules.GetMaxBannerReinforceMarches()).Select(id => new MarchDto
+        {
+            Id = -id, TargetId = banner.NodeId, MarchType = MarchType.Reinforce, State = MarchState.Completed, UnitCount = 10,
+        })));
+        Assert.Contains("This banner's garrison is full (5/5 marches).", Post(s, uma, "/api/world/march", reinforce, expectSuccess: false));
+        Assert.Equal(50, uma.Read(p => p.State.KnightsCount));
+    }
+
     /// <summary>A zone outside the Dark Realm whose centre a march may reach.</summary>
     private static TerritoryData OpenZone() =>
         WorldMapGenerator.Territories.First(t => !t.IsDarkRealm && !WorldMapGenerator.IsMarchDestinationBlocked((int)t.CenterX, (int)t.CenterY, out _));
@@ -117,12 +141,14 @@ public sealed class AllianceMapTests
         ClientSession.Press(button!.GetNode<Button>("HitArea"));
     }
 
-    private static void Post(ClientSession s, Player player, string path, object body) => ClientSession.OffLoop(async () =>
+    /// <summary>Posts as the player off the client's loop; returns the answer's body after checking it succeeded or was refused as expected.</summary>
+    private static string Post(ClientSession s, Player player, string path, object body, bool expectSuccess = true) => ClientSession.OffLoop(async () =>
     {
         using var http = new HttpClient { BaseAddress = new Uri(s.ServerUrl) };
         http.DefaultRequestHeaders.Authorization = new("Bearer", s.Store.IssueToken(player));
         var response = await http.PostAsJsonAsync(path, body);
-        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
-        return 0;
+        string answer = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode == expectSuccess, answer);
+        return answer;
     });
 }
