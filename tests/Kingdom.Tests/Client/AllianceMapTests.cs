@@ -20,10 +20,7 @@ public sealed class AllianceMapTests
     {
         using var s = new ClientSession();
         var uma = s.Store.GetOrCreate("uma", "pw1");
-        var ours = s.Store.CreateAlliance(uma, "Order of the Star", "STAR");
-        var zone = OpenZone();
-        var banner = new AllianceBanner { Id = s.Store.NextBannerId(), AllianceId = ours.Id, ZoneId = zone.Id, WorldX = (int)zone.CenterX, WorldY = (int)zone.CenterY, PlacedByPlayerId = uma.Id };
-        s.Store.Banners.Add(banner);
+        var banner = Claim(s, s.Store.CreateAlliance(uma, "Order of the Star", "STAR"), uma);
         uma.Update(p =>
         {
             WorldRoutes.AddTroops(p.State, TroopType.Knights, 100 - p.State.KnightsCount);
@@ -43,15 +40,15 @@ public sealed class AllianceMapTests
         s.RunUntil(() => AllianceTerritoryRoutes.Garrison(s.Store, banner).Count == 1, "the march stationed at the banner");
         Assert.Equal(100, AllianceTerritoryRoutes.Garrison(s.Store, banner).Single().March.UnitCount);
         Assert.Equal(0, uma.Read(p => p.State.KnightsCount));
-        s.RunUntil(() => NodeButtons(s).Any(b => b.NodeData.Id == banner.NodeId && b.NodeData.OccupyingPlayerNames.Contains("uma")), "the garrison on the map's banner");
-        ClickNode(s, banner.NodeId);
+        s.RunUntil(() => WorldTests.NodeButtons(s).Any(b => b.NodeData.Id == banner.NodeId && b.NodeData.OccupyingPlayerNames.Contains("uma")), "the garrison on the map's banner");
+        WorldTests.ClickNode(s, banner.NodeId);
         s.RunUntil(() => s.ShowsText("🛡️ Garrison: 100 troops across 1/5 marches (uma)"), "the garrison on the banner's node");
-        Assert.Contains("[STAR] Order of the Star (Your Alliance)", Renderer(s).GetZoneTooltipText(zone.Id));
+        Assert.Contains("[STAR] Order of the Star (Your Alliance)", Renderer(s).GetZoneTooltipText(banner.ZoneId));
 
         s.PressButton("🛡️ Alliance");
         s.PressButton("🚩 Territory");
         s.PressButton("🗑️ Dismantle");
-        s.RunUntil(() => Renderer(s).GetZoneTooltipText(zone.Id).Contains("Unclaimed"), "the zone free again on the map");
+        s.RunUntil(() => Renderer(s).GetZoneTooltipText(banner.ZoneId).Contains("Unclaimed"), "the zone free again on the map");
         Assert.Equal(MarchState.ReturningHome, uma.Read(p => p.State.ActiveMarches.Single().State));
         s.AssertNoCallbackErrors();
     }
@@ -60,35 +57,31 @@ public sealed class AllianceMapTests
     public void The_map_recolours_the_other_alliances_zone_and_city_as_they_become_allies_go_to_war_and_agree_a_ceasefire()
     {
         using var s = new ClientSession();
-        var uma = s.Store.GetOrCreate("uma", "pw1");
-        var vic = s.Store.GetOrCreate("vic", "pw1");
-        var ours = s.Store.CreateAlliance(uma, "Order of the Star", "STAR");
-        var theirs = s.Store.CreateAlliance(vic, "Vic's Band", "VIC");
+        var (uma, vic, ours, theirs) = TwoAlliances(s);
         ours.Update(a => { a.AddXp(AllianceLevelTable.GetLevel(6).CumulativeXpRequired); a.Funds = 6000; });
         theirs.Update(a => a.AddXp(AllianceLevelTable.GetLevel(6).CumulativeXpRequired));
-        var zone = OpenZone();
-        s.Store.Banners.Add(new AllianceBanner { Id = s.Store.NextBannerId(), AllianceId = theirs.Id, ZoneId = zone.Id, WorldX = (int)zone.CenterX, WorldY = (int)zone.CenterY, PlacedByPlayerId = vic.Id });
+        int zoneId = Claim(s, theirs, vic).ZoneId;
         s.StartClient();
         s.LogInToGame("uma");
         ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/SwitchViewButton"));
-        SeenAs(s, zone.Id, ViewerRelation.Neutral);
+        SeenAs(s, zoneId, ViewerRelation.Neutral);
 
         s.PressButton("🛡️ Alliance");
         s.PressButton("🕊️ Diplomacy");
         s.PressButton("📜 Propose / Set");
         s.RunUntil(() => s.Store.AllianceRelations.Any(r => r.ProposedStatus == DiplomacyStatus.Ally), "the Ally proposal");
         Post(s, vic, "/api/alliance/diplomacy/confirm", new ConfirmDiplomacyRequest(Guid.NewGuid(), s.Store.AllianceRelations.Single().Id));
-        SeenAs(s, zone.Id, ViewerRelation.Ally);
+        SeenAs(s, zoneId, ViewerRelation.Ally);
 
         AllianceTwoTests.PressUntil(s, "🔄 Refresh", () => s.FindButton("✖ End Treaty") != null, "the treaty's End button");
         s.PressButton("✖ End Treaty");
         s.PressButton("🔥 Declare War");
-        SeenAs(s, zone.Id, ViewerRelation.AtWar);
+        SeenAs(s, zoneId, ViewerRelation.AtWar);
 
         s.PressButton("🕊️ Propose Ceasefire");
         s.RunUntil(() => s.Store.AllianceWars.Single().CeasefireProposedByAllianceId == ours.Id, "the ceasefire proposed");
         Post(s, vic, "/api/alliance/war/ceasefire", new ProposeOrAcceptCeasefireRequest(Guid.NewGuid(), s.Store.AllianceWars.Single().Id));
-        SeenAs(s, zone.Id, ViewerRelation.Neutral);
+        SeenAs(s, zoneId, ViewerRelation.Neutral);
         s.AssertNoCallbackErrors();
     }
 
@@ -97,13 +90,8 @@ public sealed class AllianceMapTests
     public void Reinforcing_another_alliances_banner_or_a_full_garrison_is_refused()
     {
         using var s = new ClientSession();
-        var uma = s.Store.GetOrCreate("uma", "pw1");
-        var vic = s.Store.GetOrCreate("vic", "pw1");
-        var ours = s.Store.CreateAlliance(uma, "Order of the Star", "STAR");
-        s.Store.CreateAlliance(vic, "Vic's Band", "VIC");
-        var zone = OpenZone();
-        var banner = new AllianceBanner { Id = s.Store.NextBannerId(), AllianceId = ours.Id, ZoneId = zone.Id, WorldX = (int)zone.CenterX, WorldY = (int)zone.CenterY, PlacedByPlayerId = uma.Id };
-        s.Store.Banners.Add(banner);
+        var (uma, vic, ours, _) = TwoAlliances(s);
+        var banner = Claim(s, ours, uma);
         foreach (var player in new[] { uma, vic }) player.Update(p => WorldRoutes.AddTroops(p.State, TroopType.Knights, 50 - p.State.KnightsCount));
         var reinforce = new LaunchMarchRequest { TargetNodeId = banner.NodeId, MarchType = MarchType.Reinforce, TroopType = TroopType.Knights, UnitCount = 50 };
 
@@ -116,30 +104,32 @@ public sealed class AllianceMapTests
         Assert.Equal(50, uma.Read(p => p.State.KnightsCount));
     }
 
-    /// <summary>A zone outside the Dark Realm whose centre a march may reach.</summary>
-    private static TerritoryData OpenZone() =>
-        WorldMapGenerator.Territories.First(t => !t.IsDarkRealm && !WorldMapGenerator.IsMarchDestinationBlocked((int)t.CenterX, (int)t.CenterY, out _));
+    private static (Player Uma, Player Vic, Alliance Ours, Alliance Theirs) TwoAlliances(ClientSession s)
+    {
+        var uma = s.Store.GetOrCreate("uma", "pw1");
+        var vic = s.Store.GetOrCreate("vic", "pw1");
+        return (uma, vic, s.Store.CreateAlliance(uma, "Order of the Star", "STAR"), s.Store.CreateAlliance(vic, "Vic's Band", "VIC"));
+    }
+
+    /// <summary>A banner of the alliance at the centre of the first zone outside the Dark Realm that a march may reach.</summary>
+    internal static AllianceBanner Claim(ClientSession s, Alliance alliance, Player placedBy)
+    {
+        var zone = WorldMapGenerator.Territories.First(t => !t.IsDarkRealm && !WorldMapGenerator.IsMarchDestinationBlocked((int)t.CenterX, (int)t.CenterY, out _));
+        var banner = new AllianceBanner { Id = s.Store.NextBannerId(), AllianceId = alliance.Id, ZoneId = zone.Id, WorldX = (int)zone.CenterX, WorldY = (int)zone.CenterY, PlacedByPlayerId = placedBy.Id };
+        s.Store.Banners.Add(banner);
+        return banner;
+    }
 
     /// <summary>Runs frames until the map shows vic's zone and vic's city in the relation's colours and name.</summary>
     private static void SeenAs(ClientSession s, int zoneId, ViewerRelation relation)
     {
         var style = RelationColors.GetStyle(relation, GameSettings.ColorblindPalette);
         s.RunUntil(() => Renderer(s).GetZoneTooltipText(zoneId).Contains($"[VIC] Vic's Band ({style.DisplayName})"), $"vic's zone shown as {style.DisplayName}");
-        s.RunUntil(() => NodeButtons(s).Any(b => b.NodeData.OwnerName == "vic" && b.NodeData.ViewerRelation == relation
+        s.RunUntil(() => WorldTests.NodeButtons(s).Any(b => b.NodeData.OwnerName == "vic" && b.NodeData.ViewerRelation == relation
             && b.GetNodeOrNull<FlagView>("AllianceFlag")?.Relation == relation), $"vic's city flying the {style.DisplayName} flag");
     }
 
     private static WorldMapRenderer Renderer(ClientSession s) => s.All<WorldMapRenderer>().Single();
-
-    private static List<WorldNodeButton> NodeButtons(ClientSession s) =>
-        s.All<WorldNodeButton>().Where(b => b.NodeData != null && !b.IsQueuedForDeletion()).ToList();
-
-    private static void ClickNode(ClientSession s, int nodeId)
-    {
-        WorldNodeButton? button = null;
-        s.RunUntil(() => (button = NodeButtons(s).FirstOrDefault(b => b.NodeData.Id == nodeId)) != null, $"node {nodeId} on the map");
-        ClientSession.Press(button!.GetNode<Button>("HitArea"));
-    }
 
     /// <summary>Posts as the player off the client's loop; returns the answer's body after checking it succeeded or was refused as expected.</summary>
     private static string Post(ClientSession s, Player player, string path, object body, bool expectSuccess = true) => ClientSession.OffLoop(async () =>

@@ -244,9 +244,7 @@ public sealed class WorldTests
         string emblem = $"{{\"Shape\":\"round\",\"PrimaryColor\":\"#{Random.Shared.Next(0x1000000):x6}\",\"SymbolId\":\"crown\"}}";
         alliance.Update(a => a.EmblemJson = emblem);
         string hash = Kingdom.Shared.Territory.ZoneRules.ComputeEmblemHash(emblem);
-        var zone = WorldMapGenerator.Territories.First(t => !t.IsDarkRealm);
-        var banner = new AllianceBanner { Id = s.Store.NextBannerId(), AllianceId = alliance.Id, ZoneId = zone.Id, WorldX = (int)zone.CenterX, WorldY = (int)zone.CenterY, PlacedByPlayerId = xia.Id };
-        s.Store.Banners.Add(banner);
+        var banner = AllianceMapTests.Claim(s, alliance, xia);
         s.StartClient();
         s.LogInToGame("yan");
 
@@ -294,10 +292,10 @@ public sealed class WorldTests
         s.RunUntil(() => NodeButtons(s).Any(b => s.Store.StandingWildNodes().Any(n => n.Id == b.NodeData.Id)), "the server's nodes on the map");
     }
 
-    private static List<WorldNodeButton> NodeButtons(ClientSession s) =>
+    internal static List<WorldNodeButton> NodeButtons(ClientSession s) =>
         s.All<WorldNodeButton>().Where(b => b.NodeData != null && !b.IsQueuedForDeletion()).ToList();
 
-    private static void ClickNode(ClientSession s, int nodeId)
+    internal static void ClickNode(ClientSession s, int nodeId)
     {
         WorldNodeButton? button = null;
         s.RunUntil(() => (button = NodeButtons(s).FirstOrDefault(b => b.NodeData.Id == nodeId)) != null, $"node {nodeId} on the map");
