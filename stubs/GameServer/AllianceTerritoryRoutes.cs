@@ -57,7 +57,8 @@ public sealed partial class PlayerStore
 /// Territory banners: a zone is previewed and claimed by the shared ZoneRules (limit by alliance
 /// level, adjacency, funds), dismantled, or razed by an alliance not allied to its owner; each
 /// change pushes zone.update to everyone. A banner stands on the world map as a node that its
-/// alliance's members reinforce by march; the marches stationed there are its garrison.
+/// alliance's members reinforce by march; the marches stationed there are its garrison, and go
+/// home when the banner is gone.
 /// </summary>
 public static class AllianceTerritoryRoutes
 {
@@ -117,7 +118,6 @@ public static class AllianceTerritoryRoutes
                 if (banner != null) store.Banners.Remove(banner);
             }
             if (banner == null) return Refuse("That banner is not your alliance's.");
-            await SendGarrisonHomeAsync(store, hub, banner);
             alliance!.Update(a => a.Log("Territory", "banner.removed", player, null, $"{player.Username} dismantled the banner in {Zone(banner.ZoneId)?.Name}."));
             await ZoneChangedAsync(hub, alliance);
             return Results.Ok(new AllianceTerritoryOpResponse(true, "", "Banner dismantled.", Overview(store, alliance, player)));
@@ -135,7 +135,6 @@ public static class AllianceTerritoryRoutes
             if (relation is DiplomacyStatus.Ally or DiplomacyStatus.NonAggressionPact)
                 return Refuse($"You cannot raze the banner of [{owner.Tag}] while {AllianceDisplayNames.GetDiplomacyStatusName(relation)}.");
             lock (store.Banners) store.Banners.Remove(banner);
-            await SendGarrisonHomeAsync(store, hub, banner);
             string zone = Zone(banner.ZoneId)?.Name ?? "";
             alliance.Update(a => a.Log("Territory", "banner.razed", player, null, $"{player.Username} razed the banner of [{owner.Tag}] in {zone}."));
             owner.Update(a => a.Log("Territory", "banner.lost", player, null, $"[{alliance.Tag}] razed our banner in {zone}."));
@@ -200,20 +199,10 @@ public static class AllianceTerritoryRoutes
         store.Players.SelectMany(p => p.Read(x => x.State.ActiveMarches.Where(m => IsStationedAt(m, banner)).Select(m => (p, m)).ToList())).ToList();
 
     private static bool IsStationedAt(MarchDto march, AllianceBanner banner) =>
-        march.MarchType == MarchType.Reinforce && march.State == MarchState.Completed && march.TargetId == banner.NodeId;
+        IsStationed(march) && march.TargetId == banner.NodeId;
 
-    /// <summary>A banner gone from the map sends its garrison home.</summary>
-    private static async Task SendGarrisonHomeAsync(PlayerStore store, WsHub hub, AllianceBanner banner)
-    {
-        foreach (var player in Garrison(store, banner).Select(g => g.Player).Distinct())
-        {
-            player.Update(p =>
-            {
-                foreach (var march in p.State.ActiveMarches.Where(m => IsStationedAt(m, banner)).ToList()) WorldRoutes.TurnHome(p, march, DateTime.UtcNow);
-            });
-            await WorldRoutes.PushMarchesAsync(hub, player);
-        }
-    }
+    /// <summary>A reinforce march that arrived at its banner and stays there (its garrison).</summary>
+    public static bool IsStationed(MarchDto march) => march.MarchType == MarchType.Reinforce && march.State == MarchState.Completed;
 
     /// <summary>Every banner as a node of the world map, as the viewer's alliance sees its owner.</summary>
     public static List<WorldNodeDto> BannerNodes(PlayerStore store, int? viewerAllianceId)

@@ -305,7 +305,8 @@ public static class WorldRoutes
 
     /// <summary>
     /// Moves every march of the player to <paramref name="now"/>: a rally sets out, a march that
-    /// reached its target acts there and turns home, a march home unloads. With
+    /// reached its target acts there and turns home, a march home unloads, a garrison whose banner
+    /// is gone turns home. With
     /// <paramref name="endNow"/> each march's present leg ends at that time (the admin console).
     /// </summary>
     public static void SettleMarches(Player player, DateTime now, DateTime? endNow)
@@ -314,6 +315,11 @@ public static class WorldRoutes
         bool changed = false;
         foreach (var march in state.ActiveMarches.ToList())
         {
+            if (AllianceTerritoryRoutes.IsStationed(march) && AllianceTerritoryRoutes.BannerAtNode(PlayerStore.Of(player)!, march.TargetId) == null)
+            {
+                TurnHome(player, march, now);
+                changed = true;
+            }
             if (endNow.HasValue) march.ArrivesUtc = endNow;
             while (state.ActiveMarches.Contains(march) && march.ArrivesUtc <= now)
             {

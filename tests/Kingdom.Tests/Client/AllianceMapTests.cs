@@ -49,7 +49,7 @@ public sealed class AllianceMapTests
         s.PressButton("🚩 Territory");
         s.PressButton("🗑️ Dismantle");
         s.RunUntil(() => Renderer(s).GetZoneTooltipText(banner.ZoneId).Contains("Unclaimed"), "the zone free again on the map");
-        Assert.Equal(MarchState.ReturningHome, uma.Read(p => p.State.ActiveMarches.Single().State));
+        s.RunUntil(() => uma.Read(p => p.State.ActiveMarches.Single().State) == MarchState.ReturningHome, "the garrison marching home");
         s.AssertNoCallbackErrors();
     }
 
