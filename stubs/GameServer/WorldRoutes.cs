@@ -306,8 +306,8 @@ public static class WorldRoutes
     /// <summary>
     /// Moves every march of the player to <paramref name="now"/>: a rally sets out, a march that
     /// reached its target acts there and turns home, a march home unloads, a garrison whose banner
-    /// is gone turns home. With
-    /// <paramref name="endNow"/> each march's present leg ends at that time (the admin console).
+    /// is gone turns home. With <paramref name="endNow"/> each march's present leg ends at that
+    /// time (the admin console).
     /// </summary>
     public static void SettleMarches(Player player, DateTime now, DateTime? endNow)
     {
