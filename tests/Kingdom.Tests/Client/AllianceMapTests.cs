@@ -75,6 +75,7 @@ public sealed class AllianceMapTests
 
         AllianceTwoTests.PressUntil(s, "🔄 Refresh", () => s.FindButton("✖ End Treaty") != null, "the treaty's End button");
         s.PressButton("✖ End Treaty");
+        s.RunUntil(() => s.Store.AllianceRelations.Single().Status == DiplomacyStatus.Neutral, "the treaty ended");
         s.PressButton("🔥 Declare War");
         SeenAs(s, zoneId, ViewerRelation.AtWar);
 
