@@ -43,13 +43,33 @@ public sealed class AllianceCapital
 
     public int CastleLevel => Levels[CapitalBuildingId.CapitalCastle];
     public int LevelOf(CapitalBuildingId id) => Levels.TryGetValue(id, out int level) ? level : 0;
+
+    /// <summary>The zones held when last counted (see CapitalRoutes.HeldZoneCount).</summary>
+    public int HeldZoneCount { get; set; }
+
+    /// <summary>Fair Share: the active daily allotment by rank (none set gives nothing), a Marshal's pending change and the change log, newest first.</summary>
+    public Dictionary<AllianceRank, RankResourceAllotmentDto> Allotments { get; set; } = new();
+    public PendingDistributionRuleChangeDto? PendingDistributionChange { get; set; }
+    public List<DistributionChangeLogEntryDto> DistributionLog { get; } = new();
+    /// <summary>When each player last claimed the daily allotment.</summary>
+    public Dictionary<int, DateTime> AllotmentClaimedUtc { get; } = new();
+
+    /// <summary>Crown Levies by type and tier: standing in the garrison and wounded in the House of Mending.</summary>
+    public Dictionary<(TroopType Type, int Tier), int> Levies { get; } = new();
+    public Dictionary<(TroopType Type, int Tier), int> WoundedLevies { get; } = new();
+    /// <summary>The batch of levies in training; it joins the garrison at its end time.</summary>
+    public (TroopType Type, int Tier, int Count, DateTime EndsUtc)? LevyTraining { get; set; }
+    /// <summary>The King's Waystone auto-reinforce settings.</summary>
+    public bool AutoReinforceEnabled { get; set; }
+    public int MinGarrisonValue { get; set; }
+    public bool MinGarrisonIsPercent { get; set; }
 }
 
 public sealed partial class Alliance
 {
     /// <summary>The alliance's capital, or null before it is founded.</summary>
     public AllianceCapital? Capital { get; set; }
-    /// <summary>The territory zones the alliance holds, which the capital's founding counts and checks.</summary>
+    /// <summary>Zones the alliance holds besides those its territory banners claim (see CapitalRoutes.HeldZones).</summary>
     public HashSet<int> HeldZoneIds { get; } = new();
 }
 
@@ -58,7 +78,7 @@ public sealed partial class Alliance
 /// menu and works (CapitalRules costs, queues and merit; projects finish on the server's clock),
 /// the ledger, the terrain reroll and the admin castle level.
 /// </summary>
-public static class CapitalRoutes
+public static partial class CapitalRoutes
 {
     private static int _nextCapitalId;
     private static long _nextProjectId;
@@ -114,7 +134,7 @@ public static class CapitalRoutes
                 return Results.Json(new EnterCapitalResponse(false, "NO_CAPITAL", "Your alliance has no capital."), statusCode: 400);
             return Results.Ok(new EnterCapitalResponse(true, "", $"Entered the [{capital.AllianceTag}] Capital.", capital,
                 player.Read(p => WorldMapGenerator.GetTerritoryAt(p.CityNode.WorldX, p.CityNode.WorldY)?.Id ?? 0),
-                alliance!.Read(a => a.HeldZoneIds.Contains(capital.ZoneId))));
+                HeldZones(store, alliance!).Contains(capital.ZoneId)));
         });
 
         routes.MapGet("/api/capital/build-menu", (HttpContext ctx, PlayerStore store) =>
@@ -360,6 +380,8 @@ public static class CapitalRoutes
                 return Results.Ok(new GenericResponse { Success = true, Message = $"Capital Castle set to Lv.{level}." });
             });
 
+        MapFairShareRoutes(routes);
+        MapGarrisonRoutes(routes);
         return app;
     }
 
@@ -403,6 +425,8 @@ public static class CapitalRoutes
             c.Projects[i] = p with { Status = CapitalProjectStatus.Completed, CompletedUtc = p.BuildEndsUtc };
             c.Levels[p.BuildingId] = Math.Max(c.LevelOf(p.BuildingId), p.TargetLevel);
         }
+        SettleLevyTraining(c, now);
+        SettlePendingDistributionChange(c, now);
     }
 
     /// <summary>
@@ -455,7 +479,10 @@ public static class CapitalRoutes
         bool free = x > 0 && y > 0 && !store.WildNodes.Any(n => Math.Abs(n.WorldX - x) <= halfFootprint && Math.Abs(n.WorldY - y) <= halfFootprint);
         double nearest = NearestCityTiles(store, alliance.Id, x, y);
         bool kingOrMarshal = AlliancePermissions.Can(me.Rank, me.Roles, AllianceAction.FoundCapital, null, me.PermissionFlags);
-        var (level, held, funds, inHeldZone) = alliance.Read(a => (a.Level, a.HeldZoneIds.Count, a.Funds, a.HeldZoneIds.Contains(siteZoneId)));
+        var heldZones = HeldZones(store, alliance);
+        var (level, funds) = alliance.Read(a => (a.Level, a.Funds));
+        int held = heldZones.Count;
+        bool inHeldZone = heldZones.Contains(siteZoneId);
         var (canFound, _, message) = CapitalRules.EvaluateFoundingRequirements(level, held, false, funds,
             inHeldZone, free, nearest, kingOrMarshal);
         return new CapitalPreviewResponse(canFound, message, siteZoneId, territory?.Name ?? string.Empty, x, y, cost, level,
@@ -515,7 +542,7 @@ public static class CapitalRoutes
         int otherLevels = c.Levels.Where(l => l.Key != CapitalBuildingId.CapitalCastle).Sum(l => l.Value);
         return new CapitalDto(c.Id, a.Id, a.Tag, a.Name, a.EmblemJson, c.NodeId, c.ZoneId, c.ZoneName, c.WorldX, c.WorldY,
             c.CastleLevel, tier, CapitalRules.GetVisualTierDisplayName(tier),
-            CapitalRules.CalculateCapitalPrestige(c.CastleLevel, otherLevels, a.HeldZoneIds.Count, 0, 0, c.LevelOf(CapitalBuildingId.HallOfLegends)),
+            CapitalRules.CalculateCapitalPrestige(c.CastleLevel, otherLevels, HeldZoneCount(store, a), 0, 0, c.LevelOf(CapitalBuildingId.HallOfLegends)),
             SeasonCrownType.None, "default", false, null, false, null, 0, c.NextMoveUtc,
             ActiveQueues(c), CapitalRules.GetMaxBuildQueues(c.CastleLevel), Stores(c), buildings, walls, TerrainSeed: c.TerrainSeed);
     }
@@ -526,4 +553,367 @@ public static class CapitalRoutes
     private static async Task PushProjectAsync(WsHub hub, Alliance alliance, string eventType, string toast, CapitalProjectDto project, CapitalDto capital) =>
         await AllianceRoutes.PushMembersAsync(hub, alliance, "capital.project",
             new CapitalProjectWsEventDto(alliance.Id, eventType, toast, project, capital));
+}
+
+/// <summary>
+/// The capital's Fair Share (daily allotments by rank, checked with DistributionRules; a Marshal's
+/// change waits for the King or DistributionRules.MarshalChangeAutoApproveHours), its garrison
+/// (Crown Levies trained and healed at CapitalRules' costs from the Capital Stores, the King's
+/// auto-reinforce settings with AutoReinforceRules' worked examples, each player's opt-out, which
+/// the game state carries), and the zones the alliance holds.
+/// </summary>
+public static partial class CapitalRoutes
+{
+    private static long _nextDistributionId;
+    private static readonly AllianceRank[] RanksInOrder = { AllianceRank.King, AllianceRank.Marshal, AllianceRank.Banneret, AllianceRank.Sworn, AllianceRank.Squire };
+
+    private static void MapFairShareRoutes(RouteGroupBuilder routes)
+    {
+        routes.MapGet("/api/capital/distribution", (HttpContext ctx, PlayerStore store) =>
+        {
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
+            if (refusal != null) return refusal;
+            return alliance!.Read(a => a.Capital is { } c ? Results.Ok(Distribution(a, c, me!)) : NoCapital());
+        });
+
+        routes.MapPost("/api/capital/distribution/claim", async (ClaimDailyAllotmentRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            CapitalDto? capital = null;
+            var claim = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) return new ClaimDailyAllotmentResponse(false, "NO_CAPITAL", "Your alliance has no capital.", false, 0, 0, 0, 0, 0, 0);
+                var overview = Distribution(a, c, me!);
+                if (!overview.CanClaimToday) return new ClaimDailyAllotmentResponse(false, "CANNOT_CLAIM", overview.ClaimDenyReason ?? "", false, 0, 0, 0, 0, 0, 0);
+                var mine = overview.MyDailyAllotment!;
+                var planned = overview.CurrentFairShareStatus;
+                var paid = new[]
+                {
+                    DistributionRules.ComputeProRataResourcePayout(mine.Food, planned.PlannedTotalDailyFood, c.Food),
+                    DistributionRules.ComputeProRataResourcePayout(mine.Wood, planned.PlannedTotalDailyWood, c.Wood),
+                    DistributionRules.ComputeProRataResourcePayout(mine.Stone, planned.PlannedTotalDailyStone, c.Stone),
+                    DistributionRules.ComputeProRataResourcePayout(mine.Iron, planned.PlannedTotalDailyIron, c.Iron),
+                    DistributionRules.ComputeProRataResourcePayout(mine.Gold, planned.PlannedTotalDailyGold, c.Gold),
+                };
+                c.Food -= paid[0].PayoutAmount; c.Wood -= paid[1].PayoutAmount; c.Stone -= paid[2].PayoutAmount;
+                c.Iron -= paid[3].PayoutAmount; c.Gold -= paid[4].PayoutAmount;
+                c.AllotmentClaimedUtc[player.Id] = DateTime.UtcNow;
+                capital = Dto(store, a);
+                bool proRata = paid.Any(p => p.IsProRata);
+                return new ClaimDailyAllotmentResponse(true, "", $"🎁 {mine.RankDisplayName} allotment claimed" + (proRata ? " (pro-rata: the Capital Stores run low)." : "."),
+                    proRata, paid.Where(p => p.IsProRata).Select(p => p.ProRataRatio).DefaultIfEmpty(1d).Min(),
+                    paid[0].PayoutAmount, paid[1].PayoutAmount, paid[2].PayoutAmount, paid[3].PayoutAmount, paid[4].PayoutAmount);
+            });
+            if (!claim.Success) return Results.Json(claim, statusCode: 400);
+            player.Update(p =>
+            {
+                p.Settle();
+                var r = p.State.Resources;
+                r.Food += claim.GrantedFood; r.Wood += claim.GrantedWood; r.Stone += claim.GrantedStone; r.Iron += claim.GrantedIron; r.Gold += claim.GrantedGold;
+            });
+            await hub.PushStateAsync(player);
+            await PushCapitalAsync(hub, alliance, capital!);
+            return Results.Ok(claim);
+        });
+
+        routes.MapPost("/api/capital/distribution/rules", (UpdateDistributionRulesRequest req, HttpContext ctx, PlayerStore store) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            var result = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) return new UpdateDistributionRulesResponse(false, "NO_CAPITAL", "Your alliance has no capital.", false, null, null);
+                if (me!.Rank < AllianceRank.Marshal)
+                    return new UpdateDistributionRulesResponse(false, "NO_PERMISSION", "Only the King and Marshals may set the Fair Share rules.", false, null, null);
+                Settle(c);
+                // Every rank gets a row; one the request leaves out gives nothing.
+                var rules = RanksInOrder.ToDictionary(rank => rank, rank => Allotment(req.Allotments.LastOrDefault(x => x.Rank == rank), rank));
+                var validation = FairShare(a, c, rules);
+                if (!validation.IsValid)
+                    return new UpdateDistributionRulesResponse(false, "FAIR_SHARE_VIOLATION", string.Join(" ", validation.Errors), false, validation, null);
+                bool proposal = me.Rank != AllianceRank.King;
+                if (proposal)
+                {
+                    var now = DateTime.UtcNow;
+                    c.PendingDistributionChange = new PendingDistributionRuleChangeDto(Interlocked.Increment(ref _nextDistributionId), player.Id, player.Username,
+                        now, now.AddHours(DistributionRules.MarshalChangeAutoApproveHours), rules.Values.ToList());
+                    LogDistribution(c, player.Id, player.Username, "Proposed", $"{player.Username} proposed {Summary(rules.Values)}.");
+                }
+                else
+                {
+                    c.Allotments = rules;
+                    LogDistribution(c, player.Id, player.Username, "Saved", $"{player.Username} set {Summary(rules.Values)}.");
+                }
+                return new UpdateDistributionRulesResponse(true, "", proposal
+                    ? $"📤 Fair Share rules proposed: they take effect in {DistributionRules.MarshalChangeAutoApproveHours}h unless the King vetoes them."
+                    : "💾 Fair Share rules saved and active.", proposal, validation, Distribution(a, c, me));
+            });
+            return result.Success ? Results.Ok(result) : Results.Json(result, statusCode: 400);
+        });
+
+        routes.MapPost("/api/capital/distribution/review", (ReviewDistributionChangeRequest req, HttpContext ctx, PlayerStore store) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            var result = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) return new ReviewDistributionChangeResponse(false, "NO_CAPITAL", "Your alliance has no capital.", null!);
+                if (me!.Rank != AllianceRank.King)
+                    return new ReviewDistributionChangeResponse(false, "NO_PERMISSION", "Only the King may approve or veto a Marshal's change.", null!);
+                Settle(c);
+                if (c.PendingDistributionChange is not { } change || change.ChangeId != req.ChangeId)
+                    return new ReviewDistributionChangeResponse(false, "NOT_PENDING", "That change is no longer pending.", null!);
+                if (req.Approve)
+                    ApplyDistributionChange(c, change, player.Id, player.Username, "Approved", $"{player.Username} approved {change.ProposedByDisplayName}'s change.");
+                else
+                {
+                    c.PendingDistributionChange = null;
+                    LogDistribution(c, player.Id, player.Username, "Vetoed", $"{player.Username} vetoed {change.ProposedByDisplayName}'s change.");
+                }
+                return new ReviewDistributionChangeResponse(true, "", req.Approve ? "✅ The Marshal's Fair Share rules are active." : "🛑 The Marshal's change is vetoed.",
+                    Distribution(a, c, me));
+            });
+            return result.Success ? Results.Ok(result) : Results.Json(result, statusCode: 400);
+        });
+    }
+
+    private static void MapGarrisonRoutes(RouteGroupBuilder routes)
+    {
+        routes.MapGet("/api/alliance/capital/garrison", (HttpContext ctx, PlayerStore store) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            bool optOut = player.Read(p => p.State.Player.AutoReinforceOptOut);
+            return alliance!.Read(a => a.Capital is { } c ? Results.Ok(Garrison(a, c, me!, optOut)) : NoCapital());
+        });
+
+        routes.MapPost("/api/alliance/capital/garrison/train", async (TrainCrownLeviesRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            bool optOut = player.Read(p => p.State.Player.AutoReinforceOptOut);
+            CapitalDto? capital = null;
+            var result = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) return new TrainCrownLeviesResponse(false, "NO_CAPITAL", "Your alliance has no capital.", null!);
+                Settle(c);
+                int barracks = c.LevelOf(CapitalBuildingId.Barracks), maxTier = CapitalRules.GetMaxCrownLevyTier(barracks);
+                int room = CapitalRules.GetBarracksGarrisonCap(barracks) - c.Levies.Values.Sum() - c.WoundedLevies.Values.Sum();
+                long cost = CapitalRules.GetCrownLevyTrainingCost(req.TroopType, req.Tier, req.Count);
+                string? error = me!.Rank < AllianceRank.Marshal ? "Only the King and Marshals may train Crown Levies."
+                    : barracks <= 0 ? "Build the Capital Barracks to train Crown Levies."
+                    : req.TroopType is < TroopType.CrownLevy or > TroopType.CrownMounted ? "Only Crown Levies train in the Capital Barracks."
+                    : req.Tier < 1 || req.Tier > maxTier ? $"Capital Barracks Lv.{barracks} trains Tier 1–{maxTier} Crown Levies."
+                    : c.LevyTraining != null ? "A batch of Crown Levies is already training."
+                    : req.Count <= 0 || req.Count > room ? $"The garrison has room for {Math.Max(0, room):N0} more Crown Levies."
+                    : c.Food < cost ? $"Training needs {cost:N0} Food; the Capital Stores hold {c.Food:N0}."
+                    : null;
+                if (error != null) return new TrainCrownLeviesResponse(false, "CANNOT_TRAIN", error, null!);
+                c.Food -= cost;
+                c.LevyTraining = (req.TroopType, req.Tier, req.Count,
+                    DateTime.UtcNow.AddSeconds(CapitalRules.GetCrownLevyTrainingTimeSeconds(req.Count, req.Tier, barracks)));
+                capital = Dto(store, a);
+                return new TrainCrownLeviesResponse(true, "", $"⚔️ Training {req.Count:N0} Tier {req.Tier} {req.TroopType} for {cost:N0} Capital Food.", Garrison(a, c, me, optOut));
+            });
+            if (!result.Success) return Results.Json(result, statusCode: 400);
+            await PushCapitalAsync(hub, alliance, capital!);
+            return Results.Ok(result);
+        });
+
+        routes.MapPost("/api/alliance/capital/garrison/heal", async (HealCrownLeviesRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            bool optOut = player.Read(p => p.State.Player.AutoReinforceOptOut);
+            CapitalDto? capital = null;
+            var result = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) return new HealCrownLeviesResponse(false, "NO_CAPITAL", "Your alliance has no capital.", null!);
+                Settle(c);
+                var group = (req.TroopType, req.Tier);
+                int wounded = c.WoundedLevies.GetValueOrDefault(group);
+                var (food, wood, iron) = CapitalRules.GetCrownLevyHealCost(req.Count, req.Tier,
+                    CapitalRules.GetHouseOfMendingHealDiscountPercent(c.LevelOf(CapitalBuildingId.HouseOfMending)));
+                string? error = me!.Rank < AllianceRank.Marshal ? "Only the King and Marshals may heal Crown Levies."
+                    : req.Count <= 0 || req.Count > wounded ? $"Only {wounded:N0} Tier {req.Tier} {req.TroopType} are wounded."
+                    : c.Food < food || c.Wood < wood || c.Iron < iron ? $"Healing needs {food:N0} Food, {wood:N0} Wood and {iron:N0} Iron from the Capital Stores."
+                    : null;
+                if (error != null) return new HealCrownLeviesResponse(false, "CANNOT_HEAL", error, null!);
+                c.Food -= food; c.Wood -= wood; c.Iron -= iron;
+                if (wounded == req.Count) c.WoundedLevies.Remove(group); else c.WoundedLevies[group] = wounded - req.Count;
+                c.Levies[group] = c.Levies.GetValueOrDefault(group) + req.Count;
+                capital = Dto(store, a);
+                return new HealCrownLeviesResponse(true, "", $"💚 Healed {req.Count:N0} Tier {req.Tier} {req.TroopType}.", Garrison(a, c, me, optOut));
+            });
+            if (!result.Success) return Results.Json(result, statusCode: 400);
+            await PushCapitalAsync(hub, alliance, capital!);
+            return Results.Ok(result);
+        });
+
+        routes.MapPost("/api/alliance/capital/garrison-settings", (UpdateGarrisonSettingsRequest req, HttpContext ctx, PlayerStore store) =>
+        {
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
+            if (refusal != null) return refusal;
+            var result = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) return new UpdateGarrisonSettingsResponse(false, "NO_CAPITAL", "Your alliance has no capital.", null!);
+                if (me!.Rank != AllianceRank.King)
+                    return new UpdateGarrisonSettingsResponse(false, "NO_PERMISSION", "Only the King may change the Capital's auto-reinforce settings.", null!);
+                Settle(c);
+                c.AutoReinforceEnabled = req.AutoReinforceEnabled;
+                c.MinGarrisonIsPercent = req.MinGarrisonIsPercent;
+                c.MinGarrisonValue = req.MinGarrisonIsPercent ? Math.Clamp(req.MinGarrisonValue, 0, 100) : Math.Max(0, req.MinGarrisonValue);
+                return new UpdateGarrisonSettingsResponse(true, "", "💾 Garrison settings saved.",
+                    GarrisonSettings(c, c.AutoReinforceEnabled, c.MinGarrisonValue, c.MinGarrisonIsPercent));
+            });
+            return result.Success ? Results.Ok(result) : Results.Json(result, statusCode: 400);
+        });
+
+        routes.MapPost("/api/alliance/capital/garrison-settings/preview", (PreviewGarrisonSettingsRequest req, HttpContext ctx, PlayerStore store) =>
+        {
+            var (alliance, _, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
+            if (refusal != null) return refusal;
+            return alliance!.Read(a => a.Capital is { } c
+                ? Results.Ok(new PreviewGarrisonSettingsResponse(true, "", "", GarrisonSettings(c, req.AutoReinforceEnabled, req.MinGarrisonValue, req.MinGarrisonIsPercent)))
+                : NoCapital());
+        });
+
+        // The opt-out is the player's own: the game state carries it back to every client of theirs.
+        routes.MapPost("/api/alliance/capital/auto-reinforce-opt-out", async (UpdatePlayerAutoReinforceOptOutRequest req, HttpContext ctx, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            player.Update(p => p.State.Player.AutoReinforceOptOut = req.OptOut);
+            await hub.PushStateAsync(player);
+            return Results.Ok(new UpdatePlayerAutoReinforceOptOutResponse(true, "", req.OptOut
+                ? "🚫 The Capital will not send Crown Levies to your city."
+                : "⚡ The Capital may send Crown Levies to your city again.", req.OptOut));
+        });
+    }
+
+    /// <summary>The Fair Share overview as <paramref name="me"/> sees it. Called under the alliance's lock.</summary>
+    private static CapitalDistributionOverviewDto Distribution(Alliance a, AllianceCapital c, AllianceMembership me)
+    {
+        Settle(c);
+        var now = DateTime.UtcNow;
+        var mine = Allotment(c.Allotments.GetValueOrDefault(me.Rank), me.Rank);
+        DateTime? lastClaimed = c.AllotmentClaimedUtc.TryGetValue(me.PlayerId, out var claimed) ? claimed : null;
+        var (eligible, denial) = DistributionRules.CheckMemberClaimEligibility(me.JoinedAt, now, false);
+        string? deny = lastClaimed?.Date == now.Date ? "You have already claimed today's allotment."
+            : !eligible ? denial
+            : mine.Food + mine.Wood + mine.Stone + mine.Iron + mine.Gold <= 0 ? $"The Fair Share rules give the {mine.RankDisplayName} rank no daily allotment."
+            : null;
+        return new CapitalDistributionOverviewDto(a.Id, me.Rank >= AllianceRank.Marshal, me.Rank == AllianceRank.King, Stores(c),
+            RanksInOrder.Select(rank => Allotment(c.Allotments.GetValueOrDefault(rank), rank)).ToList(), FairShare(a, c, c.Allotments),
+            c.PendingDistributionChange, mine, deny == null, deny, lastClaimed, c.DistributionLog.ToList());
+    }
+
+    /// <summary>The allotment under its rank's display name; none gives nothing.</summary>
+    private static RankResourceAllotmentDto Allotment(RankResourceAllotmentDto? allotment, AllianceRank rank) =>
+        (allotment ?? new RankResourceAllotmentDto(rank, "", 0, 0, 0, 0, 0)) with { Rank = rank, RankDisplayName = AllianceDisplayNames.GetRankName(rank) };
+
+    /// <summary>
+    /// DistributionRules.ValidateFairShare on these allotments, with the members of at least
+    /// DistributionRules.MinMemberDaysForDistribution days counted by rank, as the client counts them.
+    /// </summary>
+    private static FairShareValidationResult FairShare(Alliance a, AllianceCapital c, IReadOnlyDictionary<AllianceRank, RankResourceAllotmentDto> allotments)
+    {
+        var now = DateTime.UtcNow;
+        var eligible = RanksInOrder.ToDictionary(rank => rank,
+            rank => a.Members.Count(m => m.Rank == rank && (now - m.JoinedAt).TotalDays >= DistributionRules.MinMemberDaysForDistribution));
+        var stores = Stores(c);
+        return DistributionRules.ValidateFairShare(allotments, eligible, stores, stores.HourlyFoodProduction * 24, stores.HourlyWoodProduction * 24,
+            stores.HourlyStoneProduction * 24, stores.HourlyIronProduction * 24, stores.HourlyGoldProduction * 24);
+    }
+
+    private static string Summary(IEnumerable<RankResourceAllotmentDto> allotments) =>
+        string.Join(", ", allotments.Select(x => $"{x.RankDisplayName} {x.Food:N0}F/{x.Wood:N0}W/{x.Stone:N0}S/{x.Iron:N0}I/{x.Gold:N0}G"));
+
+    private static void LogDistribution(AllianceCapital c, int actorId, string actorName, string action, string summary) =>
+        c.DistributionLog.Insert(0, new DistributionChangeLogEntryDto(Interlocked.Increment(ref _nextDistributionId), actorId, actorName, action, summary, DateTime.UtcNow));
+
+    private static void ApplyDistributionChange(AllianceCapital c, PendingDistributionRuleChangeDto change, int actorId, string actorName, string action, string summary)
+    {
+        c.Allotments = change.ProposedAllotments.ToDictionary(x => x.Rank);
+        c.PendingDistributionChange = null;
+        LogDistribution(c, actorId, actorName, action, summary);
+    }
+
+    /// <summary>A Marshal's change the King has not vetoed takes effect at its time.</summary>
+    private static void SettlePendingDistributionChange(AllianceCapital c, DateTime now)
+    {
+        if (c.PendingDistributionChange is { } change && change.AutoApprovesUtc <= now)
+            ApplyDistributionChange(c, change, change.ProposedByPlayerId, change.ProposedByDisplayName, "AutoApproved",
+                $"{change.ProposedByDisplayName}'s change took effect after {DistributionRules.MarshalChangeAutoApproveHours}h.");
+    }
+
+    /// <summary>A batch of levies whose training ended joins the garrison.</summary>
+    private static void SettleLevyTraining(AllianceCapital c, DateTime now)
+    {
+        if (c.LevyTraining is not { } batch || batch.EndsUtc > now) return;
+        c.Levies[(batch.Type, batch.Tier)] = c.Levies.GetValueOrDefault((batch.Type, batch.Tier)) + batch.Count;
+        c.LevyTraining = null;
+    }
+
+    /// <summary>The garrison as <paramref name="me"/> sees it. Called under the alliance's lock.</summary>
+    private static CapitalGarrisonOverviewDto Garrison(Alliance a, AllianceCapital c, AllianceMembership me, bool optOut)
+    {
+        Settle(c);
+        int barracks = c.LevelOf(CapitalBuildingId.Barracks), mending = c.LevelOf(CapitalBuildingId.HouseOfMending);
+        var groups = c.Levies.Keys.Union(c.WoundedLevies.Keys).OrderBy(g => g.Type).ThenBy(g => g.Tier)
+            .Select(g => new CapitalLevyGroupDto(g.Type, $"Tier {g.Tier} {g.Type}", g.Tier, c.Levies.GetValueOrDefault(g), c.WoundedLevies.GetValueOrDefault(g), 0))
+            .ToList();
+        var training = c.LevyTraining;
+        return new CapitalGarrisonOverviewDto(a.Id, barracks, mending, c.LevelOf(CapitalBuildingId.WarRoom), c.LevelOf(CapitalBuildingId.Blacksmith),
+            c.Levies.Values.Sum(), CapitalRules.GetBarracksGarrisonCap(barracks), c.WoundedLevies.Values.Sum(), CapitalRules.GetHouseOfMendingHospitalCap(mending),
+            training != null, training?.Type, training?.Count ?? 0, training?.EndsUtc, optOut, me.Rank == AllianceRank.King,
+            GarrisonSettings(c, c.AutoReinforceEnabled, c.MinGarrisonValue, c.MinGarrisonIsPercent), groups, new List<CapitalAutoReinforceLogEntryDto>(),
+            CapitalRules.GetMaxCrownLevyTier(barracks), training?.Tier ?? 1, me.Rank >= AllianceRank.Marshal, 0, AutoReinforceRules.MaxDispatchesPerCapitalPerHour);
+    }
+
+    /// <summary>Auto-reinforce settings with their floor and worked examples on the garrison as it stands.</summary>
+    private static CapitalGarrisonSettingsDto GarrisonSettings(AllianceCapital c, bool enabled, int minValue, bool isPercent)
+    {
+        int current = c.Levies.Values.Sum(), cap = CapitalRules.GetBarracksGarrisonCap(c.LevelOf(CapitalBuildingId.Barracks));
+        return new CapitalGarrisonSettingsDto(enabled, minValue, isPercent, AutoReinforceRules.ComputeMinGarrisonCount(cap, minValue, isPercent),
+            AutoReinforceRules.ComputeWorkedExample(current, cap, minValue, isPercent, 1), AutoReinforceRules.ComputeWorkedExample(current, cap, minValue, isPercent, 2));
+    }
+
+    /// <summary>The zones the alliance holds: those its territory banners claim, and any in HeldZoneIds. Not for use under a lock.</summary>
+    private static HashSet<int> HeldZones(PlayerStore store, Alliance alliance)
+    {
+        HashSet<int> zones;
+        lock (store.Banners) zones = BannerZones(store, alliance.Id);
+        zones.UnionWith(alliance.Read(a => a.HeldZoneIds.ToList()));
+        return zones;
+    }
+
+    /// <summary>
+    /// How many zones the alliance holds, for the capital read under the alliance's lock. The
+    /// territory routes take an alliance's lock inside the banners' lock, so here the banners are
+    /// read only when their lock is free at once; otherwise the count read last stands.
+    /// </summary>
+    private static int HeldZoneCount(PlayerStore store, Alliance a)
+    {
+        if (!Monitor.TryEnter(store.Banners)) return a.Capital!.HeldZoneCount;
+        try
+        {
+            var zones = BannerZones(store, a.Id);
+            zones.UnionWith(a.HeldZoneIds);
+            return a.Capital!.HeldZoneCount = zones.Count;
+        }
+        finally
+        {
+            Monitor.Exit(store.Banners);
+        }
+    }
+
+    private static HashSet<int> BannerZones(PlayerStore store, int allianceId) =>
+        store.Banners.Where(b => b.AllianceId == allianceId).Select(b => b.ZoneId).ToHashSet();
 }
