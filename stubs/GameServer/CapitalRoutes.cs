@@ -692,21 +692,13 @@ public static partial class CapitalRoutes
             return alliance!.Read(a => a.Capital is { } c ? Results.Ok(Garrison(a, c, me!, optOut)) : NoCapital());
         });
 
-        routes.MapPost("/api/alliance/capital/garrison/train", async (TrainCrownLeviesRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
-        {
-            var player = ctx.SessionPlayer();
-            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
-            if (refusal != null) return refusal;
-            bool optOut = player.Read(p => p.State.Player.AutoReinforceOptOut);
-            CapitalDto? capital = null;
-            var result = alliance!.Read(a =>
+        routes.MapPost("/api/alliance/capital/garrison/train", (TrainCrownLeviesRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+            LevyOrderAsync(ctx, store, hub, "CANNOT_TRAIN", (c, me) =>
             {
-                if (a.Capital is not { } c) return new TrainCrownLeviesResponse(false, "NO_CAPITAL", "Your alliance has no capital.", null!);
-                Settle(c);
                 int barracks = c.LevelOf(CapitalBuildingId.Barracks), maxTier = CapitalRules.GetMaxCrownLevyTier(barracks);
                 int room = CapitalRules.GetBarracksGarrisonCap(barracks) - c.Levies.Values.Sum() - c.WoundedLevies.Values.Sum();
                 long cost = CapitalRules.GetCrownLevyTrainingCost(req.TroopType, req.Tier, req.Count);
-                string? error = me!.Rank < AllianceRank.Marshal ? "Only the King and Marshals may train Crown Levies."
+                string? error = me.Rank < AllianceRank.Marshal ? "Only the King and Marshals may train Crown Levies."
                     : barracks <= 0 ? "Build the Capital Barracks to train Crown Levies."
                     : req.TroopType is < TroopType.CrownLevy or > TroopType.CrownMounted ? "Only Crown Levies train in the Capital Barracks."
                     : req.Tier < 1 || req.Tier > maxTier ? $"Capital Barracks Lv.{barracks} trains Tier 1–{maxTier} Crown Levies."
@@ -714,48 +706,30 @@ public static partial class CapitalRoutes
                     : req.Count <= 0 || req.Count > room ? $"The garrison has room for {Math.Max(0, room):N0} more Crown Levies."
                     : c.Food < cost ? $"Training needs {cost:N0} Food; the Capital Stores hold {c.Food:N0}."
                     : null;
-                if (error != null) return new TrainCrownLeviesResponse(false, "CANNOT_TRAIN", error, null!);
+                if (error != null) return (error, "");
                 c.Food -= cost;
                 c.LevyTraining = (req.TroopType, req.Tier, req.Count,
                     DateTime.UtcNow.AddSeconds(CapitalRules.GetCrownLevyTrainingTimeSeconds(req.Count, req.Tier, barracks)));
-                capital = Dto(store, a);
-                return new TrainCrownLeviesResponse(true, "", $"⚔️ Training {req.Count:N0} Tier {req.Tier} {req.TroopType} for {cost:N0} Capital Food.", Garrison(a, c, me, optOut));
-            });
-            if (!result.Success) return Results.Json(result, statusCode: 400);
-            await PushCapitalAsync(hub, alliance, capital!);
-            return Results.Ok(result);
-        });
+                return (null, $"⚔️ Training {req.Count:N0} Tier {req.Tier} {req.TroopType} for {cost:N0} Capital Food.");
+            }, (ok, code, message, overview) => new TrainCrownLeviesResponse(ok, code, message, overview!)));
 
-        routes.MapPost("/api/alliance/capital/garrison/heal", async (HealCrownLeviesRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
-        {
-            var player = ctx.SessionPlayer();
-            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
-            if (refusal != null) return refusal;
-            bool optOut = player.Read(p => p.State.Player.AutoReinforceOptOut);
-            CapitalDto? capital = null;
-            var result = alliance!.Read(a =>
+        routes.MapPost("/api/alliance/capital/garrison/heal", (HealCrownLeviesRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+            LevyOrderAsync(ctx, store, hub, "CANNOT_HEAL", (c, me) =>
             {
-                if (a.Capital is not { } c) return new HealCrownLeviesResponse(false, "NO_CAPITAL", "Your alliance has no capital.", null!);
-                Settle(c);
                 var group = (req.TroopType, req.Tier);
                 int wounded = c.WoundedLevies.GetValueOrDefault(group);
                 var (food, wood, iron) = CapitalRules.GetCrownLevyHealCost(req.Count, req.Tier,
                     CapitalRules.GetHouseOfMendingHealDiscountPercent(c.LevelOf(CapitalBuildingId.HouseOfMending)));
-                string? error = me!.Rank < AllianceRank.Marshal ? "Only the King and Marshals may heal Crown Levies."
+                string? error = me.Rank < AllianceRank.Marshal ? "Only the King and Marshals may heal Crown Levies."
                     : req.Count <= 0 || req.Count > wounded ? $"Only {wounded:N0} Tier {req.Tier} {req.TroopType} are wounded."
                     : c.Food < food || c.Wood < wood || c.Iron < iron ? $"Healing needs {food:N0} Food, {wood:N0} Wood and {iron:N0} Iron from the Capital Stores."
                     : null;
-                if (error != null) return new HealCrownLeviesResponse(false, "CANNOT_HEAL", error, null!);
+                if (error != null) return (error, "");
                 c.Food -= food; c.Wood -= wood; c.Iron -= iron;
                 if (wounded == req.Count) c.WoundedLevies.Remove(group); else c.WoundedLevies[group] = wounded - req.Count;
                 c.Levies[group] = c.Levies.GetValueOrDefault(group) + req.Count;
-                capital = Dto(store, a);
-                return new HealCrownLeviesResponse(true, "", $"💚 Healed {req.Count:N0} Tier {req.Tier} {req.TroopType}.", Garrison(a, c, me, optOut));
-            });
-            if (!result.Success) return Results.Json(result, statusCode: 400);
-            await PushCapitalAsync(hub, alliance, capital!);
-            return Results.Ok(result);
-        });
+                return (null, $"💚 Healed {req.Count:N0} Tier {req.Tier} {req.TroopType}.");
+            }, (ok, code, message, overview) => new HealCrownLeviesResponse(ok, code, message, overview!)));
 
         routes.MapPost("/api/alliance/capital/garrison-settings", (UpdateGarrisonSettingsRequest req, HttpContext ctx, PlayerStore store) =>
         {
@@ -795,6 +769,34 @@ public static partial class CapitalRoutes
                 ? "🚫 The Capital will not send Crown Levies to your city."
                 : "⚡ The Capital may send Crown Levies to your city again.", req.OptOut));
         });
+    }
+
+    /// <summary>
+    /// A levy order on the garrison of the player's alliance: <paramref name="order"/> checks it and
+    /// carries it out under the alliance's lock, giving its refusal or its message; the reply holds
+    /// the garrison after it, and the capital, whose stores paid, is pushed to the members.
+    /// </summary>
+    private static async Task<IResult> LevyOrderAsync<TResponse>(HttpContext ctx, PlayerStore store, WsHub hub, string refusalCode,
+        Func<AllianceCapital, AllianceMembership, (string? Error, string Message)> order,
+        Func<bool, string, string, CapitalGarrisonOverviewDto?, TResponse> reply)
+    {
+        var player = ctx.SessionPlayer();
+        var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+        if (refusal != null) return refusal;
+        bool optOut = player.Read(p => p.State.Player.AutoReinforceOptOut);
+        CapitalDto? capital = null;
+        var (error, message, overview) = alliance!.Read(a =>
+        {
+            if (a.Capital is not { } c) return ("Your alliance has no capital.", "", null);
+            Settle(c);
+            var (error, message) = order(c, me!);
+            if (error != null) return (error, "", (CapitalGarrisonOverviewDto?)null);
+            capital = Dto(store, a);
+            return (null, message, Garrison(a, c, me!, optOut));
+        });
+        if (error != null) return Results.Json(reply(false, refusalCode, error, null), statusCode: 400);
+        await PushCapitalAsync(hub, alliance, capital!);
+        return Results.Ok(reply(true, "", message, overview));
     }
 
     /// <summary>The Fair Share overview as <paramref name="me"/> sees it. Called under the alliance's lock.</summary>
