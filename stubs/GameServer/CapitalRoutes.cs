@@ -44,9 +44,6 @@ public sealed class AllianceCapital
     public int CastleLevel => Levels[CapitalBuildingId.CapitalCastle];
     public int LevelOf(CapitalBuildingId id) => Levels.TryGetValue(id, out int level) ? level : 0;
 
-    /// <summary>The zones held when last counted (see CapitalRoutes.HeldZoneCount).</summary>
-    public int HeldZoneCount { get; set; }
-
     /// <summary>Fair Share: the active daily allotment by rank (none set gives nothing), a Marshal's pending change and the change log, newest first.</summary>
     public Dictionary<AllianceRank, RankResourceAllotmentDto> Allotments { get; set; } = new();
     public PendingDistributionRuleChangeDto? PendingDistributionChange { get; set; }
@@ -134,7 +131,7 @@ public static partial class CapitalRoutes
                 return Results.Json(new EnterCapitalResponse(false, "NO_CAPITAL", "Your alliance has no capital."), statusCode: 400);
             return Results.Ok(new EnterCapitalResponse(true, "", $"Entered the [{capital.AllianceTag}] Capital.", capital,
                 player.Read(p => WorldMapGenerator.GetTerritoryAt(p.CityNode.WorldX, p.CityNode.WorldY)?.Id ?? 0),
-                HeldZones(store, alliance!).Contains(capital.ZoneId)));
+                alliance!.Read(HeldZones).Contains(capital.ZoneId)));
         });
 
         routes.MapGet("/api/capital/build-menu", (HttpContext ctx, PlayerStore store) =>
@@ -479,7 +476,7 @@ public static partial class CapitalRoutes
         bool free = x > 0 && y > 0 && !store.WildNodes.Any(n => Math.Abs(n.WorldX - x) <= halfFootprint && Math.Abs(n.WorldY - y) <= halfFootprint);
         double nearest = NearestCityTiles(store, alliance.Id, x, y);
         bool kingOrMarshal = AlliancePermissions.Can(me.Rank, me.Roles, AllianceAction.FoundCapital, null, me.PermissionFlags);
-        var heldZones = HeldZones(store, alliance);
+        var heldZones = alliance.Read(HeldZones);
         var (level, funds) = alliance.Read(a => (a.Level, a.Funds));
         int held = heldZones.Count;
         bool inHeldZone = heldZones.Contains(siteZoneId);
@@ -542,7 +539,7 @@ public static partial class CapitalRoutes
         int otherLevels = c.Levels.Where(l => l.Key != CapitalBuildingId.CapitalCastle).Sum(l => l.Value);
         return new CapitalDto(c.Id, a.Id, a.Tag, a.Name, a.EmblemJson, c.NodeId, c.ZoneId, c.ZoneName, c.WorldX, c.WorldY,
             c.CastleLevel, tier, CapitalRules.GetVisualTierDisplayName(tier),
-            CapitalRules.CalculateCapitalPrestige(c.CastleLevel, otherLevels, HeldZoneCount(store, a), 0, 0, c.LevelOf(CapitalBuildingId.HallOfLegends)),
+            CapitalRules.CalculateCapitalPrestige(c.CastleLevel, otherLevels, HeldZones(a).Count, 0, 0, c.LevelOf(CapitalBuildingId.HallOfLegends)),
             SeasonCrownType.None, "default", false, null, false, null, 0, c.NextMoveUtc,
             ActiveQueues(c), CapitalRules.GetMaxBuildQueues(c.CastleLevel), Stores(c), buildings, walls, TerrainSeed: c.TerrainSeed);
     }
@@ -887,35 +884,6 @@ public static partial class CapitalRoutes
             AutoReinforceRules.ComputeWorkedExample(current, cap, minValue, isPercent, 1), AutoReinforceRules.ComputeWorkedExample(current, cap, minValue, isPercent, 2));
     }
 
-    /// <summary>The zones the alliance holds: those its territory banners claim, and any in HeldZoneIds. Not for use under a lock.</summary>
-    private static HashSet<int> HeldZones(PlayerStore store, Alliance alliance)
-    {
-        HashSet<int> zones;
-        lock (store.Banners) zones = BannerZones(store, alliance.Id);
-        zones.UnionWith(alliance.Read(a => a.HeldZoneIds.ToList()));
-        return zones;
-    }
-
-    /// <summary>
-    /// How many zones the alliance holds, for the capital read under the alliance's lock. The
-    /// territory routes take an alliance's lock inside the banners' lock, so here the banners are
-    /// read only when their lock is free at once; otherwise the count read last stands.
-    /// </summary>
-    private static int HeldZoneCount(PlayerStore store, Alliance a)
-    {
-        if (!Monitor.TryEnter(store.Banners)) return a.Capital!.HeldZoneCount;
-        try
-        {
-            var zones = BannerZones(store, a.Id);
-            zones.UnionWith(a.HeldZoneIds);
-            return a.Capital!.HeldZoneCount = zones.Count;
-        }
-        finally
-        {
-            Monitor.Exit(store.Banners);
-        }
-    }
-
-    private static HashSet<int> BannerZones(PlayerStore store, int allianceId) =>
-        store.Banners.Where(b => b.AllianceId == allianceId).Select(b => b.ZoneId).ToHashSet();
+    /// <summary>The zones the alliance holds: those its territory banners claim, and any in HeldZoneIds.</summary>
+    private static HashSet<int> HeldZones(Alliance a) => a.Banners.Select(b => b.ZoneId).Concat(a.HeldZoneIds).ToHashSet();
 }
