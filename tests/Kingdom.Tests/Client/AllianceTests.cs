@@ -1,4 +1,6 @@
 using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text.Json;
 using Godot;
 using Kingdom.GameServer;
 using Kingdom.Shared;
@@ -469,20 +471,95 @@ public sealed class AllianceTests
         s.LogInToGame("ann");
         s.PressButton("🛡️ Alliance");
         PressExact(s, "💬 Chat");
-        Func<string> chat = () => string.Join("\n", s.All<RichTextLabel>(s.All<VBoxContainer>().First(v => v.Name == "AllianceChatMessagesVBox")).Select(l => l.GetParsedText()));
-        s.RunUntil(() => chat().Contains("[Squire] carl: spam spam"), "the alliance chat history");
+        s.RunUntil(() => AllianceChat(s).Contains("[Squire] carl: spam spam"), "the alliance chat history");
         Assert.False(s.All<AllianceHubPanel>().Single().Visible);
 
         ClientSession.OffLoop(() => s.Store.PostChatAsync(bob, new ChatMessageDto { Channel = "Alliance", Message = "rally at dawn" }, s.Hub));
-        s.RunUntil(() => chat().Contains("bob: rally at dawn"), "bob's live message");
+        s.RunUntil(() => AllianceChat(s).Contains("bob: rally at dawn"), "bob's live message");
 
         s.PressButton("🗑️");
-        s.RunUntil(() => chat().Contains("Message removed by ann"), "carl's message removed on alliance.chat.deleted");
+        s.RunUntil(() => AllianceChat(s).Contains("Message removed by ann"), "carl's message removed on alliance.chat.deleted");
         Assert.True(alliance.ChatMessages[0].IsDeleted);
 
         ClientSession.Press(s.All<Button>().Where(b => b.Text == "🚩" && b.IsVisibleInTree()).Last());
         s.RunUntil(() => alliance.ChatReports.Any(r => r.ReportedPlayerId == bob.Id && r.ReporterPlayerId == ann.Id), "bob's message reported");
         s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void Alliance_chat_is_sent_from_the_chat_box_to_another_member_and_a_dispatch_is_quoted_in_a_reply()
+    {
+        using var s = new ClientSession();
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
+        alliance.Update(a =>
+        {
+            a.Members.Add(new AllianceMembership { PlayerId = ann.Id });
+            a.PostNotice(bob, new CreateNoticeRequest(Guid.NewGuid(), "Muster at dawn", "All marches to the pass."));
+        });
+        using var bobsSocket = new ClientWebSocket();
+        ClientSession.OffLoop(async () =>
+        {
+            await bobsSocket.ConnectAsync(new Uri($"{s.ServerUrl.Replace("http://", "ws://")}/ws?token={s.Store.IssueToken(bob)}"), CancellationToken.None);
+            return true;
+        });
+        var bobHears = Task.Run(() => NextChatMessageAsync(bobsSocket));
+        s.StartClient();
+        s.LogInToGame("ann");
+
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/ChatToggleButton"));
+        s.PressButton("🛡️ Alliance", s.Main.GetNode<Panel>("CanvasLayer/ChatPanel"));
+        var input = s.Main.GetNode<LineEdit>("CanvasLayer/ChatPanel/VBox/HBox/ChatInput");
+        ClientSession.Type(input, "hold the bridge");
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/ChatPanel/VBox/HBox/SendChatBtn"));
+        s.RunUntil(() => bobHears.IsCompleted, "the message pushed to bob");
+        Assert.Equal(("ann", "Alliance", "hold the bridge"), (bobHears.Result.SenderName, bobHears.Result.Channel, bobHears.Result.Message));
+        s.RunUntil(() => AllianceChat(s).Contains("ann: hold the bridge"), "ann's own message in the alliance tab");
+
+        OffLoopPost(s, bob, "/api/chat/send", new SendChatRequest { Channel = "Alliance", Message = "on my way" });
+        s.RunUntil(() => AllianceChat(s).Contains("bob: on my way"), "bob's answer");
+
+        // A dispatch's "Reply in Chat" opens the same tab with the dispatch quoted.
+        ClientSession.Press(s.All<Button>().First(b => b.Name == "AllianceHudButton"));
+        s.PressButton("📯 Dispatches");
+        s.PressButton("💬 Reply in Chat");
+        Assert.Equal("[quote]Muster at dawn[/quote] ", input.Text);
+        ClientSession.Type(input, input.Text + "aye");
+        input.EmitSignal(LineEdit.SignalName.TextSubmitted, input.Text);
+        s.RunUntil(() => AllianceChat(s).Contains("ann: [quote]Muster at dawn[/quote] aye"), "the quoting reply");
+        Assert.Equal("[quote]Muster at dawn[/quote] aye", alliance.ChatMessages.Last().Message);
+
+        // Removed from the alliance meanwhile: the server's refusal is written to the event log.
+        alliance.Update(a => a.Members.RemoveAll(m => m.PlayerId == ann.Id));
+        ClientSession.Type(input, "still there?");
+        input.EmitSignal(LineEdit.SignalName.TextSubmitted, input.Text);
+        s.PressButton("📜 Event Log");
+        s.RunUntil(() => s.ShowsText("⚠️ [Alliance Chat] You are not in an alliance."), "the refusal in the event log");
+        Assert.DoesNotContain(alliance.ChatMessages, m => m.Message == "still there?");
+        s.AssertNoCallbackErrors();
+    }
+
+    /// <summary>The alliance tab's lines as the chat panel shows them.</summary>
+    private static string AllianceChat(ClientSession s) =>
+        string.Join("\n", s.All<RichTextLabel>(s.All<VBoxContainer>().First(v => v.Name == "AllianceChatMessagesVBox")).Select(l => l.GetParsedText()));
+
+    /// <summary>Reads a member's socket until a ChatMessage push arrives.</summary>
+    private static async Task<ChatMessageDto> NextChatMessageAsync(ClientWebSocket socket)
+    {
+        var buffer = new byte[64 * 1024];
+        while (true)
+        {
+            using var frame = new MemoryStream();
+            WebSocketReceiveResult result;
+            do
+            {
+                result = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                frame.Write(buffer, 0, result.Count);
+            } while (!result.EndOfMessage);
+            var message = JsonSerializer.Deserialize<WsMessage>(frame.ToArray(), JsonSerializerOptions.Web)!;
+            if (message.Action == "ChatMessage") return JsonSerializer.Deserialize<ChatMessageDto>(message.PayloadJson, JsonSerializerOptions.Web)!;
+        }
     }
 
     /// <summary>Opens the compose dialog and waits for the last dialog's controls to be freed.</summary>
