@@ -23,6 +23,12 @@ public sealed class AllianceRally
     public int TotalTroops => Members.Sum(m => m.Troops.Values.Sum());
 }
 
+public sealed partial class Player
+{
+    /// <summary>The combat troops this player has out with an alliance rally, and when they come home (the rally's launch).</summary>
+    public (Dictionary<TroopType, int> Troops, DateTime ReturnsUtc)? RallyTroops { get; set; }
+}
+
 public sealed partial class Alliance
 {
     private int _nextRallyId;
@@ -36,10 +42,16 @@ public sealed partial class Alliance
 /// Alliance rallies on the world's camps: started by a rank with StartRally, joined and left by
 /// members, cancelled by the leader or a rank with CancelRally, and launched at the end of the
 /// preparation (or at once by the leader). The combined troops are weighed against the camp's
-/// enemy power (CampRules).
+/// enemy power (CampRules). Committed troops leave their cities and come home when the rally
+/// launches, or at once when their member leaves or the rally is cancelled.
 /// </summary>
 public static class AllianceRallyRoutes
 {
+    static AllianceRallyRoutes() => Player.Settlers.Add((player, now) =>
+    {
+        if (player.RallyTroops?.ReturnsUtc <= now) ReturnTroops(player);
+    });
+
     public static RouteGroupBuilder MapAllianceRallyRoutes(this RouteGroupBuilder routes)
     {
         routes.MapGet("/api/alliance/rallies", (HttpContext ctx, PlayerStore store) =>
@@ -58,9 +70,9 @@ public static class AllianceRallyRoutes
                 if (alliance.Rallies.Count(r => r.Status == AllianceRallyStatus.Preparing) >= AllianceLevelTable.GetLevel(alliance.Level).RallySlots)
                     return "Maximum concurrent alliance rallies reached.";
                 if (InRally(alliance, player.Id)) return "Your troops are already in a rally.";
-                var troops = CombatTroops(player);
-                if (troops.Count == 0) return "You have no combat troops to lead a rally.";
                 var rally = new AllianceRally { Id = alliance.NextRallyId(), LeaderPlayerId = player.Id, Target = target, PrepMinutes = req.PrepMinutes, LaunchesUtc = DateTime.UtcNow.AddMinutes(req.PrepMinutes) };
+                var troops = Commit(player, rally.LaunchesUtc);
+                if (troops.Count == 0) return "You have no combat troops to lead a rally.";
                 rally.Members.Add((player.Id, troops, DateTime.UtcNow));
                 alliance.Rallies.Add(rally);
                 alliance.Log("Rally", "rally.started", player, null, $"{player.Username} started a rally on Lv.{target.Level} {target.Name}.");
@@ -74,7 +86,7 @@ public static class AllianceRallyRoutes
                 if (rally == null) return "That rally has already departed.";
                 if (InRally(alliance, player.Id)) return "Your troops are already in a rally.";
                 if (rally.Members.Count >= MaxSlots(alliance)) return "This rally is full.";
-                var troops = CombatTroops(player);
+                var troops = Commit(player, rally.LaunchesUtc);
                 if (troops.Count == 0) return "You have no combat troops to send.";
                 rally.Members.Add((player.Id, troops, DateTime.UtcNow));
                 alliance.Log("Rally", "rally.joined", player, null, $"{player.Username} joined rally #{rally.Id}.");
@@ -88,6 +100,7 @@ public static class AllianceRallyRoutes
                 if (rally == null || rally.Members.All(m => m.PlayerId != player.Id)) return "You are not in that rally.";
                 if (rally.LeaderPlayerId == player.Id) return "The leader cancels the rally instead of leaving it.";
                 rally.Members.RemoveAll(m => m.PlayerId == player.Id);
+                player.Update(ReturnTroops);
                 alliance.Log("Rally", "rally.left", player, null, $"{player.Username} left rally #{rally.Id}.");
                 return null;
             }, "You left the rally."));
@@ -102,6 +115,7 @@ public static class AllianceRallyRoutes
                     return AlliancePermissions.DenyReason(me.Rank, me.Roles, AllianceAction.CancelRally);
                 rally.Status = AllianceRallyStatus.Cancelled;
                 rally.CompletedUtc = DateTime.UtcNow;
+                SendHome(store, rally);
                 rally.ResultSummary = $"Cancelled by {player.Username}.";
                 alliance.Log("Rally", "rally.cancelled", player, null, $"{player.Username} cancelled rally #{rally.Id}.");
                 return null;
@@ -125,9 +139,14 @@ public static class AllianceRallyRoutes
     {
         var (alliance, _, refusal) = AllianceRoutes.Member(store, player, action);
         if (refusal != null) return Refuse(AllianceRoutes.Reason(refusal).Message);
+        var moved = Committed(alliance!);
         string? refused = null;
         alliance!.Update(a => { Settle(store, a); refused = write(a, player); });
         if (refused != null) return Refuse(refused);
+        // Whoever's troops left or came home sees the city's troops as they now stand.
+        moved.SymmetricExceptWith(Committed(alliance));
+        foreach (var id in moved)
+            if (store.FindPlayer(id) is { } member) await hub.PushStateAsync(member);
         await AllianceRoutes.PushMembersAsync(hub, alliance, "alliance.rally");
         return Results.Ok(new AllianceRallyOpResponse(true, "", done, Overview(store, alliance, player)));
     }
@@ -135,14 +154,41 @@ public static class AllianceRallyRoutes
     private static AllianceRally? Preparing(Alliance alliance, int rallyId) =>
         alliance.Rallies.FirstOrDefault(r => r.Id == rallyId && r.Status == AllianceRallyStatus.Preparing);
 
+    /// <summary>The members whose troops are with a rally still preparing.</summary>
+    private static HashSet<int> Committed(Alliance alliance) => alliance.Read(a => a.Rallies
+        .Where(r => r.Status == AllianceRallyStatus.Preparing).SelectMany(r => r.Members).Select(m => m.PlayerId).ToHashSet());
+
     private static bool InRally(Alliance alliance, int playerId) =>
         alliance.Rallies.Any(r => r.Status == AllianceRallyStatus.Preparing && r.Members.Any(m => m.PlayerId == playerId));
 
     private static int MaxSlots(Alliance alliance) => AllianceLevelTable.GetLevel(alliance.Level).BaseMemberCap;
 
-    /// <summary>The player's troops that fight (every type but scouts).</summary>
-    private static Dictionary<TroopType, int> CombatTroops(Player player) => player.Read(p => p.State.TroopCounts
-        .Where(t => t.Key != (int)TroopType.Scout && t.Value > 0).ToDictionary(t => (TroopType)t.Key, t => t.Value));
+    /// <summary>
+    /// Takes the player's troops that fight (every type but scouts) out of the city until
+    /// <paramref name="returnsUtc"/>; returns what left (nothing when the city has none).
+    /// </summary>
+    private static Dictionary<TroopType, int> Commit(Player player, DateTime returnsUtc) => player.Read(p =>
+    {
+        p.Settle();
+        var troops = p.State.TroopCounts.Where(t => t.Key != (int)TroopType.Scout && t.Value > 0).ToDictionary(t => (TroopType)t.Key, t => t.Value);
+        foreach (var (troop, count) in troops) WorldRoutes.AddTroops(p.State, troop, -count);
+        if (troops.Count > 0) p.RallyTroops = (troops, returnsUtc);
+        return troops;
+    });
+
+    /// <summary>Puts the player's rally troops back in the city.</summary>
+    private static void ReturnTroops(Player player)
+    {
+        if (player.RallyTroops is not { } away) return;
+        foreach (var (troop, count) in away.Troops) WorldRoutes.AddTroops(player.State, troop, count);
+        player.RallyTroops = null;
+    }
+
+    /// <summary>Every participant's troops come home from the rally.</summary>
+    private static void SendHome(PlayerStore store, AllianceRally rally)
+    {
+        foreach (var member in rally.Members) store.FindPlayer(member.PlayerId)?.Update(ReturnTroops);
+    }
 
     /// <summary>Launches the rallies whose preparation has ended.</summary>
     private static void Settle(PlayerStore store, Alliance alliance)
@@ -160,6 +206,7 @@ public static class AllianceRallyRoutes
         rally.CompletedUtc = at;
         rally.Status = won ? AllianceRallyStatus.Won : AllianceRallyStatus.Lost;
         rally.ResultSummary = $"{(won ? "Victory" : "Defeat")}: {rally.TotalTroops:N0} troops against {enemy:N0} enemy power.";
+        SendHome(store, rally);
         alliance.Log("Rally", won ? "rally.won" : "rally.lost", store.FindPlayer(rally.LeaderPlayerId), null, $"Rally #{rally.Id} on Lv.{rally.Target.Level} {rally.Target.Name}: {rally.ResultSummary}");
     }
 

@@ -680,6 +680,7 @@ public sealed class AllianceTests
         var bob = s.Store.GetOrCreate("bob", "pw1");
         var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
         alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Banneret }));
+        ann.Update(p => WorldRoutes.AddTroops(p.State, TroopType.Cavalry, 190 - GameConstants.StarterKnightCount));
         var camp = s.Store.WildNodes.First(n => n.NodeType != WorldNodeType.ResourceNode);
         OffLoopPost(s, bob, "/api/alliance/rallies/start", new StartAllianceRallyRequest(Guid.NewGuid(), camp.Id));
         var bobsRally = alliance.Rallies.Single();
@@ -688,19 +689,24 @@ public sealed class AllianceTests
         s.PressButton("🛡️ Alliance");
         s.PressButton("Rallies");
 
+        // The committed troops leave the city (the HUD's count) and come home on leaving.
+        s.RunUntil(() => s.ShowsText("⚔️ Troops: 190"), "ann's troops at home");
         s.PressButton("🛡️ Join Rally");
-        s.RunUntil(() => bobsRally.Members.Any(m => m.PlayerId == ann.Id), "ann in bob's rally");
+        s.RunUntil(() => bobsRally.Members.Any(m => m.PlayerId == ann.Id) && s.ShowsText("⚔️ Troops: 0"), "ann's troops in bob's rally");
+        Assert.Equal(GameConstants.StarterScoutCount, ann.Read(p => p.State.ScoutsCount));
         s.PressButton("↩️ Leave");
-        s.RunUntil(() => bobsRally.Members.All(m => m.PlayerId != ann.Id) && s.FindButton("🛡️ Join Rally") != null, "ann out again");
+        s.RunUntil(() => bobsRally.Members.All(m => m.PlayerId != ann.Id) && s.FindButton("🛡️ Join Rally") != null && s.ShowsText("⚔️ Troops: 190"), "ann out again with her troops");
 
         s.PressButton("⚔️ Start Rally");
-        s.RunUntil(() => s.FindButton("🚀 Launch Now") != null, "ann's own rally");
+        s.RunUntil(() => s.FindButton("🚀 Launch Now") != null && s.ShowsText("⚔️ Troops: 0"), "ann's own rally");
         s.PressButton("🚀 Launch Now");
         var annsRally = alliance.Rallies.Single(r => r.LeaderPlayerId == ann.Id);
-        s.RunUntil(() => annsRally.Status != AllianceRallyStatus.Preparing && s.ShowsText($"[#{annsRally.Id}]"), "the launched rally's report");
+        s.RunUntil(() => annsRally.Status != AllianceRallyStatus.Preparing && s.ShowsText($"[#{annsRally.Id}]") && s.ShowsText("⚔️ Troops: 190"), "the launched rally's report and its troops home");
 
+        Assert.Equal(0, bob.Read(p => p.State.AvailableTroops));
         s.PressButton("✖ Cancel");
         s.RunUntil(() => bobsRally.Status == AllianceRallyStatus.Cancelled, "bob's rally cancelled by a Banneret");
+        Assert.Equal((GameConstants.StarterKnightCount, GameConstants.StarterKnightCount), bob.Read(p => (p.State.AvailableTroops, p.State.KnightsCount)));
         s.AssertNoCallbackErrors();
     }
 
