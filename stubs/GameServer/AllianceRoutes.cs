@@ -147,11 +147,9 @@ public static class AllianceRoutes
         routes.MapPost("/api/alliance/join", async (JoinAllianceRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {
             var player = ctx.SessionPlayer();
-            if (!store.Alliances.TryGetValue(req.AllianceId, out var alliance)) return Refuse("NOT_FOUND", "That alliance no longer exists.");
-            if (alliance.RecruitmentMode != RecruitmentMode.Open) return Refuse("NOT_OPEN", "This alliance does not accept open joining.");
-            var refusal = JoinRefusal(store, alliance, player);
+            var (alliance, refusal) = Entering(store, player, req.AllianceId, RecruitmentMode.Open, "NOT_OPEN", "This alliance does not accept open joining.");
             if (refusal != null) return refusal;
-            alliance.Update(a =>
+            alliance!.Update(a =>
             {
                 a.Members.Add(new AllianceMembership { PlayerId = player.Id });
                 a.Log("Membership", "member.joined", player, null, $"{player.Username} joined the alliance.");
@@ -163,17 +161,15 @@ public static class AllianceRoutes
         routes.MapPost("/api/alliance/apply", async (ApplyToAllianceRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {
             var player = ctx.SessionPlayer();
-            if (!store.Alliances.TryGetValue(req.AllianceId, out var alliance)) return Refuse("NOT_FOUND", "That alliance no longer exists.");
-            if (alliance.RecruitmentMode != RecruitmentMode.ApplicationOnly) return Refuse("NOT_REVIEWING", "This alliance does not take applications.");
-            var refusal = JoinRefusal(store, alliance, player);
+            var (alliance, refusal) = Entering(store, player, req.AllianceId, RecruitmentMode.ApplicationOnly, "NOT_REVIEWING", "This alliance does not take applications.");
             if (refusal != null) return refusal;
             lock (store.AllianceApplications)
             {
                 var mine = store.AllianceApplications.Where(x => x.PlayerId == player.Id && x.Status == 0).ToList();
-                if (mine.Any(x => x.AllianceId == alliance.Id)) return Refuse("ALREADY_APPLIED", "You have already applied to this alliance.");
+                if (mine.Any(x => x.AllianceId == alliance!.Id)) return Refuse("ALREADY_APPLIED", "You have already applied to this alliance.");
                 if (mine.Count >= MaxOpenApplications) return Refuse("TOO_MANY_APPLICATIONS", $"You can have at most {MaxOpenApplications} open applications.");
                 var (power, castle) = player.Read(p => (Power(p), CastleLevel(p)));
-                store.AllianceApplications.Add(new AllianceApplicationDto(store.NextAllianceApplicationId(), alliance.Id, alliance.Name, alliance.Tag,
+                store.AllianceApplications.Add(new AllianceApplicationDto(store.NextAllianceApplicationId(), alliance!.Id, alliance.Name, alliance.Tag,
                     player.Id, player.Username, power, castle, req.Message, 0, DateTime.UtcNow, DateTime.UtcNow.AddDays(ApplicationDays)));
             }
             alliance.Update(a => a.Log("Membership", "application.submitted", player, null, $"{player.Username} applied to join."));
@@ -208,6 +204,18 @@ public static class AllianceRoutes
         });
 
         return app;
+    }
+
+    /// <summary>
+    /// The alliance <paramref name="player"/> asks to enter, or the refusal shown: it is gone, it
+    /// does not recruit by <paramref name="mode"/> (<paramref name="errorCode"/>, <paramref name="message"/>),
+    /// or the player may not enter it now (<see cref="JoinRefusal"/>).
+    /// </summary>
+    private static (Alliance? Alliance, IResult? Refusal) Entering(PlayerStore store, Player player, int allianceId, RecruitmentMode mode, string errorCode, string message)
+    {
+        if (!store.Alliances.TryGetValue(allianceId, out var alliance)) return (null, Refuse("NOT_FOUND", "That alliance no longer exists."));
+        if (alliance.RecruitmentMode != mode) return (alliance, Refuse(errorCode, message));
+        return (alliance, JoinRefusal(store, alliance, player));
     }
 
     // ─── Shared by the Alliance*Routes files ─────────────────────────────────

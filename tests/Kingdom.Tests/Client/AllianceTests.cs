@@ -52,16 +52,8 @@ public sealed class AllianceTests
     public void Founding_an_alliance_makes_the_creator_its_King_and_takes_the_gems()
     {
         using var s = new ClientSession();
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        ann.Update(p => { p.State.Buildings[0].Level = 8; p.State.Resources.Diamonds = 600; });
-        s.StartClient();
-        s.LogInToGame("ann");
-        s.PressButton("🛡️ Alliance");
-        s.PressButton("👑 Create Alliance");
-
-        ClientSession.Type(Field(s, "e.g. Order of the Star"), "Order of the Star");
-        ClientSession.Type(Field(s, "e.g. STAR"), "star");
-        s.PressButton("💎 Found Alliance (500 Gems)");
+        var ann = FounderOnTheCreateTab(s);
+        Found(s, "star");
 
         s.RunUntil(() => s.ShowsText("[STAR] Order of the Star (Lv.1)"), "the new alliance's overview");
         var alliance = s.Store.AllianceOf(ann.Id)!;
@@ -75,26 +67,39 @@ public sealed class AllianceTests
     {
         using var s = new ClientSession();
         s.Store.CreateAlliance(s.Store.GetOrCreate("bob", "pw1"), "Bob's Band", "STAR");
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        ann.Update(p => { p.State.Buildings[0].Level = 8; p.State.Resources.Diamonds = 600; });
-        s.StartClient();
-        s.LogInToGame("ann");
-        s.PressButton("🛡️ Alliance");
-        s.PressButton("👑 Create Alliance");
-
-        ClientSession.Type(Field(s, "e.g. Order of the Star"), "Order of the Star");
-        ClientSession.Type(Field(s, "e.g. STAR"), "STAR");
-        s.PressButton("💎 Found Alliance (500 Gems)");
+        var ann = FounderOnTheCreateTab(s);
+        Found(s, "STAR");
         s.RunUntil(() => s.ShowsText("The tag [STAR] is already taken."), "the taken tag's refusal");
         Assert.Null(s.Store.AllianceOf(ann.Id));
 
         // Gems spent elsewhere since the client last read them: the server refuses in the client's words.
         ann.Update(p => p.State.Resources.Diamonds = 120);
-        ClientSession.Type(Field(s, "e.g. STAR"), "ORDR");
-        s.PressButton("💎 Found Alliance (500 Gems)");
+        Found(s, "ORDR");
         s.RunUntil(() => s.ShowsText("Requires 500 Gems (you have 120 Gems) or a Royal Charter."), "the gems refusal");
         Assert.Null(s.Store.AllianceOf(ann.Id));
         s.AssertNoCallbackErrors();
+    }
+
+    /// <summary>
+    /// ann, with the castle level and gems that founding asks, logged in on the hub's Create tab
+    /// with the alliance's name typed.
+    /// </summary>
+    private static Player FounderOnTheCreateTab(ClientSession s)
+    {
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        ann.Update(p => { p.State.Buildings[0].Level = AllianceRoutes.FoundingCastleLevel; p.State.Resources.Diamonds = 600; });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("👑 Create Alliance");
+        ClientSession.Type(Field(s, "e.g. Order of the Star"), "Order of the Star");
+        return ann;
+    }
+
+    private static void Found(ClientSession s, string tag)
+    {
+        ClientSession.Type(Field(s, "e.g. STAR"), tag);
+        s.PressButton("💎 Found Alliance (500 Gems)");
     }
 
     [Fact]
