@@ -167,10 +167,7 @@ public sealed class AllianceTests
     public void The_overview_shows_the_level_perks_and_a_Marshal_accepts_the_offered_crown()
     {
         using var s = new ClientSession();
-        var bob = s.Store.GetOrCreate("bob", "pw1");
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
-        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Marshal }));
+        var (ann, bob, alliance) = AnnInBobsAlliance(s, AllianceRank.Marshal);
         s.StartClient();
         s.LogInToGame("ann");
         s.PressButton("🛡️ Alliance");
@@ -331,11 +328,8 @@ public sealed class AllianceTests
     public void Asking_the_alliance_for_help_on_an_upgrade_lets_an_ally_shorten_it()
     {
         using var s = new ClientSession();
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var (ann, bob, alliance) = AnnInBobsAlliance(s);
         ann.Update(p => { p.State.Buildings[0].IsUpgrading = true; p.State.Buildings[0].UpgradeSecondsLeft = 600; });
-        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
-        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id }));
         s.StartClient();
         s.LogInToGame("ann");
 
@@ -359,11 +353,8 @@ public sealed class AllianceTests
     public void Helping_an_allys_request_shortens_the_allys_timer_and_earns_honor()
     {
         using var s = new ClientSession();
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var (ann, bob, alliance) = AnnInBobsAlliance(s);
         bob.Update(p => { p.State.IsScoutUpgrading = true; p.State.ScoutUpgradeSecondsLeft = 10000; });
-        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
-        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id }));
         OffLoopPost(s, bob, "/api/alliance/help/request", new CreateAllianceHelpRequest(Guid.NewGuid(), "ScoutUpgrade"));
         s.StartClient();
         s.LogInToGame("ann");
@@ -462,15 +453,9 @@ public sealed class AllianceTests
     public void Alliance_chat_shows_history_and_live_messages_and_a_Marshal_deletes_and_reports()
     {
         using var s = new ClientSession();
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var (ann, bob, alliance) = AnnInBobsAlliance(s, AllianceRank.Marshal);
         var carl = s.Store.GetOrCreate("carl", "pw1");
-        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
-        alliance.Update(a =>
-        {
-            a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Marshal });
-            a.Members.Add(new AllianceMembership { PlayerId = carl.Id });
-        });
+        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = carl.Id }));
         ClientSession.OffLoop(() => s.Store.PostChatAsync(carl, new ChatMessageDto { Channel = "Alliance", Message = "spam spam" }, s.Hub));
         s.StartClient();
         s.LogInToGame("ann");
@@ -495,14 +480,8 @@ public sealed class AllianceTests
     public void Alliance_chat_is_sent_from_the_chat_box_to_another_member_and_a_dispatch_is_quoted_in_a_reply()
     {
         using var s = new ClientSession();
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        var bob = s.Store.GetOrCreate("bob", "pw1");
-        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
-        alliance.Update(a =>
-        {
-            a.Members.Add(new AllianceMembership { PlayerId = ann.Id });
-            a.PostNotice(bob, new CreateNoticeRequest(Guid.NewGuid(), "Muster at dawn", "All marches to the pass."));
-        });
+        var (ann, bob, alliance) = AnnInBobsAlliance(s);
+        alliance.Update(a => a.PostNotice(bob, new CreateNoticeRequest(Guid.NewGuid(), "Muster at dawn", "All marches to the pass.")));
         using var bobsSocket = new ClientWebSocket();
         ClientSession.OffLoop(async () =>
         {
@@ -585,13 +564,10 @@ public sealed class AllianceTests
     public void A_completed_alliance_quest_is_claimed_once_and_its_XP_raises_the_alliance_level()
     {
         using var s = new ClientSession();
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        var bob = s.Store.GetOrCreate("bob", "pw1");
-        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
+        var (ann, bob, alliance) = AnnInBobsAlliance(s);
         var helps = AllianceDefinitionLoader.GetQuest("DailyHelps")!;
         alliance.Update(a =>
         {
-            a.Members.Add(new AllianceMembership { PlayerId = ann.Id });
             a.AddXp(AllianceLevelTable.GetLevel(2).CumulativeXpRequired - helps.RewardAllianceXp);
             for (int i = 0; i < helps.TargetCount; i++) a.Log("Help", "help.given", bob, ann, "bob helped ann.");
         });
@@ -681,10 +657,7 @@ public sealed class AllianceTests
     public void Rallies_are_joined_left_started_launched_and_cancelled()
     {
         using var s = new ClientSession();
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        var bob = s.Store.GetOrCreate("bob", "pw1");
-        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
-        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Banneret }));
+        var (ann, bob, alliance) = AnnInBobsAlliance(s, AllianceRank.Banneret);
         ann.Update(p => WorldRoutes.AddTroops(p.State, TroopType.Cavalry, 190 - GameConstants.StarterKnightCount));
         var camp = s.Store.WildNodes.First(n => n.NodeType != WorldNodeType.ResourceNode);
         OffLoopPost(s, bob, "/api/alliance/rallies/start", new StartAllianceRallyRequest(Guid.NewGuid(), camp.Id));
@@ -713,6 +686,16 @@ public sealed class AllianceTests
         s.RunUntil(() => bobsRally.Status == AllianceRallyStatus.Cancelled, "bob's rally cancelled by a Banneret");
         Assert.Equal((GameConstants.StarterKnightCount, GameConstants.StarterKnightCount), bob.Read(p => (p.State.AvailableTroops, p.State.KnightsCount)));
         s.AssertNoCallbackErrors();
+    }
+
+    /// <summary>bob's alliance, [STAR] Order of the Star, with ann in it at <paramref name="rank"/>.</summary>
+    private static (Player Ann, Player Bob, Alliance Alliance) AnnInBobsAlliance(ClientSession s, AllianceRank rank = AllianceRank.Squire)
+    {
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
+        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = rank }));
+        return (ann, bob, alliance);
     }
 
     private static void PressExact(ClientSession s, string text)
