@@ -83,17 +83,7 @@ public static class AllianceMailRoutes
         {
             var (alliance, _, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
             if (refusal != null) return refusal;
-            return Results.Ok(alliance!.Read(a =>
-            {
-                var recent = a.ChatMessages.TakeLast(Math.Clamp(limit ?? 60, 1, ChatHistoryLimit)).ToList();
-                foreach (var message in recent.Where(m => m.SenderRank == null && a.Member(m.SenderId) != null))
-                {
-                    var rank = a.Member(message.SenderId)!.Rank;
-                    message.SenderRank = (int)rank;
-                    message.SenderRankName = AllianceDisplayNames.GetRankName(rank);
-                }
-                return recent;
-            }));
+            return Results.Ok(alliance!.Read(a => a.ChatMessages.TakeLast(Math.Clamp(limit ?? 60, 1, ChatHistoryLimit)).ToList()));
         });
 
         routes.MapDelete("/api/alliance/chat/{messageId:int}", async (int messageId, HttpContext ctx, PlayerStore store, WsHub hub) =>

@@ -1,6 +1,7 @@
 // A plain stand-in of the game's server, written for this project.
 using System.Text.Json;
 using Kingdom.Shared;
+using Kingdom.Shared.Alliances;
 
 namespace Kingdom.GameServer;
 
@@ -19,7 +20,7 @@ public sealed partial class PlayerStore
 
     /// <summary>
     /// Posts a message from <paramref name="sender"/> on its channel (World, or Alliance for the
-    /// sender's alliance): numbers and stamps it, keeps it, and pushes it as ChatMessage to every
+    /// sender's alliance): numbers and stamps it (on Alliance with the sender's rank), keeps it, and pushes it as ChatMessage to every
     /// player on World or to the alliance's members. Returns null when an Alliance message has no
     /// alliance to go to.
     /// </summary>
@@ -32,17 +33,24 @@ public sealed partial class PlayerStore
         bool alliance = string.Equals(message.Channel, "Alliance", StringComparison.OrdinalIgnoreCase);
         message.Channel = alliance ? "Alliance" : "World";
         message.ChannelType = message.Channel.ToLowerInvariant();
-        string json = JsonSerializer.Serialize(message, JsonSerializerOptions.Web);
         if (!alliance)
         {
             lock (WorldChat) WorldChat.Add(message);
-            await hub.SendToAllAsync("ChatMessage", json);
+            await hub.SendToAllAsync("ChatMessage", JsonSerializer.Serialize(message, JsonSerializerOptions.Web));
             return message;
         }
         var home = AllianceOf(sender.Id);
         if (home == null) return null;
         message.ChannelId = home.Id;
-        var memberIds = home.Read(a => { a.ChatMessages.Add(message); return a.Members.Select(m => m.PlayerId).ToList(); });
+        var memberIds = home.Read(a =>
+        {
+            var rank = a.Member(sender.Id)!.Rank;
+            message.SenderRank = (int)rank;
+            message.SenderRankName = AllianceDisplayNames.GetRankName(rank);
+            a.ChatMessages.Add(message);
+            return a.Members.Select(m => m.PlayerId).ToList();
+        });
+        string json = JsonSerializer.Serialize(message, JsonSerializerOptions.Web);
         foreach (var id in memberIds) await hub.SendAsync(id, "ChatMessage", json);
         return message;
     }

@@ -499,10 +499,10 @@ public sealed class AllianceTests
         ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/ChatPanel/VBox/HBox/SendChatBtn"));
         s.RunUntil(() => bobHears.IsCompleted, "the message pushed to bob");
         Assert.Equal(("ann", "Alliance", "hold the bridge"), (bobHears.Result.SenderName, bobHears.Result.Channel, bobHears.Result.Message));
-        s.RunUntil(() => AllianceChat(s).Contains("ann: hold the bridge"), "ann's own message in the alliance tab");
+        s.RunUntil(() => AllianceChat(s).Contains("[Squire] ann: hold the bridge"), "ann's own message in the alliance tab");
 
         OffLoopPost(s, bob, "/api/chat/send", new SendChatRequest { Channel = "Alliance", Message = "on my way" });
-        s.RunUntil(() => AllianceChat(s).Contains("bob: on my way"), "bob's answer");
+        s.RunUntil(() => AllianceChat(s).Contains("[King] bob: on my way"), "bob's answer with his rank");
 
         // A dispatch's "Reply in Chat" opens the same tab with the dispatch quoted.
         ClientSession.Press(s.All<Button>().First(b => b.Name == "AllianceHudButton"));
