@@ -20,9 +20,9 @@ public sealed partial class PlayerStore
 
     /// <summary>
     /// Posts a message from <paramref name="sender"/> on its channel (World, or Alliance for the
-    /// sender's alliance): numbers and stamps it (on Alliance with the sender's rank), keeps it, and pushes it as ChatMessage to every
-    /// player on World or to the alliance's members. Returns null when an Alliance message has no
-    /// alliance to go to.
+    /// sender's alliance): numbers and stamps it (on Alliance with the sender's rank), keeps it,
+    /// and pushes it as ChatMessage to every player on World or to the alliance's members. Returns
+    /// null when an Alliance message has no alliance to go to.
     /// </summary>
     public async Task<ChatMessageDto?> PostChatAsync(Player sender, ChatMessageDto message, WsHub hub)
     {
