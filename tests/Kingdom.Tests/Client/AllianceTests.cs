@@ -672,6 +672,10 @@ public sealed class AllianceTests
         s.PressButton("🛡️ Join Rally");
         s.RunUntil(() => bobsRally.Members.Any(m => m.PlayerId == ann.Id) && s.ShowsText("⚔️ Troops: 0"), "ann's troops in bob's rally");
         Assert.Equal(GameConstants.StarterScoutCount, ann.Read(p => p.State.ScoutsCount));
+        // Her troops are away: a rally of her own is refused in the server's words.
+        s.PressButton("⚔️ Start Rally");
+        s.RunUntil(() => s.ShowsText("Your troops are already in a rally."), "the refusal of a second rally");
+        Assert.Single(alliance.Rallies);
         s.PressButton("↩️ Leave");
         s.RunUntil(() => bobsRally.Members.All(m => m.PlayerId != ann.Id) && s.FindButton("🛡️ Join Rally") != null && s.ShowsText("⚔️ Troops: 190"), "ann out again with her troops");
 
