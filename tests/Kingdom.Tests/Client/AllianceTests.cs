@@ -1,4 +1,6 @@
 using System.Net.Http.Json;
+using System.Net.WebSockets;
+using System.Text.Json;
 using Godot;
 using Kingdom.GameServer;
 using Kingdom.Shared;
@@ -50,16 +52,8 @@ public sealed class AllianceTests
     public void Founding_an_alliance_makes_the_creator_its_King_and_takes_the_gems()
     {
         using var s = new ClientSession();
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        ann.Update(p => { p.State.Buildings[0].Level = 8; p.State.Resources.Diamonds = 600; });
-        s.StartClient();
-        s.LogInToGame("ann");
-        s.PressButton("🛡️ Alliance");
-        s.PressButton("👑 Create Alliance");
-
-        ClientSession.Type(Field(s, "e.g. Order of the Star"), "Order of the Star");
-        ClientSession.Type(Field(s, "e.g. STAR"), "star");
-        s.PressButton("💎 Found Alliance (500 Gems)");
+        var ann = FounderOnTheCreateTab(s);
+        Found(s, "star");
 
         s.RunUntil(() => s.ShowsText("[STAR] Order of the Star (Lv.1)"), "the new alliance's overview");
         var alliance = s.Store.AllianceOf(ann.Id)!;
@@ -73,26 +67,39 @@ public sealed class AllianceTests
     {
         using var s = new ClientSession();
         s.Store.CreateAlliance(s.Store.GetOrCreate("bob", "pw1"), "Bob's Band", "STAR");
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        ann.Update(p => { p.State.Buildings[0].Level = 8; p.State.Resources.Diamonds = 600; });
-        s.StartClient();
-        s.LogInToGame("ann");
-        s.PressButton("🛡️ Alliance");
-        s.PressButton("👑 Create Alliance");
-
-        ClientSession.Type(Field(s, "e.g. Order of the Star"), "Order of the Star");
-        ClientSession.Type(Field(s, "e.g. STAR"), "STAR");
-        s.PressButton("💎 Found Alliance (500 Gems)");
+        var ann = FounderOnTheCreateTab(s);
+        Found(s, "STAR");
         s.RunUntil(() => s.ShowsText("The tag [STAR] is already taken."), "the taken tag's refusal");
         Assert.Null(s.Store.AllianceOf(ann.Id));
 
         // Gems spent elsewhere since the client last read them: the server refuses in the client's words.
         ann.Update(p => p.State.Resources.Diamonds = 120);
-        ClientSession.Type(Field(s, "e.g. STAR"), "ORDR");
-        s.PressButton("💎 Found Alliance (500 Gems)");
+        Found(s, "ORDR");
         s.RunUntil(() => s.ShowsText("Requires 500 Gems (you have 120 Gems) or a Royal Charter."), "the gems refusal");
         Assert.Null(s.Store.AllianceOf(ann.Id));
         s.AssertNoCallbackErrors();
+    }
+
+    /// <summary>
+    /// ann, with the castle level and gems that founding asks, logged in on the hub's Create tab
+    /// with the alliance's name typed.
+    /// </summary>
+    private static Player FounderOnTheCreateTab(ClientSession s)
+    {
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        ann.Update(p => { p.State.Buildings[0].Level = AllianceRoutes.FoundingCastleLevel; p.State.Resources.Diamonds = 600; });
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("👑 Create Alliance");
+        ClientSession.Type(Field(s, "e.g. Order of the Star"), "Order of the Star");
+        return ann;
+    }
+
+    private static void Found(ClientSession s, string tag)
+    {
+        ClientSession.Type(Field(s, "e.g. STAR"), tag);
+        s.PressButton("💎 Found Alliance (500 Gems)");
     }
 
     [Fact]
@@ -160,10 +167,7 @@ public sealed class AllianceTests
     public void The_overview_shows_the_level_perks_and_a_Marshal_accepts_the_offered_crown()
     {
         using var s = new ClientSession();
-        var bob = s.Store.GetOrCreate("bob", "pw1");
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
-        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Marshal }));
+        var (ann, bob, alliance) = AnnInBobsAlliance(s, AllianceRank.Marshal);
         s.StartClient();
         s.LogInToGame("ann");
         s.PressButton("🛡️ Alliance");
@@ -324,11 +328,8 @@ public sealed class AllianceTests
     public void Asking_the_alliance_for_help_on_an_upgrade_lets_an_ally_shorten_it()
     {
         using var s = new ClientSession();
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var (ann, bob, alliance) = AnnInBobsAlliance(s);
         ann.Update(p => { p.State.Buildings[0].IsUpgrading = true; p.State.Buildings[0].UpgradeSecondsLeft = 600; });
-        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
-        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id }));
         s.StartClient();
         s.LogInToGame("ann");
 
@@ -352,11 +353,8 @@ public sealed class AllianceTests
     public void Helping_an_allys_request_shortens_the_allys_timer_and_earns_honor()
     {
         using var s = new ClientSession();
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var (ann, bob, alliance) = AnnInBobsAlliance(s);
         bob.Update(p => { p.State.IsScoutUpgrading = true; p.State.ScoutUpgradeSecondsLeft = 10000; });
-        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
-        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id }));
         OffLoopPost(s, bob, "/api/alliance/help/request", new CreateAllianceHelpRequest(Guid.NewGuid(), "ScoutUpgrade"));
         s.StartClient();
         s.LogInToGame("ann");
@@ -455,34 +453,97 @@ public sealed class AllianceTests
     public void Alliance_chat_shows_history_and_live_messages_and_a_Marshal_deletes_and_reports()
     {
         using var s = new ClientSession();
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var (ann, bob, alliance) = AnnInBobsAlliance(s, AllianceRank.Marshal);
         var carl = s.Store.GetOrCreate("carl", "pw1");
-        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
-        alliance.Update(a =>
-        {
-            a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Marshal });
-            a.Members.Add(new AllianceMembership { PlayerId = carl.Id });
-        });
+        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = carl.Id }));
         ClientSession.OffLoop(() => s.Store.PostChatAsync(carl, new ChatMessageDto { Channel = "Alliance", Message = "spam spam" }, s.Hub));
         s.StartClient();
         s.LogInToGame("ann");
         s.PressButton("🛡️ Alliance");
         PressExact(s, "💬 Chat");
-        Func<string> chat = () => string.Join("\n", s.All<RichTextLabel>(s.All<VBoxContainer>().First(v => v.Name == "AllianceChatMessagesVBox")).Select(l => l.GetParsedText()));
-        s.RunUntil(() => chat().Contains("[Squire] carl: spam spam"), "the alliance chat history");
+        s.RunUntil(() => AllianceChat(s).Contains("[Squire] carl: spam spam"), "the alliance chat history");
         Assert.False(s.All<AllianceHubPanel>().Single().Visible);
 
         ClientSession.OffLoop(() => s.Store.PostChatAsync(bob, new ChatMessageDto { Channel = "Alliance", Message = "rally at dawn" }, s.Hub));
-        s.RunUntil(() => chat().Contains("bob: rally at dawn"), "bob's live message");
+        s.RunUntil(() => AllianceChat(s).Contains("bob: rally at dawn"), "bob's live message");
 
         s.PressButton("🗑️");
-        s.RunUntil(() => chat().Contains("Message removed by ann"), "carl's message removed on alliance.chat.deleted");
+        s.RunUntil(() => AllianceChat(s).Contains("Message removed by ann"), "carl's message removed on alliance.chat.deleted");
         Assert.True(alliance.ChatMessages[0].IsDeleted);
 
         ClientSession.Press(s.All<Button>().Where(b => b.Text == "🚩" && b.IsVisibleInTree()).Last());
         s.RunUntil(() => alliance.ChatReports.Any(r => r.ReportedPlayerId == bob.Id && r.ReporterPlayerId == ann.Id), "bob's message reported");
         s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void Alliance_chat_is_sent_from_the_chat_box_to_another_member_and_a_dispatch_is_quoted_in_a_reply()
+    {
+        using var s = new ClientSession();
+        var (ann, bob, alliance) = AnnInBobsAlliance(s);
+        alliance.Update(a => a.PostNotice(bob, new CreateNoticeRequest(Guid.NewGuid(), "Muster at dawn", "All marches to the pass.")));
+        using var bobsSocket = new ClientWebSocket();
+        ClientSession.OffLoop(async () =>
+        {
+            await bobsSocket.ConnectAsync(new Uri($"{s.ServerUrl.Replace("http://", "ws://")}/ws?token={s.Store.IssueToken(bob)}"), CancellationToken.None);
+            return true;
+        });
+        var bobHears = Task.Run(() => NextChatMessageAsync(bobsSocket));
+        s.StartClient();
+        s.LogInToGame("ann");
+
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/ChatToggleButton"));
+        s.PressButton("🛡️ Alliance", s.Main.GetNode<Panel>("CanvasLayer/ChatPanel"));
+        var input = s.Main.GetNode<LineEdit>("CanvasLayer/ChatPanel/VBox/HBox/ChatInput");
+        ClientSession.Type(input, "hold the bridge");
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/ChatPanel/VBox/HBox/SendChatBtn"));
+        s.RunUntil(() => bobHears.IsCompleted, "the message pushed to bob");
+        Assert.Equal(("ann", "Alliance", "hold the bridge"), (bobHears.Result.SenderName, bobHears.Result.Channel, bobHears.Result.Message));
+        s.RunUntil(() => AllianceChat(s).Contains("[Squire] ann: hold the bridge"), "ann's own message in the alliance tab");
+
+        OffLoopPost(s, bob, "/api/chat/send", new SendChatRequest { Channel = "Alliance", Message = "on my way" });
+        s.RunUntil(() => AllianceChat(s).Contains("[King] bob: on my way"), "bob's answer with his rank");
+
+        // A dispatch's "Reply in Chat" opens the same tab with the dispatch quoted.
+        ClientSession.Press(s.All<Button>().First(b => b.Name == "AllianceHudButton"));
+        s.PressButton("📯 Dispatches");
+        s.PressButton("💬 Reply in Chat");
+        Assert.Equal("[quote]Muster at dawn[/quote] ", input.Text);
+        ClientSession.Type(input, input.Text + "aye");
+        input.EmitSignal(LineEdit.SignalName.TextSubmitted, input.Text);
+        s.RunUntil(() => AllianceChat(s).Contains("ann: [quote]Muster at dawn[/quote] aye"), "the quoting reply");
+        Assert.Equal("[quote]Muster at dawn[/quote] aye", alliance.ChatMessages.Last().Message);
+
+        // Removed from the alliance meanwhile: the server's refusal is written to the event log.
+        alliance.Update(a => a.Members.RemoveAll(m => m.PlayerId == ann.Id));
+        ClientSession.Type(input, "still there?");
+        input.EmitSignal(LineEdit.SignalName.TextSubmitted, input.Text);
+        s.PressButton("📜 Event Log");
+        s.RunUntil(() => s.ShowsText("⚠️ [Alliance Chat] You are not in an alliance."), "the refusal in the event log");
+        Assert.DoesNotContain(alliance.ChatMessages, m => m.Message == "still there?");
+        s.AssertNoCallbackErrors();
+    }
+
+    /// <summary>The alliance tab's lines as the chat panel shows them.</summary>
+    private static string AllianceChat(ClientSession s) =>
+        string.Join("\n", s.All<RichTextLabel>(s.All<VBoxContainer>().First(v => v.Name == "AllianceChatMessagesVBox")).Select(l => l.GetParsedText()));
+
+    /// <summary>Reads a member's socket until a ChatMessage push arrives.</summary>
+    private static async Task<ChatMessageDto> NextChatMessageAsync(ClientWebSocket socket)
+    {
+        var buffer = new byte[64 * 1024];
+        while (true)
+        {
+            using var frame = new MemoryStream();
+            WebSocketReceiveResult result;
+            do
+            {
+                result = await socket.ReceiveAsync(buffer, CancellationToken.None);
+                frame.Write(buffer, 0, result.Count);
+            } while (!result.EndOfMessage);
+            var message = JsonSerializer.Deserialize<WsMessage>(frame.ToArray(), JsonSerializerOptions.Web)!;
+            if (message.Action == "ChatMessage") return JsonSerializer.Deserialize<ChatMessageDto>(message.PayloadJson, JsonSerializerOptions.Web)!;
+        }
     }
 
     /// <summary>Opens the compose dialog and waits for the last dialog's controls to be freed.</summary>
@@ -503,13 +564,10 @@ public sealed class AllianceTests
     public void A_completed_alliance_quest_is_claimed_once_and_its_XP_raises_the_alliance_level()
     {
         using var s = new ClientSession();
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        var bob = s.Store.GetOrCreate("bob", "pw1");
-        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
+        var (ann, bob, alliance) = AnnInBobsAlliance(s);
         var helps = AllianceDefinitionLoader.GetQuest("DailyHelps")!;
         alliance.Update(a =>
         {
-            a.Members.Add(new AllianceMembership { PlayerId = ann.Id });
             a.AddXp(AllianceLevelTable.GetLevel(2).CumulativeXpRequired - helps.RewardAllianceXp);
             for (int i = 0; i < helps.TargetCount; i++) a.Log("Help", "help.given", bob, ann, "bob helped ann.");
         });
@@ -599,10 +657,8 @@ public sealed class AllianceTests
     public void Rallies_are_joined_left_started_launched_and_cancelled()
     {
         using var s = new ClientSession();
-        var ann = s.Store.GetOrCreate("ann", "pw1");
-        var bob = s.Store.GetOrCreate("bob", "pw1");
-        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
-        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Banneret }));
+        var (ann, bob, alliance) = AnnInBobsAlliance(s, AllianceRank.Banneret);
+        ann.Update(p => WorldRoutes.AddTroops(p.State, TroopType.Cavalry, 190 - GameConstants.StarterKnightCount));
         var camp = s.Store.WildNodes.First(n => n.NodeType != WorldNodeType.ResourceNode);
         OffLoopPost(s, bob, "/api/alliance/rallies/start", new StartAllianceRallyRequest(Guid.NewGuid(), camp.Id));
         var bobsRally = alliance.Rallies.Single();
@@ -611,20 +667,39 @@ public sealed class AllianceTests
         s.PressButton("🛡️ Alliance");
         s.PressButton("Rallies");
 
+        // The committed troops leave the city (the HUD's count) and come home on leaving.
+        s.RunUntil(() => s.ShowsText("⚔️ Troops: 190"), "ann's troops at home");
         s.PressButton("🛡️ Join Rally");
-        s.RunUntil(() => bobsRally.Members.Any(m => m.PlayerId == ann.Id), "ann in bob's rally");
+        s.RunUntil(() => bobsRally.Members.Any(m => m.PlayerId == ann.Id) && s.ShowsText("⚔️ Troops: 0"), "ann's troops in bob's rally");
+        Assert.Equal(GameConstants.StarterScoutCount, ann.Read(p => p.State.ScoutsCount));
+        // Her troops are away: a rally of her own is refused in the server's words.
+        s.PressButton("⚔️ Start Rally");
+        s.RunUntil(() => s.ShowsText("Your troops are already in a rally."), "the refusal of a second rally");
+        Assert.Single(alliance.Rallies);
         s.PressButton("↩️ Leave");
-        s.RunUntil(() => bobsRally.Members.All(m => m.PlayerId != ann.Id) && s.FindButton("🛡️ Join Rally") != null, "ann out again");
+        s.RunUntil(() => bobsRally.Members.All(m => m.PlayerId != ann.Id) && s.FindButton("🛡️ Join Rally") != null && s.ShowsText("⚔️ Troops: 190"), "ann out again with her troops");
 
         s.PressButton("⚔️ Start Rally");
-        s.RunUntil(() => s.FindButton("🚀 Launch Now") != null, "ann's own rally");
+        s.RunUntil(() => s.FindButton("🚀 Launch Now") != null && s.ShowsText("⚔️ Troops: 0"), "ann's own rally");
         s.PressButton("🚀 Launch Now");
         var annsRally = alliance.Rallies.Single(r => r.LeaderPlayerId == ann.Id);
-        s.RunUntil(() => annsRally.Status != AllianceRallyStatus.Preparing && s.ShowsText($"[#{annsRally.Id}]"), "the launched rally's report");
+        s.RunUntil(() => annsRally.Status != AllianceRallyStatus.Preparing && s.ShowsText($"[#{annsRally.Id}]") && s.ShowsText("⚔️ Troops: 190"), "the launched rally's report and its troops home");
 
+        Assert.Equal(0, bob.Read(p => p.State.AvailableTroops));
         s.PressButton("✖ Cancel");
         s.RunUntil(() => bobsRally.Status == AllianceRallyStatus.Cancelled, "bob's rally cancelled by a Banneret");
+        Assert.Equal((GameConstants.StarterKnightCount, GameConstants.StarterKnightCount), bob.Read(p => (p.State.AvailableTroops, p.State.KnightsCount)));
         s.AssertNoCallbackErrors();
+    }
+
+    /// <summary>bob's alliance, [STAR] Order of the Star, with ann in it at <paramref name="rank"/>.</summary>
+    private static (Player Ann, Player Bob, Alliance Alliance) AnnInBobsAlliance(ClientSession s, AllianceRank rank = AllianceRank.Squire)
+    {
+        var ann = s.Store.GetOrCreate("ann", "pw1");
+        var bob = s.Store.GetOrCreate("bob", "pw1");
+        var alliance = s.Store.CreateAlliance(bob, "Order of the Star", "STAR");
+        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = rank }));
+        return (ann, bob, alliance);
     }
 
     private static void PressExact(ClientSession s, string text)
