@@ -58,7 +58,7 @@ public sealed partial class Alliance
 /// menu and works (CapitalRules costs, queues and merit; projects finish on the server's clock),
 /// the ledger, the terrain reroll and the admin castle level.
 /// </summary>
-public static class CapitalRoutes
+public static partial class CapitalRoutes
 {
     private static int _nextCapitalId;
     private static long _nextProjectId;
@@ -516,7 +516,7 @@ public static class CapitalRoutes
         return new CapitalDto(c.Id, a.Id, a.Tag, a.Name, a.EmblemJson, c.NodeId, c.ZoneId, c.ZoneName, c.WorldX, c.WorldY,
             c.CastleLevel, tier, CapitalRules.GetVisualTierDisplayName(tier),
             CapitalRules.CalculateCapitalPrestige(c.CastleLevel, otherLevels, a.HeldZoneIds.Count, 0, 0, c.LevelOf(CapitalBuildingId.HallOfLegends)),
-            SeasonCrownType.None, "default", false, null, false, null, 0, c.NextMoveUtc,
+            SeasonCrownType.None, a.CapitalSkinId, false, null, false, null, 0, c.NextMoveUtc,
             ActiveQueues(c), CapitalRules.GetMaxBuildQueues(c.CastleLevel), Stores(c), buildings, walls, TerrainSeed: c.TerrainSeed);
     }
 

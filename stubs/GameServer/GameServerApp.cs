@@ -36,6 +36,7 @@ public static class GameServerApp
         app.MapChatRoutes();
         app.MapPlayRoutes();
         app.MapCapitalRoutes();
+        app.MapCapitalRewardsRoutes();
         app.MapWebSocket();
         return app;
     }

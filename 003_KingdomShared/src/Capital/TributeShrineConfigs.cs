@@ -64,12 +64,15 @@ public record HallOfMustersConfig(
 }
 
 /// <summary>
-/// The capital rewards file: Shrine of Valor and Hall of Musters settings and the tribute tiers;
-/// the "_note" key maps to Note.
+/// The capital rewards file: Shrine of Valor and Hall of Musters settings, the tribute tiers, the
+/// castle milestones, the merit shop and the skins; the "_note" key maps to Note.
 /// </summary>
 public record CapitalRewardsConfig(
     [property: JsonPropertyName("_note")]
     string Note,
     ShrineOfValorConfig ShrineOfValor,
     HallOfMustersConfig HallOfMusters,
-    List<TributeTierDefinition> TributeTiers);
+    List<TributeTierDefinition> TributeTiers,
+    List<CapitalMilestoneDefinition>? Milestones = null,
+    List<MeritShopItemDefinition>? MeritShop = null,
+    List<CapitalCitySkinDefinition>? Skins = null);

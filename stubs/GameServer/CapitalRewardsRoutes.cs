@@ -1,0 +1,307 @@
+// A plain stand-in of the game's server, written for this project.
+using Kingdom.Shared.Alliances;
+using Kingdom.Shared.Capital;
+using Kingdom.Shared.Heroes;
+
+namespace Kingdom.GameServer;
+
+public sealed partial class Player
+{
+    /// <summary>The day the member last claimed the Shrine of Valor's EXP and the Hall of Musters' writs.</summary>
+    public DateTime? ShrineClaimedDay { get; set; }
+    public DateTime? MustersClaimedDay { get; set; }
+    /// <summary>The castle levels of the capital milestones the member has claimed (once each).</summary>
+    public HashSet<int> ClaimedCapitalMilestones { get; } = new();
+    /// <summary>Merit shop purchases by item in the week that starts on <see cref="MeritShopWeek"/>.</summary>
+    public Dictionary<string, int> MeritShopBoughtThisWeek { get; } = new();
+    public DateTime MeritShopWeek { get; set; }
+}
+
+public sealed partial class Alliance
+{
+    /// <summary>The skin the capital shows (CapitalDto.ActiveSkinId).</summary>
+    public string CapitalSkinId { get; set; } = DefaultSkinId;
+    public const string DefaultSkinId = "default";
+}
+
+/// <summary>
+/// The capital's rewards hub: the Shrine of Valor's daily EXP and the Hall of Musters' daily writs
+/// (CapitalRules by building level), the castle milestones, the merit shop and the city and capital
+/// skins of the rewards catalogue (CapitalDefinitionLoader.GetRewardsConfig).
+/// </summary>
+public static partial class CapitalRoutes
+{
+    /// <summary>Lifetime merit a member needs to claim a castle milestone.</summary>
+    public const long MilestoneLifetimeMeritRequired = 1000;
+
+    public static WebApplication MapCapitalRewardsRoutes(this WebApplication app)
+    {
+        var routes = app.MapAuthorized();
+
+        routes.MapGet("/api/capital/rewards/hub", (HttpContext ctx, PlayerStore store) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            var leaderboard = PrestigeLeaderboard(store);
+            var hub = alliance!.Read(a => a.Capital is { } c ? RewardsHub(a, c, me!, player, leaderboard) : null);
+            return hub == null ? NoCapital() : Results.Ok(hub);
+        });
+
+        routes.MapPost("/api/capital/rewards/claim-shrine", async (ClaimShrineOfValorRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            var hero = player.Read(p => p.Heroes.OwnedHeroes
+                .Where(h => string.IsNullOrEmpty(req.TargetHeroDefId) || h.Id.Equals(req.TargetHeroDefId, StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(h => h.Level).ThenByDescending(h => h.Stars).FirstOrDefault());
+            if (hero == null)
+                return Results.Json(new ClaimShrineOfValorResponse(false, "NO_HERO", "You have no Starwarden to receive the Shrine's EXP.", 0, null), statusCode: 400);
+            var (exp, deny) = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) return (0, "Your alliance has no capital.");
+                var (amount, canClaim, status) = Shrine(a, c, me!, player);
+                if (!canClaim) return (0, status);
+                player.ShrineClaimedDay = DateTime.UtcNow.Date;
+                return (amount, (string?)null);
+            });
+            if (deny != null) return Results.Json(new ClaimShrineOfValorResponse(false, "CANNOT_CLAIM", deny, 0, null), statusCode: 400);
+            string name = player.Read(p =>
+            {
+                var def = HeroDefinitionLoader.GetHero(hero.Id);
+                int castle = p.State.Buildings.Where(b => b.Type == Kingdom.Shared.BuildingType.Castle).Select(b => b.Level).DefaultIfEmpty(1).Max();
+                (hero.Level, hero.Exp, _) = HeroLevelRules.ApplyExpLevels(hero.Level, hero.Exp, exp, castle, hero.Stars);
+                if (def != null) hero.Stats = HeroStatCalculator.CalculateStats(def.BaseStats, def.Rarity, hero.Level, hero.Stars);
+                return def?.DisplayName ?? hero.Id;
+            });
+            await hub.PushStateAsync(player);
+            return Results.Ok(new ClaimShrineOfValorResponse(true, "", $"⛩️ {name} received {exp:N0} Shrine EXP.", exp, hero.Id));
+        });
+
+        routes.MapPost("/api/capital/rewards/claim-musters", async (ClaimHallOfMustersRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, _, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            var (writs, deny) = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) return (0, "Your alliance has no capital.");
+                var (amount, canClaim, status) = Musters(c, player);
+                if (!canClaim) return (0, status);
+                player.MustersClaimedDay = DateTime.UtcNow.Date;
+                return (amount, (string?)null);
+            });
+            if (deny != null) return Results.Json(new ClaimHallOfMustersResponse(false, "CANNOT_CLAIM", deny, 0), statusCode: 400);
+            player.Update(p => AddItem(p, "muster_writ", writs));
+            await hub.PushStateAsync(player);
+            return Results.Ok(new ClaimHallOfMustersResponse(true, "", $"📯 {writs}x Muster Writ claimed.", writs));
+        });
+
+        routes.MapPost("/api/capital/milestones/claim", async (ClaimCapitalMilestoneRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, _, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            var (milestone, deny) = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) return (null, "Your alliance has no capital.");
+                var state = Milestones(c, player).FirstOrDefault(m => m.Definition.CastleLevel == req.MilestoneCastleLevel);
+                if (state == null) return (null, $"There is no milestone at Capital Castle Lv.{req.MilestoneCastleLevel}.");
+                if (!state.EligibleToClaim) return (null, state.StatusText);
+                player.ClaimedCapitalMilestones.Add(req.MilestoneCastleLevel);
+                return (state.Definition, (string?)null);
+            });
+            if (deny != null)
+                return Results.Json(new ClaimCapitalMilestoneResponse(false, "CANNOT_CLAIM", deny, req.MilestoneCastleLevel), statusCode: 400);
+            player.Update(p =>
+            {
+                p.Settle();
+                var r = p.State.Resources;
+                r.Food += milestone!.RewardFood; r.Wood += milestone.RewardWood; r.Stone += milestone.RewardStone; r.Iron += milestone.RewardIron;
+                AddItem(p, "aether", milestone.RewardAether);
+                AddItem(p, "muster_writ", milestone.RewardMusterWrits);
+                if (!string.IsNullOrEmpty(milestone.RewardHeroDefId))
+                    p.Heroes.ShardCounts[milestone.RewardHeroDefId] = p.Heroes.ShardCounts.GetValueOrDefault(milestone.RewardHeroDefId) + milestone.RewardHeroShards;
+            });
+            await hub.PushStateAsync(player);
+            return Results.Ok(new ClaimCapitalMilestoneResponse(true, "", $"🏰 {milestone!.DisplayName} claimed.", milestone.CastleLevel));
+        });
+
+        routes.MapPost("/api/capital/merit-shop/buy", async (BuyMeritShopItemRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, _, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            int quantity = Math.Max(1, req.Quantity);
+            var (item, remaining, deny) = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) return (null, 0L, "Your alliance has no capital.");
+                var state = MeritShop(c, player).FirstOrDefault(s => s.Definition.Id == req.ShopItemId);
+                if (state == null) return (null, 0L, "That item is not in the Merit Shop.");
+                if (!state.IsUnlocked) return (null, 0L, state.LockedReason);
+                if (state.RemainingThisWeek < quantity) return (null, 0L, $"Only {state.RemainingThisWeek} left this week.");
+                long cost = state.Definition.MeritCost * quantity, spendable = c.SpendableMerit.GetValueOrDefault(player.Id);
+                if (spendable < cost) return (null, 0L, $"Needs {cost:N0} Spendable Merit; you have {spendable:N0}.");
+                c.SpendableMerit[player.Id] = spendable - cost;
+                player.MeritShopBoughtThisWeek[state.Definition.Id] = state.PurchasedThisWeek + quantity;
+                return (state.Definition, spendable - cost, (string?)null);
+            });
+            if (deny != null) return Results.Json(new BuyMeritShopItemResponse(false, "CANNOT_BUY", deny, 0, null, 0), statusCode: 400);
+            bool shards = !string.IsNullOrEmpty(item!.HeroDefId);
+            int granted = (shards ? item.ShardCount : item.ItemQuantity) * quantity;
+            player.Update(p =>
+            {
+                if (shards) p.Heroes.ShardCounts[item.HeroDefId] = p.Heroes.ShardCounts.GetValueOrDefault(item.HeroDefId) + granted;
+                else AddItem(p, item.ItemId, granted);
+            });
+            await hub.PushStateAsync(player);
+            return Results.Ok(new BuyMeritShopItemResponse(true, "", $"🛒 Bought {quantity}x {item.DisplayName}.", remaining,
+                shards ? item.HeroDefId : item.ItemId, granted));
+        });
+
+        routes.MapPost("/api/capital/skins/select", async (SelectCapitalSkinRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            var (skin, capital, deny) = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) return (null, null, "Your alliance has no capital.");
+                var state = Skins(a, c, player).FirstOrDefault(s => s.Definition.SkinId == req.SkinId);
+                if (state == null) return (null, null, "There is no such skin.");
+                if (!state.IsUnlocked) return (null, null, state.LockedReason);
+                if (!req.ApplyToCapital) return (state.Definition, null, (string?)null);
+                if (me!.Rank is not (AllianceRank.King or AllianceRank.Marshal) && !me.Roles.HasFlag(AllianceRole.Castellan))
+                    return (null, null, "Only the King, Marshals and the Castellan may set the capital's skin.");
+                a.CapitalSkinId = state.Definition.SkinId;
+                return (state.Definition, Dto(store, a), (string?)null);
+            });
+            if (deny != null)
+                return Results.Json(new SelectCapitalSkinResponse(false, "CANNOT_SELECT", deny, req.SkinId, req.ApplyToCapital), statusCode: 400);
+            if (capital != null) await PushCapitalAsync(hub, alliance, capital);
+            else
+            {
+                player.Update(p => p.CityNode.SelectedCitySkin = skin!.SkinId);
+                await hub.PushStateAsync(player);
+            }
+            return Results.Ok(new SelectCapitalSkinResponse(true, "",
+                $"🎨 {skin!.DisplayName} applied to {(req.ApplyToCapital ? "the Alliance Capital" : "your City")}.", skin.SkinId, req.ApplyToCapital));
+        });
+
+        return app;
+    }
+
+    /// <summary>The member's rewards hub, computed now. Called under the alliance's lock.</summary>
+    private static CapitalRewardsHubDto RewardsHub(Alliance a, AllianceCapital c, AllianceMembership me, Player player,
+        List<CapitalPrestigeLeaderboardEntryDto> leaderboard)
+    {
+        var (shrineExp, canShrine, shrineStatus) = Shrine(a, c, me, player);
+        var (writs, canMusters, mustersStatus) = Musters(c, player);
+        int waystone = c.LevelOf(CapitalBuildingId.WaystoneArray);
+        var weekStart = WeekStart();
+        long weeklyMerit = c.Ledger.Where(e => e.PlayerId == player.Id && e.ContributedUtc >= weekStart).Sum(e => e.MeritEarned);
+        int tradingPost = c.LevelOf(CapitalBuildingId.TradingPost);
+        return new CapitalRewardsHubDto(a.Id, c.CastleLevel, c.SpendableMerit.GetValueOrDefault(player.Id), weeklyMerit,
+            c.LevelOf(CapitalBuildingId.ShrineOfValor), shrineExp, canShrine, shrineStatus,
+            c.LevelOf(CapitalBuildingId.HallOfMusters), writs, CapitalRules.GetHallOfMustersStarfallGemDiscountPercent(c.LevelOf(CapitalBuildingId.HallOfMusters)),
+            canMusters, mustersStatus,
+            waystone, CapitalRules.GetWaystoneArrayRelocateDiscountPercent(waystone), CapitalRules.HasWaystoneWeeklyFreeMove(waystone),
+            c.LevelOf(CapitalBuildingId.ArchiveOfStars), c.LevelOf(CapitalBuildingId.LanternSpire), c.LevelOf(CapitalBuildingId.Watchtower),
+            c.LevelOf(CapitalBuildingId.Embassy), tradingPost,
+            tradingPost > 0 ? $"-{CapitalRules.GetTradingPostDepositFeeReductionPercent(tradingPost):0.#}% deposit fee" : "Not built",
+            MeritShop(c, player), Milestones(c, player), leaderboard, Skins(a, c, player));
+    }
+
+    /// <summary>
+    /// The Shrine of Valor's EXP for today: CapitalRules.GetShrineOfValorDailyExp at the shrine's
+    /// level, times the multiplier of the member's daily tribute tier.
+    /// </summary>
+    private static (int Exp, bool CanClaim, string Status) Shrine(Alliance a, AllianceCapital c, AllianceMembership me, Player player)
+    {
+        int level = c.LevelOf(CapitalBuildingId.ShrineOfValor);
+        var config = CapitalDefinitionLoader.GetRewardsConfig().ShrineOfValor;
+        double multiplier = Tribute(a, c, me).MyTributeTier switch
+        {
+            1 => config.Tier1Multiplier,
+            2 => config.Tier2Multiplier,
+            3 => config.Tier3Multiplier,
+            _ => config.UnrankedMultiplier,
+        };
+        int exp = (int)Math.Round(CapitalRules.GetShrineOfValorDailyExp(level) * multiplier);
+        if (level <= 0) return (0, false, "Build the Shrine of Valor");
+        if (player.ShrineClaimedDay == DateTime.UtcNow.Date) return (exp, false, "Claimed today");
+        return (exp, true, "Ready");
+    }
+
+    /// <summary>The Hall of Musters' writs for today (CapitalRules.GetHallOfMustersDailyWrits).</summary>
+    private static (int Writs, bool CanClaim, string Status) Musters(AllianceCapital c, Player player)
+    {
+        int level = c.LevelOf(CapitalBuildingId.HallOfMusters);
+        int writs = CapitalRules.GetHallOfMustersDailyWrits(level);
+        if (level <= 0) return (0, false, "Build the Hall of Musters");
+        if (player.MustersClaimedDay == DateTime.UtcNow.Date) return (writs, false, "Claimed today");
+        return (writs, true, "Ready");
+    }
+
+    private static List<CapitalMilestoneStateDto> Milestones(AllianceCapital c, Player player)
+    {
+        long lifetime = c.LifetimeMerit.GetValueOrDefault(player.Id);
+        return (CapitalDefinitionLoader.GetRewardsConfig().Milestones ?? new()).OrderBy(m => m.CastleLevel).Select(m =>
+        {
+            bool reached = c.CastleLevel >= m.CastleLevel, claimed = player.ClaimedCapitalMilestones.Contains(m.CastleLevel);
+            bool eligible = reached && !claimed && lifetime >= MilestoneLifetimeMeritRequired;
+            string status = claimed ? "Claimed"
+                : !reached ? $"Reach Capital Castle Lv.{m.CastleLevel}"
+                : !eligible ? $"Requires {MilestoneLifetimeMeritRequired:N0} Lifetime Merit ({lifetime:N0})"
+                : "Ready to claim";
+            return new CapitalMilestoneStateDto(m, reached, eligible, claimed, status);
+        }).ToList();
+    }
+
+    private static List<MeritShopItemStateDto> MeritShop(AllianceCapital c, Player player)
+    {
+        var weekStart = WeekStart();
+        if (player.MeritShopWeek != weekStart)
+        {
+            player.MeritShopWeek = weekStart;
+            player.MeritShopBoughtThisWeek.Clear();
+        }
+        return (CapitalDefinitionLoader.GetRewardsConfig().MeritShop ?? new()).Select(item =>
+        {
+            int bought = player.MeritShopBoughtThisWeek.GetValueOrDefault(item.Id);
+            bool unlocked = c.CastleLevel >= item.RequiredCastleLevel;
+            return new MeritShopItemStateDto(item, bought, Math.Max(0, item.WeeklyLimit - bought), unlocked,
+                unlocked ? null : $"Requires Capital Castle Lv.{item.RequiredCastleLevel}");
+        }).ToList();
+    }
+
+    /// <summary>A skin is unlocked once the capital's castle reaches the milestone that names it; the default one always is.</summary>
+    private static List<CapitalSkinStateDto> Skins(Alliance a, AllianceCapital c, Player player)
+    {
+        var config = CapitalDefinitionLoader.GetRewardsConfig();
+        string citySkin = player.Read(p => p.CityNode.SelectedCitySkin);
+        return (config.Skins ?? new()).Select(skin =>
+        {
+            int? level = (config.Milestones ?? new()).FirstOrDefault(m => m.UnlockedSkinId == skin.SkinId)?.CastleLevel;
+            bool unlocked = skin.SkinId == Alliance.DefaultSkinId || c.CastleLevel >= level;
+            return new CapitalSkinStateDto(skin, unlocked, a.CapitalSkinId == skin.SkinId, citySkin == skin.SkinId,
+                unlocked ? null : $"Reach Capital Castle Lv.{level}");
+        }).ToList();
+    }
+
+    /// <summary>Every capital ranked by its prestige (CapitalRules.CalculateCapitalPrestige, as CapitalDto carries it).</summary>
+    private static List<CapitalPrestigeLeaderboardEntryDto> PrestigeLeaderboard(PlayerStore store) =>
+        store.Alliances.Values.Select(a => a.Read(x => x.Capital == null ? null : Dto(store, x))).Where(d => d != null)
+            .OrderByDescending(d => d!.Prestige).ThenBy(d => d!.AllianceId)
+            .Select((d, i) => new CapitalPrestigeLeaderboardEntryDto(i + 1, d!.AllianceId, d.AllianceTag, d.AllianceName, d.CastleLevel,
+                d.VisualTier, d.Prestige, d.Prestige, d.ActiveCrown))
+            .ToList();
+
+    private static DateTime WeekStart() => DateTime.UtcNow.Date.AddDays(-(((int)DateTime.UtcNow.DayOfWeek + 6) % 7));
+
+    private static void AddItem(Player p, string itemId, int amount)
+    {
+        if (amount > 0) p.Heroes.ItemCounts[itemId] = p.Heroes.ItemCounts.GetValueOrDefault(itemId) + amount;
+    }
+}
