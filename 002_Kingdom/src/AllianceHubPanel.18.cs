@@ -688,7 +688,7 @@ public partial class AllianceHubPanel
                 if (lvl < 20 && !isCapUpgrading)
                 {
                     int nextLvl = lvl + 1;
-                    var cost = WatchTowerConfig.GetUpgradeCost(nextLvl);
+                    var cost = WatchTowerConfig.GetUpgradeCost(lvl);
                     // This id is one more than the enum value. For example, if the enum value is
                     // 0, the id sent is 1.
                     int capturedWallLayerId = (int)layerState.Layer + 1;

@@ -1,7 +1,9 @@
 // A plain stand-in of the game's server, written for this project.
+using Kingdom.Shared;
 using Kingdom.Shared.Alliances;
 using Kingdom.Shared.Capital;
 using Kingdom.Shared.Heroes;
+using Kingdom.Shared.Placement;
 
 namespace Kingdom.GameServer;
 
@@ -17,6 +19,14 @@ public sealed partial class Player
     public DateTime MeritShopWeek { get; set; }
 }
 
+public sealed partial class AllianceCapital
+{
+    /// <summary>The heroes members have posted on the capital's walls, by layer and slot.</summary>
+    public Dictionary<(WallLayer Layer, int Slot), (int PlayerId, string HeroId)> WallPosts { get; } = new();
+    /// <summary>The watch towers on the capital's walls (WallLayer is the layer's value plus one, as the client sends it).</summary>
+    public List<CityWallTowerDto> Towers { get; } = new();
+}
+
 public sealed partial class Alliance
 {
     /// <summary>The skin the capital shows (CapitalDto.ActiveSkinId).</summary>
@@ -25,7 +35,9 @@ public sealed partial class Alliance
 }
 
 /// <summary>
-/// The capital's rewards hub: the Shrine of Valor's daily EXP and the Hall of Musters' daily writs
+/// The capital overview's relocation (CapitalRules' cost and cooldown, the founding site checks),
+/// hero wall posts (CapitalRules.MaxCapitalWallPosts a layer) and watch towers (WatchTowerConfig
+/// slots, costs and build times, finished on the server's clock). The capital's rewards hub: the Shrine of Valor's daily EXP and the Hall of Musters' daily writs
 /// (CapitalRules by building level), the castle milestones, the merit shop and the city and capital
 /// skins of the rewards catalogue (CapitalDefinitionLoader.GetRewardsConfig).
 /// </summary>
@@ -189,7 +201,182 @@ public static partial class CapitalRoutes
                 $"🎨 {skin!.DisplayName} applied to {(req.ApplyToCapital ? "the Alliance Capital" : "your City")}.", skin.SkinId, req.ApplyToCapital));
         });
 
+        routes.MapPost("/api/capital/move", async (MoveCapitalRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            var territory = WorldMapGenerator.GetTerritoryAt(req.TargetWorldX, req.TargetWorldY);
+            var capital = alliance!.Read(a => a.Capital);
+            if (capital == null) return NoCapital();
+            var failed = CapitalPlacement(store, alliance, me!)(req.TargetWorldX, req.TargetWorldY).FailedReasons.ToList();
+            if (capital.NextMoveUtc > DateTime.UtcNow)
+                failed.Insert(0, $"The Alliance Capital can move again at {capital.NextMoveUtc:yyyy-MM-dd HH:mm} UTC.");
+            if (failed.Count > 0)
+                return Results.Json(new MoveCapitalResponse(false, "REQUIREMENTS_NOT_MET", failed[0], null, failed), statusCode: 400);
+            var moved = alliance.Read(a =>
+            {
+                var c = a.Capital!;
+                a.Funds -= CapitalRules.MoveCapitalAllianceFundsCost;
+                (c.ZoneId, c.ZoneName, c.WorldX, c.WorldY) = (territory!.Id, territory.Name, req.TargetWorldX, req.TargetWorldY);
+                c.NextMoveUtc = DateTime.UtcNow.AddDays(CapitalRules.MoveCapitalCooldownDays);
+                a.Log("Capital", "capital.moved", player, null, $"{player.Username} moved the Alliance Capital to ({req.TargetWorldX}, {req.TargetWorldY}).");
+                return Dto(store, a);
+            });
+            await PushCapitalAsync(hub, alliance, moved);
+            return Results.Ok(new MoveCapitalResponse(true, "", $"🚚 The Alliance Capital moved to {territory!.Name} at ({req.TargetWorldX}, {req.TargetWorldY}).", moved));
+        });
+
+        routes.MapPost("/api/capital/walls/posts/set", async (SetCapitalWallPostRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, _, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            var hero = player.Read(p => p.Heroes.OwnedHeroes.FirstOrDefault(h => h.Id.Equals(req.HeroDefId, StringComparison.OrdinalIgnoreCase)));
+            string? deny = hero == null ? "You do not own this Starwarden."
+                : hero.AssignmentState == HeroAssignmentState.Marching ? "The Starwarden is marching."
+                : req.SlotIndex < 0 || req.SlotIndex >= CapitalRules.MaxCapitalWallPosts ? $"Each wall has {CapitalRules.MaxCapitalWallPosts} post slots."
+                : null;
+            var capital = deny != null ? null : alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) { deny = "Your alliance has no capital."; return null; }
+                if (c.WallPosts.TryGetValue((req.Layer, req.SlotIndex), out var taken) && taken.PlayerId != player.Id)
+                    { deny = "Another member's Starwarden holds this post."; return null; }
+                if (c.WallPosts.Any(post => post.Value.PlayerId == player.Id && post.Value.HeroId == hero!.Id && post.Key != (req.Layer, req.SlotIndex)))
+                    { deny = "This Starwarden already holds another Capital wall post."; return null; }
+                c.WallPosts[(req.Layer, req.SlotIndex)] = (player.Id, hero!.Id);
+                return Dto(store, a);
+            });
+            if (deny != null) return Results.Json(new CapitalWallPostOpResponse(false, "CANNOT_POST", deny, null!), statusCode: 400);
+            await PushCapitalAsync(hub, alliance!, capital!);
+            return Results.Ok(new CapitalWallPostOpResponse(true, "", $"🛡️ {HeroDefinitionLoader.GetHeroDisplayName(hero!.Id)} posted on the {req.Layer} Wall.", capital!));
+        });
+
+        routes.MapPost("/api/capital/walls/posts/remove", async (RemoveCapitalWallPostRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            bool leader = AlliancePermissions.Can(me!.Rank, me.Roles, AllianceAction.FoundCapital, null, me.PermissionFlags);
+            string? deny = null;
+            var capital = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) { deny = "Your alliance has no capital."; return null; }
+                if (!c.WallPosts.TryGetValue((req.Layer, req.SlotIndex), out var post)) { deny = "No Starwarden holds this post."; return null; }
+                if (post.PlayerId != player.Id && !leader) { deny = "Only the Starwarden's owner or the King or a Marshal can unpost."; return null; }
+                c.WallPosts.Remove((req.Layer, req.SlotIndex));
+                return Dto(store, a);
+            });
+            if (deny != null) return Results.Json(new CapitalWallPostOpResponse(false, "CANNOT_UNPOST", deny, null!), statusCode: 400);
+            await PushCapitalAsync(hub, alliance, capital!);
+            return Results.Ok(new CapitalWallPostOpResponse(true, "", $"The {req.Layer} Wall's post #{req.SlotIndex + 1} is free.", capital!));
+        });
+
+        routes.MapPost("/api/capital/walls/upgrade-tower", async (BuildOrUpgradeCapitalTowerRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            var (alliance, _, refusal) = AllianceRoutes.Member(store, player);
+            if (refusal != null) return refusal;
+            string? message = null;
+            var capital = alliance!.Read(a =>
+            {
+                if (a.Capital is not { } c) { message = "Your alliance has no capital."; return null; }
+                int slots = WatchTowerConfig.GetSlotsForWallLevel(CapitalWallLevel(c));
+                if (req.Layer < 1 || req.Layer > Enum.GetValues<WallLayer>().Length || req.Slot < 0 || req.Slot >= slots)
+                    { message = $"Each Capital wall has {slots} tower slot(s)."; return null; }
+                SettleTowers(c);
+                var tower = c.Towers.FirstOrDefault(t => t.WallLayer == req.Layer && t.Slot == req.Slot);
+                if (tower?.IsUpgrading == true) { message = "This tower is already being built."; return null; }
+                int level = tower?.Level ?? 0;
+                if (level >= WatchTowerConfig.MaxTowerLevel) { message = $"This tower is already at maximum level ({WatchTowerConfig.MaxTowerLevel})."; return null; }
+                var cost = WatchTowerConfig.GetUpgradeCost(level);
+                bool paid = player.Read(p =>
+                {
+                    p.Settle();
+                    var r = p.State.Resources;
+                    if (r.Stone < cost.Stone || r.Wood < cost.Wood) return false;
+                    r.Stone -= cost.Stone; r.Wood -= cost.Wood;
+                    return true;
+                });
+                if (!paid) { message = $"Tower Lv.{level + 1} costs {cost.Stone:N0} Stone and {cost.Wood:N0} Wood."; return null; }
+                if (tower == null) c.Towers.Add(tower = new CityWallTowerDto { CityId = c.Id, WallLayer = req.Layer, Slot = req.Slot });
+                tower.UpgradeEndUtc = DateTime.UtcNow.AddSeconds(cost.DurationSeconds);
+                message = $"🗼 Capital watch tower Lv.{level + 1} under construction ({cost.DurationSeconds}s).";
+                return Dto(store, a);
+            });
+            if (capital == null) return Results.Json(new GenericResponse { Success = false, Message = message! }, statusCode: 400);
+            await PushCapitalAsync(hub, alliance, capital);
+            await hub.PushStateAsync(player);
+            return Results.Ok(new GenericResponse { Success = true, Message = message! });
+        });
+
         return app;
+    }
+
+    private static int CapitalWallLevel(AllianceCapital c) => Math.Max(1, c.LevelOf(CapitalBuildingId.CapitalWalls));
+
+    /// <summary>Towers whose build time ended on the server's clock gain their level.</summary>
+    private static void SettleTowers(AllianceCapital c)
+    {
+        foreach (var tower in c.Towers.Where(t => t.UpgradeEndUtc <= DateTime.UtcNow))
+        {
+            tower.Level++;
+            tower.UpgradeEndUtc = null;
+        }
+    }
+
+    /// <summary>A wall layer of the capital with its posted heroes and its towers. Called under the alliance's lock.</summary>
+    private static CapitalWallLayerDto WithPostsAndTowers(PlayerStore store, AllianceCapital c, CapitalWallLayerDto layer)
+    {
+        SettleTowers(c);
+        var posts = c.WallPosts.Where(p => p.Key.Layer == layer.Layer).OrderBy(p => p.Key.Slot).Select(p =>
+        {
+            var owner = store.FindPlayer(p.Value.PlayerId);
+            var hero = owner?.Read(o => o.Heroes.OwnedHeroes.FirstOrDefault(h => h.Id == p.Value.HeroId));
+            return new CapitalWallPostDto(p.Key.Slot, p.Value.PlayerId, owner?.Username ?? string.Empty, p.Value.HeroId,
+                HeroDefinitionLoader.GetHeroDisplayName(p.Value.HeroId), hero?.Level ?? 1, hero?.Stars ?? 0);
+        }).ToList();
+        var towers = c.Towers.Where(t => t.WallLayer == (int)layer.Layer + 1).OrderBy(t => t.Slot).ToList();
+        return layer with { MaxPostSlots = CapitalRules.MaxCapitalWallPosts, Posts = posts, Towers = towers, TotalTowerCapacity = towers.Sum(t => t.Capacity) };
+    }
+
+    /// <summary>
+    /// The placement check the client's ghost makes (PlacementValidator) for the alliance's capital,
+    /// founding or, once it stands, relocating it: the alliance's standing, and the world's nodes,
+    /// the players' cities and the other alliances' capitals as obstacles. With
+    /// <paramref name="siteOnly"/> the standing (rank, level, zone count, funds) passes and only the
+    /// site decides, as Auto-Find looks for one.
+    /// </summary>
+    private static Func<int, int, PlacementValidationResult> CapitalPlacement(PlayerStore store, Alliance alliance, AllianceMembership me, bool siteOnly = false)
+    {
+        var obstacles = store.WildNodes.Select(n => new PlacementObstacle(n.Id, (int)n.NodeType, n.WorldX, n.WorldY, Name: n.Name))
+            .Concat(store.Players.Select(p => p.Read(q => q.CityNode))
+                .Select(n => new PlacementObstacle(n.Id, (int)n.NodeType, n.WorldX, n.WorldY, IsPlayerCity: true, Name: n.Name)))
+            .Concat(store.Alliances.Values.Where(a => a.Id != alliance.Id).Select(a => a.Read(x => x.Capital)).OfType<AllianceCapital>()
+                .Select(c => new PlacementObstacle(c.NodeId, 0, c.WorldX, c.WorldY, IsCapital: true)))
+            .ToList();
+        var (level, funds, zones, capital) = alliance.Read(a => (a.Level, a.Funds, a.HeldZoneIds.ToHashSet(), a.Capital));
+        var rank = me.Rank;
+        if (siteOnly)
+        {
+            (rank, level, funds) = (AllianceRank.King, CapitalRules.RequiredAllianceLevel, long.MaxValue);
+            // Zone ids below 1 belong to no site: they only make up the zone count.
+            for (int pad = 0; zones.Count < CapitalRules.RequiredOwnedTerritoryZones; pad--) zones.Add(pad);
+        }
+        return (x, y) => PlacementValidator.Validate(new PlacementValidationContext(PlacementTargetType.AllianceCapital, x, y, alliance.Id,
+            (int)rank, level, funds, zones, new HashSet<int>(), false, capital != null, capital != null, obstacles, capital?.NodeId));
+    }
+
+    /// <summary>
+    /// Once the capital stands, a site preview (the relocation card's Auto-Find) is the relocation's
+    /// check: the move's cost and the placement check for relocating.
+    /// </summary>
+    private static CapitalPreviewResponse ForRelocation(PlayerStore store, Alliance alliance, AllianceMembership me, CapitalPreviewResponse preview)
+    {
+        if (alliance.Read(a => a.Capital) == null) return preview;
+        var result = CapitalPlacement(store, alliance, me)(preview.WorldX, preview.WorldY);
+        return preview with { CanFound = result.IsValid, DenyReason = result.PrimaryFailureReason, CostAllianceFunds = CapitalRules.MoveCapitalAllianceFundsCost,
+            FailedReasons = result.IsValid ? null : result.FailedReasons.ToList() };
     }
 
     /// <summary>The member's rewards hub, computed now. Called under the alliance's lock.</summary>

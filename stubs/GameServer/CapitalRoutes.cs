@@ -9,7 +9,7 @@ using Kingdom.Shared.Placement;
 namespace Kingdom.GameServer;
 
 /// <summary>An alliance's capital as the server holds it (one per alliance).</summary>
-public sealed class AllianceCapital
+public sealed partial class AllianceCapital
 {
     public int Id { get; init; }
     public int NodeId { get; init; }
@@ -80,8 +80,8 @@ public static partial class CapitalRoutes
             var player = ctx.SessionPlayer();
             var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
             if (refusal != null) return refusal;
-            var (x, y) = req.WorldX > 0 && req.WorldY > 0 ? (req.WorldX, req.WorldY) : FindSite(store, req.ZoneId);
-            return Results.Ok(Preview(store, alliance!, me!, req.ZoneId, x, y, CapitalRules.FoundingCostAllianceFunds));
+            var (x, y) = req.WorldX > 0 && req.WorldY > 0 ? (req.WorldX, req.WorldY) : FindSite(store, alliance!, me!, req.ZoneId);
+            return Results.Ok(ForRelocation(store, alliance!, me!, Preview(store, alliance!, me!, req.ZoneId, x, y, CapitalRules.FoundingCostAllianceFunds)));
         });
 
         routes.MapPost("/api/capital/found", async (FoundCapitalRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
@@ -473,20 +473,21 @@ public static partial class CapitalRoutes
     }
 
     /// <summary>
-    /// A site in the zone for Auto-Find: the first point on a grid over the zone's bounds that lies
-    /// in the zone, clear of world nodes and at least the minimum distance from every city.
+    /// A site in the zone for Auto-Find: the first point on the placement grid (the tiles the
+    /// client's ghost snaps to) over the zone's bounds that lies in the zone and whose site passes
+    /// the client's placement check (PlacementValidator) for this alliance.
     /// </summary>
-    private static (int X, int Y) FindSite(PlayerStore store, int zoneId)
+    private static (int X, int Y) FindSite(PlayerStore store, Alliance alliance, AllianceMembership me, int zoneId)
     {
         var zone = WorldMapGenerator.Territories.FirstOrDefault(t => t.Id == zoneId);
         if (zone == null) return (0, 0);
+        var placement = CapitalPlacement(store, alliance, me, siteOnly: true);
         float halfFootprint = CapitalRules.CapitalFootprintSizeTiles * TileSizeWorld / 2f;
-        for (float y = zone.MinY + halfFootprint; y <= zone.MaxY - halfFootprint; y += TileSizeWorld)
-            for (float x = zone.MinX + halfFootprint; x <= zone.MaxX - halfFootprint; x += TileSizeWorld)
+        for (float y = MathF.Ceiling((zone.MinY + halfFootprint) / TileSizeWorld) * TileSizeWorld; y <= zone.MaxY - halfFootprint; y += TileSizeWorld)
+            for (float x = MathF.Ceiling((zone.MinX + halfFootprint) / TileSizeWorld) * TileSizeWorld; x <= zone.MaxX - halfFootprint; x += TileSizeWorld)
             {
                 if (WorldMapGenerator.GetTerritoryAt(x, y)?.Id != zoneId) continue;
-                if (store.WildNodes.Any(n => Math.Abs(n.WorldX - x) <= halfFootprint && Math.Abs(n.WorldY - y) <= halfFootprint)) continue;
-                if (NearestCityTiles(store, 0, (int)x, (int)y) < CapitalRules.MinTileDistanceFromOtherCity) continue;
+                if (!placement((int)x, (int)y).IsValid) continue;
                 return ((int)x, (int)y);
             }
         return (0, 0);
@@ -511,7 +512,7 @@ public static partial class CapitalRoutes
         int wallLevel = Math.Max(1, c.LevelOf(CapitalBuildingId.CapitalWalls));
         var walls = Enum.GetValues<WallLayer>().Select(layer => new CapitalWallLayerDto(layer, $"{layer} Wall",
             CapitalRules.GetWallMaterialTierName(wallLevel), wallLevel, 1000 * wallLevel, 1000 * wallLevel, 1,
-            new List<CapitalWallPostDto>())).ToList();
+            new List<CapitalWallPostDto>())).Select(w => WithPostsAndTowers(store, c, w)).ToList();
         int otherLevels = c.Levels.Where(l => l.Key != CapitalBuildingId.CapitalCastle).Sum(l => l.Value);
         return new CapitalDto(c.Id, a.Id, a.Tag, a.Name, a.EmblemJson, c.NodeId, c.ZoneId, c.ZoneName, c.WorldX, c.WorldY,
             c.CastleLevel, tier, CapitalRules.GetVisualTierDisplayName(tier),
