@@ -35,9 +35,10 @@ public sealed partial class Alliance
 }
 
 /// <summary>
-/// The capital overview's relocation (CapitalRules' cost and cooldown, the founding site checks),
-/// hero wall posts (CapitalRules.MaxCapitalWallPosts a layer) and watch towers (WatchTowerConfig
-/// slots, costs and build times, finished on the server's clock). The capital's rewards hub: the Shrine of Valor's daily EXP and the Hall of Musters' daily writs
+/// The capital overview's relocation (the client's placement check, PlacementValidator, and the
+/// CapitalRules cooldown), hero wall posts (CapitalRules.MaxCapitalWallPosts a layer) and watch
+/// towers (WatchTowerConfig slots, costs and build times, finished on the server's clock). The
+/// capital's rewards hub: the Shrine of Valor's daily EXP and the Hall of Musters' daily writs
 /// (CapitalRules by building level), the castle milestones, the merit shop and the city and capital
 /// skins of the rewards catalogue (CapitalDefinitionLoader.GetRewardsConfig).
 /// </summary>
@@ -82,7 +83,7 @@ public static partial class CapitalRoutes
             string name = player.Read(p =>
             {
                 var def = HeroDefinitionLoader.GetHero(hero.Id);
-                int castle = p.State.Buildings.Where(b => b.Type == Kingdom.Shared.BuildingType.Castle).Select(b => b.Level).DefaultIfEmpty(1).Max();
+                int castle = p.State.Buildings.Where(b => b.Type == BuildingType.Castle).Select(b => b.Level).DefaultIfEmpty(1).Max();
                 (hero.Level, hero.Exp, _) = HeroLevelRules.ApplyExpLevels(hero.Level, hero.Exp, exp, castle, hero.Stars);
                 if (def != null) hero.Stats = HeroStatCalculator.CalculateStats(def.BaseStats, def.Rarity, hero.Level, hero.Stars);
                 return def?.DisplayName ?? hero.Id;
