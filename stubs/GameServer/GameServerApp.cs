@@ -30,6 +30,7 @@ public static class GameServerApp
         app.MapAllianceShopRoutes();
         app.MapAllianceDisciplineRoutes();
         app.MapDarkRealmRoutes();
+        app.MapAllianceCoalitionRoutes();
         app.MapReportRoutes();
         app.MapCityRoutes();
         app.MapAdminRoutes();

@@ -1,6 +1,8 @@
 using Godot;
 using Kingdom.GameServer;
 using Kingdom.Shared.Alliances;
+using Kingdom.Shared.Capital;
+using Kingdom.Shared.DarkRealm;
 using Xunit;
 
 namespace Kingdom.Tests.Client;
@@ -170,6 +172,56 @@ public sealed class AllianceTwoTests
 
         s.PressButton("🏆 Rankings & Hall");
         s.RunUntil(() => s.ShowsText("#1  ann (King)  —  Monthly Points: 120"), "the monthly ranking");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_King_declines_and_accepts_coalition_invites_claims_a_chest_invites_an_ally_leaves_and_founds_another()
+    {
+        using var s = new ClientSession();
+        var (ann, star) = KingOf(s, "ann");
+        var band = OtherAlliance(s, "bob", "Band of the Vale", "BAND");
+        var crow = OtherAlliance(s, "carl", "Crow Watch", "CROW");
+        foreach (var (one, two) in new[] { (star, band), (star, crow), (band, crow) })
+            s.Store.AllianceRelations.Add(new AllianceRelation { Id = s.Store.NextRelationId(), LowId = one.Id, HighId = two.Id, Status = DiplomacyStatus.Ally });
+        star.Update(a => CapitalRoutes.Establish(a, 2, 24000, 10500).Levels[CapitalBuildingId.Embassy] = 7);
+        var crowPact = Invitation(s, crow, "Crow Pact", star);
+        var bandPact = Invitation(s, band, "Band Pact", star);
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🌅 Coalition (2)");
+        s.RunUntil(() => s.ShowsText("🌅 Crow Pact (#1)") && s.ShowsText("🌅 Band Pact (#2)"), "the two invitations");
+
+        PressEnabled(s, "✖ Decline");
+        s.RunUntil(() => s.ShowsText("The coalition dissolved. Declined the invitation to \"Crow Pact\".") && !s.ShowsText("🌅 Crow Pact (#1)"), "the declined invitation");
+        PressEnabled(s, "✅ Accept");
+        s.RunUntil(() => s.ShowsText("🌅 Band Pact  [🟢 ACTIVE]"), "the joined coalition");
+        Assert.Equal(DawnCoalitionStatus.Dissolved, crowPact.Status);
+
+        // ann's Bastion clears (set through the store) bring the shared progress to 30%.
+        lock (s.Store.DawnCoalitions) bandPact.BreachByPlayer[ann.Id] = 300;
+        PressUntil(s, "🌅 Coalition", () => s.ShowsText("⚡ Shared Breach Progress: 300 / 1000 (30%)"), "the shared progress");
+        PressEnabled(s, "🎁 Claim");
+        s.RunUntil(() => s.ShowsText("Claimed the 25% Coalition Milestone Chest.") && s.FindButton("✅ Claimed") != null, "the claimed chest");
+
+        PressEnabled(s, "➕ Invite Mutual Ally");
+        s.RunUntil(() => s.ShowsText("Invited [CROW] to \"Band Pact\".") && s.ShowsText("• [CROW] Crow Watch"), "the invited ally");
+
+        PressEnabled(s, "🚪 Leave Coalition");
+        s.RunUntil(() => s.ShowsText("Your alliance left \"Band Pact\".") && s.ShowsText("👑 Found a New Dawn Coalition"), "the founding form again");
+        Assert.Equal(DawnCoalitionStatus.Active, bandPact.Status);
+
+        // Too short a name: the client asks again and sends nothing.
+        var name = Current(s.All<LineEdit>().Where(f => f.MaxLength == 60 && f.IsVisibleInTree()));
+        ClientSession.Type(name, "Da");
+        Current(s.All<CheckBox>().Where(c => c.Text.StartsWith("[CROW]") && c.IsVisibleInTree())).ButtonPressed = true;
+        PressEnabled(s, "🌅 Found Dawn Coalition");
+        s.RunUntil(() => s.ShowsText("Coalition name must be at least 3 characters."), "the name refused");
+        ClientSession.Type(name, "Dawn Pact");
+        PressEnabled(s, "🌅 Found Dawn Coalition");
+        s.RunUntil(() => s.ShowsText("🌅 Dawn Pact  [⏳ PENDING KING CONFIRMATIONS]"), "the founded coalition");
+        Assert.Equal(new[] { star.Id, crow.Id }, s.Store.DawnCoalitions.Last().SeatedIds);
         s.AssertNoCallbackErrors();
     }
 
@@ -373,6 +425,25 @@ public sealed class AllianceTwoTests
 
     /// <summary>Neither the node nor a parent is queued for deletion (a rebuilt view's old copy is).</summary>
     private static bool Live(Node node) => node == null || (!node.IsQueuedForDeletion() && Live(node.GetParent()));
+
+    /// <summary>Another King's alliance, founded through the store.</summary>
+    private static Alliance OtherAlliance(ClientSession s, string user, string name, string tag)
+    {
+        var king = s.Store.GetOrCreate(user, "pw1");
+        var alliance = s.Store.CreateAlliance(king, name, tag);
+        king.Update(p => p.State.Player.AllianceId = alliance.Id);
+        return alliance;
+    }
+
+    /// <summary>A Dawn Coalition <paramref name="founder"/> founded (through the store) with <paramref name="invited"/> invited.</summary>
+    private static DawnCoalition Invitation(ClientSession s, Alliance founder, string name, Alliance invited)
+    {
+        var coalition = new DawnCoalition { Id = s.Store.NextDawnCoalitionId(), Name = name, FounderAllianceId = founder.Id };
+        coalition.Seats.Add(new DawnCoalitionSeat { AllianceId = founder.Id, Status = DawnCoalitionMemberStatus.Active });
+        coalition.Seats.Add(new DawnCoalitionSeat { AllianceId = invited.Id, Status = DawnCoalitionMemberStatus.Invited });
+        lock (s.Store.DawnCoalitions) s.Store.DawnCoalitions.Add(coalition);
+        return coalition;
+    }
 
     /// <summary>The player founds (through the store) an alliance and is its King.</summary>
     internal static (Player Player, Alliance Alliance) KingOf(ClientSession s, string user)
