@@ -125,11 +125,8 @@ public static class AllianceNoticeRoutes
 
         routes.MapPost("/api/alliance/notices", async (CreateNoticeRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {
-            var player = ctx.SessionPlayer();
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, player, AllianceAction.CreateNotice);
+            var (player, alliance, refusal) = Writer(ctx, store, AllianceAction.CreateNotice, req.Title, req.Content);
             if (refusal != null) return refusal;
-            var invalid = Invalid(req.Title, req.Content);
-            if (invalid != null) return Refuse("INVALID_NOTICE", invalid);
             if (req.IsPinned && alliance!.Read(a => a.Notices.Count(n => n.IsPinned)) >= MaxPinned) return Refuse("TOO_MANY_PINNED", $"At most {MaxPinned} dispatches can be pinned.");
             var notice = alliance!.Read(a => a.PostNotice(player, req));
             return await ChangedAsync(store, hub, alliance, player, notice, $"Dispatch \"{notice.Title}\" published.");
@@ -137,11 +134,8 @@ public static class AllianceNoticeRoutes
 
         routes.MapPost("/api/alliance/notices/edit", async (EditNoticeRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {
-            var player = ctx.SessionPlayer();
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, player, AllianceAction.EditNotice);
+            var (player, alliance, refusal) = Writer(ctx, store, AllianceAction.EditNotice, req.Title, req.Content);
             if (refusal != null) return refusal;
-            var invalid = Invalid(req.Title, req.Content);
-            if (invalid != null) return Refuse("INVALID_NOTICE", invalid);
             var notice = alliance!.Read(a =>
             {
                 var n = a.Notices.FirstOrDefault(x => x.Id == req.NoticeId);
@@ -235,6 +229,16 @@ public static class AllianceNoticeRoutes
         });
 
         return app;
+    }
+
+    /// <summary>The session player and alliance for a notice written with <paramref name="action"/>, or the refusal (rank and roles, title and text).</summary>
+    private static (Player Player, Alliance? Alliance, IResult? Refusal) Writer(HttpContext ctx, PlayerStore store, AllianceAction action, string? title, string? content)
+    {
+        var player = ctx.SessionPlayer();
+        var (alliance, _, refusal) = AllianceRoutes.Member(store, player, action);
+        if (refusal != null) return (player, null, refusal);
+        var invalid = Invalid(title, content);
+        return (player, alliance, invalid == null ? null : Refuse("INVALID_NOTICE", invalid));
     }
 
     private static IResult Refuse(string code, string message) =>

@@ -46,12 +46,8 @@ public static class AllianceShopRoutes
 
         routes.MapPost("/api/alliance/shop/buy", async (BuyAllianceShopItemRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {
-            var player = ctx.SessionPlayer();
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, player, AllianceAction.BuyFromShop);
+            var (player, alliance, item, quantity, refusal) = Order(ctx, store, AllianceAction.BuyFromShop, req.ItemId, req.Quantity);
             if (refusal != null) return refusal;
-            var item = AllianceDefinitionLoader.GetShopItem(req.ItemId);
-            if (item == null) return Refuse("NOT_FOUND", "That item is not sold here.");
-            int quantity = Math.Max(1, req.Quantity);
             string? reason = alliance!.Read(a =>
             {
                 a.SettleShopWeek(DateTime.UtcNow);
@@ -86,12 +82,8 @@ public static class AllianceShopRoutes
 
         routes.MapPost("/api/alliance/shop/restock", (RestockAllianceShopItemRequest req, HttpContext ctx, PlayerStore store) =>
         {
-            var player = ctx.SessionPlayer();
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, player, AllianceAction.RestockShop);
+            var (player, alliance, item, quantity, refusal) = Order(ctx, store, AllianceAction.RestockShop, req.ItemId, req.Quantity);
             if (refusal != null) return refusal;
-            var item = AllianceDefinitionLoader.GetShopItem(req.ItemId);
-            if (item == null) return Refuse("NOT_FOUND", "That item is not sold here.");
-            int quantity = Math.Max(1, req.Quantity);
             string? reason = alliance!.Read(a =>
             {
                 a.SettleShopWeek(DateTime.UtcNow);
@@ -109,6 +101,16 @@ public static class AllianceShopRoutes
         });
 
         return app;
+    }
+
+    /// <summary>The session player, alliance, shop item and quantity (at least 1) of an order made with <paramref name="action"/>, or the refusal.</summary>
+    private static (Player Player, Alliance? Alliance, AllianceShopItemDef Item, int Quantity, IResult? Refusal) Order(HttpContext ctx, PlayerStore store,
+        AllianceAction action, string itemId, int quantity)
+    {
+        var player = ctx.SessionPlayer();
+        var (alliance, _, refusal) = AllianceRoutes.Member(store, player, action);
+        var item = AllianceDefinitionLoader.GetShopItem(itemId);
+        return (player, alliance, item!, Math.Max(1, quantity), refusal ?? (item == null ? Refuse("NOT_FOUND", "That item is not sold here.") : null));
     }
 
     private static IResult Refuse(string code, string message) =>

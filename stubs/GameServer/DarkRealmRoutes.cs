@@ -99,8 +99,9 @@ public static class DarkRealmRoutes
                 0, done, ProtectionFloorRules.InterceptionBonusDawnmarks));
         });
 
-        // The project holds no Dawn Exchange catalog (no DawnExchangeItemDefinition is defined
-        // anywhere), so the exchange shows the player's Dawnmarks and offers nothing to buy.
+        // The project defines the exchange's entry shape (DawnExchangeItemDefinition) but no entry:
+        // no data file, loader, constant or client list names an item or a Dawnmark price, so the
+        // exchange shows the player's Dawnmarks and offers nothing to buy.
         routes.MapGet("/api/darkrealm/exchange", (HttpContext ctx) =>
             Results.Ok(new GetDawnExchangeResponse((int)ctx.SessionPlayer().Read(p => p.Dawnmarks), new List<DawnExchangeItemStateDto>(),
                 DefenseWeekRules.GetIsoWeekKey(DateTime.UtcNow))));
