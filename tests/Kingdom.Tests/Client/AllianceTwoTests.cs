@@ -53,10 +53,11 @@ public sealed class AllianceTwoTests
     }
 
     [Fact]
-    public void Treasury_takes_donations_and_deposits_and_an_admin_grants_funds_storehouse_xp_honor_and_charges()
+    public void Treasury_takes_donations_and_deposits_distributes_to_a_member_and_an_admin_grants_funds_storehouse_xp_honor_and_charges()
     {
         using var s = new ClientSession();
         var (ann, alliance) = KingOf(s, "ann");
+        var bob = Member(s, alliance, "bob");
         ann.Update(p => { p.State.Resources.Food = 20_000; p.State.Player.Role = "Admin"; });
         s.StartClient();
         s.LogInToGame("ann");
@@ -85,6 +86,14 @@ public sealed class AllianceTwoTests
         PressEnabled(s, "📥 Deposit to Storehouse");
         s.RunUntil(() => s.ShowsText("🌾 Food: 1,009,000") && s.ShowsText("ann: deposited 9,000 Food (1,000 upkeep)"), "the deposit and its ledger line");
         Assert.InRange(ann.Read(p => p.State.Resources.Food), 0, 500);
+
+        // Past bob's 50,000 a day the server refuses; within it the Food reaches him.
+        double bobFood = bob.Read(p => p.State.Resources.Food);
+        Distribute(s, 60_000);
+        s.RunUntil(() => s.ShowsText("Exceeds bob's daily receiving cap (50,000 left today)."), "the capped distribution refused");
+        Distribute(s, 50_000);
+        s.RunUntil(() => s.ShowsText("Sent 50,000 Food to bob.") && s.ShowsText("🌾 Food: 959,000"), "the distribution");
+        Assert.Equal(bobFood + 50_000, bob.Read(p => p.State.Resources.Food));
 
         // Nothing left to deposit: the server refuses in the client's words.
         PressEnabled(s, "📥 Deposit to Storehouse");
@@ -141,7 +150,7 @@ public sealed class AllianceTwoTests
     }
 
     [Fact]
-    public void Gifts_are_claimed_one_and_then_all_and_the_rankings_sum_the_contributions()
+    public void Gifts_are_claimed_one_and_then_all_the_King_sends_one_the_rankings_sum_the_contributions_and_a_title_is_granted()
     {
         using var s = new ClientSession();
         var (ann, alliance) = KingOf(s, "ann");
@@ -151,7 +160,9 @@ public sealed class AllianceTwoTests
             a.AddGift("Quest", ann, "Weekly Chest", 300, food: 5_000);
             a.AddGift("Bastion", ann, "Bastion Spoils", 200);
             a.Member(ann.Id)!.Contribute(120);
+            a.Funds = 500;
         });
+        var bob = Member(s, alliance, "bob");
         s.StartClient();
         s.LogInToGame("ann");
         s.PressButton("🛡️ Alliance");
@@ -170,8 +181,25 @@ public sealed class AllianceTwoTests
         // Nothing left to claim: the client offers no Claim All.
         s.RunUntil(() => s.FindButton("🎁 Claim All (0)") is { Disabled: true }, "Claim All disabled");
 
+        // The King's Gift to bob: 500 Honor paid from the Alliance Funds.
+        Current(s.All<OptionButton>().Where(o => o.IsVisibleInTree() && o.TooltipText.StartsWith("Select an alliance member"))).Selected = 1;
+        PressEnabled(s, "👑 Send Gift");
+        s.RunUntil(() => s.ShowsText("King's Gift sent to bob."), "the King's Gift");
+        Assert.Equal(0, alliance.Funds);
+        Assert.Equal(500, alliance.Gifts.Single(g => g.Source == "King").Honor);
+
         s.PressButton("🏆 Rankings & Hall");
         s.RunUntil(() => s.ShowsText("#1  ann (King)  —  Monthly Points: 120"), "the monthly ranking");
+
+        // A custom title with no name is refused; named, bob holds it.
+        s.PressButton("👑 Custom Titles");
+        PressEnabled(s, "👑 Save Title");
+        s.RunUntil(() => s.ShowsText("A title must be 1–"), "the nameless title refused");
+        PressUntil(s, "👑 Custom Titles", () => s.FindButton("👑 Save Title") is { } save && Live(save), "the titles drawn again");
+        ClientSession.Type(Current(s.All<LineEdit>().Where(f => f.MaxLength == 24 && f.IsVisibleInTree())), "Warden of the Pass");
+        Current(s.All<OptionButton>().Where(o => o.IsVisibleInTree() && o.GetItemText(0).StartsWith("ann ("))).Selected = 1;
+        PressEnabled(s, "👑 Save Title");
+        s.RunUntil(() => s.ShowsText("bob now holds the title \"Warden of the Pass\".") && s.ShowsText("Holder: bob"), "the granted title");
         s.AssertNoCallbackErrors();
     }
 
@@ -425,6 +453,25 @@ public sealed class AllianceTwoTests
 
     /// <summary>Neither the node nor a parent is queued for deletion (a rebuilt view's old copy is).</summary>
     private static bool Live(Node node) => node == null || (!node.IsQueuedForDeletion() && Live(node.GetParent()));
+
+    /// <summary>A member who joined (through the store) five days ago, old enough for gifts and the storehouse.</summary>
+    private static Player Member(ClientSession s, Alliance alliance, string user)
+    {
+        var member = s.Store.GetOrCreate(user, "pw1");
+        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = member.Id, JoinedAt = DateTime.UtcNow.AddDays(-5) }));
+        member.Update(p => p.State.Player.AllianceId = alliance.Id);
+        return member;
+    }
+
+    /// <summary>Picks the second member (bob) and <paramref name="amount"/> Food in the storehouse's Distribute row and presses it.</summary>
+    private static void Distribute(ClientSession s, long amount)
+    {
+        SpinBox? box = null;
+        s.RunUntil(() => (box = s.All<SpinBox>().FirstOrDefault(b => b.TooltipText.StartsWith("Amount to distribute") && b.IsVisibleInTree() && Live(b))) != null, "the Distribute row");
+        Current(s.All<OptionButton>().Where(o => o.IsVisibleInTree() && o.TooltipText.StartsWith("Select a member to receive"))).Selected = 1;
+        box!.Value = amount;
+        PressEnabled(s, "📤 Distribute");
+    }
 
     /// <summary>Another King's alliance, founded through the store.</summary>
     private static Alliance OtherAlliance(ClientSession s, string user, string name, string tag)
