@@ -378,6 +378,29 @@ public sealed class AllianceTwoTests
     }
 
     [Fact]
+    public void A_Marshals_heavy_fine_awaits_the_King_after_a_try_without_a_reason()
+    {
+        using var s = new ClientSession();
+        var (_, alliance) = KingOf(s, "ann");
+        var bob = Member(s, alliance, "bob");
+        var carl = Member(s, alliance, "carl");
+        alliance.Update(a => a.Member(carl.Id)!.Rank = AllianceRank.Marshal);
+        s.StartClient();
+        s.LogInToGame("carl");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("⚖️ Discipline");
+
+        IssueFine(s, 30, "");
+        s.RunUntil(() => s.ShowsText("A reason note is required."), "the fine without a reason refused");
+        IssueFine(s, 30, "Skipped the rally");
+        s.RunUntil(() => s.ShowsText("The 30% fine on bob awaits the King's confirmation."), "the fine sent up to the King");
+        var fine = alliance.Sanctions.Single();
+        Assert.True(fine.AwaitingKing);
+        Assert.Equal((bob.Id, SanctionType.ContributionPenalty, "Skipped the rally"), (fine.TargetPlayerId, fine.Type, fine.Note));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
     public void The_King_overturns_an_appealed_warning_and_confirms_a_Marshals_heavy_fine()
     {
         using var s = new ClientSession();
@@ -471,6 +494,17 @@ public sealed class AllianceTwoTests
         Current(s.All<OptionButton>().Where(o => o.IsVisibleInTree() && o.TooltipText.StartsWith("Select a member to receive"))).Selected = 1;
         box!.Value = amount;
         PressEnabled(s, "📤 Distribute");
+    }
+
+    /// <summary>Sets the discipline console to a <paramref name="percent"/>% contribution fine on its first member with this note, and presses Issue.</summary>
+    private static void IssueFine(ClientSession s, int percent, string note)
+    {
+        SpinBox? fine = null;
+        s.RunUntil(() => (fine = s.All<SpinBox>().FirstOrDefault(b => b.Prefix == "Fine " && b.IsVisibleInTree() && Live(b))) != null, "the discipline console");
+        Current(s.All<OptionButton>().Where(o => o.IsVisibleInTree() && o.ItemCount == 6 && o.GetItemText(0) == "Warning")).Selected = 3;
+        fine!.Value = percent;
+        ClientSession.Type(Current(s.All<LineEdit>().Where(f => f.PlaceholderText.StartsWith("Mandatory reason note") && f.IsVisibleInTree())), note);
+        PressEnabled(s, "⚖️ Issue");
     }
 
     /// <summary>Another King's alliance, founded through the store.</summary>
