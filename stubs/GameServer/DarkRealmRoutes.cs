@@ -22,6 +22,9 @@ public sealed partial class Alliance
     public List<DarkIncursionDto> Incursions { get; } = new();
 
     public long NextIncursionId() => ++_nextIncursionId;
+
+    /// <summary>One settlement at a time: two reads at once would each send a host at the same member or resolve the same arrival.</summary>
+    public SemaphoreSlim SettleGate { get; } = new(1, 1);
 }
 
 public sealed partial class Player
@@ -155,6 +158,13 @@ public static class DarkRealmRoutes
     /// and new ones sent at members the tier and the daily caps allow. Changed incursions are pushed.
     /// </summary>
     public static async Task SettleAsync(PlayerStore store, WsHub hub, Alliance alliance)
+    {
+        await alliance.SettleGate.WaitAsync();
+        try { await SettleGatedAsync(store, hub, alliance); }
+        finally { alliance.SettleGate.Release(); }
+    }
+
+    private static async Task SettleGatedAsync(PlayerStore store, WsHub hub, Alliance alliance)
     {
         var now = DateTime.UtcNow;
         var (raw, effective, rank, _) = Components(store, alliance);

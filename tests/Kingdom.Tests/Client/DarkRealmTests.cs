@@ -34,7 +34,7 @@ public sealed class DarkRealmTests
         s.AssertNoCallbackErrors();
     }
 
-    [Fact(Skip = "In a full run the hub's incursion list stays empty after the toast has shown (it passes alone); not yet traced.")]
+    [Fact]
     public void An_incursion_warns_with_a_toast_shows_in_the_hub_and_is_intercepted()
     {
         using var s = new ClientSession();
