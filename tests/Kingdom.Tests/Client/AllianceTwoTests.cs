@@ -182,9 +182,10 @@ public sealed class AllianceTwoTests
         s.RunUntil(() => s.FindButton("🎁 Claim All (0)") is { Disabled: true }, "Claim All disabled");
 
         // The King's Gift to bob: 500 Honor paid from the Alliance Funds.
-        Current(s.All<OptionButton>().Where(o => o.IsVisibleInTree() && o.TooltipText.StartsWith("Select an alliance member"))).Selected = 1;
+        var recipient = Current(s.All<OptionButton>().Where(o => o.IsVisibleInTree() && o.TooltipText.StartsWith("Select an alliance member")));
+        recipient.Selected = 1;
         PressEnabled(s, "👑 Send Gift");
-        s.RunUntil(() => s.ShowsText("King's Gift sent to bob."), "the King's Gift");
+        s.RunUntil(() => s.ShowsText("King's Gift sent to bob.") && Replaced(recipient), "the King's Gift and the gifts drawn again");
         Assert.Equal(0, alliance.Funds);
         Assert.Equal(500, alliance.Gifts.Single(g => g.Source == "King").Honor);
 
@@ -194,8 +195,8 @@ public sealed class AllianceTwoTests
         // A custom title with no name is refused; named, bob holds it.
         s.PressButton("👑 Custom Titles");
         PressEnabled(s, "👑 Save Title");
-        s.RunUntil(() => s.ShowsText("A title must be 1–"), "the nameless title refused");
-        PressUntil(s, "👑 Custom Titles", () => s.FindButton("👑 Save Title") is { } save && Live(save), "the titles drawn again");
+        var nameless = Current(s.All<LineEdit>().Where(f => f.MaxLength == 24 && f.IsVisibleInTree()));
+        s.RunUntil(() => s.ShowsText("A title must be 1–") && Replaced(nameless), "the nameless title refused and the titles drawn again");
         ClientSession.Type(Current(s.All<LineEdit>().Where(f => f.MaxLength == 24 && f.IsVisibleInTree())), "Warden of the Pass");
         Current(s.All<OptionButton>().Where(o => o.IsVisibleInTree() && o.GetItemText(0).StartsWith("ann ("))).Selected = 1;
         PressEnabled(s, "👑 Save Title");
@@ -473,6 +474,9 @@ public sealed class AllianceTwoTests
         s.RunUntil(() => (button = s.All<Button>().FirstOrDefault(b => b.Text == text && b.IsVisibleInTree() && Live(b))) != null, $"a button '{text}'");
         ClientSession.Press(button!);
     }
+
+    /// <summary>The view holding <paramref name="node"/> was drawn again: the node is freed, out of the tree or queued for deletion.</summary>
+    private static bool Replaced(Node node) => !GodotObject.IsInstanceValid(node) || !node.IsInsideTree() || !Live(node);
 
     /// <summary>Neither the node nor a parent is queued for deletion (a rebuilt view's old copy is).</summary>
     private static bool Live(Node node) => node == null || (!node.IsQueuedForDeletion() && Live(node.GetParent()));
