@@ -56,6 +56,8 @@ public static class AllianceCoalitionRoutes
     public static readonly CoalitionSettingsConfig Settings = new();
     /// <summary>The project names no Breach Progress target; the stand-in's own.</summary>
     public const double TargetBreachProgress = 1000;
+    /// <summary>The settings' milestone thresholds, else the 25 / 50 / 75 / 100% the client's coalition tab names.</summary>
+    public static readonly List<int> MilestoneThresholds = Settings.MilestoneThresholdsPercent ?? new List<int> { 25, 50, 75, 100 };
 
     public static WebApplication MapAllianceCoalitionRoutes(this WebApplication app)
     {
@@ -223,7 +225,7 @@ public static class AllianceCoalitionRoutes
         double percent = TotalBreach(c) / TargetBreachProgress * 100;
         var claimed = c.ClaimedByPlayer.GetValueOrDefault(playerId) ?? new HashSet<int>();
         bool contributor = c.BreachByPlayer.GetValueOrDefault(playerId) > 0;
-        return (Settings.MilestoneThresholdsPercent ?? new List<int> { 25, 50, 75, 100 }).Select(t => new DawnCoalitionMilestoneStateDto(t, percent >= t,
+        return MilestoneThresholds.Select(t => new DawnCoalitionMilestoneStateDto(t, percent >= t,
             claimed.Contains(t), c.Status == DawnCoalitionStatus.Active && percent >= t && contributor && !claimed.Contains(t),
             $"Coalition chest at {t:N0}% ({t / 100.0 * TargetBreachProgress:N0} Breach Progress)")).ToList();
     }
