@@ -213,7 +213,7 @@ public sealed class AllianceTwoTests
         var crow = OtherAlliance(s, "carl", "Crow Watch", "CROW");
         foreach (var (one, two) in new[] { (star, band), (star, crow), (band, crow) })
             s.Store.AllianceRelations.Add(new AllianceRelation { Id = s.Store.NextRelationId(), LowId = one.Id, HighId = two.Id, Status = DiplomacyStatus.Ally });
-        star.Update(a => CapitalRoutes.Establish(a, 2, 24000, 10500).Levels[CapitalBuildingId.Embassy] = 7);
+        star.Update(a => CapitalRoutes.Establish(a, 2, 24000, 10500).Levels[CapitalBuildingId.Embassy] = 1);
         var crowPact = Invitation(s, crow, "Crow Pact", star);
         var bandPact = Invitation(s, band, "Band Pact", star);
         s.StartClient();
@@ -234,6 +234,10 @@ public sealed class AllianceTwoTests
         PressEnabled(s, "🎁 Claim");
         s.RunUntil(() => s.ShowsText("Claimed the 25% Coalition Milestone Chest.") && s.FindButton("✅ Claimed") != null, "the claimed chest");
 
+        // A third alliance needs Embassy Lv.7 (CapitalRules); the King raises it and invites again.
+        PressEnabled(s, "➕ Invite Mutual Ally");
+        s.RunUntil(() => s.ShowsText("Your Embassy (Lv.1) holds a coalition of 2 alliances."), "the invitation past the Embassy's capacity refused");
+        star.Update(a => a.Capital!.Levels[CapitalBuildingId.Embassy] = 7);
         PressEnabled(s, "➕ Invite Mutual Ally");
         s.RunUntil(() => s.ShowsText("Invited [CROW] to \"Band Pact\".") && s.ShowsText("• [CROW] Crow Watch"), "the invited ally");
 
