@@ -1,6 +1,8 @@
 using Godot;
 using Kingdom.GameServer;
 using Kingdom.Shared.Alliances;
+using Kingdom.Shared.Capital;
+using Kingdom.Shared.DarkRealm;
 using Xunit;
 
 namespace Kingdom.Tests.Client;
@@ -51,10 +53,11 @@ public sealed class AllianceTwoTests
     }
 
     [Fact]
-    public void Treasury_takes_donations_and_deposits_and_an_admin_grants_funds_storehouse_xp_honor_and_charges()
+    public void Treasury_takes_donations_and_deposits_distributes_to_a_member_and_an_admin_grants_funds_storehouse_xp_honor_and_charges()
     {
         using var s = new ClientSession();
         var (ann, alliance) = KingOf(s, "ann");
+        var bob = Member(s, alliance, "bob");
         ann.Update(p => { p.State.Resources.Food = 20_000; p.State.Player.Role = "Admin"; });
         s.StartClient();
         s.LogInToGame("ann");
@@ -83,6 +86,14 @@ public sealed class AllianceTwoTests
         PressEnabled(s, "📥 Deposit to Storehouse");
         s.RunUntil(() => s.ShowsText("🌾 Food: 1,009,000") && s.ShowsText("ann: deposited 9,000 Food (1,000 upkeep)"), "the deposit and its ledger line");
         Assert.InRange(ann.Read(p => p.State.Resources.Food), 0, 500);
+
+        // Past bob's 50,000 a day the server refuses; within it the Food reaches him.
+        double bobFood = bob.Read(p => p.State.Resources.Food);
+        Distribute(s, 60_000);
+        s.RunUntil(() => s.ShowsText("Exceeds bob's daily receiving cap (50,000 left today)."), "the capped distribution refused");
+        Distribute(s, 50_000);
+        s.RunUntil(() => s.ShowsText("Sent 50,000 Food to bob.") && s.ShowsText("🌾 Food: 959,000"), "the distribution");
+        Assert.Equal(bobFood + 50_000, bob.Read(p => p.State.Resources.Food));
 
         // Nothing left to deposit: the server refuses in the client's words.
         PressEnabled(s, "📥 Deposit to Storehouse");
@@ -139,7 +150,7 @@ public sealed class AllianceTwoTests
     }
 
     [Fact]
-    public void Gifts_are_claimed_one_and_then_all_and_the_rankings_sum_the_contributions()
+    public void Gifts_are_claimed_one_and_then_all_the_King_sends_one_the_rankings_sum_the_contributions_and_a_title_is_granted()
     {
         using var s = new ClientSession();
         var (ann, alliance) = KingOf(s, "ann");
@@ -149,7 +160,9 @@ public sealed class AllianceTwoTests
             a.AddGift("Quest", ann, "Weekly Chest", 300, food: 5_000);
             a.AddGift("Bastion", ann, "Bastion Spoils", 200);
             a.Member(ann.Id)!.Contribute(120);
+            a.Funds = 500;
         });
+        var bob = Member(s, alliance, "bob");
         s.StartClient();
         s.LogInToGame("ann");
         s.PressButton("🛡️ Alliance");
@@ -168,8 +181,80 @@ public sealed class AllianceTwoTests
         // Nothing left to claim: the client offers no Claim All.
         s.RunUntil(() => s.FindButton("🎁 Claim All (0)") is { Disabled: true }, "Claim All disabled");
 
+        // The King's Gift to bob: 500 Honor paid from the Alliance Funds.
+        var recipient = Current(s.All<OptionButton>().Where(o => o.IsVisibleInTree() && o.TooltipText.StartsWith("Select an alliance member")));
+        recipient.Selected = 1;
+        PressEnabled(s, "👑 Send Gift");
+        s.RunUntil(() => s.ShowsText("King's Gift sent to bob.") && Replaced(recipient), "the King's Gift and the gifts drawn again");
+        Assert.Equal(0, alliance.Funds);
+        Assert.Equal(500, alliance.Gifts.Single(g => g.Source == "King").Honor);
+
         s.PressButton("🏆 Rankings & Hall");
         s.RunUntil(() => s.ShowsText("#1  ann (King)  —  Monthly Points: 120"), "the monthly ranking");
+
+        // A custom title with no name is refused; named, bob holds it.
+        s.PressButton("👑 Custom Titles");
+        PressEnabled(s, "👑 Save Title");
+        var nameless = Current(s.All<LineEdit>().Where(f => f.MaxLength == 24 && f.IsVisibleInTree()));
+        s.RunUntil(() => s.ShowsText("A title must be 1–") && Replaced(nameless), "the nameless title refused and the titles drawn again");
+        ClientSession.Type(Current(s.All<LineEdit>().Where(f => f.MaxLength == 24 && f.IsVisibleInTree())), "Warden of the Pass");
+        Current(s.All<OptionButton>().Where(o => o.IsVisibleInTree() && o.GetItemText(0).StartsWith("ann ("))).Selected = 1;
+        PressEnabled(s, "👑 Save Title");
+        s.RunUntil(() => s.ShowsText("bob now holds the title \"Warden of the Pass\".") && s.ShowsText("Holder: bob"), "the granted title");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_King_declines_and_accepts_coalition_invites_claims_a_chest_invites_an_ally_leaves_and_founds_another()
+    {
+        using var s = new ClientSession();
+        var (ann, star) = KingOf(s, "ann");
+        var band = OtherAlliance(s, "bob", "Band of the Vale", "BAND");
+        var crow = OtherAlliance(s, "carl", "Crow Watch", "CROW");
+        foreach (var (one, two) in new[] { (star, band), (star, crow), (band, crow) })
+            s.Store.AllianceRelations.Add(new AllianceRelation { Id = s.Store.NextRelationId(), LowId = one.Id, HighId = two.Id, Status = DiplomacyStatus.Ally });
+        star.Update(a => CapitalRoutes.Establish(a, 2, 24000, 10500).Levels[CapitalBuildingId.Embassy] = 1);
+        var crowPact = Invitation(s, crow, "Crow Pact", star);
+        var bandPact = Invitation(s, band, "Band Pact", star);
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("🌅 Coalition (2)");
+        s.RunUntil(() => s.ShowsText("🌅 Crow Pact (#1)") && s.ShowsText("🌅 Band Pact (#2)"), "the two invitations");
+
+        PressEnabled(s, "✖ Decline");
+        s.RunUntil(() => s.ShowsText("The coalition dissolved. Declined the invitation to \"Crow Pact\".") && !s.ShowsText("🌅 Crow Pact (#1)"), "the declined invitation");
+        PressEnabled(s, "✅ Accept");
+        s.RunUntil(() => s.ShowsText("🌅 Band Pact  [🟢 ACTIVE]"), "the joined coalition");
+        Assert.Equal(DawnCoalitionStatus.Dissolved, crowPact.Status);
+
+        // ann's Bastion clears (set through the store) bring the shared progress to 30%.
+        lock (s.Store.DawnCoalitions) bandPact.BreachByPlayer[ann.Id] = 300;
+        PressUntil(s, "🌅 Coalition", () => s.ShowsText("⚡ Shared Breach Progress: 300 / 1000 (30%)"), "the shared progress");
+        PressEnabled(s, "🎁 Claim");
+        s.RunUntil(() => s.ShowsText("Claimed the 25% Coalition Milestone Chest.") && s.FindButton("✅ Claimed") != null, "the claimed chest");
+
+        // A third alliance needs Embassy Lv.7 (CapitalRules); the King raises it and invites again.
+        PressEnabled(s, "➕ Invite Mutual Ally");
+        s.RunUntil(() => s.ShowsText("Your Embassy (Lv.1) holds a coalition of 2 alliances."), "the invitation past the Embassy's capacity refused");
+        star.Update(a => a.Capital!.Levels[CapitalBuildingId.Embassy] = 7);
+        PressEnabled(s, "➕ Invite Mutual Ally");
+        s.RunUntil(() => s.ShowsText("Invited [CROW] to \"Band Pact\".") && s.ShowsText("• [CROW] Crow Watch"), "the invited ally");
+
+        PressEnabled(s, "🚪 Leave Coalition");
+        s.RunUntil(() => s.ShowsText("Your alliance left \"Band Pact\".") && s.ShowsText("👑 Found a New Dawn Coalition"), "the founding form again");
+        Assert.Equal(DawnCoalitionStatus.Active, bandPact.Status);
+
+        // Too short a name: the client asks again and sends nothing.
+        var name = Current(s.All<LineEdit>().Where(f => f.MaxLength == 60 && f.IsVisibleInTree()));
+        ClientSession.Type(name, "Da");
+        Current(s.All<CheckBox>().Where(c => c.Text.StartsWith("[CROW]") && c.IsVisibleInTree())).ButtonPressed = true;
+        PressEnabled(s, "🌅 Found Dawn Coalition");
+        s.RunUntil(() => s.ShowsText("Coalition name must be at least 3 characters."), "the name refused");
+        ClientSession.Type(name, "Dawn Pact");
+        PressEnabled(s, "🌅 Found Dawn Coalition");
+        s.RunUntil(() => s.ShowsText("🌅 Dawn Pact  [⏳ PENDING KING CONFIRMATIONS]"), "the founded coalition");
+        Assert.Equal(new[] { star.Id, crow.Id }, s.Store.DawnCoalitions.Last().SeatedIds);
         s.AssertNoCallbackErrors();
     }
 
@@ -298,6 +383,29 @@ public sealed class AllianceTwoTests
     }
 
     [Fact]
+    public void A_Marshals_heavy_fine_awaits_the_King_after_a_try_without_a_reason()
+    {
+        using var s = new ClientSession();
+        var (_, alliance) = KingOf(s, "ann");
+        var bob = Member(s, alliance, "bob");
+        var carl = Member(s, alliance, "carl");
+        alliance.Update(a => a.Member(carl.Id)!.Rank = AllianceRank.Marshal);
+        s.StartClient();
+        s.LogInToGame("carl");
+        s.PressButton("🛡️ Alliance");
+        s.PressButton("⚖️ Discipline");
+
+        IssueFine(s, 30, "");
+        s.RunUntil(() => s.ShowsText("A reason note is required."), "the fine without a reason refused");
+        IssueFine(s, 30, "Skipped the rally");
+        s.RunUntil(() => s.ShowsText("The 30% fine on bob awaits the King's confirmation."), "the fine sent up to the King");
+        var fine = alliance.Sanctions.Single();
+        Assert.True(fine.AwaitingKing);
+        Assert.Equal((bob.Id, SanctionType.ContributionPenalty, "Skipped the rally"), (fine.TargetPlayerId, fine.Type, fine.Note));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
     public void The_King_overturns_an_appealed_warning_and_confirms_a_Marshals_heavy_fine()
     {
         using var s = new ClientSession();
@@ -371,8 +479,60 @@ public sealed class AllianceTwoTests
         ClientSession.Press(button!);
     }
 
+    /// <summary>The view holding <paramref name="node"/> was drawn again: the node is freed, out of the tree or queued for deletion.</summary>
+    private static bool Replaced(Node node) => !GodotObject.IsInstanceValid(node) || !node.IsInsideTree() || !Live(node);
+
     /// <summary>Neither the node nor a parent is queued for deletion (a rebuilt view's old copy is).</summary>
     private static bool Live(Node node) => node == null || (!node.IsQueuedForDeletion() && Live(node.GetParent()));
+
+    /// <summary>A member who joined (through the store) five days ago, old enough for gifts and the storehouse.</summary>
+    private static Player Member(ClientSession s, Alliance alliance, string user)
+    {
+        var member = s.Store.GetOrCreate(user, "pw1");
+        alliance.Update(a => a.Members.Add(new AllianceMembership { PlayerId = member.Id, JoinedAt = DateTime.UtcNow.AddDays(-5) }));
+        member.Update(p => p.State.Player.AllianceId = alliance.Id);
+        return member;
+    }
+
+    /// <summary>Picks the second member (bob) and <paramref name="amount"/> Food in the storehouse's Distribute row and presses it.</summary>
+    private static void Distribute(ClientSession s, long amount)
+    {
+        SpinBox? box = null;
+        s.RunUntil(() => (box = s.All<SpinBox>().FirstOrDefault(b => b.TooltipText.StartsWith("Amount to distribute") && b.IsVisibleInTree() && Live(b))) != null, "the Distribute row");
+        Current(s.All<OptionButton>().Where(o => o.IsVisibleInTree() && o.TooltipText.StartsWith("Select a member to receive"))).Selected = 1;
+        box!.Value = amount;
+        PressEnabled(s, "📤 Distribute");
+    }
+
+    /// <summary>Sets the discipline console to a <paramref name="percent"/>% contribution fine on its first member with this note, and presses Issue.</summary>
+    private static void IssueFine(ClientSession s, int percent, string note)
+    {
+        SpinBox? fine = null;
+        s.RunUntil(() => (fine = s.All<SpinBox>().FirstOrDefault(b => b.Prefix == "Fine " && b.IsVisibleInTree() && Live(b))) != null, "the discipline console");
+        Current(s.All<OptionButton>().Where(o => o.IsVisibleInTree() && o.ItemCount == 6 && o.GetItemText(0) == "Warning")).Selected = 3;
+        fine!.Value = percent;
+        ClientSession.Type(Current(s.All<LineEdit>().Where(f => f.PlaceholderText.StartsWith("Mandatory reason note") && f.IsVisibleInTree())), note);
+        PressEnabled(s, "⚖️ Issue");
+    }
+
+    /// <summary>Another King's alliance, founded through the store.</summary>
+    private static Alliance OtherAlliance(ClientSession s, string user, string name, string tag)
+    {
+        var king = s.Store.GetOrCreate(user, "pw1");
+        var alliance = s.Store.CreateAlliance(king, name, tag);
+        king.Update(p => p.State.Player.AllianceId = alliance.Id);
+        return alliance;
+    }
+
+    /// <summary>A Dawn Coalition <paramref name="founder"/> founded (through the store) with <paramref name="invited"/> invited.</summary>
+    private static DawnCoalition Invitation(ClientSession s, Alliance founder, string name, Alliance invited)
+    {
+        var coalition = new DawnCoalition { Id = s.Store.NextDawnCoalitionId(), Name = name, FounderAllianceId = founder.Id };
+        coalition.Seats.Add(new DawnCoalitionSeat { AllianceId = founder.Id, Status = DawnCoalitionMemberStatus.Active });
+        coalition.Seats.Add(new DawnCoalitionSeat { AllianceId = invited.Id, Status = DawnCoalitionMemberStatus.Invited });
+        lock (s.Store.DawnCoalitions) s.Store.DawnCoalitions.Add(coalition);
+        return coalition;
+    }
 
     /// <summary>The player founds (through the store) an alliance and is its King.</summary>
     internal static (Player Player, Alliance Alliance) KingOf(ClientSession s, string user)
