@@ -326,12 +326,7 @@ public static partial class CapitalRoutes
                     r.BaseIronPerCastleLevel * level, r.BaseGoldPerCastleLevel * level, r.AetherPerCastleLevel * level, r.SpeedupItemId, r.SpeedupQuantity, false);
             });
             if (!claim.Success) return Results.Json(claim, statusCode: 400);
-            player.Update(p =>
-            {
-                p.Settle();
-                var r = p.State.Resources;
-                r.Food += claim.GrantedFood; r.Wood += claim.GrantedWood; r.Stone += claim.GrantedStone; r.Iron += claim.GrantedIron; r.Gold += claim.GrantedGold;
-            });
+            Grant(player, claim.GrantedFood, claim.GrantedWood, claim.GrantedStone, claim.GrantedIron, claim.GrantedGold);
             await hub.PushStateAsync(player);
             return Results.Ok(claim);
         });
@@ -543,6 +538,14 @@ public static partial class CapitalRoutes
             ActiveQueues(c), CapitalRules.GetMaxBuildQueues(c.CastleLevel), Stores(c), buildings, walls, TerrainSeed: c.TerrainSeed);
     }
 
+    /// <summary>Adds a claim's resources to the player's settled balances.</summary>
+    private static void Grant(Player player, long food, long wood, long stone, long iron, long gold) => player.Update(p =>
+    {
+        p.Settle();
+        var r = p.State.Resources;
+        r.Food += food; r.Wood += wood; r.Stone += stone; r.Iron += iron; r.Gold += gold;
+    });
+
     private static async Task PushCapitalAsync(WsHub hub, Alliance alliance, CapitalDto capital) =>
         await AllianceRoutes.PushMembersAsync(hub, alliance, "alliance.capital.updated", capital);
 
@@ -603,12 +606,7 @@ public static partial class CapitalRoutes
                     paid[0].PayoutAmount, paid[1].PayoutAmount, paid[2].PayoutAmount, paid[3].PayoutAmount, paid[4].PayoutAmount);
             });
             if (!claim.Success) return Results.Json(claim, statusCode: 400);
-            player.Update(p =>
-            {
-                p.Settle();
-                var r = p.State.Resources;
-                r.Food += claim.GrantedFood; r.Wood += claim.GrantedWood; r.Stone += claim.GrantedStone; r.Iron += claim.GrantedIron; r.Gold += claim.GrantedGold;
-            });
+            Grant(player, claim.GrantedFood, claim.GrantedWood, claim.GrantedStone, claim.GrantedIron, claim.GrantedGold);
             await hub.PushStateAsync(player);
             await PushCapitalAsync(hub, alliance, capital!);
             return Results.Ok(claim);

@@ -36,6 +36,8 @@ public sealed partial class Player
     public DateTime IncursionDay { get; set; }
     public int IncursionsToday { get; set; }
     public int RewardWinsToday { get; set; }
+    /// <summary>Dawn Exchange purchases by ISO week and exchange entry.</summary>
+    public Dictionary<(string WeekKey, string EntryId), int> DawnExchangePurchases { get; } = new();
 }
 
 /// <summary>
@@ -102,18 +104,58 @@ public static class DarkRealmRoutes
                 0, done, ProtectionFloorRules.InterceptionBonusDawnmarks));
         });
 
-        // The project defines the exchange's entry shape (DawnExchangeItemDefinition) but no entry:
-        // no data file, loader, constant or client list names an item or a Dawnmark price, so the
-        // exchange shows the player's Dawnmarks and offers nothing to buy.
-        routes.MapGet("/api/darkrealm/exchange", (HttpContext ctx) =>
-            Results.Ok(new GetDawnExchangeResponse((int)ctx.SessionPlayer().Read(p => p.Dawnmarks), new List<DawnExchangeItemStateDto>(),
-                DefenseWeekRules.GetIsoWeekKey(DateTime.UtcNow))));
+        routes.MapGet("/api/darkrealm/exchange", (HttpContext ctx) => Results.Ok(ctx.SessionPlayer().Read(DawnExchange)));
 
         routes.MapPost("/api/darkrealm/exchange/buy", (BuyDawnExchangeItemRequest req, HttpContext ctx) =>
-            Results.Json(new BuyDawnExchangeItemResponse(false, "NOT_FOUND", $"'{req.ExchangeItemId}' is not offered in the Dawn Exchange.",
-                (int)ctx.SessionPlayer().Read(p => p.Dawnmarks), "", 0), statusCode: StatusCodes.Status400BadRequest));
+        {
+            var player = ctx.SessionPlayer();
+            var entry = DawnExchangeOffer.FirstOrDefault(d => d.Id == req.ExchangeItemId);
+            int quantity = Math.Max(1, req.Quantity);
+            string refusal = "", code = "";
+            player.Update(p =>
+            {
+                var key = (DefenseWeekRules.GetIsoWeekKey(DateTime.UtcNow), req.ExchangeItemId);
+                int bought = p.DawnExchangePurchases.GetValueOrDefault(key);
+                if (entry == null) (code, refusal) = ("NOT_FOUND", $"'{req.ExchangeItemId}' is not offered in the Dawn Exchange.");
+                else if (bought + quantity > entry.WeeklyLimit) (code, refusal) = ("WEEKLY_LIMIT", $"Weekly personal limit reached ({bought}/{entry.WeeklyLimit}).");
+                else if (p.Dawnmarks < (long)entry.DawnmarkCost * quantity) (code, refusal) = ("INSUFFICIENT_DAWNMARKS", $"Insufficient Dawnmarks (need {entry.DawnmarkCost * quantity:N0}, have {p.Dawnmarks:N0}).");
+                else
+                {
+                    p.Dawnmarks -= (long)entry.DawnmarkCost * quantity;
+                    p.DawnExchangePurchases[key] = bought + quantity;
+                    p.Heroes.ItemCounts[entry.ItemId] = p.Heroes.ItemCounts.GetValueOrDefault(entry.ItemId) + entry.Quantity * quantity;
+                }
+            });
+            var exchange = player.Read(DawnExchange);
+            return refusal.Length > 0
+                ? Results.Json(new BuyDawnExchangeItemResponse(false, code, refusal, exchange.PlayerDawnmarks, "", 0, exchange), statusCode: StatusCodes.Status400BadRequest)
+                : Results.Ok(new BuyDawnExchangeItemResponse(true, "", $"Exchanged {entry!.DawnmarkCost * quantity:N0} Dawnmarks for {quantity}x {entry.DisplayName}.",
+                    exchange.PlayerDawnmarks, entry.ItemId, entry.Quantity * quantity, exchange));
+        });
 
         return app;
+    }
+
+    /// <summary>
+    /// The Dawn Exchange's offer. The project defines an entry's shape (DawnExchangeItemDefinition)
+    /// but names no entry, so the stand-in offers these, each granting an item the roster counts.
+    /// </summary>
+    private static readonly DawnExchangeItemDefinition[] DawnExchangeOffer =
+    {
+        new("dawn_muster_writ", "Muster Writ", "Recruit a Starwarden from the Muster Banner.", 100, 3, "muster_writ", 1),
+        new("dawn_ration_pack", "Ration Pack", "Restores +30 Stamina when used.", 50, 5, "ration_pack", 1),
+    };
+
+    /// <summary>The exchange as the player sees it this ISO week: each entry with the week's purchases and what still allows a buy.</summary>
+    private static GetDawnExchangeResponse DawnExchange(Player p)
+    {
+        string week = DefenseWeekRules.GetIsoWeekKey(DateTime.UtcNow);
+        return new GetDawnExchangeResponse((int)p.Dawnmarks, DawnExchangeOffer.Select(d =>
+        {
+            int bought = p.DawnExchangePurchases.GetValueOrDefault((week, d.Id)), remaining = Math.Max(0, d.WeeklyLimit - bought);
+            string deny = remaining == 0 ? "Weekly personal limit reached." : p.Dawnmarks < d.DawnmarkCost ? "Insufficient Dawnmarks." : "";
+            return new DawnExchangeItemStateDto(d, bought, remaining, deny.Length == 0, deny);
+        }).ToList(), week);
     }
 
     private static IResult Intercept(bool success, string code, string message) =>

@@ -325,7 +325,7 @@ public sealed class AllianceTwoTests
     }
 
     [Fact]
-    public void The_Dawn_Exchange_button_leads_to_the_shop_where_Honor_buys_and_Funds_restock()
+    public void The_Dawn_Exchange_button_leads_to_the_shop_where_Honor_buys_Funds_restock_and_Dawnmarks_exchange()
     {
         using var s = new ClientSession();
         var (ann, alliance) = KingOf(s, "ann");
@@ -347,6 +347,12 @@ public sealed class AllianceTwoTests
         PressEnabled(s, "📥 +1 Stock (250💰)");
         s.RunUntil(() => s.ShowsText("Restocked 1x Muster Writ.") && s.ShowsText("Stock: 20/20"), "the restock");
         Assert.Equal(0, alliance.Funds);
+
+        PressEnabled(s, "🌅 Exchange (100)");
+        s.RunUntil(() => s.ShowsText("Exchanged 100 Dawnmarks for 1x Muster Writ.") && s.ShowsText("🌅 My Dawnmarks: 50"), "the exchange");
+        Assert.Equal(2, ann.Heroes.ItemCounts["muster_writ"]);
+        // 50 Dawnmarks left: the client offers no second writ.
+        s.RunUntil(() => s.FindButton("🌅 Exchange (100)") is { Disabled: true }, "Exchange disabled for too few Dawnmarks");
         s.AssertNoCallbackErrors();
     }
 
