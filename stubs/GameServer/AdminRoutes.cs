@@ -147,7 +147,7 @@ public static class AdminRoutes
     }
 
     /// <summary>The console's rule: the Admin role, or an "Admin" or "*" permission.</summary>
-    private static bool IsAdmin(PlayerDto profile) =>
+    internal static bool IsAdmin(PlayerDto profile) =>
         string.Equals(profile.Role, "Admin", StringComparison.OrdinalIgnoreCase)
         || profile.Permissions.Any(p => p == "*" || string.Equals(p, "Admin", StringComparison.OrdinalIgnoreCase));
 

@@ -180,6 +180,7 @@ public static class WorldRoutes
         routes.MapPost("/api/game/admin/complete-marches", async (HttpContext ctx) =>
         {
             var player = ctx.SessionPlayer();
+            if (!player.Read(p => AdminRoutes.IsAdmin(p.State.Player))) return Results.StatusCode(StatusCodes.Status403Forbidden);
             int ended = player.Read(p => p.State.ActiveMarches.Count);
             player.Update(p =>
             {

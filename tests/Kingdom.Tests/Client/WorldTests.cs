@@ -184,7 +184,8 @@ public sealed class WorldTests
         var field = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.ResourceNode);
         field.CurrentResources = 1000;
         var player = s.Store.GetOrCreate("ned", "pw1");
-        player.Update(p => WorldRoutes.AddTroops(p.State, TroopType.Knights, 40));
+        // The admin console's "complete marches" ends the march at once.
+        player.Update(p => { WorldRoutes.AddTroops(p.State, TroopType.Knights, 40); p.State.Player.Role = "Admin"; });
         using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri(s.ServerUrl) };
         http.DefaultRequestHeaders.Authorization = new("Bearer", s.Store.IssueToken(player));
         System.Net.Http.HttpResponseMessage Post(string path, object body) =>
@@ -214,7 +215,7 @@ public sealed class WorldTests
             using var s = new ClientSession();
             var camp = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.MonsterCamp && n.Level == 3);
             var player = s.Store.GetOrCreate("oz", "pw1");
-            player.Update(p => WorldRoutes.AddTroops(p.State, TroopType.Spearmen, 60));
+            player.Update(p => { WorldRoutes.AddTroops(p.State, TroopType.Spearmen, 60); p.State.Player.Role = "Admin"; });
             using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri(s.ServerUrl) };
             http.DefaultRequestHeaders.Authorization = new("Bearer", s.Store.IssueToken(player));
             var attack = new Kingdom.Shared.Camps.AttackCampRequest(requestId, camp.Id, new() { [TroopType.Spearmen] = 60 }, new());
