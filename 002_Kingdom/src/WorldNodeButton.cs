@@ -558,11 +558,6 @@ public partial class WorldNodeButton : Control
             if (_hitArea != null) MoveChild(_hitArea, GetChildCount() - 1);
         }
 
-        // An emblem fetched for its hash after Setup reaches the banner's sprite here.
-        if (data.NodeType == WorldNodeType.AllianceBanner && _sprite != null
-            && EmblemTextureCache.GetOrRender(data.EmblemHash, data.OccupyingAllianceEmblemJson, 128) is { } emblem)
-            _sprite.Texture = emblem;
-
         if (_plateStyle != null && isAllianceTerritory && hasAllianceIdentity)
         {
             // The border is only changed for relation-coloured plates. For own nodes, _Process
