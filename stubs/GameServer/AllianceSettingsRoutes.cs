@@ -59,6 +59,7 @@ public static class AllianceSettingsRoutes
             var (alliance, _, refusal) = AllianceRoutes.Member(store, player, AllianceAction.DisbandAlliance);
             if (refusal != null) return refusal;
             store.Alliances.TryRemove(alliance!.Id, out _);
+            lock (store.Banners) store.Banners.RemoveAll(b => b.AllianceId == alliance.Id);
             var members = alliance.Read(a => a.Members.Select(m => store.FindPlayer(m.PlayerId)).OfType<Player>().ToList());
             foreach (var member in members) member.Update(p => p.State.Player.AllianceId = null);
             await AllianceRoutes.PushMembersAsync(hub, alliance, "alliance.member");

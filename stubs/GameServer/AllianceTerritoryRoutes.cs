@@ -20,35 +20,12 @@ public sealed class AllianceBanner
     public int NodeId => AllianceTerritoryRoutes.BannerNodeIdBase + Id;
 }
 
-public sealed partial class Alliance
-{
-    /// <summary>The alliance's territory banners: each holds one zone for it.</summary>
-    public List<AllianceBanner> Banners { get; } = new();
-}
-
-/// <summary>Every alliance's banners, each kept by its alliance (<see cref="Alliance.Banners"/>).</summary>
-public sealed class AllianceBannerBook(PlayerStore store) : IEnumerable<AllianceBanner>
-{
-    public void Add(AllianceBanner banner) => store.Alliances[banner.AllianceId].Update(a => a.Banners.Add(banner));
-
-    public void Remove(AllianceBanner banner)
-    {
-        if (store.Alliances.TryGetValue(banner.AllianceId, out var alliance)) alliance.Update(a => a.Banners.Remove(banner));
-    }
-
-    public IEnumerator<AllianceBanner> GetEnumerator() =>
-        store.Alliances.Values.SelectMany(a => a.Read(x => x.Banners.ToList())).GetEnumerator();
-
-    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-}
-
 public sealed partial class PlayerStore
 {
     private int _nextBannerId;
-    private AllianceBannerBook? _banners;
 
-    /// <summary>Every alliance's territory banners.</summary>
-    public AllianceBannerBook Banners => LazyInitializer.EnsureInitialized(ref _banners, () => new AllianceBannerBook(this));
+    /// <summary>Every alliance's territory banners; their lock is taken last, with no other lock inside it.</summary>
+    public List<AllianceBanner> Banners { get; } = new();
 
     public int NextBannerId() => Interlocked.Increment(ref _nextBannerId);
 }
@@ -88,19 +65,21 @@ public static class AllianceTerritoryRoutes
             var player = ctx.SessionPlayer();
             var (alliance, _, refusal) = AllianceRoutes.Member(store, player, AllianceAction.PlaceBanner);
             if (refusal != null) return Refuse(refusal);
-            AllianceBanner banner;
-            lock (store.Banners)
+            AllianceBanner? banner = null;
+            BannerPlacementPreviewDto preview = null!;
+            alliance!.Update(a =>
             {
-                var preview = Preview(store, alliance!, req.WorldX, req.WorldY, req.ZoneId);
-                if (!preview.CanPlace) return Refuse(preview.DenyReason, preview.DenyCode);
-                banner = new AllianceBanner { Id = store.NextBannerId(), AllianceId = alliance!.Id, ZoneId = preview.ZoneId, WorldX = req.WorldX, WorldY = req.WorldY, PlacedByPlayerId = player.Id };
-                store.Banners.Add(banner);
-                alliance.Update(a =>
+                lock (store.Banners)
                 {
-                    a.Funds -= preview.BuildCostFunds;
-                    a.Log("Territory", "banner.placed", player, null, $"{player.Username} claimed zone {preview.ZoneName} for {preview.BuildCostFunds:N0} Funds.");
-                });
-            }
+                    preview = Preview(store, a, req.WorldX, req.WorldY, req.ZoneId);
+                    if (!preview.CanPlace) return;
+                    banner = new AllianceBanner { Id = store.NextBannerId(), AllianceId = a.Id, ZoneId = preview.ZoneId, WorldX = req.WorldX, WorldY = req.WorldY, PlacedByPlayerId = player.Id };
+                    store.Banners.Add(banner);
+                }
+                a.Funds -= preview.BuildCostFunds;
+                a.Log("Territory", "banner.placed", player, null, $"{player.Username} claimed zone {preview.ZoneName} for {preview.BuildCostFunds:N0} Funds.");
+            });
+            if (banner == null) return Refuse(preview.DenyReason, preview.DenyCode);
             await ZoneChangedAsync(hub, alliance);
             return Results.Ok(new AllianceTerritoryOpResponse(true, "", $"Banner raised in {Zone(banner.ZoneId)?.Name}; it is established in {EstablishMinutes}m.",
                 Overview(store, alliance, player), Dto(store, banner)));

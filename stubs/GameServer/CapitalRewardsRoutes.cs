@@ -291,15 +291,12 @@ public static partial class CapitalRoutes
                 int level = tower?.Level ?? 0;
                 if (level >= WatchTowerConfig.MaxTowerLevel) { message = $"This tower is already at maximum level ({WatchTowerConfig.MaxTowerLevel})."; return null; }
                 var cost = WatchTowerConfig.GetUpgradeCost(level);
-                bool paid = player.Read(p =>
+                var (paid, refusal) = player.Read(p =>
                 {
                     p.Settle();
-                    var r = p.State.Resources;
-                    if (r.Stone < cost.Stone || r.Wood < cost.Wood) return false;
-                    r.Stone -= cost.Stone; r.Wood -= cost.Wood;
-                    return true;
+                    return CityRoutes.PayWalls(p.State, cost.Wood, cost.Stone, cost.Iron, cost.Diamonds, $"tower Lv. {level + 1}");
                 });
-                if (!paid) { message = $"Tower Lv.{level + 1} costs {cost.Stone:N0} Stone and {cost.Wood:N0} Wood."; return null; }
+                if (!paid) { message = refusal; return null; }
                 if (tower == null) c.Towers.Add(tower = new CityWallTowerDto { CityId = c.Id, WallLayer = req.Layer, Slot = req.Slot });
                 tower.UpgradeEndUtc = DateTime.UtcNow.AddSeconds(cost.DurationSeconds);
                 message = $"🗼 Capital watch tower Lv.{level + 1} under construction ({cost.DurationSeconds}s).";
@@ -356,7 +353,7 @@ public static partial class CapitalRoutes
             .Concat(store.Alliances.Values.Where(a => a.Id != alliance.Id).Select(a => a.Read(x => x.Capital)).OfType<AllianceCapital>()
                 .Select(c => new PlacementObstacle(c.NodeId, 0, c.WorldX, c.WorldY, IsCapital: true)))
             .ToList();
-        var (level, funds, zones, capital) = alliance.Read(a => (a.Level, a.Funds, HeldZones(a), a.Capital));
+        var (level, funds, zones, capital) = alliance.Read(a => (a.Level, a.Funds, HeldZones(store, a), a.Capital));
         var rank = me.Rank;
         if (siteOnly)
         {

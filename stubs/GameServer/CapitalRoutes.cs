@@ -129,7 +129,7 @@ public static partial class CapitalRoutes
                 return Results.Json(new EnterCapitalResponse(false, "NO_CAPITAL", "Your alliance has no capital."), statusCode: 400);
             return Results.Ok(new EnterCapitalResponse(true, "", $"Entered the [{capital.AllianceTag}] Capital.", capital,
                 player.Read(p => WorldMapGenerator.GetTerritoryAt(p.CityNode.WorldX, p.CityNode.WorldY)?.Id ?? 0),
-                alliance!.Read(HeldZones).Contains(capital.ZoneId)));
+                HeldZones(store, alliance!).Contains(capital.ZoneId)));
         });
 
         routes.MapGet("/api/capital/build-menu", (HttpContext ctx, PlayerStore store) =>
@@ -469,7 +469,7 @@ public static partial class CapitalRoutes
         bool free = x > 0 && y > 0 && !store.WildNodes.Any(n => Math.Abs(n.WorldX - x) <= halfFootprint && Math.Abs(n.WorldY - y) <= halfFootprint);
         double nearest = NearestCityTiles(store, alliance.Id, x, y);
         bool kingOrMarshal = AlliancePermissions.Can(me.Rank, me.Roles, AllianceAction.FoundCapital, null, me.PermissionFlags);
-        var heldZones = alliance.Read(HeldZones);
+        var heldZones = HeldZones(store, alliance);
         var (level, funds) = alliance.Read(a => (a.Level, a.Funds));
         int held = heldZones.Count;
         bool inHeldZone = heldZones.Contains(siteZoneId);
@@ -533,7 +533,7 @@ public static partial class CapitalRoutes
         int otherLevels = c.Levels.Where(l => l.Key != CapitalBuildingId.CapitalCastle).Sum(l => l.Value);
         return new CapitalDto(c.Id, a.Id, a.Tag, a.Name, a.EmblemJson, c.NodeId, c.ZoneId, c.ZoneName, c.WorldX, c.WorldY,
             c.CastleLevel, tier, CapitalRules.GetVisualTierDisplayName(tier),
-            CapitalRules.CalculateCapitalPrestige(c.CastleLevel, otherLevels, HeldZones(a).Count, 0, 0, c.LevelOf(CapitalBuildingId.HallOfLegends)),
+            CapitalRules.CalculateCapitalPrestige(c.CastleLevel, otherLevels, HeldZones(store, a).Count, 0, 0, c.LevelOf(CapitalBuildingId.HallOfLegends)),
             SeasonCrownType.None, a.CapitalSkinId, false, null, false, null, 0, c.NextMoveUtc,
             ActiveQueues(c), CapitalRules.GetMaxBuildQueues(c.CastleLevel), Stores(c), buildings, walls, TerrainSeed: c.TerrainSeed);
     }
@@ -882,5 +882,8 @@ public static partial class CapitalRoutes
     }
 
     /// <summary>The zones the alliance holds: those its territory banners claim.</summary>
-    private static HashSet<int> HeldZones(Alliance a) => a.Banners.Select(b => b.ZoneId).ToHashSet();
+    private static HashSet<int> HeldZones(PlayerStore store, Alliance a)
+    {
+        lock (store.Banners) return store.Banners.Where(b => b.AllianceId == a.Id).Select(b => b.ZoneId).ToHashSet();
+    }
 }

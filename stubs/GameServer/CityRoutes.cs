@@ -378,7 +378,7 @@ public static class CityRoutes
         defenses.TotalTowerCapacity = defenses.WallTowers.Sum(t => t.Capacity);
     }
 
-    private static (bool, string) PayWalls(GameStateDto state, int wood, int stone, int iron, int diamonds, string what)
+    internal static (bool, string) PayWalls(GameStateDto state, int wood, int stone, int iron, int diamonds, string what)
     {
         var r = state.Resources;
         if (!CanPay(r, 0, wood, stone, iron, 0) || r.Diamonds < diamonds)

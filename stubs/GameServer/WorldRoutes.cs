@@ -363,8 +363,8 @@ public static class WorldRoutes
     private static void Arrive(Player player, MarchDto march, DateTime at)
     {
         var store = PlayerStore.Of(player);
-        var node = store == null ? null : FindNode(store, march.TargetId);
-        if (node != null && march.MarchType == MarchType.Reinforce && node.NodeType == WorldNodeType.AllianceBanner && ReinforceRefusal(store!, player, node) == null)
+        var node = store?.FindNode(march.TargetId);
+        if (store != null && march.MarchType == MarchType.Reinforce && AllianceTerritoryRoutes.BannerAtNode(store, march.TargetId) != null)
         {
             march.State = MarchState.Completed;
             march.ArrivesUtc = null;

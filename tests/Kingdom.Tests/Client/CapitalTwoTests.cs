@@ -177,7 +177,7 @@ public sealed class CapitalTwoTests
         var cost = WatchTowerConfig.GetUpgradeCost(0);
         string build = $"Build ({cost.Stone}S, {cost.Wood}W)";
         s.PressButton(build);
-        s.RunUntil(() => s.ShowsText($"Tower Lv.1 costs {cost.Stone:N0} Stone and {cost.Wood:N0} Wood."), "the refusal");
+        s.RunUntil(() => s.ShowsText($"Insufficient resources! Need {cost.Wood} Wood, {cost.Stone} Stone, {cost.Iron} Iron for tower Lv. 1."), "the refusal");
         ann.Update(p => p.State.Resources.Stone = cost.Stone);
         AllianceTwoTests.PressUntil(s, build, () => s.ShowsText("🗼 Capital watch tower Lv.1 under construction"), "the tower's build");
         Assert.Equal(0, ann.Read(p => p.State.Resources.Stone));

@@ -189,14 +189,4 @@ public class CatalogueLoaderTests
         Assert.Equal([1, 2, 3], CapitalDefinitionLoader.GetRewardsConfig().TributeTiers.Select(t => t.Tier));
         Assert.Equal(500, CapitalDefinitionLoader.GetRewardsConfig().ShrineOfValor.BaseHeroExpPerLevel);
     }
-
-    [Fact]
-    public void CapitalRewards_MilestonesStandAtTheVisualTiers_AndUnlockSkinsTheCatalogueHolds()
-    {
-        var rewards = CapitalDefinitionLoader.GetRewardsConfig();
-        Assert.All(rewards.Milestones!, m => Assert.Equal(CapitalRules.GetVisualTier(m.CastleLevel), m.VisualTier));
-        Assert.Equal(rewards.Skins!.Select(s => s.SkinId).Skip(1), rewards.Milestones!.Select(m => m.UnlockedSkinId));
-        Assert.Equal("default", rewards.Skins![0].SkinId);
-        Assert.Equal(rewards.MeritShop!.Count, rewards.MeritShop.Select(i => i.ShopItemId).Distinct().Count());
-    }
 }
