@@ -16,7 +16,7 @@ public static class AdminRoutes
         var routes = app.MapAuthorized();
 
         routes.MapPost("/api/game/admin/instant-upgrade", (UpgradeBuildingRequest req, HttpContext ctx, WsHub hub) =>
-            Act(ctx, hub, requireAdmin: true, state =>
+            Act(ctx, hub, state =>
             {
                 var building = FindBuilding(state, req.BuildingId, req.BuildingType);
                 if (building == null) return Refused("Building not found.");
@@ -27,7 +27,7 @@ public static class AdminRoutes
             }));
 
         routes.MapPost("/api/game/admin/set-building-level", (AdminSetBuildingLevelRequest req, HttpContext ctx, WsHub hub) =>
-            Act(ctx, hub, requireAdmin: true, state =>
+            Act(ctx, hub, state =>
             {
                 var building = FindBuilding(state, req.BuildingId, req.BuildingType);
                 if (building == null) return Refused("Building not found.");
@@ -36,14 +36,14 @@ public static class AdminRoutes
             }));
 
         routes.MapPost("/api/game/admin/max-all-buildings", (HttpContext ctx, WsHub hub) =>
-            Act(ctx, hub, requireAdmin: true, state =>
+            Act(ctx, hub, state =>
             {
                 foreach (var building in state.Buildings) SetLevel(building, GameConstants.MaxLevel);
                 return Done($"All {state.Buildings.Count} buildings set to Level {GameConstants.MaxLevel}.");
             }));
 
         routes.MapPost("/api/game/admin/reset-city", (HttpContext ctx, WsHub hub) =>
-            Act(ctx, hub, requireAdmin: true, state =>
+            Act(ctx, hub, state =>
             {
                 foreach (var building in state.Buildings)
                 {
@@ -60,7 +60,7 @@ public static class AdminRoutes
         // the gates' and castle's health full, the defensive mechanics at the level where their
         // shares reach their caps.
         routes.MapPost("/api/game/admin/max-defenses", (HttpContext ctx, WsHub hub) =>
-            Act(ctx, hub, requireAdmin: true, state =>
+            Act(ctx, hub, state =>
             {
                 var defenses = state.Defenses;
                 foreach (var layer in defenses.WallLayers)
@@ -85,7 +85,7 @@ public static class AdminRoutes
             }));
 
         routes.MapPost("/api/game/admin/give-resources", (AdminGiveResourcesRequest req, HttpContext ctx, WsHub hub) =>
-            Act(ctx, hub, requireAdmin: true, state =>
+            Act(ctx, hub, state =>
             {
                 var stores = state.Resources;
                 stores.Food += req.Food;
@@ -97,7 +97,7 @@ public static class AdminRoutes
             }));
 
         routes.MapPost("/api/game/admin/add-troops", (AdminAddTroopsRequest req, HttpContext ctx, WsHub hub) =>
-            Act(ctx, hub, requireAdmin: true, state =>
+            Act(ctx, hub, state =>
             {
                 if (req.Troops <= 0) return Refused("Troop count must be positive.");
                 AddTroops(state, req.TroopType, req.Troops);
@@ -107,7 +107,7 @@ public static class AdminRoutes
         // A training building that is training finishes its batch now; an idle one trains the
         // requested batch at once, without its food cost or time.
         routes.MapPost("/api/game/admin/instant-train", (TrainTroopsRequest req, HttpContext ctx, WsHub hub) =>
-            Act(ctx, hub, requireAdmin: true, state =>
+            Act(ctx, hub, state =>
             {
                 var building = FindBuilding(state, req.BuildingId, req.BuildingType);
                 if (building == null || !GameConstants.IsTrainingBuilding(building.Type) || building.Level <= 0)
@@ -133,10 +133,10 @@ public static class AdminRoutes
     /// state when it succeeded. Refusals answer 200 with Success false, whose message the console
     /// shows; a player without admin rights gets 403.
     /// </summary>
-    private static async Task<IResult> Act(HttpContext ctx, WsHub hub, bool requireAdmin, Func<GameStateDto, GenericResponse> change)
+    private static async Task<IResult> Act(HttpContext ctx, WsHub hub, Func<GameStateDto, GenericResponse> change)
     {
         var player = ctx.SessionPlayer();
-        if (requireAdmin && !player.Read(p => IsAdmin(p.State.Player))) return Results.StatusCode(StatusCodes.Status403Forbidden);
+        if (!player.Read(p => IsAdmin(p.State.Player))) return Results.StatusCode(StatusCodes.Status403Forbidden);
         var response = player.Read(p =>
         {
             p.Settle();

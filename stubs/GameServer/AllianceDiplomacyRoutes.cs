@@ -67,13 +67,7 @@ public static class AllianceDiplomacyRoutes
 
     public static RouteGroupBuilder MapAllianceDiplomacyRoutes(this RouteGroupBuilder routes)
     {
-        routes.MapGet("/api/alliance/diplomacy", (HttpContext ctx, PlayerStore store) =>
-        {
-            var player = ctx.SessionPlayer();
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, player);
-            if (refusal != null) return refusal;
-            return Results.Ok(Overview(store, alliance!, player));
-        });
+        routes.MapMemberRead("/api/alliance/diplomacy", (store, alliance, player) => Overview(store, alliance, player));
 
         routes.MapPost("/api/alliance/diplomacy/propose", async (ProposeDiplomacyRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {
@@ -274,7 +268,7 @@ public static class AllianceDiplomacyRoutes
         return (alliance, other, null);
     }
 
-    public static ViewerRelation ViewerRelationOf(DiplomacyStatus status) => status switch
+    private static ViewerRelation ViewerRelationOf(DiplomacyStatus status) => status switch
     {
         DiplomacyStatus.Ally => ViewerRelation.Ally,
         DiplomacyStatus.NonAggressionPact => ViewerRelation.Nap,

@@ -73,7 +73,7 @@ public static class AllianceDisciplineRoutes
     public const int MinPenaltyPercent = 10;
     public const int MaxAppealLength = 300;
 
-    public static AllianceAction ActionFor(SanctionType type) => type switch
+    private static AllianceAction ActionFor(SanctionType type) => type switch
     {
         SanctionType.Warning => AllianceAction.IssueWarning,
         SanctionType.Mute => AllianceAction.IssueMute,

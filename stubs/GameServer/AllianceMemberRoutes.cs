@@ -284,13 +284,7 @@ public static class AllianceMemberRoutes
                 .Take(Math.Max(1, limit ?? 100)).ToList()));
         });
 
-        routes.MapGet("/api/alliance/succession", (HttpContext ctx, PlayerStore store, WsHub hub) =>
-        {
-            var player = ctx.SessionPlayer();
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, player);
-            if (refusal != null) return refusal;
-            return Results.Ok(Succession(store, alliance!, player));
-        });
+        routes.MapMemberRead("/api/alliance/succession", (store, alliance, player) => Succession(store, alliance, player));
 
         routes.MapPost("/api/alliance/succession/vote", async (CastSuccessionVoteRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {

@@ -27,13 +27,7 @@ public static class AllianceQuestRoutes
 
     public static RouteGroupBuilder MapAllianceQuestRoutes(this RouteGroupBuilder routes)
     {
-        routes.MapGet("/api/alliance/quests", (HttpContext ctx, PlayerStore store) =>
-        {
-            var player = ctx.SessionPlayer();
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, player);
-            if (refusal != null) return refusal;
-            return Results.Ok(Overview(alliance!, player));
-        });
+        routes.MapMemberRead("/api/alliance/quests", (store, alliance, player) => Overview(alliance, player));
 
         routes.MapPost("/api/alliance/quests/claim", async (ClaimAllianceQuestRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {

@@ -54,13 +54,7 @@ public static class AllianceRallyRoutes
 
     public static RouteGroupBuilder MapAllianceRallyRoutes(this RouteGroupBuilder routes)
     {
-        routes.MapGet("/api/alliance/rallies", (HttpContext ctx, PlayerStore store) =>
-        {
-            var player = ctx.SessionPlayer();
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, player);
-            if (refusal != null) return refusal;
-            return Results.Ok(Overview(store, alliance!, player));
-        });
+        routes.MapMemberRead("/api/alliance/rallies", (store, alliance, player) => Overview(store, alliance, player));
 
         routes.MapPost("/api/alliance/rallies/start", (StartAllianceRallyRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
             Act(ctx.SessionPlayer(), store, hub, AllianceAction.StartRally, (alliance, player) =>

@@ -44,13 +44,7 @@ public static class AllianceTerritoryRoutes
 
     public static RouteGroupBuilder MapAllianceTerritoryRoutes(this RouteGroupBuilder routes)
     {
-        routes.MapGet("/api/alliance/territory", (HttpContext ctx, PlayerStore store) =>
-        {
-            var player = ctx.SessionPlayer();
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, player);
-            if (refusal != null) return refusal;
-            return Results.Ok(Overview(store, alliance!, player));
-        });
+        routes.MapMemberRead("/api/alliance/territory", (store, alliance, player) => Overview(store, alliance, player));
 
         routes.MapGet("/api/alliance/territory/preview", (int worldX, int worldY, int? zoneId, HttpContext ctx, PlayerStore store) =>
         {

@@ -33,7 +33,6 @@ public sealed partial class PlayerStore
         lock (Running) Running.Remove(this);
     }
 
-    public Player? FindById(int playerId) => Players.FirstOrDefault(p => p.Id == playerId);
 
     /// <summary>
     /// The world's camps and fields minus the camps beaten and not yet respawned. A camp is given

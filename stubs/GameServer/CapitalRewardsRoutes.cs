@@ -45,7 +45,7 @@ public sealed partial class Alliance
 public static partial class CapitalRoutes
 {
     /// <summary>Lifetime merit a member needs to claim a castle milestone.</summary>
-    public const long MilestoneLifetimeMeritRequired = 1000;
+    private const long MilestoneLifetimeMeritRequired = 1000;
 
     public static WebApplication MapCapitalRewardsRoutes(this WebApplication app)
     {
@@ -83,8 +83,7 @@ public static partial class CapitalRoutes
             string name = player.Read(p =>
             {
                 var def = HeroDefinitionLoader.GetHero(hero.Id);
-                int castle = p.State.Buildings.Where(b => b.Type == BuildingType.Castle).Select(b => b.Level).DefaultIfEmpty(1).Max();
-                (hero.Level, hero.Exp, _) = HeroLevelRules.ApplyExpLevels(hero.Level, hero.Exp, exp, castle, hero.Stars);
+                (hero.Level, hero.Exp, _) = HeroLevelRules.ApplyExpLevels(hero.Level, hero.Exp, exp, AllianceRoutes.CastleLevel(p), hero.Stars);
                 if (def != null) hero.Stats = HeroStatCalculator.CalculateStats(def.BaseStats, def.Rarity, hero.Level, hero.Stars);
                 return def?.DisplayName ?? hero.Id;
             });
@@ -127,11 +126,9 @@ public static partial class CapitalRoutes
             });
             if (deny != null)
                 return Results.Json(new ClaimCapitalMilestoneResponse(false, "CANNOT_CLAIM", deny, req.MilestoneCastleLevel), statusCode: 400);
+            Grant(player, milestone!.RewardFood, milestone.RewardWood, milestone.RewardStone, milestone.RewardIron, 0);
             player.Update(p =>
             {
-                p.Settle();
-                var r = p.State.Resources;
-                r.Food += milestone!.RewardFood; r.Wood += milestone.RewardWood; r.Stone += milestone.RewardStone; r.Iron += milestone.RewardIron;
                 AddItem(p, "aether", milestone.RewardAether);
                 AddItem(p, "muster_writ", milestone.RewardMusterWrits);
                 if (!string.IsNullOrEmpty(milestone.RewardHeroDefId))
@@ -384,7 +381,7 @@ public static partial class CapitalRoutes
         var (shrineExp, canShrine, shrineStatus) = Shrine(a, c, me, player);
         var (writs, canMusters, mustersStatus) = Musters(c, player);
         int waystone = c.LevelOf(CapitalBuildingId.WaystoneArray);
-        var weekStart = WeekStart();
+        var weekStart = PlayRoutes.PeriodStart("weekly", DateTime.UtcNow);
         long weeklyMerit = c.Ledger.Where(e => e.PlayerId == player.Id && e.ContributedUtc >= weekStart).Sum(e => e.MeritEarned);
         int tradingPost = c.LevelOf(CapitalBuildingId.TradingPost);
         return new CapitalRewardsHubDto(a.Id, c.CastleLevel, c.SpendableMerit.GetValueOrDefault(player.Id), weeklyMerit,
@@ -446,7 +443,7 @@ public static partial class CapitalRoutes
 
     private static List<MeritShopItemStateDto> MeritShop(AllianceCapital c, Player player)
     {
-        var weekStart = WeekStart();
+        var weekStart = PlayRoutes.PeriodStart("weekly", DateTime.UtcNow);
         if (player.MeritShopWeek != weekStart)
         {
             player.MeritShopWeek = weekStart;
@@ -482,8 +479,6 @@ public static partial class CapitalRoutes
             .Select((d, i) => new CapitalPrestigeLeaderboardEntryDto(i + 1, d!.AllianceId, d.AllianceTag, d.AllianceName, d.CastleLevel,
                 d.VisualTier, d.Prestige, d.Prestige, d.ActiveCrown))
             .ToList();
-
-    private static DateTime WeekStart() => DateTime.UtcNow.Date.AddDays(-(((int)DateTime.UtcNow.DayOfWeek + 6) % 7));
 
     private static void AddItem(Player p, string itemId, int amount)
     {

@@ -96,7 +96,7 @@ public static partial class CapitalRoutes
             var (alliance, me, refusal) = AllianceRoutes.Member(store, player);
             if (refusal != null) return refusal;
             var (x, y) = req.WorldX > 0 && req.WorldY > 0 ? (req.WorldX, req.WorldY) : FindSite(store, alliance!, me!, req.ZoneId);
-            return Results.Ok(ForRelocation(store, alliance!, me!, Preview(store, alliance!, me!, req.ZoneId, x, y, CapitalRules.FoundingCostAllianceFunds)));
+            return Results.Ok(ForRelocation(store, alliance!, me!, Preview(store, alliance!, me!, req.ZoneId, x, y)));
         });
 
         routes.MapPost("/api/capital/found", async (FoundCapitalRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
@@ -106,7 +106,7 @@ public static partial class CapitalRoutes
             if (refusal != null) return refusal;
             if (alliance!.Read(a => a.Capital != null))
                 return Results.Json(new FoundCapitalResponse(false, "ALREADY_HAS_CAPITAL", "Your alliance already has a capital.", null), statusCode: 400);
-            var preview = Preview(store, alliance, me!, req.ZoneId, req.WorldX, req.WorldY, CapitalRules.FoundingCostAllianceFunds);
+            var preview = Preview(store, alliance, me!, req.ZoneId, req.WorldX, req.WorldY);
             if (!preview.CanFound)
                 return Results.Json(new FoundCapitalResponse(false, "REQUIREMENTS_NOT_MET", preview.DenyReason, null, preview.FailedReasons), statusCode: 400);
             CapitalDto capital = alliance.Read(a =>
@@ -461,7 +461,7 @@ public static partial class CapitalRoutes
     /// be one the alliance holds, the 3x3 footprint free of world nodes, and other cities and
     /// capitals far enough.
     /// </summary>
-    private static CapitalPreviewResponse Preview(PlayerStore store, Alliance alliance, AllianceMembership me, int zoneId, int x, int y, long cost)
+    private static CapitalPreviewResponse Preview(PlayerStore store, Alliance alliance, AllianceMembership me, int zoneId, int x, int y)
     {
         var territory = x > 0 && y > 0 ? WorldMapGenerator.GetTerritoryAt(x, y) : null;
         int siteZoneId = territory?.Id ?? zoneId;
@@ -475,7 +475,7 @@ public static partial class CapitalRoutes
         bool inHeldZone = heldZones.Contains(siteZoneId);
         var (canFound, _, message) = CapitalRules.EvaluateFoundingRequirements(level, held, false, funds,
             inHeldZone, free, nearest, kingOrMarshal);
-        return new CapitalPreviewResponse(canFound, message, siteZoneId, territory?.Name ?? string.Empty, x, y, cost, level,
+        return new CapitalPreviewResponse(canFound, message, siteZoneId, territory?.Name ?? string.Empty, x, y, CapitalRules.FoundingCostAllianceFunds, level,
             CapitalRules.RequiredAllianceLevel, held, CapitalRules.RequiredOwnedTerritoryZones, false, nearest,
             canFound ? null : new List<string> { message });
     }
@@ -515,7 +515,7 @@ public static partial class CapitalRoutes
             0, 0, 0, 0, 0, DateTime.UtcNow);
 
     /// <summary>The capital as the client reads it, settled now. Called under the alliance's lock.</summary>
-    public static CapitalDto Dto(PlayerStore store, Alliance a)
+    private static CapitalDto Dto(PlayerStore store, Alliance a)
     {
         var c = a.Capital!;
         Settle(c);
@@ -526,7 +526,7 @@ public static partial class CapitalRoutes
             return new CapitalBuildingStateDto(l.Key, def.DisplayName, def.Category, l.Value, def.MaxLevel,
                 CapitalRules.FormatBuildingEffect(def, l.Value), ActiveProject(c, l.Key), CapitalRules.GetDefaultPlotIndexForBuilding(l.Key, c.TerrainSeed));
         }).ToList();
-        int wallLevel = Math.Max(1, c.LevelOf(CapitalBuildingId.CapitalWalls));
+        int wallLevel = CapitalWallLevel(c);
         var walls = Enum.GetValues<WallLayer>().Select(layer => new CapitalWallLayerDto(layer, $"{layer} Wall",
             CapitalRules.GetWallMaterialTierName(wallLevel), wallLevel, 1000 * wallLevel, 1000 * wallLevel, 1,
             new List<CapitalWallPostDto>())).Select(w => WithPostsAndTowers(store, c, w)).ToList();

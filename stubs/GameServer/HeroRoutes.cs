@@ -181,10 +181,6 @@ public static class HeroRoutes
 
     private static void Add(Dictionary<string, int> counts, string key, int amount) => counts[key] = Count(counts, key) + amount;
 
-    /// <summary>The Keep's level, which caps hero levels and sets the group count; 1 before the castle stands.</summary>
-    private static int CastleLevel(Player p) =>
-        p.State.Buildings.Where(b => b.Type == BuildingType.Castle).Select(b => b.Level).DefaultIfEmpty(1).Max();
-
     /// <summary>Stats and voidbane follow the definition, level and stars (HeroStatCalculator, AscensionRules).</summary>
     private static void Restat(PlayerHeroDto hero, HeroDefinition def)
     {
@@ -221,14 +217,14 @@ public static class HeroRoutes
         var def = HeroDefinitionLoader.GetHero(req.HeroId);
         if (hero == null || def == null) return Refused("NOT_OWNED", "You do not own this Starwarden.");
         if (hero.AssignmentState == HeroAssignmentState.Marching) return Refused("HERO_MARCHING", "The Starwarden is marching.");
-        if (hero.Level >= HeroLevelRules.GetLevelCap(CastleLevel(p), hero.Stars)) return Refused("AT_LEVEL_CAP", "At the current level cap.");
+        if (hero.Level >= HeroLevelRules.GetLevelCap(AllianceRoutes.CastleLevel(p), hero.Stars)) return Refused("AT_LEVEL_CAP", "At the current level cap.");
 
         var tomes = new[] { ("tome_minor", Math.Max(0, req.TomeMinor)), ("tome_major", Math.Max(0, req.TomeMajor)), ("tome_grand", Math.Max(0, req.TomeGrand)) };
         if (tomes.Any(t => Count(p.Heroes.ItemCounts, t.Item1) < t.Item2)) return Refused("INSUFFICIENT_ITEMS", "Not enough tomes.");
         int exp = HeroLevelRules.CalculateTotalTomeExp(tomes[0].Item2, tomes[1].Item2, tomes[2].Item2);
         if (exp <= 0) return Refused("NO_TOMES", "Choose at least one tome.");
 
-        var (level, newExp, gained) = HeroLevelRules.ApplyExpLevels(hero.Level, hero.Exp, exp, CastleLevel(p), hero.Stars);
+        var (level, newExp, gained) = HeroLevelRules.ApplyExpLevels(hero.Level, hero.Exp, exp, AllianceRoutes.CastleLevel(p), hero.Stars);
         int gold = HeroLevelRules.GetTotalGoldForLevelGains(hero.Level, gained);
         if (p.State.Resources.Gold < gold) return Refused("INSUFFICIENT_GOLD", $"Reaching Lv.{level} costs {gold:N0} Gold.");
 
@@ -252,7 +248,7 @@ public static class HeroRoutes
         if (hero == null || def == null) return Refused("NOT_OWNED", "You do not own this Starwarden.");
         if (hero.AssignmentState == HeroAssignmentState.Marching) return Refused("HERO_MARCHING", "The Starwarden is marching.");
         if (hero.Stars >= AscensionRules.GetMaxStars(def.Rarity)) return Refused("MAX_STARS", "Maximum stars reached.");
-        if (hero.Level < HeroLevelRules.GetLevelCap(CastleLevel(p), hero.Stars)) return Refused("NOT_AT_CAP_FOR_ASCEND", "Reach the level cap first.");
+        if (hero.Level < HeroLevelRules.GetLevelCap(AllianceRoutes.CastleLevel(p), hero.Stars)) return Refused("NOT_AT_CAP_FOR_ASCEND", "Reach the level cap first.");
 
         var (shards, gold, aether) = AscensionRules.GetAscensionCost(hero.Stars + 1, def.Rarity);
         if (Count(p.Heroes.ShardCounts, def.Id) < shards || Count(p.Heroes.ItemCounts, "aether") < aether)
@@ -421,7 +417,7 @@ public static class HeroRoutes
 
     private static MarchPresetsDto Presets(Player p)
     {
-        int castle = CastleLevel(p);
+        int castle = AllianceRoutes.CastleLevel(p);
         int max = GameConstants.GetMaxStarwardenGroups(castle);
         return new MarchPresetsDto
         {
@@ -459,8 +455,8 @@ public static class HeroRoutes
     /// <summary>A new group takes the lowest free id below the castle's group cap (GameConstants).</summary>
     private static StarwardenGroupActionResponse CreateGroup(Player p, CreateStarwardenGroupRequest req)
     {
-        int max = GameConstants.GetMaxStarwardenGroups(CastleLevel(p));
-        if (p.StarwardenGroups.Count >= max) return GroupRefused($"Max {max} groups at Castle Lv {CastleLevel(p)}.");
+        int max = GameConstants.GetMaxStarwardenGroups(AllianceRoutes.CastleLevel(p));
+        if (p.StarwardenGroups.Count >= max) return GroupRefused($"Max {max} groups at Castle Lv {AllianceRoutes.CastleLevel(p)}.");
         if (string.IsNullOrWhiteSpace(req.Name)) return GroupRefused("Enter a group name.");
         var slots = Slots(p, req.HeroIds);
         if (slots == null) return GroupRefused("A group holds only Starwardens you own.");
@@ -484,7 +480,7 @@ public static class HeroRoutes
         if (slots == null) return GroupRefused("A group holds only Starwardens you own.");
         if (!p.StarwardenGroups.TryGetValue(groupId, out var group))
         {
-            if (groupId < 0 || groupId >= GameConstants.GetMaxStarwardenGroups(CastleLevel(p))) return GroupRefused("Group not found.");
+            if (groupId < 0 || groupId >= GameConstants.GetMaxStarwardenGroups(AllianceRoutes.CastleLevel(p))) return GroupRefused("Group not found.");
             group = p.StarwardenGroups[groupId] = new StarwardenGroupDto { Id = groupId, Name = $"Preset {groupId + 1}" };
         }
         group.HeroIds = slots;

@@ -2,6 +2,7 @@
 using System.Globalization;
 using Kingdom.Shared;
 using Kingdom.Shared.Camps;
+using Kingdom.Shared.DarkRealm;
 using Kingdom.Shared.Feedback;
 using Kingdom.Shared.Quests;
 using Kingdom.Shared.Tutorial;
@@ -189,7 +190,7 @@ public static class PlayRoutes
                 locked ? $"Complete and claim \"{required!.Title}\" first." : null,
                 def.CampTypeId == null ? null : MarkedCamp(player, store, def.CampTypeId)));
         }
-        return new PlayerQuestsOverviewDto(DayKey(now), WeekKey(now), items);
+        return new PlayerQuestsOverviewDto(DayKey(now), DefenseWeekRules.GetIsoWeekKey(now), items);
     }
 
     /// <summary>The camp of that type nearest the player's city, for the board's Locate button.</summary>
@@ -224,17 +225,17 @@ public static class PlayRoutes
         var callerEntry = thisWeek.FirstOrDefault(e => e.IsCaller)
             ?? new HunterLeaderboardEntryDto(0, caller.Id, caller.Username, 0, 0, 0, null, true);
         var lastWeek = Rank(lastWeekStart, weekStart).FirstOrDefault(e => e.IsCaller);
-        string lastWeekKey = WeekKey(lastWeekStart);
+        string lastWeekKey = DefenseWeekRules.GetIsoWeekKey(lastWeekStart);
         int lastRank = lastWeek?.Rank ?? 0;
         var reward = new WeeklyHunterRewardStatusDto(
             HunterRewardQuestId, lastWeekKey, lastRank, lastWeek?.CampClears ?? 0,
             lastRank is >= 1 and <= HunterRewardRanks,
             caller.Read(p => p.ClaimedQuests.Contains((HunterRewardQuestId, lastWeekKey))));
-        return new HunterLeaderboardDto(WeekKey(now), lastWeekKey, thisWeek.Take(HunterBoardSize).ToList(), callerEntry, reward);
+        return new HunterLeaderboardDto(DefenseWeekRules.GetIsoWeekKey(now), lastWeekKey, thisWeek.Take(HunterBoardSize).ToList(), callerEntry, reward);
     }
 
     /// <summary>Daily quests reset at 00:00 UTC, weekly ones on Monday 00:00 UTC; "once" quests never.</summary>
-    private static DateTime PeriodStart(string period, DateTime now) => period switch
+    internal static DateTime PeriodStart(string period, DateTime now) => period switch
     {
         "daily" => now.Date,
         "weekly" => now.Date.AddDays(-(((int)now.DayOfWeek + 6) % 7)),
@@ -244,11 +245,10 @@ public static class PlayRoutes
     private static string PeriodKey(string period, DateTime now) => period switch
     {
         "daily" => DayKey(now),
-        "weekly" => WeekKey(now),
+        "weekly" => DefenseWeekRules.GetIsoWeekKey(now),
         _ => "once",
     };
 
     private static string DayKey(DateTime day) => day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-    private static string WeekKey(DateTime day) => $"{ISOWeek.GetYear(day)}-W{ISOWeek.GetWeekOfYear(day):00}";
 }

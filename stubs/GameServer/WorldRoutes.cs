@@ -238,7 +238,7 @@ public static class WorldRoutes
         {
             p.Settle();
             var state = p.State;
-            int castleLevel = state.Buildings.Where(b => b.Type == BuildingType.Castle).Select(b => b.Level).DefaultIfEmpty(1).Max();
+            int castleLevel = AllianceRoutes.CastleLevel(p);
             int capacity = GameConstants.GetMaxMarchCapacity(castleLevel) + HeroStatCalculator.CalculateMarchCapacityBonus(HeroStatsOf(p, heroIds));
             var short_ = sent.FirstOrDefault(kv => TroopsOf(state, kv.Key) < kv.Value);
             if (total <= 0) refusal = "A march needs at least one troop.";
@@ -389,9 +389,9 @@ public static class WorldRoutes
         }
         if (node != null && (march.MarchType == MarchType.Attack || march.MarchType == MarchType.Rally) && CampRoutes.IsCamp(node))
             CampRoutes.FightCamp(store!, player, march, node, at);
-        else if (march.MarchType == MarchType.Scout && node?.OwnerPlayerId is int defenderId && store!.FindById(defenderId) is Player defender)
+        else if (march.MarchType == MarchType.Scout && node?.OwnerPlayerId is int defenderId && store!.FindPlayer(defenderId) is Player defender)
             ScoutCity(player, defender, march, at);
-        else if (march.MarchType is MarchType.Attack or MarchType.Rally && node?.OwnerPlayerId is int ownerId && store!.FindById(ownerId) is Player owner)
+        else if (march.MarchType is MarchType.Attack or MarchType.Rally && node?.OwnerPlayerId is int ownerId && store!.FindPlayer(ownerId) is Player owner)
             AttackCity(player, owner, march, at);
         TurnHome(player, march, at);
     }
