@@ -150,9 +150,10 @@ public sealed partial class PlayerStore
                 [(int)TroopType.Scout] = GameConstants.StarterScoutCount,
             },
         };
-        // The castle is the one building a level-1 city has (CityBuildingRules: castle copy 0 at
-        // level 1), placed where the client keeps its keep.
+        // The castle (CityBuildingRules: castle copy 0 at level 1), placed where the client keeps
+        // its keep, and the farm that the tutorial's "Upgrade your Farm" step has the player click.
         state.Buildings.Add(new BuildingDto { Id = 1, Type = BuildingType.Castle, Level = 1, PosX = 460f, PosY = 191.25f });
+        state.Buildings.Add(new BuildingDto { Id = 2, Type = BuildingType.Farm, Level = 1, PosX = 1000f, PosY = 700f });
 
         return new Player
         {

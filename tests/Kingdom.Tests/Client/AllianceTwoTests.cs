@@ -93,7 +93,7 @@ public sealed class AllianceTwoTests
         s.RunUntil(() => s.ShowsText("Exceeds bob's daily receiving cap (50,000 left today)."), "the capped distribution refused");
         Distribute(s, 50_000);
         s.RunUntil(() => s.ShowsText("Sent 50,000 Food to bob.") && s.ShowsText("🌾 Food: 959,000"), "the distribution");
-        Assert.Equal(bobFood + 50_000, bob.Read(p => p.State.Resources.Food));
+        Assert.Equal(bobFood + 50_000, bob.Read(p => p.State.Resources.Food), 1.0);
 
         // Nothing left to deposit: the server refuses in the client's words.
         PressEnabled(s, "📥 Deposit to Storehouse");

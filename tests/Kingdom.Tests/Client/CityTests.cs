@@ -20,7 +20,7 @@ public sealed class CityTests
         {
             p.State.Resources.Food = 0;
             p.State.ScoutLevel = 3;
-            p.State.Buildings.Add(new BuildingDto { Id = 2, Type = BuildingType.Farm, Level = 5, PosX = 200f, PosY = 500f });
+            p.State.Buildings[1].Level = 5;
             // Two hours since the city was last settled: a level-5 farm makes 75 food an hour.
             p.CitySettledAt = DateTime.UtcNow.AddHours(-2);
         });
@@ -53,7 +53,9 @@ public sealed class CityTests
         player.Read(p =>
         {
             Assert.Equal(seconds, p.State.Buildings[0].UpgradeSecondsLeft);
-            Assert.Equal((1200.0 - food, 1000.0 - wood, 800.0 - stone), (p.State.Resources.Food, p.State.Resources.Wood, p.State.Resources.Stone));
+            Assert.Equal((1000.0 - wood, 800.0 - stone), (p.State.Resources.Wood, p.State.Resources.Stone));
+            // The farm goes on producing a little food meanwhile.
+            Assert.Equal(1200.0 - food, p.State.Resources.Food, 1.0);
             // The server's clock runs on past the end of the timer.
             p.CitySettledAt = p.CitySettledAt!.Value.AddSeconds(-seconds);
             return 0;
@@ -85,8 +87,7 @@ public sealed class CityTests
     public void A_farm_chosen_in_the_build_menu_and_placed_on_free_ground_is_built_when_the_servers_timer_ends()
     {
         using var s = new ClientSession();
-        var player = StartCity(s, "hank", state =>
-            state.Buildings.Add(new BuildingDto { Id = 2, Type = BuildingType.Farm, Level = 1, PosX = 1000f, PosY = 700f }));
+        var player = StartCity(s, "hank");
 
         s.PressButton("🔨 Build");
         PressCardButton(s, "Farm", "Build");
@@ -118,9 +119,9 @@ public sealed class CityTests
     {
         using var s = new ClientSession();
         var player = StartCity(s, "ivan", state =>
-            state.Buildings.Add(new BuildingDto { Id = 2, Type = BuildingType.Barracks, Level = 1, PosX = 1000f, PosY = 700f }));
+            state.Buildings.Add(new BuildingDto { Id = 3, Type = BuildingType.Barracks, Level = 1, PosX = 1000f, PosY = 400f }));
         int capacity = GameConstants.GetTrainingCapacity(1);
-        ClickBuilding(s, 2);
+        ClickBuilding(s, 3);
 
         // The client still shows its food; the server has none left.
         player.Update(p => p.State.Resources.Food = 0);
@@ -129,8 +130,8 @@ public sealed class CityTests
         player.Update(p => p.State.Resources.Food = 1200);
         s.PressButton($"Train {capacity} Knights");
 
-        s.RunUntil(() => player.Read(p => p.State.Buildings[1].IsTraining), "the training on the server");
-        Assert.Equal(1200.0 - GameConstants.GetTrainingFoodCost(1, capacity), player.Read(p => p.State.Resources.Food));
+        s.RunUntil(() => player.Read(p => p.State.Buildings[2].IsTraining), "the training on the server");
+        Assert.Equal(1200.0 - GameConstants.GetTrainingFoodCost(1, capacity), player.Read(p => p.State.Resources.Food), 1.0);
         player.Update(p => p.CitySettledAt = p.CitySettledAt!.Value.AddSeconds(-GameConstants.GetTrainingDurationSeconds(1, capacity)));
         PushState(s, player);
 
@@ -145,12 +146,12 @@ public sealed class CityTests
     {
         using var s = new ClientSession();
         var player = StartCity(s, "jane", state =>
-            state.Buildings.Add(new BuildingDto { Id = 2, Type = BuildingType.Barracks, Level = 1, PosX = 1000f, PosY = 700f }));
+            state.Buildings.Add(new BuildingDto { Id = 3, Type = BuildingType.Barracks, Level = 1, PosX = 1000f, PosY = 400f }));
         int capacity = GameConstants.GetTrainingCapacity(1);
-        ClickBuilding(s, 2);
+        ClickBuilding(s, 3);
 
         s.PressButton($"🕵️ Train {capacity} Scouts");
-        s.RunUntil(() => player.Read(p => p.State.Buildings[1].TrainingTroopType) == TroopType.Scout, "the scouts in training");
+        s.RunUntil(() => player.Read(p => p.State.Buildings[2].TrainingTroopType) == TroopType.Scout, "the scouts in training");
         s.PressButton("🕵️ Upgrade Scouts Lv.1→2");
         s.RunUntil(() => player.Read(p => p.State.IsScoutUpgrading), "the scout level upgrade");
         player.Update(p => p.CitySettledAt = p.CitySettledAt!.Value.AddSeconds(-GameConstants.GetScoutUpgradeCost(1).seconds));
@@ -165,8 +166,7 @@ public sealed class CityTests
     public void A_moved_farm_goes_back_on_No_and_moves_on_Yes_for_the_servers_price()
     {
         using var s = new ClientSession();
-        var player = StartCity(s, "kate", state =>
-            state.Buildings.Add(new BuildingDto { Id = 2, Type = BuildingType.Farm, Level = 1, PosX = 1000f, PosY = 700f }));
+        var player = StartCity(s, "kate");
         var farm = s.All<BuildingSlot>().Single(x => x.BuildingId == 2);
         var target = new Vector2(-300f, 700f);
 

@@ -114,7 +114,7 @@ public sealed class PlayTests
         player.Update(p =>
         {
             p.State.Player.Role = "Admin";
-            p.State.Buildings.Add(new BuildingDto { Id = 2, Type = BuildingType.Barracks, Level = 1, PosX = 1000f, PosY = 700f });
+            p.State.Buildings.Add(new BuildingDto { Id = 3, Type = BuildingType.Barracks, Level = 1, PosX = 1000f, PosY = 400f });
             p.State.ActiveMarches.Add(march);
         });
         s.StartClient();
@@ -133,7 +133,7 @@ public sealed class PlayTests
         Assert.False(player.Read(p => p.State.Buildings[0].IsUpgrading));
 
         int capacity = GameConstants.GetTrainingCapacity(1);
-        ClickBuilding(s, 2);
+        ClickBuilding(s, 3);
         s.PressButton($"⚡ Instant Train ({capacity} Knights)");
         int knights = GameConstants.StarterKnightCount + march.UnitCount + capacity;
         s.RunUntil(() => s.Main.GetNode<Label>("CanvasLayer/HUD/TroopsLabel").TooltipText.Contains($"Knights: {knights}"), "the trained knights at once");
@@ -227,7 +227,8 @@ public sealed class PlayTests
         s.RunUntil(() => s.ShowsText("Claimed Chapter 1: First Hunt!") && s.FindButton("✅ Claimed") != null, "the claimed chapter");
         Assert.Null(s.FindButton("🔒 Locked"));
         Assert.Null(s.FindButton("🎁 Claim"));
-        Assert.Equal((before.Food + 5000, before.Wood + 5000), player.Read(p => (p.State.Resources.Food, p.State.Resources.Wood)));
+        Assert.Equal(before.Wood + 5000, player.Read(p => p.State.Resources.Wood));
+        Assert.Equal(before.Food + 5000, player.Read(p => p.State.Resources.Food), 1.0);
 
         s.PressButton("🏆 Hunters");
         s.RunUntil(() => s.ShowsText("quest1 (You)") && s.ShowsText("Finished Rank #1 (1 clears)"), "the Hunter board");
@@ -302,9 +303,19 @@ public sealed class PlayTests
         s.RunUntil(() => s.ShowsText("Upgrade your Farm"), "the farm step");
         Assert.Equal((TutorialState.InProgress, TutorialSteps.StepUpgradeFarmId), profile());
 
+        // The castle's timer ends on the server's clock; the new city's farm then upgrades.
+        var player = s.Store.Find("tutor1")!;
+        player.Update(p => p.CitySettledAt = p.CitySettledAt!.Value.AddSeconds(-p.State.Buildings[0].UpgradeSecondsLeft));
+        s.RunUntil(() => ClientSession.OffLoop(() => s.Hub.PushStateAsync(player)) > 0, "the client's WebSocket");
+        s.RunUntil(() => castle.BuildingData.Level == 2, "the castle at level 2");
+        ClientSession.Press(s.All<BuildingSlot>().Single(slot => slot.BuildingData?.Type == BuildingType.Farm && slot.Visible));
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/UpgradePanel/VBox/ConfirmUpgradeButton"));
+        s.RunUntil(() => s.ShowsText("March on a nearby camp"), "the camp step");
+        Assert.Equal((TutorialState.InProgress, TutorialSteps.StepAttackCampId), profile());
+
         s.PressButton("Skip tutorial");
         s.PressButton("Yes");
-        s.RunUntil(() => profile().TutorialState == TutorialState.Skipped && !s.ShowsText("Upgrade your Farm"), "the tutorial skipped");
+        s.RunUntil(() => profile().TutorialState == TutorialState.Skipped && !s.ShowsText("March on a nearby camp"), "the tutorial skipped");
 
         OpenFromMenu(s, "🎓 Restart Tutorial");
         s.RunUntil(() => s.ShowsText("Welcome, my Lord!"), "the tutorial from its start");
