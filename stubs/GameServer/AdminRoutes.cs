@@ -100,7 +100,7 @@ public static class AdminRoutes
             Act(ctx, hub, state =>
             {
                 if (req.Troops <= 0) return Refused("Troop count must be positive.");
-                AddTroops(state, req.TroopType, req.Troops);
+                WorldRoutes.AddTroops(state, req.TroopType, req.Troops);
                 return Done($"Added {req.Troops:N0} {GameConstants.GetTroopDisplayName(req.TroopType)}.");
             }));
 
@@ -121,7 +121,7 @@ public static class AdminRoutes
                 building.TrainingUnits = 0;
                 building.TrainingSecondsLeft = 0;
                 building.TrainingTroopType = null;
-                AddTroops(state, type, units);
+                WorldRoutes.AddTroops(state, type, units);
                 return Done($"Trained {units:N0} {GameConstants.GetTroopDisplayName(type)} instantly.");
             }));
 
@@ -163,21 +163,6 @@ public static class AdminRoutes
         building.UpgradeSecondsLeft = 0;
     }
 
-    /// <summary>Adds to the troop type's count in both forms the state carries; scouts do not count as available troops.</summary>
-    private static void AddTroops(GameStateDto state, TroopType type, int count)
-    {
-        state.TroopCounts[(int)type] = state.TroopCounts.GetValueOrDefault((int)type) + count;
-        switch (type)
-        {
-            case TroopType.Knights: state.KnightsCount += count; break;
-            case TroopType.Spearmen: state.SpearmenCount += count; break;
-            case TroopType.Cavalry: state.CavalryCount += count; break;
-            case TroopType.Bowmen: state.BowmenCount += count; break;
-            case TroopType.Mages: state.MagesCount += count; break;
-            case TroopType.Scout: state.ScoutsCount += count; break;
-        }
-        if (type != TroopType.Scout) state.AvailableTroops += count;
-    }
 
     private static GenericResponse Done(string message) => new() { Success = true, Message = message };
 

@@ -27,7 +27,7 @@ public sealed partial class Alliance
 
     /// <summary>How many open requests of other members <paramref name="playerId"/> can still help.</summary>
     public int PendingHelpsFor(int playerId) =>
-        HelpRequests.Count(h => h.RequesterPlayerId != playerId && !h.Helpers.Contains(playerId) && h.Helpers.Count < h.MaxHelps);
+        HelpRequests.Count(h => AllianceHelpRoutes.CanHelp(h, playerId));
 }
 
 public sealed partial class AllianceMembership
@@ -66,7 +66,7 @@ public static class AllianceHelpRoutes
             if (secondsLeft <= 0) return Refuse("NO_TIMER", "That timer is not running.");
             if (alliance!.Read(a => a.HelpRequests.Any(h => h.RequesterPlayerId == player.Id && h.RequestType == req.RequestType && h.TimerId == req.TimerId)))
                 return Refuse("ALREADY_REQUESTED", "Your alliance has already been asked to help with this timer.");
-            int embassy = player.Read(p => p.State.Buildings.Where(b => b.Type == BuildingType.Embassy).Select(b => b.Level).DefaultIfEmpty(0).Max());
+            int embassy = player.Read(p => CityRoutes.HighestLevel(p.State, BuildingType.Embassy));
             var request = new AllianceHelpRequest
             {
                 Id = Interlocked.Increment(ref _nextHelpRequestId),
@@ -142,7 +142,7 @@ public static class AllianceHelpRoutes
             targets.Count, totalSeconds, honor, Overview(store, alliance, helper)));
     }
 
-    private static bool CanHelp(AllianceHelpRequest h, int playerId) =>
+    public static bool CanHelp(AllianceHelpRequest h, int playerId) =>
         h.RequesterPlayerId != playerId && !h.Helpers.Contains(playerId) && h.Helpers.Count < h.MaxHelps;
 
     /// <summary>Drops requests that are fully helped or whose timer has ended.</summary>

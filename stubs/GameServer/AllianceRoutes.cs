@@ -229,6 +229,17 @@ public static class AllianceRoutes
         Results.Ok(new AllianceOpResponse(true, "", message, alliance.Id, Detail(store, alliance, player)));
 
     /// <summary>
+    /// Maps a read of the session player's alliance: what <paramref name="read"/> returns, or the
+    /// refusal the client shows when the player is in no alliance.
+    /// </summary>
+    public static RouteHandlerBuilder MapMemberRead<T>(this RouteGroupBuilder routes, string pattern, Func<PlayerStore, Alliance, Player, T> read) =>
+        routes.MapGet(pattern, (HttpContext ctx, PlayerStore store) =>
+        {
+            var (alliance, _, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
+            return refusal ?? Results.Ok(read(store, alliance!, ctx.SessionPlayer()));
+        });
+
+    /// <summary>
     /// The session player's alliance and membership, or the refusal the client shows when the
     /// player is in none or the rank and roles lack <paramref name="action"/> (AlliancePermissions).
     /// </summary>
@@ -249,8 +260,7 @@ public static class AllianceRoutes
     public static (string ErrorCode, string Message) Reason(IResult refusal) =>
         refusal is IValueHttpResult { Value: AllianceOpResponse op } ? (op.ErrorCode, op.Message) : ("NOT_IN_ALLIANCE", "You are not in an alliance.");
 
-    public static int CastleLevel(Player p) =>
-        p.State.Buildings.Where(b => b.Type == BuildingType.Castle).Select(b => b.Level).DefaultIfEmpty(1).Max();
+    public static int CastleLevel(Player p) => CityRoutes.CastleLevel(p.State);
 
     /// <summary>A player's power as the roster shows it: the troops the player holds.</summary>
     public static long Power(Player p) => p.State.TroopCounts.Values.Sum(n => (long)n);

@@ -143,14 +143,14 @@ public static class AllianceTerritoryRoutes
             zone?.LevelRangeDisplay ?? "", tier, ownedZones.Count == 0, zone != null && ZoneRules.HasAdjacency(zone.Id, ownedZones), code);
     }
 
-    private static AllianceBannerDto Dto(PlayerStore store, AllianceBanner b)
+    private static AllianceBannerDto Dto(PlayerStore store, AllianceBanner b, List<(Player Player, MarchDto March)>? garrison = null)
     {
         var owner = store.Alliances.GetValueOrDefault(b.AllianceId);
         var zone = Zone(b.ZoneId);
         int tier = ZoneTier(zone), hp = ZoneRules.GetBannerBaseHp(tier);
         var now = DateTime.UtcNow;
         var status = now < b.ActivatesUtc ? AllianceBannerStatus.Building : AllianceBannerStatus.Active;
-        var garrison = Garrison(store, b);
+        garrison ??= Garrison(store, b);
         return new AllianceBannerDto(b.Id, b.AllianceId, owner?.Tag ?? "", owner?.Name ?? "", owner?.EmblemJson ?? "", b.NodeId, b.WorldX, b.WorldY, 0,
             status, status.ToString(), hp, hp, b.PlacedByPlayerId, store.FindPlayer(b.PlacedByPlayerId)?.Username ?? "", b.CreatedUtc, b.ActivatesUtc,
             b.CreatedUtc.AddDays(1), Math.Max(0, (int)(b.ActivatesUtc - now).TotalSeconds), ZoneRules.GetBannerDailyUpkeepFunds(tier), b.ZoneId, zone?.Name ?? "",
@@ -184,8 +184,8 @@ public static class AllianceTerritoryRoutes
         lock (store.Banners) banners = store.Banners.ToList();
         return banners.Select(b =>
         {
-            var dto = Dto(store, b);
             var garrison = Garrison(store, b);
+            var dto = Dto(store, b, garrison);
             return new WorldNodeDto
             {
                 Id = b.NodeId,

@@ -208,17 +208,6 @@ public static class AllianceTreasuryRoutes
     private static IResult Refuse(string code, string message) =>
         Results.Json(new AllianceTreasuryOpResponse(false, code, message), statusCode: StatusCodes.Status400BadRequest);
 
-    /// <summary>
-    /// Maps a read of the session player's alliance: what <paramref name="read"/> returns, or the
-    /// refusal the client shows when the player is in no alliance.
-    /// </summary>
-    public static RouteHandlerBuilder MapMemberRead<T>(this RouteGroupBuilder routes, string pattern, Func<PlayerStore, Alliance, Player, T> read) =>
-        routes.MapGet(pattern, (HttpContext ctx, PlayerStore store) =>
-        {
-            var (alliance, _, refusal) = AllianceRoutes.Member(store, ctx.SessionPlayer());
-            return refusal ?? Results.Ok(read(store, alliance!, ctx.SessionPlayer()));
-        });
-
     /// <summary>What the member may still hand out today (AlliancePermissions' cap for rank and roles).</summary>
     public static long RemainingCap(AllianceMembership member, DateTime today) =>
         Math.Max(0, AlliancePermissions.GetStorehouseDailyDistributionCap(member.Rank, member.Roles) - (member.DistributedDay == today ? member.DistributedToday : 0));

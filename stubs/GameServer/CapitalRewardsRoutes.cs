@@ -182,7 +182,7 @@ public static partial class CapitalRoutes
                 if (state == null) return (null, null, "There is no such skin.");
                 if (!state.IsUnlocked) return (null, null, state.LockedReason);
                 if (!req.ApplyToCapital) return (state.Definition, null, (string?)null);
-                if (me!.Rank is not (AllianceRank.King or AllianceRank.Marshal) && !me.Roles.HasFlag(AllianceRole.Castellan))
+                if (!AlliancePermissions.Can(me!.Rank, me.Roles, AllianceAction.StartCapitalProject))
                     return (null, null, "Only the King, Marshals and the Castellan may set the capital's skin.");
                 a.CapitalSkinId = state.Definition.SkinId;
                 return (state.Definition, Dto(store, a), (string?)null);

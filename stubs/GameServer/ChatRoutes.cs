@@ -6,7 +6,7 @@ namespace Kingdom.GameServer;
 /// <summary>
 /// Sending chat on the World and Alliance channels (kept and pushed by
 /// <see cref="PlayerStore.PostChatAsync"/>) and the realm channel's recent messages, which every
-/// state read carries as its chat history.
+/// state read (<see cref="StateRoutes"/>) carries as its chat history.
 /// </summary>
 public static class ChatRoutes
 {
@@ -15,22 +15,6 @@ public static class ChatRoutes
 
     public static WebApplication MapChatRoutes(this WebApplication app)
     {
-        // The state read carries the realm channel's history as it stands when the state is read.
-        app.Use(async (ctx, next) =>
-        {
-            if (ctx.Request.Path == "/api/game/state")
-            {
-                var store = ctx.RequestServices.GetRequiredService<PlayerStore>();
-                var player = store.FromToken(AuthRoutes.BearerToken(ctx));
-                if (player != null)
-                {
-                    var recent = store.RecentWorldChat();
-                    player.Update(p => p.State.RecentChatMessages = recent);
-                }
-            }
-            await next(ctx);
-        });
-
         var routes = app.MapAuthorized();
 
         // A message without text, or on the Alliance channel from a player in no alliance, is

@@ -53,7 +53,7 @@ public static class CityRoutes
             }
             if (b.IsTraining && (b.TrainingSecondsLeft -= elapsed) <= 0)
             {
-                AddTroops(state, b.TrainingTroopType ?? GameConstants.GetTroopTypeForBuilding(b.Type), b.TrainingUnits);
+                WorldRoutes.AddTroops(state, b.TrainingTroopType ?? GameConstants.GetTroopTypeForBuilding(b.Type), b.TrainingUnits);
                 b.IsTraining = false;
                 b.TrainingSecondsLeft = 0;
                 b.TrainingUnits = 0;
@@ -81,21 +81,6 @@ public static class CityRoutes
         }
     }
 
-    /// <summary>Trained troops join the city: scouts on their own count, the rest also as available troops.</summary>
-    private static void AddTroops(GameStateDto state, TroopType type, int count)
-    {
-        state.TroopCounts[(int)type] = state.TroopCounts.GetValueOrDefault((int)type) + count;
-        switch (type)
-        {
-            case TroopType.Scout: state.ScoutsCount += count; return;
-            case TroopType.Knights: state.KnightsCount += count; break;
-            case TroopType.Spearmen: state.SpearmenCount += count; break;
-            case TroopType.Cavalry: state.CavalryCount += count; break;
-            case TroopType.Bowmen: state.BowmenCount += count; break;
-            case TroopType.Mages: state.MagesCount += count; break;
-        }
-        state.AvailableTroops += count;
-    }
 
     public static WebApplication MapCityRoutes(this WebApplication app)
     {
@@ -155,7 +140,7 @@ public static class CityRoutes
     public static int CastleLevel(GameStateDto state) =>
         Math.Max(1, state.Buildings.Where(b => b.Type == BuildingType.Castle).Select(b => b.Level).DefaultIfEmpty(1).Max());
 
-    private static int HighestLevel(GameStateDto state, BuildingType type) =>
+    public static int HighestLevel(GameStateDto state, BuildingType type) =>
         state.Buildings.Where(b => b.Type == type).Select(b => b.Level).DefaultIfEmpty(0).Max();
 
     /// <summary>The builders are all busy when as many buildings are upgrading or under construction as the castle allows.</summary>

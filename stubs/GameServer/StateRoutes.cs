@@ -10,8 +10,14 @@ public static class StateRoutes
 
     public static WebApplication MapStateRoutes(this WebApplication app)
     {
-        app.MapAuthorized().MapGet("/api/game/state", (HttpContext ctx) =>
-            Results.Text(ctx.SessionPlayer().StateJson(), "application/json"));
+        // The state read carries the realm channel's history as it stands when the state is read.
+        app.MapAuthorized().MapGet("/api/game/state", (HttpContext ctx, PlayerStore store) =>
+        {
+            var player = ctx.SessionPlayer();
+            var recent = store.RecentWorldChat();
+            player.Update(p => p.State.RecentChatMessages = recent);
+            return Results.Text(player.StateJson(), "application/json");
+        });
 
         // No client release and no content manifest are published, so their builds and version are 0.
         app.MapGet("/api/health/version", (IWebHostEnvironment env) =>
