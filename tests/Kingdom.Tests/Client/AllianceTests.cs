@@ -670,7 +670,7 @@ public sealed class AllianceTests
         // The committed troops leave the city (the HUD's count) and come home on leaving.
         s.RunUntil(() => s.ShowsText("⚔️ Troops: 190"), "ann's troops at home");
         s.PressButton("🛡️ Join Rally");
-        s.RunUntil(() => bobsRally.Members.Any(m => m.PlayerId == ann.Id) && s.ShowsText("⚔️ Troops: 0"), "ann's troops in bob's rally");
+        s.RunUntil(() => bobsRally.Members.Any(m => m.PlayerId == ann.Id) && s.ShowsText("⚔️ Troops: 0") && s.ShowsText("You joined the rally."), "ann's troops in bob's rally");
         Assert.Equal(GameConstants.StarterScoutCount, ann.Read(p => p.State.ScoutsCount));
         // Her troops are away: a rally of her own is refused in the server's words.
         s.PressButton("⚔️ Start Rally");
