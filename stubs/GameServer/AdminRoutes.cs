@@ -163,7 +163,6 @@ public static class AdminRoutes
         building.UpgradeSecondsLeft = 0;
     }
 
-
     private static GenericResponse Done(string message) => new() { Success = true, Message = message };
 
     private static GenericResponse Refused(string message) => new() { Success = false, Message = message };

@@ -132,7 +132,7 @@ public static partial class CapitalRoutes
                 AddItem(p, "aether", milestone.RewardAether);
                 AddItem(p, "muster_writ", milestone.RewardMusterWrits);
                 if (!string.IsNullOrEmpty(milestone.RewardHeroDefId))
-                    p.Heroes.ShardCounts[milestone.RewardHeroDefId] = p.Heroes.ShardCounts.GetValueOrDefault(milestone.RewardHeroDefId) + milestone.RewardHeroShards;
+                    HeroRoutes.Add(p.Heroes.ShardCounts, milestone.RewardHeroDefId, milestone.RewardHeroShards);
             });
             await hub.PushStateAsync(player);
             return Results.Ok(new ClaimCapitalMilestoneResponse(true, "", $"🏰 {milestone!.DisplayName} claimed.", milestone.CastleLevel));
@@ -162,7 +162,7 @@ public static partial class CapitalRoutes
             int granted = (shards ? item.ShardCount : item.ItemQuantity) * quantity;
             player.Update(p =>
             {
-                if (shards) p.Heroes.ShardCounts[item.HeroDefId] = p.Heroes.ShardCounts.GetValueOrDefault(item.HeroDefId) + granted;
+                if (shards) HeroRoutes.Add(p.Heroes.ShardCounts, item.HeroDefId, granted);
                 else AddItem(p, item.ItemId, granted);
             });
             await hub.PushStateAsync(player);
@@ -482,6 +482,6 @@ public static partial class CapitalRoutes
 
     private static void AddItem(Player p, string itemId, int amount)
     {
-        if (amount > 0) p.Heroes.ItemCounts[itemId] = p.Heroes.ItemCounts.GetValueOrDefault(itemId) + amount;
+        if (amount > 0) HeroRoutes.Add(p.Heroes.ItemCounts, itemId, amount);
     }
 }

@@ -81,7 +81,6 @@ public static class CityRoutes
         }
     }
 
-
     public static WebApplication MapCityRoutes(this WebApplication app)
     {
         var routes = app.MapAuthorized();

@@ -123,7 +123,7 @@ public static class DarkRealmRoutes
                 {
                     p.Dawnmarks -= (long)entry.DawnmarkCost * quantity;
                     p.DawnExchangePurchases[key] = bought + quantity;
-                    p.Heroes.ItemCounts[entry.ItemId] = p.Heroes.ItemCounts.GetValueOrDefault(entry.ItemId) + entry.Quantity * quantity;
+                    HeroRoutes.Add(p.Heroes.ItemCounts, entry.ItemId, entry.Quantity * quantity);
                 }
             });
             var exchange = player.Read(DawnExchange);

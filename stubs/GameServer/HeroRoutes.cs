@@ -179,7 +179,7 @@ public static class HeroRoutes
 
     private static int Count(Dictionary<string, int> counts, string key) => counts.GetValueOrDefault(key, 0);
 
-    private static void Add(Dictionary<string, int> counts, string key, int amount) => counts[key] = Count(counts, key) + amount;
+    internal static void Add(Dictionary<string, int> counts, string key, int amount) => counts[key] = Count(counts, key) + amount;
 
     /// <summary>Stats and voidbane follow the definition, level and stars (HeroStatCalculator, AscensionRules).</summary>
     private static void Restat(PlayerHeroDto hero, HeroDefinition def)
