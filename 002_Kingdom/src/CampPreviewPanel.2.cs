@@ -83,7 +83,7 @@ public partial class CampPreviewPanel : Panel
             overviewSection.AddChild(specialBox);
         }
 
-        _contentVBox.AddChild(overviewSection);
+        _contentVBox.AddChild(overviewSection.GetParent());
 
         // Row: Enemy Power + Rewards List/Drops
         var statsRow = new HBoxContainer

@@ -97,7 +97,7 @@ public partial class GameLoopManager : Node
     /// countdown shown in the UI.
     /// </summary>
     public double ScoutUpgradeEndTime { get; private set; } = 0;
-    public int RemainingScoutUpgradeSeconds { get; private set; } = 0;
+    public int RemainingScoutUpgradeSeconds => Math.Max(0, (int)Math.Ceiling(ScoutUpgradeEndTime - Time.GetTicksMsec() / 1000.0));
     
     [ExportGroup("City Defenses Panel")]
     [Export] private Panel _cityDefensesPanel;

@@ -154,6 +154,8 @@ public sealed class CityTests
         s.RunUntil(() => player.Read(p => p.State.Buildings[2].TrainingTroopType) == TroopType.Scout, "the scouts in training");
         s.PressButton("🕵️ Upgrade Scouts Lv.1→2");
         s.RunUntil(() => player.Read(p => p.State.IsScoutUpgrading), "the scout level upgrade");
+        s.RunUntil(() => s.FindButton("🕵️ Upgrading Scouts to Lv.2 (") is { } b && !b.Text.Contains("(0s)"), "the scout upgrade's countdown");
+        Assert.Contains("(Lv.1)", s.Main.GetNode<Label>("CanvasLayer/HUD/TroopsLabel").TooltipText);
         player.Update(p => p.CitySettledAt = p.CitySettledAt!.Value.AddSeconds(-GameConstants.GetScoutUpgradeCost(1).seconds));
         PushState(s, player);
 

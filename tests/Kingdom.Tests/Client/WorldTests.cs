@@ -86,6 +86,8 @@ public sealed class WorldTests
         PlayNear(s, player, camp, spearmen: 250);
 
         ClickNode(s, camp.Id);
+        s.RunUntil(() => s.ShowsText("📋 TARGET OVERVIEW") && s.All<Label>().Any(l => l.TooltipText == "Camp lore and tactical overview."
+            && l.IsVisibleInTree() && l.Text.Length > 0), "the planner's overview section with the camp's description");
         s.PressButton("Scout (2 Stamina)");
         s.RunUntil(() => s.ShowsText("Scout report received!"), "the camp's scout report");
         s.PressButton("Prepare Attack");
