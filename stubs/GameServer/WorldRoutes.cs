@@ -359,7 +359,7 @@ public static class WorldRoutes
         if (changed) player.WorldPushes.Add(("WorldMarchesUpdate", JsonSerializer.Serialize(state.ActiveMarches, JsonSerializerOptions.Web)));
     }
 
-    /// <summary>The march acts at its target: gathers a field, fights a camp, scouts a city, joins its alliance banner's garrison; anything else turns home.</summary>
+    /// <summary>The march acts at its target: gathers a field, fights a field's farmers, fights a camp, scouts a city, joins its alliance banner's garrison; anything else turns home.</summary>
     private static void Arrive(Player player, MarchDto march, DateTime at)
     {
         var store = PlayerStore.Of(player);
@@ -374,19 +374,11 @@ public static class WorldRoutes
         }
         if (node != null && march.MarchType == MarchType.Gather && node.NodeType == WorldNodeType.ResourceNode)
         {
-            double load = Math.Min(node.CurrentResources, march.UnitCount * GatherLoadPerTroop);
-            march.State = MarchState.Gathering;
-            march.GatheredResources = load;
-            march.ArrivesUtc = at.AddSeconds(load / (march.UnitCount * GatherPerTroopPerSecond));
-            lock (node)
-            {
-                node.OccupyingPlayerIds.Add(player.Id);
-                node.OccupyingPlayerNames.Add(player.Username);
-                node.DefendingArmyCount += march.UnitCount;
-            }
-            _ = store!.Hub.SendToAllAsync("WorldMapUpdated", "{}");
+            Gather(store!, player, march, node, at);
             return;
         }
+        if (node?.NodeType == WorldNodeType.ResourceNode && march.MarchType is MarchType.Attack or MarchType.Rally && FightFarmers(store!, player, march, node, at))
+            return;
         if (node != null && (march.MarchType == MarchType.Attack || march.MarchType == MarchType.Rally) && CampRoutes.IsCamp(node))
             CampRoutes.FightCamp(store!, player, march, node, at);
         else if (march.MarchType == MarchType.Scout && node?.OwnerPlayerId is int defenderId && store!.FindPlayer(defenderId) is Player defender)
@@ -394,6 +386,61 @@ public static class WorldRoutes
         else if (march.MarchType is MarchType.Attack or MarchType.Rally && node?.OwnerPlayerId is int ownerId && store!.FindPlayer(ownerId) is Player owner)
             AttackCity(player, owner, march, at);
         TurnHome(player, march, at);
+    }
+
+    /// <summary>The march gathers the field: as much as its troops carry, at their pace.</summary>
+    private static void Gather(PlayerStore store, Player player, MarchDto march, WorldNodeDto node, DateTime at)
+    {
+        double load = Math.Min(node.CurrentResources, march.UnitCount * GatherLoadPerTroop);
+        march.State = MarchState.Gathering;
+        march.GatheredResources = load;
+        march.ArrivesUtc = at.AddSeconds(load / (march.UnitCount * GatherPerTroopPerSecond));
+        lock (node)
+        {
+            node.OccupyingPlayerIds.Add(player.Id);
+            node.OccupyingPlayerNames.Add(player.Username);
+            node.DefendingArmyCount += march.UnitCount;
+        }
+        _ = store.Hub.SendToAllAsync("WorldMapUpdated", "{}");
+    }
+
+    /// <summary>
+    /// An attack on a field that another player's march is gathering fights that march
+    /// (CombatEngine.ResolveBattle); both lose what the battle took and hear of it as after a city
+    /// battle. A win sends the gatherers' survivors home with what they gathered so far and the
+    /// attacker gathers in their place. False when no one else gathers there or the attack lost.
+    /// </summary>
+    private static bool FightFarmers(PlayerStore store, Player player, MarchDto march, WorldNodeDto node, DateTime at)
+    {
+        int holderId;
+        lock (node) holderId = node.OccupyingPlayerIds.FirstOrDefault(id => id != player.Id);
+        if (store.FindPlayer(holderId) is not Player holder) return false;
+        CombatResult? result = null;
+        holder.Update(h =>
+        {
+            var farmers = h.State.ActiveMarches.FirstOrDefault(m => m.TargetId == node.Id && m.State == MarchState.Gathering && m.ArrivesUtc > at);
+            if (farmers == null) return;
+            double gathered = Math.Max(0, farmers.GatheredResources - (farmers.ArrivesUtc!.Value - at).TotalSeconds * farmers.UnitCount * GatherPerTroopPerSecond);
+            result = CombatEngine.ResolveBattle(ArmyOf(player, march), ArmyOf(h, farmers), CombatEngine.CreateDeterministicRng(march.Id * 7919L + at.Ticks));
+            TakeLosses(march, result.AttackerLost);
+            TakeLosses(farmers, result.DefenderLost);
+            lock (node) node.DefendingArmyCount = Math.Max(0, node.DefendingArmyCount - result.DefenderLost);
+            if (result.AttackerWon)
+            {
+                farmers.GatheredResources = gathered;
+                EndGathering(h, farmers, at);
+            }
+            _ = PushMarchesAsync(store.Hub, h);
+        });
+        if (result == null) return false;
+        ReportBattle(player, holder, march, result, node.Name, new ResourcesDto(), at);
+        if (!result.AttackerWon)
+        {
+            _ = store.Hub.SendToAllAsync("WorldMapUpdated", "{}");
+            return false;
+        }
+        Gather(store, player, march, node, at);
+        return true;
     }
 
     private static void EndGathering(Player player, MarchDto march, DateTime at)
@@ -483,13 +530,25 @@ public static class WorldRoutes
             }
             cityName = d.State.City.Name;
         });
-        march.TroopBreakdown = result.SurvivingBreakdown.Count > 0 ? result.SurvivingBreakdown : march.TroopBreakdown;
-        march.UnitCount = Math.Max(0, march.UnitCount - result.AttackerLost);
+        TakeLosses(march, result.AttackerLost);
         if (player.MarchCargo.TryGetValue(march.Id, out var cargo)) AddResources(cargo.Loot, loot);
+        ReportBattle(player, defender, march, result, cityName, loot, at);
+    }
+
+    /// <summary>The battle's losses come off the march, spread over its troop types.</summary>
+    private static void TakeLosses(MarchDto march, int lost)
+    {
+        march.TroopBreakdown = CombatEngine.CalculateSurvivingBreakdown(march.TroopBreakdown ?? new(), march.UnitCount - lost);
+        march.UnitCount = Math.Max(0, march.UnitCount - lost);
+    }
+
+    /// <summary>The attacker hears BattleFinished with the battle's report, the defender gets its new state.</summary>
+    private static void ReportBattle(Player player, Player defender, MarchDto march, CombatResult result, string targetName, ResourcesDto loot, DateTime at)
+    {
         var report = new Kingdom.Shared.BattleReportDto
         {
             Id = march.Id,
-            TargetName = cityName,
+            TargetName = targetName,
             Won = result.AttackerWon,
             PlayerLost = result.AttackerLost,
             EnemyLost = result.DefenderLost,

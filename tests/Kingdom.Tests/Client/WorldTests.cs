@@ -150,6 +150,40 @@ public sealed class WorldTests
     }
 
     [Fact]
+    public void An_attack_on_a_fields_farmers_beats_the_weaker_gatherers_and_harvests_the_field_in_their_place()
+    {
+        using var s = new ClientSession();
+        var field = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.ResourceNode);
+        var farmer = s.Store.GetOrCreate("pia", "pw1");
+        farmer.Update(p => WorldRoutes.AddTroops(p.State, TroopType.Knights, 20 - p.State.KnightsCount));
+        using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri(s.ServerUrl) };
+        http.DefaultRequestHeaders.Authorization = new("Bearer", s.Store.IssueToken(farmer));
+        var gather = new LaunchMarchRequest { TargetNodeId = field.Id, MarchType = MarchType.Gather, UnitCount = 20 };
+        Assert.True(ClientSession.OffLoop(() => System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(http, "/api/world/march", gather)).IsSuccessStatusCode);
+        // The farmers reach the field at once and gather there for longer than the test runs.
+        farmer.Update(p => p.State.ActiveMarches[0].ArrivesUtc = DateTime.UtcNow);
+        farmer.Settle();
+        farmer.Update(p => p.State.ActiveMarches[0].ArrivesUtc = DateTime.UtcNow.AddMinutes(5));
+        var player = s.Store.GetOrCreate("rex", "pw1");
+        PlayNear(s, player, field, knights: 200);
+
+        ClickNode(s, field.Id);
+        s.PressButton("Send All / Fill Max");
+        s.PressButton("Attack Farmers");
+
+        s.RunUntil(() => s.ShowsText("VICTORY!"), "the battle report");
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BattleReportPanel/VBox/CloseReportBtn"));
+        s.RunUntil(() => NodeButtons(s).Any(b => b.NodeData.Id == field.Id && b.NodeData.OccupyingPlayerIds.SequenceEqual(new[] { player.Id })), "the field held by the attacker on the map");
+        ClickNode(s, field.Id);
+        s.RunUntil(() => s.ShowsText("You are harvesting this node"), "the attacker harvesting the field");
+        Assert.Equal(MarchState.Gathering, player.Read(p => p.State.ActiveMarches.Single().State));
+        // CombatEngine's battle ends only when a side has no troops left: the beaten farmers' march is gone.
+        Assert.Empty(farmer.Read(p => p.State.ActiveMarches));
+        Assert.Equal(0, farmer.Read(p => p.State.KnightsCount));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
     public void The_server_refuses_a_march_to_a_blocked_target_and_a_camp_attack_without_stamina_and_the_client_shows_why()
     {
         using var s = new ClientSession();
