@@ -3,6 +3,12 @@ using Kingdom.Shared;
 
 namespace Kingdom.GameServer;
 
+public sealed partial class PlayerStore
+{
+    /// <summary>The accounts named admins at the server's start; they are created with the Admin role.</summary>
+    public IReadOnlySet<string> Admins { get; init; } = new HashSet<string>();
+}
+
 /// <summary>
 /// The admin console's player routes (routes.md §F11): they act at once on the state fields the
 /// client reads (building levels and upgrade timers, troop counts and training timers, stores,
@@ -147,9 +153,11 @@ public static class AdminRoutes
     }
 
     /// <summary>The console's rule: the Admin role, or an "Admin" or "*" permission.</summary>
-    internal static bool IsAdmin(PlayerDto profile) =>
-        string.Equals(profile.Role, "Admin", StringComparison.OrdinalIgnoreCase)
-        || profile.Permissions.Any(p => p == "*" || string.Equals(p, "Admin", StringComparison.OrdinalIgnoreCase));
+    internal static bool IsAdmin(PlayerDto profile) => HasPermission(profile, "Admin");
+
+    /// <summary>The client's own permission test (NetworkClient.HasPermission): the Admin role, "*" or the permission.</summary>
+    internal static bool HasPermission(PlayerDto profile, string permission) =>
+        profile.Role == "Admin" || profile.Permissions.Contains("*") || profile.Permissions.Contains(permission);
 
     private static BuildingDto? FindBuilding(GameStateDto state, int id, BuildingType type) =>
         state.Buildings.FirstOrDefault(b => b.Id == id && id != 0)

@@ -253,7 +253,7 @@ public static class AllianceTerritoryRoutes
     }
 
     /// <summary>Tells everyone the zones changed (zone.update redraws the map) and the alliances concerned to read themselves again.</summary>
-    private static async Task ZoneChangedAsync(WsHub hub, params Alliance[] alliances)
+    internal static async Task ZoneChangedAsync(WsHub hub, params Alliance[] alliances)
     {
         await hub.SendToAllAsync("zone.update", "{}");
         foreach (var alliance in alliances) await AllianceRoutes.PushMembersAsync(hub, alliance, "alliance.member");

@@ -180,7 +180,7 @@ public static class AllianceTreasuryRoutes
         routes.MapPost("/api/game/admin/alliance/give-resources", async (AdminAllianceGiveResourcesRequest req, HttpContext ctx, PlayerStore store, WsHub hub) =>
         {
             var player = ctx.SessionPlayer();
-            if (!player.Read(p => string.Equals(p.State.Player.Role, "Admin", StringComparison.OrdinalIgnoreCase) || p.State.Player.Permissions.Contains("Admin") || p.State.Player.Permissions.Contains("*")))
+            if (!player.Read(p => AdminRoutes.IsAdmin(p.State.Player)))
                 return Results.StatusCode(StatusCodes.Status403Forbidden);
             var alliance = req.AllianceId is { } id ? store.Alliances.GetValueOrDefault(id) : store.AllianceOf(player.Id);
             if (alliance == null) return Results.Ok(new GenericResponse { Success = false, Message = "No alliance to give to." });

@@ -5,6 +5,7 @@ using Kingdom.Shared.Alliances;
 using Kingdom.Shared.Capital;
 using Kingdom.Shared.Heroes;
 using Kingdom.Shared.Placement;
+using Kingdom.Shared.Territory;
 
 namespace Kingdom.GameServer;
 
@@ -370,6 +371,44 @@ public static partial class CapitalRoutes
                 return Results.Ok(new GenericResponse { Success = true, Message = $"Capital Castle set to Lv.{level}." });
             });
 
+        // The admin's capital prep (the ghost-placement check's first step): what the founding check
+        // (Preview) reads of the admin's alliance and finds short is set, and the answer names it.
+        routes.MapPost("/api/dev/alliance/capital/prep-founding", async (HttpContext ctx, PlayerStore store, WsHub hub) =>
+        {
+            var player = ctx.SessionPlayer();
+            if (!HasPermission(player, "Admin")) return Results.StatusCode(StatusCodes.Status403Forbidden);
+            var alliance = store.AllianceOf(player.Id);
+            if (alliance == null) return Results.Ok(new GenericResponse { Success = false, Message = "You are in no alliance." });
+            var set = new List<string>();
+            alliance.Update(a =>
+            {
+                var me = a.Member(player.Id)!;
+                if (!AlliancePermissions.Can(me.Rank, me.Roles, AllianceAction.FoundCapital, null, me.PermissionFlags))
+                    set.Add($"your rank {me.Rank = AllianceRank.Marshal}");
+                if (a.Level < CapitalRules.RequiredAllianceLevel)
+                {
+                    a.AddXp(AllianceLevelTable.GetLevel(CapitalRules.RequiredAllianceLevel).CumulativeXpRequired - a.Xp);
+                    set.Add($"Alliance Level {a.Level}");
+                }
+                if (a.Funds < CapitalRules.FoundingCostAllianceFunds)
+                    set.Add($"{a.Funds = CapitalRules.FoundingCostAllianceFunds:N0} Funds");
+                lock (store.Banners)
+                {
+                    // Free zones next to those held, claimed as a banner claims them (ZoneRules.HasAdjacency).
+                    var held = store.Banners.Where(b => b.AllianceId == a.Id).Select(b => b.ZoneId).ToList();
+                    while (held.Count < CapitalRules.RequiredOwnedTerritoryZones
+                        && WorldMapGenerator.Territories.FirstOrDefault(t => !t.IsDarkRealm && store.Banners.All(b => b.ZoneId != t.Id) && ZoneRules.HasAdjacency(t.Id, held)) is { } zone)
+                    {
+                        store.Banners.Add(new AllianceBanner { Id = store.NextBannerId(), AllianceId = a.Id, ZoneId = zone.Id, WorldX = (int)zone.CenterX, WorldY = (int)zone.CenterY, PlacedByPlayerId = player.Id });
+                        held.Add(zone.Id);
+                        set.Add($"zone {zone.Name} held");
+                    }
+                }
+            });
+            if (set.Count > 0) await AllianceTerritoryRoutes.ZoneChangedAsync(hub, alliance);
+            return Results.Ok(new GenericResponse { Success = true, Message = set.Count == 0 ? "Nothing was missing to found a capital." : $"Set to found a capital: {string.Join(", ", set)}." });
+        });
+
         MapFairShareRoutes(routes);
         MapGarrisonRoutes(routes);
         return app;
@@ -392,8 +431,7 @@ public static partial class CapitalRoutes
     }
 
     /// <summary>The client's own permission test (NetworkClient.HasPermission) on the player's profile.</summary>
-    private static bool HasPermission(Player player, string permission) => player.Read(p =>
-        p.State.Player.Role == "Admin" || p.State.Player.Permissions.Contains("*") || p.State.Player.Permissions.Contains(permission));
+    private static bool HasPermission(Player player, string permission) => player.Read(p => AdminRoutes.HasPermission(p.State.Player, permission));
 
     private static IResult NoCapital() =>
         Results.Json(new GenericResponse { Success = false, Message = "Your alliance has no capital." }, statusCode: 404);

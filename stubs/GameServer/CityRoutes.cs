@@ -106,7 +106,7 @@ public static class CityRoutes
             var player = ctx.SessionPlayer();
             int? seed = player.Read(p =>
             {
-                if (!p.State.Player.Permissions.Contains("CanRerollTerrain")) return (int?)null;
+                if (!AdminRoutes.HasPermission(p.State.Player, "CanRerollTerrain")) return (int?)null;
                 return p.State.City.TerrainSeed = Random.Shared.Next(1, int.MaxValue);
             });
             if (seed == null)

@@ -5,13 +5,15 @@ namespace Kingdom.GameServer;
 public static class GameServerApp
 {
     /// <summary>
-    /// Builds the app with every route mapped; the address comes from --urls. The players' state
+    /// Builds the app with every route mapped; the address comes from --urls and the admin accounts
+    /// from --admins alice,bob (or the Admins environment variable). The players' state
     /// (<see cref="PlayerStore"/>) and their sockets (<see cref="WsHub"/>) are in app.Services.
     /// </summary>
     public static WebApplication Create(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
-        builder.Services.AddSingleton<PlayerStore>();
+        var admins = builder.Configuration["Admins"]?.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries) ?? [];
+        builder.Services.AddSingleton(_ => new PlayerStore { Admins = admins.ToHashSet(StringComparer.OrdinalIgnoreCase) });
         builder.Services.AddSingleton<WsHub>();
         var app = builder.Build();
         app.MapLauncherRoutes();
@@ -45,11 +47,12 @@ public static class GameServerApp
     /// <summary>
     /// Starts the server in-process on <paramref name="url"/> (port 0 picks a free port; the bound
     /// address is then in app.Urls) and returns it running. <paramref name="configure"/> may add
-    /// middleware before it starts, e.g. a test's request log.
+    /// middleware before it starts, e.g. a test's request log; <paramref name="admins"/> names the
+    /// admin accounts as --admins does.
     /// </summary>
-    public static WebApplication Start(string url, Action<WebApplication>? configure = null)
+    public static WebApplication Start(string url, Action<WebApplication>? configure = null, string? admins = null)
     {
-        var app = Create(new[] { "--urls", url, "--Logging:LogLevel:Default=Warning" });
+        var app = Create(new[] { "--urls", url, "--Logging:LogLevel:Default=Warning", "--admins", admins ?? string.Empty });
         configure?.Invoke(app);
         app.StartAsync().GetAwaiter().GetResult();
         return app;

@@ -135,7 +135,7 @@ public sealed partial class PlayerStore
 
         var state = new GameStateDto
         {
-            Player = new PlayerDto { Id = id, DisplayName = username },
+            Player = new PlayerDto { Id = id, DisplayName = username, Role = Admins.Contains(username) ? "Admin" : "Player" },
             City = new CityDto { Id = id, PlayerId = id, Name = cityName, WorldX = x, WorldY = y },
             Commander = new CommanderDto { Id = id, Name = username, Level = 1 },
             Defenses = new CityDefensesDto { PlayerId = id },

@@ -208,6 +208,18 @@ public sealed class CityTests
     }
 
     [Fact]
+    public void New_Terrain_of_an_admin_is_served()
+    {
+        using var s = new ClientSession();
+        var player = StartCity(s, "ivy", state => state.Player.Role = "Admin");
+
+        s.PressButton("🎲 New Terrain");
+
+        s.RunUntil(() => player.Read(p => p.State.City.TerrainSeed) != PlaceableTerrainSeed, "the new seed on the server");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
     public void A_damaged_wall_is_repaired_from_the_defenses_panel_then_upgraded_its_gate_moved_and_a_watch_tower_built_in_the_wall_dialog()
     {
         using var s = new ClientSession();

@@ -31,9 +31,10 @@ internal sealed class ClientSession : IDisposable
     private readonly int _callbackErrorsBefore = SceneTree.CaughtExceptions;
 
     /// <param name="configureServer">Adds middleware to the server before it starts (see <see cref="GameServerApp.Start"/>).</param>
-    public ClientSession(Action<WebApplication>? configureServer = null)
+    /// <param name="admins">The admin accounts named at the server's start, as --admins names them.</param>
+    public ClientSession(Action<WebApplication>? configureServer = null, string? admins = null)
     {
-        Server = GameServerApp.Start("http://127.0.0.1:0", configureServer);
+        Server = GameServerApp.Start("http://127.0.0.1:0", configureServer, admins);
     }
 
     /// <summary>The client threw nothing that the loop had to catch and log.</summary>

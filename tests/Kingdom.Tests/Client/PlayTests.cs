@@ -104,6 +104,33 @@ public sealed class PlayTests
     }
 
     [Fact]
+    public void An_admin_named_at_the_servers_start_sets_a_building_level_from_the_console_and_a_player_not_named_is_refused()
+    {
+        using var s = new ClientSession(admins: "boss1");
+        ReturningPlayer(s, "boss1");
+        ReturningPlayer(s, "pleb1");
+        s.StartClient();
+        s.LogInToGame("boss1");
+        OpenFromMenu(s, "⚡ Admin");
+        BuildingSlot? castle = null;
+        s.RunUntil(() => (castle = s.All<BuildingSlot>().FirstOrDefault(slot => slot.BuildingData?.Type == BuildingType.Castle)) != null, "the castle");
+        ClientSession.Press(castle!);
+        s.PressButton("Set Lv 10");
+        s.RunUntil(() => s.ShowsText("Castle set to Level 10.") && CastleLevel(s.Store.Find("boss1")!) == 10, "the castle at level 10");
+
+        s.LogOff();
+        s.RunUntil(() => s.LoginPanel.Visible, "the login panel");
+        s.LogInToGame("pleb1");
+        s.PressButton("☰");
+        // The entry the admin's session showed goes once the new player's state is read.
+        s.RunUntil(() => s.FindButton("📜 Quests") != null && s.FindButton("⚡ Admin") == null, "the Kingdom Menu without the admin entry");
+        var refused = ClientSession.OffLoop(() => NetworkClient.Instance.AdminSetBuildingLevelAsync(1, BuildingType.Castle, 10));
+        Assert.Equal("Forbidden: Account lacks Admin privileges.", refused.Message);
+        Assert.Equal(1, CastleLevel(s.Store.Find("pleb1")!));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
     public void The_admin_consoles_instant_toggles_finish_an_upgrade_and_a_training_at_once_and_it_completes_the_marches()
     {
         using var s = new ClientSession();

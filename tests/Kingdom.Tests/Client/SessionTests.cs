@@ -468,20 +468,8 @@ public sealed class SessionTests
         string work = Directory.CreateTempSubdirectory("kingdom-check-").FullName;
         try
         {
-            string hostDll = typeof(ClientHostApp).Assembly.Location;
-            var psi = new ProcessStartInfo(Path.ChangeExtension(hostDll, null)) { WorkingDirectory = work, RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.ArgumentList.Add("--server");
-            psi.ArgumentList.Add(s.ServerUrl);
-            foreach (var arg in mode) psi.ArgumentList.Add(arg);
-            psi.Environment["XDG_DATA_HOME"] = work;
-            psi.Environment["KINGDOM_TEST_USER"] = "qa1";
-            psi.Environment["KINGDOM_TEST_PASS"] = "pw1";
-            using var host = Process.Start(psi)!;
-            var output = host.StandardOutput.ReadToEndAsync();
-            var errors = host.StandardError.ReadToEndAsync();
-
-            Assert.True(host.WaitForExit(60_000), "the check mode did not quit");
-            Assert.Equal(exitCode, host.ExitCode);
+            var (code, output, _) = RunCheck(s, work, "qa1", mode);
+            Assert.Equal(exitCode, code);
             if (mode[0] == "--verify-ghost-placement")
             {
                 Assert.Equal(exitCode == 0, s.Store.Find("qa1") != null);
@@ -490,12 +478,50 @@ public sealed class SessionTests
             }
             else
             {
-                Assert.Contains("[Verify3D] Zoomed River/Bridge/Forest Benchmark", output.Result);
+                Assert.Contains("[Verify3D] Zoomed River/Bridge/Forest Benchmark", output);
             }
         }
         finally
         {
             Directory.Delete(work, recursive: true);
         }
+    }
+
+    [Fact]
+    public void The_ghost_placement_check_of_an_admin_test_account_has_its_alliance_prepared_to_found_a_capital()
+    {
+        using var s = new ClientSession(admins: "qa2");
+        var alliance = s.Store.CreateAlliance(s.Store.GetOrCreate("qa2", "pw1"), "Prep Guard", "PREP");
+        string work = Directory.CreateTempSubdirectory("kingdom-check-").FullName;
+        try
+        {
+            var (code, _, errors) = RunCheck(s, work, "qa2", "--verify-ghost-placement");
+            Assert.Equal(0, code);
+            Assert.DoesNotContain("DevPrepCapitalFoundingAsync failed", errors);
+            Assert.Equal((Kingdom.Shared.Capital.CapitalRules.RequiredAllianceLevel, Kingdom.Shared.Capital.CapitalRules.FoundingCostAllianceFunds),
+                alliance.Read(a => (a.Level, a.Funds)));
+        }
+        finally
+        {
+            Directory.Delete(work, recursive: true);
+        }
+    }
+
+    /// <summary>Runs the host example as its own process in a dev check mode, its test account <paramref name="user"/>; its exit code and what it printed.</summary>
+    private static (int ExitCode, string Output, string Errors) RunCheck(ClientSession s, string work, string user, params string[] mode)
+    {
+        string hostDll = typeof(ClientHostApp).Assembly.Location;
+        var psi = new ProcessStartInfo(Path.ChangeExtension(hostDll, null)) { WorkingDirectory = work, RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.ArgumentList.Add("--server");
+        psi.ArgumentList.Add(s.ServerUrl);
+        foreach (var arg in mode) psi.ArgumentList.Add(arg);
+        psi.Environment["XDG_DATA_HOME"] = work;
+        psi.Environment["KINGDOM_TEST_USER"] = user;
+        psi.Environment["KINGDOM_TEST_PASS"] = "pw1";
+        using var host = Process.Start(psi)!;
+        var output = host.StandardOutput.ReadToEndAsync();
+        var errors = host.StandardError.ReadToEndAsync();
+        Assert.True(host.WaitForExit(60_000), "the check mode did not quit");
+        return (host.ExitCode, output.Result, errors.Result);
     }
 }
