@@ -1,11 +1,20 @@
 // A plain stand-in of the game's server, written for this project.
 using System.Collections.Concurrent;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Kingdom.Shared;
 using Kingdom.Shared.Camps;
+using Kingdom.Shared.Heroes;
+using Kingdom.Shared.Quests;
 using BattleReportDto = Kingdom.Shared.Camps.BattleReportDto;
 
 namespace Kingdom.GameServer;
+
+public sealed partial class Player
+{
+    /// <summary>The camps whose first clear the player has had, by camp type and level (the levels the client's CampProgressDto keeps by type).</summary>
+    public HashSet<(string CampTypeId, int Level)> CampFirstClears { get; } = new();
+}
 
 public sealed partial class PlayerStore
 {
@@ -88,7 +97,8 @@ public static class CampRoutes
         {
             var camp = store.FindNode(campId);
             if (camp == null || !IsCamp(camp)) return CampGone();
-            return Results.Ok(Preview(camp, ctx.SessionPlayer().Read(p =>
+            var player = ctx.SessionPlayer();
+            return Results.Ok(Preview(camp, player, player.Read(p =>
             {
                 p.Settle();
                 return p.Stamina;
@@ -110,7 +120,7 @@ public static class CampRoutes
                 return p.Stamina;
             });
             if (stamina == null) return NotEnoughStamina(player, cost);
-            return Results.Ok(new { success = true, errorCode = "", message = $"Scouts report on {camp.CampDisplayName} Lv.{camp.CampLevel}.", current = stamina.Current, preview = Preview(camp, stamina) });
+            return Results.Ok(new { success = true, errorCode = "", message = $"Scouts report on {camp.CampDisplayName} Lv.{camp.CampLevel}.", current = stamina.Current, preview = Preview(camp, player, stamina) });
         });
 
         // The attack spends the camp type's attack stamina and sends the march; it fights on arrival.
@@ -135,7 +145,7 @@ public static class CampRoutes
             if (march == null)
                 return Results.Json(new { success = false, errorCode = "LAUNCH_FAILED", message = error }, statusCode: 400);
             _ = WorldRoutes.PushMarchesAsync(hub, player);
-            return Results.Ok(new { success = true, errorCode = "", message = $"March dispatched to {camp.CampDisplayName} ({march.UnitCount:N0} troops, {march.TotalDurationSeconds:N0}s).", current = stamina.Current, preview = Preview(camp, stamina) });
+            return Results.Ok(new { success = true, errorCode = "", message = $"March dispatched to {camp.CampDisplayName} ({march.UnitCount:N0} troops, {march.TotalDurationSeconds:N0}s).", current = stamina.Current, preview = Preview(camp, player, stamina) });
         });
 
         return app;
@@ -155,11 +165,12 @@ public static class CampRoutes
         return Results.Json(new { success = false, errorCode = "NOT_ENOUGH_STAMINA", message = $"Not enough Stamina: this costs {cost}, you have {current}.", current }, statusCode: 400);
     }
 
-    /// <summary>The camp as the planner shows it: its enemies, power, rewards and stamina cost.</summary>
-    private static CampPreviewDto Preview(WorldNodeDto camp, StaminaDto stamina)
+    /// <summary>The camp as the planner shows it: its enemies, power, rewards, stamina cost and whether the player's first clear of it is still to come.</summary>
+    private static CampPreviewDto Preview(WorldNodeDto camp, Player player, StaminaDto stamina)
     {
         var definition = Definition(camp);
         int level = camp.CampLevel ?? camp.Level;
+        bool firstClear = player.Read(p => !p.CampFirstClears.Contains((camp.CampTypeId ?? string.Empty, level)));
         var enemies = definition != null ? StaminaRules.GenerateExactUnits(definition, level) : new List<EnemyUnitDto>();
         double power = StaminaRules.GetEnemyPower(definition, level);
         var rewards = Rewards(camp, definition);
@@ -168,18 +179,18 @@ public static class CampRoutes
             power, CampRules.RecommendedPower(definition, level), (power * 0.9, power * 1.1),
             definition?.VoidAuraLevel ?? 0, definition?.RallyOnly == true ? "Rally Only: this camp can only be attacked by a rally." : string.Empty,
             new List<RewardOptionDto> { new("Resources", "100%") },
-            FirstClearAvailable: true,
+            FirstClearAvailable: firstClear,
             StaminaCost: definition?.Stamina.AttackCost ?? stamina.AttackCost,
             IsLocked: false, LockReason: string.Empty,
             Rewards: new RewardPreviewDto((int)rewards.Food, (int)rewards.Wood, (int)rewards.Stone, (int)rewards.Iron, (int)rewards.Diamonds,
-                new List<string>(), 0, 0, 0, 0, 0, false),
+                new List<string>(), 0, 0, 0, 0, 0, firstClear),
             Stamina: stamina);
     }
 
-    /// <summary>The camp's resource rewards: the node's reward amounts times its camp type's resource factor.</summary>
-    private static ResourcesDto Rewards(WorldNodeDto camp, CampDefinition? definition)
+    /// <summary>The camp's resource rewards: the node's reward amounts times its camp type's resource factor (and a first clear's multiplier).</summary>
+    private static ResourcesDto Rewards(WorldNodeDto camp, CampDefinition? definition, double multiplier = 1.0)
     {
-        double factor = definition?.Rewards.ResourceFactor ?? 1.0;
+        double factor = (definition?.Rewards.ResourceFactor ?? 1.0) * multiplier;
         return new ResourcesDto
         {
             Food = Math.Round(camp.RewardFood * factor),
@@ -193,7 +204,10 @@ public static class CampRoutes
     /// <summary>
     /// The march fights the camp where it stands: CombatEngine.ResolveCampBattle with the march's
     /// troops and heroes, seeded by the attack's request id. Losses leave the march, a win loads
-    /// the rewards and clears the camp for everyone (CampCleared), and the report is recorded.
+    /// the resources, pays the camp type's reward table (<see cref="PayTable"/>; the player's first
+    /// clear of the camp's type and level multiplies the resources by its CampFirstClearBonus) and
+    /// clears the camp for everyone (CampCleared), the heroes that marched are credited the
+    /// battle's EXP, and the report is recorded with what was paid in the client's layout.
     /// </summary>
     public static void FightCamp(PlayerStore store, Player player, MarchDto march, WorldNodeDto camp, DateTime at)
     {
@@ -208,23 +222,101 @@ public static class CampRoutes
         march.UnitCount = Math.Max(0, march.UnitCount - result.AttackerLost);
 
         var rewards = new ResourcesDto();
-        int exp = 0;
+        bool firstClear = false;
+        JsonObject? paid = null;
         if (result.AttackerWon && store.ClearCamp(camp, at, definition))
         {
-            rewards = Rewards(camp, definition);
-            exp = (int)Math.Round((definition?.Rewards.ExpBase ?? 80) * Math.Pow(level, definition?.Rewards.ExpExponent ?? 1.1));
+            firstClear = player.CampFirstClears.Add((camp.CampTypeId ?? string.Empty, level));
+            rewards = Rewards(camp, definition, firstClear ? definition!.FirstClearBonus.ResourceMultiplier : 1.0);
             if (cargo != null) WorldRoutes.AddResources(cargo.Loot, rewards);
+            paid = PayTable(player, definition!, level, firstClear, rewards);
             _ = store.Hub.SendToAllAsync("CampCleared", JsonSerializer.Serialize(new { nodeId = camp.Id }, JsonSerializerOptions.Web));
         }
+        int exp = CampExp(definition!, level, result.AttackerWon);
+        var heroStats = CreditExp(player, march, result, exp);
 
         string name = camp.CampDisplayName ?? camp.Name;
-        player.PendingCampReports.Add(new BattleReportDto(
+        player.PendingCampReports.Add((new BattleReportDto(
             Guid.NewGuid(), name, result.AttackerWon ? BattleOutcome.Victory : BattleOutcome.Defeat,
             new List<HeroBattleStatDto>(), new List<TroopLossDto>(), new List<RewardGrantDto>(),
             result.AttackerWon
                 ? $"Victory at {name} Lv.{level} in {result.Rounds} rounds: {result.DefenderLost:N0} enemies defeated, {result.AttackerLost:N0} troops lost. Rewards: {rewards.Food:N0} food, {rewards.Wood:N0} wood, {rewards.Stone:N0} stone, {rewards.Iron:N0} iron, {rewards.Diamonds:N0} gems."
                 : $"Defeat at {name} Lv.{level} after {result.Rounds} rounds: {result.DefenderLost:N0} enemies defeated, {result.AttackerLost:N0} troops lost.",
-            at, 0, level, camp.CampTypeId, result.AttackerLost, result.DefenderLost, exp));
+            at, 0, level, camp.CampTypeId, result.AttackerLost, result.DefenderLost, exp),
+            new JsonObject { ["firstClear"] = firstClear, ["rewards"] = paid, ["heroStats"] = heroStats }));
+    }
+
+    /// <summary>A defeat keeps this share of the camp's EXP, and a hero that fell half of its share (the client's rule, NetworkClient's report reader).</summary>
+    private const double DefeatExpShare = 0.2;
+    private const double FallenHeroExpShare = 0.5;
+
+    /// <summary>
+    /// The camp's EXP by the client's rule (the shared library gives none): ExpBase x
+    /// ExpExponent^(level-1) of its reward table, a defeat keeping <see cref="DefeatExpShare"/>.
+    /// </summary>
+    private static int CampExp(CampDefinition definition, int level, bool victory)
+    {
+        int exp = (int)(definition.Rewards.ExpBase * Math.Pow(definition.Rewards.ExpExponent, Math.Max(0, level - 1)));
+        return victory ? exp : (int)(exp * DefeatExpShare);
+    }
+
+    /// <summary>
+    /// Splits the battle's EXP over the heroes that marched, a fallen hero's share halved (the
+    /// client's rule), credits each (HeroRoutes.GainExp) and answers the report's heroStats as the
+    /// client's report reader reads them.
+    /// </summary>
+    private static JsonArray CreditExp(Player player, MarchDto march, CampCombatResult result, int exp)
+    {
+        var stats = new JsonArray();
+        for (int i = 0; i < march.Heroes.Count; i++)
+        {
+            string heroId = march.Heroes[i].HeroDefId;
+            bool fell = result.HeroStats.ElementAtOrDefault(i)?.Fell == true;
+            int gained = fell ? (int)(exp / march.Heroes.Count * FallenHeroExpShare) : exp / march.Heroes.Count;
+            bool leveledUp = HeroRoutes.GainExp(player, heroId, gained);
+            stats.Add(new JsonObject { ["heroId"] = heroId, ["expGained"] = gained, ["fell"] = fell, ["leveledUp"] = leveledUp });
+        }
+        return stats;
+    }
+
+    /// <summary>
+    /// Pays a won camp's reward table (CampRewardTable) beside its resources: its gold, muster
+    /// writs, aether and shards as the table gives them (no rule scales them by level, so the
+    /// stand-in pays them at every level as they stand), one relic codex at the table's chance,
+    /// and the tome of the band that holds the level at the band's chance, sure on a first clear
+    /// whose bonus guarantees one. No rule says whose shards they are: the stand-in gives them to
+    /// a summonable hero drawn at random, as a summon's shard pull draws one. Answers what it paid
+    /// in the client's report layout (resources, gold, first, items).
+    /// </summary>
+    private static JsonObject PayTable(Player player, CampDefinition definition, int level, bool firstClear, ResourcesDto resources)
+    {
+        var table = definition.Rewards;
+        var items = new JsonObject();
+        void Item(string itemId, int amount)
+        {
+            if (amount <= 0) return;
+            HeroRoutes.Add(player.Heroes.ItemCounts, itemId, amount);
+            items[itemId] = amount;
+        }
+        Item("muster_writ", table.MusterWritsBase);
+        Item("aether", table.AetherBase);
+        Item("relic_codex", Random.Shared.NextDouble() < table.RelicCodicesChance ? 1 : 0);
+        var band = table.TomeBands.FirstOrDefault(b => b.MinLevel <= level && level <= b.MaxLevel);
+        if (band != null && (firstClear && definition.FirstClearBonus.GuaranteedTome || Random.Shared.NextDouble() < band.Chance))
+            Item(PlayerQuestDefinitionLoader.MapTomeIdToItemId(band.TomeId), 1);
+        var heroes = HeroDefinitionLoader.GetSummonableHeroes();
+        if (table.ShardsBase > 0 && heroes.Count > 0)
+        {
+            string heroId = heroes[Random.Shared.Next(heroes.Count)].Id;
+            HeroRoutes.Add(player.Heroes.ShardCounts, heroId, table.ShardsBase);
+            items[$"shard_{heroId}"] = table.ShardsBase;
+        }
+        player.State.Resources.Gold += table.GoldBase;
+        return new JsonObject
+        {
+            ["food"] = resources.Food, ["wood"] = resources.Wood, ["stone"] = resources.Stone, ["iron"] = resources.Iron,
+            ["diamonds"] = resources.Diamonds, ["gold"] = table.GoldBase, ["first"] = firstClear, ["items"] = items,
+        };
     }
 
     /// <summary>Puts back the camps whose respawn time has come and tells every player (CampSpawned).</summary>

@@ -237,6 +237,22 @@ public static class HeroRoutes
     }
 
     /// <summary>
+    /// EXP won by the hero (a camp battle's share, a quest's): levels by HeroLevelRules up to the
+    /// level cap; unlike a tome's, these levels ask no gold (no rule charges them). True when the
+    /// hero rose a level.
+    /// </summary>
+    internal static bool GainExp(Player p, string heroId, int exp)
+    {
+        var hero = Owned(p, heroId);
+        var def = HeroDefinitionLoader.GetHero(heroId);
+        if (hero == null || def == null) return false;
+        (hero.Level, hero.Exp, int gained) = HeroLevelRules.ApplyExpLevels(hero.Level, hero.Exp, exp, AllianceRoutes.CastleLevel(p), hero.Stars);
+        Restat(hero, def);
+        RecountPower(p);
+        return gained > 0;
+    }
+
+    /// <summary>
     /// At the level cap a hero climbs one star up to AscensionRules.GetMaxStars, paying the step's
     /// cost: its first part in the hero's shards (as the client shows and checks it), then gold
     /// and aether.

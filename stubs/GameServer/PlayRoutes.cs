@@ -88,6 +88,12 @@ public static class PlayRoutes
                 p.State.Resources.Stone += rewards.Stone;
                 p.State.Resources.Iron += rewards.Iron;
                 p.State.Resources.Gold += rewards.Gold;
+                if (!string.IsNullOrEmpty(rewards.TomeId) && rewards.TomeCount > 0)
+                    HeroRoutes.Add(p.Heroes.ItemCounts, PlayerQuestDefinitionLoader.MapTomeIdToItemId(rewards.TomeId), rewards.TomeCount);
+                // The quest names no hero for its EXP: the stand-in splits it evenly over the roster,
+                // as a camp battle splits its EXP over the heroes that marched.
+                foreach (var hero in p.Heroes.OwnedHeroes)
+                    HeroRoutes.GainExp(p, hero.Id, rewards.HeroExp / p.Heroes.OwnedHeroes.Count);
                 return true;
             });
             if (!paid) return Results.Ok(Refused("ALREADY_CLAIMED", "You already claimed this reward."));

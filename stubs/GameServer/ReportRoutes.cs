@@ -14,14 +14,17 @@ public sealed class StoredBattleReport
     public bool IsRead { get; set; }
     public bool IsFavorite { get; set; }
     public string? ShareToken { get; set; }
+    /// <summary>What the battle adds in the client's layout beside the report's fields (a camp battle's firstClear, rewards and heroStats).</summary>
+    public JsonObject? Extra { get; init; }
 
     /// <summary>
     /// The report as the client hand-parses it (NetworkClient.ParseReportSummaryElement and
-    /// ParseReportDetailElement): the battle's fields with the player's marks beside them.
+    /// ParseReportDetailElement): the battle's fields and what it adds, with the player's marks beside them.
     /// </summary>
     public JsonObject ToElement()
     {
         var element = JsonSerializer.SerializeToNode(Report, JsonSerializerOptions.Web)!.AsObject();
+        foreach (var (key, value) in Extra ?? new JsonObject()) element[key] = value?.DeepClone();
         element["isRead"] = IsRead;
         element["isFavorite"] = IsFavorite;
         element["shareToken"] = ShareToken;
@@ -53,12 +56,12 @@ public static class ReportRoutes
     private static int _nextReportId;
 
     /// <summary>
-    /// Keeps a finished battle's report for the player (numbered here) and pushes it as
-    /// BattleFinished to the player's sockets.
+    /// Keeps a finished battle's report for the player (numbered here), with what the battle adds
+    /// in the client's layout, and pushes it as BattleFinished to the player's sockets.
     /// </summary>
-    public static async Task<StoredBattleReport> RecordAsync(Player player, WsHub hub, BattleReportDto report)
+    public static async Task<StoredBattleReport> RecordAsync(Player player, WsHub hub, BattleReportDto report, JsonObject? extra = null)
     {
-        var stored = new StoredBattleReport { Report = report with { Id = Interlocked.Increment(ref _nextReportId) } };
+        var stored = new StoredBattleReport { Report = report with { Id = Interlocked.Increment(ref _nextReportId) }, Extra = extra };
         player.Update(p => p.BattleReports.Add(stored));
         await hub.SendAsync(player.Id, "BattleFinished", JsonSerializer.Serialize(stored.Report, JsonSerializerOptions.Web));
         return stored;

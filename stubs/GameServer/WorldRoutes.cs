@@ -1,5 +1,6 @@
 // A plain stand-in of the game's server, written for this project.
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Kingdom.Shared;
 using Kingdom.Shared.Camps;
 using Kingdom.Shared.Heroes;
@@ -20,8 +21,8 @@ public sealed partial class Player
 {
     /// <summary>Pushes the world's timers made while settling, sent by the world clock after the settle.</summary>
     public List<(string Action, string PayloadJson)> WorldPushes { get; } = new();
-    /// <summary>Camp battle reports written while settling, recorded by the world clock after the settle.</summary>
-    public List<BattleReportDto> PendingCampReports { get; } = new();
+    /// <summary>Camp battle reports written while settling, with what each adds in the client's layout, recorded by the world clock after the settle.</summary>
+    public List<(BattleReportDto Report, JsonObject Extra)> PendingCampReports { get; } = new();
     /// <summary>Cargo of the player's marches by march id; the marches themselves are State.ActiveMarches.</summary>
     public Dictionary<int, MarchCargo> MarchCargo { get; } = new();
     public int RationPacks { get; set; }
@@ -720,7 +721,7 @@ public static class WorldRoutes
             p.PendingCampReports.Clear();
             return taken;
         });
-        foreach (var report in reports) await ReportRoutes.RecordAsync(player, hub, report);
+        foreach (var (report, extra) in reports) await ReportRoutes.RecordAsync(player, hub, report, extra);
         foreach (var (action, payload) in pushes)
         {
             await hub.SendAsync(player.Id, action, payload);

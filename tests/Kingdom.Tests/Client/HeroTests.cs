@@ -111,6 +111,44 @@ public sealed class HeroTests
         s.AssertNoCallbackErrors();
     }
 
+    /// <summary>C36 from a new player's start: a quest's tome and hero EXP develop a hero in the roster.</summary>
+    [Fact]
+    public void A_claimed_quests_tome_levels_a_hero_up_from_the_roster()
+    {
+        using var s = new ClientSession();
+        var player = s.Store.GetOrCreate("tomas", "pw1");
+        player.Update(p =>
+        {
+            Own(p, "ember");
+            Own(p, "lyra");
+            p.State.Player.TutorialState = Kingdom.Shared.Tutorial.TutorialState.Skipped;
+            // Chapter 1's hunt done: a Wildland Lair beaten.
+            p.BattleReports.Add(new StoredBattleReport
+            {
+                Report = new(Guid.NewGuid(), "Wildland Lair", Kingdom.Shared.Camps.BattleOutcome.Victory, new(), new(), new(), "", DateTime.UtcNow, CampTypeId: "wildland_lair"),
+            });
+        });
+        s.StartClient();
+        LogInWithHeroData(s, "tomas");
+
+        s.PressButton("☰");
+        s.PressButton("📜 Quests");
+        s.PressButton("🎁 Claim");
+        s.RunUntil(() => s.ShowsText("Claimed Chapter 1: First Hunt!"), "the claimed chapter");
+        Assert.Equal([100, 100], player.Heroes.OwnedHeroes.Select(h => h.Exp));
+
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/RightActionBar/StarwardensButton"));
+        PressEnabled(s, "Details", s.All<RosterPanel>().Single());
+        var detail = s.All<HeroDetailPanel>().Single();
+        PressEnabled(s, "Auto-Fill (+1 Level)", detail);
+        s.RunUntil(() => s.ShowsText("Minor x1", detail), "the quest's tome selected");
+        PressEnabled(s, "⬆️ Level Up with Selected Tomes", detail);
+        s.RunUntil(() => s.ShowsText("reached Lv.2!", detail), "the level-up");
+        Assert.Single(player.Heroes.OwnedHeroes, h => h.Level == 2);
+        Assert.Equal(0, player.Heroes.ItemCounts["tome_minor"]);
+        s.AssertNoCallbackErrors();
+    }
+
     [Fact]
     public void Starwarden_groups_are_created_filled_renamed_and_deleted_up_to_the_castles_cap()
     {
@@ -261,7 +299,7 @@ public sealed class HeroTests
     }
 
     /// <summary>Adds the hero to the player's roster at level 1 with its stats.</summary>
-    private static PlayerHeroDto Own(Player p, string heroId)
+    internal static PlayerHeroDto Own(Player p, string heroId)
     {
         var def = HeroDefinitionLoader.GetHero(heroId);
         var hero = new PlayerHeroDto { Id = heroId, Stats = HeroStatCalculator.CalculateStats(def.BaseStats, def.Rarity, 1, 0) };

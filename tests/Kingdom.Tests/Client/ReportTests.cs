@@ -151,6 +151,30 @@ public sealed class ReportTests
     }
 
     [Fact]
+    public void A_lost_camp_battles_report_shows_the_exp_its_hero_was_credited_with()
+    {
+        using var s = new ClientSession();
+        var camp = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.MonsterCamp && n.Level == 10);
+        var player = s.Store.GetOrCreate("vera", "pw1");
+        player.Update(p =>
+        {
+            HeroTests.Own(p, "ember");
+            p.StarwardenGroups[0] = new StarwardenGroupDto { Id = 0, Name = "Vanguard", HeroIds = ["ember", "", "", ""] };
+        });
+        WorldTests.PlayNear(s, player, camp, spearmen: 20);
+
+        WorldTests.ClickNode(s, camp.Id);
+        WorldTests.Attack(s);
+        s.RunUntil(() => player.Read(p => p.BattleReports.Count) == 1, "the camp battle's report");
+        var ember = player.Heroes.OwnedHeroes[0];
+        Assert.True(ember.Exp > 0);
+
+        var detail = ViewNewestReport(s, "Defeat at Level 10 Wildland Lair");
+        s.RunUntil(() => s.ShowsText("Ember", detail) && s.ShowsText($"⭐ +{ember.Exp:N0} EXP", detail), "the hero's credited EXP");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
     public void Deleting_a_report_already_gone_from_the_server_is_refused()
     {
         using var s = new ClientSession();

@@ -104,6 +104,37 @@ public sealed class WorldTests
     }
 
     [Fact]
+    public void A_camps_first_clear_pays_three_times_and_a_tome_and_the_next_clear_of_its_type_and_level_once_without_the_badge()
+    {
+        using var s = new ClientSession();
+        var camps = s.Store.StandingWildNodes().Where(n => n.NodeType == WorldNodeType.MonsterCamp).ToList();
+        var first = camps.First(n => n.Level == 1);
+        // The world holds one camp a level: a second Wildland Lair Lv.1 stands beside the first.
+        var second = camps.First(n => n.Level == 2);
+        (second.Level, second.CampLevel, second.WorldX, second.WorldY) = (1, 1, first.WorldX + 120, first.WorldY + 120);
+        var player = s.Store.GetOrCreate("pia", "pw1");
+        PlayNear(s, player, first, spearmen: 500);
+
+        ClickNode(s, first.Id);
+        var badge = s.All<CampPreviewPanel>().Single().GetNode<Label>("VBox/TopBar/FirstClearBadge");
+        s.RunUntil(() => badge.Visible, "the first-clear badge");
+        Attack(s);
+        var detail = s.All<BattleReportDetailPanel>().Single();
+        s.RunUntil(() => detail.Visible && s.ShowsText("🎁 Spoils & Rewards (★ First-Clear Bonus!)", detail)
+            && s.ShowsText($"Food: +{3 * first.RewardFood:N0}", detail) && s.ShowsText("Minor Tome of Valor: +1", detail), "the first clear's report");
+        Assert.True(player.Read(p => p.Heroes.ItemCounts["tome_minor"]) >= 1);
+        ClientSession.Press(detail.GetNode<Button>("VBox/TopBar/CloseBtn"));
+        s.RunUntil(() => player.Read(p => p.State.ActiveMarches.Count) == 0, "the march home");
+
+        ClickNode(s, second.Id);
+        s.RunUntil(() => s.ShowsText("🎁 POSSIBLE REWARDS") && !badge.Visible, "the planner without the badge");
+        Attack(s);
+        s.RunUntil(() => detail.Visible && s.ShowsText("🎁 Spoils & Rewards", detail) && s.ShowsText($"Food: +{second.RewardFood:N0}", detail), "the second clear's report");
+        Assert.False(s.ShowsText("First-Clear Bonus", detail));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
     public void Scouts_sent_from_the_planner_bring_a_report_by_push_and_the_survivors_home()
     {
         using var s = new ClientSession();
@@ -268,7 +299,7 @@ public sealed class WorldTests
     /// Puts the player's city beside <paramref name="node"/> (a second's march away) with these
     /// troops, logs in, waits for the server's troops in the client and opens the world map.
     /// </summary>
-    private static void PlayNear(ClientSession s, Player player, WorldNodeDto node, int knights = 0, int spearmen = 0)
+    internal static void PlayNear(ClientSession s, Player player, WorldNodeDto node, int knights = 0, int spearmen = 0)
     {
         player.Update(p =>
         {
@@ -282,6 +313,14 @@ public sealed class WorldTests
         s.RunUntil(() => s.Main.GetAvailableTroopCount(TroopType.Knights) == knights && s.Main.GetAvailableTroopCount(TroopType.Spearmen) == spearmen,
             "the server's troops in the client");
         OpenWorldMap(s);
+    }
+
+    /// <summary>Sends all the city's troops from the open planner.</summary>
+    internal static void Attack(ClientSession s)
+    {
+        s.PressButton("Prepare Attack");
+        s.PressButton("Send All / Fill Max");
+        s.PressButton("Dispatch March");
     }
 
     private static double FoodShown(ClientSession s) =>
