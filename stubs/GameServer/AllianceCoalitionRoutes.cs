@@ -212,7 +212,7 @@ public static class AllianceCoalitionRoutes
         return null;
     }
 
-    private static int EmbassyLevel(Alliance alliance) => alliance.Read(a => a.Capital?.LevelOf(CapitalBuildingId.Embassy) ?? 0);
+    private static int EmbassyLevel(Alliance alliance) => alliance.Read(CapitalRoutes.EmbassyLevel);
 
     /// <summary>The coalition the alliance is an active member of, or null (callers hold the list's lock).</summary>
     private static DawnCoalition? ActiveOf(PlayerStore store, int allianceId) =>
@@ -233,7 +233,7 @@ public static class AllianceCoalitionRoutes
     private static DawnCoalitionDto Dto(PlayerStore store, DawnCoalition c, Player player)
     {
         var seats = c.Seats.Where(s => s.Status != DawnCoalitionMemberStatus.Left && store.Alliances.ContainsKey(s.AllianceId)).ToList();
-        var members = seats.Select(s => store.Alliances[s.AllianceId].Read(a => new DawnCoalitionMemberDto(a.Id, a.Tag, a.Name, a.Capital?.LevelOf(CapitalBuildingId.Embassy) ?? 0,
+        var members = seats.Select(s => store.Alliances[s.AllianceId].Read(a => new DawnCoalitionMemberDto(a.Id, a.Tag, a.Name, CapitalRoutes.EmbassyLevel(a),
             a.ActiveTier, s.Status, c.BreachByPlayer.Where(b => a.Member(b.Key) != null).Sum(b => b.Value), s.AcceptedUtc))).ToList();
         var active = members.Where(m => m.Status == DawnCoalitionMemberStatus.Active).ToList();
         bool underdog = active.Count >= Settings.MinAlliances && active.All(m => (int)m.CurrentThreatTier <= Settings.UnderdogMaxThreatTier);

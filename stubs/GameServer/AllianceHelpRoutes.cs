@@ -38,13 +38,15 @@ public sealed partial class AllianceMembership
 
 /// <summary>
 /// Alliance help: a member asks for help with a building upgrade, training or scout-upgrade timer
-/// (the GameStateDto fields the client reads); each other member's help shortens it by the
-/// GameConstants help reduction.
+/// (the GameStateDto fields the client reads) or a capital project's build timer; each other
+/// member's help shortens it by the GameConstants help reduction.
 /// </summary>
 public static class AllianceHelpRoutes
 {
     public const long HonorPerHelp = 10;
     public const long DailyHonorCap = 300;
+    /// <summary>The request type of a capital project's timer, which the alliance's capital holds.</summary>
+    private const string CapitalProject = "CapitalProject";
     private static int _nextHelpRequestId;
 
     public static RouteGroupBuilder MapAllianceHelpRoutes(this RouteGroupBuilder routes)
@@ -62,8 +64,9 @@ public static class AllianceHelpRoutes
             var player = ctx.SessionPlayer();
             var (alliance, _, refusal) = AllianceRoutes.Member(store, player, AllianceAction.RequestHelp);
             if (refusal != null) return HelpRefusal(refusal);
-            int secondsLeft = player.Read(p => { p.Settle(); return SecondsLeft(p, req.RequestType, req.TimerId) ?? 0; });
+            int secondsLeft = TimerLeft(alliance!, player, req.RequestType, req.TimerId);
             if (secondsLeft <= 0) return Refuse("NO_TIMER", "That timer is not running.");
+            var project = req.RequestType == CapitalProject ? alliance!.Read(a => CapitalRoutes.BuildingProject(a, req.TimerId)) : null;
             if (alliance!.Read(a => a.HelpRequests.Any(h => h.RequesterPlayerId == player.Id && h.RequestType == req.RequestType && h.TimerId == req.TimerId)))
                 return Refuse("ALREADY_REQUESTED", "Your alliance has already been asked to help with this timer.");
             int embassy = player.Read(p => CityRoutes.HighestLevel(p.State, BuildingType.Embassy));
@@ -74,17 +77,18 @@ public static class AllianceHelpRoutes
                 RequestType = req.RequestType,
                 TimerId = req.TimerId,
                 TargetLayer = req.TargetLayer,
-                TimerDescription = player.Read(p => Describe(p, req.RequestType, req.TimerId)),
-                MaxHelps = GameConstants.GetMaxHelpsPerTask(embassy),
+                TimerDescription = project != null ? $"Build {project.BuildingDisplayName} Lv.{project.TargetLevel}" : player.Read(p => Describe(p, req.RequestType, req.TimerId)),
+                MaxHelps = project?.MaxHelps ?? GameConstants.GetMaxHelpsPerTask(embassy),
                 OriginalDurationSeconds = secondsLeft,
             };
             alliance.Update(a =>
             {
                 a.HelpRequests.Add(request);
+                if (project != null) CapitalRoutes.BuildingProject(a, project.ProjectId, p => p with { HelpRequestId = request.Id });
                 a.Log("Help", "help.requested", player, null, $"{player.Username} asked for help: {request.TimerDescription}.");
             });
             await AllianceRoutes.PushMembersAsync(hub, alliance, "alliance.help", new AllianceHelpWsEventDto(alliance.Id, player.Id, 0, 0,
-                $"🤝 {player.Username} asks for help: {request.TimerDescription}."));
+                $"{player.Username} asks for help: {request.TimerDescription}."));
             return Results.Ok(new AllianceHelpOpResponse(true, "", $"Your alliance has been asked to help: {request.TimerDescription}.", HelpOverview: Overview(store, alliance, player)));
         });
 
@@ -112,7 +116,12 @@ public static class AllianceHelpRoutes
         {
             var asker = store.FindPlayer(request.RequesterPlayerId)!;
             int reduction = (int)Math.Round(request.OriginalDurationSeconds * GameConstants.GetHelpReductionFraction(request.OriginalDurationSeconds));
-            int reduced = asker.Read(p =>
+            int reduced = request.RequestType == CapitalProject ? alliance.Read(a =>
+            {
+                int cut = Math.Min(CapitalRoutes.BuildingProject(a, request.TimerId)?.SecondsRemaining ?? 0, reduction);
+                CapitalRoutes.BuildingProject(a, request.TimerId, p => p with { BuildEndsUtc = p.BuildEndsUtc!.Value.AddSeconds(-cut), HelpsReceived = p.HelpsReceived + 1 });
+                return cut;
+            }) : asker.Read(p =>
             {
                 p.Settle();
                 int left = SecondsLeft(p, request.RequestType, request.TimerId) ?? 0;
@@ -134,7 +143,7 @@ public static class AllianceHelpRoutes
             });
             totalSeconds += reduced;
             await hub.SendAsync(asker.Id, "alliance.help", System.Text.Json.JsonSerializer.Serialize(new AllianceHelpWsEventDto(alliance.Id, asker.Id, helps,
-                request.TotalSecondsReduced, $"🤝 {helper.Username} helped you: {request.TimerDescription} -{reduced}s."), System.Text.Json.JsonSerializerOptions.Web));
+                request.TotalSecondsReduced, $"{helper.Username} helped you: {request.TimerDescription} -{reduced}s."), System.Text.Json.JsonSerializerOptions.Web));
             await hub.PushStateAsync(asker);
         }
         Prune(store, alliance);
@@ -150,7 +159,7 @@ public static class AllianceHelpRoutes
     {
         var requests = alliance.Read(a => a.HelpRequests.ToList());
         var done = requests.Where(h => h.Helpers.Count >= h.MaxHelps
-            || (store.FindPlayer(h.RequesterPlayerId)?.Read(p => { p.Settle(); return SecondsLeft(p, h.RequestType, h.TimerId) ?? 0; }) ?? 0) <= 0).ToList();
+            || TimerLeft(alliance, store.FindPlayer(h.RequesterPlayerId), h.RequestType, h.TimerId) <= 0).ToList();
         if (done.Count > 0) alliance.Update(a => a.HelpRequests.RemoveAll(done.Contains));
     }
 
@@ -173,7 +182,12 @@ public static class AllianceHelpRoutes
         });
     }
 
-    /// <summary>The seconds left on the timer a request names, or null when it names none running.</summary>
+    /// <summary>The seconds left on the timer a request names, settled now, or 0 when it names none running.</summary>
+    private static int TimerLeft(Alliance alliance, Player? asker, string requestType, int timerId) => requestType == CapitalProject
+        ? alliance.Read(a => CapitalRoutes.BuildingProject(a, timerId)?.SecondsRemaining ?? 0)
+        : asker?.Read(p => { p.Settle(); return SecondsLeft(p, requestType, timerId) ?? 0; }) ?? 0;
+
+    /// <summary>The seconds left on the timer a player's request names, or null when it names none running.</summary>
     private static int? SecondsLeft(Player p, string requestType, int timerId)
     {
         var building = p.State.Buildings.FirstOrDefault(b => b.Id == timerId);

@@ -27,6 +27,9 @@ public sealed partial class AllianceCapital
     public long Stone { get; set; }
     public long Iron { get; set; }
     public long Gold { get; set; }
+    /// <summary>When the stores last received their production, and the part of a unit of each resource (Food … Gold) made since.</summary>
+    public DateTime StoresSettledUtc { get; set; } = DateTime.UtcNow;
+    public double[] StoresCarry { get; } = new double[5];
     /// <summary>Projects funding, building and done, oldest first.</summary>
     public List<CapitalProjectDto> Projects { get; } = new();
     /// <summary>The contribution ledger, oldest first.</summary>
@@ -140,6 +143,7 @@ public static partial class CapitalRoutes
             return alliance!.Read(a =>
             {
                 if (a.Capital is not { } c) return NoCapital();
+                Settle(c);
                 string deny = AlliancePermissions.DenyReason(me!.Rank, me.Roles, AllianceAction.StartCapitalProject, null, me.PermissionFlags) ?? string.Empty;
                 var items = CapitalDefinitionLoader.Buildings.Values.OrderBy(d => d.Id).Select(d =>
                 {
@@ -398,7 +402,10 @@ public static partial class CapitalRoutes
     private static IResult NoCapital() =>
         Results.Json(new GenericResponse { Success = false, Message = "Your alliance has no capital." }, statusCode: 404);
 
-    /// <summary>Projects that ended on the server's clock are completed and raise their building.</summary>
+    /// <summary>
+    /// Projects that ended on the server's clock are completed and raise their building, and the
+    /// stores receive what the resource buildings made meanwhile at the levels they stood at.
+    /// </summary>
     private static void Settle(AllianceCapital c)
     {
         var now = DateTime.UtcNow;
@@ -408,15 +415,60 @@ public static partial class CapitalRoutes
             c.MeritDay = now.Date;
             c.DailyMerit.Clear();
         }
-        for (int i = 0; i < c.Projects.Count; i++)
+        foreach (var p in c.Projects.Where(p => p.Status == CapitalProjectStatus.Building && p.BuildEndsUtc <= now).OrderBy(p => p.BuildEndsUtc).ToList())
         {
-            var p = c.Projects[i];
-            if (p.Status != CapitalProjectStatus.Building || p.BuildEndsUtc > now) continue;
-            c.Projects[i] = p with { Status = CapitalProjectStatus.Completed, CompletedUtc = p.BuildEndsUtc };
+            AccrueStores(c, p.BuildEndsUtc!.Value);
+            c.Projects[c.Projects.IndexOf(p)] = p with { Status = CapitalProjectStatus.Completed, CompletedUtc = p.BuildEndsUtc };
             c.Levels[p.BuildingId] = Math.Max(c.LevelOf(p.BuildingId), p.TargetLevel);
         }
+        AccrueStores(c, now);
         SettleLevyTraining(c, now);
         SettlePendingDistributionChange(c, now);
+    }
+
+    /// <summary>
+    /// The stores receive each resource's hourly production (<see cref="Stores"/>) over the time
+    /// since their last settle, up to their capacity, as the city's resources accrue; the part of
+    /// a unit not yet made waits in the carry.
+    /// </summary>
+    private static void AccrueStores(AllianceCapital c, DateTime until)
+    {
+        double hours = (until - c.StoresSettledUtc).TotalHours;
+        if (hours <= 0) return;
+        c.StoresSettledUtc = until;
+        var stores = Stores(c);
+        long Add(int i, long held, long hourly)
+        {
+            double made = c.StoresCarry[i] + hourly * hours;
+            c.StoresCarry[i] = made - Math.Floor(made);
+            return held >= stores.MaxCapacityPerResource ? held : Math.Min(stores.MaxCapacityPerResource, held + (long)made);
+        }
+        c.Food = Add(0, c.Food, stores.HourlyFoodProduction);
+        c.Wood = Add(1, c.Wood, stores.HourlyWoodProduction);
+        c.Stone = Add(2, c.Stone, stores.HourlyStoneProduction);
+        c.Iron = Add(3, c.Iron, stores.HourlyIronProduction);
+        c.Gold = Add(4, c.Gold, stores.HourlyGoldProduction);
+    }
+
+    /// <summary>
+    /// The capital's project of this id while it builds, settled now, after <paramref name="change"/>
+    /// when one is given (alliance help on its timer); null when none builds. Called under the alliance's lock.
+    /// </summary>
+    public static CapitalProjectDto? BuildingProject(Alliance a, long projectId, Func<CapitalProjectDto, CapitalProjectDto>? change = null)
+    {
+        if (a.Capital is not { } c) return null;
+        Settle(c);
+        int i = c.Projects.FindIndex(p => p.ProjectId == projectId && p.Status == CapitalProjectStatus.Building);
+        if (i < 0) return null;
+        return change == null ? c.Projects[i] : c.Projects[i] = change(c.Projects[i]);
+    }
+
+    /// <summary>The Embassy's level in the alliance's capital, its finished works settled first (0 without a capital). Called under the alliance's lock.</summary>
+    public static int EmbassyLevel(Alliance a)
+    {
+        if (a.Capital is not { } c) return 0;
+        Settle(c);
+        return c.LevelOf(CapitalBuildingId.Embassy);
     }
 
     /// <summary>
@@ -512,7 +564,12 @@ public static partial class CapitalRoutes
 
     private static CapitalStoresDto Stores(AllianceCapital c) =>
         new(c.Food, c.Wood, c.Stone, c.Iron, c.Gold, CapitalRules.BaseProtectedCapPerResource * 5, CapitalRules.BaseProtectedCapPerResource,
-            0, 0, 0, 0, 0, DateTime.UtcNow);
+            Hourly(c, "Food"), Hourly(c, "Wood"), Hourly(c, "Stone"), Hourly(c, "Iron"), Hourly(c, "Gold"), c.StoresSettledUtc);
+
+    /// <summary>The capital's hourly yield of a resource: CapitalRules.GetHourlyResourceProduction of each built building that makes it.</summary>
+    private static long Hourly(AllianceCapital c, string resource) =>
+        c.Levels.Select(l => (Def: CapitalRules.GetBuildingDefinition(l.Key), Level: l.Value)).Where(b => b.Def.ResourceProduced == resource)
+            .Sum(b => CapitalRules.GetHourlyResourceProduction(b.Def, b.Level));
 
     /// <summary>The capital as the client reads it, settled now. Called under the alliance's lock.</summary>
     private static CapitalDto Dto(PlayerStore store, Alliance a)

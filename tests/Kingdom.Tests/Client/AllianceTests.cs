@@ -715,7 +715,7 @@ public sealed class AllianceTests
             DateTime.UtcNow, DateTime.UtcNow.AddDays(3)));
 
     /// <summary>Another player's client call: a POST with that player's session.</summary>
-    private static string OffLoopPost(ClientSession s, Player player, string path, object body) => ClientSession.OffLoop(async () =>
+    internal static string OffLoopPost(ClientSession s, Player player, string path, object body) => ClientSession.OffLoop(async () =>
     {
         using var http = new HttpClient { BaseAddress = new Uri(s.ServerUrl) };
         http.DefaultRequestHeaders.Authorization = new("Bearer", s.Store.IssueToken(player));

@@ -259,6 +259,31 @@ public sealed class AllianceTwoTests
     }
 
     [Fact]
+    public void A_Dawn_Coalition_is_founded_right_after_the_capital_Embassys_build_ends()
+    {
+        using var s = new ClientSession();
+        var (ann, star) = KingOf(s, "ann");
+        var crow = OtherAlliance(s, "carl", "Crow Watch", "CROW");
+        s.Store.AllianceRelations.Add(new AllianceRelation { Id = s.Store.NextRelationId(), LowId = star.Id, HighId = crow.Id, Status = DiplomacyStatus.Ally });
+        star.Update(a => CapitalRoutes.Establish(a, 2, 24000, 10500).Projects.Add(CapitalTests.BuildingProject(a.Capital!, CapitalBuildingId.Embassy, ann, 600)));
+        s.StartClient();
+        s.LogInToGame("ann");
+        s.PressButton("🛡️ Alliance");
+        s.RunUntil(() => s.ShowsText("[STAR] Order of the Star (Lv.1)"), "the hub's overview");
+
+        // The Embassy's build ends on the server's clock; the Coalition tab reads no capital before the founding.
+        star.Update(a => a.Capital!.Projects[0] = a.Capital.Projects[0] with { BuildEndsUtc = DateTime.UtcNow.AddSeconds(-1) });
+        s.PressButton("🌅 Coalition");
+        s.RunUntil(() => s.ShowsText("👑 Found a New Dawn Coalition"), "the founding form");
+        ClientSession.Type(Current(s.All<LineEdit>().Where(f => f.MaxLength == 60 && f.IsVisibleInTree())), "Dawn Pact");
+        Current(s.All<CheckBox>().Where(c => c.Text.StartsWith("[CROW]") && c.IsVisibleInTree())).ButtonPressed = true;
+        PressEnabled(s, "🌅 Found Dawn Coalition");
+        s.RunUntil(() => s.ShowsText("🌅 Dawn Pact  [⏳ PENDING KING CONFIRMATIONS]"), "the founded coalition");
+        Assert.Equal(1, star.Read(a => a.Capital!.LevelOf(CapitalBuildingId.Embassy)));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
     public void A_King_posts_a_pinned_dispatch_that_shows_in_alliance_chat_and_deletes_it()
     {
         using var s = new ClientSession();
