@@ -31,6 +31,8 @@ public static class AuthRoutes
             if (player.Password != req.Password)
                 return Results.Json(new AuthResponse { Success = false, Message = "Invalid username or password." }, statusCode: 401);
 
+            // The lord is in: the city's gates stand open until logout or the last socket closes (WsRoutes).
+            player.Update(p => p.State.Defenses.IsGatesClosed = false);
             var profile = player.Read(p => p.State.Player);
             return Results.Ok(new AuthResponse
             {
@@ -49,6 +51,7 @@ public static class AuthRoutes
         app.MapAuthorized().MapPost("/api/auth/logout", (HttpContext ctx, PlayerStore store) =>
         {
             store.RevokeToken(BearerToken(ctx)!);
+            ctx.SessionPlayer().Update(p => p.State.Defenses.IsGatesClosed = true);
             return Results.Ok(new GenericResponse { Success = true, Message = "Logged out." });
         });
 

@@ -41,15 +41,38 @@ public sealed partial class Player
         lock (this) return read(this);
     }
 
+    /// <summary>Set by a settle that ended a timer; the world clock pushes the state and clears it.</summary>
+    public bool TimerEnded { get; set; }
+
     /// <summary>Runs every area's settle step at the server's present time.</summary>
     public void Settle()
     {
         lock (this)
         {
             var now = DateTime.UtcNow;
+            if (NextTimerEnd() <= now) TimerEnded = true;
             foreach (var settle in Settlers) settle(this, now);
         }
     }
+
+    /// <summary>
+    /// The earliest end of the timers the player's state holds (building upgrades and construction,
+    /// training, the scout level, watch towers, the troops a rally holds), or null with none running.
+    /// The seconds-left timers count from the last city settle. The world clock settles the player
+    /// once it has passed.
+    /// </summary>
+    public DateTime? NextTimerEnd() => Read(p =>
+    {
+        var since = p.CitySettledAt ?? DateTime.MinValue;
+        var state = p.State;
+        var ends = state.Buildings.SelectMany(b => new[] { b.IsUpgrading ? b.UpgradeSecondsLeft : (int?)null, b.IsTraining ? b.TrainingSecondsLeft : null })
+            .Append(state.IsScoutUpgrading ? state.ScoutUpgradeSecondsLeft : null)
+            .OfType<int>().Select(seconds => since.AddSeconds(seconds))
+            .Concat(state.Defenses.WallTowers.Select(t => t.UpgradeEndUtc).OfType<DateTime>())
+            .Concat(p.RallyTroops is { } rally ? new[] { rally.ReturnsUtc } : Array.Empty<DateTime>())
+            .ToList();
+        return ends.Count > 0 ? ends.Min() : (DateTime?)null;
+    });
 
     /// <summary>The state as the client reads it, settled and with the balances stamped as calculated now.</summary>
     public string StateJson() => Read(p =>

@@ -692,15 +692,20 @@ public static class WorldRoutes
     public static Task PushMarchesAsync(WsHub hub, Player player) =>
         hub.SendAsync(player.Id, "WorldMarchesUpdate", player.Read(p => JsonSerializer.Serialize(p.State.ActiveMarches, JsonSerializerOptions.Web)));
 
-    /// <summary>The world clock: settles every player with marches or stamina under way and sends what the settle wrote.</summary>
+    /// <summary>
+    /// The world clock: settles every player with marches under way or a timer ended
+    /// (<see cref="Player.NextTimerEnd"/>) and sends what the settle wrote; a timer that any settle
+    /// ended pushes the state.
+    /// </summary>
     private static async Task TickAsync(PlayerStore store, WsHub hub)
     {
         foreach (var player in store.Players)
         {
             try
             {
-                if (player.Read(p => p.State.ActiveMarches.Count) > 0) player.Settle();
+                if (player.NextTimerEnd() <= DateTime.UtcNow || player.Read(p => p.State.ActiveMarches.Count) > 0) player.Settle();
                 await DeliverAsync(hub, player);
+                if (player.Read(p => { bool ended = p.TimerEnded; p.TimerEnded = false; return ended; })) await hub.PushStateAsync(player);
             }
             catch (Exception ex)
             {

@@ -45,6 +45,9 @@ public sealed partial class WsHub
         return sent;
     }
 
+    /// <summary>Whether the player holds an open socket.</summary>
+    public bool HasSocket(int playerId) => _sockets.Values.Any(v => v.PlayerId == playerId);
+
     /// <summary>Pushes the player's current state as a StateUpdate.</summary>
     public Task<int> PushStateAsync(Player player) => SendAsync(player.Id, "StateUpdate", player.StateJson());
 
@@ -73,7 +76,10 @@ public sealed partial class WsHub
     }
 }
 
-/// <summary>The /ws endpoint: a socket for a valid session token, 401 without one.</summary>
+/// <summary>
+/// The /ws endpoint: a socket for a valid session token, 401 without one. The gates stand open while
+/// the player holds a socket and close when the last one closes.
+/// </summary>
 public static class WsRoutes
 {
     public static WebApplication MapWebSocket(this WebApplication app)
@@ -94,7 +100,10 @@ public static class WsRoutes
             }
             using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
             using var stop = CancellationTokenSource.CreateLinkedTokenSource(ctx.RequestAborted, app.Lifetime.ApplicationStopping);
+            player.Update(p => p.State.Defenses.IsGatesClosed = false);
             await hub.HoldAsync(socket, player.Id, stop.Token);
+            // The session ends with the player's last socket (a lost connection): the gates close.
+            if (!hub.HasSocket(player.Id)) player.Update(p => p.State.Defenses.IsGatesClosed = true);
         });
         return app;
     }

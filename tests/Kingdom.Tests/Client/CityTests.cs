@@ -240,6 +240,42 @@ public sealed class CityTests
     }
 
     [Fact]
+    public void The_gates_stand_open_in_the_defenses_panel_while_logged_in_and_close_at_log_off()
+    {
+        using var s = new ClientSession();
+        var player = StartCity(s, "gus");
+
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/RightActionBar/DefensesButton"));
+        s.RunUntil(() => s.ShowsText("City Gates: [OPEN (Lord Present)]"), "the open gates");
+        s.LogOff();
+        s.RunUntil(() => player.Read(p => p.State.Defenses.IsGatesClosed), "the gates closed on the server");
+        Assert.Equal(2.0f, player.Read(p => p.State.Defenses.DefenseMultiplier));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_watch_towers_build_end_on_the_servers_clock_shows_it_built_in_the_wall_dialog()
+    {
+        using var s = new ClientSession();
+        var player = StartCity(s, "ivy", state =>
+        {
+            state.Defenses.WallSegments.Add(new WallSegmentDto
+            {
+                Id = 901, Layer = 1, Tier = 1, StartX = -400, StartY = -300, EndX = 100, EndY = -300, CurrentHealth = 500, MaxHealth = 500,
+            });
+            state.Defenses.WallTowers.Add(new CityWallTowerDto { WallLayer = 1, Slot = 0, UpgradeEndUtc = DateTime.UtcNow.AddHours(1) });
+        });
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/RightActionBar/DefensesButton"));
+        s.PressButton("⚙️ Manage Wall & Gate (Lv. 1)");
+        s.RunUntil(() => s.ShowsText("In Progress"), "the watch tower under construction");
+
+        // The server's clock reaches the build's end; the client reads nothing.
+        player.Update(p => p.State.Defenses.WallTowers[0].UpgradeEndUtc = DateTime.UtcNow);
+        s.RunUntil(() => s.ShowsText($"Slot 1: Lv. 1 (Cap: {WatchTowerConfig.GetTowerCapacity(1)} scouts)"), "the watch tower at level 1");
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
     public void The_city_view_shows_the_servers_terrain_zooms_and_switches_to_the_world_map_and_back()
     {
         using var s = new ClientSession();
