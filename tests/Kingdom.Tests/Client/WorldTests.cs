@@ -187,6 +187,8 @@ public sealed class WorldTests
     {
         using var s = new ClientSession();
         var field = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.ResourceNode);
+        // A rich field: each march gathers its full load there, the attacker's for 10 s.
+        field.MaxResources = field.CurrentResources = 10_000;
         var farmer = s.Store.GetOrCreate("pia", "pw1");
         farmer.Update(p => WorldRoutes.AddTroops(p.State, TroopType.Knights, 20 - p.State.KnightsCount));
         using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri(s.ServerUrl) };
@@ -204,6 +206,9 @@ public sealed class WorldTests
         s.PressButton("Send All / Fill Max");
         s.PressButton("Attack Farmers");
 
+        // The attacker gathers there in their place, for longer than the test runs.
+        s.RunUntil(() => player.Read(p => p.State.ActiveMarches.Any(m => m.State == MarchState.Gathering)), "the attacker gathering on the server");
+        player.Update(p => p.State.ActiveMarches[0].ArrivesUtc = DateTime.UtcNow.AddMinutes(5));
         s.RunUntil(() => s.ShowsText("VICTORY!"), "the battle report");
         ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BattleReportPanel/VBox/CloseReportBtn"));
         s.RunUntil(() => NodeButtons(s).Any(b => b.NodeData.Id == field.Id && b.NodeData.OccupyingPlayerIds.SequenceEqual(new[] { player.Id })), "the field held by the attacker on the map");
