@@ -82,10 +82,8 @@ public static partial class CapitalRoutes
             if (deny != null) return Results.Json(new ClaimShrineOfValorResponse(false, "CANNOT_CLAIM", deny, 0, null), statusCode: 400);
             string name = player.Read(p =>
             {
-                var def = HeroDefinitionLoader.GetHero(hero.Id);
-                (hero.Level, hero.Exp, _) = HeroLevelRules.ApplyExpLevels(hero.Level, hero.Exp, exp, AllianceRoutes.CastleLevel(p), hero.Stars);
-                if (def != null) hero.Stats = HeroStatCalculator.CalculateStats(def.BaseStats, def.Rarity, hero.Level, hero.Stars);
-                return def?.DisplayName ?? hero.Id;
+                HeroRoutes.GainExp(p, hero.Id, exp);
+                return HeroDefinitionLoader.GetHero(hero.Id)?.DisplayName ?? hero.Id;
             });
             await hub.PushStateAsync(player);
             return Results.Ok(new ClaimShrineOfValorResponse(true, "", $"⛩️ {name} received {exp:N0} Shrine EXP.", exp, hero.Id));
