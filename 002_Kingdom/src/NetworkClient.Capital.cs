@@ -259,7 +259,7 @@ public partial class NetworkClient : Node
 
     /// <summary>
     /// Fire-and-forget forms used by the garrison tab, which takes no reply and shows the result on
-    /// its next refresh; the outcome is logged here.
+    /// its next refresh; the outcome is logged and shown as a toast here.
     /// </summary>
     public async void TrainCapitalLevies(TroopType troopType, int tier, int count)
     {
@@ -294,6 +294,7 @@ public partial class NetworkClient : Node
     {
         if (success) GD.Print($"[AllianceApi] {action}: {message}");
         else GD.PrintErr($"[AllianceApi] {action} failed: {message}");
+        GameLoopManager.Instance?.ShowActionToast(message, isError: !success);
     }
 
     // =========================================================
