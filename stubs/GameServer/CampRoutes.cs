@@ -14,6 +14,8 @@ public sealed partial class Player
 {
     /// <summary>The camps whose first clear the player has had, by camp type and level (the levels the client's CampProgressDto keeps by type).</summary>
     public HashSet<(string CampTypeId, int Level)> CampFirstClears { get; } = new();
+    /// <summary>The Starstones camps paid the player on a day, which the camp tables' daily cap counts.</summary>
+    public (DateOnly Day, int Count) CampStarstones { get; set; }
 }
 
 public sealed partial class PlayerStore
@@ -45,16 +47,16 @@ public sealed partial class PlayerStore
 
     /// <summary>
     /// The world's camps and fields minus the camps beaten and not yet respawned. A camp is given
-    /// its camp type here: the first non-rally camp of camps.json whose level range holds the
-    /// camp's level.
+    /// its camp type here: the non-rally camps of camps.json whose level range holds the camp's
+    /// level take the levels in turn.
     /// </summary>
     public List<WorldNodeDto> StandingWildNodes()
     {
         var standing = WildNodes.Where(n => !_clearedCamps.ContainsKey(n.Id)).ToList();
         foreach (var camp in standing.Where(n => n.NodeType == WorldNodeType.MonsterCamp && n.CampTypeId == null))
         {
-            var definition = CampDefinitionLoader.GetAllCamps().FirstOrDefault(c => !c.RallyOnly && c.LevelMin <= camp.Level && camp.Level <= c.LevelMax)
-                ?? CampDefinitionLoader.GetAllCamps()[0];
+            var types = CampDefinitionLoader.GetAllCamps().Where(c => !c.RallyOnly && c.LevelMin <= camp.Level && camp.Level <= c.LevelMax).ToList();
+            var definition = types.Count > 0 ? types[(camp.Level - 1) % types.Count] : CampDefinitionLoader.GetAllCamps()[0];
             camp.CampTypeId = definition.Id;
             camp.CampDisplayName = definition.DisplayName;
             camp.CampLevel = camp.Level;
@@ -283,8 +285,10 @@ public static class CampRoutes
     /// Pays a won camp's reward table (CampRewardTable) beside its resources: its gold, muster
     /// writs, aether and shards as the table gives them (no rule scales them by level, so the
     /// stand-in pays them at every level as they stand), one relic codex at the table's chance,
-    /// and the tome of the band that holds the level at the band's chance, sure on a first clear
-    /// whose bonus guarantees one. No rule says whose shards they are: the stand-in gives them to
+    /// the tome of the band that holds the level at the band's chance, sure on a first clear
+    /// whose bonus guarantees one, and a Starstone at the table's chance while the player's
+    /// Starstones from camps that day are under its daily cap, sure on a first clear at one of the
+    /// bonus's Starstone levels. No rule says whose shards they are: the stand-in gives them to
     /// a summonable hero drawn at random, as a summon's shard pull draws one. Answers what it paid
     /// in the client's report layout (resources, gold, first, items).
     /// </summary>
@@ -304,6 +308,14 @@ public static class CampRoutes
         var band = table.TomeBands.FirstOrDefault(b => b.MinLevel <= level && level <= b.MaxLevel);
         if (band != null && (firstClear && definition.FirstClearBonus.GuaranteedTome || Random.Shared.NextDouble() < band.Chance))
             Item(PlayerQuestDefinitionLoader.MapTomeIdToItemId(band.TomeId), 1);
+        var today = DateOnly.FromDateTime(DateTime.UtcNow);
+        int starstonesToday = player.CampStarstones.Day == today ? player.CampStarstones.Count : 0;
+        if (firstClear && definition.FirstClearBonus.StarstoneLevels.Contains(level)
+            || starstonesToday < table.DailyStarstoneCap && Random.Shared.NextDouble() < table.StarstoneChance)
+        {
+            Item("starstone", 1);
+            player.CampStarstones = (today, starstonesToday + 1);
+        }
         var heroes = HeroDefinitionLoader.GetSummonableHeroes();
         if (table.ShardsBase > 0 && heroes.Count > 0)
         {

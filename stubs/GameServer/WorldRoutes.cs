@@ -44,9 +44,9 @@ public static class WorldRoutes
     public const int StaminaRefillAmount = 50;
     public const int StaminaRefillGemCost = 50;
     public const int StaminaRefillsPerDay = 3;
-    /// <summary>What one troop carries home from a resource node, and how much it gathers a second.</summary>
+    /// <summary>What one troop carries home from a resource node, and how much it gathers a second: a full load in three minutes.</summary>
     public const int GatherLoadPerTroop = 10;
-    public const double GatherPerTroopPerSecond = 1.0;
+    public const double GatherPerTroopPerSecond = GatherLoadPerTroop / 180.0;
 
     private static int _nextMarchId;
     private static int _nextScoutReportId;
@@ -185,8 +185,9 @@ public static class WorldRoutes
             int ended = player.Read(p => p.State.ActiveMarches.Count);
             player.Update(p =>
             {
+                var now = DateTime.UtcNow;
                 for (int step = 0; step < 4 && p.State.ActiveMarches.Count > 0; step++)
-                    SettleMarches(p, DateTime.UtcNow, DateTime.UtcNow);
+                    SettleMarches(p, now, now);
             });
             await DeliverAsync(hub, player);
             await hub.PushStateAsync(player);
@@ -409,7 +410,7 @@ public static class WorldRoutes
     /// An attack on a field that another player's march is gathering fights that march
     /// (CombatEngine.ResolveBattle); both lose what the battle took and hear of it as after a city
     /// battle. A win sends the gatherers' survivors home with what they gathered so far and the
-    /// attacker gathers in their place. False when no one else gathers there or the attack lost.
+    /// attacker gathers in their place, a gathering march from then on. False when no one else gathers there or the attack lost.
     /// </summary>
     private static bool FightFarmers(PlayerStore store, Player player, MarchDto march, WorldNodeDto node, DateTime at)
     {
@@ -440,6 +441,7 @@ public static class WorldRoutes
             _ = store.Hub.SendToAllAsync("WorldMapUpdated", "{}");
             return false;
         }
+        march.MarchType = MarchType.Gather;
         Gather(store, player, march, node, at);
         return true;
     }
@@ -461,6 +463,7 @@ public static class WorldRoutes
             AddResource(player.MarchCargo[march.Id].Loot, node.ResourceType, march.GatheredResources);
             _ = store!.Hub.SendToAllAsync("ResourceNodeTick",
                 JsonSerializer.Serialize(new { nodeId = node.Id, currentResources = node.CurrentResources }, JsonSerializerOptions.Web));
+            _ = store.Hub.SendToAllAsync("WorldMapUpdated", "{}");
         }
         TurnHome(player, march, at);
     }

@@ -169,7 +169,7 @@ public sealed class ReportTests
         var ember = player.Heroes.OwnedHeroes[0];
         Assert.True(ember.Exp > 0);
 
-        var detail = ViewNewestReport(s, "Defeat at Level 10 Wildland Lair");
+        var detail = ViewNewestReport(s, $"Defeat at Level 10 {camp.CampDisplayName}");
         s.RunUntil(() => s.ShowsText("Ember", detail) && s.ShowsText($"⭐ +{ember.Exp:N0} EXP", detail), "the hero's credited EXP");
         s.AssertNoCallbackErrors();
     }

@@ -59,8 +59,9 @@ public sealed class WorldTests
     {
         using var s = new ClientSession();
         var field = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.ResourceNode);
+        // A small field, gathered in a few seconds.
         field.ResourceType = ResourceType.Food;
-        field.CurrentResources = 200;
+        field.CurrentResources = 20;
         var player = s.Store.GetOrCreate("gus", "pw1");
         PlayNear(s, player, field, knights: 100);
 
@@ -71,7 +72,7 @@ public sealed class WorldTests
         s.RunUntil(() => player.Read(p => p.State.ActiveMarches.Count) == 1, "the march on the server");
         s.RunUntil(() => s.ShowsText("Harvesting (100)"), "the march gathering on the map");
         s.RunUntil(() => player.Read(p => p.State.ActiveMarches.Count) == 0, "the march home");
-        s.RunUntil(() => FoodShown(s) >= 200, "the gathered food in the city");
+        s.RunUntil(() => FoodShown(s) >= 1220, "the gathered food in the city");
         Assert.Equal(0, field.CurrentResources);
         Assert.Equal(100, player.Read(p => p.State.KnightsCount));
         s.AssertNoCallbackErrors();
@@ -137,6 +138,25 @@ public sealed class WorldTests
     }
 
     [Fact]
+    public void A_starfall_craters_first_clear_at_a_starstone_level_pays_a_starstone_into_the_report()
+    {
+        using var s = new ClientSession();
+        // The world's Starfall Crater, raised to level 20, the first of its bonus's Starstone levels.
+        var crater = s.Store.StandingWildNodes().First(n => n.CampTypeId == "starfall_crater");
+        (crater.Level, crater.CampLevel) = (20, 20);
+        var player = s.Store.GetOrCreate("uma", "pw1");
+        player.Update(p => p.State.Buildings.Single(b => b.Type == BuildingType.Castle).Level = 30);
+        PlayNear(s, player, crater, spearmen: 6000);
+
+        ClickNode(s, crater.Id);
+        Attack(s);
+        var detail = s.All<BattleReportDetailPanel>().Single();
+        s.RunUntil(() => detail.Visible && s.ShowsText("(★ First-Clear Bonus!)", detail) && s.ShowsText("Starstone: +1", detail), "the Starstone in the first clear's report");
+        Assert.Equal(1, player.Read(p => p.Heroes.ItemCounts["starstone"]));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
     public void Scouts_sent_from_the_planner_bring_a_report_by_push_and_the_survivors_home()
     {
         using var s = new ClientSession();
@@ -186,19 +206,7 @@ public sealed class WorldTests
     public void An_attack_on_a_fields_farmers_beats_the_weaker_gatherers_and_harvests_the_field_in_their_place()
     {
         using var s = new ClientSession();
-        var field = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.ResourceNode);
-        // A rich field: each march gathers its full load there, the attacker's for 10 s.
-        field.MaxResources = field.CurrentResources = 10_000;
-        var farmer = s.Store.GetOrCreate("pia", "pw1");
-        farmer.Update(p => WorldRoutes.AddTroops(p.State, TroopType.Knights, 20 - p.State.KnightsCount));
-        using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri(s.ServerUrl) };
-        http.DefaultRequestHeaders.Authorization = new("Bearer", s.Store.IssueToken(farmer));
-        var gather = new LaunchMarchRequest { TargetNodeId = field.Id, MarchType = MarchType.Gather, UnitCount = 20 };
-        Assert.True(ClientSession.OffLoop(() => System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(http, "/api/world/march", gather)).IsSuccessStatusCode);
-        // The farmers reach the field at once and gather there for longer than the test runs.
-        farmer.Update(p => p.State.ActiveMarches[0].ArrivesUtc = DateTime.UtcNow);
-        farmer.Settle();
-        farmer.Update(p => p.State.ActiveMarches[0].ArrivesUtc = DateTime.UtcNow.AddMinutes(5));
+        var (field, farmer) = FarmersOnARichField(s);
         var player = s.Store.GetOrCreate("rex", "pw1");
         PlayNear(s, player, field, knights: 200);
 
@@ -206,9 +214,6 @@ public sealed class WorldTests
         s.PressButton("Send All / Fill Max");
         s.PressButton("Attack Farmers");
 
-        // The attacker gathers there in their place, for longer than the test runs.
-        s.RunUntil(() => player.Read(p => p.State.ActiveMarches.Any(m => m.State == MarchState.Gathering)), "the attacker gathering on the server");
-        player.Update(p => p.State.ActiveMarches[0].ArrivesUtc = DateTime.UtcNow.AddMinutes(5));
         s.RunUntil(() => s.ShowsText("VICTORY!"), "the battle report");
         ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BattleReportPanel/VBox/CloseReportBtn"));
         s.RunUntil(() => NodeButtons(s).Any(b => b.NodeData.Id == field.Id && b.NodeData.OccupyingPlayerIds.SequenceEqual(new[] { player.Id })), "the field held by the attacker on the map");
@@ -218,6 +223,57 @@ public sealed class WorldTests
         // CombatEngine's battle ends only when a side has no troops left: the beaten farmers' march is gone.
         Assert.Empty(farmer.Read(p => p.State.ActiveMarches));
         Assert.Equal(0, farmer.Read(p => p.State.KnightsCount));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void A_rally_from_the_fields_modal_outlasts_its_preparation_fights_the_farmers_and_its_marker_turns_to_harvesting()
+    {
+        using var s = new ClientSession();
+        var (field, farmer) = FarmersOnARichField(s);
+        var player = s.Store.GetOrCreate("sol", "pw1");
+        PlayNear(s, player, field, knights: 200);
+
+        ClickNode(s, field.Id);
+        s.PressButton("Send All / Fill Max");
+        s.PressButton("🚩 Rally (30s)");
+        s.RunUntil(() => s.ShowsText("🚩 RALLY (200)"), "the rally on the map");
+        // The farmers still gather when the preparation time has passed on the server's clock.
+        player.Update(p => p.State.ActiveMarches[0].ArrivesUtc = DateTime.UtcNow);
+
+        s.RunUntil(() => s.ShowsText("VICTORY!"), "the battle report");
+        s.RunUntil(() => s.ShowsText("🚜 Harvesting ("), "the rally's marker harvesting the field");
+        Assert.Equal(MarchType.Gather, player.Read(p => p.State.ActiveMarches.Single().MarchType));
+        Assert.Empty(farmer.Read(p => p.State.ActiveMarches));
+        s.AssertNoCallbackErrors();
+    }
+
+    [Fact]
+    public void When_a_fields_farmers_go_home_another_players_node_modal_offers_harvest_again()
+    {
+        int nodeReads = 0;
+        using var s = new ClientSession(app => app.Use(async (ctx, next) =>
+        {
+            if (ctx.Request.Path == "/api/world/nodes") Interlocked.Increment(ref nodeReads);
+            await next();
+        }));
+        var (field, farmer) = FarmersOnARichField(s);
+        var player = s.Store.GetOrCreate("tam", "pw1");
+        PlayNear(s, player, field, knights: 200);
+
+        ClickNode(s, field.Id);
+        s.RunUntil(() => s.ShowsText("FARMING IN PROGRESS by enemy Lord(s): pia") && s.FindButton("Attack Farmers") != null, "the farmers in the modal");
+        s.PressButton("Close");
+        // The map's reads at login and on opening the map are done: only a push reads it again.
+        s.RunUntil(() => Volatile.Read(ref nodeReads) >= 2, "the map's own reads");
+        // The farmers' gathering ends on the server's clock.
+        farmer.Update(p => p.State.ActiveMarches[0].ArrivesUtc = DateTime.UtcNow);
+        farmer.Settle();
+        s.RunUntil(() => NodeButtons(s).Any(b => b.NodeData.Id == field.Id && b.NodeData.OccupyingPlayerIds.Count == 0), "the field free on the map");
+
+        ClickNode(s, field.Id);
+        s.RunUntil(() => s.ShowsText("Node is unclaimed and ready for harvest.") && s.FindButton("🌾 Harvest") != null, "the field free again in the modal");
+        Assert.Null(s.FindButton("Attack Farmers"));
         s.AssertNoCallbackErrors();
     }
 
@@ -332,6 +388,25 @@ public sealed class WorldTests
         Assert.Equal(hash, flag.EmblemHash);
         Assert.Equal("JADE", flag.AllianceTag);
         s.AssertNoCallbackErrors();
+    }
+
+    /// <summary>
+    /// Twenty of pia's knights gathering a rich field, reached at once: a full load there takes
+    /// the stand-in's three minutes, longer than a test runs.
+    /// </summary>
+    private static (WorldNodeDto Field, Player Farmer) FarmersOnARichField(ClientSession s)
+    {
+        var field = s.Store.StandingWildNodes().First(n => n.NodeType == WorldNodeType.ResourceNode);
+        field.MaxResources = field.CurrentResources = 10_000;
+        var farmer = s.Store.GetOrCreate("pia", "pw1");
+        farmer.Update(p => WorldRoutes.AddTroops(p.State, TroopType.Knights, 20 - p.State.KnightsCount));
+        using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri(s.ServerUrl) };
+        http.DefaultRequestHeaders.Authorization = new("Bearer", s.Store.IssueToken(farmer));
+        var gather = new LaunchMarchRequest { TargetNodeId = field.Id, MarchType = MarchType.Gather, UnitCount = 20 };
+        Assert.True(ClientSession.OffLoop(() => System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(http, "/api/world/march", gather)).IsSuccessStatusCode);
+        farmer.Update(p => p.State.ActiveMarches[0].ArrivesUtc = DateTime.UtcNow);
+        farmer.Settle();
+        return (field, farmer);
     }
 
     private static string LogText(ClientSession s) => string.Join("\n", s.All<RichTextLabel>().Select(l => l.GetParsedText()));
