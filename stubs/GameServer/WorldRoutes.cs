@@ -410,7 +410,8 @@ public static class WorldRoutes
     /// An attack on a field that another player's march is gathering fights that march
     /// (CombatEngine.ResolveBattle); both lose what the battle took and hear of it as after a city
     /// battle. A win sends the gatherers' survivors home with what they gathered so far and the
-    /// attacker gathers in their place, a gathering march from then on. False when no one else gathers there or the attack lost.
+    /// attacker gathers in their place, a gathering march from then on. False when no one else
+    /// gathers there or the attack lost.
     /// </summary>
     private static bool FightFarmers(PlayerStore store, Player player, MarchDto march, WorldNodeDto node, DateTime at)
     {
