@@ -57,14 +57,16 @@ internal static class Program
         try
         {
             var uiEngine = new UpdateEngine(options, form, logger, appDir, updatesRoot, updatesDir);
+            System.Threading.Tasks.Task? flowTask = null;
             form.Shown += async (_, _) =>
             {
                 try
                 {
                     // The update flow runs off the UI thread so the form stays responsive; the
                     // form's setters marshal back themselves.
-                    await System.Threading.Tasks.Task.Run(
+                    flowTask = System.Threading.Tasks.Task.Run(
                         () => uiEngine.RunNormalOrUpdateFlowAsync(form.CancellationToken));
+                    await flowTask;
                 }
                 catch (Exception ex)
                 {
@@ -83,6 +85,15 @@ internal static class Program
                 }
             };
             Application.Run(form);
+            try
+            {
+                // Let a running update flow finish before the process exits.
+                flowTask?.Wait();
+            }
+            catch (AggregateException)
+            {
+                // The Shown handler has already logged the failure.
+            }
             // Window mode always exits with 0, whatever the flow's outcome.
             return 0;
         }
