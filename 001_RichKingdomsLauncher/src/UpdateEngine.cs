@@ -299,6 +299,12 @@ public sealed class UpdateEngine
             var plan = JsonSerializer.Deserialize<ElevatedSwapPlan>(json, JsonOpts);
             if (plan is null) return 2;
 
+            if (!PlanMatchesSignedManifest(plan, out string? planReason))
+            {
+                _log.Error($"Elevated apply plan rejected: {planReason}");
+                return 2;
+            }
+
             (bool ok, string? error) = ExecuteSwapPlan(plan);
             if (!ok)
             {
@@ -313,6 +319,51 @@ public sealed class UpdateEngine
             _log.Error($"Elevated apply exception: {ex.Message}");
             return 4;
         }
+    }
+
+    /// <summary>
+    /// Checks the plan against its signed manifest. The envelope must verify with the trusted keys,
+    /// and the build, app directory, file hashes, patch entry and stale paths must agree with it.
+    /// </summary>
+    private bool PlanMatchesSignedManifest(ElevatedSwapPlan plan, out string? reason)
+    {
+        using HttpClient http = CreateHttpClient();
+        (Dictionary<string, string> trusted, HashSet<string> revoked) = Task.Run(() => LoadTrustedKeysAsync(http, ResolveServerUrl(), CancellationToken.None)).GetAwaiter().GetResult();
+        if (!ClientReleaseRules.VerifyAndParse(plan.EnvelopeJson, trusted, out ClientReleaseManifestDto? manifest, out reason, revoked) || manifest is null)
+            return false;
+
+        reason = "Plan does not match the signed manifest.";
+        string appDir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(_appDir));
+        if (manifest.Build != plan.Build
+            || !string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(plan.AppDir)), appDir, StringComparison.OrdinalIgnoreCase))
+            return false;
+
+        var signed = new List<ClientReleaseFileDto>(manifest.Files);
+        if (manifest.PatchPacks is { Count: > 0 }) signed.AddRange(manifest.PatchPacks);
+        foreach (ClientReleaseFileDto f in plan.FilesToSwap)
+        {
+            if (!signed.Any(s => string.Equals(s.Path, f.Path, StringComparison.OrdinalIgnoreCase) && string.Equals(s.Sha256, f.Sha256, StringComparison.OrdinalIgnoreCase)))
+                return false;
+        }
+
+        ClientReleaseFileDto? patch = manifest.PatchPacks?.FirstOrDefault();
+        if (!string.Equals(plan.ActivePatchPath, patch?.Path, StringComparison.Ordinal) || !string.Equals(plan.ActivePatchSha256, patch?.Sha256, StringComparison.Ordinal))
+            return false;
+
+        string[] staleRoots =
+        {
+            Path.Combine(appDir, "data_RichKingdoms_windows_x86_64") + Path.DirectorySeparatorChar,
+            Path.Combine(appDir, "patches") + Path.DirectorySeparatorChar
+        };
+        foreach (string stale in plan.StaleRelativePaths)
+        {
+            string full = Path.GetFullPath(Path.Combine(appDir, stale.Replace('/', Path.DirectorySeparatorChar)));
+            if (!staleRoots.Any(r => full.StartsWith(r, StringComparison.OrdinalIgnoreCase)))
+                return false;
+        }
+
+        reason = null;
+        return true;
     }
 
     // -- Finish self update mode -------------------------------------------------------------------------------

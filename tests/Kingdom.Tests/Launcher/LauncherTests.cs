@@ -148,11 +148,14 @@ public class LauncherTests
     }
 
     [Fact]
-    public void ApplyElevated_SwapsAndHashesFiles_ExitCodes0_2_3()
+    public void ApplyElevated_RefusesAPlanItsSignedManifestDoesNotVouchFor_ExitCode2()
     {
-        // 0: a good plan swaps, backs up, deletes stale files and completes the journal.
+        // A plan whose envelope no trusted key signed is refused before any file is touched; the
+        // keyring is asked of the server that launcher.json names.
+        using var server = new StandInServer();
         using (var box = new LauncherSandbox())
         {
+            box.Write(Path.Combine(box.LocalRoot, "launcher.json"), JsonSerializer.Serialize(new { ServerUrl = server.Url }));
             box.Write(Path.Combine(box.AppDir, "RichKingdoms.pck"), "old pck");
             box.Write(Path.Combine(box.AppDir, "data_RichKingdoms_windows_x86_64", "stale.dat"), "stale");
             box.Write("staged/RichKingdoms.pck", "new pck");
@@ -168,22 +171,22 @@ public class LauncherTests
                 staleRelativePaths = new[] { "data_RichKingdoms_windows_x86_64/stale.dat" },
             }, LauncherSandbox.Json));
 
-            Assert.Equal(0, box.Run("--apply-elevated", plan).ExitCode);
-            Assert.Equal("new pck", File.ReadAllText(Path.Combine(box.AppDir, "RichKingdoms.pck")));
-            Assert.Equal("new data", File.ReadAllText(Path.Combine(box.AppDir, "data_RichKingdoms_windows_x86_64", "new.dat")));
-            Assert.False(File.Exists(Path.Combine(box.AppDir, "data_RichKingdoms_windows_x86_64", "stale.dat")));
-            Assert.Equal("old pck", File.ReadAllText(Path.Combine(box.UpdatesDir, "backup", "121", "RichKingdoms.pck")));
-            Assert.Contains("\"completed\": true", File.ReadAllText(Path.Combine(box.UpdatesDir, "122", "journal.json")));
-            Assert.Contains("keyId", File.ReadAllText(Path.Combine(box.AppDir, "installed-release.json")));
-            Assert.True(File.Exists(Path.Combine(box.UpdatesDir, "pending-verify-122.json")));
+            Assert.Equal(2, box.Run("--apply-elevated", plan).ExitCode);
+            Assert.Equal("old pck", File.ReadAllText(Path.Combine(box.AppDir, "RichKingdoms.pck")));
+            Assert.False(File.Exists(Path.Combine(box.AppDir, "data_RichKingdoms_windows_x86_64", "new.dat")));
+            Assert.True(File.Exists(Path.Combine(box.AppDir, "data_RichKingdoms_windows_x86_64", "stale.dat")));
+            Assert.False(File.Exists(Path.Combine(box.UpdatesDir, "122", "journal.json")));
+            Assert.Contains("Elevated apply plan rejected", box.LogText);
+            Assert.Contains(server.Requests, r => r.StartsWith("GET /api/content/keyring"));
 
-            // 2: the plan file is missing.
+            // The plan file is missing.
             Assert.Equal(2, box.Run("--apply-elevated", Path.Combine(box.Root, "no-plan.json")).ExitCode);
         }
 
-        // 3: the second file's hash is wrong; the first file is rolled back.
+        // A plan whose staged file was tampered with is refused before the copy.
         using (var box = new LauncherSandbox())
         {
+            box.Write(Path.Combine(box.LocalRoot, "launcher.json"), JsonSerializer.Serialize(new { ServerUrl = server.Url }));
             box.Write(Path.Combine(box.AppDir, "RichKingdoms.pck"), "old pck");
             box.Write("staged/RichKingdoms.pck", "new pck");
             box.Write("staged/RichKingdoms.exe", "tampered");
@@ -196,10 +199,10 @@ public class LauncherTests
                 filesToSwap = new[] { FileEntry("RichKingdoms.pck", "new pck"), FileEntry("RichKingdoms.exe", "genuine") },
             }, LauncherSandbox.Json));
 
-            Assert.Equal(3, box.Run("--apply-elevated", plan).ExitCode);
+            Assert.Equal(2, box.Run("--apply-elevated", plan).ExitCode);
             Assert.Equal("old pck", File.ReadAllText(Path.Combine(box.AppDir, "RichKingdoms.pck")));
             Assert.Equal(LauncherSandbox.GameBytes, File.ReadAllBytes(Path.Combine(box.AppDir, "RichKingdoms.exe")));
-            Assert.Contains("Post-copy SHA-256 mismatch for 'RichKingdoms.exe'", box.LogText);
+            Assert.Contains("Elevated apply plan rejected", box.LogText);
         }
     }
 
