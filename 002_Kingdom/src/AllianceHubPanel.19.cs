@@ -62,7 +62,7 @@ public partial class AllianceHubPanel : PanelContainer
             bool isSelected = string.Equals(_capitalBuildMenuCatFilter, cat, StringComparison.OrdinalIgnoreCase);
             var btnCat = new Button
             {
-                Text = cat == "All" ? $"📋 All ({menu.Buildings.Count})" : cat,
+                Text = cat == "All" ? $"📋 All ({menu.Buildings?.Count ?? 0})" : cat,
                 CustomMinimumSize = new Vector2(96, 30)
             };
             btnCat.Modulate = isSelected ? new Color(1.0f, 0.92f, 0.55f, 1.0f) : new Color(0.80f, 0.85f, 0.92f, 1.0f);
