@@ -419,7 +419,9 @@ public partial class AllianceHubPanel : PanelContainer
                     
                     string structName = kind == "Stronghold" 
                         ? $"Stronghold (Lvl {b.GetProperty("StrongholdLevel").GetInt32()})" 
-                        : $"Outpost (Lvl {b.GetProperty("OutpostLevel").GetInt32()})";
+                        : kind == "Outpost"
+                            ? $"Outpost (Lvl {b.GetProperty("OutpostLevel").GetInt32()})"
+                            : "Landmark";
                     
                     // "Your home" means a Stronghold whose AttachedUserId matches the current user
                     // id. A missing AttachedUserId leaves the empty string, which is compared
