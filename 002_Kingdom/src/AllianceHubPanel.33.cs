@@ -493,10 +493,13 @@ public partial class AllianceHubPanel : PanelContainer
         }
 
         // The preview reads the controls directly, while the training order sends these fields,
-        // which are set only by these handlers.
+        // which are set from the controls on build and then by these handlers.
         typeOpt.ItemSelected += (long idx) => { _garrisonTrainType = combatTypes[Math.Clamp((int)idx, 0, combatTypes.Length - 1)]; UpdateTrainPreview(); };
         tierOpt.ItemSelected += (long idx) => { _garrisonTrainTier = Math.Clamp((int)idx + 1, 1, 4); UpdateTrainPreview(); };
         cntSpin.ValueChanged += (double val) => { _garrisonTrainCount = Math.Max(1, (int)val); UpdateTrainPreview(); };
+        _garrisonTrainType = combatTypes[Math.Clamp(typeOpt.Selected, 0, combatTypes.Length - 1)];
+        _garrisonTrainTier = Math.Clamp(tierOpt.Selected + 1, 1, 4);
+        _garrisonTrainCount = Math.Max(1, (int)cntSpin.Value);
         UpdateTrainPreview();
 
         Button trainBtn = new Button { Text = "Dispatch Training Order to Capital Queue" };
