@@ -169,7 +169,7 @@ public partial class AllianceHubPanel
                 var selType = combatTypes[idx];
                 // Selected is converted back to a one-based tier and kept within the unlocked
                 // tiers.
-                int t = Math.Clamp((int)tierOpt.Selected + 1, 1, gar.MaxUnlockedLevyTier);
+                int t = Math.Clamp((int)tierOpt.Selected + 1, 1, Math.Max(1, gar.MaxUnlockedLevyTier));
                 int c = Math.Clamp((int)cntSpin.Value, 1, Math.Max(1, (int)cntSpin.MaxValue));
                 // Time depends on count, tier and Barracks level. Cost depends on type, tier and
                 // count. Fractional seconds are truncated for display.
@@ -211,7 +211,7 @@ public partial class AllianceHubPanel
             {
                 int idx = Math.Clamp(typeOpt.Selected, 0, combatTypes.Length - 1);
                 var selType = combatTypes[idx];
-                int t = Math.Clamp((int)tierOpt.Selected + 1, 1, gar.MaxUnlockedLevyTier);
+                int t = Math.Clamp((int)tierOpt.Selected + 1, 1, Math.Max(1, gar.MaxUnlockedLevyTier));
                 // The count is capped at 1,000,000 here, not at the SpinBox maximum, before it is
                 // sent.
                 int c = Math.Clamp((int)cntSpin.Value, 1, 1_000_000);
