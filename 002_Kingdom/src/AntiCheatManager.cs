@@ -175,12 +175,12 @@ public partial class AntiCheatManager : Node
                 {
                     try
                     {
-                        // Matching is by lower-case substring, so any process whose name contains
-                        // a listed entry is reported, for example "ida" inside a longer name.
+                        // Matching is by whole lower-case name, so only a process whose name equals
+                        // a listed entry is reported.
                         string name = p.ProcessName.ToLowerInvariant();
                         foreach (var badName in BlacklistedProcesses)
                         {
-                            if (name.Contains(badName))
+                            if (name == badName)
                             {
                                 CallDeferred(nameof(TriggerViolationDeferred),
                                     "CHEAT_ENGINE_PROCESS",
