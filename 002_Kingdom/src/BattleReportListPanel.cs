@@ -352,9 +352,8 @@ public partial class BattleReportListPanel : Godot.Panel
     }
 
     /// <summary>
-    /// Runs without a loading guard or any UI lock. It replaces _currentReports with page 1 even
-    /// when another page is shown; in that case rows are not re-rendered, so the list data and the
-    /// visible rows can differ until the next render.
+    /// Runs without any UI lock. It replaces _currentReports with page 1 only when page 1 of the
+    /// same tab is shown and no page load is in flight; otherwise only the badges are updated.
     /// </summary>
     public async Task RefreshUnreadBadgeSilentAsync()
     {
@@ -365,11 +364,14 @@ public partial class BattleReportListPanel : Godot.Panel
         await NetworkClient.Instance.GetBattleReportCountsAsync();
         
         // Refresh page 1 of current filter tab to get latest unread summary
-        var reports = await NetworkClient.Instance.GetBattleReportsAsync(1, _favoritesOnly);
-        _currentReports = reports ?? new List<ClientBattleReportSummary>();
+        bool favoritesOnly = _favoritesOnly;
+        var reports = await NetworkClient.Instance.GetBattleReportsAsync(1, favoritesOnly);
+        bool pageOneShown = _currentPage == 1 && !_isLoading && favoritesOnly == _favoritesOnly;
+        if (pageOneShown)
+            _currentReports = reports ?? new List<ClientBattleReportSummary>();
         
         UpdateUnreadBadgesAndSummary();
-        if (Visible && _currentPage == 1)
+        if (Visible && pageOneShown)
         {
             RenderRows();
         }
