@@ -388,6 +388,7 @@ public partial class BuildingSlot : Button
                 _castleFlagView = new FlagView(new Vector2(24, 16)) { Name = "CastleAllianceFlag" };
                 AddChild(_castleFlagView);
             }
+            _castleFlagView.Visible = true;
             // Position is set here right away, so a newly created flag does not appear at the
             // origin for one frame before _Process runs.
             UpdateCastleFlagTransform(GameLoopManager.Instance?.MainCamera3D);
