@@ -455,9 +455,14 @@ public partial class CampPreviewPanel : Panel
             ? _groups[_selectedGroupIndex].Id
             : (int?)null;
 
-        // Between this await and its result the player may open another node; the result is stored
-        // against whichever node is current by then.
-        var res = await NetworkClient.Instance.PreviewCampAsync(_currentNode.Id, grpId);
+        // Between this await and its result the player may open another node; a result for a
+        // node that is no longer current is dropped.
+        int requestedNodeId = _currentNode.Id;
+        var res = await NetworkClient.Instance.PreviewCampAsync(requestedNodeId, grpId);
+        if (_currentNode == null || _currentNode.Id != requestedNodeId)
+        {
+            return;
+        }
         if (res == null)
         {
             _currentPreview = null;
