@@ -127,7 +127,7 @@ public partial class CapitalTerrain3D : Node3D
             float t = (dist - 520f) / (620f - 520f);
             // SmoothStep eases the steep 36-unit drop at both ends, so it joins the flat tiers
             // without a crease.
-            float hTier = Mathf.SmoothStep(22f, -14f, t);
+            float hTier = Mathf.Lerp(22f, -14f, Mathf.SmoothStep(0f, 1f, t));
             float detail = _detailNoise?.GetNoise2D(x, y) * 4f ?? 0f;
             return hTier + detail;
         }
