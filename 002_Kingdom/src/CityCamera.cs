@@ -14,6 +14,7 @@ public partial class CityCamera : Camera2D
     public Vector2 MinBounds = new Vector2(-1075, -925);
     public Vector2 MaxBounds = new Vector2(2375, 1625);
     private bool _isDragging = false;
+    private float _keyZoomCooldown = 0f;
 
     private bool _isWorldMap = false;
     public static CityCamera Instance { get; private set; }
@@ -174,13 +175,27 @@ public partial class CityCamera : Camera2D
         // Tastatur-Zoom (+ / -)
         if (Input.IsKeyPressed(Key.Equal) || Input.IsKeyPressed(Key.KpAdd))
         {
-            // Key zoom runs once per frame, with a step scaled by delta; ApplyZoom only uses its
-            // sign, so each held frame multiplies the zoom by 1.15.
-            ApplyZoom(ZoomStep * (float)delta * 2.5f, GetViewport().GetMousePosition());
+            // Key zoom applies one 1.15 step, then waits until the delta-scaled cooldown has run
+            // out, so a held key zooms at a fixed rate of 2.5 steps per second.
+            if (_keyZoomCooldown <= 0f)
+            {
+                ApplyZoom(ZoomStep, GetViewport().GetMousePosition());
+                _keyZoomCooldown += ZoomStep;
+            }
+            _keyZoomCooldown -= ZoomStep * (float)delta * 2.5f;
         }
         else if (Input.IsKeyPressed(Key.Minus) || Input.IsKeyPressed(Key.KpSubtract))
         {
-            ApplyZoom(-ZoomStep * (float)delta * 2.5f, GetViewport().GetMousePosition());
+            if (_keyZoomCooldown <= 0f)
+            {
+                ApplyZoom(-ZoomStep, GetViewport().GetMousePosition());
+                _keyZoomCooldown += ZoomStep;
+            }
+            _keyZoomCooldown -= ZoomStep * (float)delta * 2.5f;
+        }
+        else
+        {
+            _keyZoomCooldown = 0f;
         }
     }
 
