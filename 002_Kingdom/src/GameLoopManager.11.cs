@@ -237,18 +237,20 @@ public partial class GameLoopManager : Node
 		}
 		else
 		{
-			BuildingType type = _movingSlot.BuildingData.Type;
-			var result = await NetworkClient.Instance.MoveBuildingAsync(_movingSlot.BuildingId, type, newPos.X, newPos.Y);
+			var slot = _movingSlot;
+			var originalPos = _originalSlotPosition;
+			BuildingType type = slot.BuildingData.Type;
+			var result = await NetworkClient.Instance.MoveBuildingAsync(slot.BuildingId, type, newPos.X, newPos.Y);
 			Log(result.Message);
 
 			if (!result.Success)
 			{
 				// On failure the slot snaps back to where it stood before the move began.
-				_movingSlot.MapWorldPos = _originalSlotPosition;
+				slot.MapWorldPos = originalPos;
 			}
 			else
 			{
-				_movingSlot.MapWorldPos = newPos;
+				slot.MapWorldPos = newPos;
 				// Draw order depends on position, so siblings are resorted after a successful
 				// move.
 				ReorderBuildingSlotsByDepth();
@@ -340,6 +342,11 @@ public partial class GameLoopManager : Node
 
 	public void EnsureWorldMapView()
 	{
+		if (IsInCapitalView)
+		{
+			ExitCapitalView(returnToWorldMap: true);
+			return;
+		}
 		if (_worldMapView != null && !_worldMapView.Visible)
 			ToggleView();
 	}
@@ -528,6 +535,33 @@ public partial class GameLoopManager : Node
 		if (returnToWorldMap && _buildMenuPanel != null) _buildMenuPanel.Visible = false;
 		if (_rerollTerrainBtn != null) _rerollTerrainBtn.Visible = !returnToWorldMap && NetworkClient.Instance.HasPermission("CanRerollTerrain");
 
+		// Restore personal city 3D terrain seed exclusions
+		if (_lastGameState?.City != null && _terrain3D != null)
+		{
+			// With no stored seed, a seed is mixed from the city id and world coordinates,
+			// then made non-negative.
+			int personalSeed = _lastGameState.City.TerrainSeed != 0
+				? _lastGameState.City.TerrainSeed
+				: Math.Abs((_lastGameState.City.Id * 73856093) ^ (_lastGameState.City.WorldX * 19349663) ^ (_lastGameState.City.WorldY * 83492791));
+			var flatCells = new System.Collections.Generic.List<Godot.Vector2>();
+			if (_lastGameState.Buildings != null)
+			{
+				foreach (var b in _lastGameState.Buildings)
+				{
+					// Each building's position is excluded from the terrain, mirroring the
+					// plot exclusions used for the capital.
+					flatCells.Add(new Godot.Vector2(b.PosX, b.PosY));
+				}
+			}
+			_terrain3D.SetExclusions(flatCells);
+			_terrain3D.SetSeed(personalSeed, false, false);
+		}
+		if (_landmarks3D != null)
+		{
+			_landmarks3D.Visible = City3DLandmarkLayer.LandmarksEnabled;
+			_landmarks3D.SpawnLandmarksForTerrain(_terrain3D!.CurrentTerrain);
+		}
+
 		if (returnToWorldMap)
 		{
 			_cityView.Visible = false;
@@ -559,32 +593,6 @@ public partial class GameLoopManager : Node
 			_worldMapView.Visible = false;
 			_switchViewBtn.Text = "🗺️ World Map";
 
-			// Restore personal city 3D terrain seed exclusions
-			if (_lastGameState?.City != null && _terrain3D != null)
-			{
-				// With no stored seed, a seed is mixed from the city id and world coordinates,
-				// then made non-negative.
-				int personalSeed = _lastGameState.City.TerrainSeed != 0
-					? _lastGameState.City.TerrainSeed
-					: Math.Abs((_lastGameState.City.Id * 73856093) ^ (_lastGameState.City.WorldX * 19349663) ^ (_lastGameState.City.WorldY * 83492791));
-				var flatCells = new System.Collections.Generic.List<Godot.Vector2>();
-				if (_lastGameState.Buildings != null)
-				{
-					foreach (var b in _lastGameState.Buildings)
-					{
-						// Each building's position is excluded from the terrain, mirroring the
-						// plot exclusions used for the capital.
-						flatCells.Add(new Godot.Vector2(b.PosX, b.PosY));
-					}
-				}
-				_terrain3D.SetExclusions(flatCells);
-				_terrain3D.SetSeed(personalSeed, false, false);
-			}
-			if (_landmarks3D != null)
-			{
-				_landmarks3D.Visible = City3DLandmarkLayer.LandmarksEnabled;
-				_landmarks3D.SpawnLandmarksForTerrain(_terrain3D!.CurrentTerrain);
-			}
 			if (_terrain3D != null) _terrain3D.Visible = true;
 			if (_worldMapTerrain3D != null)
 			{
