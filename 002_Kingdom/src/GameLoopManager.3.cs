@@ -366,8 +366,9 @@ public partial class GameLoopManager : Node
         TroopType[] allTypes = { TroopType.Knights, TroopType.Spearmen, TroopType.Cavalry, TroopType.Bowmen, TroopType.Mages };
 
         // Writing Value raises each slider's ValueChanged, which clamps against the other sliders'
-        // current values, so sliders still holding old amounts can lower what a type is given
-        // here.
+        // current values, so all sliders are cleared first to keep old amounts from lowering what
+        // a type is given here.
+        OnClearAllTroopsClicked();
         foreach (var tt in allTypes)
         {
             int avail = GetAvailableTroopCount(tt);
@@ -375,8 +376,9 @@ public partial class GameLoopManager : Node
             // Slider MaxValue is set to 100 in setup and not changed in this file, so counts above
             // it are limited by the slider itself.
             _troopBreakdownSliders[tt].Value = canDeploy;
-            // remainingCap never goes below zero because canDeploy is at most remainingCap.
-            remainingCap -= canDeploy;
+            // remainingCap never goes below zero because the slider's value is at most canDeploy,
+            // which is at most remainingCap.
+            remainingCap -= (int)_troopBreakdownSliders[tt].Value;
         }
 
         UpdateMultiTroopLabels();
