@@ -218,13 +218,16 @@ public partial class GameLoopManager : Node
             _worldMapRenderer?.QueueRedraw();
         }
 
-        if (state.Resources != null) NetworkClient.Instance.UpdateServerTimeUtc(state.Resources.LastCalculatedAt);
-        Food = state.Resources.Food;
-        Wood = state.Resources.Wood;
-        Stone = state.Resources.Stone;
-        Iron = state.Resources.Iron;
-        Gold = state.Resources.Gold;
-        Diamonds = state.Resources.Diamonds;
+        if (state.Resources != null)
+        {
+            NetworkClient.Instance.UpdateServerTimeUtc(state.Resources.LastCalculatedAt);
+            Food = state.Resources.Food;
+            Wood = state.Resources.Wood;
+            Stone = state.Resources.Stone;
+            Iron = state.Resources.Iron;
+            Gold = state.Resources.Gold;
+            Diamonds = state.Resources.Diamonds;
+        }
         AvailableTroops = state.AvailableTroops;
         
         // --- ROBUST STATE UPDATE (PATCH v3.2.3) ---
@@ -308,7 +311,7 @@ public partial class GameLoopManager : Node
 
         var activeServerIds = new HashSet<int>();
 
-        foreach (var bDto in state.Buildings)
+        if (state.Buildings != null) foreach (var bDto in state.Buildings)
         {
             activeServerIds.Add(bDto.Id);
             
@@ -361,7 +364,7 @@ public partial class GameLoopManager : Node
         }
 
         // Orphan Cleanup: Remove slots not in server list
-        foreach (var slot in _slots.ToList())
+        if (state.Buildings != null) foreach (var slot in _slots.ToList())
         {
             if (!activeServerIds.Contains(slot.BuildingId))
             {
@@ -602,15 +605,12 @@ public partial class GameLoopManager : Node
                     isPlayerOwned = true;
                 }
                 else if (!string.IsNullOrEmpty(playerDisplayName) && !string.IsNullOrEmpty(owner) &&
-                         (string.Equals(owner, playerDisplayName, StringComparison.OrdinalIgnoreCase) ||
-                          owner.IndexOf(playerDisplayName, StringComparison.OrdinalIgnoreCase) >= 0 ||
-                          playerDisplayName.IndexOf(owner, StringComparison.OrdinalIgnoreCase) >= 0))
+                         string.Equals(owner, playerDisplayName, StringComparison.OrdinalIgnoreCase))
                 {
                     isPlayerOwned = true;
                 }
                 else if (!string.IsNullOrEmpty(playerUsername) && !string.IsNullOrEmpty(owner) &&
-                         (string.Equals(owner, playerUsername, StringComparison.OrdinalIgnoreCase) ||
-                          owner.IndexOf(playerUsername, StringComparison.OrdinalIgnoreCase) >= 0))
+                         string.Equals(owner, playerUsername, StringComparison.OrdinalIgnoreCase))
                 {
                     isPlayerOwned = true;
                 }
