@@ -26,6 +26,9 @@ public partial class GameLoopManager : Node
 		// back on, so they never linger from a previously shown enemy city.
 		if (_pvpScoutContainer != null) _pvpScoutContainer.Visible = false;
 		if (_nodeScoutBtn != null) _nodeScoutBtn.Visible = false;
+		_nodeGatherBtn.Disabled = false;
+		_nodeAttackBtn.Disabled = false;
+		_nodeRallyBtn.Disabled = false;
 
 		// Id 99999 is treated as the player's own home city: the modal only offers entering the
 		// city and hides every troop control, then returns before any march setup runs.
@@ -95,11 +98,11 @@ public partial class GameLoopManager : Node
 			// With zero troops available the slider range becomes 0..1, because MaxValue is kept
 			// at least 1; with troops it starts at 1 so a march never sends zero.
 			_nodeTroopSlider.MinValue = availCount > 0 ? 1 : 0;
-			_nodeTroopSlider.MaxValue = Math.Max(1, availCount);
+			_nodeTroopSlider.MaxValue = Math.Max(1, maxVal);
 			// The value is reset only when it is out of range, so a choice the player made
 			// survives a refresh. The reset picks the smaller of the march cap and availability,
 			// e.g. cap 55,000 with 80,000 ready gives 55,000.
-			if (_nodeTroopSlider.Value <= 0 || _nodeTroopSlider.Value > availCount)
+			if (_nodeTroopSlider.Value <= 0 || _nodeTroopSlider.Value > maxVal)
 			{
 				_nodeTroopSlider.Value = Math.Min(maxVal, availCount);
 			}
@@ -151,15 +154,15 @@ public partial class GameLoopManager : Node
 			}
 			else if (iAmHarvesting && isEnemyHarvesting)
 			{
-				occupierStr = $"🌾 Allied Farming in progress ({string.Join(", ", node.OccupyingPlayerNames)} - {node.DefendingArmyCount} total troops).\nYou can send more troops to harvest faster or reinforce.";
+				occupierStr = $"🌾 Allied Farming in progress ({string.Join(", ", node.OccupyingPlayerNames ?? Enumerable.Empty<string>())} - {node.DefendingArmyCount} total troops).\nYou can send more troops to harvest faster or reinforce.";
 			}
 			else if (!iAmHarvesting && isMyAlliance)
 			{
-				occupierStr = $"🤝 Alliance members farming: {string.Join(", ", node.OccupyingPlayerNames)} ({node.DefendingArmyCount} troops).\nYou can join harvest to gather resources together.";
+				occupierStr = $"🤝 Alliance members farming: {string.Join(", ", node.OccupyingPlayerNames ?? Enumerable.Empty<string>())} ({node.DefendingArmyCount} troops).\nYou can join harvest to gather resources together.";
 			}
 			else
 			{
-				occupierStr = $"⚠️ FARMING IN PROGRESS by enemy Lord(s): {string.Join(", ", node.OccupyingPlayerNames)}\nDefending Coalition: {node.DefendingArmyCount} troops.";
+				occupierStr = $"⚠️ FARMING IN PROGRESS by enemy Lord(s): {string.Join(", ", node.OccupyingPlayerNames ?? Enumerable.Empty<string>())}\nDefending Coalition: {node.DefendingArmyCount} troops.";
 			}
 
 			_nodeDetailsLabel.Text = $"Type: {node.ResourceType} | Biome: {node.BiomeType}\n" +
