@@ -25,6 +25,9 @@ public partial class HistoryPopup : Panel
     // "" = all, otherwise "muster" or "starfall"
     private string _activeFilter = string.Empty;
 
+    // Incremented per history load so only the latest request updates the list.
+    private int _historyRequestId;
+
     public override void _Ready()
     {
         ClipContents = true;
@@ -195,6 +198,7 @@ public partial class HistoryPopup : Panel
     private async Task ApplyFilterAsync(string bannerFilter)
     {
         _activeFilter = bannerFilter ?? string.Empty;
+        int requestId = ++_historyRequestId;
         HighlightFilterButtons();
 
         // Old rows are queued for freeing before the request, so a failed or empty load leaves the
@@ -209,6 +213,8 @@ public partial class HistoryPopup : Panel
             // A blank filter is sent as null, which requests history across every banner.
             string? bannerParam = string.IsNullOrWhiteSpace(_activeFilter) ? null : _activeFilter;
             var data = await NetworkClient.Instance.GetSummonHistoryAsync(bannerParam);
+            if (requestId != _historyRequestId)
+                return;
 
             if (data == null || data.Count == 0)
             {
@@ -265,7 +271,8 @@ public partial class HistoryPopup : Panel
         {
             // Any exception, including network failure, is shown in the status line instead of
             // propagating from the button handler.
-            _status.Text = "Error: " + ex.Message;
+            if (requestId == _historyRequestId)
+                _status.Text = "Error: " + ex.Message;
         }
     }
 
