@@ -359,7 +359,7 @@ public static class CacheIntegrity
                     }
 
                     // Cache verified paths in O(1) index for fast loads
-                    VerifiedFileIndex[filePhysical] = (packId, entry.Version, normRel, fileEntry.SizeBytes, fileEntry.Sha256.Trim());
+                    VerifiedFileIndex[filePhysical] = (packId, entry.Version, normRel, fileEntry.SizeBytes, fileEntry.Sha256?.Trim());
                 }
 
                 if (fileIntegrityOk)
