@@ -307,6 +307,8 @@ public static class ContentTransport
                 PersistSecurityEvents();
                 return batchList.Count;
             }
+
+            throw new HttpRequestException($"Telemetry upload returned status {(int)response.StatusCode}.");
         }
         catch
         {
