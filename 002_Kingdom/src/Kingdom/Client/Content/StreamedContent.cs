@@ -150,6 +150,13 @@ public static class StreamedContent
     /// </summary>
     public static int LoadLocalization(string locale, IDictionary<string, string>? compiledEnglishDefaults = null, string? overrideRootDir = null)
     {
+        // The active table restarts from the English baseline so no earlier locale's text remains.
+        ActiveLocalizationStrings.Clear();
+        foreach (var kv in EnglishLocalizationBaseline)
+        {
+            ActiveLocalizationStrings[kv.Key] = kv.Value;
+        }
+
         // Compiled defaults seed both tables before any file, so streamed English entries for the
         // same key overwrite them.
         if (compiledEnglishDefaults != null)
@@ -178,8 +185,8 @@ public static class StreamedContent
             TryApplyStreamedLocaleFile(normalizedLocale, isEnglishBaseline: false, overrideRootDir);
         }
 
-        // The count covers every key seen so far, including ones from earlier calls, because the
-        // tables are never cleared.
+        // The count covers every English baseline key, including ones from earlier calls, plus
+        // the keys of the current locale.
         return ActiveLocalizationStrings.Count;
     }
 
