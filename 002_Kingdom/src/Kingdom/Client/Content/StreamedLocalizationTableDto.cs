@@ -22,6 +22,7 @@ public sealed class StreamedLocalizationTableDto
     /// Map of string key to localized value; keys are compared case-insensitively.
     /// </summary>
     [JsonPropertyName("strings")]
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> Strings { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
