@@ -40,9 +40,9 @@ public struct SecureInt
         // 0x0FFFFFFE].
         _mask = Random.Shared.Next(0x00010000, 0x0FFFFFFF) ^ GlobalSalt;
         _maskedValue = initialValue ^ _mask;
-        // The canary is kept from the plain value, not the masked one. For 5: 5 ^ 0x5A5A5A5A =
-        // 0x5A5A5A5F, and its complement is 0xA5A5A5A0.
-        _canary = ~(initialValue ^ 0x5A5A5A5A);
+        // The canary is kept from the masked value, not the plain one, so it reveals nothing
+        // beyond what the masked field already holds.
+        _canary = ~(_maskedValue ^ 0x5A5A5A5A);
     }
 
     public int Value
@@ -50,10 +50,13 @@ public struct SecureInt
         get
         {
             int unmasked = _maskedValue ^ _mask;
-            int expectedCanary = ~(unmasked ^ 0x5A5A5A5A);
+            int expectedCanary = ~(_maskedValue ^ 0x5A5A5A5A);
 
-            // A default instance has every field zero, so its expected canary is 0xA5A5A5A5, not
-            // 0, and reading it raises the alert.
+            // A default instance has every field zero; it is recognised here and reads as 0
+            // without raising the alert.
+            if (_mask == 0 && _maskedValue == 0 && _canary == 0)
+                return 0;
+
             if (_canary != expectedCanary)
             {
                 MemoryTamperDetector.TriggerTamperAlert("SecureInt", "Canary checksum mismatch! Memory was modified externally.");
@@ -67,7 +70,7 @@ public struct SecureInt
         set
         {
             _maskedValue = value ^ _mask;
-            _canary = ~(value ^ 0x5A5A5A5A);
+            _canary = ~(_maskedValue ^ 0x5A5A5A5A);
         }
     }
 
@@ -106,7 +109,10 @@ public struct SecureDouble
         get
         {
             long bits = _maskedBits ^ _mask;
-            long expectedCanary = ~(bits ^ 0x5A5A5A5A5A5A5A5A);
+            long expectedCanary = ~(_maskedBits ^ 0x5A5A5A5A5A5A5A5A);
+
+            if (_mask == 0 && _maskedBits == 0 && _canary == 0)
+                return 0.0;
 
             if (_canary != expectedCanary)
             {
@@ -125,7 +131,7 @@ public struct SecureDouble
     {
         long bits = BitConverter.DoubleToInt64Bits(v);
         _maskedBits = bits ^ _mask;
-        _canary = ~(bits ^ 0x5A5A5A5A5A5A5A5A);
+        _canary = ~(_maskedBits ^ 0x5A5A5A5A5A5A5A5A);
     }
 
     public static implicit operator double(SecureDouble s) => s.Value;
