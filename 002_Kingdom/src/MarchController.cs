@@ -64,6 +64,7 @@ public partial class MarchController : Node2D
             v.ArrivesUtc = m.ArrivesUtc;
             v.Start = startPos;
             v.Target = targetPos;
+            var previousState = v.State;
             v.State = m.State;
             v.Type = m.MarchType;
             v.UnitCount = m.UnitCount;
@@ -71,12 +72,13 @@ public partial class MarchController : Node2D
             v.CrossingBridgeName = m.CrossingBridgeName;
             
             // Server waypoints always replace the stored route. A locally computed route is built
-            // only while fewer than two waypoints are held, so it is not recomputed on every sync.
+            // only while fewer than two waypoints are held or when the march has just turned to
+            // returning, so it is not recomputed on every sync.
             if (m.Waypoints != null && m.Waypoints.Count >= 2)
             {
                 v.Waypoints = m.Waypoints;
             }
-            else if (v.Waypoints.Count < 2)
+            else if (v.Waypoints.Count < 2 || (m.State == MarchState.ReturningHome && previousState != MarchState.ReturningHome))
             {
                 // With no server route and no earlier one, a path is computed locally. A returning
                 // march walks target to start, so the endpoints are swapped to match what _Process
