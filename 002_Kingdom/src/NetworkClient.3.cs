@@ -296,7 +296,7 @@ public partial class NetworkClient : Godot.Node
             // unwrapped, and otherwise the whole body is read as a bare array. If the root is an
             // object without "zones", the fallback parse throws and the catch returns an empty
             // list.
-            if (doc.RootElement.TryGetProperty("zones", out var zonesEl))
+            if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object && doc.RootElement.TryGetProperty("zones", out var zonesEl))
             {
                 return System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.List<Kingdom.Shared.DarkRealm.ZoneCorruptionProgressDto>>(zonesEl.GetRawText(), _jsonOptions)
                     ?? new System.Collections.Generic.List<Kingdom.Shared.DarkRealm.ZoneCorruptionProgressDto>();
@@ -323,7 +323,7 @@ public partial class NetworkClient : Godot.Node
             using var doc = System.Text.Json.JsonDocument.Parse(json);
             // Incursions use the same two-shape rule as corruption zones, keyed on "incursions".
             // An object root without that property ends in the catch and yields an empty list.
-            if (doc.RootElement.TryGetProperty("incursions", out var incursionsEl))
+            if (doc.RootElement.ValueKind == System.Text.Json.JsonValueKind.Object && doc.RootElement.TryGetProperty("incursions", out var incursionsEl))
             {
                 return System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.List<Kingdom.Shared.DarkRealm.DarkIncursionDto>>(incursionsEl.GetRawText(), _jsonOptions)
                     ?? new System.Collections.Generic.List<Kingdom.Shared.DarkRealm.DarkIncursionDto>();
