@@ -205,6 +205,8 @@ public partial class NetworkClient : Node
     {
         try
         {
+            // A body that is not JSON throws here and goes to the fallback text below.
+            using (JsonDocument.Parse(json)) { }
             var parsed = ParseCampActionResponse(json);
             // HTTP 410 Gone means the camp was removed; an explicit server error code takes
             // priority over this mapping.
