@@ -425,13 +425,13 @@ public partial class PlacementGhost3D : Node3D
         int snappedX = (int)Math.Round(worldX / gridSize) * (int)gridSize;
         int snappedY = (int)Math.Round(worldY / gridSize) * (int)gridSize;
 
-        // Clamping happens after snapping, and both bounds are multiples of 70 (10 and 675 cells),
-        // so the result always stays on the grid. The validator therefore never sees a coordinate
-        // below 700 or above 47300 on X.
-        snappedX = Math.Clamp(snappedX, 700, 47300);
-        // Y has its own upper bound (26300 = 375 × 70), which is also a multiple of 70, so the
-        // clamped value stays on the grid.
-        snappedY = Math.Clamp(snappedY, 700, 26300);
+        // Clamping happens after snapping, and the clamped value is snapped down to the grid again
+        // because the upper bound is not a multiple of 70, so the result always stays on the grid.
+        // The validator therefore never sees a coordinate below 700 or above 47300 on X.
+        snappedX = Math.Clamp(snappedX, 700, 47300) / (int)gridSize * (int)gridSize;
+        // Y has its own upper bound (26300), and the clamped value is snapped down the same way, so
+        // it stays on the grid.
+        snappedY = Math.Clamp(snappedY, 700, 26300) / (int)gridSize * (int)gridSize;
 
         SnappedX = snappedX;
         SnappedY = snappedY;
