@@ -102,8 +102,8 @@ public partial class RosterPanel : Panel
         SetupClassFilters();
         HighlightSortButtons();
 
-        // Unsubscribing from RosterChanged or SizeChanged is never done here, so both handlers
-        // keep this panel referenced for as long as the sources live.
+        // RosterChanged is unsubscribed when the panel is deleted. Unsubscribing from SizeChanged
+        // is never done here, so that handler keeps this panel referenced while the viewport lives.
         if (HeroState.Instance != null)
         {
             HeroState.Instance.RosterChanged += OnRosterChanged;
@@ -116,6 +116,14 @@ public partial class RosterPanel : Panel
 
         // Starts hidden. Open or OpenGroupsTab makes it visible.
         Visible = false;
+    }
+
+    public override void _Notification(int what)
+    {
+        if (what == NotificationPredelete && HeroState.Instance != null)
+        {
+            HeroState.Instance.RosterChanged -= OnRosterChanged;
+        }
     }
 
     /// <summary>
