@@ -587,9 +587,9 @@ public partial class SummonPanel : Panel
             // The in-flight flag is cleared before the refresh below. SelectBanner and
             // UpdateDisplays check it, so the refresh can redraw the panel.
             _requestInFlight = false;
+            if (IsInstanceValid(this)) SetButtonsDisabled(false);
             if (IsInstanceValid(this) && Visible)
             {
-                SetButtonsDisabled(false);
                 // The silent refresh keeps the summon error box visible. A non-silent refresh
                 // would hide it before the player could press Retry.
                 await RefreshBannersAndRosterAsync(silent: true);

@@ -252,6 +252,16 @@ public sealed class HeroTests
         s.RunUntil(() => s.ShowsText("Not enough summon items or Gems.", summon), "the refusal");
         s.RunUntil(() => summon.GetNode<Button>("MainVBox/SummonBox/Summon1Btn").Disabled, "the pull buttons without writs or gems");
         Assert.Equal(10, player.SummonHistory.Count);
+
+        // The panel closed while a pull is on its way opens again with its buttons usable.
+        player.Update(p => p.Heroes.ItemCounts["muster_writ"] = 1);
+        ClientSession.Press(summon.GetNode<Button>("MainVBox/TopBar/CloseBtn"));
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/RightActionBar/SummonButton"));
+        PressEnabled(s, "Pull x1", summon);
+        ClientSession.Press(summon.GetNode<Button>("MainVBox/TopBar/CloseBtn"));
+        s.RunUntil(() => s.ShowsText("Revealed 1 summon result (in order):"), "the pull's reveal");
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/RightActionBar/SummonButton"));
+        s.RunUntil(() => !summon.GetNode<Button>("MainVBox/BottomBar/OddsBtn").Disabled, "the odds button usable again");
         s.AssertNoCallbackErrors();
     }
 
