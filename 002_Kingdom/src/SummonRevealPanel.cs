@@ -427,16 +427,27 @@ public partial class SummonRevealPanel : Panel
             CustomMinimumSize = new Vector2(96, 4),
             Position = new Vector2(-60, 18),
             MouseFilter = Control.MouseFilterEnum.Ignore,
+            Visible = false,
         };
-        parent.AddChild(streak);
+        // Added to the panel rather than the card's container so it never takes a layout row.
+        AddChild(streak);
 
         var tween = CreateTween();
         if (delay > 0)
         {
             tween.TweenInterval(delay);
         }
+        // Placed over the card when the sweep begins, once the card has been laid out.
+        tween.TweenCallback(Callable.From(() =>
+        {
+            if (GodotObject.IsInstanceValid(streak) && GodotObject.IsInstanceValid(parent))
+            {
+                streak.GlobalPosition = parent.GlobalPosition + new Vector2(-60, 18);
+                streak.Visible = true;
+            }
+        }));
         // Sweep diagonally across the card while fading out, then free the streak.
-        tween.TweenProperty(streak, "position", new Vector2(240, 26), 0.55f);
+        tween.TweenProperty(streak, "position", new Vector2(300, 8), 0.55f).AsRelative();
         tween.Parallel().TweenProperty(streak, "modulate", new Color(1.0f, 1.0f, 0.8f, 0.0f), 0.55f);
         // The streak frees itself once the sweep ends; the validity check covers a card freed
         // earlier by a new reveal.

@@ -118,6 +118,8 @@ public partial class PropertyTweener : Tweener
         _final = finalVal;
     }
 
+    private bool _relative;
+
     public Tween.EaseType Ease { get; private set; }
     public Tween.TransitionType Trans { get; private set; }
 
@@ -133,6 +135,13 @@ public partial class PropertyTweener : Tweener
         return this;
     }
 
+    // The final value is added to the property's value (the Vector2 properties the client tweens so).
+    public PropertyTweener AsRelative()
+    {
+        _relative = true;
+        return this;
+    }
+
     // Godot property names are snake_case ("modulate", "position"); they map to the C# properties.
     protected override void Finish()
     {
@@ -143,7 +152,9 @@ public partial class PropertyTweener : Tweener
             GD.PushError($"The tweened property \"{_property}\" does not exist in object \"{_target}\".");
             return;
         }
-        info.SetValue(_target, Variant.ConvertTo(_final, info.PropertyType));
+        object value = Variant.ConvertTo(_final, info.PropertyType);
+        if (_relative && value is Vector2 offset) value = (Vector2)info.GetValue(_target) + offset;
+        info.SetValue(_target, value);
     }
 }
 
