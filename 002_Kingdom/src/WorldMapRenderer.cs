@@ -749,7 +749,7 @@ public partial class WorldMapRenderer : Node2D
             if (node.BannerState == (int)BannerState.Establishing)
             {
                 // Construction progress ring for an establishing banner
-                float buildPulse = Mathf.Clamp(95f, 52f * zoomScale, 260f);
+                float buildPulse = Mathf.Clamp(52f * zoomScale, 95f, 260f);
                 float progress = 0.25f; // Representational default
                 if (node.BannerCreatedUtc != null && node.BannerEstablishEndUtc != null)
                 {
