@@ -1580,7 +1580,7 @@ void fragment() {
             float shading = 0.9f + 0.1f * MathF.Cos(angle0);
             Color shadedCol = new Color(col.R * shading, col.G * shading, col.B * shading, 1f);
 
-            AddQuad(st, vb0, vb1, vt1, vt0, shadedCol);
+            AddQuad(st, vb0, vt0, vt1, vb1, shadedCol);
         }
     }
 
