@@ -1089,7 +1089,7 @@ namespace Kingdom.Shared.Content
 
                 // A size with the high bit set reads as negative and is rejected, as is any chunk
                 // that runs past the buffer.
-                if (chunkSize < 0 || currentOffset + 8 + chunkSize > wavBytes.Length)
+                if (chunkSize < 0 || (long)currentOffset + 8 + chunkSize > wavBytes.Length)
                 {
                     return new SafeDecodeResult<WavPcm16HeaderInfo>(false, null, ContentSecurityCode.DECODE_LIMIT,
                         $"WAV chunk '{chunkId}' has invalid or truncated length ({chunkSize}).");
