@@ -256,8 +256,9 @@ namespace Kingdom.Shared.DarkRealm
             // Example: 100 initial, 60 raw, castle floor 0 leaves 70 protected so 30 are lost.
             var actualLoss = Math.Clamp(rawLosses, 0, maxLosses);
             var finalCount = initialCount - actualLoss;
-            // The third value is always 0 here, even when losses were clamped.
-            return (finalCount, actualLoss, 0);
+            // The third value is the raw losses (capped at the initial count) that the floor kept alive.
+            var protectedSaved = Math.Max(0, Math.Min(rawLosses, initialCount) - actualLoss);
+            return (finalCount, actualLoss, protectedSaved);
         }
 
         /// <summary>

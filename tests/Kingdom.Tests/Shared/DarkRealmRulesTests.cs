@@ -107,7 +107,7 @@ public class DarkRealmRulesTests
 
         Assert.Equal((40, 60, 0), ProtectionFloorRules.ApplyTroopProtectionFloor(100, 60));
         Assert.Equal((100, 0, 0), ProtectionFloorRules.ApplyTroopProtectionFloor(100, -5));
-        Assert.Equal((90, 10, 0), ProtectionFloorRules.ApplyTroopProtectionFloor(100, 60, castleMinimumFloor: 90));
+        Assert.Equal((90, 10, 50), ProtectionFloorRules.ApplyTroopProtectionFloor(100, 60, castleMinimumFloor: 90));
         Assert.Equal((0, 0, 0), ProtectionFloorRules.ApplyTroopProtectionFloor(0, 60));
     }
 
