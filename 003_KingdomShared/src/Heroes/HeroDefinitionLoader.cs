@@ -310,7 +310,7 @@ namespace Kingdom.Shared.Heroes
             // default.
             string defaultName = !string.IsNullOrWhiteSpace(hero.DisplayName) 
                 ? hero.DisplayName 
-                : hero.NameKey.Replace("hero.", "").Replace(".name", "");
+                : (hero.NameKey ?? "").Replace("hero.", "").Replace(".name", "");
 
             // The resolver gets the key and the default and decides the final text. It runs only
             // when a key exists.
@@ -329,7 +329,7 @@ namespace Kingdom.Shared.Heroes
 
             string defaultTitle = !string.IsNullOrWhiteSpace(hero.Title)
                 ? hero.Title
-                : hero.TitleKey.Replace("hero.", "").Replace(".title", "");
+                : (hero.TitleKey ?? "").Replace("hero.", "").Replace(".title", "");
 
             if (_localizationResolver != null && !string.IsNullOrWhiteSpace(hero.TitleKey))
             {
@@ -367,7 +367,7 @@ namespace Kingdom.Shared.Heroes
 
             string defaultName = !string.IsNullOrWhiteSpace(skill.DisplayName)
                 ? skill.DisplayName
-                : skill.NameKey.Replace("skill.", "").Replace(".name", "");
+                : (skill.NameKey ?? "").Replace("skill.", "").Replace(".name", "");
 
             if (_localizationResolver != null && !string.IsNullOrWhiteSpace(skill.NameKey))
             {
@@ -384,7 +384,7 @@ namespace Kingdom.Shared.Heroes
 
             string defaultDesc = !string.IsNullOrWhiteSpace(skill.Description)
                 ? skill.Description
-                : skill.DescriptionKey.Replace("skill.", "").Replace(".desc", "");
+                : (skill.DescriptionKey ?? "").Replace("skill.", "").Replace(".desc", "");
 
             if (_localizationResolver != null && !string.IsNullOrWhiteSpace(skill.DescriptionKey))
             {
