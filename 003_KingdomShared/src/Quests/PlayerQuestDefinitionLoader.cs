@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Threading;
 
 namespace Kingdom.Shared.Quests
 {
@@ -120,12 +121,13 @@ namespace Kingdom.Shared.Quests
                     ? new QuestRoot()
                     : (JsonSerializer.Deserialize<QuestRoot>(json, JsonOptions) ?? new QuestRoot());
 
-                // The list is set before the dictionary, so a thread on the fast path could see
-                // the list while the dictionary is still null.
-                _quests = root.Quests ?? new List<PlayerQuestDef>();
+                // The dictionary is set before the list, so a thread on the fast path that sees
+                // the list also sees the dictionary.
+                var quests = root.Quests ?? new List<PlayerQuestDef>();
                 // IDs match regardless of case; a duplicate ID, even one differing only in case,
                 // throws and leaves the load to be retried on the next call.
-                _questById = _quests.ToDictionary(q => q.Id, q => q, StringComparer.OrdinalIgnoreCase);
+                _questById = quests.ToDictionary(q => q.Id, q => q, StringComparer.OrdinalIgnoreCase);
+                Volatile.Write(ref _quests, quests);
             }
         }
 
