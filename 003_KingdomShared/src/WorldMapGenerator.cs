@@ -1920,8 +1920,8 @@ namespace Kingdom.Shared
         {
             var t = Territories.FirstOrDefault(terr => terr.Id == territoryId);
             if (t == null) return new List<(int, int)>();
-            return SampleCampPositionsInTerritory(t, countNeeded, occupiedNodes, playerCities,
-                (int)MathF.Round(minCitySpacing), (int)MathF.Round(minCampSpacing), null);
+            return SampleCampPositionsInTerritoryCore(t, countNeeded, occupiedNodes, playerCities,
+                (int)MathF.Round(minCitySpacing), (int)MathF.Round(minCampSpacing), null, rng, minEdgeMargin, minLabelSpacing);
         }
 
         /// <param name="deterministicSeed">When set, territory sampling stays stable for repeated requests.</param>
@@ -1933,6 +1933,20 @@ namespace Kingdom.Shared
             int minDistFromCities = 320,
             int minDistBetweenCamps = 340,
             int? deterministicSeed = null)
+            => SampleCampPositionsInTerritoryCore(territory, countNeeded, occupiedNodes, playerCities,
+                minDistFromCities, minDistBetweenCamps, deterministicSeed, null, 160f, 290f);
+
+        private static List<(int X, int Y)> SampleCampPositionsInTerritoryCore(
+            TerritoryData territory,
+            int countNeeded,
+            IReadOnlyList<(int X, int Y)> occupiedNodes,
+            IReadOnlyList<(int X, int Y)> playerCities,
+            int minDistFromCities,
+            int minDistBetweenCamps,
+            int? deterministicSeed,
+            Random? callerRng,
+            float edgeMargin,
+            float labelMargin)
         {
             var results = new List<(int X, int Y)>(Math.Max(0, countNeeded));
             if (territory == null || countNeeded <= 0 || territory.Polygon.Length < 3)
@@ -1940,16 +1954,14 @@ namespace Kingdom.Shared
 
             // The seed is XORed with id×48611 (multiplication binds first), so the same seed gives
             // each territory its own stable sequence.
-            var rng = deterministicSeed.HasValue
+            var rng = callerRng ?? (deterministicSeed.HasValue
                 ? new Random(deterministicSeed.Value ^ territory.Id * 48611)
-                : _rng;
+                : _rng);
 
             var allOccupied = new List<(int X, int Y)>(occupiedNodes.Count + countNeeded);
             allOccupied.AddRange(occupiedNodes);
 
             float cityMinSq = (float)minDistFromCities * minDistFromCities;
-            float edgeMargin = 160f;
-            float labelMargin = 290f;
 
             // Step down spacing requirements if dense ring
             float[] campSpacingAttempts = { minDistBetweenCamps, Math.Max(220f, minDistBetweenCamps * 0.78f), 175f };
@@ -1961,8 +1973,8 @@ namespace Kingdom.Shared
                 float iterationMargin = pass;
                 float iterationMarginSq = iterationMargin * iterationMargin;
 
-                // Rejection sampling in the bounding box inset by 160. At least 140 tries per
-                // pass, or 45 per camp still needed.
+                // Rejection sampling in the bounding box inset by the edge margin. At least 140
+                // tries per pass, or 45 per camp still needed.
                 int maxAttempts = Math.Max(140, (countNeeded - results.Count) * 45);
                 for (int attempt = 0; attempt < maxAttempts && results.Count < countNeeded; attempt++)
                 {
@@ -2315,8 +2327,8 @@ namespace Kingdom.Shared
                 // The hash uses the canonical endpoints rounded to a 20-unit grid (×0.05). Tiny
                 // float differences between two cells' copies of a shared vertex therefore give
                 // the same phases. A shift under about 10 units usually hashes the same.
-                int hashCode = (int)(MathF.Round(p1.X * 0.05f) * 73856093) ^ (int)(MathF.Round(p1.Y * 0.05f) * 19349663) ^
-                               (int)(MathF.Round(p2.X * 0.05f) * 83492791) ^ (int)(MathF.Round(p2.Y * 0.05f) * 2654435761f);
+                int hashCode = unchecked(((int)MathF.Round(p1.X * 0.05f) * 73856093) ^ ((int)MathF.Round(p1.Y * 0.05f) * 19349663) ^
+                               ((int)MathF.Round(p2.X * 0.05f) * 83492791) ^ ((int)MathF.Round(p2.Y * 0.05f) * (int)2654435761u));
                 float phaseOffset1 = ((hashCode & 0xFF) / 255f) * MathF.PI * 2f;
                 float phaseOffset2 = (((hashCode >> 8) & 0xFF) / 255f) * MathF.PI * 2f;
 
