@@ -231,17 +231,16 @@ public partial class GameLoopManager : Node
 			string myUsername = NetworkClient.Instance?.Username ?? "";
 			string nodeOwner = node.OwnerName ?? "";
 
-			// Ownership is matched loosely: the fixed id, the exact player id, a name that
-			// contains or is contained in my display name or username, or a city within 15 world
-			// units of my own city on both axes. A city can therefore count as mine on a partial
-			// name match or by being nearby.
+			// Ownership is matched by the fixed id, the exact player id, a name equal to my display
+			// name or username, or a city within 15 world units of my own city on both axes. A
+			// city can therefore count as mine by being nearby.
 			bool isMine =
 				(node.Id == 99999) ||
 				(myPlayerId > 0 && node.OwnerPlayerId.HasValue && node.OwnerPlayerId.Value == myPlayerId) ||
 				(!string.IsNullOrEmpty(myDisplayName) && !string.IsNullOrEmpty(nodeOwner) && 
-				 (string.Equals(nodeOwner, myDisplayName, StringComparison.OrdinalIgnoreCase) || nodeOwner.IndexOf(myDisplayName, StringComparison.OrdinalIgnoreCase) >= 0 || myDisplayName.IndexOf(nodeOwner, StringComparison.OrdinalIgnoreCase) >= 0)) ||
+				 string.Equals(nodeOwner, myDisplayName, StringComparison.OrdinalIgnoreCase)) ||
 				(!string.IsNullOrEmpty(myUsername) && !string.IsNullOrEmpty(nodeOwner) && 
-				 (string.Equals(nodeOwner, myUsername, StringComparison.OrdinalIgnoreCase) || nodeOwner.IndexOf(myUsername, StringComparison.OrdinalIgnoreCase) >= 0)) ||
+				 string.Equals(nodeOwner, myUsername, StringComparison.OrdinalIgnoreCase)) ||
 				(Math.Abs(node.WorldX - (int)PlayerCityCoord.X) < 15 && Math.Abs(node.WorldY - (int)PlayerCityCoord.Y) < 15);
 
 			if (isMine)
@@ -434,12 +433,9 @@ public partial class GameLoopManager : Node
 		return (node.Id == 99999) ||
 			(myPlayerId > 0 && node.OwnerPlayerId.HasValue && node.OwnerPlayerId.Value == myPlayerId) ||
 			(!string.IsNullOrEmpty(myDisplayName) && !string.IsNullOrEmpty(node.OwnerName) &&
-			 (string.Equals(node.OwnerName, myDisplayName, StringComparison.OrdinalIgnoreCase) ||
-			  node.OwnerName.IndexOf(myDisplayName, StringComparison.OrdinalIgnoreCase) >= 0 ||
-			  myDisplayName.IndexOf(node.OwnerName, StringComparison.OrdinalIgnoreCase) >= 0)) ||
+			 string.Equals(node.OwnerName, myDisplayName, StringComparison.OrdinalIgnoreCase)) ||
 			(!string.IsNullOrEmpty(myUsername) && !string.IsNullOrEmpty(node.OwnerName) &&
-			 (string.Equals(node.OwnerName, myUsername, StringComparison.OrdinalIgnoreCase) ||
-			  node.OwnerName.IndexOf(myUsername, StringComparison.OrdinalIgnoreCase) >= 0)) ||
+			 string.Equals(node.OwnerName, myUsername, StringComparison.OrdinalIgnoreCase)) ||
 			isBaseCoordCity;
 	}
 

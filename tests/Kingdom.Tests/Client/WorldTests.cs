@@ -14,6 +14,7 @@ public sealed class WorldTests
     public void The_world_map_shows_the_servers_nodes()
     {
         using var s = new ClientSession();
+        var neighbour = s.Store.GetOrCreate("erina", "pw1");
         s.StartClient();
         s.LogInToGame("erin");
 
@@ -22,6 +23,11 @@ public sealed class WorldTests
         var shown = NodeButtons(s).Select(b => b.NodeData.Id).ToHashSet();
         Assert.All(s.Store.StandingWildNodes(), n => Assert.Contains(n.Id, shown));
         Assert.True(s.FindButton("Return to City") != null);
+
+        // A city whose owner's name holds the player's is another player's city, open to attack.
+        ClickNode(s, neighbour.CityNode.Id);
+        s.RunUntil(() => s.FindButton("Prepare Attack") != null, "the attack planner on the neighbour's city");
+        Assert.False(s.ShowsText("Your Royal Capital"));
         s.AssertNoCallbackErrors();
     }
 
