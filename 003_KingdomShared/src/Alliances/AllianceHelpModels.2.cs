@@ -1,5 +1,0 @@
-using System.Text.Json.Serialization;
-
-namespace Kingdom.Shared.Alliances
-{
-}
