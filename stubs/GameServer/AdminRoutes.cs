@@ -10,7 +10,7 @@ public sealed partial class PlayerStore
 }
 
 /// <summary>
-/// The admin console's player routes (routes.md §F11): they act at once on the state fields the
+/// The admin console's player routes: they act at once on the state fields the
 /// client reads (building levels and upgrade timers, troop counts and training timers, stores,
 /// defenses). They need the Admin role or an "Admin" / "*" permission, as the console does;
 /// instant upgrade and instant train also serve the console's instant toggles.

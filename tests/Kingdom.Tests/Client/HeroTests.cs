@@ -111,7 +111,7 @@ public sealed class HeroTests
         s.AssertNoCallbackErrors();
     }
 
-    /// <summary>C36 from a new player's start: a quest's tome and hero EXP develop a hero in the roster.</summary>
+    /// <summary>From a new player's start: a quest's tome and hero EXP develop a hero in the roster.</summary>
     [Fact]
     public void A_claimed_quests_tome_levels_a_hero_up_from_the_roster()
     {

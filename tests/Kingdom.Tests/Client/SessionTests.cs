@@ -78,7 +78,7 @@ public sealed class SessionTests
 
     private static void WaitForUpdateCheckGate(ClientSession s) => s.RunUntil(() => ClientUpdateCheck.CanCheckNow, "the update check's pause between checks", 15);
 
-    // ---- C1 Boot ----
+    // ---- Boot ----
 
     [Theory]
     [InlineData(false)]
@@ -100,7 +100,7 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
-    // ---- C4 Version gate at login ----
+    // ---- Version gate at login ----
 
     [Theory]
     [InlineData(false)]
@@ -142,7 +142,7 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
-    // ---- C5 Check for updates ----
+    // ---- Check for updates ----
 
     [Fact]
     public void Check_for_updates_from_the_login_corner_says_up_to_date_and_a_second_check_at_once_waits()
@@ -194,7 +194,7 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
-    // ---- C6 Server-forced update ----
+    // ---- Server-forced update ----
 
     [Fact]
     public void A_ClientUpdateRequired_push_counts_down_and_Update_now_logs_out_to_the_update_required_screen()
@@ -239,7 +239,7 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
-    // ---- C7 Content sync at login ----
+    // ---- Content sync at login ----
 
     [Fact]
     public void Login_syncs_content_against_a_missing_manifest_and_play_goes_on_with_base_content()
@@ -283,7 +283,7 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
-    // ---- C8 Content telemetry ----
+    // ---- Content telemetry ----
 
     [Fact]
     public void A_queued_content_security_event_reaches_the_servers_telemetry_after_the_next_login()
@@ -301,7 +301,7 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
-    // ---- C9 Versions / About ----
+    // ---- Versions / About ----
 
     [Fact]
     public void About_shows_the_servers_version_from_the_menu_and_the_login_corner()
@@ -324,7 +324,7 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
-    // ---- C10 Transport security ----
+    // ---- Transport security ----
 
     [Fact]
     public void Plain_http_to_another_host_than_loopback_is_refused_at_login_with_the_clients_message()
@@ -339,7 +339,7 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
-    // ---- C12 Register ----
+    // ---- Register ----
 
     [Fact]
     public void Web_register_opens_the_selected_servers_portal()
@@ -357,7 +357,7 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
-    // ---- C15 Connection loss ----
+    // ---- Connection loss ----
 
     [Theory]
     [InlineData(false)]
@@ -402,7 +402,7 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
-    // ---- C17 Anti-cheat ----
+    // ---- Anti-cheat ----
 
     [Fact]
     public void A_memory_tamper_is_reported_to_the_server_and_the_security_popup_quits_the_client()
@@ -426,7 +426,7 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
-    // ---- C18 Server clock ----
+    // ---- Server clock ----
 
     [Fact]
     public void The_server_clock_follows_the_Date_header_and_the_push_timestamps()
@@ -454,7 +454,7 @@ public sealed class SessionTests
         s.AssertNoCallbackErrors();
     }
 
-    // ---- C3 Dev check modes ----
+    // ---- Dev check modes ----
 
     [Theory]
     [InlineData(0, "--verify-ghost-placement")]

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Kingdom.Tests.Launcher;
 
-/// <summary>The launcher's jobs (L1-L17) run through the built exe under mono.</summary>
+/// <summary>The launcher's jobs run through the built exe under mono.</summary>
 [Collection(LauncherCollection.Name)]
 public class LauncherTests
 {
