@@ -29,8 +29,8 @@ internal static class Program
         {
             localData = Path.GetTempPath();
         }
-        string updatesRoot = Path.Combine(localData, "RichKingdoms");
-        string updatesDir = Path.Combine(updatesRoot, "updates");
+        string localRoot = Path.Combine(localData, "RichKingdoms");
+        string updatesDir = Path.Combine(localRoot, "updates");
         string appDir = !string.IsNullOrWhiteSpace(options.AppDirOverride)
             ? options.AppDirOverride!
             : AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
@@ -41,13 +41,13 @@ internal static class Program
         // engine's exit code directly; elevated apply wins if both are given.
         if (!string.IsNullOrWhiteSpace(options.ApplyElevatedPlanPath))
         {
-            var engine = new UpdateEngine(options, ui: null, logger, appDir, updatesRoot, updatesDir);
+            var engine = new UpdateEngine(options, ui: null, logger, appDir, localRoot, updatesDir);
             return engine.RunElevatedApplyMode();
         }
 
         if (options.FinishSelfUpdate)
         {
-            var engine = new UpdateEngine(options, ui: null, logger, appDir, updatesRoot, updatesDir);
+            var engine = new UpdateEngine(options, ui: null, logger, appDir, localRoot, updatesDir);
             return engine.RunFinishSelfUpdateMode();
         }
 
@@ -56,7 +56,7 @@ internal static class Program
         var form = new LauncherForm(options.UpdateMode);
         try
         {
-            var uiEngine = new UpdateEngine(options, form, logger, appDir, updatesRoot, updatesDir);
+            var uiEngine = new UpdateEngine(options, form, logger, appDir, localRoot, updatesDir);
             System.Threading.Tasks.Task? flowTask = null;
             form.Shown += async (_, _) =>
             {

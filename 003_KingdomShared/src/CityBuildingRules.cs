@@ -295,9 +295,9 @@ public static class CityBuildingRules
         // Castle prerequisite buildings unlock by castle 9
         bool stewardGateParity = GetUnlockCastleLevel(BuildingType.Academy, 0) <= 9 && GetUnlockCastleLevel(BuildingType.Vault, 0) <= 9 && GetUnlockCastleLevel(BuildingType.DrillGrounds, 0) <= 9;
         // The first IronMine copy must stay at castle 15 or later.
-        bool ironMineFix = GetUnlockCastleLevel(BuildingType.IronMine, 0) >= 15;
-        var ok = uniqueness && availability && durations && stewardGateParity && ironMineFix && copyTableMonotonic;
-        var details = $"Count:{all.Count}, AllUnlockable:{availability}, NoDuplicates:{uniqueness}, MinDur3s:{durations}, PrereqsLE9:{stewardGateParity}, IronMineGE15:{ironMineFix}, CopyTableOK:{copyTableMonotonic}";
+        bool ironMineUnlocksAt15OrLater = GetUnlockCastleLevel(BuildingType.IronMine, 0) >= 15;
+        var ok = uniqueness && availability && durations && stewardGateParity && ironMineUnlocksAt15OrLater && copyTableMonotonic;
+        var details = $"Count:{all.Count}, AllUnlockable:{availability}, NoDuplicates:{uniqueness}, MinDur3s:{durations}, PrereqsLE9:{stewardGateParity}, IronMineGE15:{ironMineUnlocksAt15OrLater}, CopyTableOK:{copyTableMonotonic}";
         return (ok, details);
     }
 }

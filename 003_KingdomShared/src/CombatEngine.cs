@@ -253,8 +253,8 @@ namespace Kingdom.Shared
                 float dmgToDefender = attackerRoundDamage * aElementMult * aTroopMult;
                 // Damage after armour never drops below 5, and line 221 removes at least one unit,
                 // so every hit that lands costs a unit and the fight always moves on.
-                float defenderArmorMitigation = Math.Max(5f, dmgToDefender - defender.Defense);
-                int defenderLostUnits = (int)(defenderArmorMitigation / defender.BaseHealthPerUnit);
+                float damageToDefenderAfterArmor = Math.Max(5f, dmgToDefender - defender.Defense);
+                int defenderLostUnits = (int)(damageToDefenderAfterArmor / defender.BaseHealthPerUnit);
                 defender.UnitCount = Math.Max(0, defender.UnitCount - Math.Max(1, defenderLostUnits));
 
                 if (defender.IsDefeated)
@@ -273,8 +273,8 @@ namespace Kingdom.Shared
                     }
 
                     float dmgToAttacker = defenderRoundDamage * dElementMult * dTroopMult;
-                    float attackerArmorMitigation = Math.Max(5f, dmgToAttacker - attacker.Defense);
-                    int attackerLostUnits = (int)(attackerArmorMitigation / attacker.BaseHealthPerUnit);
+                    float damageToAttackerAfterArmor = Math.Max(5f, dmgToAttacker - attacker.Defense);
+                    int attackerLostUnits = (int)(damageToAttackerAfterArmor / attacker.BaseHealthPerUnit);
                     attacker.UnitCount = Math.Max(0, attacker.UnitCount - Math.Max(1, attackerLostUnits));
                 }
             }
@@ -396,8 +396,8 @@ namespace Kingdom.Shared
                 float dmgToDefender = attackerRoundDamage * aElementMult * aTroopMult;
                 // The damage floor here is 3, not 5, and the garrison's own strike uses +12
                 // instead of +8.
-                float defenderArmorMitigation = Math.Max(3f, dmgToDefender - effectivePhysicalResistance);
-                int defenderLostUnits = (int)(defenderArmorMitigation / defendingGarrison.BaseHealthPerUnit);
+                float damageToDefenderAfterArmor = Math.Max(3f, dmgToDefender - effectivePhysicalResistance);
+                int defenderLostUnits = (int)(damageToDefenderAfterArmor / defendingGarrison.BaseHealthPerUnit);
                 defendingGarrison.UnitCount = Math.Max(0, defendingGarrison.UnitCount - Math.Max(1, defenderLostUnits));
 
                 if (defendingGarrison.IsDefeated)
@@ -416,8 +416,8 @@ namespace Kingdom.Shared
                     }
 
                     float dmgToAttacker = defenderRoundDamage * dElementMult * dTroopMult;
-                    float attackerArmorMitigation = Math.Max(5f, dmgToAttacker - attacker.Defense);
-                    int attackerLostUnits = (int)(attackerArmorMitigation / attacker.BaseHealthPerUnit);
+                    float damageToAttackerAfterArmor = Math.Max(5f, dmgToAttacker - attacker.Defense);
+                    int attackerLostUnits = (int)(damageToAttackerAfterArmor / attacker.BaseHealthPerUnit);
                     attacker.UnitCount = Math.Max(0, attacker.UnitCount - Math.Max(1, attackerLostUnits));
                 }
             }
@@ -495,10 +495,10 @@ namespace Kingdom.Shared
             // Damage from the enemy is based on 60% of the enemy power minus hero Guard and
             // Vitality, with a floor of 5. The camp's physical modifier then scales it, for
             // example 0.2 gives 1.2 times.
-            float aReduc = Math.Max(5f, (float)Camps.StaminaRules.GetEnemyPower(campDef, level) * 0.6f - tankBonus);
+            float enemyDamageBase = Math.Max(5f, (float)Camps.StaminaRules.GetEnemyPower(campDef, level) * 0.6f - tankBonus);
             if (campDef != null)
             {
-                aReduc *= (float)(1.0 + campDef.PhysicalDamageTakenModifier);
+                enemyDamageBase *= (float)(1.0 + campDef.PhysicalDamageTakenModifier);
             }
             const int maxRounds = 25;
             var eventLines = new List<string>();
@@ -557,7 +557,7 @@ namespace Kingdom.Shared
                 else
                 {
                     float rv2 = 0.9f + (float)rng.NextDouble() * 0.2f;
-                    float take = (aReduc + 8f) * (eUnits * 0.07f) * rv2 * (float)dmgReduction * (float)(1.0 + (campDef?.MagicDamageTakenModifier ?? 0.0));
+                    float take = (enemyDamageBase + 8f) * (eUnits * 0.07f) * rv2 * (float)dmgReduction * (float)(1.0 + (campDef?.MagicDamageTakenModifier ?? 0.0));
                     int pLoss = Math.Min(pUnits, Math.Max(1, (int)(take / 25f)));
                     pUnits = Math.Max(0, pUnits - pLoss);
                     res.AttackerLost += pLoss;

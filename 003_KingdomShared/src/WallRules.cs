@@ -391,7 +391,7 @@ public static class WallRules
 
         double TotalOrigLen() => origLenSum;
 
-        (int cur, int max) ScateHp(double pieceLen)
+        (int cur, int max) ScaleHp(double pieceLen)
         {
             var frac = TotalOrigLen() > 0 ? pieceLen / TotalOrigLen() : 1.0;
             var pieceMax = Math.Max(100, (int)Math.Round(maxHpSum * frac));
@@ -407,11 +407,11 @@ public static class WallRules
             var pieceLen = gateS - firstE.startS;
             var preStartX = firstE.reversed ? firstE.seg.EndX : firstE.seg.StartX;
             var preStartY = firstE.reversed ? firstE.seg.EndY : firstE.seg.StartY;
-            var (ch, chM) = ScateHp(pieceLen);
+            var (ch, chM) = ScaleHp(pieceLen);
             plan.ResultingSegments.Add(new GateSpanSegmentPlan(preStartX, preStartY, gateStartXd, gateStartYd, false, "None", ch, chM, breached));
         }
 
-        var (gateCur, gateMax) = ScateHp(GateSpanUnits);
+        var (gateCur, gateMax) = ScaleHp(GateSpanUnits);
         plan.ResultingSegments.Add(new GateSpanSegmentPlan(
             gateStartXd, gateStartYd, gateEndXd, gateEndYd,
             true, GetGateTypeName(clicked.Tier), gateCur, gateMax, breached));
@@ -423,7 +423,7 @@ public static class WallRules
             // The far end of the last segment along the axis, taken from its original endpoints.
             var postStartX = lastE.reversed ? lastE.seg.StartX : lastE.seg.EndX;
             var postStartY = lastE.reversed ? lastE.seg.StartY : lastE.seg.EndY;
-            var (cp, cpM) = ScateHp(pieceLen);
+            var (cp, cpM) = ScaleHp(pieceLen);
             plan.ResultingSegments.Add(new GateSpanSegmentPlan(gateEndXd, gateEndYd, postStartX, postStartY, false, "None", cp, cpM, breached));
         }
 

@@ -235,7 +235,7 @@ namespace Kingdom.Shared.Content
 
                 long totalUncompressedSum = 0;
                 // One buffer is reused for every entry. Nothing may keep a reference to it between
-                // reads; the hash, the head and pack all copy the bytes out.
+                // reads; the hash, the head and retainedEntry all copy the bytes out.
                 var buffer = new byte[16384]; // 16KB reusable buffer for streaming inflation
 
                 // 2. Iterate all entries — stream inflation and size checks BEFORE JsonSerializer.Deserialize
@@ -278,9 +278,9 @@ namespace Kingdom.Shared.Content
                     try
                     {
                         using (var entryStream = entry.Open())
-                        using (var sha512 = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
+                        using (var sha256 = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
                         using (var headOnlyStream = new MemoryStream(64)) // Keep first 64 bytes for magic byte signature check
-                        using (var pack = new MemoryStream())
+                        using (var retainedEntry = new MemoryStream())
                         {
                             // Whole content is kept only for pack.json and for .json, .csv and
                             // .txt files, so the allow-list can check the full text. Every other
@@ -323,7 +323,7 @@ namespace Kingdom.Shared.Content
                                     }
                                 }
 
-                                sha512.AppendData(buffer, 0, read);
+                                sha256.AppendData(buffer, 0, read);
 
                                 // The head fills up across reads until it holds 64 bytes. With a
                                 // full first read of 16384 bytes, it takes 64 at once and ignores
@@ -336,7 +336,7 @@ namespace Kingdom.Shared.Content
 
                                 if (retainEntryBytes)
                                 {
-                                    pack.Write(buffer, 0, read);
+                                    retainedEntry.Write(buffer, 0, read);
                                 }
                             }
 
@@ -348,13 +348,13 @@ namespace Kingdom.Shared.Content
                                 return new ZipInspectionResult(false, ContentSecurityCode.ZIP_UNSAFE, $"Entry '{normalizedName}' header uncompressed length ({entry.Length}) does not match actual inflated bytes ({entryUncompressedBytes}).", Files: inspectedFiles);
                             }
 
-                            var hash = sha512.GetHashAndReset();
+                            var hash = sha256.GetHashAndReset();
                             sha256Hex = ToLowerHex(hash);
                             magicHeaderBytes = headOnlyStream.ToArray();
 
                             if (retainEntryBytes)
                             {
-                                packContentBytes = pack.ToArray();
+                                packContentBytes = retainedEntry.ToArray();
                             }
                         }
                     }

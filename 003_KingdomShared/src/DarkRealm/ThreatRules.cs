@@ -282,7 +282,7 @@ namespace Kingdom.Shared.DarkRealm
                         ReasonSummary: $"Approaching {GetTierDisplayName(idealTier)} (grace warning active until {currentPendingTakesEffectUtc.Value:HH:mm} UTC).");
                 }
 
-                var warningStarted = nowUtc.AddHours(Math.Max(0, upgradeGraceHours));
+                var upgradeTakesEffectUtc = nowUtc.AddHours(Math.Max(0, upgradeGraceHours));
                 // With no grace period the upgrade applies at once.
                 if (upgradeGraceHours <= 0)
                 {
@@ -297,7 +297,7 @@ namespace Kingdom.Shared.DarkRealm
                 return new ThreatTierAssignmentResult(
                     ActiveTier: currentActiveTier,
                     PendingUpgradeTier: idealTier,
-                    PendingUpgradeTakesEffectUtc: warningStarted,
+                    PendingUpgradeTakesEffectUtc: upgradeTakesEffectUtc,
                     BelowCurrentThresholdSinceUtc: null,
                     ReasonSummary: $"{GetTierDisplayName(idealTier)} warning started; takes effect in {upgradeGraceHours}h unless Threat drops.");
             }
