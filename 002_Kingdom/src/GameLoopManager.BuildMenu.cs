@@ -68,8 +68,8 @@ public partial class GameLoopManager : Node
         var groups = CityBuildingRules.BuildMenuGroups;
         foreach (var group in groups)
         {
-            string groupName = group.Item1;
-            var add = group.Item2;
+            string groupName = group.Name;
+            var buildingTypes = group.Types;
 
             var groupLabel = new Label { Text = groupName.ToUpperInvariant() };
             groupLabel.AddThemeFontSizeOverride("font_size", 13);
@@ -85,7 +85,7 @@ public partial class GameLoopManager : Node
             grid.AddThemeConstantOverride("v_separation", 8);
             _buildMenuContentVBox.AddChild(grid);
 
-            foreach (BuildingType bType in add)
+            foreach (BuildingType bType in buildingTypes)
             {
                 // Copies are counted from the last game state, not from the slots list; with no
                 // state yet every type counts as 0 built.

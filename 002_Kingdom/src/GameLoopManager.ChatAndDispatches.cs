@@ -561,19 +561,19 @@ public partial class GameLoopManager
 		}
 
 		// Sync regional node alliance affiliation
-		var regionalNode = _cachedWorldNodes.Find(n => n.Id == 99999);
-		if (regionalNode != null)
+		var ownCityNode = _cachedWorldNodes.Find(n => n.Id == 99999);
+		if (ownCityNode != null)
 		{
-			regionalNode.OccupyingAllianceId = myAlliance?.Id;
-			regionalNode.OccupyingAllianceTag = myAlliance?.Tag ?? string.Empty;
-			regionalNode.OccupyingAllianceName = myAlliance?.Name ?? string.Empty;
-			regionalNode.OccupyingAllianceEmblemJson = myAlliance?.EmblemJson ?? string.Empty;
+			ownCityNode.OccupyingAllianceId = myAlliance?.Id;
+			ownCityNode.OccupyingAllianceTag = myAlliance?.Tag ?? string.Empty;
+			ownCityNode.OccupyingAllianceName = myAlliance?.Name ?? string.Empty;
+			ownCityNode.OccupyingAllianceEmblemJson = myAlliance?.EmblemJson ?? string.Empty;
 			// The emblem hash is computed only for a non-blank emblem, so the null-forgiving
 			// access is reached only when myAlliance is non-null.
-			regionalNode.EmblemHash = !string.IsNullOrWhiteSpace(myAlliance?.EmblemJson)
+			ownCityNode.EmblemHash = !string.IsNullOrWhiteSpace(myAlliance?.EmblemJson)
 				? Kingdom.Shared.Territory.ZoneRules.ComputeEmblemHash(myAlliance!.EmblemJson)
 				: string.Empty;
-			regionalNode.ViewerRelation = _myAllianceId.HasValue && _myAllianceId.Value > 0
+			ownCityNode.ViewerRelation = _myAllianceId.HasValue && _myAllianceId.Value > 0
 				? Kingdom.Shared.Territory.ViewerRelation.Own
 				: Kingdom.Shared.Territory.ViewerRelation.Neutral;
 		}

@@ -79,8 +79,8 @@ public partial class GameLoopManager : Node
             // gives 60.0 FPS and 16.67 ms per frame. The 0.0001 s floor guards against division by
             // zero.
             double pureFpsOverview = overviewFrames / Math.Max(0.0001, swOverview.Elapsed.TotalSeconds);
-            double msPerFrameMetalOverview = swOverview.Elapsed.TotalMilliseconds / overviewFrames;
-            GD.Print($"[Verify3D] Overview Benchmark ({RenderingServer.GetCurrentRenderingMethod()}): {pureFpsOverview:F1} FPS ({msPerFrameMetalOverview:F2} ms/frame, Engine.FPS={Engine.GetFramesPerSecond()})");
+            double msPerFrameOverview = swOverview.Elapsed.TotalMilliseconds / overviewFrames;
+            GD.Print($"[Verify3D] Overview Benchmark ({RenderingServer.GetCurrentRenderingMethod()}): {pureFpsOverview:F1} FPS ({msPerFrameOverview:F2} ms/frame, Engine.FPS={Engine.GetFramesPerSecond()})");
 
             if (string.IsNullOrEmpty(verifySuffix))
             {
@@ -109,8 +109,8 @@ public partial class GameLoopManager : Node
             for (int f = 0; f < zoomFrames; f++) await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             swZoom.Stop();
             double pureFpsZoom = zoomFrames / Math.Max(0.0001, swZoom.Elapsed.TotalSeconds);
-            double msPerFrameMetalZoom = swZoom.Elapsed.TotalMilliseconds / zoomFrames;
-            GD.Print($"[Verify3D] Zoomed River/Bridge/Forest Benchmark ({RenderingServer.GetCurrentRenderingMethod()}): {pureFpsZoom:F1} FPS ({msPerFrameMetalZoom:F2} ms/frame, Engine.FPS={Engine.GetFramesPerSecond()})");
+            double msPerFrameZoom = swZoom.Elapsed.TotalMilliseconds / zoomFrames;
+            GD.Print($"[Verify3D] Zoomed River/Bridge/Forest Benchmark ({RenderingServer.GetCurrentRenderingMethod()}): {pureFpsZoom:F1} FPS ({msPerFrameZoom:F2} ms/frame, Engine.FPS={Engine.GetFramesPerSecond()})");
 
             if (string.IsNullOrEmpty(verifySuffix))
             {

@@ -635,17 +635,17 @@ public partial class GameLoopManager : Node
                 ? playerDisplayName
                 : (PlayerImmortal?.Name ?? "Me");
 
-            var tutorialTerritory = NetworkClient.Instance?.MyAllianceDetail?.Summary;
-            int? occupying = playerCapital?.OccupyingAllianceId ?? tutorialTerritory?.Id;
+            var myAllianceSummary = NetworkClient.Instance?.MyAllianceDetail?.Summary;
+            int? occupying = playerCapital?.OccupyingAllianceId ?? myAllianceSummary?.Id;
             string occupyingTag = !string.IsNullOrEmpty(playerCapital?.OccupyingAllianceTag)
                 ? playerCapital!.OccupyingAllianceTag
-                : tutorialTerritory?.Tag ?? string.Empty;
+                : myAllianceSummary?.Tag ?? string.Empty;
             string occupyingName = !string.IsNullOrEmpty(playerCapital?.OccupyingAllianceName)
                 ? playerCapital!.OccupyingAllianceName
-                : tutorialTerritory?.Name ?? string.Empty;
+                : myAllianceSummary?.Name ?? string.Empty;
             string occupyingEmblem = !string.IsNullOrEmpty(playerCapital?.OccupyingAllianceEmblemJson)
                 ? playerCapital!.OccupyingAllianceEmblemJson!
-                : tutorialTerritory?.EmblemJson ?? string.Empty;
+                : myAllianceSummary?.EmblemJson ?? string.Empty;
             string emblemHash = !string.IsNullOrEmpty(playerCapital?.EmblemHash)
                 ? playerCapital!.EmblemHash!
                 : !string.IsNullOrEmpty(occupyingEmblem)

@@ -428,11 +428,11 @@ public partial class GameLoopManager : Node
         float distance = 940f / zoom;
         float pitch = Mathf.DegToRad(50f);
         float lookX = _camera.Position.X;
-        float lookZ = _camera.Position.Y;
+        float lookY = _camera.Position.Y;
         float eyeX = lookX;
         // The 2D camera's Y becomes negative 3D Y, so the eye is pulled back along negative Y by
         // distance*cos(50°); at distance 940 that is about 604 units behind the look point.
-        float eyeY = -lookZ - distance * Mathf.Cos(pitch);
+        float eyeY = -lookY - distance * Mathf.Cos(pitch);
         // Height above the ground plane is distance*sin(50°), about 720 units at distance 940.
         float eyeZ = distance * Mathf.Sin(pitch);
         // The ground lookup takes a map position, so eyeY is negated back into map space before
@@ -445,7 +445,7 @@ public partial class GameLoopManager : Node
             eyeZ = groundBelowEye + 60f;
         }
         _camera3D.Position = new Vector3(eyeX, eyeY, eyeZ);
-        _camera3D.LookAt(new Vector3(lookX, -lookZ, 0f), Vector3.Up);
+        _camera3D.LookAt(new Vector3(lookX, -lookY, 0f), Vector3.Up);
     }
 
     public override void _Process(double delta)

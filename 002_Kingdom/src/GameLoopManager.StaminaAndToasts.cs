@@ -322,8 +322,8 @@ public partial class GameLoopManager : Node
             {
                 // This counts minutes, not points: 6 minutes per missing point. For example,
                 // 90/100 gives "Full in 60m".
-                int ptsUntilFull = (max - cur) * 6;
-                timeLeft = $"Full in {ptsUntilFull}m";
+                int minutesUntilFull = (max - cur) * 6;
+                timeLeft = $"Full in {minutesUntilFull}m";
             }
         }
 

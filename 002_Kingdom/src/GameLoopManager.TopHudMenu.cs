@@ -142,7 +142,7 @@ public partial class GameLoopManager : Node
         SetupRightActionColumn();
 
         // ── System dropdown panel ──
-        var dropboxStyle = UiStyle.PanelBox();
+        var dropdownStyle = UiStyle.PanelBox();
         _systemDropdownPanel = new PanelContainer
         {
             Name = "SystemDropdownPanel",
@@ -151,7 +151,7 @@ public partial class GameLoopManager : Node
             MouseFilter = Control.MouseFilterEnum.Stop,
             ZIndex = 25
         };
-        _systemDropdownPanel.AddThemeStyleboxOverride("panel", dropboxStyle);
+        _systemDropdownPanel.AddThemeStyleboxOverride("panel", dropdownStyle);
         var dropVbox = new VBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, SizeFlagsVertical = Control.SizeFlags.ExpandFill };
         dropVbox.AddThemeConstantOverride("separation", 10);
         _systemDropdownPanel.AddChild(dropVbox);
@@ -321,13 +321,13 @@ public partial class GameLoopManager : Node
 
         // The minimum width is computed after every item is added, since it depends on the full
         // item set and the panel style's margins.
-        _systemDropdownMinWidth = ComputeSystemDropdownMinWidth(dropboxStyle);
+        _systemDropdownMinWidth = ComputeSystemDropdownMinWidth(dropdownStyle);
         _systemDropdownPanel.CustomMinimumSize = new Vector2(_systemDropdownMinWidth, 0);
 
         // Dropdown and legend go under the CanvasLayer when present, so they draw with the HUD
         // rather than in world space.
-        var canvasLayer2 = GetNodeOrNull<CanvasLayer>("CanvasLayer");
-        if (canvasLayer2 != null) canvasLayer2.AddChild(_systemDropdownPanel);
+        var canvasLayer = GetNodeOrNull<CanvasLayer>("CanvasLayer");
+        if (canvasLayer != null) canvasLayer.AddChild(_systemDropdownPanel);
         else AddChild(_systemDropdownPanel);
 
         // The flag stops a second SizeChanged subscription if setup runs again, which would

@@ -41,12 +41,12 @@ public partial class GameLoopManager : Node
             return;
         }
 
-        var server_srv = GetSelectedServerUrl();
+        var serverUrl = GetSelectedServerUrl();
         try
         {
             // Setting the server URL can reject the transport. The check stops here before the
             // generation bump or MarkStarted, so the button stays usable.
-            NetworkClient.Instance.SetServerUrl(server_srv);
+            NetworkClient.Instance.SetServerUrl(serverUrl);
         }
         catch (ContentTransportSecurityException ex)
         {
@@ -130,7 +130,7 @@ public partial class GameLoopManager : Node
                 // minimum only when latest is 0 or less. It still passes MinBuild as the required
                 // floor.
                 int targetBuild = result.LatestBuild > 0 ? result.LatestBuild : result.MinBuild;
-                TriggerClientUpdateHandoff(targetBuild, result.MinBuild, server_srv);
+                TriggerClientUpdateHandoff(targetBuild, result.MinBuild, serverUrl);
                 return;
             }
 

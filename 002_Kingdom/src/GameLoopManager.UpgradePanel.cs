@@ -162,7 +162,7 @@ public partial class GameLoopManager : Node
             _trainBtn!.Visible = true;
 
             var targetTroop = GameConstants.GetTroopTypeForBuilding(b.Type);
-            string gunsName = GameConstants.GetTroopDisplayName(targetTroop);
+            string troopName = GameConstants.GetTroopDisplayName(targetTroop);
             int baseCap = GameConstants.GetTrainingCapacity(b.Level);
             int trainFoodCost = GameConstants.GetTrainingFoodCost(b.Level, baseCap, targetTroop);
             int seconds = GameConstants.GetTrainingDurationSeconds(b.Level, baseCap, targetTroop);
@@ -187,12 +187,12 @@ public partial class GameLoopManager : Node
             {
                 if (IsInstantTrainingEnabled)
                 {
-                    _trainBtn.Text = $"⚡ Instant Train ({baseCap} {gunsName})";
+                    _trainBtn.Text = $"⚡ Instant Train ({baseCap} {troopName})";
                     _trainBtn.Disabled = false;
                 }
                 else
                 {
-                    _trainBtn.Text = $"Train {baseCap} {gunsName} ({trainFoodCost} Food, {seconds}s)";
+                    _trainBtn.Text = $"Train {baseCap} {troopName} ({trainFoodCost} Food, {seconds}s)";
                     _trainBtn.Disabled = !IsInfiniteResourcesEnabled && Food < trainFoodCost;
                 }
             }
@@ -329,11 +329,11 @@ public partial class GameLoopManager : Node
         // Entries are keyed by building id, so a building found in both the last state and a slot
         // counts once. Slot data is written second, so the local value wins over the last server
         // state.
-        var stateByPrimaryKey = new Dictionary<int, bool>();
+        var isUpgradingById = new Dictionary<int, bool>();
         if (_lastGameState?.Buildings != null)
         {
             foreach (var dto in _lastGameState.Buildings)
-                stateByPrimaryKey[dto.Id] = dto.IsUpgrading;
+                isUpgradingById[dto.Id] = dto.IsUpgrading;
         }
 
         if (_slots != null)
@@ -344,12 +344,12 @@ public partial class GameLoopManager : Node
                 // count.
                 if (slot == null || slot.BuildingId == 0 || slot.BuildingData == null)
                     continue;
-                stateByPrimaryKey[slot.BuildingId] = slot.BuildingData.IsUpgrading;
+                isUpgradingById[slot.BuildingId] = slot.BuildingData.IsUpgrading;
             }
         }
 
         int n = 0;
-        foreach (var active in stateByPrimaryKey.Values)
+        foreach (var active in isUpgradingById.Values)
         {
             if (active)
                 n++;
@@ -443,13 +443,13 @@ public partial class GameLoopManager : Node
         if (!GameConstants.IsTrainingBuilding(b.Type) || b.Level <= 0) return;
 
         var targetTroop = GameConstants.GetTroopTypeForBuilding(b.Type);
-        string gunsName = GameConstants.GetTroopDisplayName(targetTroop);
+        string troopName = GameConstants.GetTroopDisplayName(targetTroop);
         int baseCap = GameConstants.GetTrainingCapacity(b.Level);
         int foodCost = GameConstants.GetTrainingFoodCost(b.Level, baseCap, targetTroop);
 
         if (IsInstantTrainingEnabled)
         {
-            Log($"⚡ [Admin] Instant training {baseCap} {gunsName}...");
+            Log($"⚡ [Admin] Instant training {baseCap} {troopName}...");
             var instResp = await NetworkClient.Instance.AdminInstantTrainAsync(b.Type, baseCap, targetTroop);
             Log(instResp.Message);
             if (instResp.Success)
@@ -464,7 +464,7 @@ public partial class GameLoopManager : Node
 
         if (!IsInfiniteResourcesEnabled && Food < foodCost)
         {
-            Log("Not enough food to train " + gunsName + "!");
+            Log("Not enough food to train " + troopName + "!");
             return;
         }
 

@@ -179,20 +179,20 @@ public partial class GameLoopManager : Node
 		if (_wallsManager == null) return;
 
 		// Highlight active tool button
-		HighlightGateButton(_toolWallBtn, _wallsManager.ActiveTool == "Wall");
-		HighlightGateButton(_toolGateBtn, _wallsManager.ActiveTool == "Gate");
-		HighlightGateButton(_toolInspectBtn, _wallsManager.ActiveTool == "Inspect");
-		HighlightGateButton(_toolDemolishBtn, _wallsManager.ActiveTool == "Demolish");
+		HighlightSelectedButton(_toolWallBtn, _wallsManager.ActiveTool == "Wall");
+		HighlightSelectedButton(_toolGateBtn, _wallsManager.ActiveTool == "Gate");
+		HighlightSelectedButton(_toolInspectBtn, _wallsManager.ActiveTool == "Inspect");
+		HighlightSelectedButton(_toolDemolishBtn, _wallsManager.ActiveTool == "Demolish");
 
 		// Highlight active tier button
-		HighlightGateButton(_tierWoodBtn, _wallsManager.SelectedTier == 1);
-		HighlightGateButton(_tierStoneBtn, _wallsManager.SelectedTier == 2);
-		HighlightGateButton(_tierIronBtn, _wallsManager.SelectedTier == 3);
+		HighlightSelectedButton(_tierWoodBtn, _wallsManager.SelectedTier == 1);
+		HighlightSelectedButton(_tierStoneBtn, _wallsManager.SelectedTier == 2);
+		HighlightSelectedButton(_tierIronBtn, _wallsManager.SelectedTier == 3);
 
 		// Highlight active layer button
-		HighlightGateButton(_layerOuterBtn, _wallsManager.SelectedLayer == 1);
-		HighlightGateButton(_layerMiddleBtn, _wallsManager.SelectedLayer == 2);
-		HighlightGateButton(_layerInnerBtn, _wallsManager.SelectedLayer == 3);
+		HighlightSelectedButton(_layerOuterBtn, _wallsManager.SelectedLayer == 1);
+		HighlightSelectedButton(_layerMiddleBtn, _wallsManager.SelectedLayer == 2);
+		HighlightSelectedButton(_layerInnerBtn, _wallsManager.SelectedLayer == 3);
 	}
 
 	public void EnterWallBuildMode()
@@ -251,7 +251,7 @@ public partial class GameLoopManager : Node
 	/// Selection is shown only by tinting; all three button groups use this, not just the gate
 	/// controls.
 	/// </summary>
-	private void HighlightGateButton(Button btn, bool isSelected)
+	private void HighlightSelectedButton(Button btn, bool isSelected)
 	{
 		if (isSelected)
 			btn.Modulate = new Color(1.0f, 0.85f, 0.25f);

@@ -239,10 +239,10 @@ public partial class GameLoopManager : Node
             _wallModalBuildings.Text = "• Enclosed Buildings: None";
             _wallModalPenalty.Text = "• Active Delay Penalty: 0%";
             
-            HighlightGateButton(_gateNorthBtn, false);
-            HighlightGateButton(_gateSouthBtn, false);
-            HighlightGateButton(_gateWestBtn, false);
-            HighlightGateButton(_gateEastBtn, false);
+            HighlightSelectedButton(_gateNorthBtn, false);
+            HighlightSelectedButton(_gateSouthBtn, false);
+            HighlightSelectedButton(_gateWestBtn, false);
+            HighlightSelectedButton(_gateEastBtn, false);
             _gateNorthBtn.Disabled = true; _gateSouthBtn.Disabled = true; _gateWestBtn.Disabled = true; _gateEastBtn.Disabled = true;
             
             _wallRepairBtn.Disabled = true;
@@ -272,10 +272,10 @@ public partial class GameLoopManager : Node
 
         // 2. Gates State Highlight
         string currentGate = string.IsNullOrEmpty(layerDto.GatePosition) ? "South" : layerDto.GatePosition;
-        HighlightGateButton(_gateNorthBtn, currentGate == "North");
-        HighlightGateButton(_gateSouthBtn, currentGate == "South");
-        HighlightGateButton(_gateWestBtn, currentGate == "West");
-        HighlightGateButton(_gateEastBtn, currentGate == "East");
+        HighlightSelectedButton(_gateNorthBtn, currentGate == "North");
+        HighlightSelectedButton(_gateSouthBtn, currentGate == "South");
+        HighlightSelectedButton(_gateWestBtn, currentGate == "West");
+        HighlightSelectedButton(_gateEastBtn, currentGate == "East");
         
         _gateNorthBtn.Disabled = false; _gateSouthBtn.Disabled = false; _gateWestBtn.Disabled = false; _gateEastBtn.Disabled = false;
 

@@ -18,9 +18,9 @@ public partial class GameLoopManager : Node
 		try
 		{
 			if (NetworkClient.Instance == null || !NetworkClient.Instance.IsAuthenticated) return;
-			var ws = await NetworkClient.Instance.GetWallDefenseAsync();
-			if (ws != null && ws.Success)
-				_wallsManager?.UpdateWallPostMarkers(ws.Posts);
+			var wallDefense = await NetworkClient.Instance.GetWallDefenseAsync();
+			if (wallDefense != null && wallDefense.Success)
+				_wallsManager?.UpdateWallPostMarkers(wallDefense.Posts);
 		}
 		catch { }
 	}
