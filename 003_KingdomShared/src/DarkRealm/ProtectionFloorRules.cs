@@ -146,10 +146,10 @@ namespace Kingdom.Shared.DarkRealm
 
                     // Takes any remainder left by rounding down in pass 1 from the same descending
                     // order, so the total moved always equals excessDead when enough dead exist.
-                    var kv = Math.Min(rawD, remainingToMove);
-                    adjDead[type] -= kv;
-                    adjWounded[type] = (adjWounded.TryGetValue(type, out var wExisting) ? wExisting : 0) + kv;
-                    remainingToMove -= kv;
+                    var toMove = Math.Min(rawD, remainingToMove);
+                    adjDead[type] -= toMove;
+                    adjWounded[type] = (adjWounded.TryGetValue(type, out var wExisting) ? wExisting : 0) + toMove;
+                    remainingToMove -= toMove;
                 }
             }
 
