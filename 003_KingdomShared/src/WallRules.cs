@@ -135,13 +135,12 @@ public static class WallRules
         // Iron = 300 × multiplier × 1.12^(targetLevel-11) [only lvl 11-30]
         // Scrap = 5,000 × multiplier × 1.10^(targetLevel-1)
 
-        var baseRatio = multiplier;
         // Example for layer 1, level 11: wood is 500×1.12^10≈1553 and rounds to 1600; iron is
         // 300×1.12^0=300.
         var wood = targetLevel <= 20 ? Round2Sig(500 * multiplier * Math.Pow(1.12, targetLevel - 1)) : 0;
         var stone = Round2Sig(300 * multiplier * Math.Pow(1.13, targetLevel - 1));
         var iron = targetLevel >= 11 ? Round2Sig(300 * multiplier * Math.Pow(1.12, targetLevel - 11)) : 0;
-        var scrap = Round2Sig(5000 * baseRatio * Math.Pow(1.10, targetLevel - 1));
+        var scrap = Round2Sig(5000 * multiplier * Math.Pow(1.10, targetLevel - 1));
 
         return (wood, stone, iron, scrap);
     }
@@ -389,11 +388,9 @@ public static class WallRules
             plan.ReplacedSegmentIds.Add(ent.seg.Id);
         }
 
-        double TotalOrigLen() => origLenSum;
-
         (int cur, int max) ScaleHp(double pieceLen)
         {
-            var frac = TotalOrigLen() > 0 ? pieceLen / TotalOrigLen() : 1.0;
+            var frac = origLenSum > 0 ? pieceLen / origLenSum : 1.0;
             var pieceMax = Math.Max(100, (int)Math.Round(maxHpSum * frac));
             var pieceCur = (int)Math.Round(curHpSum * frac);
             pieceCur = Math.Clamp(pieceCur, 0, pieceMax);

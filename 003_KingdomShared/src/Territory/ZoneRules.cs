@@ -102,7 +102,7 @@ namespace Kingdom.Shared.Territory
         {
             // Tiers outside 1..5 are clamped, so tier 0 costs 50,000 and tier 9 costs 250,000.
             int tier = Math.Clamp(zoneTier, 1, 5);
-            return (long)BaseClaimCostPerTierFunds * tier;
+            return BaseClaimCostPerTierFunds * tier;
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace Kingdom.Shared.Territory
         public static long GetBannerDailyUpkeepFunds(int zoneTier)
         {
             int tier = Math.Clamp(zoneTier, 1, 5);
-            return (long)BaseDailyUpkeepPerTierFunds * tier;
+            return BaseDailyUpkeepPerTierFunds * tier;
         }
 
         public static bool HasAdjacency(int targetZoneId, IReadOnlyCollection<int> ownedOrEstablishingZoneIds, IReadOnlyDictionary<int, IReadOnlyCollection<int>>? adjacencyMap = null)
