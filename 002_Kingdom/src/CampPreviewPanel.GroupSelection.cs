@@ -73,9 +73,9 @@ public partial class CampPreviewPanel : Godot.Panel
                 // The comparison is a set comparison that ignores case, so slot order and
                 // duplicate ids do not matter. For example, the group {A, B} matches the override
                 // [b, a]. Empty ids are dropped from both sides before comparing.
-                var sortedGroup = new HashSet<string>(validHeroIds, StringComparer.OrdinalIgnoreCase);
-                var sortedOverride = new HashSet<string>(_overrideHeroIds.Where(x => !string.IsNullOrEmpty(x)), StringComparer.OrdinalIgnoreCase);
-                if (sortedGroup.SetEquals(sortedOverride))
+                var groupHeroIds = new HashSet<string>(validHeroIds, StringComparer.OrdinalIgnoreCase);
+                var overrideHeroIds = new HashSet<string>(_overrideHeroIds.Where(x => !string.IsNullOrEmpty(x)), StringComparer.OrdinalIgnoreCase);
+                if (groupHeroIds.SetEquals(overrideHeroIds))
                 {
                         overrideMatchIdx = i;
                 }
@@ -149,8 +149,7 @@ public partial class CampPreviewPanel : Godot.Panel
     /// </summary>
     private void OnGroupDropdownSelected(long itemIdx)
     {
-        int selectedGroupSlotId = _groupDropdown.GetItemId((int)itemIdx);
-        _selectedGroupIndex = selectedGroupSlotId; // -1 or internal index of group
+        _selectedGroupIndex = _groupDropdown.GetItemId((int)itemIdx); // -1 or internal index of group
         _viewGroupBtn.Disabled = _selectedGroupIndex < 0 || _selectedGroupIndex >= _groups.Count;
         RenderSelectedGroupSummaryCards();
         UpdateTroopBoundsForCapacity();
@@ -253,10 +252,10 @@ public partial class CampPreviewPanel : Godot.Panel
             card.AddChild(compactRow);
 
             // Hero bust portrait, or empty-slot icon
-            var lblHeroPortrait = !isEmpty
+            var heroPortrait = !isEmpty
                 ? StarwardenArtLoader.CreateFramedPortrait(heroId, StarwardenArtType.Bust, new Vector2(40f, 52f), def!.Rarity, def.Class, false, null, slotText)
                 : StarwardenArtLoader.CreateFramedPortrait(string.Empty, StarwardenArtType.Icon, new Vector2(40f, 52f), HeroRarity.Iron, HeroClass.Vanguard, true, "—", slotText);
-            compactRow.AddChild(lblHeroPortrait);
+            compactRow.AddChild(heroPortrait);
 
             // Label stack: slot name + tiny details
             var labelStack = new VBoxContainer
@@ -331,15 +330,15 @@ public partial class CampPreviewPanel : Godot.Panel
 
         if (warnings.Count > 0)
         {
-            var holdLbl = new Label
+            var wallPostWarningLabel = new Label
             {
                 Text = "⚠️ Wall Post Warning: " + string.Join(", ", warnings) + " posted on wall. Sending this march makes their post(s) Vacant (away) until return.",
                 SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
                 AutowrapMode = TextServer.AutowrapMode.WordSmart
             };
-            holdLbl.AddThemeFontSizeOverride("font_size", 11);
-            holdLbl.AddThemeColorOverride("font_color", new Color(1f, 0.78f, 0.36f));
-            _groupSlotsPreviewBox.AddChild(holdLbl);
+            wallPostWarningLabel.AddThemeFontSizeOverride("font_size", 11);
+            wallPostWarningLabel.AddThemeColorOverride("font_color", new Color(1f, 0.78f, 0.36f));
+            _groupSlotsPreviewBox.AddChild(wallPostWarningLabel);
         }
     }
 

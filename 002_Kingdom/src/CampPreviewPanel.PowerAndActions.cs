@@ -87,9 +87,9 @@ public partial class CampPreviewPanel : Panel
             // The stamina cost prefers the camp definition's AttackCost, then the preview's, and
             // takes each only when it is positive. If neither is positive it falls back to 10, so
             // a zero or negative cost is never shown.
-            int cost = (campDef?.Stamina?.AttackCost is { } do2 && do2 > 0) 
+            int cost = (campDef?.Stamina?.AttackCost is { } defCost && defCost > 0) 
                        ? campDef.Stamina.AttackCost 
-                       : (_currentPreview?.Stamina?.AttackCost is { } so2 && so2 > 0 
+                       : (_currentPreview?.Stamina?.AttackCost is { } previewCost && previewCost > 0 
                           ? _currentPreview.Stamina.AttackCost 
                           : 10);
             // Shown stamina comes from the preview first, then the client's latest stamina, then
@@ -423,7 +423,7 @@ public partial class CampPreviewPanel : Panel
         // to lists the attackers that get a multiplier above 1.0 on this troop. The "+15%" text is
         // fixed and is not read from the multiplier.
         var strongAgainst = AllTroopTypes
-            .Where(def => CombatEngine.GetTroopMultiplier(attacker, def) > 1.0f)
+            .Where(target => CombatEngine.GetTroopMultiplier(attacker, target) > 1.0f)
             .Select(d => GameConstants.GetTroopDisplayName(d))
             .ToList();
 

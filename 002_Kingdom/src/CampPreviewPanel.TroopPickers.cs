@@ -251,7 +251,7 @@ public partial class CampPreviewPanel : Panel
 
 		// Above 2x superiority the hint promises exact intel; otherwise ranges. The threshold is
 		// independent of the clamped percentage.
-		string emergingHint = superiorityRatio > 2.0 ? " (High chance of Exact Troop Intel)" : " (Estimated ±25% Troop Ranges on success)";
+		string intelHint = superiorityRatio > 2.0 ? " (High chance of Exact Troop Intel)" : " (Estimated ±25% Troop Ranges on success)";
 
 		string defenseWallsHint = "";
 		if (_lastCityScoutAttempt != null)
@@ -262,7 +262,7 @@ public partial class CampPreviewPanel : Panel
 			}
 		}
 
-		_scoutPickerChanceLabel.Text = $"🎯 Estimated Success Chance: ~{successPct:0}%{emergingHint}{defenseWallsHint}";
+		_scoutPickerChanceLabel.Text = $"🎯 Estimated Success Chance: ~{successPct:0}%{intelHint}{defenseWallsHint}";
 
 		if (successPct >= 70.0)
 		{
@@ -390,14 +390,14 @@ public partial class CampPreviewPanel : Panel
 			Dictionary<TroopType, int> estimatedCounters = new();
 			if (_currentCityScoutReport.Troops != null)
 			{
-				foreach (var kv in _currentCityScoutReport.Troops)
+				foreach (var troop in _currentCityScoutReport.Troops)
 				{
 					// Spies are left out of the counter suggestion.
-					if (kv.TroopType == TroopType.Scout) continue;
-					int estimatedCount = GetScoutedTroopEstimatedCount(kv);
+					if (troop.TroopType == TroopType.Scout) continue;
+					int estimatedCount = GetScoutedTroopEstimatedCount(troop);
 					if (estimatedCount > 0)
 					{
-						TroopType counter = GetPrimaryCounterTroop(kv.TroopType);
+						TroopType counter = GetPrimaryCounterTroop(troop.TroopType);
 						int suggested = (int)Math.Ceiling(estimatedCount * 1.5);
 						estimatedCounters[counter] = estimatedCounters.GetValueOrDefault(counter, 0) + suggested;
 					}

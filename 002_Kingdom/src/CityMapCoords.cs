@@ -225,8 +225,8 @@ public static class CityMapCoords
         {
             // The result is the footprint's upper-left corner, not its center: subtracting the
             // half-size offset puts the cursor at the footprint center.
-            var center = mouseMap - GetFootprintCenterOffset(type);
-            return center;
+            var topLeft = mouseMap - GetFootprintCenterOffset(type);
+            return topLeft;
         }
 
         // Zero is returned when no map point can be found, so callers cannot tell a miss from a

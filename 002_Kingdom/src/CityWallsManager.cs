@@ -800,9 +800,9 @@ public partial class CityWallsManager : Node2D
             finalCenter = (origStart + origEnd) * 0.5f;
             // If the plan is invalid, the preview is a gate two tiles wide centred on the segment,
             // shown with the unaffordable ghost material.
-            float gateSpan = TileStep;
-            finalStart = finalCenter - segDir * gateSpan;
-            finalEnd = finalCenter + segDir * gateSpan;
+            float halfGateSpan = TileStep;
+            finalStart = finalCenter - segDir * halfGateSpan;
+            finalEnd = finalCenter + segDir * halfGateSpan;
         }
 
         bool isConfirmReady = plan.IsValid && canAfford;

@@ -338,7 +338,7 @@ public partial class NetworkClient : Node
             var msg = root.TryGetProperty("message", out var me) && me.ValueKind == System.Text.Json.JsonValueKind.String
                 ? me.GetString() ?? ""
                 : "";
-            int? cur = root.TryGetProperty("current", out var cur1) && cur1.TryGetInt32(out var cur2) ? cur2 : null;
+            int? cur = root.TryGetProperty("current", out var currentEl) && currentEl.TryGetInt32(out var currentValue) ? currentValue : null;
             // Stamina is refreshed and awaited before building the result, so LatestStamina can
             // stand in when the body has no "current".
             await GetStaminaAsync();
@@ -409,10 +409,10 @@ public partial class NetworkClient : Node
                 var json = await res.Content.ReadAsStringAsync();
                 // An empty body is parsed as an empty array, and a root that is not an array
                 // yields no summaries.
-                using var root = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "[]" : json);
-                if (root.RootElement.ValueKind == JsonValueKind.Array)
+                using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? "[]" : json);
+                if (doc.RootElement.ValueKind == JsonValueKind.Array)
                 {
-                    foreach (var element in root.RootElement.EnumerateArray())
+                    foreach (var element in doc.RootElement.EnumerateArray())
                     {
                         var summary = ParseReportSummaryElement(element);
                         results.Add(summary);
@@ -646,16 +646,16 @@ public partial class NetworkClient : Node
         }
 
         // A fresh fetch is always tried first. The cached copy is used only when that fetch fails.
-        var cached = await FetchBattleReportDetailRawAsync(reportId);
-        if (cached != null)
+        var fetched = await FetchBattleReportDetailRawAsync(reportId);
+        if (fetched != null)
         {
             if (_locallyReadReportIds.Contains(reportId))
             {
-                cached.IsRead = true;
+                fetched.IsRead = true;
             }
-            _reportDetailCache[reportId] = cached;
+            _reportDetailCache[reportId] = fetched;
             if (reportId > _highestKnownReportId) _highestKnownReportId = reportId;
-            return cached;
+            return fetched;
         }
 
         // This cache fallback returns whatever was stored before, which may not match the current

@@ -17,25 +17,25 @@ public partial class NetworkClient : Node
     /// </summary>
     private ClientBattleReportDetail ParseReportDetailElement(JsonElement el, int fallbackId)
     {
-        ClientBattleReportSummary sum = ParseReportSummaryElement(el);
+        ClientBattleReportSummary summary = ParseReportSummaryElement(el);
         var d = new ClientBattleReportDetail
         {
-            Id = sum.Id > 0 ? sum.Id : fallbackId,
-            ReportGuid = sum.ReportGuid,
-            CampTypeId = sum.CampTypeId,
-            CampDisplayName = sum.CampDisplayName,
-            Level = sum.Level,
-            Outcome = sum.Outcome,
-            Victory = sum.Victory,
-            FirstClear = sum.FirstClear,
-            IsRead = sum.IsRead,
-            IsFavorite = sum.IsFavorite,
-            ShareToken = sum.ShareToken,
+            Id = summary.Id > 0 ? summary.Id : fallbackId,
+            ReportGuid = summary.ReportGuid,
+            CampTypeId = summary.CampTypeId,
+            CampDisplayName = summary.CampDisplayName,
+            Level = summary.Level,
+            Outcome = summary.Outcome,
+            Victory = summary.Victory,
+            FirstClear = summary.FirstClear,
+            IsRead = summary.IsRead,
+            IsFavorite = summary.IsFavorite,
+            ShareToken = summary.ShareToken,
             RewardsCredited = GetJsonBool(el, false, "rewards_credited", "rewardsCredited"),
-            PlayerTroopsLost = sum.PlayerTroopsLost,
-            EnemyTroopsDefeated = sum.EnemyTroopsDefeated,
-            ExpGained = sum.ExpGained,
-            CreatedUtc = sum.CreatedUtc
+            PlayerTroopsLost = summary.PlayerTroopsLost,
+            EnemyTroopsDefeated = summary.EnemyTroopsDefeated,
+            ExpGained = summary.ExpGained,
+            CreatedUtc = summary.CreatedUtc
         };
 
         // March / camp IDs

@@ -273,9 +273,9 @@ public partial class NetworkClient : Node
         {
             try
             {
-                var scheme = ServerUrl.Replace("http://", "ws://").Replace("https://", "wss://");
+                var wsBaseUrl = ServerUrl.Replace("http://", "ws://").Replace("https://", "wss://");
 
-                var wsUrlStr = $"{scheme}/ws?token={Uri.EscapeDataString(AuthToken)}&clientOs={Uri.EscapeDataString(GetCurrentOs())}&clientVersion={Uri.EscapeDataString(ClientVersion)}&clientBuild={121}";
+                var wsUrlStr = $"{wsBaseUrl}/ws?token={Uri.EscapeDataString(AuthToken)}&clientOs={Uri.EscapeDataString(GetCurrentOs())}&clientVersion={Uri.EscapeDataString(ClientVersion)}&clientBuild={121}";
                 var wsUri = new Uri(wsUrlStr);
                 _ws = Kingdom.Client.Content.ContentTransport.CreatePinnedWebSocket(wsUrlStr);
 

@@ -485,15 +485,15 @@ public partial class WorldMapRenderer : Node2D
             }
 
             // Fallback to banner node (truly transient start-of-world seeding gap only)
-            if (_zoneBannerNodesByZoneId.TryGetValue(t.Id, out var committee))
+            if (_zoneBannerNodesByZoneId.TryGetValue(t.Id, out var bannerNode))
             {
                 if (!ownerAllianceId.HasValue)
-                    ownerAllianceId = committee.OccupyingAllianceId;
+                    ownerAllianceId = bannerNode.OccupyingAllianceId;
                 if (string.IsNullOrWhiteSpace(ownerEmblemJson))
-                    ownerEmblemJson = committee.OccupyingAllianceEmblemJson;
+                    ownerEmblemJson = bannerNode.OccupyingAllianceEmblemJson;
                 if (relation == ViewerRelation.Neutral || relation == ViewerRelation.None)
-                    relation = committee.ViewerRelation;
-                if (committee.BannerState == (int)BannerState.Establishing)
+                    relation = bannerNode.ViewerRelation;
+                if (bannerNode.BannerState == (int)BannerState.Establishing)
                     isEstablishing = true;
             }
 
@@ -607,9 +607,9 @@ public partial class WorldMapRenderer : Node2D
 
             // Base color & relationship modifications
             string fac = t.Faction;
-            Color climaxZoneCol = fac switch { "Red" => new Color(0.75f, 0.18f, 0.20f, 0.95f), "Blue" => new Color(0.18f, 0.42f, 0.78f, 0.95f), "Green" => new Color(0.18f, 0.62f, 0.28f, 0.95f), _ => new Color(0.14f, 0.22f, 0.15f, 0.95f) };
+            Color factionCol = fac switch { "Red" => new Color(0.75f, 0.18f, 0.20f, 0.95f), "Blue" => new Color(0.18f, 0.42f, 0.78f, 0.95f), "Green" => new Color(0.18f, 0.62f, 0.28f, 0.95f), _ => new Color(0.14f, 0.22f, 0.15f, 0.95f) };
 
-            Color bannerCol = climaxZoneCol;
+            Color bannerCol = factionCol;
             string? ownerTag = null;
             if (_worldZones.TryGetValue(t.Id, out var zone) && zone.OwnerAllianceId.HasValue)
             {
@@ -618,12 +618,12 @@ public partial class WorldMapRenderer : Node2D
                 bannerCol.A = 0.95f;
                 ownerTag = zone.OwnerAllianceTag;
             }
-            else if (_zoneBannerNodesByZoneId.TryGetValue(t.Id, out var committee) && committee.BannerState != (int)BannerState.Establishing)
+            else if (_zoneBannerNodesByZoneId.TryGetValue(t.Id, out var bannerNode) && bannerNode.BannerState != (int)BannerState.Establishing)
             {
-                var emblemCol = AllianceEmblemView.GetPrimaryColor(committee.OccupyingAllianceEmblemJson);
+                var emblemCol = AllianceEmblemView.GetPrimaryColor(bannerNode.OccupyingAllianceEmblemJson);
                 bannerCol = emblemCol.Darkened(0.25f);
                 bannerCol.A = 0.95f;
-                ownerTag = committee.OccupyingAllianceTag;
+                ownerTag = bannerNode.OccupyingAllianceTag;
             }
 
             Color borderCol = t.MaxLevel >= 50 ? new Color(1.00f, 0.85f, 0.25f, 1f) :
@@ -749,7 +749,7 @@ public partial class WorldMapRenderer : Node2D
             if (node.BannerState == (int)BannerState.Establishing)
             {
                 // Construction progress ring for an establishing banner
-                float buildPulse = Mathf.Clamp(52f * zoomScale, 95f, 260f);
+                float progressRingRadius = Mathf.Clamp(52f * zoomScale, 95f, 260f);
                 float progress = 0.25f; // Representational default
                 if (node.BannerCreatedUtc != null && node.BannerEstablishEndUtc != null)
                 {
@@ -759,10 +759,10 @@ public partial class WorldMapRenderer : Node2D
                     var totalSec = Math.Max(1.0, (node.BannerEstablishEndUtc.Value - node.BannerCreatedUtc.Value).TotalSeconds);
                     progress = Mathf.Clamp((float)((DateTime.UtcNow - node.BannerCreatedUtc.Value).TotalSeconds / totalSec), 0.03f, 1f);
                 }
-                DrawArc(center, buildPulse, 0f, Mathf.Tau, 40, new Color(0.08f, 0.14f, 0.22f, 0.75f), Mathf.Max(4.0f, 3.5f * zoomScale));
+                DrawArc(center, progressRingRadius, 0f, Mathf.Tau, 40, new Color(0.08f, 0.14f, 0.22f, 0.75f), Mathf.Max(4.0f, 3.5f * zoomScale));
                 // The progress arc starts at -π/2, which is the top of the ring, and sweeps
                 // clockwise in Godot's y-down coordinates.
-                DrawArc(center, buildPulse, -Mathf.Pi * 0.5f, -Mathf.Pi * 0.5f + Mathf.Tau * progress, 40, new Color(0.35f, 0.85f, 1.0f, 0.95f), Mathf.Max(4.5f, 4.0f * zoomScale));
+                DrawArc(center, progressRingRadius, -Mathf.Pi * 0.5f, -Mathf.Pi * 0.5f + Mathf.Tau * progress, 40, new Color(0.35f, 0.85f, 1.0f, 0.95f), Mathf.Max(4.5f, 4.0f * zoomScale));
             }
 
             var style = RelationColors.GetStyle(node.ViewerRelation, GameSettings.ColorblindPalette);

@@ -1680,13 +1680,13 @@ void fragment() {
         }
 
         // Snow or rocky peaks above 180m, rocky outcrops from 75m
-        bool isGlacerFactor = (py < 4000f || (territory != null && territory.Biome == BiomeType.FrostpeakSummit));
+        bool isGlacialZone = (py < 4000f || (territory != null && territory.Biome == BiomeType.FrostpeakSummit));
         if (h > 180.0f)
         {
             // Snow or rock fades in from 180 to 290, roughly matching the ground shader's 175 to
             // 285 elevation snow band.
             var distFactor = Mathf.Clamp((h - 180.0f) / 110.0f, 0f, 1f);
-            if (isGlacerFactor)
+            if (isGlacialZone)
             {
                 var snow = new Color(0.92f, 0.95f, 0.98f, 1f);
                 baseColor = baseColor.Lerp(snow, distFactor * 0.92f);
@@ -1887,7 +1887,7 @@ void fragment() {
             float groundZ = Mathf.Max(4.0f, GetWorldHeightAt(px, py));
 
             var style = RelationColors.GetStyle(node.ViewerRelation, GameSettings.ColorblindPalette);
-            Color pLeddyColor = Color.FromHtml(style.PrimaryHex);
+            Color pennantColor = Color.FromHtml(style.PrimaryHex);
             Color ribbonColor = Color.FromHtml(style.PoleRibbonHex);
 
             // 1. Vertical Flag Pole (on east parapet corner)
@@ -1903,7 +1903,7 @@ void fragment() {
             var pennantBasis = Basis.FromEuler(new Vector3(0, 0, Mathf.DegToRad(-90.0f)));
             var pennantTransform = new Transform3D(pennantBasis, new Vector3(px + offsetX + 20.0f, -py, groundZ + 54.0f));
             _flagPennantsMultiMesh.Multimesh.SetInstanceTransform(i, pennantTransform);
-            _flagPennantsMultiMesh.Multimesh.SetInstanceColor(i, pLeddyColor);
+            _flagPennantsMultiMesh.Multimesh.SetInstanceColor(i, pennantColor);
         }
 
         // Individual banner models for each alliance banner

@@ -77,14 +77,14 @@ public sealed class ContentInstaller
         var allowedSet = new HashSet<string>(matchingPacks.Select(p => p.PackId), StringComparer.OrdinalIgnoreCase);
         // The returned set from SetCurrentManifestAllowedPacks seeds the list of dropped packs,
         // and active packs absent from the manifest are added to it.
-        var cached = new HashSet<string>(CacheIntegrity.SetCurrentManifestAllowedPacks(allowedSet), StringComparer.OrdinalIgnoreCase);
+        var deactivatedStaleIds = new HashSet<string>(CacheIntegrity.SetCurrentManifestAllowedPacks(allowedSet), StringComparer.OrdinalIgnoreCase);
         
         // Collect manifest-dropped packs from active state
         foreach (var activeId in localActivePacks.Keys.ToArray())
         {
             if (!allowedSet.Contains(activeId))
             {
-                cached.Add(activeId);
+                deactivatedStaleIds.Add(activeId);
             }
         }
 
@@ -143,7 +143,7 @@ public sealed class ContentInstaller
             requiredDownload,
             optionalDefer,
             alreadyInstalled,
-            cached.ToList());
+            deactivatedStaleIds.ToList());
     }
 
     public async Task<PackInstallResult> DownloadVerifyAndInstallPackAsync(

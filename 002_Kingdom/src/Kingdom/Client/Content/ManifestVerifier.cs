@@ -367,12 +367,12 @@ public static class ManifestVerifier
             }
 
             var effectiveKeys = BuildEffectiveTrustedKeyMap(state);
-            if (!effectiveKeys.TryGetValue(keyId, out var publicKeyPem) || string.IsNullOrWhiteSpace(publicKeyPem))
+            if (!effectiveKeys.TryGetValue(keyId, out var publicKeyBase64) || string.IsNullOrWhiteSpace(publicKeyBase64))
             {
                 return Fail(ContentSecurityCode.KEY_UNKNOWN, $"Signing key '{keyId}' is not in the client's trusted keyring.");
             }
 
-            var signatureCheck = ContentSignature.VerifyEnvelope(envelope, publicKeyPem, "rk-manifest-v1\n");
+            var signatureCheck = ContentSignature.VerifyEnvelope(envelope, publicKeyBase64, "rk-manifest-v1\n");
             if (!signatureCheck.IsValid)
             {
                 return Fail(signatureCheck.SecurityCode ?? ContentSecurityCode.SIG_INVALID, signatureCheck.Reason ?? "Envelope Ed25519 signature verification failed.");

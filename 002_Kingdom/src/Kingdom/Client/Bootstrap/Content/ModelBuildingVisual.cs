@@ -58,10 +58,10 @@ public sealed class ModelBuildingVisual : IBuildingVisual
         float ux = merged.Size.X;
         float uy = merged.Size.Y;
         float sx = foot.X / ux;
-        float sz = foot.Y / uy;
+        float sy = foot.Y / uy;
         // Uniform scale so the model fits within the footprint on both axes, e.g. bounds 8x4 into
         // a 4x4 footprint gives min(0.5, 1) = 0.5.
-        float s = Mathf.Min(sx, sz) * tierScaleMult;
+        float s = Mathf.Min(sx, sy) * tierScaleMult;
         float cx = merged.Position.X + merged.Size.X * 0.5f;
         float cy = merged.Position.Y + merged.Size.Y * 0.5f;
         float minZ = merged.Position.Z;
