@@ -272,7 +272,7 @@ public partial class GameLoopManager : Node
                 // one.
                 activeGhost.UpdatePosition(14800f, 3400f, forceValidate: true);
                 // Focus the camera on the snapped ghost position
-                _camera.Position = new Vector2((float)activeGhost.SnappedX, (float)activeGhost.SnappedY);
+                _camera.Position = new Vector2(activeGhost.SnappedX, activeGhost.SnappedY);
             }
             else
             {
@@ -293,7 +293,7 @@ public partial class GameLoopManager : Node
             {
                 activeGhost.UpdatePosition(24000f, 8900f, forceValidate: true);
                 // Focus the camera on the snapped ghost position
-                _camera.Position = new Vector2((float)activeGhost.SnappedX, (float)activeGhost.SnappedY);
+                _camera.Position = new Vector2(activeGhost.SnappedX, activeGhost.SnappedY);
             }
             else
             {

@@ -348,7 +348,7 @@ public partial class GameLoopManager : Node
                     if (!isDefaultZero)
                     {
                         // PATCH v3.3.12: Detect and fix corrupted city center coordinates from server
-                        if ((int)bDto.Type == (int)BuildingType.Castle)
+                        if (bDto.Type == BuildingType.Castle)
                         {
                             if (Mathf.Abs(bDto.PosX - 540f) < 1f || Mathf.Abs(bDto.PosX - 520f) < 1f) // North Wall Center
                             {

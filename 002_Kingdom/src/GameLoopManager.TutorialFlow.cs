@@ -105,7 +105,7 @@ public partial class GameLoopManager : Node
 			// In the capital view the button that leads back is the enter-capital button, so it is
 			// highlighted when visible; otherwise the view switch button is.
 			Control switchTarget = (IsInCapitalView && _enterCapitalBtn != null && _enterCapitalBtn.IsVisibleInTree())
-				? (Control)_enterCapitalBtn
+				? _enterCapitalBtn
 				: _switchViewBtn;
 			if (switchTarget == null || !switchTarget.IsVisibleInTree())
 				return null;
@@ -203,7 +203,7 @@ public partial class GameLoopManager : Node
 			UpdateTutorialPhase(phaseReturn, type);
 			_tutorialOverlay?.SetHint("Return to your city (bottom bar) to continue.");
 			Control switchTarget = (IsInCapitalView && _enterCapitalBtn != null && _enterCapitalBtn.IsVisibleInTree())
-				? (Control)_enterCapitalBtn
+				? _enterCapitalBtn
 				: _switchViewBtn;
 			if (switchTarget == null || !switchTarget.IsVisibleInTree())
 				return null;

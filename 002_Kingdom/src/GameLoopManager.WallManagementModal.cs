@@ -207,7 +207,7 @@ public partial class GameLoopManager : Node
                     3 => "Iron Citadel",
                     _ => "Wood Palisade",
                 };
-                float lengthPx = new Vector2((float)(liveSeg.EndX - liveSeg.StartX), (float)(liveSeg.EndY - liveSeg.StartY)).Length();
+                float lengthPx = new Vector2(liveSeg.EndX - liveSeg.StartX, liveSeg.EndY - liveSeg.StartY).Length();
                 // Segment length is in pixels, and one tile is counted per 50 px, rounded, with a
                 // floor of 1. For example, a 130 px diagonal gives 2.6, which rounds to 3 tiles; a
                 // 10 px stub still shows 1 tile.
