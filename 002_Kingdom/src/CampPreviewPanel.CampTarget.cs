@@ -243,7 +243,7 @@ public partial class CampPreviewPanel : Panel
         // Stamina readout row
         var staminaSection = CreateSectionContainer("⚡ STAMINA");
         // The section is added by its panel parent, the same way as the stats row sections.
-        _contentVBox.AddChild(staminaSection.GetParent() as Control);
+        _contentVBox.AddChild(staminaSection.GetParent());
 
         var staminaLbl = new Label
         {

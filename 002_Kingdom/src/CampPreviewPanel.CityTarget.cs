@@ -18,7 +18,7 @@ public partial class CampPreviewPanel : Panel
         // until then. New sections are appended after them and only the old ones go away.
         foreach (var child in _contentVBox.GetChildren())
         {
-            ((Node)child).QueueFree();
+            child.QueueFree();
         }
 
         // Level is floored at 1 so the title and tooltips never show "Level 0" or a negative
@@ -464,7 +464,7 @@ public partial class CampPreviewPanel : Panel
     {
         foreach (var child in _contentVBox.GetChildren())
         {
-            ((Node)child).QueueFree();
+            child.QueueFree();
         }
 
         _iconLabel.Text = node.NodeType == WorldNodeType.PlayerCity ? "🏰" : "⚔️";

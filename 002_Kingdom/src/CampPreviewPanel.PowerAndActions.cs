@@ -608,8 +608,7 @@ public partial class CampPreviewPanel : Panel
 
     private static string BuildVoidAuraWeakenedHeroesText(int auraLevel)
     {
-        var hs = HeroState.Instance;
-        var roster = hs?.CurrentRoster?.OwnedHeroes;
+        var roster = HeroState.Instance?.CurrentRoster?.OwnedHeroes;
         // With no roster loaded, this returns only the generic rule text with the aura level.
         if (roster == null || roster.Count == 0)
             return $"Starwardens with Voidbane Rating below {auraLevel} are weakened (-15% damage dealt, +10% damage taken per missing point).";

@@ -453,7 +453,7 @@ public partial class CampPreviewPanel : Panel
         // treats as Auto-Fill.
         int? grpId = (_selectedGroupIndex >= 0 && _selectedGroupIndex < _groups.Count)
             ? _groups[_selectedGroupIndex].Id
-            : (int?)null;
+            : null;
 
         // Between this await and its result the player may open another node; a result for a
         // node that is no longer current is dropped.

@@ -176,8 +176,7 @@ public partial class NetworkClient : Node
     /// </summary>
     public async Task<Kingdom.Shared.GenericResponse> SetMarchPresetHeroesAsync(int index, List<string> heroIds, Guid? requestId = null)
     {
-        var resp = await UpdateStarwardenGroupSlotsAsync(index, heroIds, null, requestId);
-        return resp;
+        return await UpdateStarwardenGroupSlotsAsync(index, heroIds, null, requestId);
     }
 
     public async Task<Kingdom.Shared.Heroes.StarwardenGroupActionResponse> DeleteStarwardenGroupAsync(int groupId)

@@ -176,7 +176,7 @@ public partial class NetworkClient : Node
             // Int32.
             int? currentStamina = root.TryGetProperty("current", out var cur) && cur.TryGetInt32(out var curVal)
                 ? curVal
-                : (int?)null;
+                : null;
 
             Kingdom.Shared.Camps.CampPreviewDto? preview = null;
             if (root.TryGetProperty("preview", out var pv) && pv.ValueKind == JsonValueKind.Object)
@@ -778,11 +778,9 @@ public partial class NetworkClient : Node
         ClearHeroApiError();
         try
         {
-            var resolvedRequestId = ResolveRequestId(requestId);
-
             var req = new SetWallPostsRequest
             {
-                RequestId = resolvedRequestId,
+                RequestId = ResolveRequestId(requestId),
                 HeroPosts = { [layer] = heroIdsForLayer ?? new List<string>() }
             };
 

@@ -113,8 +113,7 @@ public partial class NetworkClient : Node
                     {
                         if (System.Enum.TryParse<TroopType>(prop.Name, true, out TroopType tt))
                         {
-                            JsonElement qElement = prop.Value;
-                            if (qElement.TryGetInt32(out int q) && q > 0)
+                            if (prop.Value.TryGetInt32(out int q) && q > 0)
                             {
                                 snapTroops[tt] = q;
                             }
@@ -225,7 +224,7 @@ public partial class NetworkClient : Node
                 HeroDefId = sh.HeroDefId,
                 DisplayName = name,
                 Level = displayLevel,
-                Stars = sh.Stars > 0 ? sh.Stars : (def != null ? 1 : 1),
+                Stars = sh.Stars > 0 ? sh.Stars : 1,
                 VoidbaneRating = sh.VoidbaneRating,
                 DamageDealt = (int)Math.Round(stat?.DamageDealt ?? 0),
                 HealingDone = (int)Math.Round(stat?.HealingDone ?? 0),

@@ -238,7 +238,7 @@ public partial class TutorialOverlay : CanvasLayer
     /// <summary>Dark-slate panel with a gold border.</summary>
     private static StyleBoxFlat CreateGoldPanelStyle()
     {
-        var style = new StyleBoxFlat
+        return new StyleBoxFlat
         {
             BgColor = new Color(0.08f, 0.11f, 0.16f, 0.98f),
             BorderColor = new Color(0.75f, 0.62f, 0.28f, 1f),
@@ -255,7 +255,6 @@ public partial class TutorialOverlay : CanvasLayer
             ContentMarginTop = 14,
             ContentMarginBottom = 14,
         };
-        return style;
     }
 
     private void BuildDialogueBox()

@@ -230,7 +230,7 @@ public partial class WorldNodeButton : Control
                 BorderColor = new Color(0.38f, 0.78f, 1f, 0.95f),
                 ContentMarginLeft = 6, ContentMarginRight = 6, ContentMarginTop = 1, ContentMarginBottom = 1,
             };
-            ((PanelContainer)_pulseMarker).AddThemeStyleboxOverride("panel", markerStyle);
+            _pulseMarker.AddThemeStyleboxOverride("panel", markerStyle);
 
             _countdownLabel = new Label
             {
@@ -240,7 +240,7 @@ public partial class WorldNodeButton : Control
             };
             _countdownLabel.AddThemeFontSizeOverride("font_size", 10);
             _countdownLabel.AddThemeColorOverride("font_color", new Color(0.65f, 0.92f, 1f, 1f));
-            ((PanelContainer)_pulseMarker).AddChild(_countdownLabel);
+            _pulseMarker.AddChild(_countdownLabel);
             AddChild(_pulseMarker);
         }
 
@@ -305,7 +305,7 @@ public partial class WorldNodeButton : Control
                 BorderColor = new Color(1f, 0.78f, 0.28f, 0.95f),
                 ContentMarginLeft = 6, ContentMarginRight = 6, ContentMarginTop = 1, ContentMarginBottom = 1,
             };
-            ((PanelContainer)_pulseMarker).AddThemeStyleboxOverride("panel", markerStyle);
+            _pulseMarker.AddThemeStyleboxOverride("panel", markerStyle);
 
             _countdownLabel = new Label
             {
@@ -315,7 +315,7 @@ public partial class WorldNodeButton : Control
             };
             _countdownLabel.AddThemeFontSizeOverride("font_size", 10);
             _countdownLabel.AddThemeColorOverride("font_color", new Color(1f, 0.9f, 0.45f, 1f));
-            ((PanelContainer)_pulseMarker).AddChild(_countdownLabel);
+            _pulseMarker.AddChild(_countdownLabel);
             AddChild(_pulseMarker);
         }
 

@@ -92,12 +92,10 @@ public static class ContentTransport
 
         // Disposing the client also disposes the wrapping handler and the SocketsHttpHandler
         // inside it.
-        var client = new HttpClient(new ContentSecurityHttpHandler(handler), disposeHandler: true)
+        return new HttpClient(new ContentSecurityHttpHandler(handler), disposeHandler: true)
         {
             Timeout = timeout ?? TimeSpan.FromSeconds(30)
         };
-
-        return client;
     }
 
     /// <summary>
@@ -110,15 +108,13 @@ public static class ContentTransport
         // created.
         EnforceEndpointUrlOrThrow(wsUrl);
 
-        var clientWs = new ClientWebSocket
+        return new ClientWebSocket
         {
             Options =
             {
                 RemoteCertificateValidationCallback = ValidateServerCertificateCallback!
             }
         };
-
-        return clientWs;
     }
 
     #endregion
