@@ -488,7 +488,7 @@ public partial class GameLoopManager : Node
                 {
                     // Must match the level 60 the server uses for max-all, or the display flickers
                     // until the resync lands.
-                    slot.BuildingData?.InstantSetLevel(60);
+                    slot.BuildingData?.InstantSetLevel(GameConstants.MaxLevel);
                     slot.UpdateDisplay();
                 }
             }

@@ -65,7 +65,7 @@ public partial class GameLoopManager : Node
             }
 
             // 2. 2D Overview Benchmark
-            _camera.Position = new Vector2(24000f, 13500f);
+            _camera.Position = new Vector2(WorldMapGenerator.MapCenterX, WorldMapGenerator.MapCenterY);
             // Zoom 0.0265 shows nearly the whole map around the position (24000, 13500). The 45
             // frames that follow are warm-up and are left out of the timing.
             _camera.Zoom = new Vector2(0.0265f, 0.0265f);

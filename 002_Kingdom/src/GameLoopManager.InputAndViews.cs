@@ -388,7 +388,7 @@ public partial class GameLoopManager : Node
 			_camera3D.Current = true;
 			// The world map uses a far plane of 160000 against 30000 in the city, to cover its
 			// larger extent.
-			_camera3D.Far = isWorld ? 160000f : 30000f;
+			_camera3D.Far = isWorld ? 160000f : CityMapCoords.CameraFar;
 		}
 		_wallsManager?.SetWalls3DVisible(!isWorld);
 
@@ -480,7 +480,7 @@ public partial class GameLoopManager : Node
 		if (_camera3D != null)
 		{
 			_camera3D.Current = true;
-			_camera3D.Far = 30000f;
+			_camera3D.Far = CityMapCoords.CameraFar;
 		}
 
 		_camera.SetViewMode(false, new Vector2(640f, 360f));
@@ -598,7 +598,7 @@ public partial class GameLoopManager : Node
 			{
 				_worldMapTerrain3D.Visible = false;
 			}
-			if (_camera3D != null) _camera3D.Far = 30000f;
+			if (_camera3D != null) _camera3D.Far = CityMapCoords.CameraFar;
 			_wallsManager?.SetWalls3DVisible(true);
 			_camera.SetViewMode(false, new Vector2(640f, 360f));
 			Log("Returned to your personal City view.");

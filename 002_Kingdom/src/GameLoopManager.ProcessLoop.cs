@@ -418,15 +418,15 @@ public partial class GameLoopManager : Node
         if (_camera == null || _camera3D == null) return;
 
         _camera3D.Projection = Camera3D.ProjectionType.Perspective;
-        _camera3D.Fov = 45f;
-        _camera3D.Near = 10f;
-        _camera3D.Far = 30000f;
+        _camera3D.Fov = CityMapCoords.CameraFovDeg;
+        _camera3D.Near = CityMapCoords.CameraNear;
+        _camera3D.Far = CityMapCoords.CameraFar;
 
         // Clamping zoom to at least 0.005 keeps the divide finite when zoom is zero or negative;
         // at zoom 1 the eye sits 940 units from the look point, at zoom 2 it sits 470.
         float zoom = Mathf.Max(0.005f, _camera.Zoom.Y);
-        float distance = 940f / zoom;
-        float pitch = Mathf.DegToRad(50f);
+        float distance = CityMapCoords.CameraBaseDistance / zoom;
+        float pitch = Mathf.DegToRad(CityMapCoords.CameraPitchDeg);
         float lookX = _camera.Position.X;
         float lookY = _camera.Position.Y;
         float eyeX = lookX;
@@ -440,9 +440,9 @@ public partial class GameLoopManager : Node
         float groundBelowEye = CityMapCoords.GroundHeight(new Vector2(eyeX, -eyeY));
         // Keeps the eye at least 60 units above the terrain under it, so close zoom over high
         // ground never puts the camera inside a hill.
-        if (eyeZ < groundBelowEye + 60f)
+        if (eyeZ < groundBelowEye + CityMapCoords.CameraMinClearance)
         {
-            eyeZ = groundBelowEye + 60f;
+            eyeZ = groundBelowEye + CityMapCoords.CameraMinClearance;
         }
         _camera3D.Position = new Vector3(eyeX, eyeY, eyeZ);
         _camera3D.LookAt(new Vector3(lookX, -lookY, 0f), Vector3.Up);
@@ -663,7 +663,7 @@ public partial class GameLoopManager : Node
             {
                 IsScoutUpgrading = false;
                 // Scout level is capped at 10.
-                ScoutLevel = System.Math.Min(10, ScoutLevel + 1);
+                ScoutLevel = System.Math.Min(GameConstants.MaxScoutLevel, ScoutLevel + 1);
                 if (_selectedSlot != null && _upgradePanel.Visible) RefreshPanel();
                 UpdateUI();
                 Log($"🕵️ Scout research complete! Scouts are now Level {ScoutLevel}.");

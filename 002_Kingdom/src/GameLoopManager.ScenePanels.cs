@@ -38,7 +38,7 @@ public partial class GameLoopManager : Node
         _darkRealmBtn.Pressed += () =>
         {
             if (!_worldMapView.Visible) ToggleView();
-            _camera.FocusOn(new Vector2(24000f, 13500f), 0.08f);
+            _camera.FocusOn(new Vector2(Kingdom.Shared.WorldMapGenerator.MapCenterX, Kingdom.Shared.WorldMapGenerator.MapCenterY), 0.08f);
             Log("Focused on the Forbidden Dark Citadel");
         };
         bottomBar.AddChild(_darkRealmBtn);

@@ -395,7 +395,7 @@ public partial class GameLoopManager : Node
         _aboutModalPanel?.UpdateVersions(
             finalServerVer,
             finalContentVer,
-            121,
+            VersionInfo.ClientBuild,
             hasOverride);
     }
 
@@ -464,7 +464,7 @@ public partial class GameLoopManager : Node
                     // stays blocked until an updated binary is installed.
                     _contentUpdateScreen.ShowUpdateRequiredScreen(
                         result.RequiredClientBuild,
-                        121,
+                        VersionInfo.ClientBuild,
                         result.BinaryUpdateLinks);
                     return false;
                 }

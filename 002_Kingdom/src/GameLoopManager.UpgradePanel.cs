@@ -75,7 +75,7 @@ public partial class GameLoopManager : Node
         int castleLevel = Math.Max(1, _lastGameState?.Buildings?.Where(x => x.Type == BuildingType.Castle).Select(x => x.Level).DefaultIfEmpty(1).Max() ?? 1);
         castleLevel = Math.Max(castleLevel, GetHighestPlayerBuildingLevel(BuildingType.Castle));
 
-        if (b.Type == BuildingType.Castle && b.Level < 60)
+        if (b.Type == BuildingType.Castle && b.Level < GameConstants.MaxLevel)
         {
             // For Castle, check all buildings that must be upgraded first
             foreach (var (prereqType, prereqLevel) in CityBuildingRules.GetCastlePrerequisites(nextLevel))
@@ -92,7 +92,7 @@ public partial class GameLoopManager : Node
                 }
             }
         }
-        else if (b.Type != BuildingType.Castle && b.Level < 60 && b.Level >= castleLevel)
+        else if (b.Type != BuildingType.Castle && b.Level < GameConstants.MaxLevel && b.Level >= castleLevel)
         {
             // For non-Castle buildings, check Castle level requirement
             canUpgradeTier = false;
@@ -101,7 +101,7 @@ public partial class GameLoopManager : Node
 
         // The builder check runs only when the tier is open, so a tier block reason is never
         // replaced by a builder block reason.
-        if (canUpgradeTier && !b.IsUpgrading && b.Level < 60)
+        if (canUpgradeTier && !b.IsUpgrading && b.Level < GameConstants.MaxLevel)
         {
             // The castle draws its builder limit from its own level, and every other building
             // draws it from the castle level.
@@ -136,7 +136,7 @@ public partial class GameLoopManager : Node
                 _upgradeBtn.Disabled = true;
             }
         }
-        else if (b.Level >= 60)
+        else if (b.Level >= GameConstants.MaxLevel)
         {
             _upgradeBtn!.Text = "Maximum Level (Lv. 60)";
             _upgradeBtn.Disabled = true;
@@ -244,7 +244,7 @@ public partial class GameLoopManager : Node
                     _upgradeScoutLevelBtn.Visible = true;
                     double scoutMult = GameConstants.GetScoutLevelMultiplier(ScoutLevel);
                     _upgradeScoutLevelBtn.TooltipText = $"Gathers intel on enemies. Cannot fight.\nCurrent Scout Level: {ScoutLevel}/10 ({scoutMult:0.00}x strength multiplier)";
-                    if (ScoutLevel >= 10)
+                    if (ScoutLevel >= GameConstants.MaxScoutLevel)
                     {
                         _upgradeScoutLevelBtn.Text = $"🕵️ Scout Level {ScoutLevel} (MAX · {scoutMult:0.00}x)";
                         _upgradeScoutLevelBtn.Disabled = true;
@@ -368,7 +368,7 @@ public partial class GameLoopManager : Node
         var b = _selectedSlot.BuildingData;
         GD.Print($"[Upgrade] click id={b.Id} type={b.Type} lvl={b.Level} upgrading={b.IsUpgrading} btnDisabled={_upgradeBtn?.Disabled}");
 
-        if (b.Level >= 60)
+        if (b.Level >= GameConstants.MaxLevel)
         {
             ShowActionToast($"⚠️ {b.Type} is already at maximum level (Level 60).", isError: true);
             return;
@@ -532,7 +532,7 @@ public partial class GameLoopManager : Node
 
     private async void OnUpgradeScoutLevelConfirmed()
     {
-        if (ScoutLevel >= 10)
+        if (ScoutLevel >= GameConstants.MaxScoutLevel)
         {
             Log("⚠️ Scouts are already at maximum level (10).");
             return;

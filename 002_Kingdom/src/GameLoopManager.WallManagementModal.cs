@@ -211,7 +211,7 @@ public partial class GameLoopManager : Node
                 // Segment length is in pixels, and one tile is counted per 50 px, rounded, with a
                 // floor of 1. For example, a 130 px diagonal gives 2.6, which rounds to 3 tiles; a
                 // 10 px stub still shows 1 tile.
-                int tiles = Math.Max(1, (int)MathF.Round(lengthPx / 50f));
+                int tiles = Math.Max(1, (int)MathF.Round(lengthPx / WallRules.WallTileStep));
                 string destroyed = liveSeg.IsBreached ? " · 💥 Breached" : "";
                 string gateLine = liveSeg.HasGate ? $" · 🚪 {liveSeg.GateType} gate" : "";
                 _wallModalSegment.Text = $"🧱 Segment #{liveSeg.Id} · {tierName} · {FormatMetric(tiles)} tiles · ❤️ {FormatMetric(liveSeg.CurrentHealth)}/{FormatMetric(liveSeg.MaxHealth)}{destroyed}{gateLine}";
@@ -283,7 +283,7 @@ public partial class GameLoopManager : Node
         _wallRepairBtn.Disabled = layerDto.CurrentHealth >= layerDto.MaxHealth;
         _wallRepairBtn.Text = layerDto.CurrentHealth >= layerDto.MaxHealth ? "🛡️ Wall at Full 100% HP" : $"🔨 Repair Wall (+2,000 HP) - 80 Wood, 80 Stone";
 
-        if (layerDto.Level >= 30)
+        if (layerDto.Level >= WallRules.MaxWallLevel)
         {
             _wallBuildUpgradeBtn.Disabled = true;
             _wallBuildUpgradeBtn.Text = "✨ Maximum Fortification Reached (Lv. 30 Iron Citadel)";
@@ -366,10 +366,10 @@ public partial class GameLoopManager : Node
                 statusLabel.AddThemeFontSizeOverride("font_size", 12);
                 slotRow.AddChild(statusLabel);
 
-                // 20 is the tower level cap used here. An upgrading tower shows "In Progress"
-                // instead of a button, which keeps a second upgrade from being requested for the
-                // same slot.
-                if (currentTowerLevel < 20 && !isUpgrading)
+                // WatchTowerConfig.MaxTowerLevel is the tower level cap used here. An upgrading
+                // tower shows "In Progress" instead of a button, which keeps a second upgrade from
+                // being requested for the same slot.
+                if (currentTowerLevel < WatchTowerConfig.MaxTowerLevel && !isUpgrading)
                 {
                     int nextLevel = currentTowerLevel + 1;
                     // GetUpgradeCost takes the current level and prices the next one.

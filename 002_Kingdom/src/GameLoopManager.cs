@@ -551,9 +551,9 @@ public partial class GameLoopManager : Node
         {
             Name = "Camera3D",
             Projection = Camera3D.ProjectionType.Perspective,
-            Fov = 45,
-            Near = 10,
-            Far = 30000,
+            Fov = CityMapCoords.CameraFovDeg,
+            Near = CityMapCoords.CameraNear,
+            Far = CityMapCoords.CameraFar,
             Current = true
         };
         AddChild(_camera3D);
