@@ -230,7 +230,7 @@ public partial class GameLoopManager : Node
         }
         AvailableTroops = state.AvailableTroops;
         
-        // --- ROBUST STATE UPDATE (PATCH v3.2.3) ---
+        // --- ROBUST STATE UPDATE ---
         // We revert to setting local counts directly to ensure 'Total Strength' 
         // doesn't drop due to naming/flag mismatches in BaseStrength.
         KnightsCount = state.KnightsCount;
@@ -347,7 +347,7 @@ public partial class GameLoopManager : Node
                     bool isDefaultZero = Mathf.Abs(bDto.PosX) < 0.001f && Mathf.Abs(bDto.PosY) < 0.001f;
                     if (!isDefaultZero)
                     {
-                        // PATCH v3.3.12: Detect and fix corrupted city center coordinates from server
+                        // Detect and fix corrupted city center coordinates from server
                         if (bDto.Type == BuildingType.Castle)
                         {
                             if (Mathf.Abs(bDto.PosX - 540f) < 1f || Mathf.Abs(bDto.PosX - 520f) < 1f) // North Wall Center
@@ -446,7 +446,7 @@ public partial class GameLoopManager : Node
 
         UpdateUI();
 
-        // PATCH v3.2.3: Refresh upgrade panel if it's open to show updated "Units" section
+        // Refresh upgrade panel if it's open to show updated "Units" section
         if (_selectedSlot != null && _upgradePanel!.Visible)
         {
             RefreshPanel();

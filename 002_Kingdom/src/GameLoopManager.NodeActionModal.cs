@@ -122,7 +122,7 @@ public partial class GameLoopManager : Node
                 string tName = GameConstants.GetTroopDisplayName(type);
                 int avail = GetAvailableTroopCount(type);
                 
-                // Castle level is the level of the first SiteHall slot, or 1 when there is none.
+                // Castle level is the level of the first Castle slot, or 1 when there is none.
                 // The same lookup is repeated in every cap calculation below, so they must change
                 // together.
                 int castleLevel = _slots.Find(s => s.BuildingData != null && s.BuildingData.Type == BuildingType.Castle)?.BuildingData?.Level ?? 1;

@@ -333,9 +333,9 @@ public partial class GameLoopManager : Node
     }
 
     /// <summary>
-    /// The threat button is shown only to LeaderStrategist and Marshal ranks, in an alliance with a
+    /// The threat button is shown only to King and Marshal ranks, in an alliance with a
     /// positive id, and only when threat data for a positive alliance id exists. In every other
-    /// case it is hidden. A missing membership record counts as Member.
+    /// case it is hidden. A missing membership record counts as Squire.
     /// </summary>
     private void UpdateThreatHudDisplay()
     {
