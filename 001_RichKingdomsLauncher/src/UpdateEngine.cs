@@ -381,7 +381,7 @@ public sealed class UpdateEngine
 
             string target = _opts.TargetPath ?? Path.Combine(_appDir, "RichKingdomsLauncher.exe");
             string current = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? string.Empty;
-            int fromBuild = _opts.FromBuild ?? 121;
+            int fromBuild = _opts.FromBuild ?? VersionInfo.ClientBuild;
 
             // If we're a staged copy (not the target), replace target with ourselves.
             if (!string.IsNullOrWhiteSpace(current) && File.Exists(current) &&
@@ -488,7 +488,7 @@ public sealed class UpdateEngine
             }
         }
 
-        return 121;
+        return VersionInfo.ClientBuild;
     }
 
     /// <summary>
@@ -1330,7 +1330,7 @@ public sealed class UpdateEngine
     private sealed class LauncherConfigModel
     {
         public int? RequestedBuild { get; set; }
-        public string ServerUrl { get; set; } = "https://play.game-server.example";
+        public string ServerUrl { get; set; } = DefaultServerUrl;
         public int? FromBuild { get; set; }
     }
 

@@ -284,7 +284,7 @@ public static class CityBuildingRules
                 for (int i = 0; i < max; i++)
                 {
                     int lvl = GetUnlockCastleLevel(t, i);
-                    if (lvl == int.MaxValue || lvl > 60 || lvl < prev) copyTableMonotonic = false;
+                    if (lvl == int.MaxValue || lvl > GameConstants.MaxLevel || lvl < prev) copyTableMonotonic = false;
                     prev = lvl;
                 }
                 // This catches an unlock table that allows more copies than GetMaxCopies.

@@ -240,14 +240,14 @@ public static class GameConstants
 
     public static double GetScoutLevelMultiplier(int scoutLevel)
     {
-        int sl = Math.Clamp(scoutLevel, 1, 10);
+        int sl = Math.Clamp(scoutLevel, 1, MaxScoutLevel);
         // Each scout level above 1 adds 15%; level 10 gives 2.35.
         return 1.0 + 0.15 * (sl - 1);
     }
 
     public static (int food, int wood, int stone, int gold, int seconds) GetScoutUpgradeCost(int currentScoutLevel)
     {
-        int sl = Math.Clamp(currentScoutLevel, 1, 10);
+        int sl = Math.Clamp(currentScoutLevel, 1, MaxScoutLevel);
         int food   = sl * 200;
         int wood   = sl * 150;
         int stone  = sl * 100;

@@ -283,7 +283,7 @@ public static class WallRules
 
         var chainLen = chainEnd - chainStart;
         // One unit of slack lets a run of 99 units caused by rounding still pass.
-        if (chainLen < (WallTileStep * GateSpanTiles) - 1)
+        if (chainLen < GateSpanUnits - 1)
         {
             plan.ErrorMessage = string.Format(
                 "Straight wall run is too short for a gate (need at least {0} units / {1} straight wall tiles).",

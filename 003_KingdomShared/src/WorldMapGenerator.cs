@@ -165,7 +165,7 @@ namespace Kingdom.Shared
                 // Every cell is clipped against all 74 seeds, so each territory depends on the
                 // whole seed list, not only on its neighbours.
                 var rawPoly = GenerateVoronoiCell(zone.StartX, zone.StartY, zone.Weight, allSeeds);
-                rawPoly = ClipPolygonToBoundingBox(rawPoly, 0f, 0f, 48000f, 27000f);
+                rawPoly = ClipPolygonToBoundingBox(rawPoly, 0f, 0f, MapWidth, MapHeight);
                 rawPolygons.Add(rawPoly);
             }
 
@@ -2358,8 +2358,8 @@ namespace Kingdom.Shared
 
                     // Displaced points are clamped to the map, so a border near the edge can
                     // flatten against it but never leave it.
-                    float cx = Math.Clamp(baseX + nx * displacement, 0f, 48000f);
-                    float cy = Math.Clamp(baseY + ny * displacement, 0f, 27000f);
+                    float cx = Math.Clamp(baseX + nx * displacement, 0f, MapWidth);
+                    float cy = Math.Clamp(baseY + ny * displacement, 0f, MapHeight);
                     addedPoints.Add((cx, cy));
                 }
 

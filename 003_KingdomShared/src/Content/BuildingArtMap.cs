@@ -160,7 +160,7 @@ namespace Kingdom.Shared.Content
 
                     // The bound 60 is the maximum building level; a tier above it could never be
                     // selected.
-                    if (t.MinLevel > 60)
+                    if (t.MinLevel > GameConstants.MaxLevel)
                         return (false, $"Building '{kvp.Key}' tier MinLevel {t.MinLevel} exceeds GameConstants.MaxLevel ({60}).");
 
                     // The empty check keeps a null Asset away from IsMatch; the pattern limits

@@ -6,7 +6,7 @@ namespace Kingdom.Shared.DarkRealm;
 /// <summary>
 /// Fractions are shares of a whole, so 0.30 keeps 30 percent of troops protected.
 /// </summary>
-public record ProtectionFloorsConfig(double MinTroopProtectedFraction = 0.30, double MaxUnprotectedResourceLossPerDefeatFraction = 0.05, double MaxUnprotectedResourceLossPerDayFraction = 0.10, int BaseCastleMinimumTroopsPerLevel = 250, int WaystoneCooldownHoursDuringInboundIncursion = 4);
+public record ProtectionFloorsConfig(double MinTroopProtectedFraction = ProtectionFloorRules.MinProtectedTroopFraction, double MaxUnprotectedResourceLossPerDefeatFraction = ProtectionFloorRules.MaxUnprotectedResourceLossPerDefeat, double MaxUnprotectedResourceLossPerDayFraction = ProtectionFloorRules.MaxUnprotectedResourceLossPerDay, int BaseCastleMinimumTroopsPerLevel = ProtectionFloorRules.BaseMinimumTroopsPerCastleLevel, int WaystoneCooldownHoursDuringInboundIncursion = 4);
 
 /// <summary>
 /// The bonus fraction is also exposed as a percent rounded to one decimal, so 0.15 reads as 15.0.

@@ -78,13 +78,13 @@ public record IncursionSettingsConfig(
     public double VoidHeraldStrengthFactor => HeraldStrengthFactor;
 
     // ---- Anti-grief tunables (fixed values, not configurable per-deployment) ----
-    public double TroopProtectionFloorFraction     => 0.30; // 30% of troops always safe
+    public double TroopProtectionFloorFraction     => ProtectionFloorRules.MinProtectedTroopFraction; // 30% of troops always safe
     // These fractions are fixed in code, so a with-expression or deployment config can't change
     // them. For 10,000 unprotected resources, one hit may take at most 500.
-    public double MaxUnprotectedResourceLossFractionPerHit => 0.05; // 5% max loss per successful incursion
+    public double MaxUnprotectedResourceLossFractionPerHit => ProtectionFloorRules.MaxUnprotectedResourceLossPerDefeat; // 5% max loss per successful incursion
     // Twice the per-hit cap, so with the defaults the daily limit is reached after two maximal
     // hits (1,000 of 10,000).
-    public double MaxUnprotectedResourceLossFractionPerDay => 0.10; // 10% max loss per player per day
+    public double MaxUnprotectedResourceLossFractionPerDay => ProtectionFloorRules.MaxUnprotectedResourceLossPerDay; // 10% max loss per player per day
     // Shares VoidWardShieldHours, so the post-loss shield and the Void Ward shield always have the
     // same length, 8 hours by default.
     public int    VoidShieldHoursAfterLoss        => VoidWardShieldHours; // matches the shared value

@@ -243,7 +243,7 @@ namespace Kingdom.Shared.DarkRealm
         public static (int FinalCount, int ActualLoss, int ProtectedSaved) ApplyTroopProtectionFloor(
             int initialCount,
             int rawLosses,
-            double floorFraction = 0.30d,
+            double floorFraction = MinProtectedTroopFraction,
             int castleMinimumFloor = 0)
         {
             if (initialCount <= 0) return (0, 0, 0);
@@ -269,8 +269,8 @@ namespace Kingdom.Shared.DarkRealm
             double unprotectedAvailable,
             double desiredLoss,
             double alreadyLostToday,
-            double maxFractionPerHit = 0.05d,
-            double maxFractionPerDay = 0.10d)
+            double maxFractionPerHit = MaxUnprotectedResourceLossPerDefeat,
+            double maxFractionPerDay = MaxUnprotectedResourceLossPerDay)
         {
             if (unprotectedAvailable <= 0) return 0d;
             var perHitCap = Math.Floor(unprotectedAvailable * Math.Max(0d, maxFractionPerHit));

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Kingdom.Shared.Alliances;
+using Kingdom.Shared.Capital;
 using Kingdom.Shared.Territory;
 
 namespace Kingdom.Shared.Placement
@@ -156,7 +158,7 @@ namespace Kingdom.Shared.Placement
             }
 
             // Needs the resolved tile, so this check is skipped when the point has no zone.
-            if (tile != null && WorldMapGenerator.IsInsideLabelClearance(tx, ty, tile, 380f))
+            if (tile != null && WorldMapGenerator.IsInsideLabelClearance(tx, ty, tile, CitySpawnPlanner.LabelClearance))
             {
                 failures.Add("Target location overlaps a territory fortress pin or landmark.");
             }
@@ -190,7 +192,7 @@ namespace Kingdom.Shared.Placement
                     }
 
                     // Distance check to cities/capitals
-                    bool isCity = obs.IsPlayerCity || obs.IsCapital || obs.NodeType == 1;
+                    bool isCity = obs.IsPlayerCity || obs.IsCapital || obs.NodeType == (int)WorldNodeType.PlayerCity;
                     if (isCity)
                     {
                         // Distance is Euclidean between centres, while overlap is per axis.
@@ -224,8 +226,8 @@ namespace Kingdom.Shared.Placement
             if (ctx.TargetType == PlacementTargetType.AllianceCapital || ctx.TargetType == PlacementTargetType.AllianceBanner)
             {
                 // King (5) or Marshal (4)
-                bool hasRank = ctx.PlayerRankId == 5 ||
-                               ctx.PlayerRankId == 4;
+                bool hasRank = ctx.PlayerRankId == (int)AllianceRank.King ||
+                               ctx.PlayerRankId == (int)AllianceRank.Marshal;
                 if (!hasRank)
                 {
                     failures.Add("Only the Alliance King or a Marshal has permission for this action.");
@@ -234,14 +236,14 @@ namespace Kingdom.Shared.Placement
 
             if (ctx.TargetType == PlacementTargetType.AllianceCapital)
             {
-                if (ctx.AllianceLevel < 5)
+                if (ctx.AllianceLevel < CapitalRules.MinAllianceLevelToFound)
                 {
                     failures.Add($"Alliance Level 5+ is required (current: Lv.{ctx.AllianceLevel}).");
                 }
 
                 // A null owned-zone set counts as zero zones here.
                 int ownedCount = ctx.OwnedZoneIds?.Count ?? 0;
-                if (ownedCount < 2)
+                if (ownedCount < CapitalRules.MinOwnedZonesToFound)
                 {
                     failures.Add($"At least 2 owned territory zones are required (current: {ownedCount}).");
                 }
@@ -252,7 +254,7 @@ namespace Kingdom.Shared.Placement
                 }
 
                 // Relocating costs half as much as founding.
-                long costFunds = ctx.IsRelocating ? 150000L : 300000L;
+                long costFunds = ctx.IsRelocating ? CapitalRules.MoveCapitalAllianceFundsCost : CapitalRules.FoundCapitalAllianceFundsCost;
                 if (ctx.AllianceFunds < costFunds)
                 {
                     string action = ctx.IsRelocating ? "Relocating" : "Founding";
