@@ -21,9 +21,9 @@ public partial class AllianceHubPanel : PanelContainer
             // frame will still see them.
             tabBox.QueueFree();
         }
-        foreach (var bar in _bodyVBox.GetChildren())
+        foreach (var child in _bodyVBox.GetChildren())
         {
-            bar.QueueFree();
+            child.QueueFree();
         }
 
         var detail = NetworkClient.Instance?.MyAllianceDetail;

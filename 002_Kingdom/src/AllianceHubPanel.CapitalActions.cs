@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 public partial class AllianceHubPanel : PanelContainer
 {
-	private async Task AssignCapitalWallGateSlotAsync(Godot.Range xSpin, Godot.Range ySpin, OptionButton zoneOpt, List<int> zoneIds, int newZoneId, int newX, int newY)
+	private async Task FoundCapitalAtPinAsync(Godot.Range xSpin, Godot.Range ySpin, OptionButton zoneOpt, List<int> zoneIds, int newZoneId, int newX, int newY)
 	{
 		// Preview state, spin boxes and zone picker are synced before the request so the UI shows
 		// the chosen spot whatever the outcome.
@@ -76,7 +76,7 @@ public partial class AllianceHubPanel : PanelContainer
 		await RefreshAllAndRebuildAsync();
 	}
 
-	private async Task RemoveCapitalWallGateSlotAsync(Kingdom.Shared.Heroes.WallLayer capturedLayer, int capturedSlot)
+	private async Task RemoveCapitalWallPostAsync(Kingdom.Shared.Heroes.WallLayer capturedLayer, int capturedSlot)
 	{
 		var resp = await NetworkClient.Instance.RemoveCapitalWallPostAsync(capturedLayer, capturedSlot);
 		SetStatus(resp.Message, resp.Success ? Colors.LightGreen : Colors.Salmon);
@@ -85,9 +85,9 @@ public partial class AllianceHubPanel : PanelContainer
 		await RefreshAllAndRebuildAsync();
 	}
 
-	private async Task UpgradeCapitalTowerSlotAsync(int capturedLayer, int capturedSlot)
+	private async Task UpgradeCapitalTowerSlotAsync(int wallLayerId, int slot)
 	{
-		var resp = await NetworkClient.Instance.UpgradeCapitalTowerAsync(capturedLayer, capturedSlot);
+		var resp = await NetworkClient.Instance.UpgradeCapitalTowerAsync(wallLayerId, slot);
 		SetStatus(resp.Message, resp.Success ? Colors.LightGreen : Colors.Salmon);
 		await RefreshAllAndRebuildAsync();
 	}
@@ -151,7 +151,7 @@ public partial class AllianceHubPanel : PanelContainer
 	}
 
 	private void RemoveCapitalWallPost(Kingdom.Shared.Heroes.WallLayer layer, int slotIndex)
-		=> _ = RemoveCapitalWallGateSlotAsync(layer, slotIndex);
+		=> _ = RemoveCapitalWallPostAsync(layer, slotIndex);
 
 	private void BuildCapitalWatchTower(int wallLayerId, int slot)
 		=> _ = UpgradeCapitalTowerSlotAsync(wallLayerId, slot);

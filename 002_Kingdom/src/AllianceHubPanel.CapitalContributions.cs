@@ -260,8 +260,7 @@ public partial class AllianceHubPanel : PanelContainer
             // changed.
             btnFill.Pressed += () =>
             {
-                // The loop variable is named max but holds the capped fill amount.
-                foreach (var (sl, max) in _slidersToFill) sl.Value = max;
+                foreach (var (sl, fillAmount) in _slidersToFill) sl.Value = fillAmount;
                 RecalcContributionPreview();
             };
             footer.AddChild(btnFill);

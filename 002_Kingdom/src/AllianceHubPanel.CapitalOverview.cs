@@ -125,7 +125,7 @@ public partial class AllianceHubPanel
             foundingGrid.AddChild(_capitalYSpin);
 
             var pickBtn = new Button { Text = "🗺️ Place on Map", CustomMinimumSize = new Vector2(145, 34), TooltipText = "Pan across the World Map to interactively choose where to found the Alliance Capital." };
-            pickBtn.Pressed += LoomAllianceCapWorldMap;
+            pickBtn.Pressed += PickFoundingSiteOnMap;
             foundingGrid.AddChild(pickBtn);
 
             var autoBtn = new Button { Text = "✨ Auto-Find Site", CustomMinimumSize = new Vector2(135, 34), TooltipText = "Automatically scan the selected zone for a free 3x3 footprint at least 10 tiles from other cities." };
@@ -196,11 +196,11 @@ public partial class AllianceHubPanel
         topRow.AddChild(titleLabel);
 
         var goScene3DBtn = new Button { Text = "🏰 Enter 3D Capital View", CustomMinimumSize = new Vector2(180f, 34f), TooltipText = "Open the 3D Capital scene to inspect Capital buildings, walls, and stores." };
-        goScene3DBtn.Pressed += ThrustAllianceCapToScene;
+        goScene3DBtn.Pressed += EnterCapital3DView;
         topRow.AddChild(goScene3DBtn);
 
         var goMapBtn = new Button { Text = $"📍 Map ({cap.WorldX}, {cap.WorldY})", CustomMinimumSize = new Vector2(150f, 34f), TooltipText = "Locate the Alliance Capital on the World Map." };
-        goMapBtn.Pressed += CenterWallOnZone;
+        goMapBtn.Pressed += CenterMapOnCapital;
         topRow.AddChild(goMapBtn);
 
         bool isUnderUnrest = cap.IsUnderUnrest;
@@ -666,14 +666,14 @@ public partial class AllianceHubPanel
             {
                 towerDict.TryGetValue(slot, out var tower);
                 int lvl = tower?.Level ?? 0;
-                int cap2 = tower?.Capacity ?? 0;
+                int towerCapacity = tower?.Capacity ?? 0;
                 bool isCapUpgrading = tower != null && tower.IsUpgrading;
 
                 var towerRow = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
                 towerRow.AddThemeConstantOverride("separation", 8);
                 tv.AddChild(towerRow);
 
-                string statusStr = lvl == 0 ? "  • Slot #" + (slot + 1) + ": Empty" : "  • Slot #" + (slot + 1) + ": Lv." + lvl + " (Cap: " + cap2 + " scouts)" + (isCapUpgrading ? " ⚡ Upgrading..." : "");
+                string statusStr = lvl == 0 ? "  • Slot #" + (slot + 1) + ": Empty" : "  • Slot #" + (slot + 1) + ": Lv." + lvl + " (Cap: " + towerCapacity + " scouts)" + (isCapUpgrading ? " ⚡ Upgrading..." : "");
                 var tLabel = new Label
                 {
                     Text = statusStr,
@@ -762,7 +762,7 @@ public partial class AllianceHubPanel
         moveGrid.AddChild(_capitalMoveYSpin);
 
         var movePickBtn = new Button { Text = "🗺️ Place on Map", CustomMinimumSize = new Vector2(145, 34), TooltipText = "Pan across the World Map to interactively choose where to relocate the Alliance Capital." };
-        movePickBtn.Pressed += LoomAllianceCapMoveWorldMap;
+        movePickBtn.Pressed += PickRelocationSiteOnMap;
         moveGrid.AddChild(movePickBtn);
 
         var moveAutoBtn = new Button { Text = "✨ Auto-Find Site", CustomMinimumSize = new Vector2(135, 34), TooltipText = "Automatically scan the selected zone for a free 3x3 footprint at least 10 tiles from other cities." };

@@ -46,8 +46,8 @@ public partial class AllianceHubPanel : PanelContainer
         bool isWarLocked = detail.IsWarLocked;
         // Relocation means an existing capital with a positive id; otherwise no old node is
         // passed.
-        bool isRelocate = _capitalData != null && _capitalData.CapitalId > 0;
-        int? oldNode = isRelocate ? _capitalData.NodeId : (int?)null;
+        bool hasExistingCapital = _capitalData != null && _capitalData.CapitalId > 0;
+        int? oldNode = hasExistingCapital ? _capitalData.NodeId : (int?)null;
 
         _placementDock?.Open(
             isRelocating,
@@ -60,7 +60,7 @@ public partial class AllianceHubPanel : PanelContainer
             level,
             funds,
             isWarLocked,
-            isRelocate,
+            hasExistingCapital,
             (zoneId, lx, ly) => {
                 onLocationChosen(zoneId, lx, ly);
                 this.Visible = true;

@@ -13,7 +13,7 @@ public partial class AllianceHubPanel : PanelContainer
     /// Mirrors the pinned target into the relocation controls first, so a later confirm sends the
     /// same coordinates.
     /// </summary>
-    private async void ExecInitialRelocationAsync(int newZoneId, int newX, int newY)
+    private async void RelocateCapitalToPinAsync(int newZoneId, int newX, int newY)
     {
         ((Range)_capitalMoveXSpin).Value = newX;
         ((Range)_capitalMoveYSpin).Value = newY;
@@ -62,7 +62,7 @@ public partial class AllianceHubPanel : PanelContainer
         await RefreshAllAndRebuildAsync();
     }
 
-    private async Task OnSearchClaimedSitesAsync()
+    private async Task AutoFindCapitalSiteAsync()
     {
         // Clamp keeps the index in range when nothing is selected (Selected is -1) or the list has
         // shrunk. BuildCapitalView always lists at least one zone, so the upper bound is never -1.
@@ -86,8 +86,8 @@ public partial class AllianceHubPanel : PanelContainer
             ((Range)_capitalYSpin).Value = _capitalPreviewY;
             // The dropdown only follows along if the returned zone is in the list; otherwise it
             // keeps its current selection.
-            int clearZoneIdx = _capitalZoneIds.IndexOf(_capitalSelectedZoneId);
-            if (clearZoneIdx >= 0) _capitalZoneOpt.Selected = clearZoneIdx;
+            int zoneIdx = _capitalZoneIds.IndexOf(_capitalSelectedZoneId);
+            if (zoneIdx >= 0) _capitalZoneOpt.Selected = zoneIdx;
 
             SetStatus(preview.CanFound ? $"✅ Found valid site in {preview.ZoneName} at ({_capitalPreviewX}, {_capitalPreviewY})!" : preview.DenyReason, preview.CanFound ? Colors.LightGreen : Colors.Salmon);
             RebuildUI();
@@ -134,7 +134,7 @@ public partial class AllianceHubPanel : PanelContainer
     /// <summary>
     /// Fire-and-forget: exceptions from the search are not observed here.
     /// </summary>
-    private void OnAutoResolveClicked() => _ = OnSearchClaimedSitesAsync();
+    private void OnAutoFindSiteClicked() => _ = AutoFindCapitalSiteAsync();
 
     private async Task OnPreviewCapitalClickedAsync()
     {
@@ -149,7 +149,7 @@ public partial class AllianceHubPanel : PanelContainer
         RebuildUI();
     }
 
-    private void OcpOnItemSelected(long idx)
+    private void OnCapitalZoneSelected(long idx)
     {
         if (idx >= 0 && idx < _capitalZoneIds.Count)
         {
@@ -167,7 +167,7 @@ public partial class AllianceHubPanel : PanelContainer
         }
     }
 
-    private async Task OcpOnCompleteFoundingClickedAsync()
+    private async Task FoundCapitalAtEnteredSiteAsync()
     {
         _capitalPreviewX = (int)((Range)_capitalXSpin).Value;
         _capitalPreviewY = (int)((Range)_capitalYSpin).Value;
@@ -181,7 +181,7 @@ public partial class AllianceHubPanel : PanelContainer
         await RefreshAllAndRebuildAsync();
     }
 
-    private async Task OnRelocatePinConfirmAsync()
+    private async Task RelocateCapitalToEnteredSiteAsync()
     {
         int targetZoneId = _capitalMoveZoneIds[Mathf.Clamp(_capitalMoveZoneOpt.Selected, 0, _capitalMoveZoneIds.Count - 1)];
         var response = await NetworkClient.Instance.MoveCapitalAsync(targetZoneId, (int)_capitalMoveXSpin.Value, (int)_capitalMoveYSpin.Value);
@@ -221,7 +221,7 @@ public partial class AllianceHubPanel : PanelContainer
     /// "Place on Map" for founding: the pin the player confirms on the world map founds the
     /// capital there (OnFoundingPinPlaced). Needs the alliance detail for the dock's checks.
     /// </summary>
-    private void LoomAllianceCapWorldMap()
+    private void PickFoundingSiteOnMap()
     {
         var detail = NetworkClient.Instance?.MyAllianceDetail;
         if (detail == null) return;
@@ -230,21 +230,21 @@ public partial class AllianceHubPanel : PanelContainer
 
     private void OnFoundingPinPlaced(int newZoneId, int newX, int newY)
     {
-        _ = AssignCapitalWallGateSlotAsync(_capitalXSpin, _capitalYSpin, _capitalZoneOpt, _capitalZoneIds, newZoneId, newX, newY);
+        _ = FoundCapitalAtPinAsync(_capitalXSpin, _capitalYSpin, _capitalZoneOpt, _capitalZoneIds, newZoneId, newX, newY);
     }
 
-    private void AutoSelectCapitalSite() => OnAutoResolveClicked();
+    private void AutoSelectCapitalSite() => OnAutoFindSiteClicked();
 
-    private void OnCapitalZoneChanged(long index) => OcpOnItemSelected(index);
+    private void OnCapitalZoneChanged(long index) => OnCapitalZoneSelected(index);
 
     private void PreviewAllianceCapitalSite() => _ = OnPreviewCapitalClickedAsync();
 
-    private void FoundAllianceCapital() => _ = OcpOnCompleteFoundingClickedAsync();
+    private void FoundAllianceCapital() => _ = FoundCapitalAtEnteredSiteAsync();
 
     /// <summary>
     /// Hides the hub and hands over to the game loop, which enters the 3D capital scene.
     /// </summary>
-    private void ThrustAllianceCapToScene()
+    private void EnterCapital3DView()
     {
         Visible = false;
         _ = GameLoopManager.Instance?.EnterCapitalViewAsync();
@@ -253,7 +253,7 @@ public partial class AllianceHubPanel : PanelContainer
     /// <summary>
     /// Hides the hub and centres the world map on the capital's tile.
     /// </summary>
-    private void CenterWallOnZone()
+    private void CenterMapOnCapital()
     {
         if (_capitalData == null) return;
         Visible = false;
@@ -264,16 +264,16 @@ public partial class AllianceHubPanel : PanelContainer
 
     /// <summary>
     /// "Place on Map" for relocation: the map opens at the relocation target entered so far, and
-    /// the confirmed pin is moved to at once (ExecInitialRelocationAsync).
+    /// the confirmed pin is moved to at once (RelocateCapitalToPinAsync).
     /// </summary>
-    private void LoomAllianceCapMoveWorldMap()
+    private void PickRelocationSiteOnMap()
     {
         var detail = NetworkClient.Instance?.MyAllianceDetail;
         if (detail == null) return;
         _capitalPreviewX = (int)_capitalMoveXSpin.Value;
         _capitalPreviewY = (int)_capitalMoveYSpin.Value;
         _capitalSelectedZoneId = _capitalMoveZoneIds[Mathf.Clamp(_capitalMoveZoneOpt.Selected, 0, _capitalMoveZoneIds.Count - 1)];
-        StartMapPlacementMode(true, detail, ExecInitialRelocationAsync);
+        StartMapPlacementMode(true, detail, RelocateCapitalToPinAsync);
     }
 
     /// <summary>
@@ -302,5 +302,5 @@ public partial class AllianceHubPanel : PanelContainer
         }
     }
 
-    private void RelocateAllianceCapital() => _ = OnRelocatePinConfirmAsync();
+    private void RelocateAllianceCapital() => _ = RelocateCapitalToEnteredSiteAsync();
 }

@@ -36,19 +36,19 @@ public partial class AllianceHubPanel : PanelContainer
     private static readonly string[] EmblemSymbols = new[] { "🦁", "🦅", "🐉", "⚔️", "🛡️", "👑", "🌟", "🐺" };
 
     // --- Tab and crown transfer handlers ---
-    private async void OnTabDiplomacyCustom() { _activeTab = "Diplomacy"; await RefreshAllAndRebuildAsync(); }
+    private async void OnTabDiplomacy() { _activeTab = "Diplomacy"; await RefreshAllAndRebuildAsync(); }
     /// <summary>
     /// Both treasury handlers open the same "Treasury" tab.
     /// </summary>
-    private async void OnTabTreasuryCustom() { _activeTab = "Treasury"; await RefreshAllAndRebuildAsync(); }
-    private async void OnTabAllianceTreasuryCustom() { _activeTab = "Treasury"; await RefreshAllAndRebuildAsync(); }
-    private async void OnTabHelpCustom() { _activeTab = "Help"; await RefreshAllAndRebuildAsync(); }
+    private async void OnTabTreasury() { _activeTab = "Treasury"; await RefreshAllAndRebuildAsync(); }
+    private async void OnTabAllianceTreasury() { _activeTab = "Treasury"; await RefreshAllAndRebuildAsync(); }
+    private async void OnTabHelp() { _activeTab = "Help"; await RefreshAllAndRebuildAsync(); }
     /// <summary>
     /// Whatever the server answers, the status text is shown, green on success and salmon on
     /// failure. The hub is then refreshed so the crown-transfer prompt reflects the new state.
     /// </summary>
-    private async void OnCrownTransferYesCustom() { AllianceOpResponse res = await NetworkClient.Instance.RespondCrownTransferAsync(true); SetStatus(res.Message, res.Success ? Colors.LightGreen : Colors.Salmon); await RefreshAllAndRebuildAsync(); }
-    private async void OnCrownTransferNoCustom() { AllianceOpResponse res = await NetworkClient.Instance.RespondCrownTransferAsync(false); SetStatus(res.Message, res.Success ? Colors.LightGreen : Colors.Salmon); await RefreshAllAndRebuildAsync(); }
+    private async void OnCrownTransferYes() { AllianceOpResponse res = await NetworkClient.Instance.RespondCrownTransferAsync(true); SetStatus(res.Message, res.Success ? Colors.LightGreen : Colors.Salmon); await RefreshAllAndRebuildAsync(); }
+    private async void OnCrownTransferNo() { AllianceOpResponse res = await NetworkClient.Instance.RespondCrownTransferAsync(false); SetStatus(res.Message, res.Success ? Colors.LightGreen : Colors.Salmon); await RefreshAllAndRebuildAsync(); }
 
 
     /// <summary>

@@ -66,7 +66,7 @@ public partial class AllianceHubPanel : PanelContainer
         {
             // Each handler stores the server result, then reloads the capital composite view to
             // rebuild this panel. A null result leaves the current state untouched.
-            var result = await PostCapitalDistributionClaimAsync("CapitalDistributionClaim");
+            var result = await PostCapitalDistributionActionAsync("CapitalDistributionClaim");
             if (result is not null)
             {
                 _capitalDistributionData = result;
@@ -195,7 +195,7 @@ public partial class AllianceHubPanel : PanelContainer
                 };
                 approveBtn.Pressed += async () =>
                 {
-                    var result = await PostCapitalDistributionClaimAsync("CapitalDistributionApproveChange", claimedAllotment: false, targetChangeId: changeId);
+                    var result = await PostCapitalDistributionActionAsync("CapitalDistributionApproveChange", claimedAllotment: false, targetChangeId: changeId);
                     if (result is not null)
                     {
                         _capitalDistributionData = result;
@@ -213,7 +213,7 @@ public partial class AllianceHubPanel : PanelContainer
                 };
                 vetoBtn.Pressed += async () =>
                 {
-                    var result = await PostCapitalDistributionClaimAsync("CapitalDistributionVetoChange", claimedAllotment: false, targetChangeId: changeId);
+                    var result = await PostCapitalDistributionActionAsync("CapitalDistributionVetoChange", claimedAllotment: false, targetChangeId: changeId);
                     if (result is not null)
                     {
                         _capitalDistributionData = result;
@@ -327,10 +327,8 @@ public partial class AllianceHubPanel : PanelContainer
             var fairShare = DistributionRules.ValidateFairShare(
                 _distDraftAllotments, eligibleCountsByRank, stores,
                 dailyProdFood, dailyProdWood, dailyProdStone, dailyProdIron, dailyProdGold);
-            bool okV = fairShare.IsValid;
-            string errV = string.Join(" · ", fairShare.Errors);
 
-            if (okV)
+            if (fairShare.IsValid)
             {
                 liveValidationLbl.Text = $"✅ All corporate guardrails pass. Daily draft totals: " +
                                          $"🌾 {sumF:N0}/{validation.MaxAllowedDailyFood:N0} · " +
@@ -349,7 +347,7 @@ public partial class AllianceHubPanel : PanelContainer
             }
             else
             {
-                liveValidationLbl.Text = $"🛑 Guardrail Violation: {errV}";
+                liveValidationLbl.Text = $"🛑 Guardrail Violation: {string.Join(" · ", fairShare.Errors)}";
                 liveValidationLbl.AddThemeColorOverride("font_color", new Color(1f, 0.5f, 0.4f, 1f));
                 if (saveRulesBtn is not null)
                 {
@@ -481,7 +479,7 @@ public partial class AllianceHubPanel : PanelContainer
                 // The request always sends all five ranks in display order. A rank missing from
                 // the draft is sent as zeros, with its enum name as the display name.
                 var allotmentsList = rowRanksOrdered.Select(r => _distDraftAllotments.GetValueOrDefault(r, new RankResourceAllotmentDto(r, r.ToString(), 0, 0, 0, 0, 0))).ToList();
-                var result = await PostCapitalDistributionClaimAsync("CapitalDistributionSaveRules", claimedAllotment: false, updateRequest: new UpdateDistributionRulesRequest(Guid.NewGuid(), allotmentsList));
+                var result = await PostCapitalDistributionActionAsync("CapitalDistributionSaveRules", claimedAllotment: false, updateRequest: new UpdateDistributionRulesRequest(Guid.NewGuid(), allotmentsList));
                 if (result is not null)
                 {
                     _capitalDistributionData = result;
@@ -571,7 +569,7 @@ public partial class AllianceHubPanel : PanelContainer
     /// goes to the status line. claimedAllotment marks an action that pays the member's allotment
     /// out, after which the game state is refetched so the resource bar shows it.
     /// </summary>
-    private async Task<CapitalDistributionOverviewDto?> PostCapitalDistributionClaimAsync(
+    private async Task<CapitalDistributionOverviewDto?> PostCapitalDistributionActionAsync(
         string action, bool claimedAllotment = true, long targetChangeId = 0,
         UpdateDistributionRulesRequest? updateRequest = null)
     {

@@ -18,13 +18,13 @@ public partial class AllianceHubPanel : PanelContainer
         var roles = detail.Me?.Roles ?? AllianceRole.None;
         bool canHelp = AlliancePermissions.Can(rank, roles, AllianceAction.RequestHelp);
 
-        var box = _helpOverview;
-        long earned = box?.HonorEarnedToday ?? 0;
-        long cap = box?.DailyHonorCap ?? 300;
-        int baseFlat = box?.FlatBonusSeconds ?? 30;
+        var helpOverview = _helpOverview;
+        long earned = helpOverview?.HonorEarnedToday ?? 0;
+        long cap = helpOverview?.DailyHonorCap ?? 300;
+        int baseFlat = helpOverview?.FlatBonusSeconds ?? 30;
 
-        var openRequests = box?.OpenRequestsFromAllies ?? new List<AllianceHelpItemDto>();
-        var myRequests = box?.MyActiveRequests ?? new List<AllianceHelpItemDto>();
+        var openRequests = helpOverview?.OpenRequestsFromAllies ?? new List<AllianceHelpItemDto>();
+        var myRequests = helpOverview?.MyActiveRequests ?? new List<AllianceHelpItemDto>();
         // Only requests flagged eligible for this player count toward Help All, so requests
         // already helped or created before joining are left out.
         int eligibleCount = openRequests.Count(x => x.EligibleToHelpByMe);
@@ -262,9 +262,9 @@ public partial class AllianceHubPanel : PanelContainer
         subNavRow.AddThemeConstantOverride("separation", 8);
         _bodyVBox.AddChild(subNavRow);
 
-        AddHubActionButton(subNavRow, "🎁 Alliance Gifts", "Gifts", "Claim alliance chests, purchase/bastion gifts, and send the King's Gift.", 140);
-        AddHubActionButton(subNavRow, "🏆 Rankings & Hall", "Rankings", "View Weekly, Monthly, and All-Time contributor leaderboards and Monthly Hall of Fame.", 140);
-        AddHubActionButton(subNavRow, "👑 Custom Titles", "Titles", "View automatic and custom alliance titles.", 140);
+        AddRewardsSubNavButton(subNavRow, "🎁 Alliance Gifts", "Gifts", "Claim alliance chests, purchase/bastion gifts, and send the King's Gift.", 140);
+        AddRewardsSubNavButton(subNavRow, "🏆 Rankings & Hall", "Rankings", "View Weekly, Monthly, and All-Time contributor leaderboards and Monthly Hall of Fame.", 140);
+        AddRewardsSubNavButton(subNavRow, "👑 Custom Titles", "Titles", "View automatic and custom alliance titles.", 140);
 
         if (_rewardsSubTab == "Rankings")
         {

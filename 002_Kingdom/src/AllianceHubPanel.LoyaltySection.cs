@@ -22,7 +22,7 @@ public partial class AllianceHubPanel : PanelContainer
     /// </summary>
     private void RenderMyLoyaltySection(VBoxContainer parent)
     {
-        string reliabilityLetter = _myReliabilityGrade == "S" ? "S — Stalwart" :
+        string reliabilityLabel = _myReliabilityGrade == "S" ? "S — Stalwart" :
             _myReliabilityGrade == "A" ? "A — Reliable" :
             _myReliabilityGrade == "B" ? "B — Developing" : _myReliabilityGrade;
 
@@ -34,7 +34,7 @@ public partial class AllianceHubPanel : PanelContainer
         summary.FitContent = true;
         summary.CustomMinimumSize = new Vector2(0f, 30f);
         summary.AddThemeFontSizeOverride("normal_font_size", 12);
-        summary.Text = "🏅 [color=" + reliabilityColor + "][b]" + reliabilityLetter + "[/b][/color]   ·   " +
+        summary.Text = "🏅 [color=" + reliabilityColor + "][b]" + reliabilityLabel + "[/b][/color]   ·   " +
                     "📈 Participation [b]" + _myParticipationScore.ToString("0") + " pt[/b] this month   ·   " +
                     "✅ [b]" + _myAllianceCalls + "[/b] alliance calls fulfilled";
 
@@ -345,25 +345,25 @@ public partial class AllianceHubPanel : PanelContainer
 
         void AddMetric(string title, string val, string tip)
         {
-            PanelContainer needCard = CreateStyledRowCard();
-            needCard.CustomMinimumSize = new Vector2(210f, 56f);
-            needCard.TooltipText = tip;
+            PanelContainer metricCard = CreateStyledRowCard();
+            metricCard.CustomMinimumSize = new Vector2(210f, 56f);
+            metricCard.TooltipText = tip;
 
-            VBoxContainer nVbox = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
-            nVbox.AddThemeConstantOverride("separation", 2);
-            needCard.AddChild(nVbox);
+            VBoxContainer metricVBox = new VBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+            metricVBox.AddThemeConstantOverride("separation", 2);
+            metricCard.AddChild(metricVBox);
 
             Label lblTitle = new Label { Text = title, AutowrapMode = TextServer.AutowrapMode.WordSmart };
             lblTitle.AddThemeFontSizeOverride("font_size", 12);
             lblTitle.AddThemeColorOverride("font_color", new Godot.Color("#f5db80"));
-            nVbox.AddChild(lblTitle);
+            metricVBox.AddChild(lblTitle);
 
             Label lblVal = new Label { Text = val, AutowrapMode = TextServer.AutowrapMode.WordSmart };
             lblVal.AddThemeFontSizeOverride("font_size", 11);
             lblVal.AddThemeColorOverride("font_color", new Godot.Color("#d6ebf9"));
-            nVbox.AddChild(lblVal);
+            metricVBox.AddChild(lblVal);
 
-            milGrid.AddChild(needCard);
+            milGrid.AddChild(metricCard);
         }
 
         // These cards only display overview values and take no part in the settings being edited.
@@ -602,20 +602,20 @@ public partial class AllianceHubPanel : PanelContainer
 
         // Defaults used when no healable squad has a count above zero, so the button still sends a
         // request with type CrownLevy, tier 1 and count 1.
-        TroopType capTt = TroopType.CrownLevy; int capTr = 1, capCnt = 1;
+        TroopType healType = TroopType.CrownLevy; int healTier = 1, healCount = 1;
         // Chooses the highest-tier healable entry with troops. Ties keep the first in overview
         // order because the sort is stable.
-        var cap = healable.Where(h => h.Count > 0).OrderByDescending(h => h.Tier).FirstOrDefault();
+        var healTarget = healable.Where(h => h.Count > 0).OrderByDescending(h => h.Tier).FirstOrDefault();
         // The choice is made once when the section is built and does not follow later changes
         // until the panel is rebuilt.
-        if (cap != null) { capTt = cap.Type; capTr = cap.Tier; capCnt = cap.Count; }
+        if (healTarget != null) { healType = healTarget.Type; healTier = healTarget.Tier; healCount = healTarget.Count; }
 
         healBtn.Pressed += OnHealPressedAsync;
         async void OnHealPressedAsync()
         {
             healBtn.Disabled = true;
             // Sends the whole count of the chosen entry, not a batch size.
-            HealCrownLeviesResponse r = await NetworkClient.Instance.HealCrownLeviesAsync(capTt, capTr, capCnt);
+            HealCrownLeviesResponse r = await NetworkClient.Instance.HealCrownLeviesAsync(healType, healTier, healCount);
             SetStatus(r.Message, r.Success ? Colors.LightGreen : Colors.Salmon);
             if (r.Overview != null)
             {

@@ -155,7 +155,7 @@ public partial class AllianceHubPanel : PanelContainer
         // stats line still renders.
         var myRank = detail.Me?.Rank ?? AllianceRank.Squire;
         var myRoles = detail.Me?.Roles ?? AllianceRole.None;
-        string myRoleBadge = AllianceDisplayNames.GetRankName(myRank);
+        string myRankName = AllianceDisplayNames.GetRankName(myRank);
         // The roles segment is left out entirely when no roles are set.
         string rolesStr = myRoles != AllianceRole.None ? $" · Roles: {FormatRolesList(myRoles)}" : "";
 
@@ -165,7 +165,7 @@ public partial class AllianceHubPanel : PanelContainer
         var statsLbl = new Label
         {
             Text = $"👑 King: {a.KingDisplayName}  ·  👥 Members: {a.MemberCount}/{a.MemberCap}  ·  ⚡ Total Power: {GameLoopManager.FormatMetric(a.TotalPower)}\n" +
-                   $"✨ XP: {detail.CurrentXp:N0} / {detail.NextLevelXp:N0}  ·  🏛️ Funds: {detail.AllianceFunds:N0}  ·  🌌 Breach Progress: {breachProgressVal}  ·  🎖️ Your Rank: {myRoleBadge}{rolesStr} (Honor: {detail.Me?.PersonalHonor ?? 0:N0})",
+                   $"✨ XP: {detail.CurrentXp:N0} / {detail.NextLevelXp:N0}  ·  🏛️ Funds: {detail.AllianceFunds:N0}  ·  🌌 Breach Progress: {breachProgressVal}  ·  🎖️ Your Rank: {myRankName}{rolesStr} (Honor: {detail.Me?.PersonalHonor ?? 0:N0})",
             AutowrapMode = TextServer.AutowrapMode.WordSmart
         };
         // Pass lets the label show its tooltip while still passing mouse input on to the controls

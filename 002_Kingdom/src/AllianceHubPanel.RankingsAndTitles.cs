@@ -78,13 +78,13 @@ public partial class AllianceHubPanel : PanelContainer
 
         // Shows at most 20 past-winner rows.
         var hallTop = rankings.LastMonthHallOfFame.Take(20);
-        foreach (var res in hallTop)
+        foreach (var winner in hallTop)
         {
             var card = CreateStyledRowCard();
-            string titleSuffix = !string.IsNullOrWhiteSpace(res.RewardTitle) ? $" · Title: {res.RewardTitle}" : "";
+            string titleSuffix = !string.IsNullOrWhiteSpace(winner.RewardTitle) ? $" · Title: {winner.RewardTitle}" : "";
             var lbl = new Label
             {
-                Text = $"[{res.MonthKey}] #{res.RankPosition} {res.DisplayName} — {res.MonthlyContribution:N0} pts (+{res.RewardHonor:N0} Honor{titleSuffix})",
+                Text = $"[{winner.MonthKey}] #{winner.RankPosition} {winner.DisplayName} — {winner.MonthlyContribution:N0} pts (+{winner.RewardHonor:N0} Honor{titleSuffix})",
                 AutowrapMode = TextServer.AutowrapMode.WordSmart
             };
             lbl.AddThemeFontSizeOverride("font_size", 12);

@@ -34,7 +34,7 @@ public partial class AllianceHubPanel : PanelContainer
     /// A rewards sub-nav button of the given width, as AddRewardsSubNavButton builds them: the
     /// open sub-tab is tinted gold, and pressing one opens that sub-tab and reloads its data.
     /// </summary>
-    private void AddHubActionButton(HBoxContainer row, string label, string subTabKey, string tooltip, int width)
+    private void AddRewardsSubNavButton(HBoxContainer row, string label, string subTabKey, string tooltip, int width)
     {
         var btn = new Button
         {

@@ -233,12 +233,12 @@ public partial class AllianceHubPanel : PanelContainer
 
     private sealed class RankFilterScope
     {
-        public AllianceRank r;
+        public AllianceRank rank;
         public DistributionTabScope distribution;
 
         internal bool MatchesRank(RankResourceAllotmentDto a)
         {
-            return a.Rank == r;
+            return a.Rank == rank;
         }
     }
 

@@ -17,7 +17,7 @@ public partial class AllianceHubPanel : PanelContainer
         // checks run against that rank instead of failing on null.
         var rank = detail.Me?.Rank ?? AllianceRank.Banneret;
         var roles = detail.Me?.Roles ?? AllianceRole.None;
-        var canBuild = AlliancePermissions.Can(rank, roles, AllianceAction.BuyFromShop);
+        var canBuy = AlliancePermissions.Can(rank, roles, AllianceAction.BuyFromShop);
         var canRestock = AlliancePermissions.Can(rank, roles, AllianceAction.RestockShop);
 
         // Personal honor prefers the shop snapshot and falls back to the member record, then 0.
@@ -92,16 +92,16 @@ public partial class AllianceHubPanel : PanelContainer
             // affordable, e.g. 500 honor for a 500-honor item.
             bool canAfford = myPersonalHonor >= item.HonorCost;
             bool hasStock = item.RemainingAllianceStock > 0;
-            bool canClaim = item.MyPurchasedThisWeek < item.WeeklyPlayerLimit;
+            bool underWeeklyLimit = item.MyPurchasedThisWeek < item.WeeklyPlayerLimit;
             // Buying is gated by the BuyFromShop permission, so a member without it sees every Buy
             // button disabled.
-            bool fullyAvailable = canBuild && item.IsUnlocked && hasStock && canClaim && canAfford;
+            bool fullyAvailable = canBuy && item.IsUnlocked && hasStock && underWeeklyLimit && canAfford;
 
             // The checks run in the same order as fullyAvailable's terms, and the first one that
             // fails supplies the tooltip. A disabled button therefore shows one reason, with
             // permission taking priority over lock, stock, limit and cost.
             string buyReason;
-            if (!canBuild)
+            if (!canBuy)
             {
                 buyReason = AlliancePermissions.DenyReason(rank, roles, AllianceAction.BuyFromShop);
             }
@@ -113,7 +113,7 @@ public partial class AllianceHubPanel : PanelContainer
             {
                 buyReason = "Out of alliance stock this week. Ask the King, Marshal, or Quartermaster to restock!";
             }
-            else if (!canClaim)
+            else if (!underWeeklyLimit)
             {
                 buyReason = $"Weekly personal limit reached ({item.MyPurchasedThisWeek}/{item.WeeklyPlayerLimit}).";
             }

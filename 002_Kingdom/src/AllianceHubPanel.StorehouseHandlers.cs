@@ -74,7 +74,7 @@ public partial class AllianceHubPanel : PanelContainer
         await RefreshAllAndRebuildAsync();
     }
 
-    private async void OnAdminGiveGemsPressed()
+    private async void OnAdminGiveFundsPressed()
     {
         var res = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(funds: 100000);
         SetStatus(res.Message, res.Success ? Godot.Colors.LightGreen : Godot.Colors.Salmon);
@@ -88,25 +88,25 @@ public partial class AllianceHubPanel : PanelContainer
         await RefreshAllAndRebuildAsync();
     }
 
-    private async void OnAdminGiveCreditsPressed()
+    private async void OnAdminGiveXpPressed()
     {
-        // Positional arguments: the sixth slot carries the credit amount, and every earlier one is
+        // Positional arguments: the sixth slot carries the xp amount, and every earlier one is
         // zero.
         var res = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(0, 0, 0, 0, 0, 10000);
         SetStatus(res.Message, res.Success ? Godot.Colors.LightGreen : Godot.Colors.Salmon);
         await RefreshAllAndRebuildAsync();
     }
 
-    private async void OnAdminGiveBonusResourcePressed()
+    private async void OnAdminGiveHonorPressed()
     {
-        // The seventh slot is the bonus resource; reordering the method's parameters would
-        // silently change what this grants.
+        // The seventh slot is honor; reordering the method's parameters would silently change what
+        // this grants.
         var res = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(0, 0, 0, 0, 0, 0, 10000);
         SetStatus(res.Message, res.Success ? Godot.Colors.LightGreen : Godot.Colors.Salmon);
         await RefreshAllAndRebuildAsync();
     }
 
-    private async void OnAdminResetHelpsPressed()
+    private async void OnAdminRefillDonationsPressed()
     {
         var res = await NetworkClient.Instance.AdminAllianceGiveResourcesAsync(refillDonations: true);
         SetStatus(res.Message, res.Success ? Godot.Colors.LightGreen : Godot.Colors.Salmon);

@@ -264,11 +264,11 @@ public partial class AllianceHubPanel : PanelContainer
                 // dist <= outerR can be relocation targets.
                 int dist = Mathf.Max(Mathf.Abs(zx - hubXc), Mathf.Abs(zy - hubYc));
                 if (dist < innerR || dist > outerR) return false;
-                if (!z.TryGetProperty("Banners", out var authBanners)) return false;
+                if (!z.TryGetProperty("Banners", out var banners)) return false;
                 // A zone qualifies only if one of its banners has a string AllianceId that parses
                 // to this alliance's id and a Kind of Stronghold or Outpost. Landmark banners do
                 // not make a zone eligible here, though the registry below lists them.
-                return authBanners.EnumerateArray().Any(b => b.TryGetProperty("AllianceId", out var ba) && ba.ValueKind == System.Text.Json.JsonValueKind.String && int.TryParse(ba.GetString(), out var gid) && gid == detail.Summary.Id && (b.GetProperty("Kind").GetString() is "Stronghold" or "Outpost"));
+                return banners.EnumerateArray().Any(b => b.TryGetProperty("AllianceId", out var ba) && ba.ValueKind == System.Text.Json.JsonValueKind.String && int.TryParse(ba.GetString(), out var gid) && gid == detail.Summary.Id && (b.GetProperty("Kind").GetString() is "Stronghold" or "Outpost"));
             }).ToList() : new List<System.Text.Json.JsonElement>();
 
         if (ownedZones.Count == 0)
@@ -326,8 +326,8 @@ public partial class AllianceHubPanel : PanelContainer
                         // The preview may name a different zone than the one scanned. Its ZoneId
                         // is used when positive, otherwise the scanned zone. If that zone is not
                         // in the dropdown, the selection stays unchanged.
-                        int hi = moveZoneIds.IndexOf(preview.ZoneId > 0 ? preview.ZoneId : targetZone);
-                        if (hi >= 0) moveZoneOpt.Selected = hi;
+                        int zoneIdx = moveZoneIds.IndexOf(preview.ZoneId > 0 ? preview.ZoneId : targetZone);
+                        if (zoneIdx >= 0) moveZoneOpt.Selected = zoneIdx;
                         // Coordinates are copied into the spin boxes even when CanFound is false.
                         // In that case the status shows DenyReason instead of a success message.
                         SetStatus(preview.CanFound ? $"✅ Found valid site in {preview.ZoneName} at ({preview.WorldX}, {preview.WorldY})!" : preview.DenyReason, preview.CanFound ? Godot.Colors.LightGreen : Godot.Colors.Salmon);
@@ -387,12 +387,12 @@ public partial class AllianceHubPanel : PanelContainer
             using var zoneDoc = System.Text.Json.JsonDocument.Parse(System.Text.Json.JsonSerializer.Serialize(_zonesData));
             foreach (var z in zoneDoc.RootElement.EnumerateArray())
             {
-                if (!z.TryGetProperty("Banners", out var authBanners)) continue;
+                if (!z.TryGetProperty("Banners", out var banners)) continue;
                 string zName = z.GetProperty("Name").GetString() ?? "Zone";
                 int zX = z.GetProperty("X").GetInt32();
                 int zY = z.GetProperty("Y").GetInt32();
 
-                foreach (var b in authBanners.EnumerateArray())
+                foreach (var b in banners.EnumerateArray())
                 {
                     // Banners without a string AllianceId that parses to this alliance are
                     // skipped. This is the same ownership test the relocation filter uses.
@@ -429,11 +429,11 @@ public partial class AllianceHubPanel : PanelContainer
                     bool isMyHome = kind == "Stronghold" && baUserId == _myUserId;
                     if (isMyHome) structName = "🏰 " + structName + " [YOUR HOME]";
 
-                    string capName = "";
+                    string ownerSuffix = "";
                     if (b.TryGetProperty("AttachedUserPlayerName", out var bu) && bu.ValueKind == System.Text.Json.JsonValueKind.String && !string.IsNullOrEmpty(bu.GetString()))
-                        capName = $" | Owner: {bu.GetString()}";
+                        ownerSuffix = $" | Owner: {bu.GetString()}";
 
-                    var regLbl = new Label { Text = $"🏹 {zName} [{zX}, {zY}] — {structName}{capName}" };
+                    var regLbl = new Label { Text = $"🏹 {zName} [{zX}, {zY}] — {structName}{ownerSuffix}" };
                     regH.AddChild(regLbl);
                     regLbl.SizeFlagsHorizontal = SizeFlags.ExpandFill;
 

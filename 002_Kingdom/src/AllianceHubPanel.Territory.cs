@@ -21,15 +21,15 @@ public partial class AllianceHubPanel : PanelContainer
     {
         var rank = detail.Me?.Rank ?? AllianceRank.Squire;
         var roles = detail.Me?.Roles ?? AllianceRole.None;
-        var t = _territoryData;
+        var territory = _territoryData;
         // Either source can grant the action: the server flag in the overview, or the local
         // rank/role check. The button is only enabled here; the server decides on the request.
-        bool canPlace = t?.CanPlaceBanner == true || AlliancePermissions.Can(rank, roles, AllianceAction.PlaceBanner);
-        bool canRemove = t?.CanRemoveBanner == true || AlliancePermissions.Can(rank, roles, AllianceAction.RemoveBanner);
+        bool canPlace = territory?.CanPlaceBanner == true || AlliancePermissions.Can(rank, roles, AllianceAction.PlaceBanner);
+        bool canRemove = territory?.CanRemoveBanner == true || AlliancePermissions.Can(rank, roles, AllianceAction.RemoveBanner);
         // Without an overview the cap comes from the alliance level table and the used count falls
         // back to 0, so the header reads "0 / cap" until data loads.
-        int maxBanners = t?.MaxBanners ?? AllianceLevelTable.GetLevel(detail.Summary.Level).MaxTerritoryBanners;
-        int used = t?.CurrentBanners ?? 0;
+        int maxBanners = territory?.MaxBanners ?? AllianceLevelTable.GetLevel(detail.Summary.Level).MaxTerritoryBanners;
+        int used = territory?.CurrentBanners ?? 0;
 
         var card = CreateStyledRowCard();
         var stack = new VBoxContainer();
@@ -38,7 +38,7 @@ public partial class AllianceHubPanel : PanelContainer
 
         var header = new Godot.Label
         {
-            Text = $"🚩 Alliance Zone Banners: {used} / {maxBanners}  ·  🏛️ Alliance Funds: {(t?.AllianceFunds ?? detail.AllianceFunds):N0}  ·  Base Cost: 50,000 × Tier Funds (+5,000 × Tier/day upkeep)",
+            Text = $"🚩 Alliance Zone Banners: {used} / {maxBanners}  ·  🏛️ Alliance Funds: {(territory?.AllianceFunds ?? detail.AllianceFunds):N0}  ·  Base Cost: 50,000 × Tier Funds (+5,000 × Tier/day upkeep)",
             AutowrapMode = Godot.TextServer.AutowrapMode.WordSmart,
         };
         header.AddThemeFontSizeOverride("font_size", 14);
@@ -70,7 +70,7 @@ public partial class AllianceHubPanel : PanelContainer
 
         // Banners with ZoneId 0 are not tied to a zone, so they are left out of the owned set used
         // for the [Owned] and [Adj] tags.
-        var ownedZoneIds = (t?.MyBanners ?? new List<AllianceBannerDto>())
+        var ownedZoneIds = (territory?.MyBanners ?? new List<AllianceBannerDto>())
             .Where(b => b.ZoneId > 0)
             .Select(b => b.ZoneId)
             .ToHashSet();
@@ -202,8 +202,8 @@ public partial class AllianceHubPanel : PanelContainer
 
         // Tooltip priority: a server deny reason first, then the local permission reason, then a
         // plain description when the claim is allowed.
-        string placeDenyReason = !string.IsNullOrEmpty(t?.PlaceBannerDenyReason)
-            ? t.PlaceBannerDenyReason
+        string placeDenyReason = !string.IsNullOrEmpty(territory?.PlaceBannerDenyReason)
+            ? territory.PlaceBannerDenyReason
             : (!canPlace ? AlliancePermissions.DenyReason(rank, roles, AllianceAction.PlaceBanner) : "Establish an Alliance Zone Banner in the selected zone (30m establish timer).");
 
         var placeBtn = new Button { Text = "🚩 Claim Zone", CustomMinimumSize = new Vector2(124, 34) };
@@ -262,7 +262,7 @@ public partial class AllianceHubPanel : PanelContainer
         listLabel.AddThemeColorOverride("font_color", new Color(0.98f, 0.88f, 0.45f, 1f));
         _bodyVBox.AddChild(listLabel);
 
-        var myBanners = t?.MyBanners ?? new List<AllianceBannerDto>();
+        var myBanners = territory?.MyBanners ?? new List<AllianceBannerDto>();
         if (myBanners.Count == 0)
         {
             _bodyVBox.AddChild(new Godot.Label { Text = "Your alliance has not claimed any Territory Zones yet." });
@@ -345,7 +345,7 @@ public partial class AllianceHubPanel : PanelContainer
         }
 
         // Foreign banners visible on world map
-        var foreignBanners = (t?.AllWorldBanners ?? new List<AllianceBannerDto>())
+        var foreignBanners = (territory?.AllWorldBanners ?? new List<AllianceBannerDto>())
             .Where(b => b.AllianceId != detail.Summary.Id)
             .ToList();
         if (foreignBanners.Count > 0)

@@ -20,7 +20,7 @@ public partial class AllianceHubPanel : PanelContainer
         // Only Banneret, Marshal and King ranks see the score, trend and breakdown. Every
         // other member sees just the tier badge and the sections below it. A null Breakdown hides
         // these sections even for those ranks.
-        bool isDiplomat = threat.Breakdown != null && detail.Me != null &&
+        bool canSeeThreatDetails = threat.Breakdown != null && detail.Me != null &&
             (detail.Me.Rank == Kingdom.Shared.Alliances.AllianceRank.Banneret || detail.Me.Rank == Kingdom.Shared.Alliances.AllianceRank.Marshal || detail.Me.Rank == Kingdom.Shared.Alliances.AllianceRank.King);
 
         // ClipContents keeps rounded corners and child overflow inside the card.
@@ -77,7 +77,7 @@ public partial class AllianceHubPanel : PanelContainer
         hdrRow.AddChild(tierPanel);
 
         // Statistics (Score, Trend, Rank)
-        if (isDiplomat && threat.Breakdown != null)
+        if (canSeeThreatDetails && threat.Breakdown != null)
         {
             // The delta is shown with the trend, but the arrow comes from the server's
             // TrendDirection string, matched without regard to case. Any value other than Rising
@@ -101,21 +101,21 @@ public partial class AllianceHubPanel : PanelContainer
         }
 
         // Server threat visual: Progress Bar
-        if (isDiplomat && threat.Breakdown != null)
+        if (canSeeThreatDetails && threat.Breakdown != null)
         {
             var bd = threat.Breakdown;
-            var progressRow = new ProgressBar();
-            progressRow.MinValue = 0;
-            progressRow.MaxValue = 100;
+            var threatBar = new ProgressBar();
+            threatBar.MinValue = 0;
+            threatBar.MaxValue = 100;
             // Clamped to the bar's 0–100 range so that an out-of-range score cannot overflow the
             // fill.
-            progressRow.Value = Math.Clamp(threat.Score0To100, 0, 100);
-            progressRow.ShowPercentage = false;
-            progressRow.CustomMinimumSize = new Vector2(0, 16);
-            progressRow.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+            threatBar.Value = Math.Clamp(threat.Score0To100, 0, 100);
+            threatBar.ShowPercentage = false;
+            threatBar.CustomMinimumSize = new Vector2(0, 16);
+            threatBar.SizeFlagsHorizontal = SizeFlags.ExpandFill;
             // The threshold text here and in the help label below is fixed. It must be edited by
             // hand if the tier thresholds change.
-            progressRow.TooltipText = $"Current Threat: {threat.Score0To100:0.0} / 100 (Effective: {bd.EffectiveScore:0.0} · Raw: {bd.RawScore:0.0})\nThresholds: 25 Watched (Top 5) · 45 Stirring (Top 3) · 65 Hunted (Top 2) · 85 Gaze of the Black Star (#1)";
+            threatBar.TooltipText = $"Current Threat: {threat.Score0To100:0.0} / 100 (Effective: {bd.EffectiveScore:0.0} · Raw: {bd.RawScore:0.0})\nThresholds: 25 Watched (Top 5) · 45 Stirring (Top 3) · 65 Hunted (Top 2) · 85 Gaze of the Black Star (#1)";
 
             var bgStyle = new StyleBoxFlat
             {
@@ -129,9 +129,9 @@ public partial class AllianceHubPanel : PanelContainer
                 BgColor = c,
                 CornerRadiusTopLeft = 4, CornerRadiusTopRight = 4, CornerRadiusBottomLeft = 4, CornerRadiusBottomRight = 4
             };
-            progressRow.AddThemeStyleboxOverride("background", bgStyle);
-            progressRow.AddThemeStyleboxOverride("fill", fillStyle);
-            vbox.AddChild(progressRow);
+            threatBar.AddThemeStyleboxOverride("background", bgStyle);
+            threatBar.AddThemeStyleboxOverride("fill", fillStyle);
+            vbox.AddChild(threatBar);
 
             var tierHelp = new Label
             {
@@ -298,10 +298,10 @@ public partial class AllianceHubPanel : PanelContainer
         shieldRow.AddChild(helpBtn);
 
         // A missing exchange record shows a balance of 0.
-        long balImage = _dawnExchangeData?.DawnmarksBalance ?? 0L;
+        long dawnmarksBalance = _dawnExchangeData?.DawnmarksBalance ?? 0L;
         var exchangeBtn = new Button
         {
-            Text = $"🌅 Dawn Exchange ({balImage:N0})",
+            Text = $"🌅 Dawn Exchange ({dawnmarksBalance:N0})",
             CustomMinimumSize = new Vector2(165, 26),
             TooltipText = "Spend Dawnmarks earned from Dark Realm defenses and interceptions in the Dawn Exchange (Shop tab)."
         };

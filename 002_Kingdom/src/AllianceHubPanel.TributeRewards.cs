@@ -29,7 +29,7 @@ public partial class AllianceHubPanel : PanelContainer
         // Castle level is clamped to at least 1 because every preview amount is a per-level base
         // times this value. A level of 0 would show zero rewards; for example, a base of 500 Food
         // at level 0 would read 0 instead of 500.
-        int toLv = Math.Max(1, data.CastleLevel);
+        int castleLv = Math.Max(1, data.CastleLevel);
 
         // 🏆 CLAIM HEADER CARD
         var claimCard = CreateStyledRowCard();
@@ -56,7 +56,7 @@ public partial class AllianceHubPanel : PanelContainer
             Text = data.AlreadyClaimedToday ? "✅ Tribute Claimed Today" : (data.CanClaimToday ? $"🏆 Claim Tier {data.MyTributeTier} Tribute Chest" : "🔒 Tribute Unavailable"),
             CustomMinimumSize = new Vector2(235, 48),
             Disabled = !data.CanClaimToday,
-            TooltipText = data.CanClaimToday ? $"Claim your {data.MyTributeTierDisplayName} reward chest scaled to Capital Castle Lv.{toLv}." : data.ClaimDenyReason
+            TooltipText = data.CanClaimToday ? $"Claim your {data.MyTributeTierDisplayName} reward chest scaled to Capital Castle Lv.{castleLv}." : data.ClaimDenyReason
         };
         // Each claim handler disables its own button first, so a second press cannot send a
         // duplicate request while the first is awaited. The handlers never re-enable it; the
@@ -109,18 +109,18 @@ public partial class AllianceHubPanel : PanelContainer
             // Preview amounts are long for the resources and int for Aether, so each product takes
             // the type of its base field. For example, a base of 1,200 Food at castle level 8
             // shows 9,600.
-            long previewFood = rew.BaseFoodPerCastleLevel * toLv;
-            long previewWood = rew.BaseWoodPerCastleLevel * toLv;
-            long previewStone = rew.BaseStonePerCastleLevel * toLv;
-            long previewIron = rew.BaseIronPerCastleLevel * toLv;
-            long previewGold = rew.BaseGoldPerCastleLevel * toLv;
-            int previewAether = rew.AetherPerCastleLevel * toLv;
+            long previewFood = rew.BaseFoodPerCastleLevel * castleLv;
+            long previewWood = rew.BaseWoodPerCastleLevel * castleLv;
+            long previewStone = rew.BaseStonePerCastleLevel * castleLv;
+            long previewIron = rew.BaseIronPerCastleLevel * castleLv;
+            long previewGold = rew.BaseGoldPerCastleLevel * castleLv;
+            int previewAether = rew.AetherPerCastleLevel * castleLv;
             // The Starstone segment appears only when its chance is above zero, and the "0.#"
             // format prints at most one decimal place.
-            string ssNode = rew.StarstoneChancePercent > 0 ? $"  ·  🌟 {rew.StarstoneChancePercent:0.#}% Starstone Chance (Castle Lv.{rew.StarstoneMinCastleLevel}+ · Alliance Daily Cap: {data.AllianceStarstonesGrantedToday}/{data.AllianceStarstoneDailyCap} claimed)" : "";
+            string starstoneNote = rew.StarstoneChancePercent > 0 ? $"  ·  🌟 {rew.StarstoneChancePercent:0.#}% Starstone Chance (Castle Lv.{rew.StarstoneMinCastleLevel}+ · Alliance Daily Cap: {data.AllianceStarstonesGrantedToday}/{data.AllianceStarstoneDailyCap} claimed)" : "";
 
-            var previewLbl = new Label { Text = $"🎁 Chest Reward Preview (Scaled to Capital Castle Lv.{toLv}):\n" +
-                                                $"🌾 {previewFood:N0} Food  ·  🪵 {previewWood:N0} Wood  ·  🪨 {previewStone:N0} Stone  ·  ⛏️ {previewIron:N0} Iron  ·  🪙 {previewGold:N0} Gold  ·  ✨ {previewAether:N0} Aether  ·  ⏩ {rew.SpeedupQuantity}x {rew.SpeedupItemId}{ssNode}", AutowrapMode = TextServer.AutowrapMode.WordSmart };
+            var previewLbl = new Label { Text = $"🎁 Chest Reward Preview (Scaled to Capital Castle Lv.{castleLv}):\n" +
+                                                $"🌾 {previewFood:N0} Food  ·  🪵 {previewWood:N0} Wood  ·  🪨 {previewStone:N0} Stone  ·  ⛏️ {previewIron:N0} Iron  ·  🪙 {previewGold:N0} Gold  ·  ✨ {previewAether:N0} Aether  ·  ⏩ {rew.SpeedupQuantity}x {rew.SpeedupItemId}{starstoneNote}", AutowrapMode = TextServer.AutowrapMode.WordSmart };
             previewLbl.AddThemeFontSizeOverride("font_size", 12);
             previewLbl.AddThemeColorOverride("font_color", Colors.LightGreen);
             claimVbox.AddChild(previewLbl);
@@ -140,7 +140,7 @@ public partial class AllianceHubPanel : PanelContainer
         _bodyVBox!.AddChild(claimCard);
 
         // 📊 RANKS & REWARDS TIER LIST
-        var tierSectionTitle = new Label { Text = $"📊 Daily Tribute Tier Breakdown (Scaled to Capital Castle Lv.{toLv} · Excludes Members < {3} Days)" };
+        var tierSectionTitle = new Label { Text = $"📊 Daily Tribute Tier Breakdown (Scaled to Capital Castle Lv.{castleLv} · Excludes Members < {3} Days)" };
         tierSectionTitle.AddThemeFontSizeOverride("font_size", 14);
         tierSectionTitle.AddThemeColorOverride("font_color", new Color(0.98f, 0.88f, 0.45f));
         _bodyVBox.AddChild(tierSectionTitle);
@@ -156,25 +156,25 @@ public partial class AllianceHubPanel : PanelContainer
             row.AddChild(vbox);
 
             bool isMyTier = data.MyTributeTier == tier.Tier;
-            string currencyMarker = isMyTier ? "  👈 [YOUR CURRENT TIER]" : "";
+            string myTierMarker = isMyTier ? "  👈 [YOUR CURRENT TIER]" : "";
 
-            var tierHead = new Label { Text = $"🏅 {tier.DisplayName}{currencyMarker}", AutowrapMode = TextServer.AutowrapMode.WordSmart };
+            var tierHead = new Label { Text = $"🏅 {tier.DisplayName}{myTierMarker}", AutowrapMode = TextServer.AutowrapMode.WordSmart };
             tierHead.AddThemeFontSizeOverride("font_size", 13);
             tierHead.AddThemeColorOverride("font_color", isMyTier ? new Color(1f, 0.92f, 0.48f) : Colors.White);
             vbox.AddChild(tierHead);
 
             // Each tier uses the same castle level as the claim preview, so the tier rows and the
             // claim card show matching amounts.
-            long tFood = tier.BaseFoodPerCastleLevel * toLv;
-            long tWood = tier.BaseWoodPerCastleLevel * toLv;
-            long tStone = tier.BaseStonePerCastleLevel * toLv;
-            long tIron = tier.BaseIronPerCastleLevel * toLv;
-            long tGold = tier.BaseGoldPerCastleLevel * toLv;
-            int tAether = tier.AetherPerCastleLevel * toLv;
-            string tartstoneNode = tier.StarstoneChancePercent > 0 ? $"  ·  🌟 {tier.StarstoneChancePercent:0.#}% Starstone at Castle Lv.{tier.StarstoneMinCastleLevel}+ (Cap {tier.StarstoneDailyAllianceCap}/day/alliance)" : "";
+            long tFood = tier.BaseFoodPerCastleLevel * castleLv;
+            long tWood = tier.BaseWoodPerCastleLevel * castleLv;
+            long tStone = tier.BaseStonePerCastleLevel * castleLv;
+            long tIron = tier.BaseIronPerCastleLevel * castleLv;
+            long tGold = tier.BaseGoldPerCastleLevel * castleLv;
+            int tAether = tier.AetherPerCastleLevel * castleLv;
+            string starstoneNote = tier.StarstoneChancePercent > 0 ? $"  ·  🌟 {tier.StarstoneChancePercent:0.#}% Starstone at Castle Lv.{tier.StarstoneMinCastleLevel}+ (Cap {tier.StarstoneDailyAllianceCap}/day/alliance)" : "";
 
             var tierDescLbl = new Label { Text = $"{tier.Description}\n" +
-                                                 $"Rewards at Castle Lv.{toLv}: 🌾 {tFood:N0} Food · 🪵 {tWood:N0} Wood · 🪨 {tStone:N0} Stone · ⛏️ {tIron:N0} Iron · 🪙 {tGold:N0} Gold · ✨ {tAether:N0} Aether · ⏩ {tier.SpeedupQuantity}x {tier.SpeedupItemId} · ⛩️ Shrine EXP ×{tier.ShrineExpMultiplier:0.##}{tartstoneNode}", AutowrapMode = TextServer.AutowrapMode.WordSmart };
+                                                 $"Rewards at Castle Lv.{castleLv}: 🌾 {tFood:N0} Food · 🪵 {tWood:N0} Wood · 🪨 {tStone:N0} Stone · ⛏️ {tIron:N0} Iron · 🪙 {tGold:N0} Gold · ✨ {tAether:N0} Aether · ⏩ {tier.SpeedupQuantity}x {tier.SpeedupItemId} · ⛩️ Shrine EXP ×{tier.ShrineExpMultiplier:0.##}{starstoneNote}", AutowrapMode = TextServer.AutowrapMode.WordSmart };
             tierDescLbl.AddThemeFontSizeOverride("font_size", 11);
             tierDescLbl.AddThemeColorOverride("font_color", new Color(0.8f, 0.9f, 0.98f));
             vbox.AddChild(tierDescLbl);
