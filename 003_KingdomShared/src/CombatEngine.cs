@@ -251,8 +251,9 @@ namespace Kingdom.Shared
                 }
 
                 float dmgToDefender = attackerRoundDamage * aElementMult * aTroopMult;
-                // Damage after armour never drops below 5, and line 221 removes at least one unit,
-                // so every hit that lands costs a unit and the fight always moves on.
+                // Damage after armour never drops below 5, and the Math.Max(1, ...) below removes
+                // at least one unit, so every hit that lands costs a unit and the fight always
+                // moves on.
                 float damageToDefenderAfterArmor = Math.Max(5f, dmgToDefender - defender.Defense);
                 int defenderLostUnits = (int)(damageToDefenderAfterArmor / defender.BaseHealthPerUnit);
                 defender.UnitCount = Math.Max(0, defender.UnitCount - Math.Max(1, defenderLostUnits));

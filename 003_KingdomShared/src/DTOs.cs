@@ -223,7 +223,7 @@ namespace Kingdom.Shared
         public List<WallSegmentDto> WallSegments { get; set; } = new();
         public List<CityWallTowerDto> WallTowers { get; set; } = new();
 
-        // Phase 40: Deep Defensive Mechanics Production Wiring
+        // Deep Defensive Mechanics Production Wiring
         public int MagicShieldLevel { get; set; } = 1;
         public int WallArchersLevel { get; set; } = 1;
         public int BoilingOilLevel { get; set; } = 1;
@@ -246,7 +246,7 @@ namespace Kingdom.Shared
         /// </summary>
         public float MoatMeleeDebuff => Math.Min(0.70f, (MoatLevel / 50.0f) * 0.70f);
 
-        // Phase 58: Newcomer Peace Shield
+        // Newcomer Peace Shield
         public DateTime? PeaceShieldUntil { get; set; }
         /// <summary>
         /// Compared against UTC, so PeaceShieldUntil must be stored in UTC or the shield will
@@ -351,11 +351,11 @@ namespace Kingdom.Shared
         public int UnitCount { get; set; }
         public MarchType MarchType { get; set; } = MarchType.Attack;
         public TroopType TroopType { get; set; } = TroopType.Knights;
-        // Phase 19+: optional per-TroopType breakdown for multi-type PvP marches.
+        // Optional per-TroopType breakdown for multi-type PvP marches.
         public Dictionary<TroopType, int>? TroopBreakdown { get; set; }
-        // Phase 21+: optional heroes attached to this march. Null/empty = attack solo.
+        // Optional heroes attached to this march. Null/empty = attack solo.
         public List<string>? HeroIds { get; set; }
-        // Phase 25: preset slot index that was clicked.
+        // Preset slot index that was clicked.
         public int? PresetIndex { get; set; }
         // Campaign march: the camp id this march is designated for.
         // Null = not a campaign march. StaminaCharged is the stamina cost
@@ -373,7 +373,7 @@ namespace Kingdom.Shared
         public int TargetNodeId { get; set; }
         public int UnitCount { get; set; }
         public TroopType TroopType { get; set; } = TroopType.Knights;
-        // Phase 19+: same per-type shape as LaunchMarchRequest.TroopBreakdown.
+        // Same per-type shape as LaunchMarchRequest.TroopBreakdown.
         public Dictionary<TroopType, int>? TroopBreakdown { get; set; }
         /// <summary>
         /// Defaults to 30 seconds of preparation when not given.
@@ -386,7 +386,7 @@ namespace Kingdom.Shared
         public int RallyId { get; set; }
         public int UnitCount { get; set; }
         public TroopType TroopType { get; set; } = TroopType.Knights;
-        // Phase 19+: same per-type shape as LaunchMarchRequest.TroopBreakdown.
+        // Same per-type shape as LaunchMarchRequest.TroopBreakdown.
         public Dictionary<TroopType, int>? TroopBreakdown { get; set; }
     }
 
@@ -535,12 +535,12 @@ namespace Kingdom.Shared
         public int CapitalLeviesWounded { get; set; } = 0;
         public int CapitalLeviesSurvived { get; set; } = 0;
 
-        // Phase 56: D.1 Dark Incursion report flags
+        // Dark Incursion report flags
         public bool IsDarkIncursion { get; set; } = false;
         public string ProtectionFloorNotice { get; set; } = string.Empty;
         public int WoundedByProtectionFloor { get; set; } = 0;
         public int VoidWardShieldHoursGranted { get; set; } = 0;
-        // Phase 56: Rich Dark Incursion loot breakdown
+        // Rich Dark Incursion loot breakdown
         public int RewardAether { get; set; } = 0;
         public int RewardDawnmarks { get; set; } = 0;
         public int RewardExpTomes { get; set; } = 0;

@@ -1,5 +1,3 @@
-// File: KingdomServer.Shared/WorldTypes.cs
-
 namespace Kingdom.Shared
 {
     /// <summary>

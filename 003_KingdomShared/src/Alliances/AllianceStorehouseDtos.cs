@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Kingdom.Shared.Alliances;
 
 /// <summary>
-/// M-PLAYER-2026-08-01-06：聯盟倉庫 response。
+/// 聯盟倉庫 response。
 /// 前端單次載入完成：當前資源池、捐獻狀態、自己今日配送上限、最近會計流水。
 /// </summary>
 public record AllianceStorehouseDto(
@@ -25,7 +25,7 @@ public record AllianceStorehouseDto(
     List<AllianceTreasuryLedgerDto> LedgerEntries);
 
 /// <summary>
-/// M-PLAYER-2026-08-01-06：聯盟捐獻 request body。
+/// 聯盟捐獻 request body。
 /// Target 預設為 funds；TechNodeId 可省略。
 /// </summary>
 public record AllianceDonateRequest(
@@ -35,7 +35,7 @@ public record AllianceDonateRequest(
     string? TechNodeId = null);
 
 /// <summary>
-/// M-PLAYER-2026-08-01-06：存入倉庫 request body。
+/// 存入倉庫 request body。
 /// </summary>
 public record StorehouseDepositRequest(
     System.Guid RequestId,
@@ -43,7 +43,7 @@ public record StorehouseDepositRequest(
     long Amount);
 
 /// <summary>
-/// M-PLAYER-2026-08-01-06：倉庫配送 request body。
+/// 倉庫配送 request body。
 /// </summary>
 public record StorehouseDistributeRequest(
     System.Guid RequestId,

@@ -11,8 +11,7 @@ using System.Text.RegularExpressions;
 namespace Kingdom.Shared.Content
 {
     /// <summary>
-    /// A strict, bounded, stateless content decoder utility complying with FreeList.md §0
-    /// hostile-content limits and S0.3 P0.3.3 / P0.3.4 specifications:
+    /// A strict, bounded, stateless content decoder utility complying with hostile-content limits:
     ///   - JSON: strict UTF-8 (leading BOM skipped), size <= 16 MB, depth <= 32, disallow unmapped properties.
     ///   - CSV: strict UTF-8 (leading BOM skipped), size <= 8 MB, max 50k rows, max 64 columns, max 4096 chars/cell.
     ///   - Localization: max 4 KiB per string, strict placeholder set parity check vs English fallback.
@@ -21,7 +20,7 @@ namespace Kingdom.Shared.Content
     public static class SafeContentDecoders
     {
         // ---------------------------------------------------------------------
-        // CONTENT LIMITS (FreeList.md §0)
+        // CONTENT LIMITS
         // ---------------------------------------------------------------------
         public const int MaxJsonRawBytes = 16 * 1024 * 1024;       // 16 MB cap
         public const int MaxJsonDepth = 32;                         // nesting cap
@@ -61,7 +60,7 @@ namespace Kingdom.Shared.Content
         /// <summary>
         /// Validates and normalizes a logical, relative virtual content path.
         /// Guarantees complete rejection of physical OS path characters, path traversal,
-        /// and bans direct self-writable "user://" prefixes per S0.3 §5 & S0.5 S5.2.3.
+        /// and bans direct self-writable "user://" prefixes.
         /// Strictly rejects all 3D mesh extensions (.glb, .gltf) by design.
         /// </summary>
         public static bool TryNormalizeContentPath(
@@ -134,7 +133,7 @@ namespace Kingdom.Shared.Content
         }
 
         // ---------------------------------------------------------------------
-        // STRICT BOUNDED JSON DECODING (P0.3.3)
+        // STRICT BOUNDED JSON DECODING
         // ---------------------------------------------------------------------
 
         /// <summary>
@@ -381,7 +380,7 @@ namespace Kingdom.Shared.Content
         }
 
         // ---------------------------------------------------------------------
-        // BOUNDED CSV DECODING (P0.3.3)
+        // BOUNDED CSV DECODING
         // ---------------------------------------------------------------------
 
         /// <summary>
@@ -561,7 +560,7 @@ namespace Kingdom.Shared.Content
         }
 
         // ---------------------------------------------------------------------
-        // LOCALIZATION VALIDATION & FALLBACK (P0.3.3)
+        // LOCALIZATION VALIDATION & FALLBACK
         // ---------------------------------------------------------------------
 
         /// <summary>
@@ -667,7 +666,7 @@ namespace Kingdom.Shared.Content
         }
 
         // ---------------------------------------------------------------------
-        // BBCODE SANITIZER (P0.3.4)
+        // BBCODE SANITIZER
         // ---------------------------------------------------------------------
 
         /// <summary>
@@ -727,7 +726,7 @@ namespace Kingdom.Shared.Content
         }
 
         // ---------------------------------------------------------------------
-        // IMAGE / AUDIO HEADER DIMENSIONS PEEKING (P0.3.3)
+        // IMAGE / AUDIO HEADER DIMENSIONS PEEKING
         // ---------------------------------------------------------------------
 
         /// <summary>
@@ -943,7 +942,7 @@ namespace Kingdom.Shared.Content
         }
 
         // ---------------------------------------------------------------------
-        // BOUNDED AUDIO HEADER INSPECTION (P0.3.3)
+        // BOUNDED AUDIO HEADER INSPECTION
         // ---------------------------------------------------------------------
 
         /// <summary>
