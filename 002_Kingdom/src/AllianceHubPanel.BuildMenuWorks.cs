@@ -204,8 +204,7 @@ public partial class AllianceHubPanel : PanelContainer
                         SizeFlagsVertical = SizeFlags.ShrinkCenter,
                         TooltipText = tooltip
                     };
-                    var builtBtn = btnBuilt;
-                    builtBtn.Pressed += async () =>
+                    btnBuilt.Pressed += async () =>
                     {
                         // If any check fails, the click just opens the Works tab, so the button
                         // never looks disabled to members without rights.
@@ -213,7 +212,7 @@ public partial class AllianceHubPanel : PanelContainer
                         {
                             // Disabled before the await to block a second request from a double
                             // click. The rebuild that follows replaces the button.
-                            builtBtn.Disabled = true;
+                            btnBuilt.Disabled = true;
                             var res = await NetworkClient.Instance.StartCapitalProjectAsync(capturedType);
                             SetStatus(res.Message, res.Success ? Colors.LightGreen : Colors.Salmon);
                             // Unlike the Build button, this switches to Works even when the start
@@ -246,10 +245,9 @@ public partial class AllianceHubPanel : PanelContainer
                         Disabled = disabledBtn,
                         TooltipText = tooltip
                     };
-                    var startBtn = btnStart;
-                    startBtn.Pressed += async () =>
+                    btnStart.Pressed += async () =>
                     {
-                        startBtn.Disabled = true;
+                        btnStart.Disabled = true;
                         var res = await NetworkClient.Instance.StartCapitalProjectAsync(capturedType);
                         SetStatus(res.Message, res.Success ? Colors.LightGreen : Colors.Salmon);
                         // The view moves to Works only on success. On failure the user stays on

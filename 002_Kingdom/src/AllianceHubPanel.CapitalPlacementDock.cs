@@ -47,7 +47,7 @@ public partial class AllianceHubPanel : PanelContainer
         // Relocation means an existing capital with a positive id; otherwise no old node is
         // passed.
         bool hasExistingCapital = _capitalData != null && _capitalData.CapitalId > 0;
-        int? oldNode = hasExistingCapital ? _capitalData.NodeId : (int?)null;
+        int? oldNode = hasExistingCapital ? _capitalData.NodeId : null;
 
         _placementDock?.Open(
             isRelocating,

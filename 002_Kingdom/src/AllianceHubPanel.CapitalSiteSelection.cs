@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Range = Godot.Range;
 
 public partial class AllianceHubPanel : PanelContainer
 {
@@ -15,8 +14,8 @@ public partial class AllianceHubPanel : PanelContainer
     /// </summary>
     private async void RelocateCapitalToPinAsync(int newZoneId, int newX, int newY)
     {
-        ((Range)_capitalMoveXSpin).Value = newX;
-        ((Range)_capitalMoveYSpin).Value = newY;
+        _capitalMoveXSpin.Value = newX;
+        _capitalMoveYSpin.Value = newY;
         int zoneIdx = _capitalMoveZoneIds.IndexOf(newZoneId);
         if (zoneIdx >= 0) _capitalMoveZoneOpt.Selected = zoneIdx;
         
@@ -82,8 +81,8 @@ public partial class AllianceHubPanel : PanelContainer
             _capitalSelectedZoneId = preview.ZoneId > 0 ? preview.ZoneId : targetZid;
             _capitalPreview = preview;
 
-            ((Range)_capitalXSpin).Value = _capitalPreviewX;
-            ((Range)_capitalYSpin).Value = _capitalPreviewY;
+            _capitalXSpin.Value = _capitalPreviewX;
+            _capitalYSpin.Value = _capitalPreviewY;
             // The dropdown only follows along if the returned zone is in the list; otherwise it
             // keeps its current selection.
             int zoneIdx = _capitalZoneIds.IndexOf(_capitalSelectedZoneId);
@@ -104,8 +103,8 @@ public partial class AllianceHubPanel : PanelContainer
             _capitalPreviewX = zoneMinX + 450;
             _capitalPreviewY = zoneMinY + 450;
 
-            ((Range)_capitalXSpin).Value = _capitalPreviewX;
-            ((Range)_capitalYSpin).Value = _capitalPreviewY;
+            _capitalXSpin.Value = _capitalPreviewX;
+            _capitalYSpin.Value = _capitalPreviewY;
 
             preview = await NetworkClient.Instance.PreviewCapitalAsync(targetZid, _capitalPreviewX, _capitalPreviewY);
             _capitalPreview = preview;
@@ -121,8 +120,8 @@ public partial class AllianceHubPanel : PanelContainer
     {
         // The spin boxes are read before placement, so the map opens at the coordinates the player
         // last entered.
-        _capitalPreviewX = (int)((Range)_capitalXSpin).Value;
-        _capitalPreviewY = (int)((Range)_capitalYSpin).Value;
+        _capitalPreviewX = (int)_capitalXSpin.Value;
+        _capitalPreviewY = (int)_capitalYSpin.Value;
         _capitalSelectedZoneId = _capitalZoneIds[Mathf.Clamp(_capitalZoneOpt.Selected, 0, _capitalZoneIds.Count - 1)];
 
         StartMapPlacementMode(isRelocating, detail, (newZoneId, newX, newY) => 
@@ -138,8 +137,8 @@ public partial class AllianceHubPanel : PanelContainer
 
     private async Task OnPreviewCapitalClickedAsync()
     {
-        _capitalPreviewX = (int)((Range)_capitalXSpin).Value;
-        _capitalPreviewY = (int)((Range)_capitalYSpin).Value;
+        _capitalPreviewX = (int)_capitalXSpin.Value;
+        _capitalPreviewY = (int)_capitalYSpin.Value;
         _capitalSelectedZoneId = _capitalZoneIds[Mathf.Clamp(_capitalZoneOpt.Selected, 0, _capitalZoneIds.Count - 1)];
         _capitalPreview = await NetworkClient.Instance.PreviewCapitalAsync(_capitalSelectedZoneId, _capitalPreviewX, _capitalPreviewY);
         if (_capitalPreview is not null)
@@ -161,16 +160,16 @@ public partial class AllianceHubPanel : PanelContainer
                 // differs from the 450 that the site search uses.
                 _capitalPreviewX = zone.WorldX + 200;
                 _capitalPreviewY = zone.WorldY + 200;
-                ((Range)_capitalXSpin).Value = _capitalPreviewX;
-                ((Range)_capitalYSpin).Value = _capitalPreviewY;
+                _capitalXSpin.Value = _capitalPreviewX;
+                _capitalYSpin.Value = _capitalPreviewY;
             }
         }
     }
 
     private async Task FoundCapitalAtEnteredSiteAsync()
     {
-        _capitalPreviewX = (int)((Range)_capitalXSpin).Value;
-        _capitalPreviewY = (int)((Range)_capitalYSpin).Value;
+        _capitalPreviewX = (int)_capitalXSpin.Value;
+        _capitalPreviewY = (int)_capitalYSpin.Value;
         _capitalSelectedZoneId = _capitalZoneIds[Mathf.Clamp(_capitalZoneOpt.Selected, 0, _capitalZoneIds.Count - 1)];
         
         // The spin values are read at click time, so a pin placed afterward is not the one

@@ -372,7 +372,7 @@ public partial class AllianceHubPanel : PanelContainer
 
 			// Review buttons appear only for undecided appeals and for Marshal rank or above,
 			// compared by enum value.
-			if (ap.Outcome == AppealOutcome.Pending && (int)myRank >= (int)AllianceRank.Marshal)
+			if (ap.Outcome == AppealOutcome.Pending && myRank >= AllianceRank.Marshal)
 			{
 				int capturedAppealId = ap.Id;
 				var overBtn = new Button

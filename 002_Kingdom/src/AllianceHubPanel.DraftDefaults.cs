@@ -97,8 +97,8 @@ public partial class AllianceHubPanel : PanelContainer
             var progressBar = new ProgressBar
             {
                 MinValue = 0d,
-                MaxValue = (double)Math.Max(1, q.TargetCount),
-                Value = (double)Math.Clamp(q.CurrentCount, 0, Math.Max(1, q.TargetCount)),
+                MaxValue = Math.Max(1, q.TargetCount),
+                Value = Math.Clamp(q.CurrentCount, 0, Math.Max(1, q.TargetCount)),
                 CustomMinimumSize = new Vector2(200, 14),
                 ShowPercentage = false
             };

@@ -160,7 +160,7 @@ public partial class AllianceHubPanel : PanelContainer
     private void BuildMemberActionButtons(HBoxContainer hbox, AllianceRank myRank, AllianceRole myRoles, MemberDto target)
     {
         // Promote Button
-        if ((int)target.Rank < (int)AllianceRank.Marshal)
+        if (target.Rank < AllianceRank.Marshal)
         {
             // This assumes AllianceRank values are consecutive integers rising from Squire to
             // King, so +1 is the next rank up. The guard above caps the target at Advisor, so the
@@ -170,7 +170,7 @@ public partial class AllianceHubPanel : PanelContainer
             // rank. A Marshal can raise an Advisor to Ambassador, but nobody can raise another
             // member to their own rank or above.
             bool canPromote = AlliancePermissions.Can(myRank, myRoles, AllianceAction.PromoteMember, targetRank: target.Rank)
-                              && (int)nextRank < (int)myRank;
+                              && nextRank < myRank;
 
             string promoteReason = canPromote
                 ? $"Promote {target.DisplayName} to {AllianceDisplayNames.GetRankName(nextRank)}."
@@ -195,7 +195,7 @@ public partial class AllianceHubPanel : PanelContainer
         }
 
         // Demote Button
-        if ((int)target.Rank > (int)AllianceRank.Squire && (int)target.Rank < (int)AllianceRank.King)
+        if (target.Rank > AllianceRank.Squire && target.Rank < AllianceRank.King)
         {
             // -1 relies on the same consecutive ordering. The guard excludes Squire, which has no
             // lower rank, and King, so the lowest result is Squire.

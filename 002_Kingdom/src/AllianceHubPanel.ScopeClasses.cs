@@ -148,7 +148,7 @@ public partial class AllianceHubPanel : PanelContainer
             var spin = new SpinBox
             {
                 MinValue = 0d,
-                MaxValue = 1e+07,
+                MaxValue = 10_000_000,
                 Step = 250d,
                 Value = initialVal,
                 CustomMinimumSize = new Vector2(115f, 32f)
