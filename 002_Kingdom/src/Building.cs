@@ -137,7 +137,7 @@ public class Building
     {
         IsUpgrading = false;
         // The level always lands in 1..60, so 0 becomes 1 and 75 becomes 60.
-        Level = System.Math.Clamp(newLevel, 1, 60);
+        Level = System.Math.Clamp(newLevel, 1, GameConstants.MaxLevel);
     }
 
     public void StartTraining(int units, int durationInSeconds = 0, TroopType? troopType = null)

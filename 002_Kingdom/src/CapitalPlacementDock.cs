@@ -166,11 +166,11 @@ public partial class CapitalPlacementDock : PanelContainer
 
         // Range and step bound manual entry; the snapped ghost position is written back into these
         // boxes.
-        _coordXSpin = new SpinBox { MinValue = 700, MaxValue = 47500, Step = 70, Prefix = "X: ", CustomMinimumSize = new Vector2(130, 30) };
+        _coordXSpin = new SpinBox { MinValue = 700, MaxValue = 47500, Step = PlacementValidator.TileSizeWorld, Prefix = "X: ", CustomMinimumSize = new Vector2(130, 30) };
         _coordXSpin.ValueChanged += (double val) => { OnCoordSpinChanged(); };
         _coordRow.AddChild(_coordXSpin);
 
-        _coordYSpin = new SpinBox { MinValue = 700, MaxValue = 26500, Step = 70, Prefix = "Y: ", CustomMinimumSize = new Vector2(130, 30) };
+        _coordYSpin = new SpinBox { MinValue = 700, MaxValue = 26500, Step = PlacementValidator.TileSizeWorld, Prefix = "Y: ", CustomMinimumSize = new Vector2(130, 30) };
         _coordYSpin.ValueChanged += (double val) => { OnCoordSpinChanged(); };
         _coordRow.AddChild(_coordYSpin);
 

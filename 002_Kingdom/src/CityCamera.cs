@@ -59,13 +59,13 @@ public partial class CityCamera : Camera2D
         {
             // 3D WELTKARTE: Zurück zur ursprünglichen 3D Größe und Zoom-Fenster
             MinBounds = new Vector2(0, 0);
-            MaxBounds = new Vector2(48000, 27000);
+            MaxBounds = new Vector2(WorldMapRenderer.MapWidth, WorldMapRenderer.MapHeight);
 
             var viewSize = GetViewportRect().Size;
             if (viewSize.X <= 0) viewSize = new Vector2(1280, 720);
 
-            float zoomX = viewSize.X / 48000f;
-            float zoomY = viewSize.Y / 27000f;
+            float zoomX = viewSize.X / WorldMapRenderer.MapWidth;
+            float zoomY = viewSize.Y / WorldMapRenderer.MapHeight;
             // This repeats the EffectiveMinZoom calculation with the world bounds, so MinZoom
             // matches it at the moment the mode switches but is not recomputed when the window is
             // resized.

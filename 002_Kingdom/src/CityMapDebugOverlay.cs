@@ -142,7 +142,7 @@ public partial class CityMapDebugOverlay : Control
         }
 
         // HUD: top-left column with readouts.
-        var fov = camera?.Fov ?? 45f;
+        var fov = camera?.Fov ?? CityMapCoords.CameraFovDeg;
         var zoom = camera2d?.Zoom.X ?? 1f;
         var camZ = camera?.Position.Z ?? 0f;
         var target = camera2d?.Position ?? Vector2.Zero;

@@ -43,7 +43,7 @@ public partial class CityWallsManager : Node2D
     private bool _canAfford = true;
     private Color _previewColor = new Color(0.2f, 1f, 0.35f, 0.85f); // Green by default, Red if too expensive
 
-    private const float TileStep = 50f;
+    private const float TileStep = WallRules.WallTileStep;
 
     // Gate placement preview state
     private bool _hasGatePreview = false;

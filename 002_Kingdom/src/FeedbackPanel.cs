@@ -263,7 +263,7 @@ public partial class FeedbackPanel : PanelContainer
             Category: _selectedCategory,
             Message: _textEdit.Text,
             ClientVersion: NetworkClient.ClientVersion,
-            ClientBuild: 121,
+            ClientBuild: Kingdom.Shared.Versioning.VersionInfo.ClientBuild,
             Platform: ContentStreamingService.DetectRuntimePlatform(),
             View: context.View,
             MapX: context.MapX,

@@ -83,7 +83,7 @@ public partial class NetworkClient : Node
     /// This client's version. Sent with every login/register so the server can warn or refuse
     /// out-of-date clients.
     /// </summary>
-    public static string ClientVersion => "1.2.9";
+    public static string ClientVersion => VersionInfo.ClientVersion;
 
     /// <summary>
     /// Prefers the engine's OS name and falls back to the runtime platform check when the engine
@@ -151,7 +151,7 @@ public partial class NetworkClient : Node
         // Removing the header before adding it stops a second tree entry from sending the header
         // with two values.
         _http.DefaultRequestHeaders.Remove("X-Client-Build");
-        _http.DefaultRequestHeaders.Add("X-Client-Build", 121.ToString());
+        _http.DefaultRequestHeaders.Add("X-Client-Build", VersionInfo.ClientBuild.ToString());
     }
 
     /// <summary>
@@ -261,7 +261,7 @@ public partial class NetworkClient : Node
         try
         {
             // The platform is fixed to windows no matter which OS the client is running on.
-            var url = $"/api/client/manifest?platform=windows&build={121}";
+            var url = $"/api/client/manifest?platform=windows&build={VersionInfo.ClientBuild}";
             var res = await GetWithFallbackAsync(url);
             if (!res.IsSuccessStatusCode)
             {
@@ -367,7 +367,7 @@ public partial class NetworkClient : Node
             var req = new RegisterRequest
             {
                 Username = username, Password = password, DisplayName = displayName,
-                ClientOs = GetCurrentOs(), ClientVersion = ClientVersion, ClientBuild = 121
+                ClientOs = GetCurrentOs(), ClientVersion = ClientVersion, ClientBuild = VersionInfo.ClientBuild
             };
             // Registering also sends the OS, version string and build number, so the server can
             // gate old clients.
@@ -414,7 +414,7 @@ public partial class NetworkClient : Node
             var req = new LoginRequest
             {
                 Username = username, Password = password, TwoFactorCode = twoFactorCode,
-                ClientOs = GetCurrentOs(), ClientVersion = ClientVersion, ClientBuild = 121
+                ClientOs = GetCurrentOs(), ClientVersion = ClientVersion, ClientBuild = VersionInfo.ClientBuild
             };
             var content = new StringContent(JsonSerializer.Serialize(req), Encoding.UTF8, "application/json");
             var res = await PostWithFallbackAsync("/api/auth/login", content);

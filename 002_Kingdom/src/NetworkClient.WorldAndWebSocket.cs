@@ -275,7 +275,7 @@ public partial class NetworkClient : Node
             {
                 var wsBaseUrl = ServerUrl.Replace("http://", "ws://").Replace("https://", "wss://");
 
-                var wsUrlStr = $"{wsBaseUrl}/ws?token={Uri.EscapeDataString(AuthToken)}&clientOs={Uri.EscapeDataString(GetCurrentOs())}&clientVersion={Uri.EscapeDataString(ClientVersion)}&clientBuild={121}";
+                var wsUrlStr = $"{wsBaseUrl}/ws?token={Uri.EscapeDataString(AuthToken)}&clientOs={Uri.EscapeDataString(GetCurrentOs())}&clientVersion={Uri.EscapeDataString(ClientVersion)}&clientBuild={Kingdom.Shared.Versioning.VersionInfo.ClientBuild}";
                 var wsUri = new Uri(wsUrlStr);
                 _ws = Kingdom.Client.Content.ContentTransport.CreatePinnedWebSocket(wsUrlStr);
 

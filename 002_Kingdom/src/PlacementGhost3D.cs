@@ -133,7 +133,7 @@ public partial class PlacementGhost3D : Node3D
     {
         // A capital covers 3x3 grid cells (3 × 70 = 210), and every other type covers one 70-unit
         // cell. This matches the "3x3" wording in the label text.
-        float size = TargetType == PlacementTargetType.AllianceCapital ? 210f : 70f;
+        float size = TargetType == PlacementTargetType.AllianceCapital ? 3 * PlacementValidator.TileSizeWorld : PlacementValidator.TileSizeWorld;
         float half = size * 0.5f;
 
         var st = new SurfaceTool();
@@ -418,7 +418,7 @@ public partial class PlacementGhost3D : Node3D
     public void UpdatePosition(float worldX, float worldY, bool forceValidate = false)
     {
         // Grid de 70 unidades
-        float gridSize = 70f;
+        float gridSize = PlacementValidator.TileSizeWorld;
         // Snaps to the nearest multiple of 70, rounding to even on exact halves (banker's
         // rounding), so 105 / 70 = 1.5 gives 140 and 35 / 70 = 0.5 gives 0. Example: worldX 1234 →
         // 1234 / 70 ≈ 17.63 → 18 → 1260.

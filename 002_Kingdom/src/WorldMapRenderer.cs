@@ -34,7 +34,7 @@ public partial class WorldMapRenderer : Node2D
         _cachedProvinceBanners = new List<(string Label, Vector2 Pos, Color Color)>();
         
         // Add Forbidden Zone banner manually at the top (Y = 11350)
-        _cachedProvinceBanners.Add(("☠️ FORBIDDEN ZONE ☠️", new Vector2(24000f, 11350f), new Color(0.95f, 0.45f, 1.0f, 1.0f)));
+        _cachedProvinceBanners.Add(("☠️ FORBIDDEN ZONE ☠️", new Vector2(MapCenterX, 11350f), new Color(0.95f, 0.45f, 1.0f, 1.0f)));
 
         var groups = new Dictionary<string, (float SumX, float SumY, int Count)>();
 

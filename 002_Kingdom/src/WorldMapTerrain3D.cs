@@ -222,7 +222,7 @@ public partial class WorldMapTerrain3D : Node3D
         // The plane is 78,000 by 57,000, which is wider than the 72,000 by 51,000 ground mesh, so
         // its edges stay hidden. Its top sits at z = 0, below the off-map ground (-40 down to
         // -120), and Y is negated as it is everywhere else in this file.
-        _waterMesh.Position = new Vector3(MapCenterX, -13500.0f, -5.0f);
+        _waterMesh.Position = new Vector3(MapCenterX, -MapCenterY, -5.0f);
         _waterMesh.Visible = true;
         AddChild(_waterMesh);
 

@@ -205,7 +205,7 @@ public partial class WorldNodeButton : Control
 
         // Establishing alliance posts show a countdown until they become active.
         if (data.NodeType == WorldNodeType.AllianceBanner
-            && data.BannerState == 0
+            && data.BannerState == (int)BannerState.Establishing
             && data.BannerEstablishEndUtc != null)
         {
             // _pulseMarker and _countdownLabel hold one marker each. The crater block below runs
@@ -624,7 +624,7 @@ public partial class WorldNodeButton : Control
         if (!IsVisibleInTree() || NodeData == null) return;
 
         bool isEstablishingPost = NodeData.NodeType == WorldNodeType.AllianceBanner
-            && NodeData.BannerState == 0;
+            && NodeData.BannerState == (int)BannerState.Establishing;
         bool pulseOwnBorder = NodeData.ViewerRelation == ViewerRelation.Own
             && !GameSettings.ReduceEffects;
         // Nodes with nothing to pulse return here, so their timer and countdown text stay frozen.
@@ -743,7 +743,7 @@ public partial class WorldNodeButton : Control
             int maxMarches = data.BannerMaxMarches ?? 5;
             int bannerHp = data.BannerHp ?? 100;
             int bannerMaxHp = data.BannerMaxHp ?? 100;
-            string stateText = data.BannerState == 0
+            string stateText = data.BannerState == (int)BannerState.Establishing
                 ? "⏳ Establishing (30m)"
                 : "🚩 Active Zone Banner";
             return $"🚩 {ownerTagText} Zone Banner — {zoneLabel} (Tier {bannerZoneTier})\n{stateText} · HP {bannerHp}/{bannerMaxHp} · Garrison: {garrison}/{maxMarches} Marches\nClick to Reinforce with alliance troops or inspect zone benefits.";
@@ -861,7 +861,7 @@ public partial class WorldNodeButton : Control
         {
             int garrison = data.BannerGarrisonMarches ?? 0;
             int maxMarches = data.BannerMaxMarches ?? 5;
-            if (data.BannerState == 0)
+            if (data.BannerState == (int)BannerState.Establishing)
                 return $"⏳ Est · {garrison}/{maxMarches} Marches";
 
             return $"🛡️ {garrison}/{maxMarches} Marches · {data.UnitCount:N0}";

@@ -11,7 +11,7 @@ namespace Kingdom.Client.Content
     /// </summary>
     public static class ClientUpdateCheck
     {
-        private const int InstalledBuild = 121;
+        private const int InstalledBuild = Kingdom.Shared.Versioning.VersionInfo.ClientBuild;
         private static readonly TimeSpan MinInterval = TimeSpan.FromSeconds(10);
 
         private static bool _running;

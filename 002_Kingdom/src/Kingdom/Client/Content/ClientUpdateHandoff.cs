@@ -16,7 +16,7 @@ namespace Kingdom.Client.Content
     /// </summary>
     public static class ClientUpdateHandoff
     {
-        private const int InstalledBuild = 121;
+        private const int InstalledBuild = Kingdom.Shared.Versioning.VersionInfo.ClientBuild;
         private const string LauncherExeName = "RichKingdomsLauncher.exe";
 
         private static readonly JsonSerializerOptions JsonOpts = new() { WriteIndented = true };

@@ -44,7 +44,7 @@ public sealed class ContentInstaller
         string platform = (currentPlatformOverride ?? NetworkClient.GetCurrentOs()).Trim();
         // 121 is used as the client build when no override is given; packs with MinClientBuild
         // above it are skipped.
-        int currentBuild = currentClientBuildOverride ?? 121;
+        int currentBuild = currentClientBuildOverride ?? Kingdom.Shared.Versioning.VersionInfo.ClientBuild;
 
         var activeState = LoadActiveState(rootDir);
         var localActivePacks = activeState?.ActivePacks ?? new Dictionary<string, ActivePackPointerEntry>(StringComparer.OrdinalIgnoreCase);
@@ -217,7 +217,7 @@ public sealed class ContentInstaller
                         shouldActivateNow ? "PackActivated" : "PackStagedForNextLaunch",
                         manifestVersion,
                         NetworkClient.GetCurrentOs(),
-                        121,
+                        Kingdom.Shared.Versioning.VersionInfo.ClientBuild,
                         DateTime.UtcNow,
                         pack.PackId,
                         pack.Version,
@@ -245,7 +245,7 @@ public sealed class ContentInstaller
                             "PackInstallFailed",
                             manifestVersion,
                             NetworkClient.GetCurrentOs(),
-                            121,
+                            Kingdom.Shared.Versioning.VersionInfo.ClientBuild,
                             DateTime.UtcNow,
                             pack.PackId,
                             pack.Version,

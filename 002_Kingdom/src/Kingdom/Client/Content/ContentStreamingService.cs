@@ -160,9 +160,9 @@ public static class ContentStreamingService
 
         var manifest = envelopeVerification.Manifest;
         var platform = string.IsNullOrWhiteSpace(clientPlatform) ? DetectRuntimePlatform() : clientPlatform;
-        // The same literal build number appears in ContentTelemetryQueue; the gate below and the
-        // telemetry both depend on it matching.
-        var compiledClientBuild = 121;
+        // The same build number, VersionInfo.ClientBuild, is reported by ContentTelemetryQueue; the
+        // gate below and the telemetry both depend on it matching.
+        var compiledClientBuild = Kingdom.Shared.Versioning.VersionInfo.ClientBuild;
 
         // Build gate must account for any mandatory pack's MinClientBuild too.
         // A required pack with MinClientBuild=N forces this client to refuse to

@@ -81,7 +81,7 @@ public static class ContentTelemetryQueue
         string? diagnosticSummary = null)
     {
         var platform = ContentStreamingService.DetectRuntimePlatform();
-        var build = 121;
+        var build = Kingdom.Shared.Versioning.VersionInfo.ClientBuild;
 
         Enqueue(new ContentClientEventDto(
             Guid.NewGuid(),
@@ -108,7 +108,7 @@ public static class ContentTelemetryQueue
     public static void RecordTimeToPlay(int manifestVersion, long durationMs, bool success = true, string? note = null)
     {
         var platform = ContentStreamingService.DetectRuntimePlatform();
-        var build = 121;
+        var build = Kingdom.Shared.Versioning.VersionInfo.ClientBuild;
 
         Enqueue(new ContentClientEventDto(
             Guid.NewGuid(),

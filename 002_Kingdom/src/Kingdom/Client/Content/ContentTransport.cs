@@ -236,7 +236,7 @@ public static class ContentTransport
             "SecurityViolation",
             manifestVersion,
             NetworkClient.GetCurrentOs(),
-            121,
+            Kingdom.Shared.Versioning.VersionInfo.ClientBuild,
             DateTime.UtcNow,
             packId,
             packVersion,
