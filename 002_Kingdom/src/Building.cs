@@ -54,7 +54,7 @@ public class Building
         Id = 0;
     }
 
-    /// <summary>Apply server data to local state (P2b server authority).</summary>
+    /// <summary>Apply server data to local state (server authority).</summary>
     public void SyncFromServer(BuildingDto dto) {
         Id = dto.Id;
         Type = dto.Type;

@@ -6,7 +6,7 @@ using Kingdom.Shared.Heroes;
 
 public partial class MarchController : Node2D
 {
-    // Tracked marches dictionary mapping MarchId -> VisualMarch container
+    // Tracked marches dictionary mapping MarchId -> ActiveVisualMarch
     private readonly Dictionary<int, ActiveVisualMarch> _marches = new();
     
     /// <summary>

@@ -10,7 +10,7 @@ using Kingdom.Shared.Content;
 namespace Kingdom.Client.Content;
 
 /// <summary>
-/// Thrown when TLS / endpoint policy rejects a controlled content request (Phase 9).
+/// Thrown when TLS / endpoint policy rejects a controlled content request.
 /// </summary>
 public sealed class ContentTransportSecurityException : Exception
 {

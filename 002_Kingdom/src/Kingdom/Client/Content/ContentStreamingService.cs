@@ -15,7 +15,7 @@ namespace Kingdom.Client.Content;
 /// <summary>
 /// Management module for streaming online content packs.
 /// Coordinates background pack syncing on game launch, performing server-side checks,
-/// and orchestrating background downloading and staging of optional canon archives.
+/// and orchestrating background downloading and staging of optional content packs.
 /// </summary>
 public static class ContentStreamingService
 {
@@ -125,8 +125,8 @@ public static class ContentStreamingService
         {
             // ADR 0020: launch sync MUST contact the authoritative server.
             // Offline play and unsigned cached fallbacks are forbidden — an
-            // unreachable server otherwise hands Single-Player packs an
-            // IsSinglePlayer bypass through manifest tampering or stale caches.
+            // unreachable server otherwise hands Single-Player packs a bypass
+            // through manifest tampering or stale caches.
             GD.PushError($"[ContentStreaming] Cannot reach authoritative server ({ex.Message}). Offline play is not permitted.");
             return new ContentLaunchSyncResult
             {
@@ -364,7 +364,7 @@ public static class ContentStreamingService
             // Cancellation is checked only between packs; a pack already downloading is stopped
             // only if the installer honours the token.
             if (cancellationToken.IsCancellationRequested) break;
-            // activateOnSuccess false leaves the pack staged;
+            // activateImmediately false leaves the pack staged;
             // ActivatePendingStagedOptionalPacksOnLaunch activates it at the start of the next
             // launch. Failures are skipped without logging here.
             var result = await installer.DownloadVerifyAndInstallPackAsync(
@@ -392,10 +392,11 @@ public static class ContentStreamingService
         string? overrideRootDir,
         CancellationToken cancellationToken)
     {
-        // Keyring endpoint is Phase-1 forward compatibility and may not be deployed
+        // Keyring endpoint is forward compatibility and may not be deployed
         // yet. A 404 (or any transport failure) silently keeps the local keyring in
         // place: signature verification still succeeds with fail-fast development
-        // keys, and release-build enforcement already hard-fails in Keyring.InMemoryKeys.
+        // keys, and release-build enforcement already hard-fails through
+        // ContentSecurityConfig.GetInitialTrustedPublicKeys.
         var url = baseUrl.TrimEnd('/') + "/api/content/keyring";
         try
         {

@@ -122,7 +122,7 @@ public static class ContentTransport
     #region Security Policy & Fail-Safe Enforcement
 
     /// <summary>
-    /// Validates URL scheme and host strictly against ContentSecurityPolicy.
+    /// Validates URL scheme and host strictly against ContentTransportPolicy.
     /// </summary>
     public static TransportSecurityResult ValidateUrlPolicy(string url, bool? allowDevPlaintextOverride = null)
     {

@@ -31,7 +31,7 @@ namespace Kingdom.Client.Content
         public const string PrimarySpkiPinBase64 = "BRmY/n5TTRn3f4ZqmbU6qQJgCY3l2OD2F4ivcv9WO08=";
 
         /// <summary>
-        /// Primary SHA-256 SPKI fingerprint for client pinning; explicitly defined for ContentCoordinator compatibility.
+        /// Primary SHA-256 SPKI fingerprint for client pinning.
         /// </summary>
         public const string CurrentSpkiPin = PrimarySpkiPinBase64;
 
