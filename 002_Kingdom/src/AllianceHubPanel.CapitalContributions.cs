@@ -141,7 +141,7 @@ public partial class AllianceHubPanel : PanelContainer
         _dailyEarnedForEstimator = data?.MyDailyMeritEarned ?? 0L;
         // These two values feed RecalcContributionPreview's soft cap estimate. 20000 is used only
         // when the capital data gives no cap.
-        _dailyCapForEstimator = data?.DailyMeritSoftCap ?? 20000L;
+        _dailyCapForEstimator = data?.DailyMeritSoftCap ?? CapitalRules.DailyMeritSoftCap;
 
         long remFood = capturedProj.FoodRemaining;
         long remWood = capturedProj.WoodRemaining;

@@ -589,7 +589,7 @@ public partial class AllianceHubPanel
 
         _capitalSlotOpt = new OptionButton { CustomMinimumSize = new Vector2(120, 32) };
         // The four slot options match the 0-based SlotIndex values 0 to 3 used by posts.
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < CapitalRules.MaxCapitalWallPosts; i++)
             _capitalSlotOpt.AddItem($"Post Slot #{i + 1}", i);
         postRow.AddChild(_capitalSlotOpt);
 
@@ -685,7 +685,7 @@ public partial class AllianceHubPanel
 
                 // No button is shown for a tower at level 20 or one that is upgrading. A level of
                 // 0 means the slot is empty, and its button builds level 1.
-                if (lvl < 20 && !isCapUpgrading)
+                if (lvl < WatchTowerConfig.MaxTowerLevel && !isCapUpgrading)
                 {
                     int nextLvl = lvl + 1;
                     var cost = WatchTowerConfig.GetUpgradeCost(lvl);

@@ -167,7 +167,7 @@ public partial class AllianceHubPanel : PanelContainer
 
 		// The client limits fines to 10–50% in steps of 5. The King-confirmation rule in the
 		// tooltip is not applied here.
-		var penSpin = new SpinBox { MinValue = 10, MaxValue = 50, Step = 5, Value = 10, Prefix = "Fine ", Suffix = "%" };
+		var penSpin = new SpinBox { MinValue = 10, MaxValue = AlliancePermissions.MaxContributionPenaltyPct, Step = 5, Value = 10, Prefix = "Fine ", Suffix = "%" };
 		penSpin.CustomMinimumSize = new Vector2(110, 34);
 		penSpin.TooltipText = "Contribution penalty % (10%–50% of current week's contribution; >20% by Marshal requires King confirmation).";
 		inputs2.AddChild(penSpin);

@@ -271,7 +271,7 @@ public partial class AllianceHubPanel : PanelContainer
                 // Only members who joined at least three days ago count as eligible, matching the
                 // "< 3d" exclusion shown in the claim status text. For example, someone who joined
                 // 2.9 days ago is not counted.
-                if ((now - m.JoinedUtc).TotalDays >= 3d)
+                if ((now - m.JoinedUtc).TotalDays >= DistributionRules.MinMemberDaysForDistribution)
                 {
                     // GetValueOrDefault also covers a rank that is not among the five seeded keys.
                     eligibleCountsByRank[m.Rank] = eligibleCountsByRank.GetValueOrDefault(m.Rank, 0) + 1;

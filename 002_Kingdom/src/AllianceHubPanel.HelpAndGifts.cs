@@ -344,7 +344,7 @@ public partial class AllianceHubPanel : PanelContainer
         foreach (var m in _members)
         {
             // Age is measured in UTC against JoinedUtc; 3.0 days or more counts as eligible.
-            bool eligible = (DateTime.UtcNow - m.JoinedUtc).TotalDays >= 3.0;
+            bool eligible = (DateTime.UtcNow - m.JoinedUtc).TotalDays >= Kingdom.Shared.Capital.DistributionRules.MinMemberDaysForDistribution;
             targetSelect.AddItem($"{m.DisplayName} ({AllianceDisplayNames.GetRankName(m.Rank)})" + (eligible ? "" : " [<3d]"), -1);
             memberIds.Add(m.PlayerId);
         }

@@ -189,8 +189,8 @@ public partial class AllianceHubPanel : PanelContainer
         }
 
         // Progress to next level + actions
-        var nextSpec = a.Level < 10 ? AllianceLevelTable.GetLevel(a.Level + 1) : AllianceLevelTable.GetLevel(10);
-        string perkTooltip = a.Level < 10
+        var nextSpec = a.Level < AllianceLevelTable.MaxLevel ? AllianceLevelTable.GetLevel(a.Level + 1) : AllianceLevelTable.GetLevel(AllianceLevelTable.MaxLevel);
+        string perkTooltip = a.Level < AllianceLevelTable.MaxLevel
             ? $"Next Perk (Level {nextSpec.Level} — {nextSpec.PerkTitle} at {nextSpec.CumulativeXpRequired:N0} XP):\n{nextSpec.PerkDescription}"
             : $"Maximum Alliance Level (10) reached! {nextSpec.PerkTitle}: {nextSpec.PerkDescription}";
 

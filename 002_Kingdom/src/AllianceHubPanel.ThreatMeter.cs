@@ -152,11 +152,11 @@ public partial class AllianceHubPanel : PanelContainer
             // The weights 0.30, 0.20, 0.20, 0.15 and 0.15 add up to 1.0. Each normalized input is
             // on a 0–100 scale, so each contribution tops out at its weight times 100. For
             // example, Power 80 gives 24.0 of a possible 30.
-            double powerContrib = bd.NormalizedPowerP * 0.30;
-            double milContrib = bd.NormalizedMilitaryM * 0.20;
-            double terrContrib = bd.NormalizedZonesZ * 0.20;
-            double capContrib = bd.NormalizedCapitalC * 0.15;
-            double domContrib = bd.NormalizedDominanceD * 0.15;
+            double powerContrib = bd.NormalizedPowerP * ThreatRules.DefaultWeightPowerP;
+            double milContrib = bd.NormalizedMilitaryM * ThreatRules.DefaultWeightMilitaryM;
+            double terrContrib = bd.NormalizedZonesZ * ThreatRules.DefaultWeightZonesZ;
+            double capContrib = bd.NormalizedCapitalC * ThreatRules.DefaultWeightCapitalC;
+            double domContrib = bd.NormalizedDominanceD * ThreatRules.DefaultWeightDominanceD;
 
             // The maxReference passed to each bar equals that component's weight times 100, so a
             // full bar means the input was normalized at 100.

@@ -340,8 +340,8 @@ public partial class AllianceHubPanel : PanelContainer
         // Without treasury data, both distribution caps show as 0.
         long myRemainingCap = treasury?.MyRemainingDailyDistributeCap ?? 0;
         long myMaxCap = treasury?.MyMaxDailyDistributeCap ?? 0;
-        long recCap = treasury?.RecipientDailyCap ?? 50000;
-        int minDays = treasury?.RecipientMinMemberDays ?? 3;
+        long recCap = treasury?.RecipientDailyCap ?? AlliancePermissions.RecipientStorehouseDailyLimit;
+        int minDays = treasury?.RecipientMinMemberDays ?? Kingdom.Shared.Capital.DistributionRules.MinMemberDaysForDistribution;
 
         var distHeaderLbl = new Label
         {
