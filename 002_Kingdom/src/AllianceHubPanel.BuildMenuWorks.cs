@@ -8,7 +8,7 @@ using Kingdom.Shared.Capital;
 public partial class AllianceHubPanel : PanelContainer
 {
     // ══════════════════════════════════════════════════════════════════════
-    // 14.2 — CAPITAL BUILD MENU & RICH TOOLTIPS PORTAL (Sub-View)
+    // CAPITAL BUILD MENU & RICH TOOLTIPS PORTAL (Sub-View)
     // ══════════════════════════════════════════════════════════════════════
     private void BuildCapitalBuildMenuSubView(AllianceDetailDto detail, CapitalDto cap)
     {
@@ -269,7 +269,7 @@ public partial class AllianceHubPanel : PanelContainer
     }
 
     // ══════════════════════════════════════════════════════════════════════
-    // 14.2 — CAPITAL WORKS ACTIVE PROJECTS CENTER (Sub-View)
+    // CAPITAL WORKS ACTIVE PROJECTS CENTER (Sub-View)
     // ══════════════════════════════════════════════════════════════════════
     private void BuildCapitalWorksSubView(AllianceDetailDto detail, CapitalDto cap)
     {

@@ -18,7 +18,7 @@ public partial class AllianceHubPanel
     /// </summary>
     private void BuildCapitalView(AllianceDetailDto detail)
     {
-        // A missing Me entry falls back to Member with no roles, so the founding and relocation
+        // A missing Me entry falls back to Squire with no roles, so the founding and relocation
         // buttons stay disabled rather than throwing.
         var myRank     = detail.Me?.Rank ?? AllianceRank.Squire;
         var myRoles    = detail.Me?.Roles ?? AllianceRole.None;

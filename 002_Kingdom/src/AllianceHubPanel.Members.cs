@@ -163,12 +163,12 @@ public partial class AllianceHubPanel : PanelContainer
         if (target.Rank < AllianceRank.Marshal)
         {
             // This assumes AllianceRank values are consecutive integers rising from Squire to
-            // King, so +1 is the next rank up. The guard above caps the target at Advisor, so the
-            // highest result is Marshal (Advisor + 1 = Marshal).
+            // King, so +1 is the next rank up. The guard above caps the target at Banneret, so the
+            // highest result is Marshal (Banneret + 1 = Marshal).
             var nextRank = (AllianceRank)((int)target.Rank + 1);
             // Besides the permission check, the new rank must be strictly below the caller's own
-            // rank. A Marshal can raise an Advisor to Ambassador, but nobody can raise another
-            // member to their own rank or above.
+            // rank. A Marshal can raise a Sworn to Banneret, but nobody can raise another member
+            // to their own rank or above.
             bool canPromote = AlliancePermissions.Can(myRank, myRoles, AllianceAction.PromoteMember, targetRank: target.Rank)
                               && nextRank < myRank;
 
@@ -270,7 +270,7 @@ public partial class AllianceHubPanel : PanelContainer
     // ==================================================================
     private void BuildApplicationsAndInviteSubView(AllianceRank myRank, AllianceRole myRoles)
     {
-        // The invite browser is gated on ReviewApplications, while Accept and Reject below carry
+        // The invite browser is gated on AcceptApplication, while Accept and Reject below carry
         // no client-side check, so the server decides.
         bool canReview = AlliancePermissions.Can(myRank, myRoles, AllianceAction.AcceptApplication);
 
