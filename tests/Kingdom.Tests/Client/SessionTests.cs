@@ -367,6 +367,7 @@ public sealed class SessionTests
         using var s = new ClientSession();
         s.StartClient();
         s.LogInToGame("lost1");
+        s.RunUntil(() => !ContentScreen(s).Visible, "the content sync's end");
         var player = s.Store.Find("lost1")!;
 
         if (sessionExpired)
@@ -395,6 +396,7 @@ public sealed class SessionTests
         using var s = new ClientSession();
         s.StartClient();
         s.LogInToGame("forced3");
+        s.RunUntil(() => !ContentScreen(s).Visible, "the content sync's end");
 
         s.RunUntil(() => ClientSession.OffLoop(() => s.Hub.CloseAsync(s.Store.Find("forced3")!.Id, reason)) > 0, "the client's WebSocket");
 
