@@ -199,6 +199,8 @@ public partial class AllianceHubPanel : PanelContainer
                     if (result is not null)
                     {
                         _capitalDistributionData = result;
+                        // The approved change is now the active rules, so the draft is reseeded.
+                        _distDraftAllotments = result.ActiveAllotments.ToDictionary(a => a.Rank, a => a);
                         GameLoopManager.Instance?.ShowActionToast("Marshal change approved and activated.", isError: false);
                         await InvokeCompositeAsync(_loadCapitalAsync);
                     }
@@ -285,9 +287,9 @@ public partial class AllianceHubPanel : PanelContainer
             eligibleCountsByRank[AllianceRank.King] = 1;
         }
 
-        // The draft persists across rebuilds of this view and is only seeded from the active rules
-        // when it is empty. Unsaved edits therefore survive a redraw, and the reset button
-        // replaces the dictionary wholesale instead of clearing it.
+        // The draft persists across rebuilds of this view and is seeded from the active rules here
+        // only when it is empty (an approval reseeds it too). Unsaved edits therefore survive a
+        // redraw, and the reset button replaces the dictionary wholesale instead of clearing it.
         if (_distDraftAllotments.Count == 0)
         {
             _distDraftAllotments = dist.ActiveAllotments.ToDictionary(a => a.Rank, a => a);

@@ -33,15 +33,15 @@ public partial class AllianceHubPanel : PanelContainer
         };
         subTabs.AddChild(rosterBtn);
 
-        // The Applications tab is gated on EditSettings, and the tooltip shows the deny reason
-        // for that same action.
-        bool canSeeApps = AlliancePermissions.Can(myRank, myRoles, AllianceAction.EditSettings);
+        // The Applications tab is gated on AcceptApplication, as the view's invite browser is, and
+        // the tooltip shows the deny reason for that same action.
+        bool canSeeApps = AlliancePermissions.Can(myRank, myRoles, AllianceAction.AcceptApplication);
         var appsBtn = new Button { Text = "📝 Applications & Invites" };
         appsBtn.CustomMinimumSize = new Vector2(180, 36);
         appsBtn.Disabled = !canSeeApps;
         appsBtn.TooltipText = canSeeApps
             ? "Review pending player applications and send invitations."
-            : AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.EditSettings);
+            : AlliancePermissions.DenyReason(myRank, myRoles, AllianceAction.AcceptApplication);
         appsBtn.Pressed += async () =>
         {
             _membersSubTab = "Applications";

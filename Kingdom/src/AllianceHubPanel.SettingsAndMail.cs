@@ -15,8 +15,7 @@ public partial class AllianceHubPanel : PanelContainer
 
         // Edit indices are seeded from the saved emblem only when a different alliance is shown.
         // Every button press calls RebuildUI, so reseeding on each build would undo the member's
-        // cycling. Only shape and symbol are read back here; the color and border indices keep
-        // their current field values.
+        // cycling.
         if (_editEmblemAllianceId != sum.Id)
         {
             _editEmblemAllianceId = sum.Id;
@@ -36,6 +35,13 @@ public partial class AllianceHubPanel : PanelContainer
                     break;
                 }
             }
+            // A color outside the presets falls back to the editor's default. The border reads
+            // back as silver when its tint is bluer than it is red, and as gold otherwise.
+            int primaryIdx = Array.FindIndex(AllianceEmblemView.PresetColorHexes, hex => Color.FromHtml(hex) == initView.PrimaryColor);
+            _editPrimaryColorIdx = primaryIdx >= 0 ? primaryIdx : 0;
+            int secondaryIdx = Array.FindIndex(AllianceEmblemView.PresetColorHexes, hex => Color.FromHtml(hex) == initView.SecondaryColor);
+            _editSecondaryColorIdx = secondaryIdx >= 0 ? secondaryIdx : 4;
+            _editBorderColorIdx = initView.BorderColor.B > initView.BorderColor.R ? 1 : 0;
         }
 
         // 1. Emblem & Heraldry Editor Card

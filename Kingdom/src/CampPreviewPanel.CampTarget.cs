@@ -384,6 +384,9 @@ public partial class CampPreviewPanel : Panel
             try
             {
                 var reports = await NetworkClient.Instance.GetPvpScoutReportsAsync();
+                // A fetch that ends after the panel was retargeted leaves the new target's reports
+                // as they are.
+                if (_currentNode == null || _currentNode.Id != node.Id) return;
                 // client-side filtering to ensure exact match
                 var matching = reports.Where(r => MatchesReportForNode(r, node))
                                      .OrderByDescending(r => r.CreatedAt)

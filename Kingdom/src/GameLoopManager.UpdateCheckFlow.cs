@@ -509,6 +509,8 @@ public partial class GameLoopManager : Node
             }
             catch (OperationCanceledException)
             {
+                // Retry pressed while the sync ran cancels it and keeps the screen up: run it again.
+                if (_launchSyncCts.IsCancellationRequested && _contentUpdateScreen.Visible) continue;
                 GD.Print("[GameLoopManager] Content launch sync cancelled by user.");
                 _contentUpdateScreen.Visible = false;
                 return false;

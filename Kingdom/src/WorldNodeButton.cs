@@ -524,11 +524,10 @@ public partial class WorldNodeButton : Control
 
         var data = NodeData;
         bool isCity = data.NodeType == WorldNodeType.PlayerCity;
-        bool isAllianceTerritory = isCity || data.NodeType == WorldNodeType.DarkCitadel || data.NodeType == WorldNodeType.AllianceBanner;
-        // Here identity needs AllianceId > 0 and a known viewer relation, and capitals do not
-        // count as territory. This is a narrower test than the one Setup uses.
-        bool hasAllianceIdentity = data.AllianceId.HasValue && data.AllianceId.Value > 0
-            && data.ViewerRelation != ViewerRelation.None;
+        // The same territory and identity test as Setup's, so a flag Setup showed stays shown.
+        bool isAllianceTerritory = isCity || data.NodeType == WorldNodeType.DarkCitadel || data.NodeType == WorldNodeType.AllianceBanner || data.IsCapital;
+        bool hasAllianceIdentity = (data.AllianceId.HasValue && data.AllianceId.Value > 0)
+            || (data.OccupyingAllianceId.HasValue && data.OccupyingAllianceId.Value > 0);
         bool showRelationState = isAllianceTerritory && hasAllianceIdentity;
         var relStyle = RelationColors.GetStyle(data.ViewerRelation, GameSettings.ColorblindPalette);
 
@@ -536,7 +535,7 @@ public partial class WorldNodeButton : Control
         {
             if (isAllianceTerritory && hasAllianceIdentity)
             {
-                _flagView.Configure(data.ViewerRelation, data.EmblemHash, data.OccupyingAllianceEmblemJson, data.OccupyingAllianceTag, 0);
+                _flagView.Configure(data.ViewerRelation, data.EmblemHash, data.OccupyingAllianceEmblemJson, data.OccupyingAllianceTag, data.SeasonCrown);
             }
             else
             {
@@ -551,7 +550,7 @@ public partial class WorldNodeButton : Control
                 Name = "AllianceFlag",
                 Position = new Vector2((Size.X + spriteSize) / 2f - 34, 6),
             };
-            _flagView.Configure(data.ViewerRelation, data.EmblemHash, data.OccupyingAllianceEmblemJson, data.OccupyingAllianceTag, 0);
+            _flagView.Configure(data.ViewerRelation, data.EmblemHash, data.OccupyingAllianceEmblemJson, data.OccupyingAllianceTag, data.SeasonCrown);
             AddChild(_flagView);
             // The flag is added after the hit area, so the hit area is moved back to the last
             // index to stay on top.

@@ -1068,8 +1068,9 @@ public sealed class UpdateEngine
 
     /// <summary>
     /// Any pending-verify marker without a matching launch-ok marker counts as a failed start. From
-    /// the second failure on, and only when a UI is present, the user is offered a restore from the
-    /// backup of the previous build. Without a UI the count only grows.
+    /// the second failure on, and only when a UI is present and the app folder is writable without
+    /// admin rights, the user is offered a restore from the backup of the previous build. Otherwise
+    /// the count only grows.
     /// </summary>
     private void CheckPreviousUpdateHealth()
     {
@@ -1096,7 +1097,7 @@ public sealed class UpdateEngine
                 _log.Warn($"Build {pending.Build} missing launch-ok marker (failCount={pending.FailCount}).");
 
                 string backupDir = Path.Combine(_updatesRoot, "backup", pending.FromBuild.ToString());
-                if (pending.FailCount >= 2 && Directory.Exists(backupDir) && _ui is not null
+                if (pending.FailCount >= 2 && Directory.Exists(backupDir) && _ui is not null && CanWriteToDirectory(_appDir)
                     && _ui.PromptYesNo("Restore Previous Version?", "The update didn't start correctly. Restore the previous version?"))
                 {
                     RestoreBackupDirectory(backupDir);
@@ -1113,13 +1114,14 @@ public sealed class UpdateEngine
 
     /// <summary>
     /// Copies every backed-up file over the app directory. Files that the update newly added are
-    /// left in place.
+    /// left in place, and so is the launcher, which is running and cannot be overwritten.
     /// </summary>
     private void RestoreBackupDirectory(string backupDir)
     {
         foreach (string backupFile in Directory.EnumerateFiles(backupDir, "*", SearchOption.AllDirectories))
         {
             string relative = Path.GetRelativePath(backupDir, backupFile);
+            if (string.Equals(relative, "RichKingdomsLauncher.exe", StringComparison.OrdinalIgnoreCase)) continue;
             string targetPath = Path.Combine(_appDir, relative);
             Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
             File.Copy(backupFile, targetPath, overwrite: true);

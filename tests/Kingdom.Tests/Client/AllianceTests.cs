@@ -262,8 +262,13 @@ public sealed class AllianceTests
     {
         using var s = new ClientSession();
         var ann = s.Store.GetOrCreate("ann", "pw1");
-        var alliance = s.Store.CreateAlliance(ann, "Order of the Star", "STAR");
-        alliance.Update(a => a.RecruitmentMode = RecruitmentMode.ApplicationOnly);
+        // ann is a Banneret: she may take members in, though not edit the alliance's settings.
+        var alliance = s.Store.CreateAlliance(s.Store.GetOrCreate("king", "pw1"), "Order of the Star", "STAR");
+        alliance.Update(a =>
+        {
+            a.RecruitmentMode = RecruitmentMode.ApplicationOnly;
+            a.Members.Add(new AllianceMembership { PlayerId = ann.Id, Rank = AllianceRank.Banneret });
+        });
         var dave = s.Store.GetOrCreate("dave", "pw1");
         var eve = s.Store.GetOrCreate("eve", "pw1");
         OffLoopPost(s, dave, "/api/alliance/apply", new ApplyToAllianceRequest(Guid.NewGuid(), alliance.Id, "let me in"));
@@ -271,6 +276,7 @@ public sealed class AllianceTests
         s.LogInToGame("ann");
         s.PressButton("🛡️ Alliance");
         s.PressButton("👥 Members");
+        s.RunUntil(() => s.FindButton("📝 Applications & Invites") is { Disabled: false }, "the Applications tab open to a Banneret");
         s.PressButton("📝 Applications & Invites");
         s.RunUntil(() => s.ShowsText("Note: \"let me in\""), "dave's application");
         s.PressButton("✅ Accept");

@@ -119,6 +119,7 @@ public sealed class AllianceTwoTests
         Assert.Null(ann.Read(p => p.State.Player.AllianceId));
 
         var keep = s.Store.CreateAlliance(ann, "Closed Keep", "KEEP");
+        keep.Update(a => a.EmblemJson = "{\"Shape\":\"round\",\"PrimaryColor\":\"#b91c1c\",\"SecondaryColor\":\"#15803d\",\"BorderColor\":\"#cbd5e1\",\"SymbolId\":\"wolf\"}");
         PressUntil(s, "🔄 Refresh", () => s.FindButton("⚙️ Settings") != null, "the member's tabs");
         s.PressButton("⚙️ Settings");
         PressEnabled(s, "🛡️ Shape:");
@@ -134,7 +135,8 @@ public sealed class AllianceTwoTests
         Assert.Equal("We hold the pass.", keep.Description);
         Assert.Equal(RecruitmentMode.ApplicationOnly, keep.RecruitmentMode);
         Assert.Equal(9, keep.MinCastleLevel);
-        Assert.Contains("\"shape\"", keep.EmblemJson, StringComparison.OrdinalIgnoreCase);
+        // Only the shape was cycled: the saved colors, border and crest stay as they were.
+        Assert.Equal("{\"Shape\":\"kite\",\"PrimaryColor\":\"#b91c1c\",\"SecondaryColor\":\"#15803d\",\"BorderColor\":\"#cbd5e1\",\"SymbolId\":\"wolf\"}", keep.EmblemJson);
 
         // The tag typed wrong: the client asks again and sends nothing.
         LineEdit Confirm() => Current(s.All<LineEdit>().Where(f => f.PlaceholderText == "Type 'KEEP' to confirm disband" && f.IsVisibleInTree()));

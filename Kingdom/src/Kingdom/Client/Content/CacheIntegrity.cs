@@ -91,12 +91,21 @@ public static class CacheIntegrity
         }
 
         // The flag is set even when packId is blank, so an unattributed tamper still forces the
-        // next launch into a full rehash.
+        // next launch into a full rehash. It is kept in the trust state too, so a restart keeps it.
         _forceFullRehashNextRun = true;
+        PersistForceFullRehash(true);
 
         // Raise transport CACHE_TAMPER security event
         ContentTransport.QueueSecurityEvent(ContentSecurityCode.CACHE_TAMPER, reason, packId: packId);
         GD.PrintErr($"[CacheIntegrity] CACHE_TAMPER on pack '{packId}': {reason}");
+    }
+
+    private static void PersistForceFullRehash(bool force, string overrideRootDir = null)
+    {
+        var trustState = ManifestVerifier.LoadTrustState(overrideRootDir);
+        if (trustState.ForceFullRehashNextRun == force) return;
+        trustState.ForceFullRehashNextRun = force;
+        ManifestVerifier.SaveTrustState(trustState, overrideRootDir);
     }
 
     /// <summary>Clears dirty flag for a pack (called after successful atomic commit).</summary>
@@ -155,7 +164,8 @@ public static class CacheIntegrity
             var launchCounter = ManifestVerifier.IncrementAndGetLaunchCounter(overrideRootDir);
 
             // Check if we should execute a forced full re-hash (7th run or prior mismatch)
-            var runFullRehash = _forceFullRehashNextRun || (launchCounter % FullRehashLaunchInterval == 0);
+            var runFullRehash = _forceFullRehashNextRun || ManifestVerifier.LoadTrustState(overrideRootDir).ForceFullRehashNextRun
+                || (launchCounter % FullRehashLaunchInterval == 0);
 
             ContentInstaller.ActivatePendingStagedOptionalPacksOnLaunch(rootDir);
 
@@ -388,6 +398,7 @@ public static class CacheIntegrity
                 // Tamper reports from other threads during this pass can set the flag again before
                 // this line clears it.
                 _forceFullRehashNextRun = false;
+                PersistForceFullRehash(false, overrideRootDir);
             }
 
             return new CacheIntegrityReport(

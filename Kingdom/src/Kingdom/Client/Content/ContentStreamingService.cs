@@ -292,15 +292,15 @@ public static class ContentStreamingService
             DiagnosticSummary: $"Installed: {installedIds.Count}, Skipped: {skippedIds.Count}"
         ));
 
-        // Raised before the display strings are applied, so handlers run before the streamed
-        // display definitions are in place.
-        RequiredPacksReady?.Invoke();
-
         var deferredIds = plan.OptionalPacksToStageInBackground.Select(p => p.PackId).ToList();
 
         // Apply the English display strings of the streamed definitions.
         StreamedContent.ApplyStreamedDisplayDefinitions(locale: "en", overrideRootDir: overrideRootDir);
         StreamedContent.ApplyStreamedDisplayDefinitions(locale: "en", overrideRootDir: overrideRootDir);
+
+        // Raised after the display strings are applied, so handlers see the streamed display
+        // definitions in place.
+        RequiredPacksReady?.Invoke();
 
         if (startOptionalBackgroundStaging && plan.OptionalPacksToStageInBackground.Count > 0)
         {

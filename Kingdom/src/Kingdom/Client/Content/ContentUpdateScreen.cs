@@ -913,7 +913,8 @@ public sealed partial class ContentUpdateScreen : Panel
     /// <summary>
     /// A pending error prompt is completed and nothing else happens, leaving the retry to its
     /// caller. With no prompt pending, the current session is cancelled and a new one starts
-    /// locally.
+    /// locally; the sync's owner, seeing its sync cancelled while the screen stays up, runs it
+    /// again.
     /// </summary>
     private void OnRetryClicked()
     {
@@ -928,8 +929,7 @@ public sealed partial class ContentUpdateScreen : Panel
 
         _activeCts?.Cancel();
         var cts = new CancellationTokenSource();
-        // The new token source is kept only by this screen; nothing shown passes it to the
-        // streaming service.
+        // The new token source is kept only by this screen; the owner's new run brings its own.
         StartSyncSession(cts);
     }
 

@@ -35,6 +35,9 @@ namespace Kingdom.Client.Content{
         [JsonPropertyName("launchCounter")]
         public int LaunchCounter{ get; set; }
 
+        [JsonPropertyName("forceFullRehashNextRun")]
+        public bool ForceFullRehashNextRun{ get; set; }
+
         [JsonPropertyName("trustedKeys")]
         public Dictionary<string, string> TrustedKeys{ get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
