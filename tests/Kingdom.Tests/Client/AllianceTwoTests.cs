@@ -39,8 +39,9 @@ public sealed class AllianceTwoTests
         PressEnabled(s, "🌾 Donate 10K Food (+120🎖️)");
         s.RunUntil(() => s.ShowsText("Not enough Food (needs 10,000)."), "the refusal");
 
+        // The refusal's own refresh may still be on its way with the old points, so Tech is pressed until the new ones show.
         alliance.Update(a => { a.TechPoints["bountiful_fields"] = 1_000; a.Funds = 500; });
-        s.PressButton("🔬 Tech");
+        PressUntil(s, "🔬 Tech", () => s.FindButton("🔬 Research Lv.1 (500 Funds)") is { Disabled: false }, "the research open to the King");
         PressEnabled(s, "🔬 Research Lv.1 (500 Funds)");
         s.RunUntil(() => s.ShowsText("⏳ Researching: Bountiful Fields → Lv.1"), "the research under way");
         Assert.Equal(0, alliance.Funds);

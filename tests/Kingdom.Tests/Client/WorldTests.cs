@@ -388,6 +388,9 @@ public sealed class WorldTests
         s.RunUntil(() => asked.Any(h => h.Split(',').Contains(hash)), "the emblem asked for by its hash");
         var texture = Kingdom.Client.UI.EmblemTextureCache.GetOrRender(hash, null, 128);
         s.RunUntil(() => (texture ??= Kingdom.Client.UI.EmblemTextureCache.GetOrRender(hash, null, 128)) != null, "the emblem's JSON in the cache");
+        // A banner drawn before its emblem's JSON came keeps its plain sprite until the map is drawn again.
+        ClientSession.Press(s.Main.GetNode<Button>("CanvasLayer/BottomBar/SwitchViewButton"));
+        OpenWorldMap(s);
         s.RunUntil(() => NodeButtons(s).Any(b => b.NodeData.Id == banner.NodeId && b.GetNode<TextureRect>("NodeSprite").Texture == texture), "the emblem on the banner");
         var flag = NodeButtons(s).Single(b => b.NodeData.OwnerPlayerId == xia.Id).GetNode<FlagView>("AllianceFlag");
         Assert.True(flag.Visible);
